@@ -1,0 +1,88 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+
+public class NaturalComparer : IComparer<string>
+{
+	private readonly bool splitSuffix;
+
+	public NaturalComparer(bool splitSuffix = false)
+	{
+		this.splitSuffix = splitSuffix;
+	}
+
+	int IComparer<string>.Compare(string left, string right)
+	{
+		return CompareNatural(left, right, splitSuffix);
+	}
+
+	private static string[] SplitIntoRuns(string text)
+	{
+		var list = new List<string>();
+		var start = -1;
+		var wasNumber = false;
+		for (var i = 0; i < text.Length; i++)
+		{
+			var isNumber = char.IsNumber(text[i]);
+			if (start != -1 && isNumber != wasNumber)
+			{
+				list.Add(text.Substring(start, i - start));
+			}
+			if (start == -1 || isNumber != wasNumber)
+			{
+				start = i;
+			}
+			wasNumber = isNumber;
+		}
+		if (start < text.Length)
+		{
+			list.Add(text.Substring(start));
+		}
+		return list.ToArray();
+	}
+
+	public static int CompareNatural(string left, string right, bool splitSuffix = false)
+	{
+		if (string.IsNullOrEmpty(left) || string.IsNullOrEmpty(right))
+		{
+			if (left == right)
+			{
+				return 0;
+			}
+			if (string.IsNullOrEmpty(left))
+			{
+				return -1;
+			}
+			return 1;
+		}
+		var array = SplitIntoRuns(left);
+		var array2 = SplitIntoRuns(right);
+		for (var i = 0; i < Math.Max(array.Length, array2.Length); i++)
+		{
+			if (i >= array.Length)
+			{
+				return -1;
+			}
+			if (i >= array2.Length)
+			{
+				return 1;
+			}
+			if (int.TryParse(array[i], out var result) && int.TryParse(array2[i], out var result2))
+			{
+				if (result != result2)
+				{
+					return result - result2;
+				}
+			}
+			else
+			{
+				var num3 = StringComparer.InvariantCultureIgnoreCase.Compare(array[i], array2[i]);
+				if (num3 != 0)
+				{
+					return num3;
+				}
+			}
+		}
+		return 0;
+	}
+}

@@ -1,0 +1,282 @@
+using System;
+using System.Collections.Generic;
+using System.Threading;
+
+public partial class ArchiveSession : IDisposable {
+	protected IntPtr handle;
+	protected bool disposed;
+	protected readonly SshSession Libssh2Native;
+
+	public SshSession Session {
+		get { return Libssh2Native; }
+	}
+
+	protected ArchiveSession(SshSession session, IntPtr handle) {
+		Libssh2Native = session;
+		this.handle = handle;
+	}
+
+	public bool IsEof {
+		get {
+			int result = Libssh2Native.InvokeNative(new SshSession.LIBSSH2Action<int>(GetEofValue));
+			if (result < 0) throw new Libssh2Exception(result);
+			return result != 0;
+		}
+	}
+
+	public void FlushStream(int streamId) {
+		int result = Libssh2Native.InvokeNative(new SshSession.LIBSSH2Action<int>(() => LibSsh2Native.ChannelFlush(handle, streamId)));
+		if (result < 0) throw new Libssh2Exception(result);
+	}
+
+	public void Close() {
+		int result = Libssh2Native.InvokeNative(new SshSession.LIBSSH2Action<int>(GetStatus));
+		if (result != 0) throw new Libssh2Exception(result);
+	}
+
+	public void SendEof() {
+		int result = Libssh2Native.InvokeNative(new SshSession.LIBSSH2Action<int>(GetPollState));
+		if (result != 0) throw new Libssh2Exception(result);
+	}
+
+	public bool IsDataAvailable() {
+		return Libssh2Native.InvokeNativeLocked(new SshSession.LIBSSH2Action<int>(GetPendingCount)) > 0;
+	}
+
+	public void WaitForClose() {
+		int result = Libssh2Native.InvokeNative(new SshSession.LIBSSH2Action<int>(GetSendWindow));
+		if (result != 0) throw new Libssh2Exception(result);
+	}
+
+	public virtual void Dispose() {
+		if (!disposed) {
+			disposed = true;
+			Libssh2Native.InvokeNative(new SshSession.LIBSSH2Action<int>(GetReceiveWindow));
+		}
+		if (handle != IntPtr.Zero)
+			Libssh2Native.ReleaseHandle(ref handle);
+	}
+
+	protected virtual int ReadData(int streamId, byte[] buffer, int offset, int count) {
+		return Libssh2Native.ReadChannelData(handle, streamId, buffer, offset, count);
+	}
+
+	private int GetEofValue() {
+		return LibSsh2Native.ChannelEof(handle);
+	}
+
+	private int GetStatus() {
+		return LibSsh2Native.ChannelStatus(handle);
+	}
+
+	private int GetPollState() {
+		return LibSsh2Native.ChannelPollState(handle);
+	}
+
+	private int GetPendingCount() {
+		return LibSsh2Native.ChannelPollState(handle);
+	}
+
+	private int GetSendWindow() {
+		return LibSsh2Native.ChannelSendWindow(handle);
+	}
+
+	private int GetReceiveWindow() {
+		return LibSsh2Native.ChannelReceiveWindow(handle);
+	}
+}
+
+public class Libssh2Channel : ArchiveSession, IChunkReader, IChannelHandle {
+	public readonly string terminalType;
+
+	private object pendingToken;
+	private readonly object syncObject = new object();
+	private bool eofSignaled;
+	private int closedFlag;
+	private ChannelMode mode;
+
+	public event ChannelDataHandler DataReceived;
+	public event ObjectHandler EofReceived;
+	public event ObjectHandler Closed;
+
+	public ChannelStream Stream {
+		get {
+			if (DirectRead)
+				return null;
+			return errorStream;
+		}
+	}
+
+	public int ReadStderr(byte[] buffer, int offset, int count, out bool isStderr) {
+		int stream;
+		int read = Libssh2Native.ReadPacketsInRange(handle, 1, 0, buffer, offset, count, out stream);
+		isStderr = stream == 1;
+		return read;
+	}
+
+	internal Libssh2Channel(SshSession session, IntPtr handle, string command, string terminalType, bool requestExtendedData, ChannelMode mode) : base(session, handle) {
+		if (terminalType != null)
+			RequestPty(80, 25, terminalType, null, 0, 0);
+
+		this.terminalType = terminalType;
+		if (requestExtendedData)
+			RequestExtendedData(0);
+
+		IsEof = mode;
+		session.StartChannelProcess(this.handle, command);
+		inputStream = new ChannelStream(this, 0, true);
+		outputStream = new ChannelStream(this, 0, false);
+		errorStream = new ChannelStream(this, 1, false);
+	}
+
+	private int RequestExtendedData(int extendedMode) {
+		return Libssh2Native.InvokeNative(new SshSession.LIBSSH2Action<int>(() => LibSsh2Native.ChannelRequestExtendedData(handle, 0, null, null, extendedMode)));
+	}
+
+	private void RequestPty(int columns, int rows, string term = "ansi", string modes = null, int pixelWidth = 0, int pixelHeight = 0) {
+		Libssh2Native.ThrottleIfNeeded();
+		int result = Libssh2Native.InvokeNative(new SshSession.LIBSSH2Action<int>(() =>
+			LibSsh2Native.ChannelRequestPty(handle, term, term.Length, modes, modes == null ? 0 : modes.Length, columns, rows, pixelWidth, pixelHeight)));
+		if (result != 0) throw new PtyRequestException(new Libssh2Exception(result));
+		Libssh2Native.RecordSendTime();
+	}
+
+	/// <summary>
+	/// Changes the terminal size to the specified size in characters and pixels
+	/// </summary>
+	/// <param name="cols">Columns</param>
+	/// <param name="rows">Rows</param>
+	/// <param name="width">Width of the view in pixels</param>
+	/// <param name="height">Height of the view in pixels</param>
+	public void ResizePty(int cols, int rows, int width = 0, int height = 0) {
+		int result = Libssh2Native.InvokeNative(new SshSession.LIBSSH2Action<int>(() =>
+			LibSsh2Native.ChannelRequestPtySize(handle, cols, rows, width, height)));
+		if (result != 0) throw new Libssh2Exception(result);
+	}
+
+	public bool ReadAsyncEnabled {
+		get {
+			return pendingToken != null;
+		}
+		set {
+			bool start = false;
+			lock (syncObject) {
+				if (ReadAsyncEnabled == value)
+					return;
+				if (value) {
+					pendingToken = Libssh2Native.AddPendingChannel(this);
+					start = true;
+				} else {
+					Libssh2Native.RemovePendingChannel(pendingToken);
+					pendingToken = null;
+				}
+			}
+
+			if (start) {
+				byte[] buffer = new byte[262144];
+				bool eof = false;
+				int bytesRead = 0;
+				Libssh2Native.InvokeNativeLocked(new SshSession.LIBSSH2Action<int>(() => {
+					((IChunkReader)this).ReadChunk(ref buffer, ref eof, ref bytesRead, null);
+					return 0;
+				}));
+			}
+		}
+	}
+
+	void IChunkReader.ReadChunk(ref byte[] buffer, ref bool eof, ref int bytesRead, List<ThreadStart> deferred) {
+		int read;
+		do {
+			read = Libssh2Native.SendToChannel(handle, 0, buffer);
+			if (read == -43)
+				eof = true;
+			if (read > 0)
+				bytesRead += read;
+			if (read >= 0 && DataReceived != null) {
+				try {
+					DataReceived(this, buffer, 0, read, 0);
+				} catch {
+				}
+			}
+		} while (read > 0);
+
+		if (mode == default(ChannelMode)) {
+			do {
+				read = Libssh2Native.SendToChannel(handle, 1, buffer);
+				if (read > 0)
+					bytesRead += read;
+				if (read >= 0 && DataReceived != null) {
+					try {
+						DataReceived(this, buffer, 0, read, 1);
+					} catch {
+					}
+				}
+			} while (read > 0);
+		}
+
+		if (!eofSignaled && LibSsh2Native.ChannelEof(handle) > 0) {
+			if (EofReceived != null)
+				EofReceived(this);
+			eofSignaled = true;
+			bytesRead++;
+		}
+
+		if (closedFlag == 0 && LibSsh2Native.ChannelPollState(handle) >= 0) {
+			if (Interlocked.Exchange(ref closedFlag, 1) == 0 && Closed != null) {
+				if (deferred != null)
+					deferred.Add(RaiseClosed);
+				else
+					Closed(this);
+			}
+			bytesRead++;
+		}
+	}
+
+	public override void Dispose() {
+		base.Dispose();
+		ReadAsyncEnabled = false;
+		if (Interlocked.Exchange(ref closedFlag, 1) == 0 && Closed != null)
+			Closed(this);
+	}
+
+	public new ChannelMode IsEof {
+		get {
+			return mode;
+		}
+		set {
+			lock (syncObject) {
+				if (value == mode)
+					return;
+				mode = value;
+				int result = Libssh2Native.InvokeNative(new SshSession.LIBSSH2Action<int>(() => LibSsh2Native.ChannelSetExtendedDataMode(handle, (int)value)));
+				if (result != 0)
+					throw new Libssh2Exception(result);
+			}
+		}
+	}
+
+	public int ExitStatus {
+		get { return LibSsh2Native.ChannelGetExitStatus(handle); }
+	}
+
+	public bool DirectRead { get; set; }
+
+	protected override int ReadData(int streamId, byte[] buffer, int offset, int count) {
+		if (streamId == 0 && DirectRead) {
+			int stream, read;
+			while (true) {
+				read = Libssh2Native.ReadPacketsInRange(handle, 1, 0, buffer, offset, count, out stream);
+				if (read <= 0 || stream != 1)
+					break;
+				if (DataReceived != null)
+					DataReceived(this, buffer, offset, read, stream);
+			}
+			return read;
+		}
+		return base.ReadData(streamId, buffer, offset, count);
+	}
+
+	private void RaiseClosed() {
+		Closed(this);
+	}
+}

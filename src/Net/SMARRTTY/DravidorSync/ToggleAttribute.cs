@@ -1,0 +1,6 @@
+using System;
+
+public class ToggleAttribute : Attribute
+{
+	public bool Enabled { get; set; } = true;
+}

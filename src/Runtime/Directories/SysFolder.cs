@@ -1,0 +1,10 @@
+namespace MeldeTia
+{
+	public class DirectoryStatistics
+	{
+		public int TotalFiles;
+		public int TotalDirectories;
+		public int TotalSymlinks;
+		public long TotalBytes;
+	}
+}

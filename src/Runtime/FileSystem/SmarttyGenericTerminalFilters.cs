@@ -1,0 +1,64 @@
+using System;
+using System.Linq;
+using System.Text;
+using System.Text.RegularExpressions;
+
+public static class Wildcards
+{
+	public static Regex ToRegex(string filter, bool ignoreCase = false, bool matchAnywhere = false)
+	{
+		string specials = @"\/[]().{}-+";
+		for (int i = 0; i < specials.Length; i++)
+			filter = filter.Replace(specials.Substring(i, 1), @"\" + specials.Substring(i, 1));
+		filter = filter.Replace("*", ".*");
+		filter = filter.Replace("?", ".");
+		var sb = new System.Text.StringBuilder();
+		if (matchAnywhere)
+			sb.Append(@"(^|.*/)(");
+		else
+			sb.Append("^(");
+		bool first = true;
+		foreach (var sub in filter.Split(new char[] { ';' }))
+		{
+			if (first)
+				first = false;
+			else
+				sb.Append("|");
+			sb.Append(sub);
+		}
+		sb.Append(")$");
+		if (ignoreCase)
+			return new System.Text.RegularExpressions.Regex(sb.ToString(), RegexOptions.IgnoreCase);
+		else
+			return new System.Text.RegularExpressions.Regex(sb.ToString());
+	}
+
+	public static FileMask ParseMask(string filter, bool ignoreCase = false)
+	{
+		if (string.IsNullOrEmpty(filter) || filter == "-" || filter == "-\"\"")
+			return new FileMask(null, false);
+		bool isIncludeMask = true;
+		if (filter.StartsWith("-"))
+		{
+			isIncludeMask = false;
+			filter = filter.Substring(1);
+		}
+		if (filter.Length >= 2 && filter.StartsWith("\"") && filter.EndsWith("\""))
+			filter = filter.Substring(1, filter.Length - 2);
+
+		return new FileMask(ToRegex(filter, ignoreCase, false), isIncludeMask);
+	}
+}
+
+public struct FileMask
+{
+	public readonly Regex Pattern;
+	public readonly bool IsInclude;
+	public bool HasPattern { get { return Pattern != null; } }
+
+	public FileMask(Regex filterRegex, bool isIncludeMask)
+	{
+		Pattern = filterRegex;
+		IsInclude = isIncludeMask;
+	}
+}

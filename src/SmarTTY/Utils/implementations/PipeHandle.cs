@@ -1,0 +1,23 @@
+using System;
+
+public class PipeHandle : IDisposable {
+    protected IntPtr handle;
+
+    public PipeHandle(IntPtr handle) {
+        this.handle = handle;
+    }
+
+    public int Write(byte[] data, int count) {
+        return (int)NativePipe.WriteBytes(handle, data, count);
+    }
+    public int Read(byte[] buffer, int count) {
+        return (int)NativePipe.ReadBytes(handle, buffer, count);
+    }
+    public void Close() {
+        NativePipe.CloseHandle2(handle);
+    }
+
+    public void Dispose() {
+        Close();
+    }
+}

@@ -1,0 +1,206 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Runtime.InteropServices;
+
+internal class TarSyncEngine : SyncEngine {
+	public TarSyncEngine(SshConnection connection, TransferOptions options, IBaseChannel channel, ClockSettings clock, SyncDefaults defaults, IStoreProvider store) : base(connection, options, channel, clock, defaults, store) { }
+
+	public override string ToString() { return "TAR synchronization engine"; }
+
+	public override IFileTable CreateFileTable (IEnumerable<SyncPlan.SyncAction> actions) { throw new NotSupportedException("Incoming sync transfers via tar are not yet supported"); }
+
+	public override void TransferFiles (List<SyncPlan.SyncAction> actions, List<LocalPath> localFiles, ref SyncTotals totals) {
+		string cmd = "LANG=en_US " + SshDirectoryTransfer.CommandBuilder.TarExtractCommand(this.Task.h, this.Task.a.b);
+
+		CommandResult envSet = null;
+		if ( ( this.Task.c & SyncFlags.c ) != 0 ) envSet = this.PathResolver?.b(cmd);
+
+		DirectoryReader.FileMetadata[] remoteFileParams = new DirectoryReader.FileMetadata[localFiles.Count];
+		if ( Session.RunCommandLines("mkdir -p " + ShellQuote(this.Task.h), true, null) == null ) throw new Exception("Failed to create " + this.Task.h);
+		ScriptResult tpl;
+		using ( var ss = Session.OpenChannel(envSet?.a ?? cmd, null, ChannelMode.a) ) {
+			envSet?.b(ss, "Outgoing file transfers");
+
+			var fcf = new StdoutCollector(this, ss);
+			ss.ReadAsyncEnabled = true;
+			fcf.Output += this.OnStderrLine;
+
+			tpl = this.WriteArchive(new TarWriter(null), ss.l1, actions, localFiles, ref totals, remoteFileParams);
+			ss.l1.Write(new byte[1024], 0, 1024);
+			ss.Close(); ((ArchiveSession)ss).WaitForClose();
+
+			if ( !fcf.HasOutput && ss.ExitStatus == 0 && this.Environment != null ) for ( int i = 0; i < localFiles.Count; i++ ) if ( remoteFileParams[i].a ) this.Environment.c(i, remoteFileParams[i]);
+		}
+
+		if ( tpl.Script != null ) {
+			var lines = this.UploadAndRunScript(tpl.Marker, tpl.Script);
+			bool srcBelongs = false;
+			foreach ( string l in lines ) {
+				if ( !srcBelongs ) {
+					if ( l != tpl.Marker ) continue;
+					srcBelongs = true; continue;
+				}
+				if ( l.StartsWith("cmdfail:") && int.TryParse(l.Substring(8), out int cmdInd) && cmdInd >= 0 && cmdInd < actions.Count ) Reporter?.c_2(new SyncError { Warning = new SyncWarning(RemoteSyncSession.GetWarningType(actions[cmdInd].Action), actions[cmdInd].Path, -1) });
+			}
+		}
+	}
+
+	private static string ShellQuote (string value) {
+		return "'" + ( value ?? "" ).Replace("'", "'\\''") + "'";
+	}
+
+	private ScriptResult WriteArchive (TarWriter writer, System.IO.Stream output, List<SyncPlan.SyncAction> actions, List<LocalPath> localFiles, ref SyncTotals totals, DirectoryReader.FileMetadata[] fileParams) {
+		var streamGUID = Guid.NewGuid();
+		string commander = streamGUID.ToString();
+		var buffer = new byte[this.Options.b];
+		var memoryStream = new MemoryStream();
+		string cd = this.Task.h;
+		RemotePath item = default(RemotePath);
+		var pad = new byte[1024];
+		var dg = Reporter?.a_2;
+		int defTarMode = Convert.ToInt32("755", 8);
+		int commands = 0;
+
+		using ( StreamWriter sw = new StreamWriter(memoryStream) { NewLine = "\n" } ) {
+			sw.WriteLine("echo " + commander);
+			sw.WriteLine("cd " + ShellQuote(Task.h) + " || exit 1");
+
+			for ( int i = 0; i < actions.Count; i++ ) {
+				var action = actions[i];
+				switch ( action.Action ) {
+					case SyncPlan.ActionType.CreateAndEnterDirectory:
+					case SyncPlan.ActionType.EnterDirectory:
+						if ( action.Action == SyncPlan.ActionType.CreateAndEnterDirectory ) {
+							DateTime baseTime; DateTime dirTime;
+							if ( action.Argument == 0 ) {
+								baseTime = DateTime.UtcNow;
+								dirTime = baseTime.AddSeconds(-5.0);
+							} else {
+								baseTime = SshSession.UnixEpoch;
+								dirTime = baseTime.AddSeconds(action.Argument);
+							}
+							output.Write(writer.CreateHeader(item.Append(action.Path).Path, true, 0L, dirTime.AddSeconds(this.Task.a.a), out int headerPad, false, null), 0, 512);
+						}
+						cd = SlashPath.CombinePaths(cd, action.Path);
+						item = item.Append(action.Path);
+						sw.WriteLine("cd " + ShellQuote(cd) + " || echo \"cmdfail:" + i + "\"");
+						break;
+					case SyncPlan.ActionType.GoToParentDirectory:
+						cd = SlashPath.GetDirectory(cd);
+						item = new RemotePath(SlashPath.GetDirectory(item.Path));
+						sw.WriteLine("cd " + ShellQuote(cd));
+						break;
+					case SyncPlan.ActionType.CreateRemoteSymlink: {
+						var abc = TextHelpers.SplitFirst(action.Path, '\n', null, null);
+						string replacementPath = SlashPath.GetFileName(abc.Key);
+						if ( abc.Key == null || abc.Value == null ) throw new Exception("Invalid queued symlink: " + action.Path);
+						sw.WriteLine("rm -f " + ShellQuote(replacementPath));
+						sw.WriteLine($"ln -s {ShellQuote(abc.Value)} {ShellQuote(replacementPath)} || echo \"cmdfail:{i}\"");
+						commands++;
+						break;
+					}
+					case SyncPlan.ActionType.TransferFile: {
+						var t = ManagedLibSSH2.QuickSync.QuickSyncWarningType.CannotReadLocalFile;
+						var errorThrown = false;
+						try {
+							using ( var str = DirectoryReader.e(localFiles[action.Argument], DirectoryReader.FileOpenMode.c) ) {
+								long time = str.a();
+								time += this.Task.a.a * 10000000L;
+								long length = str.f();
+
+								t = ManagedLibSSH2.QuickSync.QuickSyncWarningType.CannotCreateTargetFile;
+
+								var index = action.Argument;
+								int mode = dg != null ? dg.a(localFiles[index]) : defTarMode;
+								fileParams[index] = new DirectoryReader.FileMetadata(length, time);
+
+								var fileHeaderData = writer.CreateHeader(item.Append(action.Path).Path, false, length, DateTime.FromFileTimeUtc(time), out var filePad, false, mode);
+								output.Write(fileHeaderData, 0, fileHeaderData.Length);
+								errorThrown = true;
+								var hasReadingErrors = false;
+								long l1 = 0L;
+								while ( l1 < length ) {
+									int readBufSize = (int)Math.Min(length - l1, buffer.Length);
+									int size;
+									try {
+										size = str.e(buffer, readBufSize);
+									} catch {
+										size = 0;
+									}
+
+									if ( size < readBufSize ) {
+										hasReadingErrors = true;
+										while ( size < readBufSize ) buffer[size++] = 0;
+									}
+									output.Write(buffer, 0, size);
+									l1 += size;
+									totals.BytesSummed += size;
+									Reporter?.e_2(new SyncProgress { Stage = ImportMode.Merge, CurrentFile = localFiles[action.Argument].a, BytesDone = totals.BytesSummed, BytesTotal = totals.BytesCopied });
+								}
+								totals.FilesCopied++;
+								if ( filePad > pad.Length ) pad = new byte[filePad];
+								output.Write(pad, 0, filePad);
+								if ( hasReadingErrors ) Reporter.c_2(new SyncError { Warning = new SyncWarning(ManagedLibSSH2.QuickSync.QuickSyncWarningType.CannotReadLocalFile, localFiles[action.Argument].a, 0) });
+							}
+						} catch ( OperationCanceledException ) {
+							throw;
+						} catch ( Exception err ) {
+							if ( errorThrown ) throw;
+							Reporter.c_2(new SyncError { Cause = err, Warning = new SyncWarning(t, localFiles[action.Argument].a, 0) });
+						}
+						break;
+					}
+					case SyncPlan.ActionType.DeleteTargetFile:
+						sw.WriteLine($"rm -f {ShellQuote(action.Path)} || echo \"cmdfail:{i}\"");
+						commands++;
+						break;
+				}
+			}
+			sw.Flush();
+			if ( commands == 0 ) return default(ScriptResult);
+			return new ScriptResult(commander, memoryStream.ToArray());
+		}
+	}
+
+	private struct ScriptResult {
+		public readonly string Marker;
+		public readonly byte[] Script;
+		public ScriptResult (string marker, byte[] script) { this.Marker = marker; this.Script = script; }
+	}
+
+	private void OnStderrLine (string line) {
+		Reporter?.c_2(new SyncError { Warning = new SyncWarning(ManagedLibSSH2.QuickSync.QuickSyncWarningType.StderrLine, line, 0) });
+	}
+
+	private class StdoutCollector {
+		private bool hasOutput;
+
+		public bool HasOutput { get => this.hasOutput; private set => this.hasOutput = value; }
+
+		private LineSplitter splitter = new LineSplitter();
+
+		public StdoutCollector (TarSyncEngine engine, Libssh2Channel channel) {
+			channel.DataReceived += this.OnData;
+			channel.Closed += this.OnClosed;
+			channel.ReadAsyncEnabled = true;
+		}
+
+		private void OnClosed (object sender) { }
+
+		public event Action<string> Output;
+
+		internal void OnData (object sender, byte[] data, int offset, int length, int stream) {
+			try {
+				if ( stream == 1 ) {
+					foreach ( string text in this.splitter.AppendAndSplit(data, offset, length) ) {
+						this.HasOutput = true;
+						this.Output?.Invoke(text);
+					}
+					return;
+				}
+			} catch {
+			}
+		}
+	}
+}
