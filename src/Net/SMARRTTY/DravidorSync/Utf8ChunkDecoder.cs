@@ -25,14 +25,14 @@ public class Utf8ChunkDecoder
 
 	private int GetIncompleteTailLength(byte[] data, int offset, int count)
 	{
-		int pos = offset;
-		while (pos < count)
+		int pos = offset, end = offset + count;
+		while (pos < end)
 		{
 			int length = GetSequenceLength(data[pos]);
 			if (length <= 0)
 				length = 1;
-			if (pos + length > count)
-				return count - pos;
+			if (pos + length > end)
+				return end - pos;
 			pos += length;
 		}
 		return 0;

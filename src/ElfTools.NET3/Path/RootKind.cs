@@ -1,0 +1,4 @@
+namespace Dravidor
+{
+    public enum RootKind { Autodetect, Unix, Windows }
+}
