@@ -101,7 +101,11 @@ public class SshConnection : SshSession
 					ChannelsChanged.WaitOne(100, false);
 
 				if (rc == SocketReceiveError)
+				{
+					if (!_IsDisposed)
+						RaiseDisconnected();
 					break;
+				}
 			}
 			catch (OperationCanceledException)
 			{
@@ -154,6 +158,7 @@ internal class SocketChannel : ArchiveSession, IChunkReader
 	long _BytesSent;
 	long _BytesReceived;
 	object gchdl;
+	object pendingToken;
 
 	internal SocketChannel(SshSession parent, IntPtr hChannel, TcpClient socket)
 		: base(parent, hChannel)
@@ -168,6 +173,7 @@ internal class SocketChannel : ArchiveSession, IChunkReader
 
 			_Thread = new Thread(ReceiveLoop);
 			_Thread.Start();
+			pendingToken = parent.AddPendingChannel(this);
 		}
 		catch
 		{
@@ -181,7 +187,7 @@ internal class SocketChannel : ArchiveSession, IChunkReader
 
 	public void ReadChunk(ref byte[] clientBuf, ref bool gotError, ref int bytesRead, List<ThreadStart> cleanup)
 	{
-		int ret = NativeHelper.ChannelRead(handle, 0, clientBuf);
+		int ret = Libssh2Native.SendToChannel(handle, 0, clientBuf);
 
 		if (SshConnection.SocketReceiveError == ret)
 		{
@@ -218,7 +224,7 @@ internal class SocketChannel : ArchiveSession, IChunkReader
 				int bytesReceived = _Socket.Client.Receive(clientBuf);
 				if (bytesReceived <= 0)
 					break;
-				NativeHelper.ChannelWrite(handle, 0, clientBuf, 0, bytesReceived);
+				Libssh2Native.q3(handle, 0, clientBuf, 0, bytesReceived);
 				_BytesReceived += bytesReceived;
 			}
 		}
@@ -231,6 +237,11 @@ internal class SocketChannel : ArchiveSession, IChunkReader
 	{
 		if (_Socket != null)
 			_Socket.Close();
+		if (pendingToken != null)
+		{
+			Libssh2Native.RemovePendingChannel(pendingToken);
+			pendingToken = null;
+		}
 		if (gchdl != null)
 		{
 			NativeHelper.Unpin(gchdl);

@@ -66,11 +66,11 @@ public partial class ArchiveSession : IDisposable {
 	}
 
 	private int GetStatus() {
-		return LibSsh2Native.ChannelStatus(handle);
+		return LibSsh2Native.ChannelSendEof(handle);
 	}
 
 	private int GetPollState() {
-		return LibSsh2Native.ChannelPollState(handle);
+		return LibSsh2Native.ChannelSendEof(handle);
 	}
 
 	private int GetPendingCount() {
@@ -99,7 +99,7 @@ public class Libssh2Channel : ArchiveSession, IChunkReader, IChannelHandle {
 	public event ObjectHandler EofReceived;
 	public event ObjectHandler Closed;
 
-	public ChannelStream Stream {
+	public ChannelStream StdErr {
 		get {
 			if (DirectRead)
 				return null;
@@ -126,7 +126,7 @@ public class Libssh2Channel : ArchiveSession, IChunkReader, IChannelHandle {
 		session.StartChannelProcess(this.handle, command);
 		inputStream = new ChannelStream(this, 0, true);
 		outputStream = new ChannelStream(this, 0, false);
-		errorStream = new ChannelStream(this, 1, false);
+		errorStream = new ChannelStream(this, 1, true);
 	}
 
 	private int RequestExtendedData(int extendedMode) {
@@ -221,7 +221,7 @@ public class Libssh2Channel : ArchiveSession, IChunkReader, IChannelHandle {
 			bytesRead++;
 		}
 
-		if (closedFlag == 0 && LibSsh2Native.ChannelPollState(handle) >= 0) {
+		if (closedFlag == 0 && LibSsh2Native.ChannelWaitClosed(handle) >= 0) {
 			if (Interlocked.Exchange(ref closedFlag, 1) == 0 && Closed != null) {
 				if (deferred != null)
 					deferred.Add(RaiseClosed);
@@ -233,8 +233,8 @@ public class Libssh2Channel : ArchiveSession, IChunkReader, IChannelHandle {
 	}
 
 	public override void Dispose() {
-		base.Dispose();
 		ReadAsyncEnabled = false;
+		base.Dispose();
 		if (Interlocked.Exchange(ref closedFlag, 1) == 0 && Closed != null)
 			Closed(this);
 	}
@@ -278,5 +278,31 @@ public class Libssh2Channel : ArchiveSession, IChunkReader, IChannelHandle {
 
 	private void RaiseClosed() {
 		Closed(this);
+	}
+
+	private ChannelStream inputStream, outputStream, errorStream;
+
+	//stdout (also written to by the sync helper's protocol, which shares one stream for both directions)
+	public ChannelStream Stream => inputStream;
+	public ChannelStream StandardOutput => inputStream;
+	public ChannelStream x => inputStream;
+
+	//stdin
+	public ChannelStream WriteStream => outputStream;
+	public ChannelStream OutputStream => outputStream;
+	public ChannelStream ManagedStdIn => outputStream;
+	public ChannelStream Input => outputStream;
+	public ChannelStream l1 => outputStream;
+
+	public void WriteControlStream(byte[] data, int offset, int count) {
+		outputStream.Write(data, offset, count);
+	}
+
+	public void r() {
+		WaitForClose();
+	}
+
+	public void Wait() {
+		WaitForClose();
 	}
 }

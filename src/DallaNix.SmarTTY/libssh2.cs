@@ -10,7 +10,7 @@ internal class LibSsh2Session : IDisposable {
 	public const int CreateFlag = 65536;
 	public const int HostKeyTypeRsa = 1;
 	public const int HostKeyTypeDss = 2;
-	public const int RsaKeyFlag = 262144;
+	public const int RsaKeyFlag = 524288;
 	public const int DssKeyFlag = 524288;
 	public const int EcdsaKeyFlag = 786432;
 
@@ -42,6 +42,9 @@ internal class LibSsh2Session : IDisposable {
 				break;
 			case HostKeyTypeDss:
 				keyFlag = EcdsaKeyFlag;
+				break;
+			case 3: case 4: case 5: case 6: //ECDSA 256/384/521, Ed25519
+				keyFlag = (keyType + 1) << 18;
 				break;
 			default:
 				throw new Exception("Unknown host key type");

@@ -1,0 +1,18 @@
+using System;
+using System.Collections.Generic;
+
+//A remote command running in the background
+public interface IPipeSession : IDisposable
+{
+	//Waits for the command to exit
+	bool Connect(int timeout);
+
+	//The exit code
+	int Timeout { get; }
+
+	//stdout lines
+	List<string> Lines { get; }
+
+	//stderr
+	string Banner { get; }
+}
