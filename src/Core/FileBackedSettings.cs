@@ -18,7 +18,7 @@ public class FileBackedSettings<Type> where Type : class, new()
 		{
 			if (File.Exists(filePath))
 			{
-				settings = FileSerializer.d<Type>(filePath);
+				settings = FileSerializer.LoadXml<Type>(filePath);
 			}
 		}
 		catch
@@ -38,6 +38,6 @@ public class FileBackedSettings<Type> where Type : class, new()
 	public void Save()
 	{
 		System.IO.Directory.CreateDirectory(Path.GetDirectoryName(FilePath));
-		FileSerializer.k(Settings, FilePath);
+		FileSerializer.SaveXml(Settings, FilePath);
 	}
 }

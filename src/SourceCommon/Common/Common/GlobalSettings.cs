@@ -1,0 +1,19 @@
+using System;
+using System.IO;
+
+namespace VisualTTY
+{
+	public class GlobalSettings
+	{
+		//The folder of SmarTTY's own files (saved connections, ...), created on first use.
+		public static string DataDirectory
+		{
+			get
+			{
+				string dir = Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SmarTTY");
+				Directory.CreateDirectory(dir);
+				return dir;
+			}
+		}
+	}
+}
