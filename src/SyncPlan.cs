@@ -61,7 +61,7 @@ internal partial class SyncPlan
 	{
 		public SymlinkEntry(LocalPath linkPath, string targetPath, bool isDirectory)
 		{
-			this.LinkPath = linkPath.a;
+			this.LinkPath = linkPath.FullPath;
 			this.TargetPath = targetPath;
 			this.IsDirectory = isDirectory;
 		}
@@ -82,9 +82,9 @@ internal partial class SyncPlan
 			Dictionary<string, DirectoryReader.FindData> dictionary = new Dictionary<string, DirectoryReader.FindData>(StringComparer.InvariantCultureIgnoreCase);
 			try
 			{
-				foreach (DirectoryReader.FindData entry in DirectoryReader.v(path, true))
+				foreach (DirectoryReader.FindData entry in DirectoryReader.Enumerate(path, true))
 				{
-					dictionary[entry.h] = entry;
+					dictionary[entry.FileName] = entry;
 				}
 			}
 			catch (Exception ex)
@@ -94,7 +94,7 @@ internal partial class SyncPlan
 				{
 					SyncWarning warning = new SyncWarning
 					{
-						Path = path.a,
+						Path = path.FullPath,
 						Type = QuickSyncWarningType.UnreadableLocalDirectory
 					};
 					action(warning, ex);
@@ -131,7 +131,7 @@ internal partial class SyncPlan
 		public SyncPlan BuildPlan()
 		{
 			this.plan = new SyncPlan();
-			this.PlanDirectory(LocalPath.h(this.options.Source), this.remoteFiles.Root);
+			this.PlanDirectory(LocalPath.Create(this.options.Source), this.remoteFiles.Root);
 			return this.plan;
 		}
 
@@ -144,7 +144,7 @@ internal partial class SyncPlan
 			{
 				if (file.Name.Contains(":")) //Cannot create a local file with a colon in its name
 				{
-					this.ReportWarning(new SyncWarning(QuickSyncWarningType.SkippingUnsupportedPath, localDir.i(file.Name).a, 0), null);
+					this.ReportWarning(new SyncWarning(QuickSyncWarningType.SkippingUnsupportedPath, localDir.Combine(file.Name).FullPath, 0), null);
 				}
 				else if (this.MatchesFilter(file.Name, this.options.Directories))
 				{
@@ -154,7 +154,7 @@ internal partial class SyncPlan
 						if (dictionary.TryGetValue(file.Name, out existing))
 						{
 							dictionary.Remove(file.Name);
-							if (existing.q(FileAttributes.Directory | FileAttributes.ReparsePoint))
+							if (existing.HasAttribute(FileAttributes.Directory | FileAttributes.ReparsePoint))
 							{
 								this.PlanRemoval(localDir, existing);
 							}
@@ -167,10 +167,10 @@ internal partial class SyncPlan
 									{
 										if (trigger == QuickSyncOverwriteTrigger.Stat)
 										{
-											if (DirectoryReader.FileMetadata.f(file.ToMetadata(), new DirectoryReader.FileMetadata(existing)))
+											if (DirectoryReader.FileMetadata.AreEqual(file.ToMetadata(), new DirectoryReader.FileMetadata(existing)))
 											{
 												base.Stats.FilesUpToDate++;
-												base.Stats.BytesSkipped += existing.d;
+												base.Stats.BytesSkipped += existing.Size;
 												continue;
 											}
 										}
@@ -178,7 +178,7 @@ internal partial class SyncPlan
 									else
 									{
 										base.Stats.FilesUpToDate++;
-										base.Stats.BytesSkipped += existing.d;
+										base.Stats.BytesSkipped += existing.Size;
 										continue;
 									}
 								}
@@ -194,7 +194,7 @@ internal partial class SyncPlan
 			{
 				if (subdirectory.Name.Contains(":")) //Cannot create a local file with a colon in its name
 				{
-					this.ReportWarning(new SyncWarning(QuickSyncWarningType.SkippingUnsupportedPath, localDir.i(subdirectory.Name).a, 0), null);
+					this.ReportWarning(new SyncWarning(QuickSyncWarningType.SkippingUnsupportedPath, localDir.Combine(subdirectory.Name).FullPath, 0), null);
 				}
 				else if (subdirectory.FullPath == null || this.MatchesFilter(subdirectory.FullPath.Replace('\\', '/'), this.options.Files))
 				{
@@ -205,7 +205,7 @@ internal partial class SyncPlan
 						if (dictionary.TryGetValue(subdirectory.Name, out existing))
 						{
 							dictionary.Remove(subdirectory.Name);
-							if (existing.q(FileAttributes.ReparsePoint) || !existing.q(FileAttributes.Directory))
+							if (existing.HasAttribute(FileAttributes.ReparsePoint) || !existing.HasAttribute(FileAttributes.Directory))
 							{
 								this.PlanRemoval(localDir, existing);
 							}
@@ -216,7 +216,7 @@ internal partial class SyncPlan
 						}
 						using (this.plan.EnterDirectory2(subdirectory.Name, exists, 0))
 						{
-							this.PlanDirectory(localDir.i(subdirectory.Name), subdirectory);
+							this.PlanDirectory(localDir.Combine(subdirectory.Name), subdirectory);
 						}
 					}
 				}
@@ -225,7 +225,7 @@ internal partial class SyncPlan
 			{
 				if (link.Name.Contains(":")) //Cannot create a local file with a colon in its name
 				{
-					this.ReportWarning(new SyncWarning(QuickSyncWarningType.SkippingUnsupportedPath, localDir.i(link.Name).a, 0), null);
+					this.ReportWarning(new SyncWarning(QuickSyncWarningType.SkippingUnsupportedPath, localDir.Combine(link.Name).FullPath, 0), null);
 				}
 				else if (names.TryAdd(link.Name))
 				{
@@ -245,11 +245,11 @@ internal partial class SyncPlan
 					if (dictionary.TryGetValue(link.Name, out existing))
 					{
 						dictionary.Remove(link.Name);
-						if (existing.q(FileAttributes.ReparsePoint) && existing.q(FileAttributes.Directory) == link.IsDirectory)
+						if (existing.HasAttribute(FileAttributes.ReparsePoint) && existing.HasAttribute(FileAttributes.Directory) == link.IsDirectory)
 						{
 							try
 							{
-								KeyValuePair<string, bool> target = SymlinkResolver.g(localDir.i(link.Name).a);
+								KeyValuePair<string, bool> target = SymlinkResolver.Resolve(localDir.Combine(link.Name).FullPath);
 								if (target.Key == link.Target && target.Value)
 								{
 									continue;
@@ -260,14 +260,14 @@ internal partial class SyncPlan
 							}
 						}
 					}
-					this.plan.Symlinks.Add(new SyncPlan.SymlinkEntry(localDir.i(link.Name), link.Target, link.IsDirectory));
+					this.plan.Symlinks.Add(new SyncPlan.SymlinkEntry(localDir.Combine(link.Name), link.Target, link.IsDirectory));
 				}
 			}
-			if ((this.options.Filter & SyncFlags.e) != 0)
+			if ((this.options.Filter & SyncFlags.DeleteExtraFiles) != 0)
 			{
 				foreach (KeyValuePair<string, DirectoryReader.FindData> leftover in dictionary)
 				{
-					if (leftover.Value.q(FileAttributes.Directory))
+					if (leftover.Value.HasAttribute(FileAttributes.Directory))
 					{
 						if (!this.MatchesFilter(remoteDir.CombinePath(leftover.Key).Replace('\\', '/'), this.options.Files))
 						{
@@ -285,55 +285,55 @@ internal partial class SyncPlan
 
 		public void PlanRemoval(LocalPath localDir, DirectoryReader.FindData entry)
 		{
-			LocalPath path = localDir.i(entry.h);
-			if (entry.q(FileAttributes.ReparsePoint))
+			LocalPath path = localDir.Combine(entry.FileName);
+			if (entry.HasAttribute(FileAttributes.ReparsePoint))
 			{
-				if (entry.q(FileAttributes.Directory))
+				if (entry.HasAttribute(FileAttributes.Directory))
 				{
-					this.plan.AddAction(SyncPlan.ActionType.DeleteEmptyTargetDirectory, path.a, 0);
+					this.plan.AddAction(SyncPlan.ActionType.DeleteEmptyTargetDirectory, path.FullPath, 0);
 					return;
 				}
 				base.Stats.FilesDeleted++;
-				this.plan.AddAction(SyncPlan.ActionType.DeleteTargetFile, path.a, 0);
+				this.plan.AddAction(SyncPlan.ActionType.DeleteTargetFile, path.FullPath, 0);
 				return;
 			}
 			else
 			{
-				if (entry.q(FileAttributes.Directory))
+				if (entry.HasAttribute(FileAttributes.Directory))
 				{
 					try
 					{
-						foreach (DirectoryReader.FindData child in DirectoryReader.v(path, false))
+						foreach (DirectoryReader.FindData child in DirectoryReader.Enumerate(path, false))
 						{
 							this.PlanRemoval(path, child);
 						}
-						this.plan.AddAction(SyncPlan.ActionType.DeleteEmptyTargetDirectory, path.a, 0);
+						this.plan.AddAction(SyncPlan.ActionType.DeleteEmptyTargetDirectory, path.FullPath, 0);
 						return;
 					}
 					catch (Exception ex)
 					{
 						this.ReportWarning(new SyncWarning
 						{
-							Path = path.a,
+							Path = path.FullPath,
 							Type = QuickSyncWarningType.UnreadableLocalDirectory
 						}, ex);
 						return;
 					}
 				}
 				base.Stats.FilesDeleted++;
-				this.plan.AddAction(SyncPlan.ActionType.DeleteTargetFile, path.a, 0);
+				this.plan.AddAction(SyncPlan.ActionType.DeleteTargetFile, path.FullPath, 0);
 			}
 		}
 
 		public SyncPlan PlanExcludedDirectories(LocalPath localDir, string[] directoryNames)
 		{
 			this.plan = new SyncPlan();
-			HashSet<string> hashSet = directoryNames.EnsureNotNull<string>().ToHashSet(StringComparer.InvariantCultureIgnoreCase);
-			foreach (DirectoryReader.FindData entry in DirectoryReader.v(localDir, true))
+			HashSet<string> hashSet = DataExtensions.ToHashSet(directoryNames.EnsureNotNull<string>(), StringComparer.InvariantCultureIgnoreCase);
+			foreach (DirectoryReader.FindData entry in DirectoryReader.Enumerate(localDir, true))
 			{
-				if (entry.q(FileAttributes.Directory))
+				if (entry.HasAttribute(FileAttributes.Directory))
 				{
-					if (hashSet.Contains(entry.h ?? ""))
+					if (hashSet.Contains(entry.FileName ?? ""))
 					{
 						this.PlanRemoval(localDir, entry);
 					}
@@ -373,44 +373,44 @@ internal partial class SyncPlan
 			this.clock = clock;
 			this.option = option;
 			this.store = store;
-			this.directories.Add(LocalPath.f(""));
+			this.directories.Add(LocalPath.FromString(""));
 		}
 
 		private SyncPlan.TreeSyncPlanner.DirectoryListing ListLocalDirectory(LocalPath localDir, RemotePath path)
 		{
 			bool matched = base.MatchesFilter(path.Append(".").Path, this.options.Files);
-			this.filterStates[localDir.a] = new SyncPlan.TreeSyncPlanner.FilterState(path, matched);
+			this.filterStates[localDir.FullPath] = new SyncPlan.TreeSyncPlanner.FilterState(path, matched);
 			List<SyncPlan.TreeSyncPlanner.PlannedEntry> list = new List<SyncPlan.TreeSyncPlanner.PlannedEntry>();
 			DirectoryReader.FindData[] entries;
 			try
 			{
-				entries = DirectoryReader.v(localDir, true).ToArray<DirectoryReader.FindData>();
+				entries = DirectoryReader.Enumerate(localDir, true).ToArray<DirectoryReader.FindData>();
 			}
 			catch (Exception ex)
 			{
-				this.ReportWarning(new SyncWarning(QuickSyncWarningType.UnreadableLocalDirectory, localDir.a, 0), ex);
+				this.ReportWarning(new SyncWarning(QuickSyncWarningType.UnreadableLocalDirectory, localDir.FullPath, 0), ex);
 				entries = new DirectoryReader.FindData[0];
 			}
 			foreach (DirectoryReader.FindData entry in entries)
 			{
-				if (entry.q(FileAttributes.Directory))
+				if (entry.HasAttribute(FileAttributes.Directory))
 				{
-					if (!(this.store != null && this.store.a(localDir, entry.h)) && base.MatchesFilter(path.Append(entry.h).Path, this.options.Files))
+					if (!(this.store != null && this.store.SkipDirectory(localDir, entry.FileName)) && base.MatchesFilter(path.Append(entry.FileName).Path, this.options.Files))
 					{
 						list.Add(new SyncPlan.TreeSyncPlanner.PlannedEntry
 						{
-							Name = entry.h,
-							Attributes = entry.g,
+							Name = entry.FileName,
+							Attributes = entry.dwFileAttributes,
 							Info = new DirectoryReader.FileMetadata(entry)
 						});
 					}
 				}
-				else if (matched && !(this.store != null && this.store.c(localDir, entry.h)) && base.MatchesFilter(entry.h, this.options.Directories))
+				else if (matched && !(this.store != null && this.store.SkipFile(localDir, entry.FileName)) && base.MatchesFilter(entry.FileName, this.options.Directories))
 				{
 					list.Add(new SyncPlan.TreeSyncPlanner.PlannedEntry
 					{
-						Name = entry.h,
-						Attributes = entry.g,
+						Name = entry.FileName,
+						Attributes = entry.dwFileAttributes,
 						Info = new DirectoryReader.FileMetadata(entry)
 					});
 				}
@@ -425,7 +425,7 @@ internal partial class SyncPlan
 		public SyncPlan BuildPlan()
 		{
 			this.plan = new SyncPlan();
-			this.l(LocalPath.h(this.options.Source), this.remoteFiles.Root, new RemotePath(""), this.ListTree(LocalPath.h(this.options.Source), new RemotePath("")));
+			this.PlanDirectory(LocalPath.Create(this.options.Source), this.remoteFiles.Root, new RemotePath(""), this.ListTree(LocalPath.Create(this.options.Source), new RemotePath("")));
 			return this.plan;
 		}
 
@@ -438,7 +438,7 @@ internal partial class SyncPlan
 				{
 					if (!listing.Entries[i].HasAttribute(FileAttributes.ReparsePoint))
 					{
-						listing.Entries[i].Children = this.ListTree(localDir.i(listing.Entries[i].Name), path.Append(listing.Entries[i].Name));
+						listing.Entries[i].Children = this.ListTree(localDir.Combine(listing.Entries[i].Name), path.Append(listing.Entries[i].Name));
 					}
 				}
 			}
@@ -468,7 +468,7 @@ internal partial class SyncPlan
 					this.plan.AddAction(SyncPlan.ActionType.DeleteTargetDirectoryRecursively, path, 0);
 					return;
 				}
-				this.f(parent.Subdirectories[item.Index], path);
+				this.PlanRecursiveDeletion(parent.Subdirectories[item.Index], path);
 				return;
 			default:
 				return;
@@ -579,7 +579,7 @@ internal partial class SyncPlan
 
 		public void Dispose()
 		{
-			if (this.plan.Actions.Count == this.actionCount)
+			if (this.plan.Actions.Count == this.actionCount && this.plan.Actions[this.actionCount - 1].Action == SyncPlan.ActionType.EnterDirectory)
 			{
 				this.plan.Actions.RemoveAt(this.actionCount - 1);
 				return;

@@ -123,7 +123,7 @@ public class RemoteSyncer
 			else
 			{
 				var sf = new DirectoryReader.FileMetadata(e);
-				dir.Files.Add(new RemoteFileSet.RemoteFileEntry() { Name = e.FileName, Size = sf.Size, TimeOffset = sf.LastWriteTime });
+				dir.Files.Add(new RemoteFileSet.RemoteFileEntry() { Name = e.FileName, Size = sf.Size, TimeOffset = sf.TimestampSeconds });
 			}
 		}
 	}
@@ -153,7 +153,7 @@ public class RemoteSyncer
 
 	public static bool ShouldInclude(string path, ExcludePattern[] filters)
 	{
-		if (string.IsNullOrEmpty(path) || filters == null)
+		if (string.IsNullOrEmpty(path) || filters.IsNullOrEmpty())
 			return true;
 
 		foreach (var f in filters)
@@ -276,7 +276,7 @@ public class RemoteSyncer
 	private static string GetRelativePath(LocalPath root, LocalPath path)
 	{
 		if (path.FullPath.StartsWith(root.FullPath, StringComparison.InvariantCultureIgnoreCase))
-			return path.FullPath.Substring(root.FullPath.Length).TrimStart('\\').Replace('\\', '/');
+			return path.FullPath.Substring(root.FullPath.Length).TrimStart(Path.DirectorySeparatorChar).Replace(Path.DirectorySeparatorChar, '/');
 		return path.FullPath;
 	}
 

@@ -12,7 +12,7 @@ public class RemoteFileSet {
 		public int TimeOffset;
 		public long Size;
 		public override string ToString() => this.Name;
-		public DirectoryReader.FileMetadata ToMetadata () => new DirectoryReader.FileMetadata(this.Size, DirectoryReader.q.AddSeconds(TimeOffset).ToFileTimeUtc());
+		public DirectoryReader.FileMetadata ToMetadata () => new DirectoryReader.FileMetadata(this.Size, DirectoryReader.UnixEpoch.AddSeconds(TimeOffset).ToFileTimeUtc());
 	}
 	public class RemoteDirectory {
 		public readonly string Name;

@@ -11,16 +11,16 @@ internal class TarSyncEngine : SyncEngine {
 	public override IFileTable CreateFileTable (IEnumerable<SyncPlan.SyncAction> actions) { throw new NotSupportedException("Incoming sync transfers via tar are not yet supported"); }
 
 	public override void TransferFiles (List<SyncPlan.SyncAction> actions, List<LocalPath> localFiles, ref SyncTotals totals) {
-		string cmd = "LANG=en_US " + SshDirectoryTransfer.CommandBuilder.TarExtractCommand(this.Task.h, this.Task.a.b);
+		string cmd = "LANG=en_US " + SshDirectoryTransfer.CommandBuilder.TarExtractCommand(this.Task.Destination, this.Task.Limits.PreserveOwnership);
 
 		CommandResult envSet = null;
-		if ( ( this.Task.c & SyncFlags.c ) != 0 ) envSet = this.PathResolver?.b(cmd);
+		if ( ( this.Task.Filter & SyncFlags.UseTerminalUsageFilter ) != 0 ) envSet = this.PathResolver?.FindTarget(cmd);
 
 		DirectoryReader.FileMetadata[] remoteFileParams = new DirectoryReader.FileMetadata[localFiles.Count];
-		if ( Session.RunCommandLines("mkdir -p " + ShellQuote(this.Task.h), true, null) == null ) throw new Exception("Failed to create " + this.Task.h);
+		if ( Session.RunCommandLines("mkdir -p " + ShellQuote(this.Task.Destination), true, null) == null ) throw new Exception("Failed to create " + this.Task.Destination);
 		ScriptResult tpl;
-		using ( var ss = Session.OpenChannel(envSet?.a ?? cmd, null, ChannelMode.a) ) {
-			envSet?.b(ss, "Outgoing file transfers");
+		using ( var ss = Session.OpenChannel(envSet?.Path ?? cmd, null, ChannelMode.a) ) {
+			envSet?.PopulateReport(ss, "Outgoing file transfers");
 
 			var fcf = new StdoutCollector(this, ss);
 			ss.ReadAsyncEnabled = true;
@@ -30,7 +30,7 @@ internal class TarSyncEngine : SyncEngine {
 			ss.l1.Write(new byte[1024], 0, 1024);
 			ss.Close(); ((ArchiveSession)ss).WaitForClose();
 
-			if ( !fcf.HasOutput && ss.ExitStatus == 0 && this.Environment != null ) for ( int i = 0; i < localFiles.Count; i++ ) if ( remoteFileParams[i].a ) this.Environment.c(i, remoteFileParams[i]);
+			if ( !fcf.HasOutput && ss.ExitStatus == 0 && this.Environment != null ) for ( int i = 0; i < localFiles.Count; i++ ) if ( remoteFileParams[i].IsValid ) this.Environment.Store(i, remoteFileParams[i]);
 		}
 
 		if ( tpl.Script != null ) {
@@ -41,7 +41,7 @@ internal class TarSyncEngine : SyncEngine {
 					if ( l != tpl.Marker ) continue;
 					srcBelongs = true; continue;
 				}
-				if ( l.StartsWith("cmdfail:") && int.TryParse(l.Substring(8), out int cmdInd) && cmdInd >= 0 && cmdInd < actions.Count ) Reporter?.c_2(new SyncError { Warning = new SyncWarning(RemoteSyncSession.GetWarningType(actions[cmdInd].Action), actions[cmdInd].Path, -1) });
+				if ( l.StartsWith("cmdfail:") && int.TryParse(l.Substring(8), out int cmdInd) && cmdInd >= 0 && cmdInd < actions.Count ) Reporter?.ReportWarning(new SyncError { Warning = new SyncWarning(RemoteSyncSession.GetWarningType(actions[cmdInd].Action), actions[cmdInd].Path, -1) });
 			}
 		}
 	}
@@ -53,18 +53,18 @@ internal class TarSyncEngine : SyncEngine {
 	private ScriptResult WriteArchive (TarWriter writer, System.IO.Stream output, List<SyncPlan.SyncAction> actions, List<LocalPath> localFiles, ref SyncTotals totals, DirectoryReader.FileMetadata[] fileParams) {
 		var streamGUID = Guid.NewGuid();
 		string commander = streamGUID.ToString();
-		var buffer = new byte[this.Options.b];
+		var buffer = new byte[this.Options.BlockSize];
 		var memoryStream = new MemoryStream();
-		string cd = this.Task.h;
+		string cd = this.Task.Destination;
 		RemotePath item = default(RemotePath);
 		var pad = new byte[1024];
-		var dg = Reporter?.a_2;
+		var dg = Reporter?.Context;
 		int defTarMode = Convert.ToInt32("755", 8);
 		int commands = 0;
 
 		using ( StreamWriter sw = new StreamWriter(memoryStream) { NewLine = "\n" } ) {
 			sw.WriteLine("echo " + commander);
-			sw.WriteLine("cd " + ShellQuote(Task.h) + " || exit 1");
+			sw.WriteLine("cd " + ShellQuote(Task.Destination) + " || exit 1");
 
 			for ( int i = 0; i < actions.Count; i++ ) {
 				var action = actions[i];
@@ -80,7 +80,7 @@ internal class TarSyncEngine : SyncEngine {
 								baseTime = SshSession.UnixEpoch;
 								dirTime = baseTime.AddSeconds(action.Argument);
 							}
-							output.Write(writer.CreateHeader(item.Append(action.Path).Path, true, 0L, dirTime.AddSeconds(this.Task.a.a), out int headerPad, false, null), 0, 512);
+							output.Write(writer.CreateHeader(item.Append(action.Path).Path, true, 0L, dirTime.AddSeconds(this.Task.Limits.BytesPerSecond), out int headerPad, false, null), 0, 512);
 						}
 						cd = SlashPath.CombinePaths(cd, action.Path);
 						item = item.Append(action.Path);
@@ -104,15 +104,15 @@ internal class TarSyncEngine : SyncEngine {
 						var t = ManagedLibSSH2.QuickSync.QuickSyncWarningType.CannotReadLocalFile;
 						var errorThrown = false;
 						try {
-							using ( var str = DirectoryReader.e(localFiles[action.Argument], DirectoryReader.FileOpenMode.c) ) {
-								long time = str.a();
-								time += this.Task.a.a * 10000000L;
-								long length = str.f();
+							using ( var str = DirectoryReader.OpenFile(localFiles[action.Argument], DirectoryReader.FileOpenMode.Read) ) {
+								long time = str.GetTimestamp();
+								time += this.Task.Limits.BytesPerSecond * 10000000L;
+								long length = str.GetSize();
 
 								t = ManagedLibSSH2.QuickSync.QuickSyncWarningType.CannotCreateTargetFile;
 
 								var index = action.Argument;
-								int mode = dg != null ? dg.a(localFiles[index]) : defTarMode;
+								int mode = dg != null ? dg.GetMode(localFiles[index]) : defTarMode;
 								fileParams[index] = new DirectoryReader.FileMetadata(length, time);
 
 								var fileHeaderData = writer.CreateHeader(item.Append(action.Path).Path, false, length, DateTime.FromFileTimeUtc(time), out var filePad, false, mode);
@@ -124,7 +124,7 @@ internal class TarSyncEngine : SyncEngine {
 									int readBufSize = (int)Math.Min(length - l1, buffer.Length);
 									int size;
 									try {
-										size = str.e(buffer, readBufSize);
+										size = str.Read(buffer, readBufSize);
 									} catch {
 										size = 0;
 									}
@@ -136,23 +136,35 @@ internal class TarSyncEngine : SyncEngine {
 									output.Write(buffer, 0, size);
 									l1 += size;
 									totals.BytesSummed += size;
-									Reporter?.e_2(new SyncProgress { Stage = ImportMode.Merge, CurrentFile = localFiles[action.Argument].a, BytesDone = totals.BytesSummed, BytesTotal = totals.BytesCopied });
+									Reporter?.ReportProgress(new SyncProgress { Stage = ImportMode.Merge, CurrentFile = localFiles[action.Argument].FullPath, BytesDone = totals.BytesSummed, BytesTotal = totals.BytesCopied });
 								}
 								totals.FilesCopied++;
 								if ( filePad > pad.Length ) pad = new byte[filePad];
 								output.Write(pad, 0, filePad);
-								if ( hasReadingErrors ) Reporter.c_2(new SyncError { Warning = new SyncWarning(ManagedLibSSH2.QuickSync.QuickSyncWarningType.CannotReadLocalFile, localFiles[action.Argument].a, 0) });
+								if ( hasReadingErrors ) Reporter?.ReportWarning(new SyncError { Warning = new SyncWarning(ManagedLibSSH2.QuickSync.QuickSyncWarningType.CannotReadLocalFile, localFiles[action.Argument].FullPath, 0) });
 							}
 						} catch ( OperationCanceledException ) {
 							throw;
 						} catch ( Exception err ) {
 							if ( errorThrown ) throw;
-							Reporter.c_2(new SyncError { Cause = err, Warning = new SyncWarning(t, localFiles[action.Argument].a, 0) });
+							Reporter?.ReportWarning(new SyncError { Cause = err, Warning = new SyncWarning(t, localFiles[action.Argument].FullPath, 0) });
 						}
 						break;
 					}
 					case SyncPlan.ActionType.DeleteTargetFile:
 						sw.WriteLine($"rm -f {ShellQuote(action.Path)} || echo \"cmdfail:{i}\"");
+						commands++;
+						break;
+					case SyncPlan.ActionType.DeleteEmptyTargetDirectory:
+						sw.WriteLine($"rmdir {ShellQuote(action.Path)} || echo \"cmdfail:{i}\"");
+						commands++;
+						break;
+					case SyncPlan.ActionType.DeleteTargetDirectoryRecursively:
+						sw.WriteLine($"rm -rf {ShellQuote(action.Path)} || echo \"cmdfail:{i}\"");
+						commands++;
+						break;
+					case SyncPlan.ActionType.PrintStderrMessage:
+						sw.WriteLine($"echo \"cmdfail:{i}\"");
 						commands++;
 						break;
 				}
@@ -170,7 +182,7 @@ internal class TarSyncEngine : SyncEngine {
 	}
 
 	private void OnStderrLine (string line) {
-		Reporter?.c_2(new SyncError { Warning = new SyncWarning(ManagedLibSSH2.QuickSync.QuickSyncWarningType.StderrLine, line, 0) });
+		Reporter?.ReportWarning(new SyncError { Warning = new SyncWarning(ManagedLibSSH2.QuickSync.QuickSyncWarningType.StderrLine, line, 0) });
 	}
 
 	private class StdoutCollector {

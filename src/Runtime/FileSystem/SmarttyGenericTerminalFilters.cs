@@ -2,6 +2,7 @@ using System;
 using System.Linq;
 using System.Text;
 using System.Text.RegularExpressions;
+using ManagedLibSSH2.QuickSync;
 
 public static class Wildcards
 {
@@ -33,10 +34,10 @@ public static class Wildcards
 			return new System.Text.RegularExpressions.Regex(sb.ToString());
 	}
 
-	public static FileMask ParseMask(string filter, bool ignoreCase = false)
+	public static ExcludePattern ParseMask(string filter, bool ignoreCase = false)
 	{
 		if (string.IsNullOrEmpty(filter) || filter == "-" || filter == "-\"\"")
-			return new FileMask(null, false);
+			return new ExcludePattern(null, QuickSyncAction.Exclude);
 		bool isIncludeMask = true;
 		if (filter.StartsWith("-"))
 		{
@@ -46,19 +47,28 @@ public static class Wildcards
 		if (filter.Length >= 2 && filter.StartsWith("\"") && filter.EndsWith("\""))
 			filter = filter.Substring(1, filter.Length - 2);
 
-		return new FileMask(ToRegex(filter, ignoreCase, false), isIncludeMask);
+		return new ExcludePattern(ToRegex(filter, ignoreCase, false), isIncludeMask ? QuickSyncAction.Include : QuickSyncAction.Exclude);
 	}
 }
 
-public struct FileMask
+namespace ManagedLibSSH2.QuickSync
 {
-	public readonly Regex Pattern;
-	public readonly bool IsInclude;
-	public bool HasPattern { get { return Pattern != null; } }
-
-	public FileMask(Regex filterRegex, bool isIncludeMask)
+	public struct ExcludePattern
 	{
-		Pattern = filterRegex;
-		IsInclude = isIncludeMask;
+		public static readonly ExcludePattern[] Empty = new ExcludePattern[0];
+		public readonly Regex Parsed;
+		public readonly QuickSyncAction Action;
+		public bool HasPattern { get { return Parsed != null; } }
+
+		public ExcludePattern(Regex filterRegex, QuickSyncAction action)
+		{
+			Parsed = filterRegex;
+			Action = action;
+		}
+
+		public bool Matches(string path)
+		{
+			return Parsed != null && Parsed.IsMatch(path);
+		}
 	}
 }

@@ -182,12 +182,12 @@ public static class FileSystemHelper {
     public static void DeleteItems(string path, string trashDirectory, bool tolerateSkipped = false) {
         var errorCount = 0;
         var list = new List<FileEntry2>();
-        DirectoryReader.z(LocalPath.h(path), delegate (FileEntry2 item) {
-            if (item.a == EntryKind.h && trashDirectory != null) {
+        DirectoryReader.DeleteRecursively(LocalPath.Create(path), delegate (FileEntry2 item) {
+            if (item.Kind == EntryKind.File && trashDirectory != null) {
                 if (!Directory.Exists(trashDirectory))
                     Directory.CreateDirectory(trashDirectory);
                 try {
-                    DirectoryReader.i(LocalPath.f(item.c), LocalPath.h(string.Format("{0}\\{1}-{2}", trashDirectory, Guid.NewGuid(), SlashPath.GetFileName(item.c))), DirectoryReader.g1.d);
+                    DirectoryReader.Move(LocalPath.FromString(item.PathFromSourceRoot), LocalPath.Create(Path.Combine(trashDirectory, string.Format("{0}-{1}", Guid.NewGuid(), SlashPath.GetFileName(item.PathFromSourceRoot)))), DirectoryReader.MoveFlags.CopyAllowed);
                 }
                 catch { list.Add(item); }
             }
@@ -196,7 +196,7 @@ public static class FileSystemHelper {
             }
         });
 
-        errorCount = list.Count(i => !(i.a == EntryKind.f && tolerateSkipped));
+        errorCount = list.Count(i => !(i.Kind == EntryKind.Directory && tolerateSkipped));
         if (errorCount > 0)
             throw new Exception(string.Format("Failed to delete {0} items.", errorCount));
     }

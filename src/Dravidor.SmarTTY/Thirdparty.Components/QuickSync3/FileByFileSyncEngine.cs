@@ -10,7 +10,7 @@ class FileByFileSyncEngine : SyncEngine
 	{
 		get
 		{
-			return this.Options.b;
+			return this.Options.BlockSize;
 		}
 	}
 	public FileByFileSyncEngine(SshConnection session, TransferOptions task, IBaseChannel reporter, ClockSettings environment, SyncDefaults options, IStoreProvider pathResolver) : base(session, task, reporter, environment, options, pathResolver)
@@ -41,22 +41,22 @@ class FileByFileSyncEngine : SyncEngine
 				QuickSyncWarningType warningType = QuickSyncWarningType.CannotReadLocalFile;
 				try
 				{
-					using (DirectoryReader.FileReader reader = DirectoryReader.e(files[index], DirectoryReader.FileOpenMode.Read))
+					using (DirectoryReader.FileReader reader = DirectoryReader.OpenFile(files[index], DirectoryReader.FileOpenMode.Read))
 					{
-						targets[index].Size = reader.a();
+						targets[index].Size = reader.GetTimestamp();
 						warningType = QuickSyncWarningType.CannotCreateTargetFile;
-						using (RemoteWriteStream stream = this.Session.OpenUploadStream(targets[index].TargetPath, reader.f(), default(DateTime), default(int?)))
+						using (RemoteWriteStream stream = this.Session.OpenUploadStream(targets[index].TargetPath, reader.GetSize(), default(DateTime), default(int?)))
 						{
 							for (; ; )
 							{
-								int read = reader.e(buffer, buffer.Length);
+								int read = reader.Read(buffer, buffer.Length);
 								if (read == 0)
 								{
 									break;
 								}
 								stream.Write(buffer, 0, read);
 								bytesDone += read;
-								Reporter?.e_2(new SyncProgress
+								Reporter?.ReportProgress(new SyncProgress
 								{
 									Stage = ImportMode.Merge,
 									CurrentFile = targets[index].TargetPath,
@@ -65,6 +65,7 @@ class FileByFileSyncEngine : SyncEngine
 								});
 							}
 						}
+						totals.FilesCopied++;
 					}
 				}
 				catch (OperationCanceledException)
@@ -73,7 +74,7 @@ class FileByFileSyncEngine : SyncEngine
 				}
 				catch (Exception ex)
 				{
-					Reporter.c_2(new SyncError
+					Reporter?.ReportWarning(new SyncError
 					{
 						Cause = ex,
 						Warning = new SyncWarning(warningType, targets[index].TargetPath, 0)
@@ -162,7 +163,7 @@ class FileByFileSyncEngine : SyncEngine
 						{
 							if (failed >= 0 && failed < actions.Count)
 							{
-								Reporter?.c_2(new SyncError
+								Reporter?.ReportWarning(new SyncError
 								{
 									Warning = new SyncWarning(RemoteSyncSession.GetWarningType(actions[failed].Action), actions[failed].Path, -1)
 								});
@@ -183,7 +184,7 @@ class FileByFileSyncEngine : SyncEngine
 		string marker = guid.ToString();
 		MemoryStream script = new MemoryStream();
 		string currentDir = this.Task.Destination;
-		ActionFormatter permissions = Reporter?.a_2;
+		ActionFormatter permissions = Reporter?.Context;
 		int defaultMode = Convert.ToInt32("755", 8);
 		using (StreamWriter writer = new StreamWriter(script) { NewLine = "\n" })
 		{
@@ -208,9 +209,9 @@ class FileByFileSyncEngine : SyncEngine
 					case SyncPlan.ActionType.TransferFile:
 						{
 							targets[action.Argument].TargetPath = SlashPath.CombinePaths(currentDir, action.Path);
-							int mode = permissions != null ? permissions.a(files[action.Argument]) : defaultMode;
+							int mode = permissions != null ? permissions.GetMode(files[action.Argument]) : defaultMode;
 							writer.WriteLine("chmod " + Convert.ToString(mode, 8) + " " + QuoteForShell(action.Path));
-							writer.WriteLine(String.Format("touch -d @{0} {1}", new DirectoryReader.FileMetadata(0, targets[action.Argument].Size + this.Task.Limits.a).j, QuoteForShell(action.Path)));
+							writer.WriteLine(String.Format("touch -d @{0} {1}", new DirectoryReader.FileMetadata(0, targets[action.Argument].Size + this.Task.Limits.BytesPerSecond * 10000000L).TimestampSeconds, QuoteForShell(action.Path)));
 						}
 						break;
 					case SyncPlan.ActionType.CreateRemoteSymlink:
@@ -245,7 +246,7 @@ class FileByFileSyncEngine : SyncEngine
 					{
 						if (failed >= 0 && failed < actions.Count)
 						{
-							Reporter?.c_2(new SyncError
+							Reporter?.ReportWarning(new SyncError
 							{
 								Warning = new SyncWarning(RemoteSyncSession.GetWarningType(actions[failed].Action), actions[failed].Path, -1)
 							});
@@ -255,7 +256,7 @@ class FileByFileSyncEngine : SyncEngine
 			}
 		}
 	}
-	sealed class RemoteFileStream : global::h, IDisposable
+	sealed class RemoteFileStream : StreamHolder, IStreamReader
 	{
 		FileByFileSyncEngine owner;
 		IRemoteFile file;
@@ -266,7 +267,7 @@ class FileByFileSyncEngine : SyncEngine
 			this.file = file;
 			try
 			{
-				this.c = this.owner.Session.OpenReadStream(this.file.Path);
+				this.BaseStream = this.owner.Session.OpenReadStream(this.file.Path);
 			}
 			catch
 			{
@@ -284,12 +285,12 @@ class FileByFileSyncEngine : SyncEngine
 		{
 			get
 			{
-				return new DirectoryReader.FileMetadata(0, this.file.Size).i;
+				return new DirectoryReader.FileMetadata(0, this.file.Size).Timestamp;
 			}
 		}
 		public void Dispose()
 		{
-			this.c?.Close();
+			this.BaseStream?.Close();
 		}
 		public int ReadBlock(ref byte[] buffer)
 		{
@@ -297,11 +298,11 @@ class FileByFileSyncEngine : SyncEngine
 			{
 				buffer = new byte[owner.BufferSize];
 			}
-			if (this.Position != 0 || this.c == null)
+			if (this.Position != 0 || this.BaseStream == null)
 			{
 				return 0;
 			}
-			return this.c.Read(buffer, 0, buffer.Length);
+			return this.BaseStream.Read(buffer, 0, buffer.Length);
 		}
 	}
 	sealed class RemoteFileTable : IFileTable, IDisposable
@@ -313,7 +314,7 @@ class FileByFileSyncEngine : SyncEngine
 			this.owner = owner;
 			this.files = files;
 		}
-		public global::h GetFile(int id)
+		public IStreamReader OpenFile(int id)
 		{
 			if(id < 0 || id >= this.files.Count)
 			{

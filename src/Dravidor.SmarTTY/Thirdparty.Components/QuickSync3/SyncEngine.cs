@@ -72,29 +72,29 @@ abstract class SyncEngine : EngineBase, IDisposable
 	}
 	protected List<string> RunCommandLines(string command, bool checkExitCode = true)
 	{
-		Reporter?.d_2(new RemoteAction.RemoteCommand(command));
+		Reporter?.ReportState(new RemoteAction.RemoteCommand(command));
 		LineSplitter stderrSplitter = new LineSplitter();
 		try
 		{
 			CommandResult wrapped = null;
 			if ((Task.Filter & SyncFlags.UseTerminalUsageFilter) != 0)
 			{
-				wrapped = PathResolver?.b(command);
+				wrapped = PathResolver?.FindTarget(command);
 			}
 			string actualCommand;
-			if (wrapped == null || wrapped.a == null)
+			if (wrapped == null || wrapped.Path == null)
 			{
 				actualCommand = command;
 			}
 			else
 			{
-				actualCommand = wrapped.a;
+				actualCommand = wrapped.Path;
 			}
 			using (Libssh2Channel channel = Session.OpenChannel(actualCommand, null, ChannelMode.CreateNewOrTruncate))
 			{
 				if (wrapped != null)
 				{
-					wrapped.b(channel, "File synchronization");
+					wrapped.PopulateReport(channel, "File synchronization");
 				}
 				List<string> lines = new List<string>();
 				channel.DataReceived += (sender, data, offset, count, stream) =>
@@ -103,7 +103,7 @@ abstract class SyncEngine : EngineBase, IDisposable
 					{
 						foreach (string stderrLine in stderrSplitter.AppendAndSplit(data, offset, count))
 						{
-							Reporter.c_2(new SyncError
+							Reporter?.ReportWarning(new SyncError
 							{
 								Warning = new SyncWarning(QuickSyncWarningType.StderrLine, stderrLine, 0)
 							});
@@ -133,7 +133,7 @@ abstract class SyncEngine : EngineBase, IDisposable
 		}
 		catch (Exception ex)
 		{
-			Reporter.c_2(new SyncError
+			Reporter?.ReportWarning(new SyncError
 			{
 				Warning = new SyncWarning(QuickSyncWarningType.RemoteCommandFailed, command, 0),
 				Cause = ex
@@ -163,12 +163,12 @@ abstract class SyncEngine : EngineBase, IDisposable
 			{
 				stream.Write(script, 0, script.Length);
 			}
-			Reporter?.d_2(new RemoteAction.RemoteScript(script));
+			Reporter?.ReportState(new RemoteAction.RemoteScript(script));
 			return RunCommandLines("sh \"" + scriptPath + "\"", false) ?? new List<string>();
 		}
 		finally
 		{
-			if (!Options.hu)
+			if (!Options.KeepScripts)
 			{
 				RunCommandLines("rm \"" + scriptPath + "\"", true);
 			}
@@ -208,9 +208,9 @@ abstract class SyncEngine : EngineBase, IDisposable
 			{
 				try
 				{
-					listingSource = ListingParser.c(delegate (string command)
+					listingSource = ListingParser.DetectSource(delegate (string command)
 					{
-						engine.Reporter?.d_2(new RemoteAction.RemoteCommand(command));
+						engine.Reporter?.ReportState(new RemoteAction.RemoteCommand(command));
 						return session.RunCommandLines(command, true, null);
 					}, ".");
 				}
@@ -220,7 +220,7 @@ abstract class SyncEngine : EngineBase, IDisposable
 				}
 			}
 			ListingParser parser = new ListingParser(listingSource);
-			string listCommand = parser.a(this.rootPath, true);
+			string listCommand = parser.GetListCommand(this.rootPath, true);
 			List<string> output = RunCommand(listCommand, true);
 			ListingParser.ListedEntry rootEntry;
 			if (output == null)
@@ -229,15 +229,15 @@ abstract class SyncEngine : EngineBase, IDisposable
 			}
 			else
 			{
-				rootEntry = output.Select(line => parser.j(line)).FirstOrDefault(entry => entry.h != null);
+				rootEntry = output.Select(line => parser.ParseLine(line)).FirstOrDefault(entry => entry.Name != null);
 			}
 			List<DirectoryNode> pending = new List<DirectoryNode>();
 			List<PendingLink> links = new List<PendingLink>();
-			pending.Add(new DirectoryNode(root, new RemotePath(""), this.rootPath, rootEntry.mm));
+			pending.Add(new DirectoryNode(root, new RemotePath(""), this.rootPath, rootEntry.Device));
 			while (pending.Count > 0 || links.Count > 0)
 			{
 				pending = ListDirectories(parser, pending, links);
-				engine.Reporter?.e_2(new SyncProgress
+				engine.Reporter?.ReportProgress(new SyncProgress
 				{
 					Stage = ImportMode.Replace
 				});
@@ -259,7 +259,7 @@ abstract class SyncEngine : EngineBase, IDisposable
 				for (int i = 0; i < links.Count; i++)
 				{
 					writer.WriteLine(String.Format("echo ---link#{0}", i));
-					writer.WriteLine(parser.a(links[i].SourcePath, true) + String.Format(" || echo badlink:{0}", i));
+					writer.WriteLine(parser.GetListCommand(links[i].SourcePath, true) + String.Format(" || echo badlink:{0}", i));
 				}
 				writer.Flush();
 				List<string> output = this.engine.UploadAndRunScript(marker, script.ToArray());
@@ -291,7 +291,7 @@ abstract class SyncEngine : EngineBase, IDisposable
 								int failed;
 								if (line.StartsWith("badlink:") && int.TryParse(line.Substring(8), out failed) && failed == current)
 								{
-									this.engine.Reporter?.c_2(new SyncError
+									this.engine.Reporter?.ReportWarning(new SyncError
 									{
 										Warning = new SyncWarning(QuickSyncWarningType.UnreadableSourceSymlink, links[failed].Directory.Location.Append(links[failed].Name).Path, 0)
 									});
@@ -299,9 +299,9 @@ abstract class SyncEngine : EngineBase, IDisposable
 								else
 								{
 									PendingLink link = links[current];
-									ListingParser.ListedEntry entry = parser.j(line);
-									entry.a -= task.Limits.a;
-									if (entry.g == ListingParser.EntryKind.Directory)
+									ListingParser.ListedEntry entry = parser.ParseLine(line);
+									entry.Time -= task.Limits.BytesPerSecond;
+									if (entry.Kind == ListingParser.EntryKind.Directory)
 									{
 										if (SyncEngine.MatchesFilters(link.Directory.Location.Append(link.Name).Path, task.Files))
 										{
@@ -327,14 +327,14 @@ abstract class SyncEngine : EngineBase, IDisposable
 												}
 												else
 												{
-													DirectoryNode child = link.Directory.CreateChild(link.Name, entry.mm, link.SourcePath);
+													DirectoryNode child = link.Directory.CreateChild(link.Name, entry.Device, link.SourcePath);
 													link.Directory.Result.Subdirectories.Add(child.Result);
 													discovered.Add(child);
 												}
 											}
 										}
 									}
-									else if (entry.g == ListingParser.EntryKind.File)
+									else if (entry.Kind == ListingParser.EntryKind.File)
 									{
 										if (link.Directory.IsIncluded && SyncEngine.MatchesFilters(SlashPath.GetFileName(link.Name), task.Directories))
 										{
@@ -365,13 +365,13 @@ abstract class SyncEngine : EngineBase, IDisposable
 													{
 														Id = this.Entries.Count,
 														Name = link.Name,
-														Size = entry.c,
-														TimeOffset = entry.d
+														Size = entry.Size,
+														TimeOffset = entry.Time
 													});
 													this.Entries.Add(new IRemoteFile
 													{
 														Path = sourcePath,
-														Size = entry.d
+														Size = entry.Time
 													});
 												}
 											}
@@ -398,7 +398,7 @@ abstract class SyncEngine : EngineBase, IDisposable
 					string directoryPath = directory.FullPath;
 					directories[directoryPath] = directory;
 					writer.WriteLine("echo " + SyncEngine.QuoteForShell("--dir:" + directoryPath));
-					writer.WriteLine(parser.l(directoryPath, false));
+					writer.WriteLine(parser.GetListCommand(directoryPath, false));
 				}
 				writer.Flush();
 				List<string> output = this.engine.UploadAndRunScript(marker, script.ToArray());
@@ -428,57 +428,58 @@ abstract class SyncEngine : EngineBase, IDisposable
 						{
 							if (current != null)
 							{
-								ListingParser.ListedEntry entry = parser.j(line);
-								if (entry.h != "." && entry.h != "..")
+								ListingParser.ListedEntry entry = parser.ParseLine(line);
+								entry.Time -= task.Limits.BytesPerSecond;
+								if (entry.Name != "." && entry.Name != "..")
 								{
-									string entryPath = current.FullPath + "/" + entry.h;
-									switch (entry.g)
+									string entryPath = current.FullPath + "/" + entry.Name;
+									switch (entry.Kind)
 									{
 										case ListingParser.EntryKind.File:
 											{
-												if (current.IsIncluded && SyncEngine.MatchesFilters(entry.h, task.Directories))
+												if (current.IsIncluded && SyncEngine.MatchesFilters(entry.Name, task.Directories))
 												{
 													current.Result.Files.Add(new RemoteFileSet.RemoteFileEntry
 													{
 														Id = this.Entries.Count,
-														Name = entry.h,
-														Size = entry.c,
-														TimeOffset = entry.d
+														Name = entry.Name,
+														Size = entry.Size,
+														TimeOffset = entry.Time
 													});
 													this.Entries.Add(new IRemoteFile
 													{
 														Path = entryPath,
-														Size = entry.d
+														Size = entry.Time
 													});
 												}
 											}
 											break;
 										case ListingParser.EntryKind.Symlink:
 											{
-												if (entry.e != null)
+												if (entry.LinkTarget != null)
 												{
-													links.Add(new PendingLink(current, entry.h, entry.e));
+													links.Add(new PendingLink(current, entry.Name, entry.LinkTarget));
 												}
 											}
 											break;
 										case ListingParser.EntryKind.Directory:
 											{
-												if (SyncEngine.MatchesFilters(current.Location.Append(entry.h).Path, task.Files))
+												if (SyncEngine.MatchesFilters(current.Location.Append(entry.Name).Path, task.Files))
 												{
 													if (directories.TryGetValue(entryPath, out var existing))
 													{
 														current.Result.Symlinks.Add(new RemoteFileSet.RemoteDirectory.SymlinkEntry
 														{
 															IsDirectory = true,
-															Name = entry.h,
+															Name = entry.Name,
 															Target = SlashPath.GetRelativePath("/" + current.Location.ToString(), "/" + existing.Location.ToString(), false)
 														});
 													}
 													else
 													{
-														DirectoryNode child = current.CreateChild(entry.h, entry.mm);
+														DirectoryNode child = current.CreateChild(entry.Name, entry.Device);
 														current.Result.Subdirectories.Add(child.Result);
-														if ((task.Filter & SyncFlags.BreakAtDirectoryBoundaries) != SyncFlags.BreakAtDirectoryBoundaries || current.Depth == 0 || entry.mm == current.Depth)
+														if ((task.Filter & SyncFlags.BreakAtDirectoryBoundaries) != SyncFlags.BreakAtDirectoryBoundaries || current.Depth == 0 || entry.Device == current.Depth)
 														{
 															next.Add(child);
 														}

@@ -7,8 +7,13 @@ using System.Text;
 
 public class ZipWriter : IDisposable
 {
-    [System.Runtime.InteropServices.DllImportAttribute("kernel32", EntryPoint="FileTimeToDosDateTime")]
-    private static extern bool FileTimeToDosDateTime([System.Runtime.InteropServices.InAttribute()] ref long fileTime, out ushort fatDate, out ushort fatTime);
+    private static bool FileTimeToDosDateTime(ref long fileTime, out ushort fatDate, out ushort fatTime)
+    {
+        DateTime t = DateTime.FromFileTime(fileTime);
+        fatDate = (ushort)(((t.Year - 1980) << 9) | (t.Month << 5) | t.Day);
+        fatTime = (ushort)((t.Hour << 11) | (t.Minute << 5) | (t.Second / 2));
+        return true;
+    }
 	class ZipEntry
 	{
 		public int HeaderOffset, CompressedSize, UncompressedSize;

@@ -19,6 +19,10 @@ internal class RemoteSyncSession : IDisposable, EngineBase
 
 	public override string ToString() { return "DravidorSync synchronization engine"; }
 
+	RemoteFileSet EngineBase.ScanRemoteTree() => OpenStream();
+	IFileTable EngineBase.CreateFileTable(IEnumerable<SyncPlan.SyncAction> actions) => SendTransferRequest(actions);
+	void EngineBase.TransferFiles(List<SyncPlan.SyncAction> actions, List<LocalPath> files, ref SyncTotals totals) => ExecuteActions(actions, files, ref totals);
+
 	public RemoteSyncSession(SshConnection sess, TransferOptions settings, IBaseChannel updater, ClockSettings statistics, SyncDefaults options, string remotePath, IStoreProvider profiling)
 	{
 		_Session = sess;
@@ -79,8 +83,8 @@ internal class RemoteSyncSession : IDisposable, EngineBase
 		}
 
 		OutputMonitor monitor = new OutputMonitor(this, _Channel);
-		monitor.LineReceived += line => _StatusUpdater?.ReportError(new SyncError { Warning = new SyncWarning(QuickSyncWarningType.StderrLine, line, 0) });
-		monitor.OutputCorrupted += () => _StatusUpdater?.ReportError(new SyncError { Warning = new SyncWarning(QuickSyncWarningType.RemoteOutputCorrupt, null, 0) });
+		monitor.LineReceived += line => _StatusUpdater?.ReportWarning(new SyncError { Warning = new SyncWarning(QuickSyncWarningType.StderrLine, line, 0) });
+		monitor.OutputCorrupted += () => _StatusUpdater?.ReportWarning(new SyncError { Warning = new SyncWarning(QuickSyncWarningType.RemoteOutputCorrupt, null, 0) });
 		monitor.FileAcknowledged += (actionIndex, errorCode) =>
 		{
 			if (actionIndex < 0 || actionIndex >= actions.Count)
@@ -97,7 +101,7 @@ internal class RemoteSyncSession : IDisposable, EngineBase
 				}
 			}
 
-			_StatusUpdater?.ReportError(new SyncError { Warning = new SyncWarning(GetWarningType(actions[actionIndex].Action), actions[actionIndex].Path, errorCode) });
+			_StatusUpdater?.ReportWarning(new SyncError { Warning = new SyncWarning(GetWarningType(actions[actionIndex].Action), actions[actionIndex].Path, errorCode) });
 		};
 
 		using (ProtocolWriter writer = new ProtocolWriter(_Channel, runtimeOptions.BlockSize, _StatusUpdater, _Settings.Limits.BytesPerSecond))
@@ -126,7 +130,7 @@ internal class RemoteSyncSession : IDisposable, EngineBase
 						}
 						catch (Exception ex)
 						{
-							_StatusUpdater?.ReportError(new SyncError { Cause = ex, Warning = new SyncWarning(QuickSyncWarningType.CannotReadLocalFile, localFiles[action.Argument].FullPath, 0) });
+							_StatusUpdater?.ReportWarning(new SyncError { Cause = ex, Warning = new SyncWarning(QuickSyncWarningType.CannotReadLocalFile, localFiles[action.Argument].FullPath, 0) });
 						}
 						break;
 					case SyncPlan.ActionType.DeleteTargetFile:
@@ -174,7 +178,7 @@ internal class RemoteSyncSession : IDisposable, EngineBase
 
 			LocalPath root = LocalPath.FromString(_Settings.Source);
 			foreach (KeyValuePair<int, KeyValuePair<string, string>> entry in pendingSymlinks)
-				_Statistics.StoreSymlink(root.Combine(entry.Value.Key), entry.Value.Value);
+				_Statistics.AddSymlink(root.Combine(entry.Value.Key), entry.Value.Value);
 		}
 	}
 
@@ -307,7 +311,7 @@ internal class RemoteSyncSession : IDisposable, EngineBase
 
 	private static void AddPatternRuleToBinaryHandshake(List<byte> buf, ExcludePattern pr)
 	{
-		buf.AddRange(BitConverter.GetBytes(pr.Option == ListOption.Include ? 1 : 0));
+		buf.AddRange(BitConverter.GetBytes(pr.Action == QuickSyncAction.Include ? 1 : 0));
 		WriteString(buf, pr.Parsed?.ToString() ?? ".*");
 	}
 
@@ -325,7 +329,7 @@ internal class RemoteSyncSession : IDisposable, EngineBase
 
 	private void OnProblem(SyncWarning warning)
 	{
-		_StatusUpdater?.ReportError(new SyncError { Warning = warning });
+		_StatusUpdater?.ReportWarning(new SyncError { Warning = warning });
 	}
 
 	public class RemoteSyncException : Exception
@@ -502,7 +506,7 @@ internal class RemoteSyncSession : IDisposable, EngineBase
 
 				WriteCommand(RemoteCommand.SendFile);
 				WriteInt(metadata.TimestampSeconds + _TimestampOffset);
-				int? mode = _StatusUpdater?.Permissions?.GetMode(localPath);
+				int? mode = _StatusUpdater?.Context?.GetMode(localPath);
 				WriteInt(mode ?? 493);
 				WriteString(remotePath);
 

@@ -1,0 +1,7 @@
+using System.IO;
+
+//Base of the readers that wrap a remote stream
+abstract class StreamHolder
+{
+	protected Stream BaseStream;
+}
