@@ -1,0 +1,172 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net.Sockets;
+using System.Text;
+using ManagedLibSSH2.QuickSync;
+using Xunit;
+
+public class SyncTests
+{
+	static SshConnection Connect(bool compression = false)
+	{
+		var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+		socket.Connect("127.0.0.1", 2299);
+		var ssh = new SshConnection(socket, "127.0.0.1", 2299, compression, compression);
+		int rc = ssh.InvokeNative(() => LibSsh2Native.UserAuthPublicKeyFromFile(ssh.SessionHandle, "root", 4, "/tmp/wtd_sshd/userkey.pub", "/tmp/wtd_sshd/userkey", ""));
+		Assert.Equal(0, rc);
+		return ssh;
+	}
+
+	static string Run(SshConnection ssh, string command)
+	{
+		var lines = ssh.RunCommandLines(command, true, null);
+		Assert.NotNull(lines);
+		return string.Join("\n", lines);
+	}
+
+	//a.txt, sub/b.txt, sub/deep/c.txt, empty/, link.txt -> a.txt, linkdir -> sub, outlink -> a file outside the tree
+	static string MakeRemoteTree(SshConnection ssh)
+	{
+		return Run(ssh, "d=$(mktemp -d) && cd $d && mkdir -p tree/sub/deep tree/empty && echo outside > out.txt && cd tree && echo one > a.txt && echo two > sub/b.txt && echo three > sub/deep/c.txt"
+			+ " && ln -s a.txt link.txt && ln -s sub linkdir && ln -s ../out.txt outlink && touch -d @1500000000 a.txt sub/b.txt && echo $d/tree");
+	}
+
+	static string NewLocalDir()
+	{
+		return Path.Combine(Path.GetTempPath(), "synctest-" + Guid.NewGuid().ToString("N"));
+	}
+
+	static void AssertDownloadedTree(string local)
+	{
+		Assert.Equal("one\n", File.ReadAllText(Path.Combine(local, "a.txt")));
+		Assert.Equal("three\n", File.ReadAllText(Path.Combine(local, "sub/deep/c.txt")));
+		Assert.True(Directory.Exists(Path.Combine(local, "empty")));
+		Assert.Equal(DirectoryReader.UnixEpoch.AddSeconds(1500000000), File.GetLastWriteTimeUtc(Path.Combine(local, "sub/b.txt")));
+		Assert.Equal("a.txt", SymlinkResolver.Resolve(Path.Combine(local, "link.txt")).Key);
+		Assert.Equal("sub", SymlinkResolver.Resolve(Path.Combine(local, "linkdir")).Key);
+		Assert.False(File.GetAttributes(Path.Combine(local, "outlink")).HasFlag(FileAttributes.ReparsePoint));
+		Assert.Equal("outside\n", File.ReadAllText(Path.Combine(local, "outlink")));
+	}
+
+	[Fact]
+	public void DownloadFileByFile_CopiesTreeLinksAndTimesWithStagesInOrder()
+	{
+		using (var ssh = Connect())
+		{
+			string remote = MakeRemoteTree(ssh), local = NewLocalDir();
+			var stages = new List<SshDirectoryTransfer.ProgressKind>();
+			var messages = new List<string>();
+			var transfer = new SshDirectoryTransfer(ssh, "/tmp");
+			transfer.Progress += e => { if (stages.LastOrDefault() != e.Kind || stages.Count == 0) stages.Add(e.Kind); };
+			transfer.Message += (s, m) => messages.Add(m);
+			transfer.DownloadDirectory(remote, local, null, null, false);
+			Assert.Empty(messages);
+			AssertDownloadedTree(local);
+			Assert.Equal(new[] { SshDirectoryTransfer.ProgressKind.Scanning, SshDirectoryTransfer.ProgressKind.Synchronizing, SshDirectoryTransfer.ProgressKind.DownloadingLinks }, stages.ToArray());
+		}
+	}
+
+	[Fact]
+	public void DownloadWithTarArchiveOption_CopiesTheSameTree()
+	{
+		using (var ssh = Connect())
+		{
+			string remote = MakeRemoteTree(ssh), local = NewLocalDir();
+			new SshDirectoryTransfer(ssh, "/tmp") { UseTarArchive = true }.DownloadDirectory(remote, local, null, null, false);
+			AssertDownloadedTree(local);
+		}
+	}
+
+	//Runs RemoteSyncer with its debug log and returns the log
+	static string Synchronize(SshConnection ssh, TransferOptions options, out SyncTotals totals)
+	{
+		var log = new MemoryStream();
+		using (var writer = new StreamWriter(log))
+			totals = new RemoteSyncer(null).Synchronize(ssh, options, null, null, null, writer);
+		return Encoding.UTF8.GetString(log.ToArray());
+	}
+
+	static string MakeLocalTree()
+	{
+		string local = NewLocalDir();
+		Directory.CreateDirectory(Path.Combine(local, "sub", "empty"));
+		File.WriteAllText(Path.Combine(local, "a.txt"), "one");
+		File.WriteAllText(Path.Combine(local, "sub", "b.txt"), "two");
+		File.SetLastWriteTimeUtc(Path.Combine(local, "sub", "b.txt"), DirectoryReader.UnixEpoch.AddSeconds(1500000000.7));
+		DirectoryReader.CreateFileSymlink(LocalPath.Create(Path.Combine(local, "link.txt")), "a.txt", DirectoryReader.SymlinkFlags.None, null);
+		return local;
+	}
+
+	static void AssertUploadedTree(SshConnection ssh, string remote)
+	{
+		Assert.Equal("one|two|1500000000|a.txt", Run(ssh, $"cd {remote} && test -d sub/empty && echo \"$(cat a.txt)|$(cat sub/b.txt)|$(stat -c %Y sub/b.txt)|$(readlink link.txt)\""));
+	}
+
+	[Fact]
+	public void UploadFileByFile_SendsOnlyTheChangedFileAndDeletesExtraOnes()
+	{
+		string local = MakeLocalTree();
+		using (var ssh = Connect())
+		{
+			string remote = Run(ssh, "mktemp -d") + "/up";
+			var options = new TransferOptions { Owner = SyncDirection.Upload, Source = local, Destination = remote, Filter = SyncFlags.FileByFile | SyncFlags.DeleteExtraFiles };
+			Assert.Contains("File-by-file", Synchronize(ssh, options, out SyncTotals first));
+			Assert.Equal(2, first.FilesCopied);
+			AssertUploadedTree(ssh, remote);
+
+			File.WriteAllText(Path.Combine(local, "a.txt"), "changed");
+			Run(ssh, $"touch {remote}/extra.txt");
+			Synchronize(ssh, options, out SyncTotals second);
+			Assert.Equal(1, second.FilesCopied);
+			Assert.Equal(1, second.FilesUpToDate);
+			Assert.Equal("changed|gone", Run(ssh, $"cd {remote} && echo \"$(cat a.txt)|$(test -e extra.txt || echo gone)\""));
+		}
+	}
+
+	[Fact]
+	public void UploadByTarStreaming_CreatesTheTree()
+	{
+		string local = MakeLocalTree();
+		using (var ssh = Connect(true))
+		{
+			string remote = Run(ssh, "mktemp -d") + "/up";
+			string log = Synchronize(ssh, new TransferOptions { Owner = SyncDirection.Upload, Source = local, Destination = remote }, out SyncTotals totals);
+			Assert.Contains("TAR synchronization engine", log);
+			Assert.Equal(2, totals.FilesCopied);
+			AssertUploadedTree(ssh, remote);
+		}
+	}
+
+	[Fact]
+	public void Filters_ExcludedFolderIsNeitherListedNorCopied()
+	{
+		using (var ssh = Connect())
+		{
+			string remote = MakeRemoteTree(ssh), local = NewLocalDir();
+			var filters = new[] { new SavedQuickSyncFilter("-^sub(/|$)").ToFilter(false), new SavedQuickSyncFilter(".*").ToFilter(false) };
+			string log = Synchronize(ssh, new TransferOptions { Owner = SyncDirection.Download, Source = local, Destination = remote, Filter = SyncFlags.FileByFile, Files = filters }, out SyncTotals totals);
+			Assert.DoesNotContain("sub", log);
+			Assert.False(Directory.Exists(Path.Combine(local, "sub")));
+			Assert.Equal("one\n", File.ReadAllText(Path.Combine(local, "a.txt")));
+		}
+	}
+
+	[Fact]
+	public void UnreadableRemoteFolder_GivesAWarningAndTheRestSyncs()
+	{
+		using (var ssh = Connect())
+		{
+			string remote = MakeRemoteTree(ssh), local = NewLocalDir();
+			Run(ssh, $"mkdir {remote}/locked && touch {remote}/locked/secret && chmod 000 {remote}/locked");
+			var messages = new List<string>();
+			var transfer = new SshDirectoryTransfer(ssh, "/tmp");
+			transfer.Message += (s, m) => messages.Add(m);
+			transfer.DownloadDirectory(remote, local, null, null, false);
+			Assert.Contains(messages, m => m.Contains("locked") && m.Contains("Permission denied"));
+			AssertDownloadedTree(local);
+			Assert.False(File.Exists(Path.Combine(local, "locked", "secret")));
+		}
+	}
+}
