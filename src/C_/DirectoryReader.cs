@@ -284,6 +284,7 @@ public static class DirectoryReader
 	}
 
 	[DllImport("kernel32", CharSet = CharSet.Unicode, SetLastError = true)]
+	[return: MarshalAs(UnmanagedType.I1)]
 	static extern bool CreateSymbolicLinkW(string link, string target, int flags);
 
 	[DllImport("libc", SetLastError = true)]

@@ -169,4 +169,28 @@ public class SyncTests
 			Assert.False(File.Exists(Path.Combine(local, "locked", "secret")));
 		}
 	}
+
+	[Fact]
+	public void Filters_FirstMatchDecidesAndAnEmptyListFiltersNothing()
+	{
+		var skip = new SavedQuickSyncFilter("-^sub(/|$)").ToFilter(false);
+		var all = new SavedQuickSyncFilter(".*").ToFilter(false);
+		Assert.False(RemoteSyncer.ShouldInclude("sub/.", new[] { skip, all }));
+		Assert.True(RemoteSyncer.ShouldInclude("sub2", new[] { skip, all }));
+		Assert.False(RemoteSyncer.ShouldInclude("x", new[] { skip }));
+		Assert.True(RemoteSyncer.ShouldInclude("x", new ExcludePattern[0]));
+		Assert.True(RemoteSyncer.ShouldInclude("x", null));
+	}
+
+	[Fact]
+	public void ZipWriter_StoresCrc32AndDosDateTime()
+	{
+		string zip = NewLocalDir() + ".zip";
+		using (var writer = new ZipWriter(zip))
+			writer.AddBytes(Encoding.ASCII.GetBytes("123456789"), "dir/x.txt", new DateTime(2021, 3, 4, 5, 6, 8));
+		byte[] data = File.ReadAllBytes(zip);
+		Assert.Equal((5 << 11) | (6 << 5) | 4, BitConverter.ToUInt16(data, 10));
+		Assert.Equal(((2021 - 1980) << 9) | (3 << 5) | 4, BitConverter.ToUInt16(data, 12));
+		Assert.Equal(0xCBF43926, BitConverter.ToUInt32(data, 14));
+	}
 }
