@@ -45,7 +45,7 @@ public class SshDirectoryTransfer
 	//UseTarArchive lets RemoteSyncer pick its fastest engine; otherwise the files are copied one by one
 	public SyncTotals DownloadDirectory(string remoteDirectory, string localDirectory, ExcludePattern[] directoryFilters, ExcludePattern[] fileFilters, bool deleteExtraFiles)
 	{
-		var syncer = new RemoteSyncer(Path.Combine(Path.GetDirectoryName(typeof(RemoteSyncer).Assembly.Location), "DravidorSync.cpp"));
+		var syncer = new RemoteSyncer(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DravidorSync.cpp"));
 		if (!UseTarArchive)
 			syncer.engineMode = RemoteSyncer.EngineMode.FileByFile;
 		var options = new TransferOptions
