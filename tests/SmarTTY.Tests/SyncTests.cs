@@ -7,14 +7,23 @@ using System.Text;
 using ManagedLibSSH2.QuickSync;
 using Xunit;
 
-public class SyncTests
+public class SyncTests : IDisposable
 {
+	readonly List<string> _LocalDirs = new List<string>();
+
+	public void Dispose()
+	{
+		foreach (string dir in _LocalDirs)
+			if (Directory.Exists(dir))
+				Directory.Delete(dir, true);
+	}
+
 	static SshConnection Connect(bool compression = false)
 	{
 		var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-		socket.Connect("127.0.0.1", 2299);
-		var ssh = new SshConnection(socket, "127.0.0.1", 2299, compression, compression);
-		int rc = ssh.InvokeNative(() => LibSsh2Native.UserAuthPublicKeyFromFile(ssh.SessionHandle, "root", 4, "/tmp/wtd_sshd/userkey.pub", "/tmp/wtd_sshd/userkey", ""));
+		socket.Connect(TestServer.Host, TestServer.Port);
+		var ssh = new SshConnection(socket, TestServer.Host, TestServer.Port, compression, compression);
+		int rc = ssh.InvokeNative(() => LibSsh2Native.UserAuthPassword(ssh.SessionHandle, TestServer.User, (uint)TestServer.User.Length, TestServer.Password, (uint)TestServer.Password.Length, IntPtr.Zero));
 		Assert.Equal(0, rc);
 		return ssh;
 	}
@@ -33,9 +42,11 @@ public class SyncTests
 			+ " && ln -s a.txt link.txt && ln -s sub linkdir && ln -s ../out.txt outlink && touch -d @1500000000 a.txt sub/b.txt && echo $d/tree");
 	}
 
-	static string NewLocalDir()
+	string NewLocalDir()
 	{
-		return Path.Combine(Path.GetTempPath(), "synctest-" + Guid.NewGuid().ToString("N"));
+		string dir = Path.Combine(Path.GetTempPath(), "synctest-" + Guid.NewGuid().ToString("N"));
+		_LocalDirs.Add(dir);
+		return dir;
 	}
 
 	static void AssertDownloadedTree(string local)
@@ -88,7 +99,7 @@ public class SyncTests
 		return Encoding.UTF8.GetString(log.ToArray());
 	}
 
-	static string MakeLocalTree()
+	string MakeLocalTree()
 	{
 		string local = NewLocalDir();
 		Directory.CreateDirectory(Path.Combine(local, "sub", "empty"));
@@ -185,7 +196,7 @@ public class SyncTests
 	[Fact]
 	public void ZipWriter_StoresCrc32AndDosDateTime()
 	{
-		string zip = NewLocalDir() + ".zip";
+		string zip = Path.Combine(Directory.CreateDirectory(NewLocalDir()).FullName, "x.zip");
 		using (var writer = new ZipWriter(zip))
 			writer.AddBytes(Encoding.ASCII.GetBytes("123456789"), "dir/x.txt", new DateTime(2021, 3, 4, 5, 6, 8));
 		byte[] data = File.ReadAllBytes(zip);
