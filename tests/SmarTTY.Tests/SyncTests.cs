@@ -2,7 +2,6 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
-using System.Net.Sockets;
 using System.Text;
 using ManagedLibSSH2.QuickSync;
 using Xunit;
@@ -18,14 +17,12 @@ public class SyncTests : IDisposable
 				Directory.Delete(dir, true);
 	}
 
+	//Through BackgroundSessionInitiator, as the program connects; compression lets RemoteSyncer pick the tar engine for uploads
 	static SshConnection Connect(bool compression = false)
 	{
-		var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-		socket.Connect(TestServer.Host, TestServer.Port);
-		var ssh = new SshConnection(socket, TestServer.Host, TestServer.Port, compression, compression);
-		int rc = ssh.InvokeNative(() => LibSsh2Native.UserAuthPassword(ssh.SessionHandle, TestServer.User, (uint)TestServer.User.Length, TestServer.Password, (uint)TestServer.Password.Length, IntPtr.Zero));
-		Assert.Equal(0, rc);
-		return ssh;
+		var settings = SshTests.Settings();
+		settings.EnableCompression = compression;
+		return SshTests.Connect(settings, TestServer.Password);
 	}
 
 	static string Run(SshConnection ssh, string command)
