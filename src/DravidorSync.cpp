@@ -614,12 +614,13 @@ static int ReceiveFile(Input &in, const string &path, int32_t mtime, int32_t mod
 	}
 	if (fd >= 0 && close(fd) && !err)
 		err = errno;
-	if (fd >= 0 && !err && preserve)
+	// The mtime is always kept (the next sync compares it); PreserveAttributes also sets the exact mode
+	if (fd >= 0 && !err)
 	{
 		struct timeval times[2];
 		times[0].tv_sec = times[1].tv_sec = mtime;
 		times[0].tv_usec = times[1].tv_usec = 0;
-		if (chmod(path.c_str(), mode & 07777) || utimes(path.c_str(), times))
+		if ((preserve && chmod(path.c_str(), mode & 07777)) || utimes(path.c_str(), times))
 			err = errno;
 	}
 	return err;

@@ -76,24 +76,69 @@ public class SyncTests : IDisposable
 		}
 	}
 
+	//As the sysroot forms download: the tar option lets RemoteSyncer use the DravidorSync helper
 	[Fact]
-	public void DownloadWithTarArchiveOption_CopiesTheSameTree()
+	public void DownloadWithTarArchiveOption_CopiesTheSameTreeThroughTheHelper()
 	{
 		using (var ssh = Connect())
 		{
 			string remote = MakeRemoteTree(ssh), local = NewLocalDir();
-			new SshDirectoryTransfer(ssh, "/tmp") { UseTarArchive = true }.DownloadDirectory(remote, local, null, null, false);
+			Run(ssh, $"mkdir {remote}/locked && touch {remote}/locked/secret && chmod 000 {remote}/locked");
+			var messages = new List<string>();
+			var transfer = new SshDirectoryTransfer(ssh, "/tmp") { UseTarArchive = true };
+			transfer.Message += (s, m) => messages.Add(m);
+			transfer.DownloadDirectory(remote, local, null, null, false);
+			AssertDownloadedTree(local);
+			Assert.DoesNotContain(messages, m => m.Contains("slow"));
+			Assert.Contains(messages, m => m.Contains("Unreadable remote directory 'locked'"));
+		}
+	}
+
+	static readonly string HelperSource = Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "DravidorSync.cpp");
+
+	//Runs RemoteSyncer with its debug log and returns the log
+	static string Synchronize(SshConnection ssh, TransferOptions options, out SyncTotals totals, string helperSource = null)
+	{
+		var log = new MemoryStream();
+		using (var writer = new StreamWriter(log))
+			totals = new RemoteSyncer(helperSource).Synchronize(ssh, options, null, null, null, writer);
+		return Encoding.UTF8.GetString(log.ToArray());
+	}
+
+	[Fact]
+	public void FirstSyncWithoutHelper_UploadsBuildsAndRunsIt()
+	{
+		using (var ssh = Connect())
+		{
+			Run(ssh, "rm -rf ~/.DravidorSync ~/DravidorSync.cpp");
+			string remote = MakeRemoteTree(ssh), local = NewLocalDir();
+			string log = Synchronize(ssh, new TransferOptions { Owner = SyncDirection.Download, Source = local, Destination = remote }, out SyncTotals totals, HelperSource);
+			Assert.Contains("DravidorSync synchronization engine", log);
+			Assert.DoesNotContain("slow", log);
+			Assert.Equal("DravidorSync v1.2 Ready", Run(ssh, "echo | ~/.DravidorSync/DravidorSync-v1.2 | head -1"));
 			AssertDownloadedTree(local);
 		}
 	}
 
-	//Runs RemoteSyncer with its debug log and returns the log
-	static string Synchronize(SshConnection ssh, TransferOptions options, out SyncTotals totals)
+	[Fact]
+	public void UploadThroughHelper_SendsOnlyTheChangedFileAndDeletesExtraOnes()
 	{
-		var log = new MemoryStream();
-		using (var writer = new StreamWriter(log))
-			totals = new RemoteSyncer(null).Synchronize(ssh, options, null, null, null, writer);
-		return Encoding.UTF8.GetString(log.ToArray());
+		string local = MakeLocalTree();
+		using (var ssh = Connect())
+		{
+			string remote = Run(ssh, "mktemp -d") + "/up";
+			var options = new TransferOptions { Owner = SyncDirection.Upload, Source = local, Destination = remote, Filter = SyncFlags.DeleteExtraFiles };
+			Assert.Contains("DravidorSync synchronization engine", Synchronize(ssh, options, out SyncTotals first, HelperSource));
+			Assert.Equal(2, first.FilesCopied);
+			AssertUploadedTree(ssh, remote);
+
+			File.WriteAllText(Path.Combine(local, "a.txt"), "changed");
+			Run(ssh, $"touch {remote}/extra.txt");
+			Synchronize(ssh, options, out SyncTotals second, HelperSource);
+			Assert.Equal(1, second.FilesCopied);
+			Assert.Equal(1, second.FilesUpToDate);
+			Assert.Equal("changed|gone", Run(ssh, $"cd {remote} && echo \"$(cat a.txt)|$(test -e extra.txt || echo gone)\""));
+		}
 	}
 
 	string MakeLocalTree()
