@@ -26,8 +26,6 @@ public static class LibSsh2Native {
 		return Marshal.AllocHGlobal(size);
 	}
 
-	[DllImport(Lib, CallingConvention = Cdecl, EntryPoint = "libssh2_init")]
-	public static extern int Init(int flags);
 	[DllImport(Lib, CallingConvention = Cdecl, EntryPoint = "libssh2_session_init_ex")]
 	static extern IntPtr SessionInitEx(AllocCallback alloc, FreeCallback free, ReallocCallback realloc, IntPtr abstr);
 	public static IntPtr SessionInit() {

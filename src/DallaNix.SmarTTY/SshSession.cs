@@ -16,7 +16,6 @@ public class SshSession : IDisposable {
 	}
 
 	const int EAGAIN = -37;
-	static readonly int _InitResult = LibSsh2Native.Init(0);
 	public static readonly DateTime UnixEpoch = new DateTime(1970, 1, 1, 0, 0, 0, DateTimeKind.Utc);
 
 	readonly object _Lock = new object();
