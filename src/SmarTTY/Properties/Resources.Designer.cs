@@ -1,4 +1,4 @@
-namespace VelmeNex.Properties {
+namespace VisualTTY.Properties {
     [System.CodeDom.Compiler.GeneratedCode("System.Resources.Tools.StronglyTypedResourceBuilder", "15.0.0.0")]
     [System.Diagnostics.DebuggerNonUserCode]
     internal class Resources {
@@ -12,7 +12,7 @@ namespace VelmeNex.Properties {
         internal static System.Resources.ResourceManager ResourceManager {
             get {
                 if (resourceMan == null) {
-                    resourceMan = new System.Resources.ResourceManager("VelmeNex.Properties.Resources", typeof(Resources).Assembly);
+                    resourceMan = new System.Resources.ResourceManager("VisualTTY.Properties.Resources", typeof(Resources).Assembly);
                 }
                 return resourceMan;
             }
@@ -25,6 +25,55 @@ namespace VelmeNex.Properties {
             }
             set {
                 resourceCulture = value;
+            }
+        }
+
+        internal static System.Drawing.Bitmap add16 {
+            get {
+                object obj = ResourceManager.GetObject("add16", resourceCulture);
+                return ((System.Drawing.Bitmap)(obj));
+            }
+        }
+
+        internal static System.Drawing.Bitmap CopyHS {
+            get {
+                object obj = ResourceManager.GetObject("CopyHS", resourceCulture);
+                return ((System.Drawing.Bitmap)(obj));
+            }
+        }
+
+        internal static System.Drawing.Bitmap delete16 {
+            get {
+                object obj = ResourceManager.GetObject("delete16", resourceCulture);
+                return ((System.Drawing.Bitmap)(obj));
+            }
+        }
+
+        internal static System.Drawing.Bitmap locked {
+            get {
+                object obj = ResourceManager.GetObject("locked", resourceCulture);
+                return ((System.Drawing.Bitmap)(obj));
+            }
+        }
+
+        internal static System.Drawing.Bitmap PasteHS {
+            get {
+                object obj = ResourceManager.GetObject("PasteHS", resourceCulture);
+                return ((System.Drawing.Bitmap)(obj));
+            }
+        }
+
+        internal static System.Drawing.Bitmap unlocked {
+            get {
+                object obj = ResourceManager.GetObject("unlocked", resourceCulture);
+                return ((System.Drawing.Bitmap)(obj));
+            }
+        }
+
+        internal static System.Drawing.Bitmap unlocked32 {
+            get {
+                object obj = ResourceManager.GetObject("unlocked32", resourceCulture);
+                return ((System.Drawing.Bitmap)(obj));
             }
         }
     }

@@ -1,0 +1,37 @@
+using System;
+using System.Drawing;
+using System.Reflection;
+using System.Windows.Forms;
+
+public class BaseForm2 : Form {
+    // v: the screen is scaled (DPI other than 96); g: the scale factor (DPI / 96) for X and Y.
+    public static readonly bool v;
+    public static readonly SizeF g;
+
+    static BaseForm2() {
+        using (var gr = Graphics.FromHwnd(IntPtr.Zero))
+            g = new SizeF(gr.DpiX / 96F, gr.DpiY / 96F);
+        v = g.Width != 1F || g.Height != 1F;
+    }
+
+    public BaseForm2() {
+        AutoScaleMode = AutoScaleMode.Font;
+    }
+
+    public DialogResult ShowModal() {
+        var owner = Form.ActiveForm;
+        return owner != null && owner != this ? ShowDialog(owner) : ShowDialog();
+    }
+
+    public static void SetToolStripRenderer(ToolStrip ts, bool flat) {
+        if (flat)
+            ts.Renderer = new ToolStripProfessionalRenderer { RoundedEdges = false };
+    }
+
+    public static new void DoubleBuffered(Control c, bool on) {
+        typeof(Control).GetProperty("DoubleBuffered", BindingFlags.Instance | BindingFlags.NonPublic).SetValue(c, on, null);
+    }
+}
+
+public class BaseContainerControl : UserControl {
+}
