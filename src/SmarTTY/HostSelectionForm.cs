@@ -449,7 +449,7 @@ public class HostSelectionForm : BaseForm2
                 {
                     sshConnectionSetting.IconIndex = 0;
                 }
-                if (sshConnectionSetting.AuthenticationType != SSHConnectionSettings.Authentication.Password)
+                if (sshConnectionSetting.AuthenticationType != ManagedLibSSH2.AuthType.Password)
                 {
                     lvi.ImageIndex = lvi.ImageIndex + numConfigurations;
                 }
@@ -517,6 +517,16 @@ public class HostSelectionForm : BaseForm2
             }
         }
         lvConnections.Refresh();
+    }
+
+    public void SelectHost()
+    {
+        ShowModal();
+    }
+
+    public void ShowSelectionDialog()
+    {
+        SelectHost();
     }
 
     public DeviceTerminalSettings SelectedDeviceSettings

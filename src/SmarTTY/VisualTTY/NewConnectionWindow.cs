@@ -110,7 +110,7 @@ namespace VisualTTY.Backend
             else
                 _Settings.KeepaliveInterval = 0;
 
-            if (AuthenticationType == AuthType.Password && Customization.AllowSavingPassword && !SetupPublicKey)
+            if (AuthenticationType == AuthType.Password && Customization?.AllowSavingPassword == true && !SetupPublicKey)
                 _Settings.EncryptedSavedPassword = PasswordProtector.EncryptPassword(Password, "com.dravidor.smartty.passwords");
         }
 
@@ -118,6 +118,8 @@ namespace VisualTTY.Backend
 
         public void Connect()
         {
+            UpdateSettingsFieldsOrThrow();
+
             if(string.IsNullOrEmpty(_Settings.HostName))
                 throw new Exception("The host name cannot be empty!");
             if (_Settings.HostName?.ToLower() == "localhost")
@@ -126,8 +128,6 @@ namespace VisualTTY.Backend
                 throw new Exception("The user name cannot be empty!");
             if (!string.IsNullOrEmpty(_Settings.ExplicitKeyFile) && !System.IO.File.Exists(_Settings.ExplicitKeyFile))
                 throw new Exception("The specified OpenSSH key file does not exist!");
-
-            UpdateSettingsFieldsOrThrow();
 
             ProgressText = "Connecting...";
             bool isPasswordAuth = AuthenticationType == AuthType.Password;

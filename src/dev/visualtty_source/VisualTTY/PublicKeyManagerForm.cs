@@ -133,7 +133,7 @@ public class PublicKeyManagerForm : BaseForm2
 
 		sshConnectionSettings = b;
 
-		sshKey = DirectoryResolver.KeyPairProvider.a(PublicKeyExtensions.OrDefault(b.KeyType, ManagedLibSSH2.PublicKeyType.RSA), true);
+		sshKey = DirectoryResolver.KeyPairProvider.CreateKey(PublicKeyExtensions.OrDefault(b.KeyType, ManagedLibSSH2.PublicKeyType.RSA), true);
 
 		session = a;
 
@@ -170,7 +170,7 @@ public class PublicKeyManagerForm : BaseForm2
 		bool isAccepted = false;
 
 		try {
-			isAccepted = PublicKeyAuthenticator.a(session, sshKey.PublicKeyBlob());
+			isAccepted = PublicKeyAuthenticator.IsAuthorized(session, sshKey.PublicKeyBlob());
 		}
 		catch {
 		}
@@ -292,7 +292,7 @@ public class PublicKeyManagerForm : BaseForm2
 	private void worker_DisableAccepting()
 	{
 		try {
-			PublicKeyAuthenticator.b(session, sshKey.PublicKeyBlob());
+			PublicKeyAuthenticator.Remove(session, sshKey.PublicKeyBlob());
 		}
 		catch {
 		}
@@ -304,7 +304,7 @@ public class PublicKeyManagerForm : BaseForm2
 	private void worker_EnableAccepting()
 	{
 		try {
-			PublicKeyAuthenticator.d(session, publicKeyText);
+			PublicKeyAuthenticator.Add(session, publicKeyText);
 		}
 		catch {
 		}
