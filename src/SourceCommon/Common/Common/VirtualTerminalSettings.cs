@@ -1,0 +1,7 @@
+namespace VisualTTY
+{
+	//Placeholder declaration so that ISessionContext builds; the owner of GlobalSettings (wt-9) fills it in.
+	public class VirtualTerminalSettings
+	{
+	}
+}

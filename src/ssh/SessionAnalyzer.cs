@@ -1,0 +1,8 @@
+using System;
+
+public class SessionAnalyzer : IDisposable
+{
+    public void Dispose()
+    {
+    }
+}
