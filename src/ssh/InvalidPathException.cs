@@ -1,0 +1,8 @@
+using System;
+
+public class InvalidPathException : Exception
+{
+    public InvalidPathException(string message) : base(message)
+    {
+    }
+}
