@@ -238,13 +238,13 @@ public class SmartTerminal : TerminalEmulator
 
     private IRenderState GetLinkForPosition(int line, Point position)
     {
-        LineState realLine = ActiveScreen?.Lines?.GetLineState(line);
+        LineState realLine = ActiveScreen?.lines?.GetRow(line);
         if (realLine?.Cells != null)
         {
             TextPosition charPos = HitTest(position, false);
             if (charPos.Column >= 0 && charPos.Column < realLine.Cells.Length)
             {
-                return realLine.Cells[charPos.Column].Attributes.Link;
+                return realLine.Cells[charPos.Column].Hyperlink.Session;
             }
         }
         return null;
@@ -577,17 +577,17 @@ public class SmartTerminal : TerminalEmulator
         var location = PointToScreen(Point.Round(PositionToPoint(CaretPosition.Column, CaretPosition.Line)));
         CompletionRequest request = new CompletionRequest()
         {
-            position = location,
-            lineHeight = CellHeight,
-            items = null,
-            loadingText = "Loading suggestions..."
+            Location = location,
+            DefaultItemHeight = CellHeight,
+            Items = null,
+            NoMatchesText = "Loading suggestions..."
         };
 
         SuggestionsRequested?.Invoke(this, request);
 
-        if (request.popup != null)
+        if (request.Popup != null)
         {
-            popupCompletions = new ShellCompletionPopup(this, command, completionKind, lastWord, request.popup, mode == CompletionMode.Tab, commandCompletion);
+            popupCompletions = new ShellCompletionPopup(this, command, completionKind, lastWord, request.Popup, mode == CompletionMode.Tab, commandCompletion);
             popupCompletions.LineEdited += PopupCompletions_LineEdited;
         }
     }
@@ -743,17 +743,17 @@ public class SmartTerminal : TerminalEmulator
                         {
                             var request = new CompletionRequest()
                             {
-                                position = PointToScreen(Point.Round(PositionToPoint(CaretPosition.Column, CaretPosition.Line))),
-                                lineHeight = CellHeight,
-                                items = currentCommand.LoadHistory()?.Select(line => new CompletionItem() { icon = VirtualTerminalPopupItemIcon.Command, autocompletion = line }).ToArray(),
-                                title = "Command history",
-                                icon = VirtualTerminalPopupIcon.History
+                                Location = PointToScreen(Point.Round(PositionToPoint(CaretPosition.Column, CaretPosition.Line))),
+                                DefaultItemHeight = CellHeight,
+                                Items = currentCommand.LoadHistory()?.Select(line => new CompletionItem() { Icon = VirtualTerminalPopupItemIcon.Command, DisplayText = line, Value = line }).ToArray(),
+                                PopupPath = "Command history",
+                                PopupType = VirtualTerminalPopupIcon.History
                             };
                             this.SuggestionsRequested?.Invoke(this, request);
-                            popup = request.popup;
-                            if (request.popup != null)
+                            popup = request.Popup;
+                            if (request.Popup != null)
                             {
-                                request.popup.ItemSelected += Popup_ItemSelected;
+                                request.Popup.ItemSelected += Popup_ItemSelected;
                             }
                             popup?.SetFilter(currentCommand?.Text);
                         }
@@ -785,7 +785,7 @@ public class SmartTerminal : TerminalEmulator
         base.OnKeyDown(e);
     }
 
-    protected override bool IsSelecting => currentCommand != null;
+    protected override bool IsEditable => currentCommand != null;
 
     private void HaltCurrentCommand()
     {
@@ -794,7 +794,7 @@ public class SmartTerminal : TerminalEmulator
         IsReadOnly = true;
 
         MoveCaret(new TextPosition(0, Document.Priority - 1), SelectionOrigin.None);
-        ActiveScreen.ScrollPosition = Document.Priority - 1;
+        ActiveScreen.ScrollOffset = Document.Priority - 1;
 
         CursorPosition = new Point(0, 0);
         PaintCursor();
@@ -1207,7 +1207,7 @@ public class SmartTerminal : TerminalEmulator
     private void Popup_ItemSelected(CompletionItem arg1, Keys arg2)
     {
         SmartTerminal term = this;
-        term.currentCommand?.SetText(arg1.autocompletion);
+        term.currentCommand?.SetText(arg1.Value);
         if (arg2 == Keys.Return)
         {
             Submit();

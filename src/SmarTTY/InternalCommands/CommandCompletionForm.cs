@@ -146,7 +146,7 @@ internal class ShellCompletionPopup : IDisposable
 
     private static IEnumerable<CompletionItem> ExpandOption(CommandCompletion.Option option) {
         return new[] { option.Value }
-            .Concat((option.Aliases ?? "").Split('|'))
+            .Concat((option.Aliases ?? "").Split(new[] { '|' }, StringSplitOptions.RemoveEmptyEntries))
             .Select(name => new CompletionItem {
                 Icon = VirtualTerminalPopupItemIcon.Flag,
                 DisplayText = name,
