@@ -814,13 +814,13 @@ public class SmartTerminal : TerminalEmulator
     {
         string prefix = "cd \"" + lastCdDir + "\" && ";
         interactiveMode = interactiveMode ?? session.VTSettings.InteractiveModeWrapper;
-        foreach (var ext in exports)
-        {
-            cmd = ext.Key + "=" + ext.Value + " " + cmd;
-        }
         if (interactiveMode.Value)
         {
             cmd = session.VTSettings.DefaultShell + " -i -c \"" + SessionAnalyzer.Escape(cmd) + "\"";
+        }
+        foreach (var ext in exports)
+        {
+            cmd = ext.Key + "=" + ext.Value + " " + cmd;
         }
         return prefix + cmd;
     }
