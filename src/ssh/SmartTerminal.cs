@@ -397,7 +397,7 @@ public class SmartTerminal : TerminalEmulator
             {
                 word_pos--;
             }
-            while ((word_pos > 0 && IsPathChar(cmd[word_pos - 1]) && IsPathChar(cmd[word_pos])));
+            while ((word_pos > 0 && IsWordChar(cmd[word_pos - 1]) && IsWordChar(cmd[word_pos])));
             if (word_pos < 0)
             {
                 word_pos = 0;
@@ -409,7 +409,7 @@ public class SmartTerminal : TerminalEmulator
             {
                 word_pos++;
             }
-            while ((word_pos > 0 && word_pos < cmd.Length && IsPathChar(cmd[word_pos - 1]) && IsPathChar(cmd[word_pos])));
+            while ((word_pos > 0 && word_pos < cmd.Length && IsWordChar(cmd[word_pos - 1]) && IsWordChar(cmd[word_pos])));
             if (word_pos > cmd.Length)
             {
                 word_pos = cmd.Length;
