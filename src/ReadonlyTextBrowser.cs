@@ -414,12 +414,12 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 		this.horizontalScroll.ValueChanged += new EventHandler(this.OnScrollValueChanged);
 		PlatformID platform = Environment.OSVersion.Platform;
 		if (platform == PlatformID.Unix || platform == PlatformID.MacOSX) {
-			this.caret = new v7((IHostControl)this);
+			this.caret = new SoftCaret((IHostControl)this);
 		} else {
 			this.caret = new Caret((IHostControl)this);
 		}
 		try {
-			this.doubleClickTime = GetDoubleClickTime();
+			this.doubleClickTime = SystemInformation.DoubleClickTime;
 		} catch (Exception) {
 			this.doubleClickTime = 500;
 		}
@@ -1639,7 +1639,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 		base.OnPaint(e);
 	}
 
-	public override string IsDocumentText {
+	public override string Text {
 		get {
 			return this.buffer.ToString();
 		}
@@ -1674,7 +1674,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 		this.OnScroll(new ScrollEventArgs(ScrollEventType.ThumbTrack, scrollBar.Value, scrollBar == this.horizontalScroll ? ScrollOrientation.HorizontalScroll : ScrollOrientation.VerticalScroll));
 	}
 
-	public override Font TextFont {
+	public override Font Font {
 		get {
 			return base.Font;
 		}
@@ -1823,7 +1823,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 				return previous;
 			}
 			previous = line;
-			int next = this.lineMap.FindNextVirtualLine(Math.Min(line, 0));
+			int next = this.lineMap.FindNextVirtualLine(line);
 			if (next == -1) {
 				next = this.buffer.Priority;
 			}

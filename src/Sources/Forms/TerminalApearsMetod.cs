@@ -38,9 +38,9 @@ class LineNumberRenderer : ILineNumberPainter
 
     for (int line = 0; line < LinesCount; line++)
     {
-      int relative = buffer.VisualLines[line].BufferIndex;
+      int relative = buffer.VisualLines[line].LogicalLine;
 
-      if (buffer.VisualLines[line].CommandCode == null && relative != -1)
+      if (buffer.VisualLines[line].VirtualLine == null && relative != -1)
       {
         G.DrawString((relative + 1).ToString(),
           buffer.Font,

@@ -68,7 +68,7 @@ public class TextBuffer : EditableDocument {
 /// <remarks>
 /// Multiple functions have an overload with out parameters allowing more advanced use to prevent extra calls.
 /// </remarks>
-public class TextDocument : d1, IEnumerable<string>, ITaskDescriptor {
+public class TextDocument : ITextSource, IEnumerable<string>, ITaskDescriptor {
     #region TextDocumentManipulation
     public string GetTextBetween(TextDocument.TextPosition start, TextDocument.TextPosition end, TextDocument.LineEndingSelector lineEndingSelector = null) {
         TextDocument.TextPosition x, y;
@@ -239,7 +239,7 @@ public class TextDocument : d1, IEnumerable<string>, ITaskDescriptor {
         return GetEnumerator();
     }
     #endregion
-    d1 ITaskDescriptor.Source {
+    ITextSource ITaskDescriptor.Source {
         get {
             return this;
         }
