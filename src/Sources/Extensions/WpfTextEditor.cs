@@ -170,14 +170,14 @@ public class CodeEditor : UndoableEditor
     base.OnKeyPress(e);
   }
 
-  public new event PreKeyPressHandler RangeChanged;
+  public event PreKeyPressHandler PreKeyPress;
 
   public event CharInsertedHandler CharInserted;
 
   protected virtual void RaisePreKeyPress(char c, ref string text, ref TextDocument.TextPosition newCaret)
   {
-    if (RangeChanged != null)
-      RangeChanged(this, c, ref text, ref newCaret);
+    if (PreKeyPress != null)
+      PreKeyPress(this, c, ref text, ref newCaret);
   }
 
   protected virtual void RaiseCharInserted(char c, TextDocument.TextPosition position)

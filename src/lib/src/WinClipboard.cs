@@ -35,14 +35,18 @@ public class Clipboard2 {
     {
         const uint CF_UNICODETEXT = 13;
 
-        IntPtr hMem = IntPtr.Zero;
+        IntPtr hMem = IntPtr.Zero, hData = IntPtr.Zero;
+
+        if (Environment.OSVersion.Platform == PlatformID.Unix) {
+            return System.Windows.Forms.Clipboard.ContainsText() ? System.Windows.Forms.Clipboard.GetText() : null;
+        }
 
         if (!OpenClipboard(hWnd)) {
             return null;
         }
 
         try {
-            IntPtr hData = GetClipboardData(CF_UNICODETEXT);
+            hData = GetClipboardData(CF_UNICODETEXT);
 
             if (hData == IntPtr.Zero) {
                 return null;
@@ -54,7 +58,7 @@ public class Clipboard2 {
         }
         finally {
             if (hMem != IntPtr.Zero) {
-                GlobalUnlock(hMem);
+                GlobalUnlock(hData);
             }
 
             CloseClipboard();
@@ -70,6 +74,15 @@ public class Clipboard2 {
     {
         const uint CF_UNICODETEXT = 13;
         IntPtr hMem;
+
+        if (Environment.OSVersion.Platform == PlatformID.Unix) {
+            if (string.IsNullOrEmpty(text)) {
+                System.Windows.Forms.Clipboard.Clear();
+            } else {
+                System.Windows.Forms.Clipboard.SetText(text);
+            }
+            return;
+        }
 
         if (!OpenClipboard(hWnd)) {
             throw new InvalidOperationException("Cannot open clipboard, error "

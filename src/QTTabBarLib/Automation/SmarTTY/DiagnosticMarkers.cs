@@ -15,6 +15,8 @@ public class DiagnosticMarkers : ReadonlyTextBrowser.ILineMap
     public void Clear()
     {
         markers.Clear();
+        firstLine = int.MaxValue;
+        lastLine = 0;
     }
 
     public void Add(int line, MarkerSeverity severity, string message, int column)
@@ -101,7 +103,7 @@ public class DiagnosticMarkers : ReadonlyTextBrowser.ILineMap
 
         if (line > lastLine)
         {
-            return -1;
+            return int.MaxValue;
         }
 
         int r = int.MaxValue;

@@ -68,7 +68,7 @@ internal class FoldingState : ReadonlyTextBrowser.ILineMap
     {
         for (int i = 0; i <= limit; i++)
         {
-            int rr = line + 1;
+            int rr = line + 1 + i;
             if (rr >= highlighter.LineCount)
             {
                 return i;
@@ -309,14 +309,14 @@ internal class FoldingState : ReadonlyTextBrowser.ILineMap
             this.owner = owner;
         }
 
-        public void DrawMarkers(System.Drawing.Graphics d, Rectangle bounds, SizeF cellSize, int firstColumn, int firstLine, int rowCount, ReadonlyTextBrowser browser)
+        public void DrawLineNumbers(System.Drawing.Graphics d, Rectangle bounds, SizeF cellSize, int firstColumn, int firstLine, int rowCount, ReadonlyTextBrowser browser)
         {
             float y = bounds.Top;
             for (int i = 0; i < rowCount; y += cellSize.Height, i++)
             {
-                int line = browser.VisualLines[i].b;
+                int line = browser.VisualLines[i].LogicalLine;
                 FoldState state = FoldState.Plain;
-                if (browser.VisualLines[i].a == null && line != -1)
+                if (browser.VisualLines[i].VirtualLine == null && line != -1)
                 {
                     state = owner.GetFoldState(line);
                 }
@@ -354,15 +354,15 @@ internal class FoldingState : ReadonlyTextBrowser.ILineMap
             }
         }
 
-        public int GetMarginWidth(ReadonlyTextBrowser browser, System.Drawing.Graphics graphics, int lineCount)
+        public int MeasureWidth(ReadonlyTextBrowser browser, System.Drawing.Graphics graphics, int lineCount)
         {
             return 12;
         }
 
-        public bool HandleMouseDown(Point location, ReadonlyTextBrowser browser, int firstColumn, int firstLine, SizeF cellSize, int row)
+        public bool HitTest(Point location, ReadonlyTextBrowser browser, int firstColumn, int firstLine, SizeF cellSize, int row)
         {
             SyntaxHighlighter.Span found;
-            if (browser.VisualLines[row].a == null && owner.ToggleFold(browser.VisualLines[row].b, browser, out found, false))
+            if (browser.VisualLines[row].VirtualLine == null && owner.ToggleFold(browser.VisualLines[row].LogicalLine, browser, out found, false))
             {
                 if (found != null && browser.CaretPosition.Line <= found.LineIndex && browser.CaretPosition.Line >= found.Pair.LineIndex)
                 {
@@ -435,7 +435,7 @@ internal class FoldingState : ReadonlyTextBrowser.ILineMap
             int startOffset = 0;
             switch (start.marker.StartKind)
             {
-                case SyntaxHighlighter.FoldingMarker.MarkerKind.a:
+                case SyntaxHighlighter.FoldingMarker.MarkerKind.Include:
                     startOffset = start.startColumn;
                     break;
                 case SyntaxHighlighter.FoldingMarker.MarkerKind.Close:
@@ -449,7 +449,7 @@ internal class FoldingState : ReadonlyTextBrowser.ILineMap
             int endOffset = repReal.Length;
             switch (start.marker.EndKind)
             {
-                case SyntaxHighlighter.FoldingMarker.MarkerKind.a:
+                case SyntaxHighlighter.FoldingMarker.MarkerKind.Include:
                     endOffset = end.endColumn;
                     break;
                 case SyntaxHighlighter.FoldingMarker.MarkerKind.Close:
@@ -463,9 +463,9 @@ internal class FoldingState : ReadonlyTextBrowser.ILineMap
             switch (start.marker.Placement)
             {
                 case SyntaxHighlighter.FoldingMarker.MarkerPlacement.Inside: // Use next node as extension
-                    if (start.ordinal + 1 < start.line.f.Count)
+                    if (start.ordinal + 1 < start.line.Spans.Count)
                     {
-                        SyntaxHighlighter.Span next = start.line.f[start.ordinal + 1];
+                        SyntaxHighlighter.Span next = start.line.Spans[start.ordinal + 1];
                         ext = text.Substring(next.startColumn, next.endColumn - next.startColumn);
                     }
 
@@ -473,7 +473,7 @@ internal class FoldingState : ReadonlyTextBrowser.ILineMap
                 case SyntaxHighlighter.FoldingMarker.MarkerPlacement.Before: // Use last node as extension
                     if (start.ordinal > 0)
                     {
-                        SyntaxHighlighter.Span previous = start.line.f[start.ordinal - 1];
+                        SyntaxHighlighter.Span previous = start.line.Spans[start.ordinal - 1];
                         ext = text.Substring(previous.startColumn, previous.endColumn - previous.startColumn);
                     }
 

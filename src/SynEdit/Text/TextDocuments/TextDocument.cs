@@ -194,7 +194,7 @@ public class TextDocument : ITextSource, IEnumerable<string>, ITaskDescriptor {
     public LineEnding DefaultLineEnding = LineEnding.CrLf;
     protected static readonly char[] NewLineChars = new char[] { '\r', '\n' };
     public string GetLineEndingText(int line, string defaultEnding = "\r\n") {
-        if (line >= lines.Count || line < 0)
+        if (line >= lines.Count || line < 0 || lines[line].Ending == LineEnding.None)
             return defaultEnding;
         return GetLineEndingString(lines[line].Ending);
     }

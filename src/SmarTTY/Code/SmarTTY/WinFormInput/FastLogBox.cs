@@ -43,7 +43,7 @@ public class FastLogBox : CodeEditor
     {
         lock (_syncRoot)
         {
-            Document.AddLine(line);
+            Document.AppendLine(line);
         }
 
         // Throttle more than a certain amount of flushing requests in the given

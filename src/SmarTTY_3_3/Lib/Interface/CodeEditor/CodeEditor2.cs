@@ -5,7 +5,7 @@ using System.Drawing;
 using System.ComponentModel;
 
 
-public class CodeEditor2 : CodeEditor, z
+public class CodeEditor2 : CodeEditor, ICompletionHost
 {
     private SyntaxHighlighter.SpanBuilder spanBuilder;
     public event SyntaxHighlighter.SpanBuilder ScanRequested
@@ -48,8 +48,8 @@ public class CodeEditor2 : CodeEditor, z
     private int highlightId = -1;
 
     private CommandHandler commandHandler;
-    private u1 completion;
-    private ta tooltip;
+    private CompletionListPopup completion;
+    private ParameterTooltip tooltip;
     private bool focusingTooltip;
     internal TabPressHandler tabHandler;
     internal SnippetSession hoverPopup;
@@ -66,13 +66,13 @@ public class CodeEditor2 : CodeEditor, z
     }
 
     #region Commands
-    public delegate void CommandHandler(CodeEditor2 sender, z5 item, Keys keys);
+    public delegate void CommandHandler(CodeEditor2 sender, CompletionListItem item, Keys keys);
     public event CommandHandler CommandInvoked
     {
         add { commandHandler += value; }
         remove { commandHandler -= value; }
     }
-    public void RaiseCommand(z5 item, Keys keys)
+    public void RaiseCommand(CompletionListItem item, Keys keys)
     {
         if (commandHandler != null)
             commandHandler(this, item, keys);
@@ -99,12 +99,12 @@ public class CodeEditor2 : CodeEditor, z
     }
     #endregion
     #region AC
-    public void ShowCompletions(IEnumerable<z5> items)
+    public void ShowCompletions(IEnumerable<CompletionListItem> items)
     {
         if (this.completion == null)
-            this.completion = new u1(this);
-        this.completion.a = BackgroundColor;
-        this.completion.g(new CompletionSource(this, items), true, false);
+            this.completion = new CompletionListPopup(this);
+        this.completion.BackgroundColor = BackgroundColor;
+        this.completion.Show(new CompletionSource(this, items), true, false);
         UpdateCompletions();
     }
     #endregion
@@ -113,20 +113,20 @@ public class CodeEditor2 : CodeEditor, z
     {
         base.OnScroll(e);
         if (IsTooltipVisible)
-            tooltip.h();
+            tooltip.Reposition();
         ResetHoverTip();
     }
     public void ShowTooltip(IItemCollection items, int index, string action)
     {
         HideTooltip();
-        tooltip = new ta(this);
+        tooltip = new ParameterTooltip(this);
         //hack for Unix: ScrollableControl periodically steals the input focus from the memo-control, therefore we  need to handle arrows
         //differently than on Windows
         focusingTooltip = true;
         Control owner = null;
         if (!IsWindowsPlatform())
             owner = this;
-        tooltip.d(items, index, action == null ? null : "Press TAB to " + action, owner);
+        tooltip.Show(items, index, action == null ? null : "Press TAB to " + action, owner);
         this.Focus();
         focusingTooltip = false;
     }
@@ -140,39 +140,39 @@ public class CodeEditor2 : CodeEditor, z
     {
         if (tooltip != null)
         {
-            this.tooltip.b();
+            this.tooltip.Close();
             this.tooltip = null;
         }
     }
-    public bool IsReadOnly
+    public bool IsCompletionOpen
     {
-        get { return completion != null && completion.b; }
+        get { return completion != null && completion.IsOpen; }
     }
     public bool IsTooltipVisible
     {
-        get { return tooltip != null && tooltip.i; }
+        get { return tooltip != null && tooltip.IsVisible; }
     }
     #endregion
     #region Typing
-    protected virtual bool IsWordCharacter(char ch)
+    protected virtual bool IsDelimiter(char ch)
     {
         return ReadonlyTextBrowser.WordCharacters.IndexOf(ch) == -1;
     }
     protected override void RaisePreKeyPress(char ch, ref string text, ref TextDocument.TextPosition offset)
     {
-        if (completion != null && completion.b && IsWordCharacter(ch) && (ModifierKeys & Keys.Control) == 0)
-            completion.c();
+        if (completion != null && completion.IsOpen && IsDelimiter(ch) && (ModifierKeys & Keys.Control) == 0)
+            completion.Close();
         base.RaisePreKeyPress(ch, ref text, ref offset);
     }
     private void UpdateCompletions()
     {
-        if (completion != null && completion.b)
+        if (completion != null && completion.IsOpen)
         {
             string word = GetCurrentWord();
             if (word != null && word.Length > 0 && word[0] >= '0' && word[0] <= '9')
-                this.completion.e();
+                this.completion.Hide();
             else
-                this.completion.f(word, true);
+                this.completion.Filter(word, true);
         }
     }
     #endregion
@@ -238,7 +238,7 @@ public class CodeEditor2 : CodeEditor, z
     {
         if (!IsTooltipVisible)
             return;
-        tooltip.c(direction);
+        tooltip.Navigate(direction);
     }
     public void ExecuteAction(SnippetTemplate template)
     {
@@ -273,7 +273,7 @@ public class CodeEditor2 : CodeEditor, z
                     if ((span.Pair.StartPoint > span.StartPoint) != backward)
                     {
                         index = span.Pair.ordinal + step;
-                        line = span.Pair.LineIndex - step;
+                        line = span.Pair.LineIndex - (index == -1 ? 0 : step);
                         jumped = true;
                         break;
                     }
@@ -440,11 +440,11 @@ public class CodeEditor2 : CodeEditor, z
         }
     }
     #region delayed tooltip
-    private class CompletionSource : w4
+    private class CompletionSource : ICompletionSource
     {
         private CodeEditor2 editor;
-        private IEnumerable<z5> items;
-        public CompletionSource(CodeEditor2 editor, IEnumerable<z5> items)
+        private IEnumerable<CompletionListItem> items;
+        public CompletionSource(CodeEditor2 editor, IEnumerable<CompletionListItem> items)
         {
             this.editor = editor;
             this.items = items;
@@ -453,7 +453,7 @@ public class CodeEditor2 : CodeEditor, z
         {
             get { return editor.Icons.Images; }
         }
-        public IEnumerable<z5> Items
+        public IEnumerable<CompletionListItem> Items
         {
             get { return items; }
         }
