@@ -30,12 +30,12 @@ public class RemoteFileSaver : CodeEditor2
         ((UndoableEditor)this).IsReadOnly = true;
         this.initialPosition = initialPosition;
         thread = new Thread(Run);
-        thread.Start();
         this.settings = settings;
         this.showError = showError;
+        thread.Start();
     }
 
-    public event EventHandler IsEditable
+    public event EventHandler LoadFailed
     {
         add
         {

@@ -842,7 +842,7 @@ namespace SmarTTY.GUI.Backend
                 editor.KeyDown += editor_KeyDown;
                 editor.MouseMove += _Controller.anyctl_MouseMove;
                 editor.ModifiedChanged += editor_UnsavedChanged;
-                editor.IsEditable += delegate (object s, EventArgs e)
+                editor.LoadFailed += delegate (object s, EventArgs e)
                 {
                     session.CloseFirstMatchingPage((p) => p.EditorControl == editor, false);
                 };

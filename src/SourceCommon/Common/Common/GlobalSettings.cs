@@ -5,6 +5,8 @@ namespace VisualTTY
 {
 	public class GlobalSettings
 	{
+		public EditorSettings Editor = new EditorSettings();
+
 		//The folder of SmarTTY's own files (saved connections, ...), created on first use.
 		public static string DataDirectory
 		{

@@ -80,7 +80,7 @@ public class TextDocument : ITextSource, IEnumerable<string>, ITaskDescriptor {
             y = start;
         }
         if (x.Line == y.Line)
-            return this.lines[x.Line].GetText().Substring(x.Column, y.Column - x.Column);
+            return x.Line < lines.Count ? this.lines[x.Line].GetText().Substring(x.Column, y.Column - x.Column) : "";
         // Multi-line merge
         System.Text.StringBuilder res = new System.Text.StringBuilder();
         {
