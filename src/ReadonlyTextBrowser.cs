@@ -335,6 +335,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 		}
 		if (this.lineMap.RefreshRange(position.Line, position.Column)) {
 			this.RecalculateLayout();
+			this.Redraw();
 		}
 		TextDocument.TextPosition previous = this.caretPosition;
 		this.caretPosition = this.NormalizePosition(position);
