@@ -1,7 +1,9 @@
 using System;
 using System.Collections.Generic;
 using System.Reflection;
+using System.Threading;
 using System.Windows.Forms;
+using VisualTTY;
 using Xunit;
 using Pos = TextDocument.TextPosition;
 
@@ -52,7 +54,7 @@ public class EditorTests
         Application.DoEvents();
     }
 
-    // A form hosting the editor, as the editor tab hosts RemoteFileSaver, with an LF document loaded.
+    // A form hosting the editor, as the editor tab hosts RemoteFileSaver, with an LF document loaded (text given).
     internal static T Host<T>(Form form, T editor, string text) where T : CodeEditor
     {
         form.Size = new System.Drawing.Size(700, 400);
@@ -60,12 +62,102 @@ public class EditorTests
         form.Controls.Add(editor);
         form.Show();
         Application.DoEvents();
-        var buffer = new TextBuffer { DefaultLineEnding = TextDocument.LineEnding.LineFeed };
-        buffer.SetText(text);
-        editor.SetDocument(buffer);
+        if (text != null)
+        {
+            var buffer = new TextBuffer { DefaultLineEnding = TextDocument.LineEnding.LineFeed };
+            buffer.SetText(text);
+            editor.SetDocument(buffer);
+        }
         editor.Focus();
         Application.DoEvents();
         return editor;
+    }
+
+    static void Pump(Func<bool> done)
+    {
+        for (int i = 0; i < 1000 && !done(); i++)
+        {
+            Application.DoEvents();
+            Thread.Sleep(20);
+        }
+        Assert.True(done());
+    }
+
+    // Clicks the button of the message box that shows up next.
+    static IDisposable Answer(string button)
+    {
+        var timer = new System.Windows.Forms.Timer { Interval = 100 };
+        timer.Tick += delegate
+        {
+            foreach (Form f in Application.OpenForms)
+                foreach (Control c in f.Controls)
+                    if (c is Button b && b.Text.Replace("&", "") == button)
+                    {
+                        timer.Stop();
+                        b.PerformClick();
+                        return;
+                    }
+        };
+        timer.Start();
+        return timer;
+    }
+
+    class SessionContext : ISessionContext
+    {
+        public SshConnection Session { get; set; }
+    }
+
+    static string Download(SshConnection connection, string path)
+    {
+        using (var stream = connection.OpenReadStream(path))
+        using (var reader = new System.IO.StreamReader(stream))
+            return reader.ReadToEnd();
+    }
+
+    [Fact]
+    public void RemoteFile_LoadEditSaveKeepingOrConvertingCrLfAndLoadFailure()
+    {
+        string dir = "/tmp/smartty-editor-" + Guid.NewGuid().ToString("N"), file = dir + "/file.txt";
+        using (var connection = SshTests.ConnectWithPassword())
+        using (var form = new Form())
+        {
+            try
+            {
+                Assert.NotNull(connection.RunCommandLines($"mkdir -p {dir}/tmp && printf 'a\\r\\nb\\r\\n' > {file}"));
+                var settings = new GlobalSettings();
+                settings.Editor.TemporaryDirectory = dir + "/tmp";
+                var context = new SessionContext { Session = connection };
+                var editor = Host(form, new RemoteFileSaver(context, file, settings, new Pos(1, 1)), null);
+                Pump(() => !((UndoableEditor)editor).IsReadOnly);
+                Assert.Equal("a\r\nb\r\n", editor.Text);
+                Assert.Equal(new Pos(1, 1), editor.CaretPosition);
+
+                Type(editor, "X");
+                Assert.True(editor.IsModified);
+                using (Answer("No"))
+                    editor.Save();
+                Assert.False(editor.IsModified);
+                Assert.Equal("a\r\nbX\r\n", Download(connection, file));
+                Type(editor, "Y");
+                using (Answer("Yes"))
+                    Assert.True(editor.TrySave());
+                Assert.Equal("a\nbXY\n", Download(connection, file));
+                Assert.Equal("a\nbXY\n", editor.Text);
+                Assert.Empty(connection.RunCommandLines("ls -A " + dir + "/tmp"));
+
+                Exception error = null;
+                bool failed = false;
+                var missing = new RemoteFileSaver(context, dir + "/missing.txt", settings, Pos.Invalid, e => error = e);
+                missing.LoadFailed += delegate { failed = true; };
+                Pump(() => failed);
+                Assert.NotNull(error);
+                missing.Dispose();
+            }
+            finally
+            {
+                connection.RunCommandLines("rm -rf " + dir);
+            }
+        }
     }
 
     [Fact]
