@@ -102,9 +102,20 @@ public class EditorTests
         return timer;
     }
 
-    class SessionContext : ISessionContext
+    // The session the editor runs in: answers Session (all RemoteFileSaver reads), whatever else ISessionContext declares.
+    class SessionContext : System.Runtime.Remoting.Proxies.RealProxy
     {
-        public SshConnection Session { get; set; }
+        readonly SshConnection connection;
+
+        SessionContext(SshConnection connection) : base(typeof(ISessionContext)) { this.connection = connection; }
+
+        public static ISessionContext For(SshConnection connection) => (ISessionContext)new SessionContext(connection).GetTransparentProxy();
+
+        public override System.Runtime.Remoting.Messaging.IMessage Invoke(System.Runtime.Remoting.Messaging.IMessage message)
+        {
+            var call = (System.Runtime.Remoting.Messaging.IMethodCallMessage)message;
+            return new System.Runtime.Remoting.Messaging.ReturnMessage(call.MethodName == "get_Session" ? connection : null, null, 0, call.LogicalCallContext, call);
+        }
     }
 
     static string Download(SshConnection connection, string path)
@@ -126,7 +137,7 @@ public class EditorTests
                 Assert.NotNull(connection.RunCommandLines($"mkdir -p {dir}/tmp && printf 'a\\r\\nb\\r\\n' > {file}"));
                 var settings = new GlobalSettings();
                 settings.Editor.TemporaryDirectory = dir + "/tmp";
-                var context = new SessionContext { Session = connection };
+                var context = SessionContext.For(connection);
                 var editor = Host(form, new RemoteFileSaver(context, file, settings, new Pos(1, 1)), null);
                 Pump(() => !((UndoableEditor)editor).IsReadOnly);
                 Assert.Equal("a\r\nb\r\n", editor.Text);
