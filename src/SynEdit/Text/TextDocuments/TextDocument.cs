@@ -68,7 +68,7 @@ public class TextBuffer : EditableDocument {
 /// <remarks>
 /// Multiple functions have an overload with out parameters allowing more advanced use to prevent extra calls.
 /// </remarks>
-public class TextDocument : d1, IEnumerable<string>, ITaskDescriptor {
+public class TextDocument : ITextSource, IEnumerable<string>, ITaskDescriptor {
     #region TextDocumentManipulation
     public string GetTextBetween(TextDocument.TextPosition start, TextDocument.TextPosition end, TextDocument.LineEndingSelector lineEndingSelector = null) {
         TextDocument.TextPosition x, y;
@@ -80,7 +80,7 @@ public class TextDocument : d1, IEnumerable<string>, ITaskDescriptor {
             y = start;
         }
         if (x.Line == y.Line)
-            return this.lines[x.Line].GetText().Substring(x.Column, y.Column - x.Column);
+            return x.Line < lines.Count ? this.lines[x.Line].GetText().Substring(x.Column, y.Column - x.Column) : "";
         // Multi-line merge
         System.Text.StringBuilder res = new System.Text.StringBuilder();
         {
@@ -194,7 +194,7 @@ public class TextDocument : d1, IEnumerable<string>, ITaskDescriptor {
     public LineEnding DefaultLineEnding = LineEnding.CrLf;
     protected static readonly char[] NewLineChars = new char[] { '\r', '\n' };
     public string GetLineEndingText(int line, string defaultEnding = "\r\n") {
-        if (line >= lines.Count || line < 0)
+        if (line >= lines.Count || line < 0 || lines[line].Ending == LineEnding.None)
             return defaultEnding;
         return GetLineEndingString(lines[line].Ending);
     }
@@ -239,7 +239,7 @@ public class TextDocument : d1, IEnumerable<string>, ITaskDescriptor {
         return GetEnumerator();
     }
     #endregion
-    d1 ITaskDescriptor.Source {
+    ITextSource ITaskDescriptor.Source {
         get {
             return this;
         }
