@@ -135,3 +135,8 @@ public class BackgroundWorker : IDisposable
 		EnqueueStop();
 	}
 }
+
+//The worker shared by all terminals of the main window (MainWindowController creates it, TerminalEmulator.UiDispatcher uses it)
+public class IUiDispatcher : BackgroundWorker
+{
+}

@@ -26,7 +26,7 @@ namespace VisualTTY.DeviceTerminal
         private TerminalSession _ConnectionWrapper;
         private DeviceTerminalSettings _Settings;
         private HexTerminalControl _HexTerminalControl = new HexTerminalControl();
-        private TerminalEmulator _ANSITerminalControl = new TerminalEmulator { IsReadOnly2 = true };
+        private TerminalEmulator _ANSITerminalControl = new TerminalEmulator { IsReadOnly = true };
         private Brush _EchoBrush;
         private bool _HexMode, _SendHexInputImmediately, _SendHexInputAsHex;
         private int _LoadInProgress;

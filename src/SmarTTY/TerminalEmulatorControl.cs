@@ -419,7 +419,7 @@ public class TerminalEmulatorControl : CodeEditor {
 		}
 	}
 
-	public override Color TerminalBackColor {
+	public override Color BackColor {
 		get { return base.BackColor; }
 		set {
 			base.BackColor = value;
@@ -447,8 +447,8 @@ public class TerminalEmulatorControl : CodeEditor {
 			if (background == null)
 				background = DefaultColorRuns[0].Foreground;
 		}
-		if (cell.Customization != null && cell.Customization.ForegroundBrush != null)
-			foreground = cell.Customization.ForegroundBrush;
+		if (cell.Customization != null && cell.Customization.Brush != null)
+			foreground = cell.Customization.Brush;
 		return new ColorRun {
 			Foreground = foreground,
 			Background = background,
@@ -653,7 +653,7 @@ public class TerminalEmulatorControl : CodeEditor {
 			return;
 		}
 		scrollRegion = new ScrollRegion { start = top, end = bottom };
-		CursorPosition = new Point(top, 0);
+		CursorPosition = new Point(0, 0);
 		EnsurePosition(cursor);
 	}
 
@@ -671,7 +671,7 @@ public class TerminalEmulatorControl : CodeEditor {
 		}
 	}
 
-	protected new int Document {
+	protected int ScrollRegionBottom {
 		get {
 			if (scrollRegion == null)
 				return VisibleRows - 1;
@@ -783,7 +783,7 @@ public class TerminalEmulatorControl : CodeEditor {
 		public static readonly TextCell Default = default(TextCell);
 
 		public class CellBrushOverride {
-			public Brush ForegroundBrush;
+			public Brush Brush;
 		}
 	}
 
@@ -1075,7 +1075,7 @@ public class TerminalEmulatorControl : CodeEditor {
 			};
 		}
 
-		public void Draw(Graphics graphics, Rectangle bounds, SizeF cellSize, int column, int firstLine, int lineCount, ReadonlyTextBrowser browser) {
+		public void DrawLineNumbers(Graphics graphics, Rectangle bounds, SizeF cellSize, int column, int firstLine, int lineCount, ReadonlyTextBrowser browser) {
 			ScreenState screen = owner.ActiveScreen;
 			if (screen == null)
 				return;

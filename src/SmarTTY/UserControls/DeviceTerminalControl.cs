@@ -973,7 +973,7 @@ public class DeviceTerminalControl : BaseContainerControl
         this.terminalEmulatorControl1.AutoScroll = true;
         this.terminalEmulatorControl1.AutoWrap = true;
         this.terminalEmulatorControl1.BackColor = System.Drawing.Color.Black;
-        this.terminalEmulatorControl1.ContentWidth = TerminalEmulator.BeepMode.None;
+        this.terminalEmulatorControl1.BellMode = TerminalEmulator.BeepMode.None;
         this.terminalEmulatorControl1.WaveFilePath = null;
         this.terminalEmulatorControl1.NoLeftPadding = false;
         this.terminalEmulatorControl1.ForegroundColor = System.Drawing.Color.White;
@@ -999,13 +999,13 @@ public class DeviceTerminalControl : BaseContainerControl
         this.terminalEmulatorControl1.SelectionStyle = highlightPalette1;
         this.terminalEmulatorControl1.Margin = new System.Windows.Forms.Padding(5, 4, 5, 4);
         this.terminalEmulatorControl1.LineLimit = 0;
-        this.terminalEmulatorControl1.TerminalBackColor = TerminalEmulator.MouseMode2.Off;
+        this.terminalEmulatorControl1.MouseMode = TerminalEmulator.MouseMode2.Off;
         this.terminalEmulatorControl1.Name = "terminalEmulatorControl1";
         this.terminalEmulatorControl1.EnterSequence = null;
         this.terminalEmulatorControl1.OverwriteMode = false;
         ((UndoableEditor)this.terminalEmulatorControl1).IsReadOnly = true;
         this.terminalEmulatorControl1.RangeChanged = false;
-        this.terminalEmulatorControl1.ModifiedChanged = false;
+        this.terminalEmulatorControl1.ShowUnrecognizedAsHex = false;
         this.terminalEmulatorControl1.CenterContent = false;
         this.terminalEmulatorControl1.Size = new System.Drawing.Size(634, 236);
         this.terminalEmulatorControl1.SuspendRendering = false;

@@ -324,9 +324,9 @@ namespace SmarTTY.GUI.Backend
 
         private void ApplyTerminalSettings(TerminalEmulator trm)
         {
-            trm.ModifiedChanged = Settings.ShowUnrecognizedCharactersAsHex;
+            trm.ShowUnrecognizedAsHex = Settings.ShowUnrecognizedCharactersAsHex;
             trm.MaxBufferLength = Settings.LargeBlockCutoffPoint;
-            trm.ContentWidth = Settings.BeepMode;
+            trm.BellMode = Settings.BeepMode;
             trm.WaveFilePath = Settings.BeepFileName;
             trm.copyOnSelect = Settings.CopyOnSelection;
             if (Settings.DefaultTextColor.Alpha != 0)
