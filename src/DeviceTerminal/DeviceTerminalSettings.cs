@@ -115,7 +115,7 @@ namespace VisualTTY.DeviceTerminal
 
                 public string DeviceDescription { get; set; }
 
-                [XmlIgnore] public override string FileNameBase => DeviceDescription + "_" + ComPortName;
+                [XmlIgnore] public override string FileNameBase => string.Join("_", (DeviceDescription + "_" + ComPortName).Split(System.IO.Path.GetInvalidFileNameChars()));
 
                 public override string ToString()
                 {

@@ -6,7 +6,7 @@ using VisualTTY.DeviceTerminal;
 class TerminalSession : IDisposable
 {
     readonly Connection _Transport;
-    readonly System.Windows.Threading.Dispatcher _Dispatcher;
+    readonly SynchronizationContext _Dispatcher;
     readonly int _ConnectionTimeout;
     readonly HostResolver _ProxyLookup;
 
@@ -23,7 +23,7 @@ class TerminalSession : IDisposable
     public SerialStreamAdapter SessionInfo => (_Transport as SerialConnection)?.Adapter;
 
     public TerminalSession(Connection transport, 
-        System.Windows.Threading.Dispatcher dispatcher,
+        SynchronizationContext dispatcher,
         int connectionTimeout = 0,
         HostResolver proxyLookup = null)
     {
@@ -37,7 +37,7 @@ class TerminalSession : IDisposable
     {
         try
         {
-            _Dispatcher.BeginInvoke(action, new object[0]);
+            _Dispatcher.Post(state => action(), null);
         }
         catch
         {
@@ -77,7 +77,7 @@ class TerminalSession : IDisposable
             return;
         }
 
-        _ReadThread = new Thread(new ThreadStart(ReadThreadProc));
+        _ReadThread = new Thread(new ThreadStart(ReadThreadProc)) { IsBackground = true };
         _ReadThread.Start();
 
         try
@@ -149,7 +149,7 @@ class TerminalSession : IDisposable
         StateChanged?.Invoke(this, ConnectionStateEnum.Connecting, null);
         _Started = true;
 
-        _ControlThread = new Thread(new ThreadStart(AttemptConnect));
+        _ControlThread = new Thread(new ThreadStart(AttemptConnect)) { IsBackground = true };
         _ControlThread.Start();
     }
 
