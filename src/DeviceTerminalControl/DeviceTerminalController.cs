@@ -397,7 +397,7 @@ namespace VisualTTY.DeviceTerminal
                 _EchoBrush = _HexTerminalControl.EchoColor = new SolidBrush(_Settings.Colors.Echo);
 
                 _HexTerminalControl.InactiveColor = ((TerminalEmulatorControl)_ANSITerminalControl).placeholderBrush = new SolidBrush(_Settings.Colors.Inactive);
-                HexMode = _Settings.DisplayMode != DeviceTerminalSettings.DisplayModeEnum.Normal;
+                HexMode = _Settings.DisplayMode != DeviceTerminalSettings.CharacterDisplayMode.ASCII;
                 _HexTerminalControl.Settings = settings.HexSettings;
                 SendHexInputAsHex = settings.HexSettings.SendAsHex;
                 SendHexInputImmediately = settings.HexSettings.AutoSend;
@@ -457,7 +457,7 @@ namespace VisualTTY.DeviceTerminal
             }
             
             var connection = _Factory.GetSource();
-            _ConnectionWrapper = new TerminalSession(connection, Dispatcher.CurrentDispatcher, retryTimeout, _Expander);
+            _ConnectionWrapper = new TerminalSession(connection, new DispatcherSynchronizationContext(Dispatcher.CurrentDispatcher), retryTimeout, _Expander);
 
             OnPropertyChanged("ConnectionName");
 

@@ -170,9 +170,9 @@ public partial class DeviceTerminalSettingsControl : BaseContainerControl
 	private void btnAdvancedComPort_Click(object sender, EventArgs e)
 	{
 		AdvancedSerialDialog advForm = new AdvancedSerialDialog(advancedSerialPortSettings, cbComPort.Text);
-		if (advForm.ShowSettingsDialog() == DialogResult.OK)
+		if (advForm.ShowModal() == DialogResult.OK)
 		{
-			advancedSerialPortSettings = advForm.SerialPortSettings;
+			advancedSerialPortSettings = advForm.Settings;
 			OnChangeSettings(null, null);
 		}
 	}
@@ -207,12 +207,12 @@ public partial class DeviceTerminalSettingsControl : BaseContainerControl
 			ConnectionFactory.ConnectionArgs target = DeviceTerminalControl.GetConnectionArgs(this.TerminalSettings.Connection);
 			if (target == null) throw new Exception("Connection type not specified");
 			string targetName = null;
-			using (Connection connection = new ConnectionFactory(target).CreateDevice())
+			using (Connection connection = new ConnectionFactory(target).GetSource())
 			{
 				if (connection == null)
 					throw new Exception("Unspecified error");
 				connection.Open(null);
-				targetName = connection.GetTargetName(true);
+				targetName = connection.GetEndpoint(true);
 			}
 
 			MessageBox.Show(

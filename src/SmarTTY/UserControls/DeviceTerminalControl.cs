@@ -142,7 +142,7 @@ public class DeviceTerminalControl : BaseContainerControl
 
         _localOutputColor = hexTerminalControl1.LocalDataBrush = new SolidBrush(_settings.Colors.Echo);
 
-        HexMode = _settings.DisplayMode != DeviceTerminalSettings.DisplayType.Text;
+        HexMode = _settings.DisplayMode != DeviceTerminalSettings.CharacterDisplayMode.ASCII;
         echoTypedCharactersToolStripMenuItem.Checked = _settings.EchoTypedCharacters;
 
         if (_hexMode)
@@ -172,7 +172,7 @@ public class DeviceTerminalControl : BaseContainerControl
         
         var stream = _streamProvider.GetSource();
         lblConnection.Text = @"Connected to " + stream.GetEndpoint(true);
-        _terminal = new TerminalSession(stream, Dispatcher.CurrentDispatcher, delay, null);
+        _terminal = new TerminalSession(stream, SynchronizationContext.Current, delay, null);
         _terminal.DataReceived += _terminal_DataReceived;
         _terminal.StateChanged += _serialPort_ConnectionPhaseChanged;
         _terminal.QueueChanged += _terminal_QueueChanged;
