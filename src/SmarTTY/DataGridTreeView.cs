@@ -334,11 +334,11 @@ public class DataGridTreeView : StyledDataGridView, IGridOwner
         }
     }
 
-    public void HandleNodeChanged(NodeChangeArgs e)
+    public void OnNodeChanged(NodeChangeArgs e)
     {
-        if (e is NodeChangeArgs.ExpandedChanged f && f.b.Expanded)
+        if (e is NodeChangeArgs.ExpandedChanged f && f.Node.Expanded)
         {
-            this.nodeToggled?.Invoke(this, f.b);
+            this.nodeToggled?.Invoke(this, f.Node);
         }
 
         this.visibleNodes = null;

@@ -267,6 +267,8 @@ public class TreeItem
     {
         private IGridOwner listener;
         internal readonly TreeItem owner;
+        private TreeViewModel viewModel;
+        internal TreeViewModel ViewModel => owner?.ParentCollection?.ViewModel ?? (viewModel ?? (viewModel = new TreeViewModel()));
 
         public int LastVisibleIndex => lastVisible;
         public int FirstVisibleIndex => firstVisible;
