@@ -163,7 +163,7 @@ public class SysrootSyncForm : BaseForm2
         try
         {
             // Calculate the location of the metadata file 
-            string metadataFilePath = System.IO.Path.Combine(targetWindowsPath, "SysrootInfo.xml");
+            string metadataFilePath = System.IO.Path.Combine(targetWindowsPath, SysrootInfo.FileName);
 
             // Initialize the transfer client
             SshDirectoryTransfer mirrorClient = new SshDirectoryTransfer(_linuxMachineSshClient, "/tmp");
@@ -189,7 +189,7 @@ public class SysrootSyncForm : BaseForm2
             {
                 _currentDirectoryDescription = string.Format("{0} ({1}/{2})", dirToCopy, ++counter, remoteDirsToSync.Length);
                 if (string.IsNullOrEmpty(dirToCopy) || !dirToCopy.StartsWith("/")) continue;
-                string sourceFilePath = (targetWindowsPath + dirToCopy).Replace('/', '\\');
+                string sourceFilePath = (targetWindowsPath + dirToCopy).Replace('/', System.IO.Path.DirectorySeparatorChar);
 
                 mirrorClient.DownloadDirectory(dirToCopy, sourceFilePath, null, null, false);
             }
@@ -203,13 +203,14 @@ public class SysrootSyncForm : BaseForm2
                     ser.Serialize(fs, new SysrootInfo()
                         {
                             UpdateTime = DateTime.Now,
-                            HostNameOfOrigin = remoteHostName
+                            HostNameOfOrigin = remoteHostName,
+                            SynchronizedDirectories = remoteDirsToSync
                         });
                 }
             }
             catch { }
 
-            BeginInvoke(new ThreadStart(delegate()
+            if (!IsDisposed) BeginInvoke(new ThreadStart(delegate()
             {
                 MessageBox.Show("Sysroot synchronized successfully", "Information", MessageBoxButtons.OK, MessageBoxIcon.Information);
                 Close();
@@ -217,7 +218,7 @@ public class SysrootSyncForm : BaseForm2
         }
         catch (Exception ex_)
         {
-            BeginInvoke(new ThreadStart(delegate()
+            if (!IsDisposed) BeginInvoke(new ThreadStart(delegate()
             {
                 MessageBox.Show(ex_.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
 

@@ -38,14 +38,14 @@ public class SysrootSetupForm : BaseForm2
 
     protected void StartPreparation(string toolchainDir, string gccExe, string sysroot, string target, string qmakeArch)
     {
-        pnlProgress.Visible = true;
-        btnMake.Enabled = false;
         try
         {
             if (remote == null)
             {
                 throw new Exception("Please select a Linux computer you are targeting with the cross-toolchain.");
             }
+            pnlProgress.Visible = true;
+            btnMake.Enabled = false;
 
             string uname = txtLinuxMachine.Text;
             string[] watchedPaths = new[] { "/lib", "/usr/include/qt4", "/usr/lib", "/usr/share/qt4/mkspecs" };
@@ -116,7 +116,7 @@ public class SysrootSetupForm : BaseForm2
 
     void LogError(string line)
     {
-        this.BeginInvoke(new ThreadStart(delegate()
+        if (!IsDisposed) this.BeginInvoke(new ThreadStart(delegate()
         {
             lock (lines)
             {
@@ -132,8 +132,8 @@ public class SysrootSetupForm : BaseForm2
 
     public static void PatchQmakeBinary(string qmakeTarget, string toolchainDir, string Sysroot, string target, int qtVersion)
     {
-        string alphaBraviaRoot = Sysroot + "\\lib";
-        string alphaBraviaLib = Sysroot + "\\usr\\lib";
+        string alphaBraviaRoot = Path.Combine(Sysroot, "lib");
+        string alphaBraviaLib = Path.Combine(Sysroot, "usr", "lib");
 
         string localQtLibPath;
         QMakePatchQtInstallPath(qtVersion, target, Sysroot, alphaBraviaRoot, alphaBraviaLib, out localQtLibPath);
@@ -420,13 +420,13 @@ public class SysrootSetupForm : BaseForm2
                 progressUpdateTimer.Enabled = false;
             });
         }
-        BeginInvoke(completedTask);
+        if (!IsDisposed) BeginInvoke(completedTask);
     }
 
     private static void GCCRaspberryRoot(string sysrootPath, string[] extraPaths, bool noArchive, string hostName, string qmakePath, string gccPath, string target, SshConnection remote, LogCallback logger, MessageHandler<object, string> messageHandler, SshDirectoryTransfer.ProgressHandler progressHandler, LogCallback directoryCallback)
     {
         string toolchainDir = Path.GetDirectoryName(Path.GetDirectoryName(gccPath));
-        string localQmake = Path.Combine(toolchainDir, "bin\\qmake.exe");
+        string localQmake = Path.Combine(toolchainDir, "bin", "qmake.exe");
         File.Copy(qmakePath, localQmake, true);
         PatchQmakeBinary(localQmake, toolchainDir, sysrootPath, target, 4);
         if (logger != null)
@@ -435,7 +435,7 @@ public class SysrootSetupForm : BaseForm2
             logger("Done patching qmake.exe");
         }
 
-        string sysrootInfoFile = Path.Combine(sysrootPath, "SysrootInfo.xml");
+        string sysrootInfoFile = Path.Combine(sysrootPath, SysrootInfo.FileName);
         SshDirectoryTransfer transfer = new SshDirectoryTransfer(remote, "/tmp");
         transfer.UseTarArchive = !noArchive;
         if (messageHandler != null)
@@ -467,12 +467,12 @@ public class SysrootSetupForm : BaseForm2
             }
             if (!string.IsNullOrEmpty(remotePath) && remotePath.StartsWith("/"))
             {
-                string localPath = (sysrootPath + remotePath).Replace('/', '\\');
+                string localPath = (sysrootPath + remotePath).Replace('/', Path.DirectorySeparatorChar);
                 try
                 {
                     transfer.DownloadDirectory(remotePath, localPath, null, null, false);
                 }
-                catch (Exception ex)
+                catch (Exception ex) when (!(ex is OperationCanceledException))
                 {
                     logger(ex.Message);
                 }
@@ -484,7 +484,7 @@ public class SysrootSetupForm : BaseForm2
             XmlSerializer serializer = new XmlSerializer(typeof(SysrootInfo));
             using (FileStream stream = File.Create(sysrootInfoFile))
             {
-                serializer.Serialize(stream, new SysrootInfo { UpdateTime = DateTime.Now, HostNameOfOrigin = hostName });
+                serializer.Serialize(stream, new SysrootInfo { UpdateTime = DateTime.Now, HostNameOfOrigin = hostName, SynchronizedDirectories = extraPaths });
             }
         }
         catch
@@ -661,7 +661,7 @@ public class SysrootSetupForm : BaseForm2
         }
 
         string toolchainDir = Path.GetDirectoryName(Path.GetDirectoryName(txtGcc.Text));
-        string sysroot = string.Format("{0}\\{1}\\sysroot", toolchainDir, txtTarget.Text);
+        string sysroot = Path.Combine(toolchainDir, txtTarget.Text, "sysroot");
         if (!txtGcc.Text.EndsWith("-gcc.exe", StringComparison.InvariantCultureIgnoreCase))
         {
             DialogResult = DialogResult.None;
@@ -725,7 +725,7 @@ public class SysrootSetupForm : BaseForm2
     void btnGcc_Click(object sender, EventArgs e)
     {
         OpenFileDialog dlg = new OpenFileDialog();
-        dlg.FileName = txtLocalFile.Text;
+        dlg.FileName = txtGcc.Text;
         dlg.Filter = "GCC executables|*-gcc.exe";
         if (dlg.ShowDialog() == DialogResult.OK)
         {
