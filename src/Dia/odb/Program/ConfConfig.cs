@@ -12,7 +12,7 @@ public static class GuiPreferencesStore
 	{
 		get
 		{
-			return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SmarTTY\\GUIPreferences.xml");
+			return Path.Combine(Environment.GetFolderPath(Environment.SpecialFolder.LocalApplicationData), "SmarTTY", "GUIPreferences.xml");
 		}
 	}
 

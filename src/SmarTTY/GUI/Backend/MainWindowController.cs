@@ -497,7 +497,7 @@ namespace SmarTTY.GUI.Backend
             switch (orientation)
             {
                 case HeaderOrientation.Top: return (edges & ResizeHitTest.HitEdges.Top) != 0;
-                case HeaderOrientation.Left: return (edges & ResizeHitTest.HitEdges.Left2) != 0;
+                case HeaderOrientation.Left: return (edges & ResizeHitTest.HitEdges.Left) != 0;
                 case HeaderOrientation.Right: return (edges & ResizeHitTest.HitEdges.Right) != 0;
                 case HeaderOrientation.Bottom: return (edges & ResizeHitTest.HitEdges.Bottom) != 0;
             }
