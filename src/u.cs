@@ -10,7 +10,7 @@ namespace SmarTTY.GUI
             DependencyProperty.RegisterAttached("MenuPopupBackgroundOverride", typeof(Brush), typeof(AttachedProperties),
                 new FrameworkPropertyMetadata(null, MenuPopupBackgroundOverrideChanged));
 
-        public static void SetMenuPopupBackgroundOverride(UIElement element, object value)
+        public static void SetMenuPopupBackgroundOverride(UIElement element, Brush value)
         {
             element.SetValue(MenuPopupBackgroundOverride, value);
         }
