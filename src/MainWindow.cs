@@ -4,7 +4,6 @@ using System.ComponentModel;
 using System.Linq;
 using System.Threading;
 using System.Windows;
-using SmarTTY.Utilities;
 
 namespace SmarTTY.GUI.Backend
 {

@@ -147,14 +147,14 @@ namespace SmarTTY.GUI
 			if (pinfo == null)
 				return;
 			var curVal = pinfo.GetValue(cur);
-			if (curVal is DeviceTerminal.DeviceTerminalSettings.ColorWrapper colorWrapper)
+			if (curVal is VisualTTY.DeviceTerminal.DeviceTerminalSettings.ColorWrapper colorWrapper)
 			{
 				var dlg = new ColorDialog();
 				dlg.Color = (System.Drawing.Color)colorWrapper;
 				if (dlg.ShowDialog() != System.Windows.Forms.DialogResult.OK)
 					return;
 
-				var color = (DeviceTerminal.DeviceTerminalSettings.ColorWrapper)dlg.Color;
+				var color = (VisualTTY.DeviceTerminal.DeviceTerminalSettings.ColorWrapper)dlg.Color;
 				pinfo.SetValue(cur, color);
 
 				be.UpdateTarget();

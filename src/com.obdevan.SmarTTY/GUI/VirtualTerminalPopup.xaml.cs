@@ -42,12 +42,12 @@ namespace SmarTTY.GUI
                     if ((lbItem = container as ListBoxItem) != null)
                     {
                         SuggestionPopupController.Item castItem;
-                        if((castItem = item as SuggestionPopupController.Item) != null && castItem.Entry.e!=null)
+                        if((castItem = item as SuggestionPopupController.Item) != null && castItem.Entry.QuickInfo!=null)
                         {
                             Dispatcher.BeginInvoke((Action)(() =>
                             {
                                 _ToolTop.PlacementTarget = lbItem;
-                                _ToolTop.DataContext = castItem.Entry.e;
+                                _ToolTop.DataContext = castItem.Entry.QuickInfo;
                                 _ToolTop.IsOpen = true;
                             }), DispatcherPriority.ContextIdle);
                         }
@@ -59,7 +59,7 @@ namespace SmarTTY.GUI
         private void ShortcutButton_Click(object sender, RoutedEventArgs e)
         {
             VirtualTerminalPopupSummary.FileOrDirectoryInfo fdi;
-            if ((fdi = ((sender as FrameworkElement)?.DataContext as SuggestionPopupController.Item)?.Entry.e as VirtualTerminalPopupSummary.FileOrDirectoryInfo) != null)
+            if ((fdi = ((sender as FrameworkElement)?.DataContext as SuggestionPopupController.Item)?.Entry.QuickInfo as VirtualTerminalPopupSummary.FileOrDirectoryInfo) != null)
             {
                 _Controller.HandleShortcut(fdi);
             }
