@@ -315,7 +315,7 @@ namespace SmarTTY.GUI.Backend
 			return dialog;
 		}
 
-		int FirstPseudoPage => Enumerable.Range(0, Tabs.Count).FirstOrDefault(i => Tabs[i] is PseudoTabContext);
+		int FirstPseudoPage => Enumerable.Range(0, Tabs.Count).Where(i => Tabs[i] is PseudoTabContext).DefaultIfEmpty(Tabs.Count).First();
 
 		private bool _ShowNewSessionTab;
 		public bool ShowNewSessionTab

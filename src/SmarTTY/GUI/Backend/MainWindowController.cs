@@ -103,6 +103,7 @@ namespace SmarTTY.GUI.Backend
             _TerminalContextMenu.Items.Add("Close Tab", Properties.Resources.delete16, (s, e) => CloseActivePage());
 
             AllSessions.Add(new SessionWrapper(this, null, null));
+            AllSessions.CollectionChanged += AllSessions_CollectionChanged;
             var prefs = GuiPreferencesStore.Current;
             if (prefs != null)
             {
@@ -231,7 +232,6 @@ namespace SmarTTY.GUI.Backend
                 newSession.CreateNewTerminalPage(false, default(InitialCommand), null);
             newSession.ShowNewSessionTab = AllSessions.Count == 1;
             AllSessions.Insert(position, newSession);
-            AllSessions.CollectionChanged += AllSessions_CollectionChanged;
             ActiveSessionIndex = position;
 
             return newSession;
@@ -255,7 +255,7 @@ namespace SmarTTY.GUI.Backend
             TerminalEmulator res;
             if (virtualMode)
 			{
-                var vt = new SmartTerminal(ActiveSession, initialDirForVirtualMode) { Tag = new TerminalTag() { Session = session } };
+                var vt = new SmartTerminal(session, initialDirForVirtualMode) { Tag = new TerminalTag() { Session = session } };
                 vt.TitleChanged += delegate (object s, EventArgs e)
                 {
                     session.CloseTabPageForControl(vt, false);
