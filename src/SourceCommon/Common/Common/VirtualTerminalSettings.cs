@@ -1,7 +1,0 @@
-namespace VisualTTY
-{
-	//Placeholder declaration so that ISessionContext builds; the owner of GlobalSettings (wt-9) fills it in.
-	public class VirtualTerminalSettings
-	{
-	}
-}
