@@ -114,10 +114,11 @@ public class SshSession : IDisposable {
 		Disconnected?.Invoke(this, EventArgs.Empty);
 	}
 
+	//Two threads may dispose one channel (CapturedCommand's Closed handler and its owner): the handle is freed once
 	public void ReleaseHandle(ref IntPtr channel) {
-		IntPtr h = channel;
-		InvokeNative(() => LibSsh2Native.ChannelFree(h));
-		channel = IntPtr.Zero;
+		IntPtr h = Interlocked.Exchange(ref channel, IntPtr.Zero);
+		if (h != IntPtr.Zero)
+			InvokeNative(() => LibSsh2Native.ChannelFree(h));
 	}
 
 	//Blocking read; returns 0 at EOF
