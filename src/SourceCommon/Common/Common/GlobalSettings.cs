@@ -62,6 +62,7 @@ namespace VisualTTY
 		}
 
 		public int LargeBlockCutoffPoint { get; set; }
+		public TerminalEmulator.BeepMode BeepMode { get; set; } = TerminalEmulator.BeepMode.Flash;
 		public string BeepFileName { get; set; }
 		public DeviceTerminalSettings.ColorWrapper DefaultTextColor { get; set; }
 		public ConsolePalette PaletteOverride { get; set; }
