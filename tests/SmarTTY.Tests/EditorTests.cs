@@ -284,7 +284,7 @@ public class EditorTests
             Assert.True(editor.HasSelection);
             Assert.Equal(new Pos(6, 2), editor.SelectionAnchor);
 
-            editor.MoveCaret(new Pos(0, 0));
+            Key(editor, Keys.Home | Keys.Control);
             Key(editor, Keys.Left | Keys.Control | Keys.Alt);
             Assert.Equal(4, editor.GetNextLine(0));
             Key(editor, Keys.Right | Keys.Control | Keys.Alt);
@@ -295,6 +295,11 @@ public class EditorTests
             Assert.Equal(4, editor.GetNextLine(0));
             Click(editor, foldMarginX, editor.CellHeight / 2);
             Assert.Equal(1, editor.GetNextLine(0));
+
+            // a fold follows the lines inserted above it
+            Key(editor, Keys.Left | Keys.Control | Keys.Alt);
+            Key(editor, Keys.Enter, '\r');
+            Assert.Equal(5, editor.GetNextLine(1));
         }
     }
 
