@@ -1,6 +1,11 @@
-//What a remote file editor needs from the session it runs in (SessionWrapper implements it).
-//Placeholder of wt-13's declaration (same file), with only the member RemoteFileSaver calls.
+using VisualTTY;
+
+//What a Smart Terminal or a remote file editor needs from the session it runs in (SessionWrapper implements it).
 public interface ISessionContext
 {
     SshConnection Session { get; }
+    VirtualTerminalSettings VTSettings { get; }
+    string TitleWithUserName { get; }
+    bool IsRoot { get; }
+    SessionAnalyzer ProvideAnalyzer();
 }
