@@ -248,23 +248,30 @@ public class EditorTests
     }
 
     [Fact]
-    public void Find_ForwardBackwardWrapAndCase()
+    public void Find_ForwardBackwardWrapCaseAndNotFound()
     {
         using (var form = new Form())
         {
             var editor = Host(form, new CodeEditor2(), "Alpha beta\nalpha BETA\ngamma");
-            Func<Pos, string, bool, bool, Pos> find = (start, text, up, ignoreCase) =>
-                editor.FindText(start, text, up, ignoreCase, true, ReadonlyTextBrowser.SearchOption2.ExtendToEnd);
+            var searcher = new SmarTTY.GUI.Backend.TextSearcher(editor) { SearchedText = "beta", CaseSensitive = true };
+            Func<bool, Pos> search = up =>
+            {
+                searcher.Search(up);
+                return editor.CaretPosition;
+            };
 
-            Assert.Equal(new Pos(6, 0), find(new Pos(0, 0), "beta", false, false));
-            Assert.Equal(new Pos(6, 0), editor.CaretPosition);
+            Assert.Equal(new Pos(6, 0), search(false));
             Assert.Equal(new Pos(10, 0), editor.SelectionAnchor);
-            Assert.Equal(new Pos(6, 1), find(editor.SelectionAnchor, "beta", false, true));
-            Assert.Equal(new Pos(6, 0), find(new Pos(0, 1), "beta", false, false));
-            Assert.Equal(new Pos(0, 1), find(new Pos(0, 2), "alpha", true, false));
-            Assert.Equal(new Pos(0, 0), find(new Pos(0, 1), "alpha", true, true));
-            Assert.Equal(new Pos(0, 2), find(new Pos(0, 0), "GAMMA", true, true));
-            Assert.False(find(new Pos(0, 0), "delta", false, true).IsValid);
+            Assert.Equal(new Pos(6, 0), search(false));
+            searcher.CaseSensitive = false;
+            Assert.Equal(new Pos(6, 1), search(false));
+            Assert.Equal(new Pos(6, 0), search(true));
+            Assert.Equal(new Pos(6, 1), search(true));
+
+            searcher.SearchedText = "delta";
+            using (Answer("OK"))
+                searcher.Search(false);
+            Assert.False(editor.HasSelection);
         }
     }
 

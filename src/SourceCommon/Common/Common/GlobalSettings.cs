@@ -10,7 +10,7 @@ namespace VisualTTY
 {
 	public class GlobalSettings : INotifyPropertyChanged
 	{
-		public EditorSettings Editor = new EditorSettings();
+		public EditorSettings Editor { get; set; } = new EditorSettings();
 
 		//The folder of SmarTTY's own files (saved connections, ...), created on first use.
 		public static string DataDirectory
