@@ -248,23 +248,30 @@ public class EditorTests
     }
 
     [Fact]
-    public void Find_ForwardBackwardWrapAndCase()
+    public void Find_ForwardBackwardWrapCaseAndNotFound()
     {
         using (var form = new Form())
         {
             var editor = Host(form, new CodeEditor2(), "Alpha beta\nalpha BETA\ngamma");
-            Func<Pos, string, bool, bool, Pos> find = (start, text, up, ignoreCase) =>
-                editor.FindText(start, text, up, ignoreCase, true, ReadonlyTextBrowser.SearchOption2.ExtendToEnd);
+            var searcher = new SmarTTY.GUI.Backend.TextSearcher(editor) { SearchedText = "beta", CaseSensitive = true };
+            Func<bool, Pos> search = up =>
+            {
+                searcher.Search(up);
+                return editor.CaretPosition;
+            };
 
-            Assert.Equal(new Pos(6, 0), find(new Pos(0, 0), "beta", false, false));
-            Assert.Equal(new Pos(6, 0), editor.CaretPosition);
+            Assert.Equal(new Pos(6, 0), search(false));
             Assert.Equal(new Pos(10, 0), editor.SelectionAnchor);
-            Assert.Equal(new Pos(6, 1), find(editor.SelectionAnchor, "beta", false, true));
-            Assert.Equal(new Pos(6, 0), find(new Pos(0, 1), "beta", false, false));
-            Assert.Equal(new Pos(0, 1), find(new Pos(0, 2), "alpha", true, false));
-            Assert.Equal(new Pos(0, 0), find(new Pos(0, 1), "alpha", true, true));
-            Assert.Equal(new Pos(0, 2), find(new Pos(0, 0), "GAMMA", true, true));
-            Assert.False(find(new Pos(0, 0), "delta", false, true).IsValid);
+            Assert.Equal(new Pos(6, 0), search(false));
+            searcher.CaseSensitive = false;
+            Assert.Equal(new Pos(6, 1), search(false));
+            Assert.Equal(new Pos(6, 0), search(true));
+            Assert.Equal(new Pos(6, 1), search(true));
+
+            searcher.SearchedText = "delta";
+            using (Answer("OK"))
+                searcher.Search(false);
+            Assert.False(editor.HasSelection);
         }
     }
 
@@ -284,7 +291,7 @@ public class EditorTests
             Assert.True(editor.HasSelection);
             Assert.Equal(new Pos(6, 2), editor.SelectionAnchor);
 
-            editor.MoveCaret(new Pos(0, 0));
+            Key(editor, Keys.Home | Keys.Control);
             Key(editor, Keys.Left | Keys.Control | Keys.Alt);
             Assert.Equal(4, editor.GetNextLine(0));
             Key(editor, Keys.Right | Keys.Control | Keys.Alt);
@@ -295,6 +302,11 @@ public class EditorTests
             Assert.Equal(4, editor.GetNextLine(0));
             Click(editor, foldMarginX, editor.CellHeight / 2);
             Assert.Equal(1, editor.GetNextLine(0));
+
+            // a fold follows the lines inserted above it
+            Key(editor, Keys.Left | Keys.Control | Keys.Alt);
+            Key(editor, Keys.Enter, '\r');
+            Assert.Equal(5, editor.GetNextLine(1));
         }
     }
 
