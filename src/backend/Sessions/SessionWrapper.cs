@@ -309,7 +309,7 @@ namespace SmarTTY.GUI.Backend
 
 			var dialog = new RemoteOpenFileDialog
 			{
-				InitialDirectory = dir
+				InitialDir = dir
 			};
 			dialog.CreateProcess += ExecuteAsyncCommand;
 			return dialog;
