@@ -1,6 +1,10 @@
 using System;
+using System.Diagnostics;
 using System.Drawing;
 using System.IO;
+using System.Linq;
+using System.Threading;
+using SmarTTY.GUI.Backend;
 using VisualTTY;
 using Xunit;
 
@@ -43,5 +47,118 @@ public class MainWindowTests
             else
                 File.Delete(file);
         }
+    }
+
+    // Job 3: the settings window edits a clone; OK copies it back and the settings are saved and loaded again.
+    [Fact]
+    public void GlobalSettings_CloneCopyBackSaveLoadRoundTripsTheEditedFields()
+    {
+        string file = Path.Combine(GlobalSettings.DataDirectory, "GlobalSettings.xml");
+        byte[] backup = File.Exists(file) ? File.ReadAllBytes(file) : null;
+        try
+        {
+            var settings = GlobalSettings.Load() ?? new GlobalSettings();
+            var clone = settings.Clone();
+            clone.DefaultDownloadDirectory = "/tmp/downloads-" + Guid.NewGuid();
+            clone.FontName = "Courier New";
+            clone.FontSize = 13.5f;
+            clone.LargeBlockCutoffPoint = 3 * 1024 * 1024;
+            clone.PaletteOverride = ConsolePalette.PuTTY.Clone();
+            clone.PaletteOverride.NormalColors[1] = Color.FromArgb(255, 200, 10, 20);
+            Assert.NotEqual(clone.DefaultDownloadDirectory, settings.DefaultDownloadDirectory);
+
+            clone.CopyValuesTo(settings);
+            settings.Save();
+            var loaded = GlobalSettings.Load();
+            Assert.Equal(clone.DefaultDownloadDirectory, loaded.DefaultDownloadDirectory);
+            Assert.Equal("Courier New", loaded.FontName);
+            Assert.Equal(13.5f, loaded.FontSize);
+            Assert.Equal(3 * 1024 * 1024, loaded.LargeBlockCutoffPoint);
+            Assert.Equal(Color.FromArgb(255, 200, 10, 20).ToArgb(), ((Color)loaded.PaletteOverride.NormalColors[1]).ToArgb());
+            Assert.Equal(ConsolePalette.PuTTY.BrightColors.Select(c => ((Color)c).ToArgb()), loaded.PaletteOverride.BrightColors.Select(c => ((Color)c).ToArgb()));
+        }
+        finally
+        {
+            if (backup != null)
+                File.WriteAllBytes(file, backup);
+            else
+                File.Delete(file);
+        }
+    }
+
+    class XServerSettings : XServerLaunchController
+    {
+        public XServerType Saved;
+        public string SavedPath;
+        public XServerSettings(string customServer) : base(new System.Net.Sockets.TcpClient(), null) { InitialCustomXServer = customServer; }
+        protected override XServerType InitialXServer => XServerType.Custom;
+        protected override string InitialCustomXServer { get; }
+        protected override string XServerMode => "-listen tcp";
+        protected override void DoSaveSettings(XServerType xServer, string customXServerPath) { Saved = xServer; SavedPath = customXServerPath; }
+    }
+
+    // Job 4: the controller starts the configured X server (Xvfb :0 listening on TCP 6000), connects to it and reports success.
+    [Fact]
+    public void XServerLaunch_StartsTheCustomServerAndConnectsOnTcp6000()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "smartty-x-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        string script = Path.Combine(dir, "xserver.sh"), pidFile = Path.Combine(dir, "pid");
+        File.WriteAllText(script, "#!/bin/sh\necho $$ > " + pidFile + "\nexec Xvfb \"$@\"\n");
+        Process.Start("chmod", "+x " + script).WaitForExit();
+        var controller = new XServerSettings(script);
+        var done = new ManualResetEvent(false);
+        controller.SignalCompletion += () => done.Set();
+        try
+        {
+            controller.Start();
+            Assert.True(done.WaitOne(15000), controller.StatusText);
+            Assert.True(controller.SuccessfulSocket.Connected);
+            Assert.Equal(XServerType.Custom, controller.Saved);
+            Assert.Equal(script, controller.SavedPath);
+        }
+        finally
+        {
+            controller.SuccessfulSocket?.Close();
+            if (File.Exists(pidFile))
+                Process.Start("kill", File.ReadAllText(pidFile).Trim()).WaitForExit(); // SIGTERM: Xvfb removes its lock file
+            Directory.Delete(dir, true);
+        }
+    }
+
+    class YumHost : ISSHCommandRunner
+    {
+        public bool HasYum = true;
+        public string[] RunCommand(string command)
+        {
+            switch (command)
+            {
+                case "which yum": return HasYum ? new[] { "/usr/bin/yum" } : null;
+                case "yum list installed": return new[] { "Installed Packages", "bash.x86_64     4.2.46-34.el7    @base", "openssl-libs.x86_64", "                1:1.0.2k-19.el7  @updates" };
+                case "yum list available": return new[] { "Available Packages", "htop.x86_64     2.2.0-3.el7      epel" };
+            }
+            return null;
+        }
+    }
+
+    // Job 5: the package window lists the yum packages and builds the install and remove command lines of the chosen ones.
+    [Fact]
+    public void PackageManager_BuildsYumCommandLinesForChosenPackages()
+    {
+        var host = new YumHost();
+        var packages = new PackageManagerController(host);
+        packages.Load();
+        Assert.Equal(new[] { "bash.x86_64", "htop.x86_64", "openssl-libs.x86_64" }, packages.Packages.Select(p => p.Name));
+        Assert.Equal(LinuxPackageInfo.PackageState.Available, packages.Packages[1].State);
+        Assert.Equal("1:1.0.2k-19.el7", packages.Packages[2].Version);
+
+        packages.Filter = "SSL";
+        Assert.Equal("yum remove openssl-libs.x86_64", packages.GetCommandLine(packages.Packages, LinuxPackageInfo.PackageAction.Remove));
+        packages.Filter = "";
+        packages.NoPrompt = true;
+        Assert.Equal("yum install -y htop.x86_64 bash.x86_64", packages.GetCommandLine(new[] { packages.Packages[1], packages.Packages[0] }, LinuxPackageInfo.PackageAction.Install));
+
+        host.HasYum = false;
+        Assert.ThrowsAny<Exception>(() => new PackageManagerController(host).Load());
     }
 }
