@@ -74,11 +74,15 @@ public class ConnectionDialogTests
 
 	//Mono's message box and file dialogs (the names are Mono's own)
 	static Answerer AnswerYes() => new Answerer(f => f.GetType().Name == "MessageBoxForm", f => f.DialogResult = DialogResult.Yes);
-	static Answerer AnswerFileDialog(FileDialog dialog, string path) => new Answerer(f => f == Get<ComboBox>(dialog, "fileNameComboBox").FindForm(), f =>
+	static Answerer AnswerFileDialog(FileDialog dialog, string path)
 	{
-		Get<ComboBox>(dialog, "fileNameComboBox").Text = path;
-		Get<Button>(dialog, "openSaveButton").PerformClick();
-	});
+		dialog.InitialDirectory = Path.GetDirectoryName(path);
+		return new Answerer(f => f == Get<ComboBox>(dialog, "fileNameComboBox").FindForm(), f =>
+		{
+			Get<ComboBox>(dialog, "fileNameComboBox").Text = Path.GetFileName(path);
+			Get<Button>(dialog, "openSaveButton").PerformClick();
+		});
+	}
 
 	[Fact]
 	public void PublicKeyManager_ShowsExportsImportsResetsAllowsAndStopsAllowingTheKey()
