@@ -1,0 +1,155 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.Drawing;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using System.Windows.Forms;
+using VisualTTY.DeviceTerminal;
+using Xunit;
+
+//The raw terminal window ("SmarTTY - Raw Terminal") as Program.cs opens it, against a TCP peer on 127.0.0.1
+public class DeviceTerminalTests
+{
+    static T Get<T>(object o, string name)
+    {
+        for (var t = o.GetType(); ; t = t.BaseType)
+        {
+            var field = t.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
+            if (field != null)
+                return (T)field.GetValue(o);
+        }
+    }
+
+    static void Call(object o, string method, params object[] args) => o.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(o, args);
+
+    static void PumpUntil(Func<bool> done, string what)
+    {
+        var sw = Stopwatch.StartNew();
+        while (!done())
+        {
+            Assert.True(sw.Elapsed.TotalSeconds < 15, "Timed out: " + what);
+            Application.DoEvents();
+            Thread.Sleep(10);
+        }
+    }
+
+    //The peer: a TCP listener on 127.0.0.1 that collects what the terminal sends
+    sealed class Peer : IDisposable
+    {
+        readonly TcpListener _Listener;
+        readonly MemoryStream _Received = new MemoryStream();
+        TcpClient _Client;
+
+        public Peer(int port = 0)
+        {
+            _Listener = new TcpListener(IPAddress.Loopback, port);
+            _Listener.Start();
+        }
+
+        public int Port => ((IPEndPoint)_Listener.LocalEndpoint).Port;
+
+        public void Accept()
+        {
+            var pending = _Listener.AcceptTcpClientAsync();
+            PumpUntil(() => pending.IsCompleted, "the terminal connects");
+            _Client = pending.Result;
+            lock (_Received)
+                _Received.SetLength(0);
+            var client = _Client;
+            new Thread(() =>
+            {
+                var buffer = new byte[1024];
+                try
+                {
+                    for (int n; (n = client.GetStream().Read(buffer, 0, buffer.Length)) > 0;)
+                        lock (_Received)
+                            _Received.Write(buffer, 0, n);
+                }
+                catch { }
+            }) { IsBackground = true }.Start();
+        }
+
+        public void Send(byte[] data) => _Client.GetStream().Write(data, 0, data.Length);
+        public void Send(string text) => Send(Encoding.ASCII.GetBytes(text));
+
+        public byte[] Received { get { lock (_Received) return _Received.ToArray(); } }
+
+        public void Expect(string text) => PumpUntil(() => Encoding.ASCII.GetString(Received).EndsWith(text), "the peer receives " + text);
+
+        public void Dispose()
+        {
+            _Client?.Close();
+            _Listener.Stop();
+        }
+    }
+
+    static DeviceTerminalSettings Tcp(int port) => new DeviceTerminalSettings
+    {
+        Connection = new DeviceTerminalSettings.ConnectionSettings.Tcp { Host = "127.0.0.1", Port = port }
+    };
+
+    //Program.cs: Application.Run(new DeviceTerminalHostForm(PendingRawConnectionSettings))
+    static DeviceTerminalHostForm Open(DeviceTerminalSettings settings, out DeviceTerminalControl control)
+    {
+        var form = new DeviceTerminalHostForm(new RawConnectionSettings { Settings = settings });
+        form.Show();
+        Application.DoEvents();
+        control = Get<DeviceTerminalControl>(form, "deviceTerminalControl1");
+        return form;
+    }
+
+    static string[] Screen(TerminalEmulator terminal) => Enumerable.Range(0, terminal.CellGridSize.Height).Select(row => terminal.GetLineText(row).TrimEnd()).ToArray();
+
+    static TerminalEmulatorControl.TextCell Cell(TerminalEmulator terminal, int row, int column)
+    {
+        object screen = typeof(TerminalEmulatorControl).GetProperty("ActiveScreen", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(terminal);
+        object lines = screen.GetType().GetField("lines").GetValue(screen);
+        object state = lines.GetType().GetMethod("GetRow").Invoke(lines, new object[] { row });
+        return ((TerminalEmulatorControl.TextCell[])state.GetType().GetField("Cells").GetValue(state))[column];
+    }
+
+    //A keystroke: KeyDown, then KeyPress unless the key was suppressed
+    static void Type(Control target, string text)
+    {
+        foreach (char c in text)
+        {
+            var down = new KeyEventArgs(c == '\r' ? Keys.Enter : (Keys)char.ToUpperInvariant(c));
+            Call(target, "OnKeyDown", down);
+            if (!down.SuppressKeyPress)
+                Call(target, "OnKeyPress", new KeyPressEventArgs(c));
+        }
+    }
+
+    [Fact]
+    public void Tcp_ShowsAnsiOutputSendsKeysWithEnterSequenceAndEchoes()
+    {
+        using (var peer = new Peer())
+        {
+            var settings = Tcp(peer.Port);
+            settings.LineEnding = DeviceTerminalSettings.LineEndingType.CRLF;
+            settings.EchoTypedCharacters = true;
+            settings.Colors = new DeviceTerminalSettings.TerminalColors { Background = Color.Black, Text = Color.LightGray, Echo = Color.Yellow, Disconnected = Color.DarkGray };
+            using (var form = Open(settings, out var control))
+            {
+                peer.Accept();
+                var terminal = Get<TerminalEmulator>(control, "terminalEmulatorControl1");
+                peer.Send("\x1b[31mred\x1b[0m plain\r\n");
+                PumpUntil(() => Screen(terminal)[0] == "red plain", "the text appears");
+                Assert.Equal(2, Cell(terminal, 0, 0).Foreground);
+                Assert.True(Cell(terminal, 0, 4).IsDefault);
+
+                Type(terminal, "hi\r");
+                peer.Expect("hi\r\n");
+                Application.DoEvents();
+                Assert.Equal("hi", Screen(terminal)[1]);
+                Assert.Equal(Color.Yellow.ToArgb(), ((SolidBrush)Cell(terminal, 1, 0).Customization.Brush).Color.ToArgb());
+            }
+        }
+    }
+}
