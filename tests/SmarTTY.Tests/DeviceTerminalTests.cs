@@ -152,4 +152,38 @@ public class DeviceTerminalTests
             }
         }
     }
+
+    [Fact]
+    public void HexMode_DumpsBytesSendsHexStringsAndSendsAsYouType()
+    {
+        using (var peer = new Peer())
+        {
+            var settings = Tcp(peer.Port);
+            settings.DisplayMode = DeviceTerminalSettings.CharacterDisplayMode.HEX;
+            settings.HexSettings.AutoSend = false;
+            using (var form = Open(settings, out var control))
+            {
+                peer.Accept();
+                var hex = Get<HexTerminalControl>(control, "hexTerminalControl1");
+                Assert.True(hex.Visible);
+                peer.Send(new byte[] { 0x48, 0x69, 0x00, 0xFF });
+                PumpUntil(() => hex.Hexadecimal.StartsWith("48 69 00 FF"), "the hex dump");
+                Assert.EndsWith(" Hi..", hex.Hexadecimal.TrimEnd());
+
+                var input = Get<ToolStripTextBox>(control, "txtHexInput");
+                input.Text = "41 4a 7";
+                Get<ToolStripSplitButton>(control, "btnSend").PerformButtonClick();
+                PumpUntil(() => peer.Received.SequenceEqual(new byte[] { 0x41, 0x4A, 0x07 }), "the hex string is sent as bytes");
+                Assert.Equal("", input.Text);
+
+                Get<ToolStripMenuItem>(control, "sendImmediatelyToolStripMenuItem").PerformClick();
+                input.Text = "3";
+                input.Text = "31";
+                PumpUntil(() => peer.Received.Length == 4 && peer.Received[3] == 0x31, "each typed byte is sent");
+                Get<ToolStripMenuItem>(control, "sendAsHEXToolStripMenuItem").PerformClick();
+                input.Text = "z";
+                peer.Expect("z");
+            }
+        }
+    }
 }

@@ -809,7 +809,7 @@ public class DeviceTerminalControl : BaseContainerControl
         this.txtHexInput.Size = new System.Drawing.Size(100, 25);
         this.txtHexInput.KeyDown += new System.Windows.Forms.KeyEventHandler(this.txtHexInput_KeyDown);
         this.txtHexInput.KeyPress += new System.Windows.Forms.KeyPressEventHandler(this.txtHexInput_KeyPress);
-        this.txtHexInput.TextChanged += new System.EventHandler(this.txtHexInput_TextChanged);
+        this.txtHexInput.TextBox.TextChanged += new System.EventHandler(this.txtHexInput_TextChanged);
         // 
         // lblSend
         // 
