@@ -186,4 +186,44 @@ public class DeviceTerminalTests
             }
         }
     }
+
+    [Fact]
+    public void DisconnectReconnectAndTryAgainAfterARefusedConnection()
+    {
+        using (var peer = new Peer())
+        using (var form = Open(Tcp(peer.Port), out var control))
+        {
+            peer.Accept();
+            var terminal = Get<TerminalEmulator>(control, "terminalEmulatorControl1");
+            var disconnect = Get<ToolStripButton>(control, "btnDisconnect");
+            var reconnect = Get<ToolStripButton>(control, "btnReconnect");
+            PumpUntil(() => disconnect.Available && !reconnect.Available, "the connected state");
+            disconnect.PerformClick();
+            Assert.True(reconnect.Available);
+            Assert.Equal("Connection closed", Get<ToolStripLabel>(control, "lblConnection").Text);
+
+            reconnect.PerformClick();
+            peer.Accept();
+            peer.Send("again");
+            PumpUntil(() => Screen(terminal)[0] == "again", "the reconnected terminal shows text");
+        }
+
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int closedPort = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        using (var form = Open(Tcp(closedPort), out var control))
+        {
+            var status = Get<Label>(control, "lblConnecting");
+            var tryAgain = Get<LinkLabel>(control, "linkLabel1");
+            PumpUntil(() => status.Text.StartsWith("Connection failed: "), "the failure state");
+            Assert.True(tryAgain.Visible);
+            using (var peer = new Peer(closedPort))
+            {
+                Call(tryAgain, "OnLinkClicked", new LinkLabelLinkClickedEventArgs(tryAgain.Links[0]));
+                peer.Accept();
+                PumpUntil(() => !Get<Panel>(control, "panel1").Visible, "the connected state");
+            }
+        }
+    }
 }
