@@ -89,6 +89,33 @@ public class DeviceTerminalTests
         }
     }
 
+    //Answers each dialog that opens and passes the filter, from a WinForms timer: modal dialogs run their own message loop
+    sealed class Answerer : IDisposable
+    {
+        readonly System.Windows.Forms.Timer _Timer = new System.Windows.Forms.Timer { Interval = 50 };
+        readonly HashSet<Form> _Seen = new HashSet<Form>();
+
+        public Answerer(Func<Form, bool> filter, Action<Form> answer)
+        {
+            _Timer.Tick += (s, e) =>
+            {
+                foreach (var f in Application.OpenForms.Cast<Form>().ToList())
+                    if (f.Visible && filter(f) && _Seen.Add(f))
+                        answer(f);
+            };
+            _Timer.Start();
+        }
+
+        public void Dispose() => _Timer.Dispose();
+    }
+
+    //Mono's file dialog: type the path, press Open/Save
+    static Answerer AnswerFileDialog(FileDialog dialog, string path) => new Answerer(f => f == Get<ComboBox>(dialog, "fileNameComboBox").FindForm(), f =>
+    {
+        Get<ComboBox>(dialog, "fileNameComboBox").Text = path;
+        Get<Button>(dialog, "openSaveButton").PerformClick();
+    });
+
     static DeviceTerminalSettings Tcp(int port) => new DeviceTerminalSettings
     {
         Connection = new DeviceTerminalSettings.ConnectionSettings.Tcp { Host = "127.0.0.1", Port = port }
@@ -224,6 +251,57 @@ public class DeviceTerminalTests
                 peer.Accept();
                 PumpUntil(() => !Get<Panel>(control, "panel1").Visible, "the connected state");
             }
+        }
+    }
+
+    [Fact]
+    public void ClearSaveOutputSendFileAndCopyAll()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "rawterm-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        try
+        {
+            using (var peer = new Peer())
+            using (var form = Open(Tcp(peer.Port), out var control))
+            {
+                peer.Accept();
+                var terminal = Get<TerminalEmulator>(control, "terminalEmulatorControl1");
+                peer.Send("old\r\n");
+                PumpUntil(() => Screen(terminal)[0] == "old", "the first text");
+                Get<ToolStripButton>(control, "toolStripButton1").PerformClick();
+                Assert.All(Screen(terminal), line => Assert.Equal("", line));
+
+                peer.Send("new text\r\n");
+                PumpUntil(() => Screen(terminal)[0] == "new text", "the text after clearing");
+                string saved = Path.Combine(dir, "out.txt");
+                using (AnswerFileDialog(Get<SaveFileDialog>(control, "saveFileDialog1"), saved))
+                    Get<ToolStripButton>(control, "toolStripButton2").PerformClick();
+                Assert.Equal("new text", File.ReadAllText(saved).Trim());
+
+                Get<ToolStripMenuItem>(control, "copyAllToolStripMenuItem").PerformClick();
+                Assert.Equal("new text", Clipboard.GetText().Trim());
+
+                string sent = Path.Combine(dir, "in.bin");
+                var bytes = Enumerable.Range(0, 3000).Select(i => (byte)(i * 7)).ToArray();
+                File.WriteAllBytes(sent, bytes);
+                using (AnswerFileDialog(Get<OpenFileDialog>(control, "openFileDialog1"), sent))
+                    Get<ToolStripButton>(control, "toolStripButton3").PerformClick();
+                PumpUntil(() => peer.Received.SequenceEqual(bytes), "the file's bytes reach the peer");
+
+                //Hex mode saves the bytes as received
+                Get<ToolStripMenuItem>(control, "hEXToolStripMenuItem").PerformClick();
+                var hex = Get<HexTerminalControl>(control, "hexTerminalControl1");
+                peer.Send(new byte[] { 0, 1, 0x80, 0xFF });
+                PumpUntil(() => hex.LastDataReceived.Length == 4, "the hex view gets the bytes");
+                string savedHex = Path.Combine(dir, "out.bin");
+                using (AnswerFileDialog(Get<SaveFileDialog>(control, "saveFileDialog1"), savedHex))
+                    Get<ToolStripButton>(control, "toolStripButton2").PerformClick();
+                Assert.Equal(new byte[] { 0, 1, 0x80, 0xFF }, File.ReadAllBytes(savedHex));
+            }
+        }
+        finally
+        {
+            Directory.Delete(dir, true);
         }
     }
 }
