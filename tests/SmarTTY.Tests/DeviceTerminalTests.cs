@@ -235,10 +235,7 @@ public class DeviceTerminalTests
             PumpUntil(() => Screen(terminal)[0] == "again", "the reconnected terminal shows text");
         }
 
-        var probe = new TcpListener(IPAddress.Loopback, 0);
-        probe.Start();
-        int closedPort = ((IPEndPoint)probe.LocalEndpoint).Port;
-        probe.Stop();
+        int closedPort = ClosedPort();
         using (var form = Open(Tcp(closedPort), out var control))
         {
             var status = Get<Label>(control, "lblConnecting");
@@ -303,5 +300,64 @@ public class DeviceTerminalTests
         {
             Directory.Delete(dir, true);
         }
+    }
+
+    static int ClosedPort()
+    {
+        var probe = new TcpListener(IPAddress.Loopback, 0);
+        probe.Start();
+        int port = ((IPEndPoint)probe.LocalEndpoint).Port;
+        probe.Stop();
+        return port;
+    }
+
+    [Fact]
+    public void SettingsDialog_EditsTcpAndSerialAndTestsTheConnection()
+    {
+        var messages = new List<string>();
+        DeviceTerminalSettings result = null;
+        Exception error = null;
+        using (var peer = new Peer())
+        using (new Answerer(f => f.GetType().Name == "MessageBoxForm", f => { messages.Add(Get<string>(f, "msgbox_text")); f.Close(); }))
+        using (new Answerer(f => f is AdvancedSerialDialog, f =>
+        {
+            var combos = f.Controls.OfType<TableLayoutPanel>().Single().Controls.OfType<ComboBox>().ToArray();
+            combos[0].Text = "9600";
+            combos[2].SelectedItem = "Even";
+            combos[4].SelectedItem = "RequestToSend";
+            ((Button)f.AcceptButton).PerformClick();
+        }))
+        using (new Answerer(f => f is DeviceSettingsDialog, f =>
+        {
+            try
+            {
+                var control = f.Controls.OfType<DeviceTerminalSettingsControl>().Single();
+                var test = Get<Button>(control, "button1");
+                test.PerformClick();
+                Get<NumericUpDown>(control, "numTcpPort").Value = ClosedPort();
+                test.PerformClick();
+                Get<RadioButton>(control, "rbComPort").Checked = true;
+                Get<ComboBox>(control, "cbComPort").Text = "/dev/ttyS-smartty-test";
+                Get<Button>(control, "btnAdvancedComPort").PerformClick();
+            }
+            catch (Exception ex) { error = ex; }
+            ((Button)f.AcceptButton).PerformClick();
+        }))
+        using (var dialog = new DeviceSettingsDialog(new RawConnectionSettings { Settings = Tcp(peer.Port) }))
+        {
+            Assert.Equal(DialogResult.OK, dialog.ShowModal());
+            result = dialog.Settings;
+            Assert.True(dialog.save);
+        }
+        Assert.Null(error);
+        Assert.Equal(2, messages.Count);
+        Assert.StartsWith("Connection test to 127.0.0.1:", messages[0]);
+        Assert.Contains("succeeded", messages[0]);
+        Assert.StartsWith("Connection test failed: ", messages[1]);
+        var serial = Assert.IsType<DeviceTerminalSettings.ConnectionSettings.Serial>(result.Connection);
+        Assert.Equal("/dev/ttyS-smartty-test", serial.ComPortName);
+        Assert.Equal(9600, serial.AdvancedSettings.BaudRate);
+        Assert.Equal(System.IO.Ports.Parity.Even, serial.AdvancedSettings.Parity);
+        Assert.Equal(System.IO.Ports.Handshake.RequestToSend, serial.AdvancedSettings.FlowControl);
     }
 }
