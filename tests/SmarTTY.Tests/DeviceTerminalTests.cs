@@ -360,4 +360,91 @@ public class DeviceTerminalTests
         Assert.Equal(System.IO.Ports.Parity.Even, serial.AdvancedSettings.Parity);
         Assert.Equal(System.IO.Ports.Handshake.RequestToSend, serial.AdvancedSettings.FlowControl);
     }
+
+    //Stands in for a serial device: the port's name, the bytes over a TCP connection to the peer
+    sealed class LoopbackSerial : Connection
+    {
+        readonly TcpClient _Client = new TcpClient();
+        readonly string _PortName;
+        readonly int _PeerPort;
+        public LoopbackSerial(string portName, int peerPort) { _PortName = portName; _PeerPort = peerPort; }
+        public string Description => "Opening " + _PortName + "...";
+        public void Open(HostResolver proxyLookup) => _Client.Connect(IPAddress.Loopback, _PeerPort);
+        public void Close() => _Client.Close();
+        public Stream GetStream() => _Client.GetStream();
+        public string GetEndpoint(bool differentiateDialupConnections) => _PortName;
+        public void Dispose() => _Client.Close();
+    }
+
+    static DeviceTerminalSettings Serial(string port) => new DeviceTerminalSettings
+    {
+        Connection = new DeviceTerminalSettings.ConnectionSettings.Serial
+        {
+            ComPortName = port,
+            AdvancedSettings = new DeviceTerminalSettings.ConnectionSettings.Serial.AdvancedSerialPortSettings { BaudRate = 9600, Parity = System.IO.Ports.Parity.Even, FlowControl = System.IO.Ports.Handshake.XOnXOff }
+        }
+    };
+
+    [Fact]
+    public void Serial_OpensThePortWithItsSettingsAndChangesTheBaudRate()
+    {
+        //A port that does not exist: the failure state
+        var settings = Serial("/dev/ttyS-smartty-none");
+        var serial = (DeviceTerminalSettings.ConnectionSettings.Serial)settings.Connection;
+        using (var form = Open(settings, out var control))
+        {
+            PumpUntil(() => Get<Label>(control, "lblConnecting").Text.StartsWith("Connection failed: "), "the failure state");
+            var baudRate = Get<ToolStripComboBox>(control, "cbBaudRate");
+            Assert.Equal("9600", baudRate.Text);
+
+            //No serial device talks back here: the test hands the control a Connection through its ConnectionFactory
+            using (var peer = new Peer())
+            {
+                typeof(DeviceTerminalControl).GetField("_streamProvider", BindingFlags.Instance | BindingFlags.NonPublic)
+                    .SetValue(control, new ConnectionFactory(() => new LoopbackSerial(serial.ComPortName, peer.Port)));
+                var tryAgain = Get<LinkLabel>(control, "linkLabel1");
+                Call(tryAgain, "OnLinkClicked", new LinkLabelLinkClickedEventArgs(tryAgain.Links[0]));
+                peer.Accept();
+                var terminal = Get<TerminalEmulator>(control, "terminalEmulatorControl1");
+                peer.Send("boot> ");
+                PumpUntil(() => Screen(terminal)[0] == "boot>", "the device's output");
+                Type(terminal, "x");
+                peer.Expect("x");
+
+                //The baud-rate box and Connection settings... reconnect with the new settings
+                baudRate.SelectedItem = "115200";
+                peer.Accept();
+                Assert.Equal(115200, serial.AdvancedSettings.BaudRate);
+                using (new Answerer(f => f is AdvancedSerialDialog, f =>
+                {
+                    f.Controls.OfType<TableLayoutPanel>().Single().Controls.OfType<ComboBox>().ElementAt(1).SelectedItem = 7;
+                    ((Button)f.AcceptButton).PerformClick();
+                }))
+                    Get<ToolStripMenuItem>(control, "changeSettingsToolStripMenuItem").PerformClick();
+                peer.Accept();
+                Assert.Equal(7, serial.AdvancedSettings.DataBits);
+                Assert.Equal(115200, serial.AdvancedSettings.BaudRate);
+            }
+        }
+
+        //A port this machine has (if any): SerialConnection opens it with the advanced settings
+        var port = System.IO.Ports.SerialPort.GetPortNames().FirstOrDefault(name =>
+        {
+            try { using (var p = new System.IO.Ports.SerialPort(name)) p.Open(); return true; }
+            catch { return false; }
+        });
+        if (port == null)
+            return;
+        using (var form = Open(Serial(port), out var control))
+        {
+            PumpUntil(() => Get<ToolStrip>(control, "toolStrip1").Visible, "the connected state");
+            var session = Get<object>(control, "_terminal");
+            var opened = ((SerialStreamAdapter)session.GetType().GetProperty("SessionInfo").GetValue(session)).Port;
+            Assert.True(opened.IsOpen);
+            Assert.Equal(port, opened.PortName);
+            Assert.Equal(9600, opened.BaudRate);
+            Assert.Equal(System.IO.Ports.Parity.Even, opened.Parity);
+            Assert.Equal(System.IO.Ports.Handshake.XOnXOff, opened.Handshake);
+        }
+    }
 }
