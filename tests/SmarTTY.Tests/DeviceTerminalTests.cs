@@ -110,11 +110,15 @@ public class DeviceTerminalTests
     }
 
     //Mono's file dialog: type the path, press Open/Save
-    static Answerer AnswerFileDialog(FileDialog dialog, string path) => new Answerer(f => f == Get<ComboBox>(dialog, "fileNameComboBox").FindForm(), f =>
+    static Answerer AnswerFileDialog(FileDialog dialog, string path)
+    {
+        dialog.InitialDirectory = Path.GetDirectoryName(path);
+        return new Answerer(f => f == Get<ComboBox>(dialog, "fileNameComboBox").FindForm(), f =>
     {
         Get<ComboBox>(dialog, "fileNameComboBox").Text = path;
         Get<Button>(dialog, "openSaveButton").PerformClick();
     });
+    }
 
     static DeviceTerminalSettings Tcp(int port) => new DeviceTerminalSettings
     {
@@ -258,6 +262,8 @@ public class DeviceTerminalTests
         Directory.CreateDirectory(dir);
         try
         {
+            var messages = new List<string>();
+            using (new Answerer(f => f.GetType().Name == "MessageBoxForm", f => { messages.Add(Get<string>(f, "msgbox_text")); f.Close(); }))
             using (var peer = new Peer())
             using (var form = Open(Tcp(peer.Port), out var control))
             {
@@ -294,6 +300,7 @@ public class DeviceTerminalTests
                 using (AnswerFileDialog(Get<SaveFileDialog>(control, "saveFileDialog1"), savedHex))
                     Get<ToolStripButton>(control, "toolStripButton2").PerformClick();
                 Assert.Equal(new byte[] { 0, 1, 0x80, 0xFF }, File.ReadAllBytes(savedHex));
+                Assert.Empty(messages);
             }
         }
         finally
