@@ -45,6 +45,21 @@ public class SessionAnalyzer : IDisposable
         }
     }
 
+    //Full paths of the executables in the remote $PATH (the first one of each name), read once
+    public IEnumerable<string> GetRemoteExecutables(SmartTerminal terminal)
+    {
+        lock (sync)
+        {
+            if (executables == null)
+            {
+                string script = "IFS=:; for d in $PATH; do for f in \"$d\"/*; do [ -f \"$f\" ] && [ -x \"$f\" ] && echo \"$f\"; done; done; true";
+                executables = (session.RunCommandLines(terminal.BuildCommand("sh -c '" + script + "'", false), false, null) ?? new List<string>())
+                    .GroupBy(SlashPath.GetFileName).Select(g => g.First()).ToArray();
+            }
+            return executables;
+        }
+    }
+
     //Escapes a string for use inside "..." in a shell command
     public static string Escape(string text)
     {

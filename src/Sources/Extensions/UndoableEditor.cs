@@ -92,7 +92,10 @@ public class UndoableEditor : ReadonlyTextBrowser
     /// Replaces the text between p and q (either order) with text, or inserts text at p if insertAtP.
     /// Text may hold line breaks; null is empty. One undo step; the caret goes to the end of the new text.
     /// </summary>
-    public virtual void ReplaceText(TextPosition p, TextPosition q, bool insertAtP, string text)
+    public virtual void ReplaceText(TextPosition p, TextPosition q, bool insertAtP, string text) => ApplyReplacement(p, q, insertAtP, text);
+
+    //The edit itself, for subclasses whose ReplaceText override filters edits (SmartTerminal's prompt)
+    protected void ApplyReplacement(TextPosition p, TextPosition q, bool insertAtP, string text)
     {
         if (editLocked)
             return;
