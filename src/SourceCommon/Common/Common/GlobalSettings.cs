@@ -126,7 +126,7 @@ namespace VisualTTY
 	public class VirtualTerminalSettings
 	{
 		//';'-separated file extensions that become links in the Smart Terminal
-		public string AutoLinkExtensions { get; set; } = "c;cpp;h;hpp;cs;py;sh;txt;log;xml;json;mk;cmake";
+		public string AutoLinkExtensions { get; set; } = ".c;.cpp;.h;.hpp;.cs;.py;.sh;.txt;.log;.xml;.json;.mk;.cmake";
 		public CompletionTriggers CompletionTriggers { get; set; } = new CompletionTriggers();
 		public bool InteractiveModeWrapper { get; set; } = true;
 		public string DefaultShell { get; set; } = "bash";
