@@ -300,7 +300,7 @@ public class SmartTerminalTests
         }
     }
 
-    //The completion data FileExplorer and the completion popup read: a remote listing through RemoteListing, the options of CommandCompletions.xml
+    //The listings of the completion popup (names) and of FileExplorer (with sizes) through RemoteListing, and the options of CommandCompletions.xml
     [Fact]
     public void CompletionData_RemoteListingAndCommandOptions()
     {
@@ -310,12 +310,17 @@ public class SmartTerminalTests
             try
             {
                 c.RunCommandLines("mkdir \"" + SessionAnalyzer.Escape(dir) + "\" && cd \"" + SessionAnalyzer.Escape(dir) + "\" && mkdir sub && touch 'plain file' && printf '#!/bin/sh\\n' >run && chmod +x run && ln -s sub link");
-                var entries = c.RunCommandLines(RemoteListing.LsParser.BuildCommand(dir, false, false, false), true, "xterm")
-                    .Select(RemoteListing.LsParser.ParseLine).Where(e => e.Name != null).ToDictionary(e => e.Name);
-                Assert.Equal(new[] { ".", "..", "link", "plain file", "run", "sub" }, entries.Keys.OrderBy(k => k, StringComparer.Ordinal));
-                Assert.True(entries["sub"].IsDirectory && !entries["sub"].IsExecutable);
-                Assert.True(entries["run"].IsExecutable && !entries["run"].IsDirectory);
-                Assert.False(entries["plain file"].IsExecutable || entries["plain file"].IsDirectory);
+                foreach (bool withSizes in new[] { false, true })
+                {
+                    var entries = c.RunCommandLines(RemoteListing.LsParser.BuildCommand(dir, withSizes, false, false), true, "xterm")
+                        .Select(RemoteListing.LsParser.ParseLine).Where(e => e.Name != null).ToDictionary(e => e.Name);
+                    Assert.Equal(new[] { ".", "..", "link", "plain file", "run", "sub" }, entries.Keys.OrderBy(k => k, StringComparer.Ordinal));
+                    Assert.True(entries["sub"].IsDirectory && !entries["sub"].IsExecutable);
+                    Assert.True(entries["run"].IsExecutable && !entries["run"].IsDirectory);
+                    Assert.False(entries["plain file"].IsExecutable || entries["plain file"].IsDirectory);
+                    Assert.Equal(withSizes, entries["link"].IsDirectory);
+                    Assert.Equal(withSizes ? 10 : 0, entries["run"].Size);
+                }
                 Assert.Null(c.RunCommandLines(RemoteListing.LsParser.BuildCommand(dir + "/missing", false, false, false)));
             }
             finally

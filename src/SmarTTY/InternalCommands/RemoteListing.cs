@@ -1,4 +1,6 @@
-//Lists a remote directory with `ls -1aF` and reads its lines back.
+using System.Text.RegularExpressions;
+
+//Lists a remote directory with `ls -aF` (names only, or the long format with sizes) and reads its lines back.
 public static class RemoteListing
 {
     public struct FileEntry
@@ -6,15 +8,18 @@ public static class RemoteListing
         public string Name;
         public bool IsDirectory;
         public bool IsExecutable;
+        public long Size;
     }
 
     public static class LsParser
     {
-        public static string BuildCommand(string directory, bool suppressErrors, bool directoriesOnly, bool followLinks)
+        static readonly Regex LongLine = new Regex(@"^[-dlcbps][^ ]{9}\S*\s+\d+\s+\S+\s+\S+\s+(?:(\d+)|\d+,\s*\d+)\s+\d+ (.+)$");
+
+        public static string BuildCommand(string directory, bool withSizes, bool directoriesOnly, bool followLinks)
         {
-            string cmd = "command ls -1aFN" + (followLinks ? "L" : "") + " --color=never \"" + SessionAnalyzer.Escape(directory) + "\"";
-            if (suppressErrors)
-                cmd += " 2>/dev/null";
+            string cmd = "command ls -aFN" + (withSizes ? "l" : "1") + (followLinks ? "L" : "") + " --color=never --time-style=+%s \"" + SessionAnalyzer.Escape(directory) + "\"";
+            if (withSizes)
+                cmd += " | tail -n +2"; //the "total" line
             if (directoriesOnly)
                 cmd += " | grep '/$'";
             return cmd;
@@ -27,10 +32,26 @@ public static class RemoteListing
             if (string.IsNullOrEmpty(line))
                 return default(FileEntry);
             var entry = new FileEntry { Name = line };
-            char suffix = line[line.Length - 1];
-            if ("/*@|=>".IndexOf(suffix) != -1 && line.Length > 1)
+            Match m = LongLine.Match(line);
+            if (m.Success)
             {
-                entry.Name = line.Substring(0, line.Length - 1);
+                long.TryParse(m.Groups[1].Value, out entry.Size);
+                entry.Name = m.Groups[2].Value;
+                int arrow = line[0] == 'l' ? entry.Name.IndexOf(" -> ") : -1;
+                if (arrow != -1)
+                {
+                    //A link shows its target's type: "name -> target/"
+                    char targetType = entry.Name[entry.Name.Length - 1];
+                    entry.Name = entry.Name.Substring(0, arrow);
+                    entry.IsDirectory = targetType == '/';
+                    entry.IsExecutable = targetType == '*';
+                    return entry;
+                }
+            }
+            char suffix = entry.Name[entry.Name.Length - 1];
+            if ("/*@|=>".IndexOf(suffix) != -1 && entry.Name.Length > 1)
+            {
+                entry.Name = entry.Name.Substring(0, entry.Name.Length - 1);
                 entry.IsDirectory = suffix == '/';
                 entry.IsExecutable = suffix == '*';
             }
