@@ -4,12 +4,72 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Windows.Forms;
+using ManagedLibSSH2;
 using SmarTTY.GUI.Backend;
 using VisualTTY;
 using Xunit;
 
 public class MainWindowTests
 {
+    // Job 1: a terminal tab as MainWindowController.CreateNewTerminal joins it: a PTY shell channel, the settings applied,
+    // keys written to the channel, a resize reaching the PTY, the log menu recording what arrives.
+    [Fact]
+    public void TerminalTab_ShellChannelWithSettingsInputResizeAndLog()
+    {
+        var settings = new GlobalSettings { FontName = FontFamily.GenericMonospace.Name, FontSize = 11, ShowUnrecognizedCharactersAsHex = true, BeepMode = TerminalEmulator.BeepMode.None, LargeBlockCutoffPoint = 4096, PaletteOverride = ConsolePalette.PuTTY };
+        string log = Path.Combine(Path.GetTempPath(), "smartty-tab-" + Guid.NewGuid() + ".log");
+        using (var form = new Form { ClientSize = new Size(640, 400) })
+        using (var worker = new IUiDispatcher())
+        using (var connection = SshTests.ConnectWithPassword())
+        using (var channel = connection.OpenChannel(null, "xterm", ChannelMode.Normal))
+        {
+            channel.IsEof = ChannelMode.Application;
+            var terminal = new TerminalEmulator { Dock = DockStyle.Fill, UiDispatcher = worker, Settings = settings };
+            terminal.DataSent += (s, data, source) => channel.WriteControlStream(data, 0, data.Length);
+            terminal.SizeChanged += (t, cols, rows) => channel.ResizePty(cols, rows, 0, 0);
+            terminal.ShowUnrecognizedAsHex = settings.ShowUnrecognizedCharactersAsHex;
+            terminal.MaxBufferLength = settings.LargeBlockCutoffPoint;
+            terminal.BellMode = settings.BeepMode;
+            terminal.SetPalette(settings.PaletteOverride);
+            terminal.Font = new Font(settings.FontName, settings.FontSize);
+            form.Controls.Add(terminal);
+            form.Show();
+            Application.DoEvents();
+            var decoder = new Utf8ChunkDecoder();
+            channel.DataReceived += (s, d, o, l, i) => { terminal.EnqueueText(decoder.Decode(d, o, l)); terminal.WriteLog(d, o, l); };
+            channel.ReadAsyncEnabled = true;
+            channel.ResizePty(terminal.CellGridSize.Width, terminal.CellGridSize.Height, 0, 0);
+            terminal.SetLogFile(log);
+            try
+            {
+                form.ClientSize = new Size(500, 300);
+                Application.DoEvents();
+                string expected = terminal.CellGridSize.Height + " " + terminal.CellGridSize.Width;
+                var keyPress = typeof(Control).GetMethod("OnKeyPress", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+                foreach (char c in "stty size\r")
+                    keyPress.Invoke(terminal, new object[] { new KeyPressEventArgs(c) });
+                bool shown = false;
+                for (int i = 0; i < 200 && !shown; i++, Thread.Sleep(50))
+                {
+                    Application.DoEvents();
+                    shown = Enumerable.Range(0, terminal.CellGridSize.Height).Any(r => terminal.GetLineText(r).Trim() == expected);
+                }
+                Assert.True(shown, expected);
+            }
+            finally
+            {
+                terminal.SetLogFile(null);
+            }
+            string logged = "";
+            for (int i = 0; i < 100 && !logged.Contains("stty size"); i++, Thread.Sleep(50))
+                using (var reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                    logged = reader.ReadToEnd();
+            File.Delete(log);
+            Assert.Contains("stty size", logged);
+        }
+    }
+
     // Job 6: the GUI preferences are written to GUIPreferences.xml and read back when the file changes on disk.
     [Fact]
     public void GuiPreferences_SaveAndReloadPlacementAndConnectionListOptions()
