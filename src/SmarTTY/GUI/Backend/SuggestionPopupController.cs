@@ -14,15 +14,15 @@ namespace SmarTTY.GUI.Backend
     {
         public class Item
         {
-            public VirtualTerminalPopupItemIcon Icon => Entry.IconPath;
-            public string Text => Entry.Text;
-            public string ExtraText => Entry.ExtraText;
+            public VirtualTerminalPopupItemIcon Icon => Entry.Icon;
+            public string Text => Entry.DisplayText;
+            public string ExtraText => Entry.Description;
             internal CompletionItem Entry;
             public string ShortcutTip
             {
                 get
                 {
-                    var s = Entry.SpecialInfo as VirtualTerminalPopupSummary.FileOrDirectoryInfo;
+                    var s = Entry.QuickInfo as VirtualTerminalPopupSummary.FileOrDirectoryInfo;
                     if (s != null)
                     {
                         if (s.IsDirectory)
@@ -37,7 +37,7 @@ namespace SmarTTY.GUI.Backend
             {
                 get
                 {
-                    var s = Entry.SpecialInfo as VirtualTerminalPopupSummary.FileOrDirectoryInfo;
+                    var s = Entry.QuickInfo as VirtualTerminalPopupSummary.FileOrDirectoryInfo;
                     if (s != null)
                     {
                         if (s.IsDirectory)
@@ -141,7 +141,7 @@ namespace SmarTTY.GUI.Backend
         public void UpdateFilteredItems()
         {
             var filter = _Filter;
-            Items = (AllEntries ?? new CompletionItem[0]).Where(e => string.IsNullOrEmpty(filter) || e.Text.IndexOf(filter, StringComparison.InvariantCultureIgnoreCase) != -1).Select(e => MakeItem(e, filter)).ToArray();
+            Items = (AllEntries ?? new CompletionItem[0]).Where(e => string.IsNullOrEmpty(filter) || e.DisplayText.IndexOf(filter, StringComparison.InvariantCultureIgnoreCase) != -1).Select(e => MakeItem(e, filter)).ToArray();
 
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Items)));
             PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(NoItemsHint)));
@@ -240,7 +240,7 @@ namespace SmarTTY.GUI.Backend
 
             if (onlyIfPrefixMatch)
             {
-                if (string.IsNullOrEmpty(_Filter) || !s.Entry.Text.StartsWith(_Filter))
+                if (string.IsNullOrEmpty(_Filter) || !s.Entry.DisplayText.StartsWith(_Filter))
                     return default;
             }
 
