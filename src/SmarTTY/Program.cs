@@ -10,7 +10,7 @@ static class Program
     {
         string sysrootPath = null;
         bool crossSetup = false;
-        foreach (var arg in Environment.GetCommandLineArgs())
+        foreach (var arg in args)
         {
             try
             {
@@ -52,6 +52,13 @@ static class Program
         }
         else
         {
+            RunConnectionSelectionWindow(args);
+        }
+    } 
+
+    //WPF, Windows only: Mono (no WPF) compiles a whole method before running it, so /cross and /UpdateSysroot: must not share one with this
+    static void RunConnectionSelectionWindow(string[] args)
+    {
             var win = new ConnectionSelectionWindow(true, args.FirstOrDefault());
             var app = new SmarTTY.App()
             {
@@ -59,8 +66,7 @@ static class Program
             };
             win.Closed += OnSelectionWindowClosed;
             app.Run(win);
-        }
-    } 
+    }
 
     private static void OnSelectionWindowClosed(object sender, System.EventArgs e)
     {
