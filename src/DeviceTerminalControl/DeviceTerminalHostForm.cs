@@ -12,11 +12,6 @@ public partial class DeviceTerminalHostForm : BaseForm
         _Settings = settings;
     }
 
-    public DeviceTerminalHostForm(RawConnectionSettings raw) : this(raw.Settings)
-    {
-        raw.UpdateLastUsedTime();
-    }
-
     protected override void OnShown(EventArgs e)
     {
         base.OnShown(e);

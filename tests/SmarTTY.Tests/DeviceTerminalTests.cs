@@ -125,10 +125,10 @@ public class DeviceTerminalTests
         Connection = new DeviceTerminalSettings.ConnectionSettings.Tcp { Host = "127.0.0.1", Port = port }
     };
 
-    //Program.cs: Application.Run(new DeviceTerminalHostForm(PendingRawConnectionSettings))
+    //Program.cs: Application.Run(new DeviceTerminalHostForm(win.Controller.PendingRawConnectionSettings))
     static DeviceTerminalHostForm Open(DeviceTerminalSettings settings, out DeviceTerminalControl control)
     {
-        var form = new DeviceTerminalHostForm(new RawConnectionSettings { Settings = settings });
+        var form = new DeviceTerminalHostForm(settings);
         form.Show();
         Application.DoEvents();
         control = Get<DeviceTerminalControl>(form, "deviceTerminalControl1");
