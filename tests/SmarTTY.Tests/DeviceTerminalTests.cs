@@ -454,4 +454,24 @@ public class DeviceTerminalTests
             Assert.Equal(System.IO.Ports.Handshake.XOnXOff, opened.Handshake);
         }
     }
+
+    [Fact]
+    public void SavedSerialConnection_FileNameIsValidForADevicePath()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "rawstore-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        try
+        {
+            var settings = Serial("/dev/ttyUSB0");
+            ((DeviceTerminalSettings.ConnectionSettings.Serial)settings.Connection).DeviceDescription = "FTDI";
+            new ConnectionStore(dir).SaveRaw(new RawConnectionSettings { Settings = settings });
+            var loaded = new ConnectionStore(dir).RawConnections.Single();
+            Assert.Equal("/dev/ttyUSB0", ((DeviceTerminalSettings.ConnectionSettings.Serial)loaded.Settings.Connection).ComPortName);
+            Assert.Equal(9600, ((DeviceTerminalSettings.ConnectionSettings.Serial)loaded.Settings.Connection).AdvancedSettings.BaudRate);
+        }
+        finally
+        {
+            Directory.Delete(dir, true);
+        }
+    }
 }
