@@ -70,6 +70,62 @@ public class MainWindowTests
         }
     }
 
+    class SessionContext : ISessionContext
+    {
+        public SshConnection Session { get; set; }
+        public VirtualTerminalSettings VTSettings { get; } = new VirtualTerminalSettings();
+        public string TitleWithUserName => "test";
+        public bool IsRoot => false;
+        public SessionAnalyzer ProvideAnalyzer() => new SessionAnalyzer(this, Session);
+    }
+
+    // Job 2: the file explorer of a Smart Terminal tab lists the terminal's directory (with sizes), filters it and enters a folder by 'cd' in the terminal.
+    [Fact]
+    public void FileExplorer_ListsFiltersAndEntersFolders()
+    {
+        using (var connection = SshTests.ConnectWithPassword())
+        using (var form = new Form { ClientSize = new Size(640, 400) })
+        {
+            string dir = connection.RunCommandLines("mktemp -d")[0];
+            try
+            {
+                connection.RunCommandLines("cd " + dir + " && mkdir sub && head -c 2048 /dev/zero > 'big file.bin' && touch sub/inner");
+                var terminal = new SmartTerminal(new SessionContext { Session = connection }, dir) { Dock = DockStyle.Fill };
+                form.Controls.Add(terminal);
+                form.Show();
+                var explorer = new FileExplorer(terminal) { IsVisible = true };
+                Func<string, FileExplorer.ItemWrapper[]> listed = d =>
+                {
+                    for (int i = 0; i < 200; i++, Thread.Sleep(50))
+                    {
+                        Application.DoEvents();
+                        var items = explorer.FilteredItems;
+                        if (items != null && items.Length > 0 && items[0].FullPath.StartsWith(d + "/") && explorer.ProgressText == null)
+                            return items;
+                    }
+                    return null;
+                };
+                explorer.IsActive = true;
+                var listing = listed(dir);
+                Assert.Equal(new[] { "..", "sub", "big file.bin" }, listing.Select(i => i.Name));
+                Assert.Equal(new[] { "<dir>", "<dir>", "2048" }, listing.Select(i => i.Size));
+                Assert.Equal(dir + "/big file.bin", listing[2].FullPath);
+
+                explorer.Filter = "FILE";
+                Assert.Equal(new[] { "big file.bin" }, explorer.FilteredItems.Select(i => i.Name));
+
+                explorer.GoToDirectory("sub");
+                Assert.Equal(dir + "/sub", terminal.ScrollbackTop);
+                Assert.Equal("", explorer.Filter);
+                Assert.Equal(new[] { "..", "inner" }, listed(dir + "/sub").Select(i => i.Name));
+            }
+            finally
+            {
+                connection.RunCommandLines("rm -rf " + dir);
+            }
+        }
+    }
+
     // Job 6: the GUI preferences are written to GUIPreferences.xml and read back when the file changes on disk.
     [Fact]
     public void GuiPreferences_SaveAndReloadPlacementAndConnectionListOptions()
