@@ -69,6 +69,98 @@ public class TransferTests : IDisposable
 
 	string Remote(string command) => string.Join("\n", _Ssh.RunCommandLines(command));
 
+	//Runs act on the dialog once a modal loop shows it (a WinForms timer ticks inside ShowDialog)
+	static void WhenShown<T>(Action<T> act, Func<T, bool> ready = null) where T : Form
+	{
+		var timer = new System.Windows.Forms.Timer { Interval = 100 };
+		timer.Tick += (s, e) =>
+		{
+			var form = Application.OpenForms.OfType<T>().FirstOrDefault(f => f.Visible && (ready == null || ready(f)));
+			if (form == null)
+				return;
+			timer.Dispose();
+			act(form);
+		};
+		timer.Start();
+	}
+
+	static TControl Find<TControl>(Form form, string name) where TControl : Control => (TControl)form.Controls.Find(name, true)[0];
+
+	[Fact]
+	public void UploadFile_RunsInTheBackgroundAndAsksBeforeOverwriting()
+	{
+		string file = Path.Combine(_Local, "up.txt");
+		File.WriteAllText(file, "uploaded");
+		var dlg = new UploadDialog(new AsyncCommandDelegate(ExecuteAsyncCommand));
+		dlg.RemotePath = _Remote;
+		WhenShown<UploadDialog>(d => { Find<TextBox>(d, "txtLocal").Text = file; Find<Button>(d, "btnOK").PerformClick(); });
+		Assert.Equal(DialogResult.OK, dlg.ShowDialog());
+		Assert.Equal(file, dlg.LocalPath);
+
+		var transfer = DoUploadFile(dlg.LocalPath, dlg.RemotePath);
+		Assert.Null(_Asked);
+		Assert.Equal("up.txt", _SCP.Transfers.Single().FileName);
+		var stats = WaitForTransfers();
+		Assert.Equal(FileTransferManager.TransferStatus.Completed, _SCP.Transfers.Single().Status);
+		Assert.Equal(8, transfer.BytesDone);
+		Assert.Equal("uploaded", Remote($"cat {_Remote}/up.txt"));
+
+		File.WriteAllText(file, "second");
+		Assert.Null(DoUploadFile(file, _Remote));
+		Assert.Equal(_Remote + "/up.txt already exists. Overwrite it?", _Asked);
+		AnswerOverwrite = true;
+		DoUploadFile(file, _Remote);
+		WaitForTransfers();
+		Assert.Equal("second", Remote($"cat {_Remote}/up.txt"));
+	}
+
+	[Fact]
+	public void DownloadFile_LandsInTheLocalFolderAndRetrySucceedsOnceTheFileExists()
+	{
+		Remote($"echo remote > {_Remote}/down.txt");
+		var dlg = new DownloadFileDialog(new AsyncCommandDelegate(ExecuteAsyncCommand), _Remote, true) { OpenLocalDirAfterDownload = false };
+		dlg.LocalPath = _Local;
+		WhenShown<DownloadFileDialog>(d => { Find<TextBox>(d, "txtRemote").Text = _Remote + "/down.txt"; Find<Button>(d, "btnOK").PerformClick(); });
+		Assert.Equal(DialogResult.OK, dlg.ShowDialog());
+		DoDownloadFile(dlg.RemotePath, dlg.LocalPath);
+		WaitForTransfers();
+		Assert.Equal(FileTransferManager.TransferStatus.Completed, _SCP.Transfers[0].Status);
+		Assert.Equal("remote\n", File.ReadAllText(Path.Combine(_Local, "down.txt")));
+
+		//Quick download of a file that is not there yet
+		var failed = DoDownloadFile(_Remote + "/later.txt", _Local);
+		WaitForTransfers();
+		Assert.Equal(FileTransferManager.TransferStatus.Failed, failed.Status);
+		Assert.False(File.Exists(Path.Combine(_Local, "later.txt")));
+		Remote($"echo later > {_Remote}/later.txt");
+		failed.Retry();
+		WaitForTransfers();
+		Assert.Equal(FileTransferManager.TransferStatus.Completed, failed.Status);
+		Assert.Equal("later\n", File.ReadAllText(Path.Combine(_Local, "later.txt")));
+	}
+
+	[Fact]
+	public void OpenRemoteFile_ReturnsTheChosenPathOrNullOnCancel()
+	{
+		Remote($"echo x > {_Remote}/pick.txt");
+		string home = null;
+		var terminal = new TerminalEmulator();
+		terminal.WriteText("me@host:~$ ");
+		Assert.Equal(Remote("pwd"), DirectoryResolver.TryExtract(terminal, _Ssh, ref home));
+		terminal.WriteText($"\r\nme@host:{_Remote}$ ls");
+		var fd = new RemoteOpenFileDialog { InitialDir = DirectoryResolver.TryExtract(terminal, _Ssh, ref home) };
+		fd.CreateProcess += ExecuteAsyncCommand;
+		WhenShown<RemoteFileDialog>(d =>
+		{
+			Find<ListView>(d, "lvFiles").Items.Cast<ListViewItem>().Single(i => i.Text == "pick.txt").Selected = true;
+			Find<Button>(d, "btnOpen").PerformClick();
+		}, d => Find<ListView>(d, "lvFiles").Items.Count > 0);
+		Assert.Equal(_Remote + "/pick.txt", fd.ShowFileDialog());
+
+		WhenShown<RemoteFileDialog>(d => Find<Button>(d, "btnCancel").PerformClick());
+		Assert.Null(fd.ShowFileDialog());
+	}
+
 	[Fact]
 	public void TransfersPanel_SumsActiveAndQueuedCancelsAndRemovesCompleted()
 	{
