@@ -50,6 +50,14 @@ namespace SmarTTY.GUI
                         OnSessionCreated(controller.CreatedSession, controller.FinalSettings);
                     }
                 }
+                else
+                    using (var dlg = new DeviceSettingsDialog(null))
+                        if (dlg.ShowModal() == System.Windows.Forms.DialogResult.OK)
+                        {
+                            if (dlg.save)
+                                _Store.SaveRaw(new RawConnectionSettings { Settings = dlg.Settings });
+                            OnRawConnectionPicked(dlg.Settings);
+                        }
             }
 
             protected override void ReportError(Exception error)
