@@ -110,21 +110,25 @@ public class DeviceTerminalTests
     }
 
     //Mono's file dialog: type the path, press Open/Save
-    static Answerer AnswerFileDialog(FileDialog dialog, string path) => new Answerer(f => f == Get<ComboBox>(dialog, "fileNameComboBox").FindForm(), f =>
+    static Answerer AnswerFileDialog(FileDialog dialog, string path)
+    {
+        dialog.InitialDirectory = Path.GetDirectoryName(path);
+        return new Answerer(f => f == Get<ComboBox>(dialog, "fileNameComboBox").FindForm(), f =>
     {
         Get<ComboBox>(dialog, "fileNameComboBox").Text = path;
         Get<Button>(dialog, "openSaveButton").PerformClick();
     });
+    }
 
     static DeviceTerminalSettings Tcp(int port) => new DeviceTerminalSettings
     {
         Connection = new DeviceTerminalSettings.ConnectionSettings.Tcp { Host = "127.0.0.1", Port = port }
     };
 
-    //Program.cs: Application.Run(new DeviceTerminalHostForm(PendingRawConnectionSettings))
+    //Program.cs: Application.Run(new DeviceTerminalHostForm(win.Controller.PendingRawConnectionSettings))
     static DeviceTerminalHostForm Open(DeviceTerminalSettings settings, out DeviceTerminalControl control)
     {
-        var form = new DeviceTerminalHostForm(new RawConnectionSettings { Settings = settings });
+        var form = new DeviceTerminalHostForm(settings);
         form.Show();
         Application.DoEvents();
         control = Get<DeviceTerminalControl>(form, "deviceTerminalControl1");
@@ -258,6 +262,8 @@ public class DeviceTerminalTests
         Directory.CreateDirectory(dir);
         try
         {
+            var messages = new List<string>();
+            using (new Answerer(f => f.GetType().Name == "MessageBoxForm", f => { messages.Add(Get<string>(f, "msgbox_text")); f.Close(); }))
             using (var peer = new Peer())
             using (var form = Open(Tcp(peer.Port), out var control))
             {
@@ -294,6 +300,7 @@ public class DeviceTerminalTests
                 using (AnswerFileDialog(Get<SaveFileDialog>(control, "saveFileDialog1"), savedHex))
                     Get<ToolStripButton>(control, "toolStripButton2").PerformClick();
                 Assert.Equal(new byte[] { 0, 1, 0x80, 0xFF }, File.ReadAllBytes(savedHex));
+                Assert.Empty(messages);
             }
         }
         finally
@@ -445,6 +452,26 @@ public class DeviceTerminalTests
             Assert.Equal(9600, opened.BaudRate);
             Assert.Equal(System.IO.Ports.Parity.Even, opened.Parity);
             Assert.Equal(System.IO.Ports.Handshake.XOnXOff, opened.Handshake);
+        }
+    }
+
+    [Fact]
+    public void SavedSerialConnection_FileNameIsValidForADevicePath()
+    {
+        string dir = Path.Combine(Path.GetTempPath(), "rawstore-" + Guid.NewGuid().ToString("N"));
+        Directory.CreateDirectory(dir);
+        try
+        {
+            var settings = Serial("/dev/ttyUSB0");
+            ((DeviceTerminalSettings.ConnectionSettings.Serial)settings.Connection).DeviceDescription = "FTDI";
+            new ConnectionStore(dir).SaveRaw(new RawConnectionSettings { Settings = settings });
+            var loaded = new ConnectionStore(dir).RawConnections.Single();
+            Assert.Equal("/dev/ttyUSB0", ((DeviceTerminalSettings.ConnectionSettings.Serial)loaded.Settings.Connection).ComPortName);
+            Assert.Equal(9600, ((DeviceTerminalSettings.ConnectionSettings.Serial)loaded.Settings.Connection).AdvancedSettings.BaudRate);
+        }
+        finally
+        {
+            Directory.Delete(dir, true);
         }
     }
 }
