@@ -1,7 +1,9 @@
 using System;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Windows.Forms;
 using SmarTTY.GUI;
 using VisualTTY;
 using VisualTTY.DeviceTerminal;
@@ -14,6 +16,50 @@ public class ProgramTests
         string dir = Path.Combine(Path.GetTempPath(), "smartty-program-" + Guid.NewGuid().ToString("N"));
         Directory.CreateDirectory(dir);
         return dir;
+    }
+
+    static void RunMain(params string[] args) => typeof(SshConnection).Assembly.GetType("Program")
+        .GetMethod("Main", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, new object[] { args });
+
+    //Jobs 1 and 2: the WinForms starts that Mono runs; a timer answers the question and closes each form once it is shown
+    [Fact]
+    public void Start_UpdateSysrootOffersToCreateTheDirAndOpensTheSyncForm_CrossOpensTheSetupForm()
+    {
+        string dir = TempDir(), sysroot = Path.Combine(dir, "sysroot");
+        var seen = new List<string>();
+        using (var timer = new System.Windows.Forms.Timer { Interval = 100 })
+        {
+            timer.Tick += (s, e) =>
+            {
+                foreach (Form f in Application.OpenForms.Cast<Form>().ToArray())
+                {
+                    var yes = f.Controls.OfType<Button>().FirstOrDefault(b => b.Text.Replace("&", "") == "Yes");
+                    if (yes != null)
+                    {
+                        seen.Add("asked");
+                        yes.PerformClick();
+                    }
+                    else if (f.Visible && (f.GetType().Name == "SysrootSyncForm" || f.GetType().Name == "SysrootSetupForm"))
+                    {
+                        seen.Add(f.GetType().Name + (f.Controls.Find("txtSysroot", true).FirstOrDefault()?.Text == sysroot ? " " + sysroot : ""));
+                        f.Close();
+                    }
+                }
+            };
+            timer.Start();
+            try
+            {
+                RunMain("/UpdateSysroot:" + sysroot);
+                Assert.True(Directory.Exists(sysroot));
+                RunMain("/UpdateSysroot:" + sysroot);
+                RunMain("/cross");
+                Assert.Equal(new[] { "asked", "SysrootSyncForm " + sysroot, "SysrootSyncForm " + sysroot, "SysrootSetupForm" }, seen);
+            }
+            finally
+            {
+                Directory.Delete(dir, true);
+            }
+        }
     }
 
     //Job 3: what ConnectionSelectionWindow.ControllerImpl does below the window (ControllerImpl adds only the WPF dialogs to this base)
