@@ -4,12 +4,128 @@ using System.Drawing;
 using System.IO;
 using System.Linq;
 using System.Threading;
+using System.Windows.Forms;
+using ManagedLibSSH2;
 using SmarTTY.GUI.Backend;
 using VisualTTY;
 using Xunit;
 
 public class MainWindowTests
 {
+    // Job 1: a terminal tab as MainWindowController.CreateNewTerminal joins it: a PTY shell channel, the settings applied,
+    // keys written to the channel, a resize reaching the PTY, the log menu recording what arrives.
+    [Fact]
+    public void TerminalTab_ShellChannelWithSettingsInputResizeAndLog()
+    {
+        var settings = new GlobalSettings { FontName = FontFamily.GenericMonospace.Name, FontSize = 11, ShowUnrecognizedCharactersAsHex = true, BeepMode = TerminalEmulator.BeepMode.None, LargeBlockCutoffPoint = 4096, PaletteOverride = ConsolePalette.PuTTY };
+        string log = Path.Combine(Path.GetTempPath(), "smartty-tab-" + Guid.NewGuid() + ".log");
+        using (var form = new Form { ClientSize = new Size(640, 400) })
+        using (var worker = new IUiDispatcher())
+        using (var connection = SshTests.ConnectWithPassword())
+        using (var channel = connection.OpenChannel(null, "xterm", ChannelMode.Normal))
+        {
+            channel.IsEof = ChannelMode.Application;
+            var terminal = new TerminalEmulator { Dock = DockStyle.Fill, UiDispatcher = worker, Settings = settings };
+            terminal.DataSent += (s, data, source) => channel.WriteControlStream(data, 0, data.Length);
+            terminal.SizeChanged += (t, cols, rows) => channel.ResizePty(cols, rows, 0, 0);
+            terminal.ShowUnrecognizedAsHex = settings.ShowUnrecognizedCharactersAsHex;
+            terminal.MaxBufferLength = settings.LargeBlockCutoffPoint;
+            terminal.BellMode = settings.BeepMode;
+            terminal.SetPalette(settings.PaletteOverride);
+            terminal.Font = new Font(settings.FontName, settings.FontSize);
+            form.Controls.Add(terminal);
+            form.Show();
+            Application.DoEvents();
+            var decoder = new Utf8ChunkDecoder();
+            channel.DataReceived += (s, d, o, l, i) => { terminal.EnqueueText(decoder.Decode(d, o, l)); terminal.WriteLog(d, o, l); };
+            channel.ReadAsyncEnabled = true;
+            channel.ResizePty(terminal.CellGridSize.Width, terminal.CellGridSize.Height, 0, 0);
+            terminal.SetLogFile(log);
+            try
+            {
+                form.ClientSize = new Size(500, 300);
+                Application.DoEvents();
+                string expected = terminal.CellGridSize.Height + " " + terminal.CellGridSize.Width;
+                var keyPress = typeof(Control).GetMethod("OnKeyPress", System.Reflection.BindingFlags.Instance | System.Reflection.BindingFlags.NonPublic);
+                foreach (char c in "stty size\r")
+                    keyPress.Invoke(terminal, new object[] { new KeyPressEventArgs(c) });
+                bool shown = false;
+                for (int i = 0; i < 200 && !shown; i++, Thread.Sleep(50))
+                {
+                    Application.DoEvents();
+                    shown = Enumerable.Range(0, terminal.CellGridSize.Height).Any(r => terminal.GetLineText(r).Trim() == expected);
+                }
+                Assert.True(shown, expected);
+            }
+            finally
+            {
+                terminal.SetLogFile(null);
+            }
+            string logged = "";
+            for (int i = 0; i < 100 && !logged.Contains("stty size"); i++, Thread.Sleep(50))
+                using (var reader = new StreamReader(new FileStream(log, FileMode.Open, FileAccess.Read, FileShare.ReadWrite)))
+                    logged = reader.ReadToEnd();
+            File.Delete(log);
+            Assert.Contains("stty size", logged);
+        }
+    }
+
+    class SessionContext : ISessionContext
+    {
+        public SshConnection Session { get; set; }
+        public VirtualTerminalSettings VTSettings { get; } = new VirtualTerminalSettings();
+        public string TitleWithUserName => "test";
+        public bool IsRoot => false;
+        public SessionAnalyzer ProvideAnalyzer() => new SessionAnalyzer(this, Session);
+    }
+
+    // Job 2: the file explorer of a Smart Terminal tab lists the terminal's directory (with sizes), filters it and enters a folder by 'cd' in the terminal.
+    [Fact]
+    public void FileExplorer_ListsFiltersAndEntersFolders()
+    {
+        using (var connection = SshTests.ConnectWithPassword())
+        using (var form = new Form { ClientSize = new Size(640, 400) })
+        {
+            string dir = connection.RunCommandLines("mktemp -d")[0];
+            try
+            {
+                connection.RunCommandLines("cd " + dir + " && mkdir sub && head -c 2048 /dev/zero > 'big file.bin' && touch sub/inner");
+                var terminal = new SmartTerminal(new SessionContext { Session = connection }, dir) { Dock = DockStyle.Fill };
+                form.Controls.Add(terminal);
+                form.Show();
+                var explorer = new FileExplorer(terminal) { IsVisible = true };
+                Func<string, FileExplorer.ItemWrapper[]> listed = d =>
+                {
+                    for (int i = 0; i < 200; i++, Thread.Sleep(50))
+                    {
+                        Application.DoEvents();
+                        var items = explorer.FilteredItems;
+                        if (items != null && items.Length > 0 && items[0].FullPath.StartsWith(d + "/") && explorer.ProgressText == null)
+                            return items;
+                    }
+                    return null;
+                };
+                explorer.IsActive = true;
+                var listing = listed(dir);
+                Assert.Equal(new[] { "..", "sub", "big file.bin" }, listing.Select(i => i.Name));
+                Assert.Equal(new[] { "<dir>", "<dir>", "2048" }, listing.Select(i => i.Size));
+                Assert.Equal(dir + "/big file.bin", listing[2].FullPath);
+
+                explorer.Filter = "FILE";
+                Assert.Equal(new[] { "big file.bin" }, explorer.FilteredItems.Select(i => i.Name));
+
+                explorer.GoToDirectory("sub");
+                Assert.Equal(dir + "/sub", terminal.ScrollbackTop);
+                Assert.Equal("", explorer.Filter);
+                Assert.Equal(new[] { "..", "inner" }, listed(dir + "/sub").Select(i => i.Name));
+            }
+            finally
+            {
+                connection.RunCommandLines("rm -rf " + dir);
+            }
+        }
+    }
+
     // Job 6: the GUI preferences are written to GUIPreferences.xml and read back when the file changes on disk.
     [Fact]
     public void GuiPreferences_SaveAndReloadPlacementAndConnectionListOptions()
