@@ -194,13 +194,18 @@ public class SshSession : IDisposable {
 		return h;
 	}
 
+	//libssh2 keeps part of a channel's setup state in the session: channels are set up one at a time
+	readonly object _OpenLock = new object();
+
 	public Libssh2Channel OpenChannel(string command, string terminalType, ChannelMode mode) {
-		IntPtr h = OpenChannelHandle();
-		try {
-			return new Libssh2Channel(this, h, command, terminalType, UsePty, mode);
-		} catch {
-			ReleaseHandle(ref h);
-			throw;
+		lock (_OpenLock) {
+			IntPtr h = OpenChannelHandle();
+			try {
+				return new Libssh2Channel(this, h, command, terminalType, UsePty, mode);
+			} catch {
+				ReleaseHandle(ref h);
+				throw;
+			}
 		}
 	}
 
@@ -253,12 +258,14 @@ public class SshSession : IDisposable {
 	}
 
 	Libssh2Channel OpenScpChannel(string command) {
-		IntPtr h = OpenChannelHandle();
-		try {
-			return new Libssh2Channel(this, h, command, null, false, ChannelMode.Ignore);
-		} catch {
-			ReleaseHandle(ref h);
-			throw;
+		lock (_OpenLock) {
+			IntPtr h = OpenChannelHandle();
+			try {
+				return new Libssh2Channel(this, h, command, null, false, ChannelMode.Ignore);
+			} catch {
+				ReleaseHandle(ref h);
+				throw;
+			}
 		}
 	}
 

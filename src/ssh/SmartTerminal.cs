@@ -1104,6 +1104,8 @@ public class SmartTerminal : TerminalEmulator
         private bool receivedFirstOutput;
         private Utf8ChunkDecoder utf8Decoder = new Utf8ChunkDecoder();
 
+        public int ExitStatus => channel.ExitStatus;
+
         public ChannelSession(Libssh2Channel channel, SmartTerminal term, PatternTokenizer log)
         {
             this.channel = channel;
@@ -1198,7 +1200,12 @@ public class SmartTerminal : TerminalEmulator
     {
         doInvoke(new Action(() =>
         {
+            int exitCode = item?.ExitStatus ?? 0;
             item?.Dispose();
+            if (exitCode != 0)
+            {
+                WriteText(Colorize(string.Format("'{0}' exited with code {1}", line, exitCode), 1));
+            }
             ResetHighlighter();
             this.interactiveSession = null;
             ShowPrompt();

@@ -183,6 +183,8 @@ public class SmartTerminalTests
             f.Run("echo smart-$((6*7))");
             Assert.Contains("smart-42", f.TextLines);
             Assert.EndsWith("$ ", f.Text.Split('\n').Last(l => l.Trim() != ""));
+            f.Run("exit 3");
+            Assert.Contains("'exit 3' exited with code 3", f.TextLines);
 
             int prompts = f.PromptCount;
             f.Type("sleep 30\r");

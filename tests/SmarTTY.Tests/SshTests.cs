@@ -110,6 +110,21 @@ public class SshTests
 	}
 
 	[Fact]
+	public void Commands_FromSeveralThreadsAtOnce()
+	{
+		//A completion listing runs on a background thread while the Smart Terminal starts the typed command
+		using (var c = ConnectWithPassword())
+		{
+			var results = new List<string>[8];
+			var threads = Enumerable.Range(0, results.Length).Select(i => new Thread(() => results[i] = c.RunCommandLines("echo " + i))).ToList();
+			threads.ForEach(t => t.Start());
+			threads.ForEach(t => t.Join());
+			for (int i = 0; i < results.Length; i++)
+				Assert.Equal(new[] { i.ToString() }, results[i]);
+		}
+	}
+
+	[Fact]
 	public void Shell_RunsTypedCommandAndFollowsPtyResize()
 	{
 		using (var c = ConnectWithPassword())
