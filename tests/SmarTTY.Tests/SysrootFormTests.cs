@@ -112,6 +112,175 @@ public class SysrootFormTests : IDisposable
 			job = new CapturedCommand(process);
 	};
 
+	//Picks the test server in the HostSelectionForm that the form's "Select..." button opens, as a user does with a saved connection
+	static void ChooseHost(UiDriver driver, Form form, string selectButton)
+	{
+		string alias = "sysroot-" + Guid.NewGuid().ToString("N");
+		var settings = new SSHConnectionSettings { HostName = TestServer.Host + ":" + TestServer.Port, UserName = TestServer.User, ConnectionAlias = alias, AuthenticationType = ManagedLibSSH2.AuthType.Password };
+		settings.EncryptedSavedPassword = PasswordProtector.EncryptPassword(TestServer.Password, "com.dravidor.smartty.passwords");
+		var store = new ConnectionStore();
+		store.SaveSettings(settings);
+		Form hosts = null;
+		try
+		{
+			driver.OnForm = f =>
+			{
+				if (!(f is HostSelectionForm))
+					return false;
+				hosts = f;
+				f.Controls["txtFilter"].Text = alias;
+				f.BeginInvoke((Action)(() => Call(f, "lvConfiguration_DoubleClick", null, EventArgs.Empty)));
+				return true;
+			};
+			Get<Button>(form, selectButton).PerformClick();
+			hosts.Dispose();
+		}
+		finally
+		{
+			File.Delete(new ConnectionStore().SshConnections.First(c => c.ConnectionAlias == alias).FileName);
+		}
+	}
+
+	[Fact]
+	public void SysrootSync_DownloadsByTarAndByFileRecordsInfoCancelsAndCopiesLog()
+	{
+		string remote = MakeRemoteTree("remote");
+		foreach (bool fileByFile in new[] { false, true })
+		{
+			string sysroot = Path.Combine(_Dir, "sysroot" + fileByFile);
+			Directory.CreateDirectory(sysroot);
+			using (var driver = new UiDriver())
+			{
+				var form = new SysrootSyncForm(sysroot);
+				form.Show();
+				ChooseHost(driver, form, "_btnSelectLinuxMachine");
+				Assert.Equal(TestServer.Host + ":" + TestServer.Port, Get<TextBox>(form, "_txtLinuxMachine").Text);
+				Get<TextBox>(form, "_txtRemoteDirs").Text = remote + "\r\n" + remote + "/sub";
+				Get<CheckBox>(form, "_cbFileByFile").Checked = fileByFile;
+				Get<Button>(form, "_btnSync").PerformClick();
+				Pump(() => form.IsDisposed);
+				Assert.Equal(new[] { "Information: Sysroot synchronized successfully" }, driver.Messages);
+			}
+			Assert.Equal("hello", File.ReadAllText(Path.Combine(sysroot + remote, "file.txt")));
+			Assert.Equal("#define X 1", File.ReadAllText(Path.Combine(sysroot + remote, "sub", "inner.h")));
+			SysrootInfo info;
+			using (var fs = File.OpenRead(Path.Combine(sysroot, SysrootInfo.FileName)))
+				info = (SysrootInfo)new XmlSerializer(typeof(SysrootInfo)).Deserialize(fs);
+			Assert.Equal(TestServer.Host + ":" + TestServer.Port, info.HostNameOfOrigin);
+			Assert.Equal(new[] { remote, remote + "/sub" }, info.SynchronizedDirectories);
+			Assert.True((DateTime.Now - info.UpdateTime).TotalMinutes < 5);
+		}
+
+		using (var driver = new UiDriver())
+		using (var form = new SysrootSyncForm(Path.Combine(_Dir, "cancelled")))
+		{
+			form.Show();
+			ChooseHost(driver, form, "_btnSelectLinuxMachine");
+			Get<TextBox>(form, "_txtRemoteDirs").Text = remote;
+			Get<Button>(form, "_btnSync").PerformClick();
+			Get<Button>(form, "_btnCancel").PerformClick();
+			Pump(() => driver.Messages.Count > 0);
+			Assert.StartsWith("Error: ", driver.Messages[0]);
+			Assert.Contains("cancel", driver.Messages[0]);
+			Assert.True(Get<Button>(form, "_btnSync").Enabled);
+			Assert.False(File.Exists(Path.Combine(_Dir, "cancelled", SysrootInfo.FileName)));
+
+			Get<StringBuilder>(form, "_progressLog").Append("log line");
+			Call(form, "_linkLabel1_Click", null, null);
+			Assert.Equal("log line", Clipboard.GetText());
+		}
+	}
+
+	const string Target = "arm-test-linux-gnueabihf";
+
+	static readonly string[] QmakeKeys = { "qt_prfxpath=", "qt_hdrspath=", "qt_libspath=", "qt_binspath=", "qt_datapath=" };
+
+	//A toolchain as the form expects it: <tc>/bin/<target>-gcc.exe, <tc>/<target>/sysroot, and a qmake.exe holding qt_*path= strings
+	(string qmake, string gcc, string sysroot) MakeToolchain()
+	{
+		string tc = Path.Combine(_Dir, "toolchain");
+		Directory.CreateDirectory(Path.Combine(tc, "bin"));
+		string sysroot = Path.Combine(tc, Target, "sysroot");
+		Directory.CreateDirectory(sysroot);
+		string gcc = Path.Combine(tc, "bin", Target + "-gcc.exe");
+		File.WriteAllText(gcc, "");
+		string qmake = Path.Combine(_Dir, "qt", "qmake.exe");
+		Directory.CreateDirectory(Path.GetDirectoryName(qmake));
+		var bytes = new List<byte>(Encoding.ASCII.GetBytes("MZ"));
+		foreach (string key in QmakeKeys)
+		{
+			bytes.AddRange(Encoding.ASCII.GetBytes(key + "C:/Qt/4.8"));
+			bytes.AddRange(new byte[300]);
+		}
+		File.WriteAllBytes(qmake, bytes.ToArray());
+		return (qmake, gcc, sysroot);
+	}
+
+	class SetupForm : SysrootSetupForm
+	{
+		//The body of the worker thread StartPreparation starts, with the test's directories instead of Qt's
+		public void Build(string sysroot, string[] dirs, string qmake, string gcc)
+			=> new Thread(() => StartToolchainBuild(sysroot, dirs, false, TestServer.Host, qmake, gcc, Target)).Start();
+	}
+
+	[Fact]
+	public void CrossToolchain_RefusesMissingInputsPreparesQmakeSysrootAndMkspecs()
+	{
+		var (qmake, gcc, sysroot) = MakeToolchain();
+		string remote = MakeRemoteTree("remote");
+		using (var driver = new UiDriver())
+		using (var form = new SetupForm())
+		{
+			form.Show();
+			var txtLocalFile = Get<TextBox>(form, "txtLocalFile");
+			Get<TextBox>(form, "txtGcc").Text = gcc;
+			Assert.Equal(Target, Get<TextBox>(form, "txtTarget").Text);
+			//Missing qmake, then no host: refused before anything starts
+			txtLocalFile.Text = qmake + ".missing";
+			Get<Button>(form, "btnMake").PerformClick();
+			txtLocalFile.Text = qmake;
+			Get<Button>(form, "btnMake").PerformClick();
+			Pump(() => driver.Messages.Count == 2);
+			Assert.Contains("does not exist", driver.Messages[0]);
+			Assert.Contains("Linux machine", driver.Messages[1]);
+			Assert.False(Get<Panel>(form, "pnlProgress").Visible);
+			Assert.True(Get<Button>(form, "btnMake").Enabled);
+			Assert.False(File.Exists(Path.Combine(Path.GetDirectoryName(gcc), "qmake.exe")));
+
+			//Cancel during the download of the Qt directories stops the job and says so
+			ChooseHost(driver, form, "btnSelectHost");
+			Get<Button>(form, "btnMake").PerformClick();
+			Get<Button>(form, "btnCancel").PerformClick();
+			Pump(() => driver.Messages.Count == 3);
+			Assert.StartsWith("Error: ", driver.Messages[2]);
+			Assert.Contains("cancel", driver.Messages[2]);
+			Assert.True(Get<Button>(form, "btnMake").Enabled);
+		}
+		using (var driver = new UiDriver())
+		{
+			var form = new SetupForm();
+			form.Show();
+			ChooseHost(driver, form, "btnSelectHost");
+			form.Build(sysroot, new[] { remote, "/nonexistent-dir" }, qmake, gcc);
+			Pump(() => form.IsDisposed);
+			Assert.Equal(1, driver.Messages.Count);
+			Assert.StartsWith("Information: The cross-toolchain is now ready", driver.Messages[0]);
+		}
+		string localQmake = Path.Combine(Path.GetDirectoryName(gcc), "qmake.exe");
+		string patched = Encoding.ASCII.GetString(File.ReadAllBytes(localQmake));
+		string sysrootSlash = sysroot.Replace('\\', '/');
+		Assert.Contains("qt_hdrspath=" + sysrootSlash + "/usr/include/qt4\0", patched);
+		Assert.Contains("qt_binspath=" + Path.GetDirectoryName(Path.GetDirectoryName(gcc)).Replace('\\', '/') + "\0", patched);
+		Assert.DoesNotContain("C:/Qt/4.8", patched);
+		Assert.Equal("hello", File.ReadAllText(Path.Combine(sysroot + remote, "file.txt")));
+		string mkspecs = Path.Combine(sysroot, "usr", "share", "qt4", "mkspecs", Target);
+		Assert.Contains("QMAKE_CXX               = " + gcc.Replace("-gcc.exe", "-g++.exe"), File.ReadAllText(Path.Combine(mkspecs, "qmake.conf")));
+		Assert.True(File.Exists(Path.Combine(mkspecs, "qplatformdefs.h")));
+		string bat = File.ReadAllText(Path.ChangeExtension(localQmake, ".bat"));
+		Assert.Contains("set QMAKESPEC=" + sysrootSlash + "/usr/share/qt4/mkspecs/" + Target, bat);
+		Assert.True(File.Exists(Path.Combine(sysroot, SysrootInfo.FileName)));
+	}
+
 	[Fact]
 	public void RemoteFileDialog_ListsGoesUpAndIntoFoldersReturnsPathAndShowsErrors()
 	{
