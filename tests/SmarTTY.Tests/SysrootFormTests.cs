@@ -263,7 +263,7 @@ public class SysrootFormTests : IDisposable
 			ChooseHost(driver, form, "btnSelectHost");
 			form.Build(sysroot, new[] { remote, "/nonexistent-dir" }, qmake, gcc);
 			Pump(() => form.IsDisposed);
-			Assert.Equal(1, driver.Messages.Count);
+			Assert.Single(driver.Messages);
 			Assert.StartsWith("Information: The cross-toolchain is now ready", driver.Messages[0]);
 		}
 		string localQmake = Path.Combine(Path.GetDirectoryName(gcc), "qmake.exe");
