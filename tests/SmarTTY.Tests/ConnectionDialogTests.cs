@@ -11,6 +11,7 @@ using VisualTTY;
 using VisualTTY.Backend;
 using VisualTTY.DeviceTerminal;
 using Xunit;
+using static WinFormsDriver;
 
 //The WinForms connection dialogs, driven as the user drives them, against the test SSH server
 public class ConnectionDialogTests
@@ -20,69 +21,7 @@ public class ConnectionDialogTests
 	static string Host => "localhost:" + TestServer.Port;
 	static string SavedFile => Path.Combine(GlobalSettings.DataDirectory, "SavedConnections", TestServer.User + "@localhost_" + TestServer.Port + ".sshconnection");
 
-	static T Get<T>(object o, string name)
-	{
-		for (var t = o.GetType(); ; t = t.BaseType)
-		{
-			var field = t.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic);
-			if (field != null)
-				return (T)field.GetValue(o);
-		}
-	}
-	static void Call(object o, string handler) => o.GetType().GetMethod(handler, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(o, new object[] { o, EventArgs.Empty });
 	static string Unique(string prefix) => prefix + "-" + Guid.NewGuid().ToString("N").Substring(0, 12);
-
-	static void PumpUntil(Func<bool> done, string what)
-	{
-		var sw = Stopwatch.StartNew();
-		while (!done())
-		{
-			Assert.True(sw.Elapsed.TotalSeconds < 30, "Timed out: " + what);
-			Application.DoEvents();
-			Thread.Sleep(10);
-		}
-	}
-
-	//Answers each dialog that opens and passes the filter, from a WinForms timer: modal dialogs run their own message loop
-	sealed class Answerer : IDisposable
-	{
-		readonly System.Windows.Forms.Timer _Timer = new System.Windows.Forms.Timer { Interval = 50 };
-		readonly HashSet<Form> _Seen = new HashSet<Form>();
-		public Exception Error;
-
-		public Answerer(Func<Form, bool> filter, Action<Form> answer)
-		{
-			_Timer.Tick += (s, e) =>
-			{
-				foreach (var f in Application.OpenForms.Cast<Form>().ToList())
-					if (f.Visible && filter(f) && _Seen.Add(f))
-						try { answer(f); }
-						catch (Exception ex) { Error = Error ?? ex; f.Close(); }
-			};
-			_Timer.Start();
-		}
-
-		public static Answerer For<T>(Action<T> answer) where T : Form => new Answerer(f => f is T, f => answer((T)f));
-
-		public void Dispose()
-		{
-			_Timer.Dispose();
-			if (Error != null)
-				throw new Exception("The dialog answer failed", Error);
-		}
-	}
-
-	//Mono's message box and file dialogs (the names are Mono's own)
-	static Answerer AnswerYes() => new Answerer(f => f.GetType().Name == "MessageBoxForm", f => f.DialogResult = DialogResult.Yes);
-	static Answerer AnswerFileDialog(FileDialog dialog, string path)
-	{
-		dialog.InitialDirectory = Path.GetDirectoryName(path);
-		return new Answerer(f => f == Get<ComboBox>(dialog, "fileNameComboBox").FindForm(), f =>
-		{
-			Get<ComboBox>(dialog, "fileNameComboBox").Text = Path.GetFileName(path);
-			Get<Button>(dialog, "openSaveButton").PerformClick();
-		});
-	}
 
 	static SSHConnectionSettings Save(string alias, string password)
 	{

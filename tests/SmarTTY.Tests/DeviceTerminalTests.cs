@@ -12,33 +12,11 @@ using System.Threading;
 using System.Windows.Forms;
 using VisualTTY.DeviceTerminal;
 using Xunit;
+using static WinFormsDriver;
 
 //The raw terminal window ("SmarTTY - Raw Terminal") as Program.cs opens it, against a TCP peer on 127.0.0.1
 public class DeviceTerminalTests
 {
-    static T Get<T>(object o, string name)
-    {
-        for (var t = o.GetType(); ; t = t.BaseType)
-        {
-            var field = t.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
-            if (field != null)
-                return (T)field.GetValue(o);
-        }
-    }
-
-    static void Call(object o, string method, params object[] args) => o.GetType().GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(o, args);
-
-    static void PumpUntil(Func<bool> done, string what)
-    {
-        var sw = Stopwatch.StartNew();
-        while (!done())
-        {
-            Assert.True(sw.Elapsed.TotalSeconds < 15, "Timed out: " + what);
-            Application.DoEvents();
-            Thread.Sleep(10);
-        }
-    }
-
     //The peer: a TCP listener on 127.0.0.1 that collects what the terminal sends
     sealed class Peer : IDisposable
     {
@@ -89,37 +67,6 @@ public class DeviceTerminalTests
         }
     }
 
-    //Answers each dialog that opens and passes the filter, from a WinForms timer: modal dialogs run their own message loop
-    sealed class Answerer : IDisposable
-    {
-        readonly System.Windows.Forms.Timer _Timer = new System.Windows.Forms.Timer { Interval = 50 };
-        readonly HashSet<Form> _Seen = new HashSet<Form>();
-
-        public Answerer(Func<Form, bool> filter, Action<Form> answer)
-        {
-            _Timer.Tick += (s, e) =>
-            {
-                foreach (var f in Application.OpenForms.Cast<Form>().ToList())
-                    if (f.Visible && filter(f) && _Seen.Add(f))
-                        answer(f);
-            };
-            _Timer.Start();
-        }
-
-        public void Dispose() => _Timer.Dispose();
-    }
-
-    //Mono's file dialog: type the path, press Open/Save
-    static Answerer AnswerFileDialog(FileDialog dialog, string path)
-    {
-        dialog.InitialDirectory = Path.GetDirectoryName(path);
-        return new Answerer(f => f == Get<ComboBox>(dialog, "fileNameComboBox").FindForm(), f =>
-    {
-        Get<ComboBox>(dialog, "fileNameComboBox").Text = path;
-        Get<Button>(dialog, "openSaveButton").PerformClick();
-    });
-    }
-
     static DeviceTerminalSettings Tcp(int port) => new DeviceTerminalSettings
     {
         Connection = new DeviceTerminalSettings.ConnectionSettings.Tcp { Host = "127.0.0.1", Port = port }
@@ -133,16 +80,6 @@ public class DeviceTerminalTests
         Application.DoEvents();
         control = Get<DeviceTerminalControl>(form, "deviceTerminalControl1");
         return form;
-    }
-
-    static string[] Screen(TerminalEmulator terminal) => Enumerable.Range(0, terminal.CellGridSize.Height).Select(row => terminal.GetLineText(row).TrimEnd()).ToArray();
-
-    static TerminalEmulatorControl.TextCell Cell(TerminalEmulator terminal, int row, int column)
-    {
-        object screen = typeof(TerminalEmulatorControl).GetProperty("ActiveScreen", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(terminal);
-        object lines = screen.GetType().GetField("lines").GetValue(screen);
-        object state = lines.GetType().GetMethod("GetRow").Invoke(lines, new object[] { row });
-        return ((TerminalEmulatorControl.TextCell[])state.GetType().GetField("Cells").GetValue(state))[column];
     }
 
     //A keystroke: KeyDown, then KeyPress unless the key was suppressed

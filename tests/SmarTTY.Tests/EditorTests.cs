@@ -5,6 +5,7 @@ using System.Threading;
 using System.Windows.Forms;
 using VisualTTY;
 using Xunit;
+using static WinFormsDriver;
 using Pos = TextDocument.TextPosition;
 
 public class EditorTests
@@ -22,12 +23,7 @@ public class EditorTests
 
     internal static void Key(Control c, Keys keys, char ch = '\0')
     {
-        Type x11 = typeof(Control).Assembly.GetType("System.Windows.Forms.XplatUIX11");
-        object keyboard = x11.GetField("Keyboard", BindingFlags.Static | BindingFlags.NonPublic).GetValue(null);
-        byte[] state = (byte[])keyboard.GetType().GetField("key_state_table", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(keyboard);
-        state[0x10] = (byte)((keys & Keys.Shift) != 0 ? 0x80 : 0);
-        state[0x11] = (byte)((keys & Keys.Control) != 0 ? 0x80 : 0);
-        state[0x12] = (byte)((keys & Keys.Alt) != 0 ? 0x80 : 0);
+        HoldModifiers(keys);
         try
         {
             Deliver(c, 0x100, (IntPtr)(int)(keys & Keys.KeyCode), IntPtr.Zero);
@@ -36,7 +32,7 @@ public class EditorTests
         }
         finally
         {
-            state[0x10] = state[0x11] = state[0x12] = 0;
+            HoldModifiers(Keys.None);
         }
         Application.DoEvents();
     }
@@ -71,16 +67,6 @@ public class EditorTests
         editor.Focus();
         Application.DoEvents();
         return editor;
-    }
-
-    static void Pump(Func<bool> done)
-    {
-        for (int i = 0; i < 1000 && !done(); i++)
-        {
-            Application.DoEvents();
-            Thread.Sleep(20);
-        }
-        Assert.True(done());
     }
 
     // Clicks the button of the message box that shows up next.

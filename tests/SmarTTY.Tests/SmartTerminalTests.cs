@@ -7,6 +7,7 @@ using System.Threading;
 using System.Windows.Forms;
 using VisualTTY;
 using Xunit;
+using static WinFormsDriver;
 
 public class SmartTerminalTests
 {
@@ -150,27 +151,6 @@ public class SmartTerminalTests
             Form.Dispose();
             Worker.Dispose();
             Context.Dispose();
-        }
-    }
-
-    //Mono's X11 keyboard state is what Control.ModifierKeys reads; the terminal checks it for Ctrl+key shortcuts
-    static void HoldControl(bool down)
-    {
-        const BindingFlags all = BindingFlags.Static | BindingFlags.NonPublic | BindingFlags.Instance;
-        var x11 = typeof(Control).Assembly.GetType("System.Windows.Forms.XplatUIX11");
-        object keyboard = x11?.GetField("Keyboard", all)?.GetValue(null);
-        if (keyboard != null)
-            ((byte[])keyboard.GetType().GetField("key_state_table", all).GetValue(keyboard))[(int)Keys.ControlKey] = (byte)(down ? 0x80 : 0);
-    }
-
-    static void Pump(Func<bool> condition, int timeoutMs = 20000)
-    {
-        var deadline = DateTime.Now.AddMilliseconds(timeoutMs);
-        while (!condition())
-        {
-            Assert.True(DateTime.Now < deadline, "Timed out");
-            Application.DoEvents();
-            Thread.Sleep(20);
         }
     }
 

@@ -11,6 +11,7 @@ using System.Windows.Forms;
 using System.Xml.Serialization;
 using VisualTTY;
 using Xunit;
+using static WinFormsDriver;
 
 //Sysroot forms, remote file/folder dialogs, About box, yum client and the tree grid, under Mono + Xvfb
 public class SysrootFormTests : IDisposable
@@ -27,17 +28,6 @@ public class SysrootFormTests : IDisposable
 		try { Directory.Delete(_Dir, true); } catch { }
 	}
 
-	static T Get<T>(object obj, string name)
-	{
-		for (Type t = obj.GetType(); t != null; t = t.BaseType)
-		{
-			var f = t.GetField(name, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public);
-			if (f != null)
-				return (T)f.GetValue(obj);
-		}
-		throw new MissingFieldException(obj.GetType().Name, name);
-	}
-
 	static void Set(object obj, string name, object value)
 	{
 		for (Type t = obj.GetType(); t != null; t = t.BaseType)
@@ -46,20 +36,6 @@ public class SysrootFormTests : IDisposable
 			if (f != null) { f.SetValue(obj, value); return; }
 		}
 		throw new MissingFieldException(obj.GetType().Name, name);
-	}
-
-	static void Call(object obj, string name, params object[] args)
-		=> obj.GetType().GetMethod(name, BindingFlags.Instance | BindingFlags.NonPublic).Invoke(obj, args);
-
-	static void Pump(Func<bool> done, int timeoutMs = 120000)
-	{
-		var sw = Stopwatch.StartNew();
-		while (!done())
-		{
-			Assert.True(sw.ElapsedMilliseconds < timeoutMs, "Timed out");
-			Application.DoEvents();
-			Thread.Sleep(10);
-		}
 	}
 
 	//Runs on the UI thread while a modal dialog is shown: closes every message box and records "caption: text"

@@ -10,6 +10,7 @@ using System.Windows.Forms;
 using ManagedLibSSH2;
 using VisualTTY;
 using Xunit;
+using static WinFormsDriver;
 
 public class TerminalTests
 {
@@ -23,19 +24,6 @@ public class TerminalTests
 		Application.DoEvents();
 		return terminal;
 	}
-
-	static object Call(object target, string method, params object[] args) =>
-		typeof(TerminalEmulator).GetMethod(method, BindingFlags.Instance | BindingFlags.NonPublic | BindingFlags.Public, null, args.Select(a => a.GetType()).ToArray(), null).Invoke(target, args);
-
-	static TerminalEmulatorControl.TextCell Cell(TerminalEmulator terminal, int row, int column)
-	{
-		object screen = typeof(TerminalEmulatorControl).GetProperty("ActiveScreen", BindingFlags.Instance | BindingFlags.NonPublic).GetValue(terminal);
-		object lines = screen.GetType().GetField("lines").GetValue(screen);
-		object state = lines.GetType().GetMethod("GetRow").Invoke(lines, new object[] { row });
-		return ((TerminalEmulatorControl.TextCell[])state.GetType().GetField("Cells").GetValue(state))[column];
-	}
-
-	static string[] Screen(TerminalEmulator terminal) => Enumerable.Range(0, terminal.CellGridSize.Height).Select(row => terminal.GetLineText(row).TrimEnd()).ToArray();
 
 	//What a keystroke does: KeyDown, then KeyPress unless the key was suppressed
 	static void Type(TerminalEmulator terminal, Keys key, char c = '\0')
