@@ -18,10 +18,11 @@ public class ProgramTests
         return dir;
     }
 
-    static void RunMain(params string[] args) => typeof(SshConnection).Assembly.GetType("Program")
+    internal static void RunMain(params string[] args) => typeof(SshConnection).Assembly.GetType("Program")
         .GetMethod("Main", System.Reflection.BindingFlags.NonPublic | System.Reflection.BindingFlags.Static).Invoke(null, new object[] { args });
 
     //Jobs 1 and 2: the WinForms starts that Mono runs; a timer answers the question and closes each form once it is shown
+    //(a sync run through Program.Main: SysrootFormTests.SysrootSync_DownloadsByTarAndByFileRecordsInfoCancelsAndCopiesLog)
     [Fact]
     public void Start_UpdateSysrootOffersToCreateTheDirAndOpensTheSyncForm_CrossOpensTheSetupForm()
     {

@@ -127,14 +127,27 @@ public class SysrootFormTests : IDisposable
 			Directory.CreateDirectory(sysroot);
 			using (var driver = new UiDriver())
 			{
-				var form = new SysrootSyncForm(sysroot);
-				form.Show();
-				ChooseHost(driver, form, "_btnSelectLinuxMachine");
-				Assert.Equal(TestServer.Host + ":" + TestServer.Port, Get<TextBox>(form, "_txtLinuxMachine").Text);
-				Get<TextBox>(form, "_txtRemoteDirs").Text = remote + "\r\n" + remote + "/sub";
-				Get<CheckBox>(form, "_cbFileByFile").Checked = fileByFile;
-				Get<Button>(form, "_btnSync").PerformClick();
-				Pump(() => form.IsDisposed);
+				Action<SysrootSyncForm> sync = form =>
+				{
+					ChooseHost(driver, form, "_btnSelectLinuxMachine");
+					Assert.Equal(TestServer.Host + ":" + TestServer.Port, Get<TextBox>(form, "_txtLinuxMachine").Text);
+					Get<TextBox>(form, "_txtRemoteDirs").Text = remote + "\r\n" + remote + "/sub";
+					Get<CheckBox>(form, "_cbFileByFile").Checked = fileByFile;
+					Get<Button>(form, "_btnSync").PerformClick();
+				};
+				if (!fileByFile)
+				{
+					//The tar run starts as `SmarTTY.exe /UpdateSysroot:<dir>` does: Program.Main runs the form until it closes
+					driver.OnForm = f => f is SysrootSyncForm form && f.Visible && f.BeginInvoke(new Action(() => sync(form))) != null;
+					ProgramTests.RunMain("/UpdateSysroot:" + sysroot);
+				}
+				else
+				{
+					var form = new SysrootSyncForm(sysroot);
+					form.Show();
+					sync(form);
+					Pump(() => form.IsDisposed);
+				}
 				Assert.Equal(new[] { "Information: Sysroot synchronized successfully" }, driver.Messages);
 			}
 			Assert.Equal("hello", File.ReadAllText(Path.Combine(sysroot + remote, "file.txt")));
