@@ -198,10 +198,14 @@ public class SshSession : IDisposable {
 	readonly object _OpenLock = new object();
 
 	public Libssh2Channel OpenChannel(string command, string terminalType, ChannelMode mode) {
+		return OpenChannel(command, terminalType, UsePty, mode);
+	}
+
+	Libssh2Channel OpenChannel(string command, string terminalType, bool requestExtendedData, ChannelMode mode) {
 		lock (_OpenLock) {
 			IntPtr h = OpenChannelHandle();
 			try {
-				return new Libssh2Channel(this, h, command, terminalType, UsePty, mode);
+				return new Libssh2Channel(this, h, command, terminalType, requestExtendedData, mode);
 			} catch {
 				ReleaseHandle(ref h);
 				throw;
@@ -258,15 +262,7 @@ public class SshSession : IDisposable {
 	}
 
 	Libssh2Channel OpenScpChannel(string command) {
-		lock (_OpenLock) {
-			IntPtr h = OpenChannelHandle();
-			try {
-				return new Libssh2Channel(this, h, command, null, false, ChannelMode.Ignore);
-			} catch {
-				ReleaseHandle(ref h);
-				throw;
-			}
-		}
+		return OpenChannel(command, null, false, ChannelMode.Ignore);
 	}
 
 	//Sends a file over SCP; disposing the stream completes the transfer
