@@ -170,7 +170,7 @@ public class ClockSettings
 
 	public void Store(int fileIndex, DirectoryReader.FileMetadata metadata)
 	{
-		if (Files != null && fileIndex > 0 && fileIndex < Files.Count)
+		if (Files != null && fileIndex >= 0 && fileIndex < Files.Count)
 			_Files[Files[fileIndex].FullPath] = metadata;
 	}
 
