@@ -149,6 +149,14 @@ public class EditorTests
                 Pump(() => failed);
                 Assert.NotNull(error);
                 missing.Dispose();
+
+                //An editor closed while its file loads: the loader thread finds it gone
+                error = null;
+                var closed = new RemoteFileSaver(context, file, settings, Pos.Invalid, e => error = e);
+                closed.Dispose();
+                Thread.Sleep(2000);
+                Application.DoEvents();
+                Assert.Null(error);
             }
             finally
             {

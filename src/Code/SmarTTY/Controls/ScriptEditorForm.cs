@@ -131,17 +131,20 @@ public class RemoteFileSaver : CodeEditor2
                 }
             });
         } catch (Exception ex) {
-            BeginInvoke((ThreadStart)delegate
+            try
             {
-                try
+                BeginInvoke((ThreadStart)delegate
                 {
-                    ShowError(ex);
-                    if (saveChanged != null)
+                    try
                     {
-                        saveChanged(this, EventArgs.Empty);
-                    }
-                } catch {}
-            });
+                        ShowError(ex);
+                        if (saveChanged != null)
+                        {
+                            saveChanged(this, EventArgs.Empty);
+                        }
+                    } catch {}
+                });
+            } catch {}
         }
     }
 
