@@ -153,7 +153,7 @@ internal class PatternTokenizer
                 NumberBuffer = null;
             }
 
-            if(state == ScanState.Pending)
+            if(state == ScanState.Pending || state == ScanState.Accepted)
             {
                 state = ScanState.Accepted;
                 return;
