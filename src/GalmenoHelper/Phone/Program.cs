@@ -94,7 +94,7 @@ public class TarWriter
 			WriteNumber(result, 100, 8, mode.Value);
 			WriteNumber(result, 108, 8, 500);   //uid
 			WriteNumber(result, 116, 8, 544);    //gid
-			WriteNumber(result, 136, 12, (long)(lastWriteTime - _unixEpoch).TotalSeconds);
+			WriteNumber(result, 136, 12, (long)(lastWriteTime.ToUniversalTime() - _unixEpoch).TotalSeconds);
 		}
 		WriteNumber(result, 124, 12, size);
 
