@@ -122,13 +122,13 @@ public static class EnumerableHelpers
     public static _SrcType FirstOrDefault<_SrcType>(IEnumerable<_SrcType> source, Projection<_SrcType, bool> predicate, _SrcType defaultValue = default(_SrcType))
     {
         if (source == null)
-            return default(_SrcType);
+            return defaultValue;
         foreach (var item in source)
         {
             if (predicate == null || predicate(item))
                 return item;
         }
-        return default(_SrcType);
+        return defaultValue;
     }
 
     public static int FindArrayIndex<_SrcType>(_SrcType[] source, Projection<_SrcType, bool> cond)
@@ -315,11 +315,15 @@ public static class EnumerableHelpers
         if (source == null)
             yield break;
         var set = new Dictionary<_KeyType, bool>();
+        var nullSeen = false;
         foreach (var item in source)
         {
-            if (set.ContainsKey(item))
+            if (item == null ? nullSeen : set.ContainsKey(item))
                 continue;
-            set[item] = true;
+            if (item == null)
+                nullSeen = true;
+            else
+                set[item] = true;
             yield return item;
         }
     }
@@ -428,8 +432,6 @@ public static class EnumerableHelpers
                 var moved = destination[e.OldStartingIndex];
                 destination.RemoveAt(e.OldStartingIndex);
                 singleIndex = e.NewStartingIndex;
-                if (singleIndex > e.OldStartingIndex)
-                    singleIndex--;
                 destination.Insert(singleIndex, moved);
                 break;
             case NotifyCollectionChangedAction.Reset:
