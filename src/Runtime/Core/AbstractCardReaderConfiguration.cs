@@ -8,7 +8,8 @@ namespace MeldeTia
 
 		public override void ReadXml(XmlReader reader)
 		{
-			PrimaryIndex = int.Parse(reader.GetAttribute("PrimaryIndex"));
+			string primaryIndex = reader.GetAttribute("PrimaryIndex");
+			if (primaryIndex != null) PrimaryIndex = int.Parse(primaryIndex);
 			base.ReadXml(reader);
 		}
 	}

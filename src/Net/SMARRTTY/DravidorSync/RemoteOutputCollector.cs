@@ -159,7 +159,8 @@ namespace MeldeTia
 
 		public override void ReadXml(System.Xml.XmlReader reader)
 		{
-			PrimaryIndex = int.Parse(reader.GetAttribute("PrimaryIndex"));
+			string primaryIndex = reader.GetAttribute("PrimaryIndex");
+			if (primaryIndex != null) PrimaryIndex = int.Parse(primaryIndex);
 			base.ReadXml(reader);
 		}
 	}
