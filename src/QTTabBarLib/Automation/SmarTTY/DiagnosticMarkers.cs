@@ -69,6 +69,21 @@ public class DiagnosticMarkers : ReadonlyTextBrowser.ILineMap
                 markers[item.Line] = item;
             }
         }
+
+        firstLine = int.MaxValue;
+        lastLine = 0;
+        foreach (int k in markers.Keys)
+        {
+            if (k < firstLine)
+            {
+                firstLine = k;
+            }
+
+            if (k > lastLine)
+            {
+                lastLine = k;
+            }
+        }
     }
 
     public int GetLineForId(int id)
