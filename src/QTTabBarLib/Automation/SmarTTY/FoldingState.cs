@@ -366,7 +366,7 @@ internal class FoldingState : ReadonlyTextBrowser.ILineMap
             {
                 if (found != null && browser.CaretPosition.Line <= found.LineIndex && browser.CaretPosition.Line >= found.Pair.LineIndex)
                 {
-                    browser.MoveCaret(new TextDocument.TextPosition(0, found.Pair.LineIndex - 1), ReadonlyTextBrowser.SelectionOrigin.None);
+                    browser.MoveCaret(new TextDocument.TextPosition(0, browser.VisualLines[row].LogicalLine), ReadonlyTextBrowser.SelectionOrigin.None);
                 }
 
                 browser.RebuildVisualLines();
@@ -460,13 +460,14 @@ internal class FoldingState : ReadonlyTextBrowser.ILineMap
             }
 
             string ext = start.marker.Text;
+            string startText = includesPreviousLine ? owner.highlighter.Document.GetLine(start.LineIndex) : text;
             switch (start.marker.Placement)
             {
                 case SyntaxHighlighter.FoldingMarker.MarkerPlacement.Inside: // Use next node as extension
                     if (start.ordinal + 1 < start.line.Spans.Count)
                     {
                         SyntaxHighlighter.Span next = start.line.Spans[start.ordinal + 1];
-                        ext = text.Substring(next.startColumn, next.endColumn - next.startColumn);
+                        ext = startText.Substring(next.startColumn, next.endColumn - next.startColumn);
                     }
 
                     break;
@@ -474,12 +475,12 @@ internal class FoldingState : ReadonlyTextBrowser.ILineMap
                     if (start.ordinal > 0)
                     {
                         SyntaxHighlighter.Span previous = start.line.Spans[start.ordinal - 1];
-                        ext = text.Substring(previous.startColumn, previous.endColumn - previous.startColumn);
+                        ext = startText.Substring(previous.startColumn, previous.endColumn - previous.startColumn);
                     }
 
                     break;
                 case SyntaxHighlighter.FoldingMarker.MarkerPlacement.Around:
-                    ext = text.Substring(start.endColumn);
+                    ext = startText.Substring(start.endColumn);
                     break;
             }
 
