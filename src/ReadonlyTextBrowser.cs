@@ -1401,7 +1401,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 		if (lastRow < firstRow) {
 			return;
 		}
-		this.Invalidate(new Rectangle(this.Left, this.RoundToInt(this.textArea.Top + firstRow * this.cellSize.Height), this.Width, (int)Math.Ceiling((double)((lastRow - firstRow + 1) * this.cellSize.Height + 1f))));
+		this.Invalidate(new Rectangle(0, this.RoundToInt(this.textArea.Top + firstRow * this.cellSize.Height), this.Width, (int)Math.Ceiling((double)((lastRow - firstRow + 1) * this.cellSize.Height + 1f))));
 	}
 
 	protected virtual ColorRun[] GetLineColorRuns(int line) {
@@ -2180,7 +2180,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 			} else {
 				TextDocument.TextPosition documentEnd = default(TextDocument.TextPosition);
 				documentEnd.Column = 0;
-				documentEnd.Line = this.buffer.Priority;
+				documentEnd.Line = this.buffer.Priority - 1;
 				this.SetCaretPosition(documentEnd, SelectionUpdateSource.Search, SelectionOrigin.None);
 				this.ApplySelection(false, this.CaretPosition, SelectionUpdateSource.Search);
 			}
