@@ -200,6 +200,7 @@ class Caret: ICaret
     /// </summary>
     void RealShow()
     {
+        bool wasExisting = mRealExists;
         if (!mRealExists)
         {
             int width = 0;
@@ -234,7 +235,7 @@ class Caret: ICaret
         {
             DestroyCaret();
             mRealExists = false;
-            RealShow();
+            if (wasExisting) RealShow();
         }
     }
 }
