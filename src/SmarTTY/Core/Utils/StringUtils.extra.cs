@@ -183,7 +183,7 @@ public static class TextHelpers
 
 		for (int i = 0; i < format.Length; i++)
 		{
-			if (format[i] == '}' && i < format.Length - 1 && format[i + 1] == '}')
+			if (openCount == 0 && format[i] == '}' && i < format.Length - 1 && format[i + 1] == '}')
 			{
 				output.Append(format[i]);
 				i++;
