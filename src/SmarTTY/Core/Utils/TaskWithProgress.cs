@@ -162,7 +162,7 @@ public static class TaskFactory
 			try { Result = result; } catch { }
 
 			foreach (var cb in _AsyncCallbacks.Complete())
-				cb?.Invoke(result);
+				try { cb?.Invoke(result); } catch { }
 		}
 
 		public bool IsCancelled => _IsCancelled != 0;
