@@ -380,7 +380,7 @@ public class DataGridTreeView : StyledDataGridView, IGridOwner
     protected override void OnSelectionChanged(EventArgs e)
     {
         this.BuildVisibleNodes();
-        if (this.visibleNodes == null || this.SelectedCells.Count < 1 || this.SelectedCells[0].RowIndex > this.visibleNodes.Count)
+        if (this.visibleNodes == null || this.SelectedCells.Count < 1 || this.SelectedCells[0].RowIndex >= this.visibleNodes.Count)
             this.selectedNode = null;
         else
             this.selectedNode = this.visibleNodes[this.SelectedCells[0].RowIndex];
