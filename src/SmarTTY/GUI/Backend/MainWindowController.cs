@@ -953,7 +953,7 @@ namespace SmarTTY.GUI.Backend
                 try
                 {
                     var aSession = _Controller.ActiveSession;
-                    if (aSession == null)
+                    if (aSession?.Session == null)
                         throw new Exception("No session active");
 
                     var dlg = new UploadDialog(new AsyncCommandDelegate(aSession.ExecuteAsyncCommand));
@@ -1012,7 +1012,7 @@ namespace SmarTTY.GUI.Backend
             internal void SetupPublicKey()
             {
                 var aSession2 = _Controller.ActiveSession;
-                if (aSession2 == null)
+                if (aSession2?.Session == null)
                     return;
                 var id = new PublicKeyManagerForm(aSession2.Session, aSession2.Settings);
                 id.ShowDialog();
@@ -1028,7 +1028,7 @@ namespace SmarTTY.GUI.Backend
                 try
                 {
                     var aSession = _Controller.ActiveSession;
-                    if (aSession == null)
+                    if (aSession?.Session == null)
                         throw new Exception("No session active");
                     var frm = new DirectoryTransferForm(aSession.Session, false) { LocalDirectory = _Controller.Settings.DefaultDownloadDirectory };
                     frm.FormClosed += Frm_FormClosed;
@@ -1056,7 +1056,7 @@ namespace SmarTTY.GUI.Backend
                 try
                 {
                     var aSession = _Controller.ActiveSession;
-                    if (aSession == null)
+                    if (aSession?.Session == null)
                         throw new Exception("No session active");
                     var frm = new DirectoryTransferForm(aSession.Session, true) { RemoteDirectory = _Controller.Settings.DefaultUploadDirectory };
                     frm.FormClosed += Frm_FormClosed;
@@ -1073,7 +1073,7 @@ namespace SmarTTY.GUI.Backend
                 try
                 {
                     var aSession = _Controller.ActiveSession;
-                    if (aSession == null)
+                    if (aSession?.Session == null)
                         throw new Exception("No session active");
                     if (fn == null)
                     {
@@ -1103,7 +1103,7 @@ namespace SmarTTY.GUI.Backend
                 try
                 {
                     var aSession = _Controller.ActiveSession;
-                    if (aSession == null)
+                    if (aSession?.Session == null)
                         throw new Exception("No session active");
                     var currentDir = aSession.TryExtractCurrentDir(null) ?? aSession.LastDownloadDir;
                     var dlg = new DownloadFileDialog(new AsyncCommandDelegate(aSession.ExecuteAsyncCommand), currentDir, true) { OpenLocalDirAfterDownload = _Controller.Settings.OpenLocalDirAfterDownload };
@@ -1178,7 +1178,7 @@ namespace SmarTTY.GUI.Backend
                 {
                     _Controller._Window.UpdateContextMenu();
                     var aSession = _Controller.ActiveSession;
-                    if (aSession == null)
+                    if (aSession?.Session == null)
                     {
                         Status1 = "No active session";
                         Status2 = null;
