@@ -96,6 +96,13 @@ public class HostSelectionForm : BaseForm2
         if (this.searchForDisconnected)
         {
             hostProbingThread = new Thread(ThreadProbeHosts);
+        }
+    }
+    protected override void OnLoad(EventArgs e)
+    {
+        base.OnLoad(e);
+        if (hostProbingThread != null)
+        {
             hostProbingThread.Start();
         }
     }
