@@ -258,6 +258,11 @@ public class SmartTerminalTests
                     Assert.Contains(f.Popup.Items, i => i.DisplayText == "--all" && i.Icon == VirtualTerminalPopupItemIcon.Flag);
                     f.Popup.Select("-l", Keys.None);
                     Assert.EndsWith("$ ls -l", f.Prompt);
+
+                    //The common part of several matches keeps the typed folder
+                    f.Key(Keys.C, control: true);
+                    f.Type("ls ./al\t");
+                    Pump(() => f.Prompt.EndsWith("$ ls ./alp"), 20000);
                 }
             }
             finally

@@ -354,7 +354,8 @@ internal class ShellCompletionPopup : IDisposable
                     commonDenominator = CommonPrefix(commonDenominator, candidate.DisplayText);
                 }
                 if (commonDenominator.Length > 0 && commonDenominator != currentArg) {
-                    Commit(new CompletionItem { Value = commonDenominator, DisplayText = commonDenominator }, false, "");
+                    var commonValue = candidates.Select(c => c.Value ?? "").Aggregate(CommonPrefix);
+                    Commit(new CompletionItem { Value = commonValue, DisplayText = commonDenominator }, false, "");
                 }
             }
         }
