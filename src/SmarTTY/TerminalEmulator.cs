@@ -741,7 +741,7 @@ public class TerminalEmulator : TerminalEmulatorControl
 				return;
 			text = text.Replace("\r\n", "\r").Replace('\n', '\r');
 			if (bracketedPaste)
-				text = "\x1b[200~" + text + "\x1b[201~";
+				text = "\x1b[200~" + text.Replace("\x1b", "") + "\x1b[201~";
 			Send(text, SendSource.Paste);
 		}
 		catch (Exception ex)
@@ -764,7 +764,7 @@ public class TerminalEmulator : TerminalEmulatorControl
 		if (sgrMouse)
 			Send(string.Format("\x1b[<{0};{1};{2}{3}", button, p.X + 1, p.Y + 1, release ? 'm' : 'M'), SendSource.Mouse);
 		else
-			Send("\x1b[M" + (char)(32 + (release ? 3 : button)) + (char)(33 + p.X) + (char)(33 + p.Y), SendSource.Mouse);
+			DataSent?.Invoke(this, new byte[] { 0x1b, (byte)'[', (byte)'M', (byte)(32 + (release ? 3 : button)), (byte)(33 + p.X), (byte)(33 + p.Y) }, SendSource.Mouse);
 		return true;
 	}
 
