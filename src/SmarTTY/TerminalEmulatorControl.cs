@@ -256,9 +256,9 @@ public class TerminalEmulatorControl : CodeEditor {
 			c = line[pos.Column - 1];
 		TextCell style = default(TextCell);
 		LineState row = ActiveScreen.lines.GetRow(pos.Line);
-		if (row != null && row.Cells != null && pos.Column < row.Cells.Length)
-			style = row.Cells[pos.Column];
-		WriteText(CursorPosition, new string(c, count), style, true, false);
+		if (row != null && row.Cells != null && pos.Column > 0 && pos.Column - 1 < row.Cells.Length)
+			style = row.Cells[pos.Column - 1];
+		CursorPosition = WriteText(CursorPosition, new string(c, count), style, true, false);
 	}
 
 	public void EraseInDisplay(EraseMode mode) {

@@ -75,6 +75,10 @@ public class TerminalTests
 			Assert.Equal("RING<01>", Screen(terminal)[0]);
 			Assert.Equal("", Screen(terminal)[9]);
 			Assert.Equal(new Point(3, 2), terminal.CursorPosition);
+			//REP repeats the last printed character in its colour and moves past the copies
+			terminal.WriteText("\x1b[2J\x1b[H\x1b[31mab\x1b[3bX\x1b[0m");
+			Assert.Equal("abbbbX", Screen(terminal)[0]);
+			Assert.Equal(2, Cell(terminal, 0, 4).Foreground);
 		}
 	}
 
