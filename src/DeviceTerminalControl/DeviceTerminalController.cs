@@ -269,7 +269,7 @@ namespace VisualTTY.DeviceTerminal
             {
                 if (SendHexInputAsHex)
                 {
-                    string currentText = _SendInput.Trim();
+                    string currentText = _SendInput.TrimStart();
 
                     if (currentText.Length >= 2 || currentText.EndsWith(" "))
                         SendHexInput();

@@ -415,7 +415,7 @@ public class DeviceTerminalControl : BaseContainerControl
         {
             if (sendAsHEXToolStripMenuItem.Checked)
             {
-                var input = txtHexInput.Text.Trim();
+                var input = txtHexInput.Text.TrimStart();
 
                 if (input.Length >= 2 ||
                     input.EndsWith(" "))
