@@ -112,7 +112,7 @@ public class FilePath {
     }
     public bool HasExtension(string ext, bool caseInsensitive = true) { // Extension includes dot
         var name = this.FileName;
-        var pos = name.IndexOf('.');
+        var pos = name.LastIndexOf('.');
         if (pos == -1) {
             return ext == "." || String.IsNullOrEmpty(ext);
         }
