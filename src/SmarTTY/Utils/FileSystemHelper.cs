@@ -56,6 +56,8 @@ public static class FileSystemHelper {
     public static void CopyDirectory(string source, string destination, FileSystemHelper.FileFilter filter = null) {
         source = source.TrimEnd(new[] { '/', '\\' });
         destination = destination.TrimEnd(new[] { '/', '\\' });
+        if (!Directory.Exists(destination))
+            Directory.CreateDirectory(destination);
         foreach (var file in Directory.GetFiles(source)) {
             if (filter == null || filter(file, false)) {
                 string suffix = file.Substring(source.Length + 1);
