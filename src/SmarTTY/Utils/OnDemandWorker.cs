@@ -23,8 +23,12 @@ public class OnDemandWorker : IDisposable {
 				}
 				work = workQueue.Dequeue();
 			}
-			if (work != null)
-				work();
+			if (work != null) {
+				try {
+					work();
+				} catch (Exception) {
+				}
+			}
 		}
 	}
 
@@ -60,7 +64,9 @@ public class OnDemandWorker : IDisposable {
 	public void AbortWorker() {
 		lock (syncLock) {
 			if (workerThread != null) {
-				workerThread.Abort();
+				Thread t = workerThread;
+				workerThread = null;
+				t.Abort();
 			}
 		}
 	}
