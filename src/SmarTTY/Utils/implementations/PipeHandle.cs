@@ -14,7 +14,9 @@ public class PipeHandle : IDisposable {
         return (int)NativePipe.ReadBytes(handle, buffer, count);
     }
     public void Close() {
+        if (handle == IntPtr.Zero) return;
         NativePipe.CloseHandle2(handle);
+        handle = IntPtr.Zero;
     }
 
     public void Dispose() {
