@@ -38,6 +38,8 @@ namespace VisualTTY.Backend
 
 
             UseConnectProxy = !string.IsNullOrEmpty(_Settings.ProxyServer);
+            if (UseConnectProxy)
+                Proxy = (string.IsNullOrEmpty(_Settings.ProxyAuth) ? "" : _Settings.ProxyAuth + "@") + _Settings.ProxyServer + ":" + _Settings.ProxyPort;
 
             ConnectionAlias = _Settings.ConnectionAlias;
             HasAlias = !string.IsNullOrEmpty(_Settings.ConnectionAlias);
@@ -91,6 +93,8 @@ namespace VisualTTY.Backend
                     _Settings.ProxyServer = proxy.Substring(0, p);
                     _Settings.ProxyPort = port;
                 }
+                else
+                    throw new Exception("Please specify the proxy server address as host:port");
             }
             else
                 _Settings.ProxyServer = _Settings.ProxyAuth = null;
