@@ -93,7 +93,7 @@ public class CodeEditor2 : CodeEditor, ICompletionHost
         if (this.PreProcessMessage(ref message))
             return;
         if (!IsWindowsPlatform() && message.Msg == 0x0102)
-            OnKeyPress(new KeyPressEventArgs((char)(byte)(int)message.WParam));
+            OnKeyPress(new KeyPressEventArgs((char)(int)message.WParam));
         else
             WndProc(ref message);
     }
@@ -261,7 +261,7 @@ public class CodeEditor2 : CodeEditor, ICompletionHost
             spans = highlighter.GetLineSpans(line);
             int endIndex = backward ? -1 : spans.Count;
             if (index == -1)
-                index = spans.Count - 1;
+                index = backward ? spans.Count - 1 : 0;
             bool jumped = false;
             while (index != endIndex)
             {
