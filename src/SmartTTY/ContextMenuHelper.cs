@@ -13,7 +13,12 @@ public class CellCopyHelper
         {
             return;
         }
-        Clipboard.SetText(cell.Value.ToString());
+        var text = cell.Value.ToString();
+        if (string.IsNullOrEmpty(text))
+        {
+            return;
+        }
+        Clipboard.SetText(text);
     }
 
     public static DataGridViewCell GetCellAtMenu(ContextMenuStrip sender)
