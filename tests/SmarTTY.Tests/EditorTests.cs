@@ -238,6 +238,13 @@ public class EditorTests
             Key(editor, Keys.Insert | Keys.Shift);
             Assert.Equal("owo\nthreene\nt", editor.Text);
             Assert.Null(Clipboard2.GetClipboardText(editor.Handle));
+
+            //Shift+Delete cuts the selection only
+            editor.MoveCaret(new Pos(0, 1));
+            Key(editor, Keys.End | Keys.Shift);
+            Key(editor, Keys.Delete | Keys.Shift);
+            Assert.Equal("owo\n\nt", editor.Text);
+            Assert.Equal("threene", Clipboard2.GetClipboardText(editor.Handle));
         }
     }
 

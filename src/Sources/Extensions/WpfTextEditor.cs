@@ -200,7 +200,7 @@ public class CodeEditor : UndoableEditor
   {
     if (IsEditable)
     {
-      if (e.KeyCode == Keys.Delete)
+      if (e.KeyCode == Keys.Delete && !e.Shift)
       {
         if (SelectionActive)
           ReplaceText(SelectionCursor, SelectionAnchor, false, "");
