@@ -136,6 +136,11 @@ public class TextDocument : ITextSource, IEnumerable<string>, ITaskDescriptor {
                     fullCount++;
             }
         }
+        if (fullCount >= columns) {
+            excess = fullCount - columns;
+            index = pos;
+            return "";
+        }
         return null;
     }
     public string GetSubstringFromLineColumn(int line, int columns, int tabSize, out int excess, out int index) {
@@ -293,7 +298,7 @@ public class TextDocument : ITextSource, IEnumerable<string>, ITaskDescriptor {
                 // Read all
                 byte[] buffer = new byte[f.Length];
                 f.Read(buffer, 0, (int)f.Length);
-                return SetText(System.Text.Encoding.ASCII.GetString(buffer));
+                return SetText(System.Text.Encoding.UTF8.GetString(buffer));
             }
         }
         catch (Exception) {
