@@ -22,12 +22,13 @@ public static class CommandLineParser
 		}
 	}
 
-	private static bool DropEmptyLines(string[] text, ref int idx)
+	private static bool DropEmptyLines(string[] text, ref int idx, char commentLineStart)
 	{
+		string indent, nonComment;
 		while (++idx < text.Length)
 		{
-			var line = text[idx];
-			if (!string.IsNullOrEmpty(line == null ? line : line.Trim()))
+			AnalyzeIndentation(text[idx], commentLineStart, out indent, out nonComment);
+			if (nonComment.Length != 0)
 				break;
 		}
 		return idx < text.Length;
@@ -38,7 +39,8 @@ public static class CommandLineParser
 		List<ArgumentNode> result = new List<ArgumentNode>();
 		if (source == null)
 			source = new string[0];
-		int pos = 0;
+		int pos = -1;
+		DropEmptyLines(source, ref pos, commentLineStart);
 		while (pos<source.Length)
 			result.Add(ReadBlock(source, ref pos, commentLineStart));
 		return result.ToArray();
@@ -52,7 +54,7 @@ public static class CommandLineParser
 
 		ArgumentNode result = new ArgumentNode() { Name = nonComment, Index = pos };
 
-		if (DropEmptyLines(source, ref pos))
+		if (DropEmptyLines(source, ref pos, commentLineStart))
 		{
 			do
 			{
