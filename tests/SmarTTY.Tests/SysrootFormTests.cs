@@ -303,7 +303,7 @@ public class SysrootFormTests : IDisposable
 						if (dir != _Dir)
 							return false;
 						list.Items.Cast<ListViewItem>().First(i => i.Text == "files").Selected = true;
-						Call(f, "lvFiles_DoubleClick", list, EventArgs.Empty);
+						Get<Button>(f, "btnOpen").PerformClick();	//Open on a folder browses into it
 						break;
 					case 2:
 						if (dir != remote)

@@ -60,7 +60,7 @@ public partial class RemoteFileDialog : BaseForm2
           return null;      
 
         if (CurrentDirectory == "/")
-          return lvFiles.SelectedItems[0].Text;
+          return "/" + lvFiles.SelectedItems[0].Text;
         else
           return CurrentDirectory + "/" + lvFiles.SelectedItems[0].Text;
       }
@@ -640,8 +640,8 @@ public partial class RemoteFileDialog : BaseForm2
     // if there is an entered text, it is wrong to select the file on which the cursor is without entering
     if (tbFileName.Text != "")
     {
-      if (tbFileName_Proc())
-        return;
+      tbFileName_Proc();
+      return;
     }
 
     if (lvFiles.SelectedItems == null || lvFiles.SelectedItems.Count == 0)
@@ -703,8 +703,6 @@ public partial class RemoteFileDialog : BaseForm2
     {
       MessageBox.Show(tbFileName.Text + " does not exist", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
     }
-
-    Navigate(tbFileName.Text);
   }
 
   private void tscbDir_KeyDown(object sender, KeyEventArgs e)
@@ -847,7 +845,7 @@ public partial class RemoteFileDialog : BaseForm2
     // btnOpen
     // 
     this.btnOpen.Anchor = ((System.Windows.Forms.AnchorStyles)((System.Windows.Forms.AnchorStyles.Bottom | System.Windows.Forms.AnchorStyles.Right)));
-    this.btnOpen.DialogResult = System.Windows.Forms.DialogResult.OK;
+    this.btnOpen.DialogResult = System.Windows.Forms.DialogResult.None;
     this.btnOpen.Location = new System.Drawing.Point(316, 227);
     this.btnOpen.Name = "btnOpen";
     this.btnOpen.Size = new System.Drawing.Size(75, 23);
