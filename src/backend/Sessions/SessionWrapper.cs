@@ -418,7 +418,7 @@ namespace SmarTTY.GUI.Backend
 					break;
 				}
 			}
-			if (FirstPseudoPage == 0)
+			if (closeSessionIfEmpty && FirstPseudoPage == 0)
 				_Controller.CloseSession(this);
 		}
 
