@@ -174,6 +174,7 @@ public class PublicKeyManagerForm : BaseForm2
 		}
 		catch {
 		}
+		try {
 		BeginInvoke((ThreadStart)delegate
 			{
 				if (isAccepted) {
@@ -199,6 +200,11 @@ public class PublicKeyManagerForm : BaseForm2
 				}
 			}
 		);
+		}
+		catch (ObjectDisposedException) {
+		}
+		catch (InvalidOperationException) {
+		}
 	}
 
 
