@@ -8,14 +8,14 @@ public class BitTextConverter
 	/// </summary>
 	public static ulong ExtractBits(ulong val, int IndexFromLSB, int count)
 	{
-		return (val >> IndexFromLSB) & ((1ul << count) - 1ul);
+		return (val >> IndexFromLSB) & (count >= 64 ? ulong.MaxValue : (1ul << count) - 1ul);
 	}
 	/// <summary>
 	/// Replaces the specified subrange of bits.
 	/// </summary>
 	public static ulong InsertBits(ulong val, int IndexFromLSB, int count, ulong newValue)
 	{
-		ulong mask = ((1ul << count) - 1) << IndexFromLSB;
+		ulong mask = (count >= 64 ? ulong.MaxValue : ((1ul << count) - 1)) << IndexFromLSB;
 		return (val & ~mask) | ((newValue << IndexFromLSB) & mask);
 	}
 
@@ -175,7 +175,7 @@ public class BitTextConverter
 		string res = "";
 		for (int i = Math.Min(count, 64) - 1; i >= 0; i--)
 		{
-			if ((val & (1ul << i)) == (1ul << i))
+			if (((val >> startIndex) & (1ul << i)) == (1ul << i))
 				res += "1";
 			else
 				res += "0";
@@ -292,12 +292,12 @@ public class BitTextConverter
 
 	public static ulong ExtractField(ulong val, int indexFromLSB, int count)
 	{
-		return (val >> indexFromLSB) & ((1ul << count) - 1ul);
+		return (val >> indexFromLSB) & (count >= 64 ? ulong.MaxValue : (1ul << count) - 1ul);
 	}
 
 	public static ulong ReplaceField(ulong val, ulong newValue, int indexFromLSB, int count)
 	{
-		ulong mask = ((1ul << count) - 1ul) << indexFromLSB;
+		ulong mask = (count >= 64 ? ulong.MaxValue : ((1ul << count) - 1ul)) << indexFromLSB;
 		return (val & ~mask) | ((newValue << indexFromLSB) & mask);
 	}
 
