@@ -43,7 +43,7 @@ public class SlashPath
 	/// </summary>
 	public static string GetExtension(string path)
 	{
-		string name = GetFileName(path);
+		string name = GetFileName(path) ?? "";
 		int dotPos = name.LastIndexOf('.');
 		if (dotPos == -1)
 			return "";
@@ -127,7 +127,7 @@ public class SlashPath
 			string comp = components[i].TrimStart('\\', '/');
 			if (comp == ".")
 				components.RemoveAt(i--);
-			else if (comp == ".." && i > 0)
+			else if (comp == ".." && i > 0 && components[i - 1].TrimStart('\\', '/') != "..")
 			{
 				components.RemoveRange(i - 1, 2);
 				i -= 2;
