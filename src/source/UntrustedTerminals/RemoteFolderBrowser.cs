@@ -85,6 +85,10 @@ public class RemoteFolderBrowser : BaseForm2
 		{
 			return null;
 		}
+		if (options != null)
+		{
+			options.RelativeChecked = remoteFolderBrowser.cbRelative.Checked;
+		}
 		return remoteFolderBrowser.SelectedFolder;
 	}
 
@@ -153,7 +157,7 @@ public class RemoteFolderBrowser : BaseForm2
 				{
 					if (asyncHandle.Timeout == 0 || (asyncHandle.Lines != null && asyncHandle.Lines.Count != 0))
 					{
-						if (UsesFlagListing && asyncHandle.Lines != null && asyncHandle.Lines[0].StartsWith("opendir failed"))
+						if (UsesFlagListing && asyncHandle.Lines != null && asyncHandle.Lines.Count != 0 && asyncHandle.Lines[0].StartsWith("opendir failed"))
 						{
 							ShowListing(asyncHandle.Lines, asyncHandle.Banner);
 							throw new Exception(asyncHandle.Lines[0]);
