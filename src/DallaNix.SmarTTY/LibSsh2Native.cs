@@ -98,24 +98,24 @@ public static class LibSsh2Native {
 	[DllImport(Lib, CallingConvention = Cdecl, EntryPoint = "libssh2_channel_send_eof")]
 	public static extern int ChannelSendEof(IntPtr channel);
 	[DllImport(Lib, CallingConvention = Cdecl, EntryPoint = "libssh2_poll_channel_read")]
-	public static extern int ChannelPollState(IntPtr channel, int extended = 0);
+	public static extern int PollChannelRead(IntPtr channel, int extended = 0);
 	[DllImport(Lib, CallingConvention = Cdecl, EntryPoint = "libssh2_channel_wait_eof")]
 	static extern int ChannelWaitEof(IntPtr channel);
 	[DllImport(Lib, CallingConvention = Cdecl, EntryPoint = "libssh2_channel_wait_closed")]
 	public static extern int ChannelWaitClosed(IntPtr channel);
 	//Waits for the remote EOF, then for the close; wait_closed fails with LIBSSH2_ERROR_INVAL (-34) before the EOF, reported here as EAGAIN
-	public static int ChannelSendWindow(IntPtr channel) {
+	public static int ChannelWaitEofAndClosed(IntPtr channel) {
 		int result = ChannelWaitEof(channel);
 		if (result == 0)
 			result = ChannelWaitClosed(channel);
 		return result == -34 ? -37 : result;
 	}
 	[DllImport(Lib, CallingConvention = Cdecl, EntryPoint = "libssh2_channel_close")]
-	public static extern int ChannelReceiveWindow(IntPtr channel);
+	public static extern int ChannelClose(IntPtr channel);
 	[DllImport(Lib, CallingConvention = Cdecl, EntryPoint = "libssh2_channel_free")]
 	public static extern int ChannelFree(IntPtr channel);
 	[DllImport(Lib, CallingConvention = Cdecl, EntryPoint = "libssh2_channel_x11_req_ex")]
-	public static extern int ChannelRequestExtendedData(IntPtr channel, int singleConnection, string authProto, string authCookie, int screenNumber);
+	public static extern int ChannelRequestX11(IntPtr channel, int singleConnection, string authProto, string authCookie, int screenNumber);
 	[DllImport(Lib, CallingConvention = Cdecl, EntryPoint = "libssh2_channel_request_pty_ex")]
 	public static extern int ChannelRequestPty(IntPtr channel, string term, int termLength, string modes, int modesLength, int width, int height, int widthPx, int heightPx);
 	[DllImport(Lib, CallingConvention = Cdecl, EntryPoint = "libssh2_channel_request_pty_size_ex")]

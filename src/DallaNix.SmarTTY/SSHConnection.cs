@@ -74,15 +74,15 @@ public partial class ArchiveSession : IDisposable {
 	}
 
 	private int GetPendingCount() {
-		return LibSsh2Native.ChannelPollState(handle);
+		return LibSsh2Native.PollChannelRead(handle);
 	}
 
 	private int GetSendWindow() {
-		return LibSsh2Native.ChannelSendWindow(handle);
+		return LibSsh2Native.ChannelWaitEofAndClosed(handle);
 	}
 
 	private int GetReceiveWindow() {
-		return LibSsh2Native.ChannelReceiveWindow(handle);
+		return LibSsh2Native.ChannelClose(handle);
 	}
 }
 
@@ -130,7 +130,7 @@ public class Libssh2Channel : ArchiveSession, IChunkReader, IChannelHandle {
 	}
 
 	private int RequestExtendedData(int extendedMode) {
-		return Libssh2Native.InvokeNative(new SshSession.LIBSSH2Action<int>(() => LibSsh2Native.ChannelRequestExtendedData(handle, 0, null, null, extendedMode)));
+		return Libssh2Native.InvokeNative(new SshSession.LIBSSH2Action<int>(() => LibSsh2Native.ChannelRequestX11(handle, 0, null, null, extendedMode)));
 	}
 
 	private void RequestPty(int columns, int rows, string term = "ansi", string modes = null, int pixelWidth = 0, int pixelHeight = 0) {
