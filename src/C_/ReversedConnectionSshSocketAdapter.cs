@@ -187,7 +187,7 @@ internal class SocketChannel : ArchiveSession, IChunkReader
 
 	public void ReadChunk(ref byte[] clientBuf, ref bool gotError, ref int bytesRead, List<ThreadStart> cleanup)
 	{
-		int ret = Libssh2Native.SendToChannel(handle, 0, clientBuf);
+		int ret = session.SendToChannel(handle, 0, clientBuf);
 
 		if (SshConnection.SocketReceiveError == ret)
 		{
@@ -224,7 +224,7 @@ internal class SocketChannel : ArchiveSession, IChunkReader
 				int bytesReceived = _Socket.Client.Receive(clientBuf);
 				if (bytesReceived <= 0)
 					break;
-				Libssh2Native.q3(handle, 0, clientBuf, 0, bytesReceived);
+				session.q3(handle, 0, clientBuf, 0, bytesReceived);
 				_BytesReceived += bytesReceived;
 			}
 		}
@@ -239,7 +239,7 @@ internal class SocketChannel : ArchiveSession, IChunkReader
 			_Socket.Close();
 		if (pendingToken != null)
 		{
-			Libssh2Native.RemovePendingChannel(pendingToken);
+			session.RemovePendingChannel(pendingToken);
 			pendingToken = null;
 		}
 		if (gchdl != null)

@@ -5,60 +5,60 @@ using System.Threading;
 public partial class ArchiveSession : IDisposable {
 	protected IntPtr handle;
 	protected bool disposed;
-	protected readonly SshSession Libssh2Native;
+	protected readonly SshSession session;
 
 	public SshSession Session {
-		get { return Libssh2Native; }
+		get { return session; }
 	}
 
 	protected ArchiveSession(SshSession session, IntPtr handle) {
-		Libssh2Native = session;
+		this.session = session;
 		this.handle = handle;
 	}
 
 	public bool IsEof {
 		get {
-			int result = Libssh2Native.InvokeNative(new SshSession.LIBSSH2Action<int>(GetEofValue));
+			int result = session.InvokeNative(new SshSession.LIBSSH2Action<int>(GetEofValue));
 			if (result < 0) throw new Libssh2Exception(result);
 			return result != 0;
 		}
 	}
 
 	public void FlushStream(int streamId) {
-		int result = Libssh2Native.InvokeNative(new SshSession.LIBSSH2Action<int>(() => LibSsh2Native.ChannelFlush(handle, streamId)));
+		int result = session.InvokeNative(new SshSession.LIBSSH2Action<int>(() => LibSsh2Native.ChannelFlush(handle, streamId)));
 		if (result < 0) throw new Libssh2Exception(result);
 	}
 
 	public void Close() {
-		int result = Libssh2Native.InvokeNative(new SshSession.LIBSSH2Action<int>(GetStatus));
+		int result = session.InvokeNative(new SshSession.LIBSSH2Action<int>(GetStatus));
 		if (result != 0) throw new Libssh2Exception(result);
 	}
 
 	public void SendEof() {
-		int result = Libssh2Native.InvokeNative(new SshSession.LIBSSH2Action<int>(GetPollState));
+		int result = session.InvokeNative(new SshSession.LIBSSH2Action<int>(GetPollState));
 		if (result != 0) throw new Libssh2Exception(result);
 	}
 
 	public bool IsDataAvailable() {
-		return Libssh2Native.InvokeNativeLocked(new SshSession.LIBSSH2Action<int>(GetPendingCount)) > 0;
+		return session.InvokeNativeLocked(new SshSession.LIBSSH2Action<int>(GetPendingCount)) > 0;
 	}
 
 	public void WaitForClose() {
-		int result = Libssh2Native.InvokeNative(new SshSession.LIBSSH2Action<int>(GetSendWindow));
+		int result = session.InvokeNative(new SshSession.LIBSSH2Action<int>(GetSendWindow));
 		if (result != 0) throw new Libssh2Exception(result);
 	}
 
 	public virtual void Dispose() {
 		if (!disposed) {
 			disposed = true;
-			Libssh2Native.InvokeNative(new SshSession.LIBSSH2Action<int>(GetReceiveWindow));
+			session.InvokeNative(new SshSession.LIBSSH2Action<int>(GetReceiveWindow));
 		}
 		if (handle != IntPtr.Zero)
-			Libssh2Native.ReleaseHandle(ref handle);
+			session.ReleaseHandle(ref handle);
 	}
 
 	protected virtual int ReadData(int streamId, byte[] buffer, int offset, int count) {
-		return Libssh2Native.ReadChannelData(handle, streamId, buffer, offset, count);
+		return session.ReadChannelData(handle, streamId, buffer, offset, count);
 	}
 
 	private int GetEofValue() {
@@ -109,7 +109,7 @@ public class Libssh2Channel : ArchiveSession, IChunkReader, IChannelHandle {
 
 	public int ReadStderr(byte[] buffer, int offset, int count, out bool isStderr) {
 		int stream;
-		int read = Libssh2Native.ReadPacketsInRange(handle, 1, 0, buffer, offset, count, out stream);
+		int read = session.ReadPacketsInRange(handle, 1, 0, buffer, offset, count, out stream);
 		isStderr = stream == 1;
 		return read;
 	}
@@ -130,15 +130,15 @@ public class Libssh2Channel : ArchiveSession, IChunkReader, IChannelHandle {
 	}
 
 	private int RequestExtendedData(int extendedMode) {
-		return Libssh2Native.InvokeNative(new SshSession.LIBSSH2Action<int>(() => LibSsh2Native.ChannelRequestX11(handle, 0, null, null, extendedMode)));
+		return session.InvokeNative(new SshSession.LIBSSH2Action<int>(() => LibSsh2Native.ChannelRequestX11(handle, 0, null, null, extendedMode)));
 	}
 
 	private void RequestPty(int columns, int rows, string term = "ansi", string modes = null, int pixelWidth = 0, int pixelHeight = 0) {
-		Libssh2Native.ThrottleIfNeeded();
-		int result = Libssh2Native.InvokeNative(new SshSession.LIBSSH2Action<int>(() =>
+		session.ThrottleIfNeeded();
+		int result = session.InvokeNative(new SshSession.LIBSSH2Action<int>(() =>
 			LibSsh2Native.ChannelRequestPty(handle, term, term.Length, modes, modes == null ? 0 : modes.Length, columns, rows, pixelWidth, pixelHeight)));
 		if (result != 0) throw new PtyRequestException(new Libssh2Exception(result));
-		Libssh2Native.RecordSendTime();
+		session.RecordSendTime();
 	}
 
 	/// <summary>
@@ -149,7 +149,7 @@ public class Libssh2Channel : ArchiveSession, IChunkReader, IChannelHandle {
 	/// <param name="width">Width of the view in pixels</param>
 	/// <param name="height">Height of the view in pixels</param>
 	public void ResizePty(int cols, int rows, int width = 0, int height = 0) {
-		int result = Libssh2Native.InvokeNative(new SshSession.LIBSSH2Action<int>(() =>
+		int result = session.InvokeNative(new SshSession.LIBSSH2Action<int>(() =>
 			LibSsh2Native.ChannelRequestPtySize(handle, cols, rows, width, height)));
 		if (result != 0) throw new Libssh2Exception(result);
 	}
@@ -164,10 +164,10 @@ public class Libssh2Channel : ArchiveSession, IChunkReader, IChannelHandle {
 				if (ReadAsyncEnabled == value)
 					return;
 				if (value) {
-					pendingToken = Libssh2Native.AddPendingChannel(this);
+					pendingToken = session.AddPendingChannel(this);
 					start = true;
 				} else {
-					Libssh2Native.RemovePendingChannel(pendingToken);
+					session.RemovePendingChannel(pendingToken);
 					pendingToken = null;
 				}
 			}
@@ -176,7 +176,7 @@ public class Libssh2Channel : ArchiveSession, IChunkReader, IChannelHandle {
 				byte[] buffer = new byte[262144];
 				bool eof = false;
 				int bytesRead = 0;
-				Libssh2Native.InvokeNativeLocked(new SshSession.LIBSSH2Action<int>(() => {
+				session.InvokeNativeLocked(new SshSession.LIBSSH2Action<int>(() => {
 					((IChunkReader)this).ReadChunk(ref buffer, ref eof, ref bytesRead, null);
 					return 0;
 				}));
@@ -187,7 +187,7 @@ public class Libssh2Channel : ArchiveSession, IChunkReader, IChannelHandle {
 	void IChunkReader.ReadChunk(ref byte[] buffer, ref bool eof, ref int bytesRead, List<ThreadStart> deferred) {
 		int read;
 		do {
-			read = Libssh2Native.SendToChannel(handle, 0, buffer);
+			read = session.SendToChannel(handle, 0, buffer);
 			if (read == -43)
 				eof = true;
 			if (read > 0)
@@ -202,7 +202,7 @@ public class Libssh2Channel : ArchiveSession, IChunkReader, IChannelHandle {
 
 		if (mode == default(ChannelMode)) {
 			do {
-				read = Libssh2Native.SendToChannel(handle, 1, buffer);
+				read = session.SendToChannel(handle, 1, buffer);
 				if (read > 0)
 					bytesRead += read;
 				if (read >= 0 && DataReceived != null) {
@@ -248,7 +248,7 @@ public class Libssh2Channel : ArchiveSession, IChunkReader, IChannelHandle {
 				if (value == mode)
 					return;
 				mode = value;
-				int result = Libssh2Native.InvokeNative(new SshSession.LIBSSH2Action<int>(() => LibSsh2Native.ChannelSetExtendedDataMode(handle, (int)value)));
+				int result = session.InvokeNative(new SshSession.LIBSSH2Action<int>(() => LibSsh2Native.ChannelSetExtendedDataMode(handle, (int)value)));
 				if (result != 0)
 					throw new Libssh2Exception(result);
 			}
@@ -265,7 +265,7 @@ public class Libssh2Channel : ArchiveSession, IChunkReader, IChannelHandle {
 		if (streamId == 0 && DirectRead) {
 			int stream, read;
 			while (true) {
-				read = Libssh2Native.ReadPacketsInRange(handle, 1, 0, buffer, offset, count, out stream);
+				read = session.ReadPacketsInRange(handle, 1, 0, buffer, offset, count, out stream);
 				if (read <= 0 || stream != 1)
 					break;
 				if (DataReceived != null)
