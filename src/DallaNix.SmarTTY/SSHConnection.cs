@@ -30,28 +30,28 @@ public partial class ArchiveSession : IDisposable {
 	}
 
 	public void Close() {
-		int result = session.InvokeNative(new SshSession.LIBSSH2Action<int>(GetStatus));
+		int result = session.InvokeNative(new SshSession.LIBSSH2Action<int>(SendEofOnClose));
 		if (result != 0) throw new Libssh2Exception(result);
 	}
 
 	public void SendEof() {
-		int result = session.InvokeNative(new SshSession.LIBSSH2Action<int>(GetPollState));
+		int result = session.InvokeNative(new SshSession.LIBSSH2Action<int>(SendChannelEof));
 		if (result != 0) throw new Libssh2Exception(result);
 	}
 
 	public bool IsDataAvailable() {
-		return session.InvokeNativeLocked(new SshSession.LIBSSH2Action<int>(GetPendingCount)) > 0;
+		return session.InvokeNativeLocked(new SshSession.LIBSSH2Action<int>(PollChannelRead)) > 0;
 	}
 
 	public void WaitForClose() {
-		int result = session.InvokeNative(new SshSession.LIBSSH2Action<int>(GetSendWindow));
+		int result = session.InvokeNative(new SshSession.LIBSSH2Action<int>(WaitEofAndClosed));
 		if (result != 0) throw new Libssh2Exception(result);
 	}
 
 	public virtual void Dispose() {
 		if (!disposed) {
 			disposed = true;
-			session.InvokeNative(new SshSession.LIBSSH2Action<int>(GetReceiveWindow));
+			session.InvokeNative(new SshSession.LIBSSH2Action<int>(CloseChannel));
 		}
 		if (handle != IntPtr.Zero)
 			session.ReleaseHandle(ref handle);
@@ -65,23 +65,23 @@ public partial class ArchiveSession : IDisposable {
 		return LibSsh2Native.ChannelEof(handle);
 	}
 
-	private int GetStatus() {
+	private int SendEofOnClose() {
 		return LibSsh2Native.ChannelSendEof(handle);
 	}
 
-	private int GetPollState() {
+	private int SendChannelEof() {
 		return LibSsh2Native.ChannelSendEof(handle);
 	}
 
-	private int GetPendingCount() {
+	private int PollChannelRead() {
 		return LibSsh2Native.PollChannelRead(handle);
 	}
 
-	private int GetSendWindow() {
+	private int WaitEofAndClosed() {
 		return LibSsh2Native.ChannelWaitEofAndClosed(handle);
 	}
 
-	private int GetReceiveWindow() {
+	private int CloseChannel() {
 		return LibSsh2Native.ChannelClose(handle);
 	}
 }
