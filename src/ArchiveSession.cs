@@ -75,7 +75,7 @@ public class ChannelStream : System.IO.Stream
     }
     public override void Write(System.Byte[] buffer, int offset, int count)
     {
-        this.owner.session.q3(this.owner.handle, this.channelId, buffer, offset, count);
+        this.owner.session.WriteChannelData(this.owner.handle, this.channelId, buffer, offset, count);
     }
 }
 } // ArchiveSession

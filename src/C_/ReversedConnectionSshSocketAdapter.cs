@@ -187,7 +187,7 @@ internal class SocketChannel : ArchiveSession, IChunkReader
 
 	public void ReadChunk(ref byte[] clientBuf, ref bool gotError, ref int bytesRead, List<ThreadStart> cleanup)
 	{
-		int ret = session.SendToChannel(handle, 0, clientBuf);
+		int ret = session.ReadChannelDataNonBlocking(handle, 0, clientBuf);
 
 		if (SshConnection.SocketReceiveError == ret)
 		{
@@ -224,7 +224,7 @@ internal class SocketChannel : ArchiveSession, IChunkReader
 				int bytesReceived = _Socket.Client.Receive(clientBuf);
 				if (bytesReceived <= 0)
 					break;
-				session.q3(handle, 0, clientBuf, 0, bytesReceived);
+				session.WriteChannelData(handle, 0, clientBuf, 0, bytesReceived);
 				_BytesReceived += bytesReceived;
 			}
 		}

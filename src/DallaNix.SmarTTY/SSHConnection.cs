@@ -109,7 +109,7 @@ public class Libssh2Channel : ArchiveSession, IChunkReader, IChannelHandle {
 
 	public int ReadStderr(byte[] buffer, int offset, int count, out bool isStderr) {
 		int stream;
-		int read = session.ReadPacketsInRange(handle, 1, 0, buffer, offset, count, out stream);
+		int read = session.ReadEitherStream(handle, 1, 0, buffer, offset, count, out stream);
 		isStderr = stream == 1;
 		return read;
 	}
@@ -187,7 +187,7 @@ public class Libssh2Channel : ArchiveSession, IChunkReader, IChannelHandle {
 	void IChunkReader.ReadChunk(ref byte[] buffer, ref bool eof, ref int bytesRead, List<ThreadStart> deferred) {
 		int read;
 		do {
-			read = session.SendToChannel(handle, 0, buffer);
+			read = session.ReadChannelDataNonBlocking(handle, 0, buffer);
 			if (read == -43)
 				eof = true;
 			if (read > 0)
@@ -202,7 +202,7 @@ public class Libssh2Channel : ArchiveSession, IChunkReader, IChannelHandle {
 
 		if (mode == default(ChannelMode)) {
 			do {
-				read = session.SendToChannel(handle, 1, buffer);
+				read = session.ReadChannelDataNonBlocking(handle, 1, buffer);
 				if (read > 0)
 					bytesRead += read;
 				if (read >= 0 && DataReceived != null) {
@@ -265,7 +265,7 @@ public class Libssh2Channel : ArchiveSession, IChunkReader, IChannelHandle {
 		if (streamId == 0 && DirectRead) {
 			int stream, read;
 			while (true) {
-				read = session.ReadPacketsInRange(handle, 1, 0, buffer, offset, count, out stream);
+				read = session.ReadEitherStream(handle, 1, 0, buffer, offset, count, out stream);
 				if (read <= 0 || stream != 1)
 					break;
 				if (DataReceived != null)

@@ -131,7 +131,7 @@ public class SshSession : IDisposable {
 	}
 
 	//Blocking read of whichever of the two streams has data first
-	public int ReadPacketsInRange(IntPtr channel, int first, int last, byte[] buffer, int offset, int count, out int stream) {
+	public int ReadEitherStream(IntPtr channel, int first, int last, byte[] buffer, int offset, int count, out int stream) {
 		int from = first;
 		int read = InvokeNative(() => {
 			from = first;
@@ -150,7 +150,7 @@ public class SshSession : IDisposable {
 	}
 
 	//One non-blocking read; the caller holds the session lock
-	public int SendToChannel(IntPtr channel, int stream, byte[] buffer) {
+	public int ReadChannelDataNonBlocking(IntPtr channel, int stream, byte[] buffer) {
 		int read = LibSsh2Native.ChannelRead(channel, stream, buffer, 0, buffer.Length);
 		if (read > 0)
 			TransferCounters.Read += read;
@@ -158,7 +158,7 @@ public class SshSession : IDisposable {
 	}
 
 	//Writes all bytes
-	public void q3(IntPtr channel, int stream, byte[] buffer, int offset, int count) {
+	public void WriteChannelData(IntPtr channel, int stream, byte[] buffer, int offset, int count) {
 		while (count > 0) {
 			int done = InvokeNative(() => LibSsh2Native.ChannelWrite(channel, stream, buffer, offset, count));
 			if (done < 0)
@@ -284,7 +284,7 @@ public class SshSession : IDisposable {
 	}
 
 	//Sends a keepalive when one is due; throws when the connection is gone
-	public int GetPendingBytes() {
+	public int SendKeepalive() {
 		int seconds = 0;
 		int result = InvokeNative(() => LibSsh2Native.KeepaliveSend(_Session, out seconds));
 		if (result < 0)

@@ -1216,7 +1216,7 @@ namespace SmarTTY.GUI.Backend
                     {
                         try
                         {
-                            session.Session?.GetPendingBytes();
+                            session.Session?.SendKeepalive();
                         }
                         catch
                         {
