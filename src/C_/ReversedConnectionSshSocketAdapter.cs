@@ -23,22 +23,22 @@ public class SshConnection : SshSession
 	{
 		_Callbacks = new LibSsh2Native.ChannelCallbacks(NewChannelHandler);
 		LibSsh2Native.SetSessionCallback(SessionHandle, 4, _Callbacks);
-		UsePty = true;
+		ForwardX11 = true;
 		compressionEnabled = enableCompression;
 
 		_Thread = new Thread(Do);
 		_Thread.Start();
 	}
 
-	public bool IsActive
+	public bool X11ForwardingEnabled
 	{
 		get
 		{
-			return UsePty;
+			return ForwardX11;
 		}
 		set
 		{
-			UsePty = value;
+			ForwardX11 = value;
 		}
 	}
 
@@ -130,7 +130,7 @@ public class SshConnection : SshSession
 	{
 		TcpClient socket = null;
 
-		if (UsePty)
+		if (ForwardX11)
 		{
 			try
 			{
@@ -145,7 +145,7 @@ public class SshConnection : SshSession
 		}
 
 		if (socket == null)
-			UsePty = false;
+			ForwardX11 = false;
 
 		new SocketChannel(this, hChannel, socket);
 	}

@@ -114,13 +114,13 @@ public class Libssh2Channel : ArchiveSession, IChunkReader, IChannelHandle {
 		return read;
 	}
 
-	internal Libssh2Channel(SshSession session, IntPtr handle, string command, string terminalType, bool requestExtendedData, ChannelMode mode) : base(session, handle) {
+	internal Libssh2Channel(SshSession session, IntPtr handle, string command, string terminalType, bool forwardX11, ChannelMode mode) : base(session, handle) {
 		if (terminalType != null)
 			RequestPty(80, 25, terminalType, null, 0, 0);
 
 		this.terminalType = terminalType;
-		if (requestExtendedData)
-			RequestExtendedData(0);
+		if (forwardX11)
+			RequestX11(0);
 
 		IsEof = mode;
 		session.StartChannelProcess(this.handle, command);
@@ -129,8 +129,8 @@ public class Libssh2Channel : ArchiveSession, IChunkReader, IChannelHandle {
 		errorStream = new ChannelStream(this, 1, true);
 	}
 
-	private int RequestExtendedData(int extendedMode) {
-		return session.InvokeNative(new SshSession.LIBSSH2Action<int>(() => LibSsh2Native.ChannelRequestX11(handle, 0, null, null, extendedMode)));
+	private int RequestX11(int screenNumber) {
+		return session.InvokeNative(new SshSession.LIBSSH2Action<int>(() => LibSsh2Native.ChannelRequestX11(handle, 0, null, null, screenNumber)));
 	}
 
 	private void RequestPty(int columns, int rows, string term = "ansi", string modes = null, int pixelWidth = 0, int pixelHeight = 0) {

@@ -29,7 +29,7 @@ public class SshSession : IDisposable {
 	public readonly string HostName;
 	public readonly int Port;
 	public string Username { get; internal set; }
-	protected bool UsePty { get; set; }
+	protected bool ForwardX11 { get; set; }
 	public readonly TransferStatistics TransferCounters = new TransferStatistics();
 
 	protected readonly List<IChunkReader> PendingChannels = new List<IChunkReader>();
@@ -198,14 +198,14 @@ public class SshSession : IDisposable {
 	readonly object _OpenLock = new object();
 
 	public Libssh2Channel OpenChannel(string command, string terminalType, ChannelMode mode) {
-		return OpenChannel(command, terminalType, UsePty, mode);
+		return OpenChannel(command, terminalType, ForwardX11, mode);
 	}
 
-	Libssh2Channel OpenChannel(string command, string terminalType, bool requestExtendedData, ChannelMode mode) {
+	Libssh2Channel OpenChannel(string command, string terminalType, bool forwardX11, ChannelMode mode) {
 		lock (_OpenLock) {
 			IntPtr h = OpenChannelHandle();
 			try {
-				return new Libssh2Channel(this, h, command, terminalType, requestExtendedData, mode);
+				return new Libssh2Channel(this, h, command, terminalType, forwardX11, mode);
 			} catch {
 				ReleaseHandle(ref h);
 				throw;
