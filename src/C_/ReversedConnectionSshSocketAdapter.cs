@@ -18,8 +18,8 @@ public class SshConnection : SshSession
 	byte[] _ClientBuf;
 	public TcpClientFactory ClientFactory;
 
-	public SshConnection(Socket socket, string host, int port, bool sessionOption, bool enableCompression)
-		: base(socket, host, port, sessionOption)
+	public SshConnection(Socket socket, string host, int port, bool compress, bool enableCompression)
+		: base(socket, host, port, compress)
 	{
 		_Callbacks = new LibSsh2Native.ChannelCallbacks(NewChannelHandler);
 		LibSsh2Native.SetSessionCallback(SessionHandle, 4, _Callbacks);

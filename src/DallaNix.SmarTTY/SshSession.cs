@@ -38,7 +38,7 @@ public class SshSession : IDisposable {
 
 	public event EventHandler Disconnected;
 
-	protected SshSession(Socket socket, string host, int port, bool sessionOption) {
+	protected SshSession(Socket socket, string host, int port, bool compress) {
 		_Socket = socket;
 		HostName = host;
 		Port = port;
@@ -46,7 +46,7 @@ public class SshSession : IDisposable {
 		if (_Session == IntPtr.Zero)
 			throw new Exception("Cannot create a libssh2 session");
 		try {
-			if (sessionOption)
+			if (compress)
 				LibSsh2Native.SessionFlag(_Session, 2, 1); //LIBSSH2_FLAG_COMPRESS
 			LibSsh2Native.SessionSetBlocking(_Session, 0);
 			int result = InvokeNative(() => LibSsh2Native.SessionHandshake(_Session, socket.Handle));
