@@ -122,7 +122,7 @@ public class Libssh2Channel : ArchiveSession, IChunkReader, IChannelHandle {
 		if (forwardX11)
 			RequestX11(0);
 
-		IsEof = mode;
+		ExtendedDataMode = mode;
 		session.StartChannelProcess(this.handle, command);
 		inputStream = new ChannelStream(this, 0, true);
 		outputStream = new ChannelStream(this, 0, false);
@@ -239,7 +239,7 @@ public class Libssh2Channel : ArchiveSession, IChunkReader, IChannelHandle {
 			Closed(this);
 	}
 
-	public new ChannelMode IsEof {
+	public ChannelMode ExtendedDataMode {
 		get {
 			return mode;
 		}

@@ -24,7 +24,7 @@ public class MainWindowTests
         using (var connection = SshTests.ConnectWithPassword())
         using (var channel = connection.OpenChannel(null, "xterm", ChannelMode.Normal))
         {
-            channel.IsEof = ChannelMode.Application;
+            channel.ExtendedDataMode = ChannelMode.Application;
             var terminal = new TerminalEmulator { Dock = DockStyle.Fill, UiDispatcher = worker, Settings = settings };
             terminal.DataSent += (s, data, source) => channel.WriteControlStream(data, 0, data.Length);
             terminal.SizeChanged += (t, cols, rows) => channel.ResizePty(cols, rows, 0, 0);

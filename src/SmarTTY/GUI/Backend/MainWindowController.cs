@@ -268,7 +268,7 @@ namespace SmarTTY.GUI.Backend
             {
                 res = new TerminalEmulator();
                 var channel = session.Session.OpenChannel(initialCommand.Command, TermName, ChannelMode.Normal);
-                channel.IsEof = ChannelMode.Application;
+                channel.ExtendedDataMode = ChannelMode.Application;
                 res.DataSent += new TerminalEmulator.DataSentHandler(terminalEmulatorControl1_HandleTerminalInput);
                 res.SizeChanged += new TerminalEmulator.SizeChangedHandler(terminalEmulatorControl1_TerminalSizeChanged);
                 res.Tag = new TerminalTag() { Channel = channel, Session = session };

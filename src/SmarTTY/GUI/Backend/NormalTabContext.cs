@@ -51,7 +51,7 @@ namespace SmarTTY.GUI.Backend
             if (realTag != null)
             {
                 var chan = session.OpenChannel(null, "xterm", ChannelMode.Default);
-                chan.IsEof = ChannelMode.TerminalEncoding;
+                chan.ExtendedDataMode = ChannelMode.TerminalEncoding;
 
                 Terminal.Reset();
 
