@@ -285,21 +285,15 @@ public class Libssh2Channel : ArchiveSession, IChunkReader, IChannelHandle {
 	//stdout (also written to by the sync helper's protocol, which shares one stream for both directions)
 	public ChannelStream Stream => inputStream;
 	public ChannelStream StandardOutput => inputStream;
-	public ChannelStream x => inputStream;
 
 	//stdin
 	public ChannelStream WriteStream => outputStream;
 	public ChannelStream OutputStream => outputStream;
 	public ChannelStream ManagedStdIn => outputStream;
 	public ChannelStream Input => outputStream;
-	public ChannelStream l1 => outputStream;
 
 	public void WriteControlStream(byte[] data, int offset, int count) {
 		outputStream.Write(data, offset, count);
-	}
-
-	public void r() {
-		WaitForClose();
 	}
 
 	public void Wait() {

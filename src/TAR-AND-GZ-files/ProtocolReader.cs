@@ -13,7 +13,7 @@ internal class ProtocolReader {
 		for ( ; ; ) {
 			while ( this.position < this.count && length > 0 ) { data[i++] = this.buffer[this.position++]; length--; }
 			if ( length == 0 ) break;
-			this.position = 0; this.count = this.channel.x.Read(this.buffer, 0, this.buffer.Length);
+			this.position = 0; this.count = this.channel.StandardOutput.Read(this.buffer, 0, this.buffer.Length);
 			if ( this.count <= 0 ) throw new RemoteFileSet.RemoteFileSetReader.RemoteFileSetException("DravidorSync stream ended unexpectedly");
 		}
 	}

@@ -26,8 +26,8 @@ internal class TarSyncEngine : SyncEngine {
 			ss.ReadAsyncEnabled = true;
 			fcf.Output += this.OnStderrLine;
 
-			tpl = this.WriteArchive(new TarWriter(null), ss.l1, actions, localFiles, ref totals, remoteFileParams);
-			ss.l1.Write(new byte[1024], 0, 1024);
+			tpl = this.WriteArchive(new TarWriter(null), ss.WriteStream, actions, localFiles, ref totals, remoteFileParams);
+			ss.WriteStream.Write(new byte[1024], 0, 1024);
 			ss.Close(); ((ArchiveSession)ss).WaitForClose();
 
 			if ( !fcf.HasOutput && ss.ExitStatus == 0 && this.Environment != null ) for ( int i = 0; i < localFiles.Count; i++ ) if ( remoteFileParams[i].IsValid ) this.Environment.Store(i, remoteFileParams[i]);

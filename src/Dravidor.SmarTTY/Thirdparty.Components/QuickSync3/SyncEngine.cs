@@ -111,7 +111,7 @@ abstract class SyncEngine : EngineBase, IDisposable
 					}
 				};
 				channel.DirectRead = true;
-				using (StreamReader reader = new StreamReader(channel.x))
+				using (StreamReader reader = new StreamReader(channel.StandardOutput))
 				{
 					for (; ; )
 					{
@@ -123,7 +123,7 @@ abstract class SyncEngine : EngineBase, IDisposable
 						lines.Add(line);
 					}
 				}
-				channel.r();
+				channel.Wait();
 				if (channel.ExitStatus != 0 && checkExitCode)
 				{
 					return null;
