@@ -188,7 +188,7 @@ public class Libssh2Channel : ArchiveSession, IChunkReader, IChannelHandle {
 		int read;
 		do {
 			read = session.ReadChannelDataNonBlocking(handle, 0, buffer);
-			if (read == -43)
+			if (read == SshConnection.SocketReceiveError)
 				eof = true;
 			if (read > 0)
 				bytesRead += read;
