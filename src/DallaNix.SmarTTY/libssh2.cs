@@ -5,9 +5,9 @@ internal class LibSsh2Session : IDisposable {
 	private IntPtr knownHosts;
 	private string fileName;
 
-	public const int ReadFlag = 1;
-	public const int WriteFlag = 2;
-	public const int CreateFlag = 65536;
+	public const int TypePlain = 1;
+	public const int TypeSha1 = 2;
+	public const int KeyEncodingRaw = 65536;
 	public const int HostKeyTypeRsa = 1;
 	public const int HostKeyTypeDss = 2;
 	public const int RsaKeyFlag = 524288;
@@ -50,13 +50,13 @@ internal class LibSsh2Session : IDisposable {
 				throw new Exception("Unknown host key type");
 		}
 
-		int result = LibSsh2Native.KnownHostAdd(knownHosts, host, null, key, keyLength, comment, comment == null ? 0 : comment.Length, ReadFlag | CreateFlag | keyFlag, IntPtr.Zero);
+		int result = LibSsh2Native.KnownHostAdd(knownHosts, host, null, key, keyLength, comment, comment == null ? 0 : comment.Length, TypePlain | KeyEncodingRaw | keyFlag, IntPtr.Zero);
 		if (result < 0)
 			throw new Libssh2Exception(result);
 	}
 
 	public KnownHostCheckResult CheckKnownHost(string host, int port, IntPtr key, int keyLength) {
-		KnownHostCheckResult result = LibSsh2Native.KnownHostCheck(knownHosts, host, port, key, keyLength, ReadFlag | CreateFlag, IntPtr.Zero);
+		KnownHostCheckResult result = LibSsh2Native.KnownHostCheck(knownHosts, host, port, key, keyLength, TypePlain | KeyEncodingRaw, IntPtr.Zero);
 		if (result >= KnownHostCheckResult.Match && result <= KnownHostCheckResult.NotFound)
 			return result;
 		return KnownHostCheckResult.Mismatch;
