@@ -11,8 +11,7 @@ internal class LibSsh2Session : IDisposable {
 	public const int HostKeyTypeRsa = 1;
 	public const int HostKeyTypeDss = 2;
 	public const int RsaKeyFlag = 524288;
-	public const int DssKeyFlag = 524288;
-	public const int EcdsaKeyFlag = 786432;
+	public const int DssKeyFlag = 786432;
 
 	internal LibSsh2Session(IntPtr session, string fileName, bool mustExist) {
 		knownHosts = LibSsh2Native.KnownHostInit(session);
@@ -41,7 +40,7 @@ internal class LibSsh2Session : IDisposable {
 				keyFlag = RsaKeyFlag;
 				break;
 			case HostKeyTypeDss:
-				keyFlag = EcdsaKeyFlag;
+				keyFlag = DssKeyFlag;
 				break;
 			case 3: case 4: case 5: case 6: //ECDSA 256/384/521, Ed25519
 				keyFlag = (keyType + 1) << 18;
