@@ -252,7 +252,7 @@ internal class SocketChannel : ArchiveSession, IChunkReader
 			_Thread.Join();
 	}
 
-	public void Close3()
+	public void CloseSocket()
 	{
 		try
 		{
