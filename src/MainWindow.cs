@@ -166,7 +166,7 @@ namespace SmarTTY.GUI.Backend
 		{
 			_Control = vtc;
 			vtc.DirectoryChanged += _Control_WorkingDirectoryChanged;
-			_WorkingDirectory = vtc.ScrollbackTop;
+			_WorkingDirectory = vtc.CurrentDirectory;
 		}
 
 		public void GoToDirectory(string name)

@@ -449,7 +449,7 @@ public class SmartTerminal : TerminalEmulator
 
     protected override bool AllowCrossLineSelection => currentCommand != null;
 
-    public string ScrollbackTop {
+    public string CurrentDirectory {
         get {
             return lastCdDir;
         }

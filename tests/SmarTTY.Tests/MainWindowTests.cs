@@ -115,7 +115,7 @@ public class MainWindowTests
                 Assert.Equal(new[] { "big file.bin" }, explorer.FilteredItems.Select(i => i.Name));
 
                 explorer.GoToDirectory("sub");
-                Assert.Equal(dir + "/sub", terminal.ScrollbackTop);
+                Assert.Equal(dir + "/sub", terminal.CurrentDirectory);
                 Assert.Equal("", explorer.Filter);
                 Assert.Equal(new[] { "..", "inner" }, listed(dir + "/sub").Select(i => i.Name));
             }

@@ -194,7 +194,7 @@ public class SmartTerminalTests
             f.Run("cd /no-such-folder");
             Assert.Contains(f.TextLines, l => l.Contains("No such file or directory"));
             Assert.Equal(new[] { "/tmp" }, changes);
-            Assert.Equal("/tmp", f.Terminal.ScrollbackTop);
+            Assert.Equal("/tmp", f.Terminal.CurrentDirectory);
         }
     }
 

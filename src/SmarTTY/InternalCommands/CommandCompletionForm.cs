@@ -234,7 +234,7 @@ internal class ShellCompletionPopup : IDisposable
         var idxLastSlash = unquotedArg.LastIndexOf('/');
         if (idxLastSlash == -1) {
             return new PathContext {
-                Directory = _Terminal.ScrollbackTop,
+                Directory = _Terminal.CurrentDirectory,
             };
         }
         if (idxLastSlash == 0 && idxLastSlash < unquotedArg.Length && unquotedArg[idxLastSlash] == '/') {
@@ -245,7 +245,7 @@ internal class ShellCompletionPopup : IDisposable
         }
         var prefix = unquotedArg.Substring(0, idxLastSlash);
         return new PathContext {
-            Directory = SlashPath.CombinePaths(_Terminal.ScrollbackTop, prefix),
+            Directory = SlashPath.CombinePaths(_Terminal.CurrentDirectory, prefix),
             Prefix = prefix,
         };
     }

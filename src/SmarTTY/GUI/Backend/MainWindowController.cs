@@ -803,7 +803,7 @@ namespace SmarTTY.GUI.Backend
                     var fd = session.CreateRemoteOpenFileDialog();
                     var currentDir = session.TryExtractCurrentDir(tabWithCurrentDir) ?? session.LastDownloadDir;
                     if ((tabWithCurrentDir as NormalTabContext)?.Terminal is SmartTerminal vt)
-                        fd.InitialDir = vt.ScrollbackTop;
+                        fd.InitialDir = vt.CurrentDirectory;
                     else if (currentDir == session.CurrentDirDuringLastOpen && !string.IsNullOrEmpty(session.LastUsedOpenDir))
                         fd.InitialDir = session.LastUsedOpenDir;
                     else
