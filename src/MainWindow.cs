@@ -247,9 +247,9 @@ namespace SmarTTY.GUI.Backend
 							return;
 					}
 
-					if ((_PendingList != null) && (_PendingList?.Session == _Control.HandleDialogKeys))
+					if ((_PendingList != null) && (_PendingList?.Session == _Control.Session))
 						return; // Already running
-					_PendingList = li = new ListOperation(_WorkingDirectory, _Control.HandleDialogKeys, this);
+					_PendingList = li = new ListOperation(_WorkingDirectory, _Control.Session, this);
 				}
 				ProgressText = "Loading...";
 				li.Start();

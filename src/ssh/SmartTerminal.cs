@@ -455,7 +455,7 @@ public class SmartTerminal : TerminalEmulator
         }
     }
 
-    public SshConnection HandleDialogKeys
+    public SshConnection Session
     {
         get { return session.Session; }
     }

@@ -290,7 +290,7 @@ internal class ShellCompletionPopup : IDisposable
                         .ToList();
                 } else {
                     var commandText = RemoteListing.LsParser.BuildCommand(context.Directory, false, false, false);
-                    var result = _Terminal.HandleDialogKeys.RunCommandLines(
+                    var result = _Terminal.Session.RunCommandLines(
                         _Terminal.BuildCommand(commandText, false), 
                         true, 
                         "xterm")
