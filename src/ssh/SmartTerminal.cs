@@ -606,7 +606,7 @@ public class SmartTerminal : TerminalEmulator
         }
     }
 
-    public VirtualTerminalSettings Settings2
+    public VirtualTerminalSettings VTSettings
     {
         get { return session.VTSettings; }
     }
@@ -1153,7 +1153,7 @@ public class SmartTerminal : TerminalEmulator
 
     internal override ISpanHighlighter CreateHighlighter()
     {
-        if (string.IsNullOrEmpty(this.Settings2.AutoLinkExtensions))
+        if (string.IsNullOrEmpty(this.VTSettings.AutoLinkExtensions))
         {
             return null;
         }
