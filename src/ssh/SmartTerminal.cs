@@ -1114,7 +1114,7 @@ public class SmartTerminal : TerminalEmulator
             channel.DataReceived += new ChannelDataHandler(HandleChunk);
         }
 
-        private void HandleChunk(object sender, byte[] chunk, int index, int count, int estimate)
+        private void HandleChunk(object sender, byte[] chunk, int index, int count, int stream)
         {
             var output = utf8Decoder.Decode(chunk, index, count);
             if (!receivedFirstOutput)
