@@ -1213,8 +1213,7 @@ public class SmartTerminal : TerminalEmulator
     }
     private void Popup_ItemSelected(CompletionItem arg1, Keys arg2)
     {
-        SmartTerminal term = this;
-        term.currentCommand?.SetText(arg1.Value);
+        currentCommand?.SetText(arg1.Value);
         if (arg2 == Keys.Return)
         {
             Submit();
