@@ -12,7 +12,7 @@ class TerminalSession : IDisposable
 
     bool _CancelConnection, _Disposed, _Started;
     bool _IsConnectedFlag;
-    Thread _ControlThread, _ReadThread;
+    Thread _ControlThread, _WriteThread;
     ConnectionStateEnum _State;
 
     public delegate void ConnectionStateChangedHandler(object sender, ConnectionStateEnum state, string text);
@@ -77,8 +77,8 @@ class TerminalSession : IDisposable
             return;
         }
 
-        _ReadThread = new Thread(new ThreadStart(ReadThreadProc)) { IsBackground = true };
-        _ReadThread.Start();
+        _WriteThread = new Thread(new ThreadStart(WriteThreadProc)) { IsBackground = true };
+        _WriteThread.Start();
 
         try
         {
@@ -106,7 +106,7 @@ class TerminalSession : IDisposable
         DispatcherInvoke(DoNotifyDisconneted);
     }
 
-    private void ReadThreadProc()
+    private void WriteThreadProc()
     {
         while(!_Disposed)
         {
