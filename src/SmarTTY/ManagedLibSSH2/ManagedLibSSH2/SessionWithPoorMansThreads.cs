@@ -11,14 +11,14 @@ class TerminalSession : IDisposable
     readonly HostResolver _ProxyLookup;
 
     bool _CancelConnection, _Disposed, _Started;
-    bool _IsConnectedFlag;
+    bool _IsWaitingForData;
     Thread _ControlThread, _WriteThread;
     ConnectionStateEnum _State;
 
     public delegate void ConnectionStateChangedHandler(object sender, ConnectionStateEnum state, string text);
     public delegate void DataReceivedHandler(object sender, byte[] data, int length);
 
-    public bool IsWriting => _IsConnectedFlag;
+    public bool IsWaitingForData => _IsWaitingForData;
 
     public SerialStreamAdapter SessionInfo => (_Transport as SerialConnection)?.Adapter;
 
@@ -110,13 +110,13 @@ class TerminalSession : IDisposable
     {
         while(!_Disposed)
         {
-            _IsConnectedFlag = true;
+            _IsWaitingForData = true;
             DispatcherInvoke(DoNotifyWaitingForData);
             _WriteSemaphore.WaitOne();
             if(_Disposed)
                 break;
 
-            _IsConnectedFlag = false;
+            _IsWaitingForData = false;
             DispatcherInvoke(DoNotifyDataSent);
 
             try
