@@ -609,7 +609,7 @@ namespace VisualTTY.DeviceTerminal
         private void terminalEmulatorControl1_HandleTerminalInput(object sender, byte[] input, TerminalEmulator.SendSource type)
         {
             if (_ConnectionWrapper != null)
-                _ConnectionWrapper.Write2(input, input.Length);
+                _ConnectionWrapper.Write(input, input.Length);
 
             var txt = Encoding.ASCII.GetString(input);
 
@@ -730,7 +730,7 @@ namespace VisualTTY.DeviceTerminal
                 else
                     data = Encoding.ASCII.GetBytes(SendInput);
 
-                _ConnectionWrapper.Write2(data, data.Length);
+                _ConnectionWrapper.Write(data, data.Length);
 
                 if (_Settings.EchoTypedCharacters)
                     _HexTerminalControl.Append(data, data.Length, true);
@@ -801,7 +801,7 @@ namespace VisualTTY.DeviceTerminal
                 {
                     var data = File.ReadAllBytes(dialog.FileName);
 
-                    _ConnectionWrapper.Write2(data, data.Length);
+                    _ConnectionWrapper.Write(data, data.Length);
 
                     if (HexMode && _Settings.EchoTypedCharacters)
                         _HexTerminalControl.Append(data, data.Length, true);
@@ -831,7 +831,7 @@ namespace VisualTTY.DeviceTerminal
             {
                 var clipboard = Clipboard2.GetClipboardText(HexMode ? _HexTerminalControl.Handle : _ANSITerminalControl.Handle);
                 var bytes = Encoding.ASCII.GetBytes(clipboard);
-                _ConnectionWrapper.Write2(bytes, bytes.Length);
+                _ConnectionWrapper.Write(bytes, bytes.Length);
 
                 if (HexMode && _Settings.EchoTypedCharacters)
                     _HexTerminalControl.Append(bytes, bytes.Length, true);

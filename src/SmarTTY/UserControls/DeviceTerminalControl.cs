@@ -265,7 +265,7 @@ public class DeviceTerminalControl : BaseContainerControl
     #region Terminal Interfacing
     private void terminalEmulatorControl1_DataSent(object sender, byte[] data, TerminalEmulator.SendSource type)
     {
-        _terminal?.Write2(data, data.Length);
+        _terminal?.Write(data, data.Length);
 
         if (_settings.EchoTypedCharacters && type != TerminalEmulator.SendSource.Mouse && !HexMode)
         {
@@ -381,7 +381,7 @@ public class DeviceTerminalControl : BaseContainerControl
                 hexData = System.Text.Encoding.ASCII.GetBytes(txtHexInput.Text);
             }
 
-            _terminal.Write2(hexData, hexData.Length);
+            _terminal.Write(hexData, hexData.Length);
 
             if (_settings.EchoTypedCharacters)
                 hexTerminalControl1.HandleIncomingData(hexData, hexData.Length, true);
@@ -507,7 +507,7 @@ public class DeviceTerminalControl : BaseContainerControl
             try
             {
                 var binaryData = File.ReadAllBytes(openFileDialog1.FileName);
-                _terminal.Write2(binaryData, binaryData.Length);
+                _terminal.Write(binaryData, binaryData.Length);
 
                 if (HexMode && _settings.EchoTypedCharacters)
                     hexTerminalControl1.HandleIncomingData(binaryData, binaryData.Length, true);
@@ -537,7 +537,7 @@ public class DeviceTerminalControl : BaseContainerControl
         {
             var clipboardString = Clipboard2.GetClipboardText(this.Handle);
             var binaryData = System.Text.Encoding.ASCII.GetBytes(clipboardString);
-            _terminal.Write2(binaryData, binaryData.Length);
+            _terminal.Write(binaryData, binaryData.Length);
 
             if (HexMode && _settings.EchoTypedCharacters)
                 hexTerminalControl1.HandleIncomingData(binaryData, binaryData.Length, true);

@@ -169,7 +169,7 @@ class TerminalSession : IDisposable
         _CancelConnection = true;
     }
 
-    public void Write2(byte[] data, int length)
+    public void Write(byte[] data, int length)
     {
         lock(_WriteCommands)
             _WriteCommands.Enqueue(new PendingWrite() { Data = data, Length = length });
