@@ -221,7 +221,7 @@ namespace VisualTTY.DeviceTerminal
             }
         }
 
-        public SerialStreamAdapter SerialPortStream => _ConnectionWrapper?.SessionInfo;
+        public SerialStreamAdapter SerialPortStream => _ConnectionWrapper?.SerialPortStream;
 
         public bool WasEverConnectedWithCurrentSettings
         {

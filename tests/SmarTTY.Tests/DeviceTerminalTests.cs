@@ -383,7 +383,7 @@ public class DeviceTerminalTests
         {
             PumpUntil(() => Get<ToolStrip>(control, "toolStrip1").Visible, "the connected state");
             var session = Get<object>(control, "_terminal");
-            var opened = ((SerialStreamAdapter)session.GetType().GetProperty("SessionInfo").GetValue(session)).Port;
+            var opened = ((SerialStreamAdapter)session.GetType().GetProperty("SerialPortStream").GetValue(session)).Port;
             Assert.True(opened.IsOpen);
             Assert.Equal(port, opened.PortName);
             Assert.Equal(9600, opened.BaudRate);

@@ -20,7 +20,7 @@ class TerminalSession : IDisposable
 
     public bool IsWaitingForData => _IsWaitingForData;
 
-    public SerialStreamAdapter SessionInfo => (_Transport as SerialConnection)?.Adapter;
+    public SerialStreamAdapter SerialPortStream => (_Transport as SerialConnection)?.Adapter;
 
     public TerminalSession(Connection transport, 
         SynchronizationContext dispatcher,
