@@ -174,22 +174,22 @@ public class Libssh2Channel : ArchiveSession, IChunkReader, IChannelHandle {
 
 			if (start) {
 				byte[] buffer = new byte[262144];
-				bool eof = false;
+				bool gotError = false;
 				int bytesRead = 0;
 				session.InvokeNativeLocked(new SshSession.LIBSSH2Action<int>(() => {
-					((IChunkReader)this).ReadChunk(ref buffer, ref eof, ref bytesRead, null);
+					((IChunkReader)this).ReadChunk(ref buffer, ref gotError, ref bytesRead, null);
 					return 0;
 				}));
 			}
 		}
 	}
 
-	void IChunkReader.ReadChunk(ref byte[] buffer, ref bool eof, ref int bytesRead, List<ThreadStart> deferred) {
+	void IChunkReader.ReadChunk(ref byte[] buffer, ref bool gotError, ref int bytesRead, List<ThreadStart> deferred) {
 		int read;
 		do {
 			read = session.ReadChannelDataNonBlocking(handle, 0, buffer);
 			if (read == SshConnection.SocketReceiveError)
-				eof = true;
+				gotError = true;
 			if (read > 0)
 				bytesRead += read;
 			if (read >= 0 && DataReceived != null) {
