@@ -50,12 +50,12 @@ public class SshDirectoryTransfer
 			syncer.engineMode = RemoteSyncer.EngineMode.FileByFile;
 		var options = new TransferOptions
 		{
-			Owner = SyncDirection.Download,
+			Direction = SyncDirection.Download,
 			Source = localDirectory,
 			Destination = remoteDirectory,
 			Files = directoryFilters,
 			Directories = fileFilters,
-			Filter = deleteExtraFiles ? SyncFlags.DeleteExtraFiles : SyncFlags.Default
+			Flags = deleteExtraFiles ? SyncFlags.DeleteExtraFiles : SyncFlags.Default
 		};
 		return syncer.Synchronize(_Connection, options, new ProgressSink(this, options));
 	}

@@ -96,7 +96,7 @@ internal partial class SyncPlan
 				}
 			}
 
-			if ((this.options.Filter & SyncFlags.DeleteExtraFiles) != 0)
+			if ((this.options.Flags & SyncFlags.DeleteExtraFiles) != 0)
 			{
 				foreach (KeyValuePair<string, SyncPlan.TreeSyncPlanner.ItemReference> leftover in remoteEntries)
 				{

@@ -263,7 +263,7 @@ internal partial class SyncPlan
 					this.plan.Symlinks.Add(new SyncPlan.SymlinkEntry(localDir.Combine(link.Name), link.Target, link.IsDirectory));
 				}
 			}
-			if ((this.options.Filter & SyncFlags.DeleteExtraFiles) != 0)
+			if ((this.options.Flags & SyncFlags.DeleteExtraFiles) != 0)
 			{
 				foreach (KeyValuePair<string, DirectoryReader.FindData> leftover in dictionary)
 				{

@@ -42,14 +42,14 @@ public class RemoteSyncer
 				sink?.ReportProgress(new SyncProgress { Stage = ImportMode.Replace });
 				(sink as IChannel)?.Disconnect();
 
-				if (options.Owner == SyncDirection.Upload && options.OverwriteTrigger == QuickSyncOverwriteTrigger.LocalCache && clock != null)
+				if (options.Direction == SyncDirection.Upload && options.OverwriteTrigger == QuickSyncOverwriteTrigger.LocalCache && clock != null)
 					remoteInventory = new RemoteFileSet { Root = new RemoteFileSet.RemoteDirectory(null, null) };
 				else
 					remoteInventory = client.ScanRemoteTree();
 
 				(sink as IChannel)?.Connect(client, remoteInventory);
 
-				if (options.Owner == SyncDirection.Download)
+				if (options.Direction == SyncDirection.Download)
 				{
 					DirectoryReader.CreateDirectory(LocalPath.Create(options.Source));
 					var planner = new SyncPlan.SyncPlanner(options, remoteInventory);
@@ -59,11 +59,11 @@ public class RemoteSyncer
 					(sink as IChannel)?.Attach(plan);
 
 					DirectoryReader.SymlinkFlags symlinkFlags = DirectoryReader.SymlinkFlags.None;
-					if ((options.Filter & SyncFlags.AllowUnprivilegedSymlinks) == SyncFlags.AllowUnprivilegedSymlinks)
+					if ((options.Flags & SyncFlags.AllowUnprivilegedSymlinks) == SyncFlags.AllowUnprivilegedSymlinks)
 						symlinkFlags |= DirectoryReader.SymlinkFlags.AllowUnprivileged;
-					if ((options.Filter & SyncFlags.RelativeSymlinks) == SyncFlags.RelativeSymlinks)
+					if ((options.Flags & SyncFlags.RelativeSymlinks) == SyncFlags.RelativeSymlinks)
 						symlinkFlags |= DirectoryReader.SymlinkFlags.Relative;
-					if ((options.Filter & SyncFlags.OverwriteSymlinks) == SyncFlags.OverwriteSymlinks)
+					if ((options.Flags & SyncFlags.OverwriteSymlinks) == SyncFlags.OverwriteSymlinks)
 						symlinkFlags |= DirectoryReader.SymlinkFlags.Overwrite;
 
 					using (IFileTable table = client.CreateFileTable(plan.Actions))
@@ -72,7 +72,7 @@ public class RemoteSyncer
 						CreateSymlinks(plan, symlinkFlags, sink);
 					}
 				}
-				else if (options.Owner == SyncDirection.Upload)
+				else if (options.Direction == SyncDirection.Upload)
 				{
 					bool destinationMissing;
 					if (remoteInventory.Root.Files.Count > 0 || remoteInventory.Root.Subdirectories.Count > 0 || remoteInventory.Root.Symlinks.Count > 0)
@@ -142,7 +142,7 @@ public class RemoteSyncer
 		path = SlashPath.NormalizePath(path);
 		try
 		{
-			Synchronize(ssh, new TransferOptions { Owner = SyncDirection.Download, Destination = path, Filter = flags, Directories = filters }, receiver, null, null, null);
+			Synchronize(ssh, new TransferOptions { Direction = SyncDirection.Download, Destination = path, Flags = flags, Directories = filters }, receiver, null, null, null);
 			throw new Exception("Failed to obtain remote file set");
 		}
 		catch (OperationCanceledException)
@@ -183,12 +183,12 @@ public class RemoteSyncer
 		if (engineMode == EngineMode.FileByFile)
 			return new FileByFileSyncEngine(ssh, options, progress, clock, DefaultEngine, store);
 
-		bool forceFileByFile = (options.Filter & SyncFlags.FileByFile) == SyncFlags.FileByFile;
+		bool forceFileByFile = (options.Flags & SyncFlags.FileByFile) == SyncFlags.FileByFile;
 		bool useStreaming = false;
 
 		if (engineMode == EngineMode.Streaming)
 			useStreaming = true;
-		else if (engineMode == EngineMode.Auto && (options.Filter & SyncFlags.NoStreaming) != SyncFlags.NoStreaming && options.Owner == SyncDirection.Upload && ssh.compressionEnabled)
+		else if (engineMode == EngineMode.Auto && (options.Flags & SyncFlags.NoStreaming) != SyncFlags.NoStreaming && options.Direction == SyncDirection.Upload && ssh.compressionEnabled)
 		{
 			if (options.OverwriteTrigger == QuickSyncOverwriteTrigger.LocalCache && clock != null || options.OverwriteTrigger == QuickSyncOverwriteTrigger.Auto)
 				useStreaming = true;

@@ -45,9 +45,9 @@ public class TransferOptions
 {
 	public string Source;	//local directory
 	public string Destination;	//remote directory
-	public SyncDirection Owner;
+	public SyncDirection Direction;
 	public QuickSyncOverwriteTrigger OverwriteTrigger;
-	public SyncFlags Filter;
+	public SyncFlags Flags;
 	public ExcludePattern[] Files;	//filters on directory paths
 	public ExcludePattern[] Directories;	//filters on file names
 	public TransferLimits Limits;

@@ -14,7 +14,7 @@ internal class TarSyncEngine : SyncEngine {
 		string cmd = "LANG=en_US " + SshDirectoryTransfer.CommandBuilder.TarExtractCommand(this.Task.Destination, this.Task.Limits.PreserveOwnership);
 
 		CommandResult envSet = null;
-		if ( ( this.Task.Filter & SyncFlags.UseTerminalUsageFilter ) != 0 ) envSet = this.PathResolver?.FindTarget(cmd);
+		if ( ( this.Task.Flags & SyncFlags.UseTerminalUsageFilter ) != 0 ) envSet = this.PathResolver?.FindTarget(cmd);
 
 		DirectoryReader.FileMetadata[] remoteFileParams = new DirectoryReader.FileMetadata[localFiles.Count];
 		if ( Session.RunCommandLines("mkdir -p " + ShellQuote(this.Task.Destination), true, null) == null ) throw new Exception("Failed to create " + this.Task.Destination);

@@ -112,7 +112,7 @@ public class SyncTests : IDisposable
 		{
 			Run(ssh, "rm -rf ~/.DravidorSync ~/DravidorSync.cpp");
 			string remote = MakeRemoteTree(ssh), local = NewLocalDir();
-			string log = Synchronize(ssh, new TransferOptions { Owner = SyncDirection.Download, Source = local, Destination = remote }, out SyncTotals totals, HelperSource);
+			string log = Synchronize(ssh, new TransferOptions { Direction = SyncDirection.Download, Source = local, Destination = remote }, out SyncTotals totals, HelperSource);
 			Assert.Contains("DravidorSync synchronization engine", log);
 			Assert.DoesNotContain("slow", log);
 			Assert.Equal("DravidorSync v1.2 Ready", Run(ssh, "echo | ~/.DravidorSync/DravidorSync-v1.2 | head -1"));
@@ -127,7 +127,7 @@ public class SyncTests : IDisposable
 		using (var ssh = Connect())
 		{
 			string remote = Run(ssh, "mktemp -d") + "/up";
-			var options = new TransferOptions { Owner = SyncDirection.Upload, Source = local, Destination = remote, Filter = SyncFlags.DeleteExtraFiles };
+			var options = new TransferOptions { Direction = SyncDirection.Upload, Source = local, Destination = remote, Flags = SyncFlags.DeleteExtraFiles };
 			Assert.Contains("DravidorSync synchronization engine", Synchronize(ssh, options, out SyncTotals first, HelperSource));
 			Assert.Equal(2, first.FilesCopied);
 			AssertUploadedTree(ssh, remote);
@@ -164,7 +164,7 @@ public class SyncTests : IDisposable
 		using (var ssh = Connect())
 		{
 			string remote = Run(ssh, "mktemp -d") + "/up";
-			var options = new TransferOptions { Owner = SyncDirection.Upload, Source = local, Destination = remote, Filter = SyncFlags.FileByFile | SyncFlags.DeleteExtraFiles };
+			var options = new TransferOptions { Direction = SyncDirection.Upload, Source = local, Destination = remote, Flags = SyncFlags.FileByFile | SyncFlags.DeleteExtraFiles };
 			Assert.Contains("File-by-file", Synchronize(ssh, options, out SyncTotals first));
 			Assert.Equal(2, first.FilesCopied);
 			AssertUploadedTree(ssh, remote);
@@ -185,7 +185,7 @@ public class SyncTests : IDisposable
 		using (var ssh = Connect(true))
 		{
 			string remote = Run(ssh, "mktemp -d") + "/up";
-			string log = Synchronize(ssh, new TransferOptions { Owner = SyncDirection.Upload, Source = local, Destination = remote }, out SyncTotals totals);
+			string log = Synchronize(ssh, new TransferOptions { Direction = SyncDirection.Upload, Source = local, Destination = remote }, out SyncTotals totals);
 			Assert.Contains("TAR synchronization engine", log);
 			Assert.Equal(2, totals.FilesCopied);
 			AssertUploadedTree(ssh, remote);
@@ -199,7 +199,7 @@ public class SyncTests : IDisposable
 		{
 			string remote = MakeRemoteTree(ssh), local = NewLocalDir();
 			var filters = new[] { new SavedQuickSyncFilter("-^sub(/|$)").ToFilter(false), new SavedQuickSyncFilter(".*").ToFilter(false) };
-			string log = Synchronize(ssh, new TransferOptions { Owner = SyncDirection.Download, Source = local, Destination = remote, Filter = SyncFlags.FileByFile, Files = filters }, out SyncTotals totals);
+			string log = Synchronize(ssh, new TransferOptions { Direction = SyncDirection.Download, Source = local, Destination = remote, Flags = SyncFlags.FileByFile, Files = filters }, out SyncTotals totals);
 			Assert.DoesNotContain("sub", log);
 			Assert.False(Directory.Exists(Path.Combine(local, "sub")));
 			Assert.Equal("one\n", File.ReadAllText(Path.Combine(local, "a.txt")));

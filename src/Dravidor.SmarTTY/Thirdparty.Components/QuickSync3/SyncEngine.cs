@@ -37,7 +37,7 @@ abstract class SyncEngine : EngineBase, IDisposable
 	{
 		get
 		{
-			return this.Task.Owner == SyncDirection.FastFingerprinting;
+			return this.Task.Direction == SyncDirection.FastFingerprinting;
 		}
 	}
 	protected SyncEngine(SshConnection session, TransferOptions task, IBaseChannel reporter, ClockSettings environment, SyncDefaults options, IStoreProvider pathResolver)
@@ -77,7 +77,7 @@ abstract class SyncEngine : EngineBase, IDisposable
 		try
 		{
 			CommandResult wrapped = null;
-			if ((Task.Filter & SyncFlags.UseTerminalUsageFilter) != 0)
+			if ((Task.Flags & SyncFlags.UseTerminalUsageFilter) != 0)
 			{
 				wrapped = PathResolver?.FindTarget(command);
 			}
@@ -479,7 +479,7 @@ abstract class SyncEngine : EngineBase, IDisposable
 													{
 														DirectoryNode child = current.CreateChild(entry.Name, entry.Device);
 														current.Result.Subdirectories.Add(child.Result);
-														if ((task.Filter & SyncFlags.BreakAtDirectoryBoundaries) != SyncFlags.BreakAtDirectoryBoundaries || current.Depth == 0 || entry.Device == current.Depth)
+														if ((task.Flags & SyncFlags.BreakAtDirectoryBoundaries) != SyncFlags.BreakAtDirectoryBoundaries || current.Depth == 0 || entry.Device == current.Depth)
 														{
 															next.Add(child);
 														}

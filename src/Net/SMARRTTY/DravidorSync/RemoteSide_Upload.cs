@@ -33,7 +33,7 @@ internal class RemoteSyncSession : IDisposable, EngineBase
 		_RemotePath = remotePath;
 
 		CommandResult target = null;
-		if ((settings.Filter & global::SyncFlags.UploadProfiler) != 0)
+		if ((settings.Flags & global::SyncFlags.UploadProfiler) != 0)
 			target = profiling != null ? profiling.FindTarget(_RemotePath) : null;
 
 		SshConnection session = _Session;
@@ -54,7 +54,7 @@ internal class RemoteSyncSession : IDisposable, EngineBase
 		RemoteFileSet.RemoteFileSetReader reader = new RemoteFileSet.RemoteFileSetReader(new ProtocolReader(_Channel, 65536), _Settings.Limits.BytesPerSecond);
 		reader.Problem += OnProblem;
 		RemoteFileSet files = reader.ReadRemoteFileSet();
-		if (_Settings.Owner == SyncDirection.Upload)
+		if (_Settings.Direction == SyncDirection.Upload)
 		{
 			_ActionsHeaderSent = true;
 			return files;
@@ -245,13 +245,13 @@ internal class RemoteSyncSession : IDisposable, EngineBase
 		List<byte> buf = new List<byte>();
 
 		SessionMode sessionMode = SessionMode.Default;
-		if (this._Settings.Owner == SyncDirection.Upload) sessionMode = SessionMode.Receive;
+		if (this._Settings.Direction == SyncDirection.Upload) sessionMode = SessionMode.Receive;
 		buf.Add((byte)sessionMode);
 
 		SyncFlags syncFlags = SyncFlags.None;
-		if ((this._Settings.Filter & global::SyncFlags.PreserveAttributes) == global::SyncFlags.PreserveAttributes)
+		if ((this._Settings.Flags & global::SyncFlags.PreserveAttributes) == global::SyncFlags.PreserveAttributes)
 			syncFlags |= SyncFlags.PreserveAttributes;
-		if (this._Settings.Owner == SyncDirection.Upload)
+		if (this._Settings.Direction == SyncDirection.Upload)
 			syncFlags |= SyncFlags.RemoteIsSource;
 		buf.AddRange(BitConverter.GetBytes((int)syncFlags));
 

@@ -49,7 +49,7 @@ public class DirectoryTransferForm : Form, IBaseChannel
 		string remote = RemoteDirectory;
 		if (!remote.StartsWith("/"))
 			remote = _Session.ResolveHomePath(remote.TrimStart('~').TrimStart('/'));
-		var options = new TransferOptions { Owner = IsUpload ? SyncDirection.Upload : SyncDirection.Download, Source = LocalDirectory, Destination = remote };
+		var options = new TransferOptions { Direction = IsUpload ? SyncDirection.Upload : SyncDirection.Download, Source = LocalDirectory, Destination = remote };
 		_Running = true;
 		_Warnings = 0;
 		btnStart.Enabled = txtLocal.Enabled = txtRemote.Enabled = btnBrowse.Enabled = false;
