@@ -53,8 +53,8 @@ public class SshDirectoryTransfer
 			Direction = SyncDirection.Download,
 			Source = localDirectory,
 			Destination = remoteDirectory,
-			Files = directoryFilters,
-			Directories = fileFilters,
+			DirectoryFilters = directoryFilters,
+			FileFilters = fileFilters,
 			Flags = deleteExtraFiles ? SyncFlags.DeleteExtraFiles : SyncFlags.Default
 		};
 		return syncer.Synchronize(_Connection, options, new ProgressSink(this, options));

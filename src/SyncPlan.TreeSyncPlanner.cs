@@ -100,7 +100,7 @@ internal partial class SyncPlan
 			{
 				foreach (KeyValuePair<string, SyncPlan.TreeSyncPlanner.ItemReference> leftover in remoteEntries)
 				{
-					bool matches = leftover.Value.Kind == SyncPlan.TreeSyncPlanner.ItemKind.Directory ? base.MatchesFilter(path.Append(leftover.Key).Path, this.options.Files) : (listing.Filtered && base.MatchesFilter(leftover.Key, this.options.Directories));
+					bool matches = leftover.Value.Kind == SyncPlan.TreeSyncPlanner.ItemKind.Directory ? base.MatchesFilter(path.Append(leftover.Key).Path, this.options.DirectoryFilters) : (listing.Filtered && base.MatchesFilter(leftover.Key, this.options.FileFilters));
 					if (matches)
 					{
 						this.PlanDeletion(leftover.Value, remoteDir, leftover.Key);
@@ -116,21 +116,21 @@ internal partial class SyncPlan
 			{
 				foreach (RemoteFileSet.RemoteFileEntry file in dir.Files)
 				{
-					if (base.MatchesFilter(file.Name, this.options.Directories))
+					if (base.MatchesFilter(file.Name, this.options.FileFilters))
 					{
 						this.plan.AddAction(SyncPlan.ActionType.DeleteTargetFile, file.Name, 0);
 					}
 				}
 				foreach (RemoteFileSet.RemoteDirectory.SymlinkEntry link in dir.Symlinks)
 				{
-					if (base.MatchesFilter(link.Name, this.options.Directories))
+					if (base.MatchesFilter(link.Name, this.options.FileFilters))
 					{
 						this.plan.AddAction(SyncPlan.ActionType.DeleteTargetFile, link.Name, 0);
 					}
 				}
 				foreach (RemoteFileSet.RemoteDirectory subdirectory in dir.Subdirectories)
 				{
-					if (base.MatchesFilter(subdirectory.FullPath, this.options.Files))
+					if (base.MatchesFilter(subdirectory.FullPath, this.options.DirectoryFilters))
 					{
 						this.PlanRecursiveDeletion(subdirectory, subdirectory.Name);
 					}

@@ -146,7 +146,7 @@ internal partial class SyncPlan
 				{
 					this.ReportWarning(new SyncWarning(QuickSyncWarningType.SkippingUnsupportedPath, localDir.Combine(file.Name).FullPath, 0), null);
 				}
-				else if (this.MatchesFilter(file.Name, this.options.Directories))
+				else if (this.MatchesFilter(file.Name, this.options.FileFilters))
 				{
 					if (names.TryAdd(file.Name))
 					{
@@ -196,7 +196,7 @@ internal partial class SyncPlan
 				{
 					this.ReportWarning(new SyncWarning(QuickSyncWarningType.SkippingUnsupportedPath, localDir.Combine(subdirectory.Name).FullPath, 0), null);
 				}
-				else if (subdirectory.FullPath == null || this.MatchesFilter(subdirectory.FullPath.Replace('\\', '/'), this.options.Files))
+				else if (subdirectory.FullPath == null || this.MatchesFilter(subdirectory.FullPath.Replace('\\', '/'), this.options.DirectoryFilters))
 				{
 					if (names.TryAdd(subdirectory.Name))
 					{
@@ -232,12 +232,12 @@ internal partial class SyncPlan
 					base.Stats.Directories++;
 					if (link.IsDirectory)
 					{
-						if (!this.MatchesFilter(remoteDir.CombinePath(link.Name).Replace('\\', '/'), this.options.Files))
+						if (!this.MatchesFilter(remoteDir.CombinePath(link.Name).Replace('\\', '/'), this.options.DirectoryFilters))
 						{
 							continue;
 						}
 					}
-					else if (!this.MatchesFilter(link.Name, this.options.Directories))
+					else if (!this.MatchesFilter(link.Name, this.options.FileFilters))
 					{
 						continue;
 					}
@@ -269,12 +269,12 @@ internal partial class SyncPlan
 				{
 					if (leftover.Value.HasAttribute(FileAttributes.Directory))
 					{
-						if (!this.MatchesFilter(remoteDir.CombinePath(leftover.Key).Replace('\\', '/'), this.options.Files))
+						if (!this.MatchesFilter(remoteDir.CombinePath(leftover.Key).Replace('\\', '/'), this.options.DirectoryFilters))
 						{
 							continue;
 						}
 					}
-					else if (!this.MatchesFilter(leftover.Key, this.options.Directories))
+					else if (!this.MatchesFilter(leftover.Key, this.options.FileFilters))
 					{
 						continue;
 					}
@@ -378,7 +378,7 @@ internal partial class SyncPlan
 
 		private SyncPlan.TreeSyncPlanner.DirectoryListing ListLocalDirectory(LocalPath localDir, RemotePath path)
 		{
-			bool matched = base.MatchesFilter(path.Append(".").Path, this.options.Files);
+			bool matched = base.MatchesFilter(path.Append(".").Path, this.options.DirectoryFilters);
 			this.filterStates[localDir.FullPath] = new SyncPlan.TreeSyncPlanner.FilterState(path, matched);
 			List<SyncPlan.TreeSyncPlanner.PlannedEntry> list = new List<SyncPlan.TreeSyncPlanner.PlannedEntry>();
 			DirectoryReader.FindData[] entries;
@@ -395,7 +395,7 @@ internal partial class SyncPlan
 			{
 				if (entry.HasAttribute(FileAttributes.Directory))
 				{
-					if (!(this.store != null && this.store.SkipDirectory(localDir, entry.FileName)) && base.MatchesFilter(path.Append(entry.FileName).Path, this.options.Files))
+					if (!(this.store != null && this.store.SkipDirectory(localDir, entry.FileName)) && base.MatchesFilter(path.Append(entry.FileName).Path, this.options.DirectoryFilters))
 					{
 						list.Add(new SyncPlan.TreeSyncPlanner.PlannedEntry
 						{
@@ -405,7 +405,7 @@ internal partial class SyncPlan
 						});
 					}
 				}
-				else if (matched && !(this.store != null && this.store.SkipFile(localDir, entry.FileName)) && base.MatchesFilter(entry.FileName, this.options.Directories))
+				else if (matched && !(this.store != null && this.store.SkipFile(localDir, entry.FileName)) && base.MatchesFilter(entry.FileName, this.options.FileFilters))
 				{
 					list.Add(new SyncPlan.TreeSyncPlanner.PlannedEntry
 					{
@@ -463,7 +463,7 @@ internal partial class SyncPlan
 				this.plan.AddAction(SyncPlan.ActionType.DeleteTargetFile, path, 0);
 				return;
 			case SyncPlan.TreeSyncPlanner.ItemKind.Directory:
-				if (this.options.Directories.IsNullOrEmpty<ExcludePattern>() && this.options.Files.IsNullOrEmpty<ExcludePattern>())
+				if (this.options.FileFilters.IsNullOrEmpty<ExcludePattern>() && this.options.DirectoryFilters.IsNullOrEmpty<ExcludePattern>())
 				{
 					this.plan.AddAction(SyncPlan.ActionType.DeleteTargetDirectoryRecursively, path, 0);
 					return;

@@ -142,7 +142,7 @@ public class RemoteSyncer
 		path = SlashPath.NormalizePath(path);
 		try
 		{
-			Synchronize(ssh, new TransferOptions { Direction = SyncDirection.Download, Destination = path, Flags = flags, Directories = filters }, receiver, null, null, null);
+			Synchronize(ssh, new TransferOptions { Direction = SyncDirection.Download, Destination = path, Flags = flags, FileFilters = filters }, receiver, null, null, null);
 			throw new Exception("Failed to obtain remote file set");
 		}
 		catch (OperationCanceledException)

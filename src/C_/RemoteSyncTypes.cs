@@ -48,8 +48,8 @@ public class TransferOptions
 	public SyncDirection Direction;
 	public QuickSyncOverwriteTrigger OverwriteTrigger;
 	public SyncFlags Flags;
-	public ExcludePattern[] Files;	//filters on directory paths
-	public ExcludePattern[] Directories;	//filters on file names
+	public ExcludePattern[] DirectoryFilters;	//filters on directory paths
+	public ExcludePattern[] FileFilters;	//filters on file names
 	public TransferLimits Limits;
 }
 

@@ -199,7 +199,7 @@ public class SyncTests : IDisposable
 		{
 			string remote = MakeRemoteTree(ssh), local = NewLocalDir();
 			var filters = new[] { new SavedQuickSyncFilter("-^sub(/|$)").ToFilter(false), new SavedQuickSyncFilter(".*").ToFilter(false) };
-			string log = Synchronize(ssh, new TransferOptions { Direction = SyncDirection.Download, Source = local, Destination = remote, Flags = SyncFlags.FileByFile, Files = filters }, out SyncTotals totals);
+			string log = Synchronize(ssh, new TransferOptions { Direction = SyncDirection.Download, Source = local, Destination = remote, Flags = SyncFlags.FileByFile, DirectoryFilters = filters }, out SyncTotals totals);
 			Assert.DoesNotContain("sub", log);
 			Assert.False(Directory.Exists(Path.Combine(local, "sub")));
 			Assert.Equal("one\n", File.ReadAllText(Path.Combine(local, "a.txt")));

@@ -303,7 +303,7 @@ abstract class SyncEngine : EngineBase, IDisposable
 									entry.Time -= task.Limits.BytesPerSecond;
 									if (entry.Kind == ListingParser.EntryKind.Directory)
 									{
-										if (SyncEngine.MatchesFilters(link.Directory.Location.Append(link.Name).Path, task.Files))
+										if (SyncEngine.MatchesFilters(link.Directory.Location.Append(link.Name).Path, task.DirectoryFilters))
 										{
 											if (this.engine.IsFastMode)
 											{
@@ -336,7 +336,7 @@ abstract class SyncEngine : EngineBase, IDisposable
 									}
 									else if (entry.Kind == ListingParser.EntryKind.File)
 									{
-										if (link.Directory.IsIncluded && SyncEngine.MatchesFilters(SlashPath.GetFileName(link.Name), task.Directories))
+										if (link.Directory.IsIncluded && SyncEngine.MatchesFilters(SlashPath.GetFileName(link.Name), task.FileFilters))
 										{
 											string sourcePath = link.SourcePath;
 											if (this.engine.IsFastMode)
@@ -350,7 +350,7 @@ abstract class SyncEngine : EngineBase, IDisposable
 											}
 											else
 											{
-												if (this.directories.TryGetValue(SlashPath.GetDirectory(sourcePath), out var parent) && parent.IsIncluded && SyncEngine.MatchesFilters(SlashPath.GetFileName(link.Target), task.Directories))
+												if (this.directories.TryGetValue(SlashPath.GetDirectory(sourcePath), out var parent) && parent.IsIncluded && SyncEngine.MatchesFilters(SlashPath.GetFileName(link.Target), task.FileFilters))
 												{
 													link.Directory.Result.Symlinks.Add(new RemoteFileSet.RemoteDirectory.SymlinkEntry
 													{
@@ -421,7 +421,7 @@ abstract class SyncEngine : EngineBase, IDisposable
 							current = directories.GetOrDefault(line.Substring(6).Trim());
 							if (current != null)
 							{
-								current.IsIncluded = SyncEngine.MatchesFilters((current.Location.Path + "/.").TrimStart('/'), task.Files);
+								current.IsIncluded = SyncEngine.MatchesFilters((current.Location.Path + "/.").TrimStart('/'), task.DirectoryFilters);
 							}
 						}
 						else
@@ -437,7 +437,7 @@ abstract class SyncEngine : EngineBase, IDisposable
 									{
 										case ListingParser.EntryKind.File:
 											{
-												if (current.IsIncluded && SyncEngine.MatchesFilters(entry.Name, task.Directories))
+												if (current.IsIncluded && SyncEngine.MatchesFilters(entry.Name, task.FileFilters))
 												{
 													current.Result.Files.Add(new RemoteFileSet.RemoteFileEntry
 													{
@@ -464,7 +464,7 @@ abstract class SyncEngine : EngineBase, IDisposable
 											break;
 										case ListingParser.EntryKind.Directory:
 											{
-												if (SyncEngine.MatchesFilters(current.Location.Append(entry.Name).Path, task.Files))
+												if (SyncEngine.MatchesFilters(current.Location.Append(entry.Name).Path, task.DirectoryFilters))
 												{
 													if (directories.TryGetValue(entryPath, out var existing))
 													{

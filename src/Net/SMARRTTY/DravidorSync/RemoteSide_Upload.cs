@@ -255,19 +255,19 @@ internal class RemoteSyncSession : IDisposable, EngineBase
 			syncFlags |= SyncFlags.RemoteIsSource;
 		buf.AddRange(BitConverter.GetBytes((int)syncFlags));
 
-		var includes = (_Settings.Files ?? ExcludePattern.Empty);
-		var excludes = (_Settings.Directories ?? ExcludePattern.Empty);
+		var directoryFilters = (_Settings.DirectoryFilters ?? ExcludePattern.Empty);
+		var fileFilters = (_Settings.FileFilters ?? ExcludePattern.Empty);
 
-		buf.AddRange(BitConverter.GetBytes(includes.Length));
-		buf.AddRange(BitConverter.GetBytes(excludes.Length));
+		buf.AddRange(BitConverter.GetBytes(directoryFilters.Length));
+		buf.AddRange(BitConverter.GetBytes(fileFilters.Length));
 
 		WriteString(buf, _Settings.Destination);
 
-		foreach (var ip in includes)
-			AddPatternRuleToBinaryHandshake(buf, ip);
+		foreach (var filter in directoryFilters)
+			AddPatternRuleToBinaryHandshake(buf, filter);
 
-		foreach (var xp in excludes)
-			AddPatternRuleToBinaryHandshake(buf, xp);
+		foreach (var filter in fileFilters)
+			AddPatternRuleToBinaryHandshake(buf, filter);
 
 		channel.WriteStream.Write(buf.ToArray(),0,buf.Count);
 	}
