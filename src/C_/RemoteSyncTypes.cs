@@ -37,7 +37,7 @@ public enum ImportMode
 
 public struct TransferLimits
 {
-	public int BytesPerSecond;	//in fact the seconds added to the local timestamps on the remote side
+	public int TimestampOffset;	//seconds added to the local timestamps on the remote side
 	public bool PreserveOwnership;	//let tar restore the owner stored in the archive
 }
 

@@ -300,7 +300,7 @@ abstract class SyncEngine : EngineBase, IDisposable
 								{
 									PendingLink link = links[current];
 									ListingParser.ListedEntry entry = parser.ParseLine(line);
-									entry.Time -= task.Limits.BytesPerSecond;
+									entry.Time -= task.Limits.TimestampOffset;
 									if (entry.Kind == ListingParser.EntryKind.Directory)
 									{
 										if (SyncEngine.MatchesFilters(link.Directory.Location.Append(link.Name).Path, task.DirectoryFilters))
@@ -429,7 +429,7 @@ abstract class SyncEngine : EngineBase, IDisposable
 							if (current != null)
 							{
 								ListingParser.ListedEntry entry = parser.ParseLine(line);
-								entry.Time -= task.Limits.BytesPerSecond;
+								entry.Time -= task.Limits.TimestampOffset;
 								if (entry.Name != "." && entry.Name != "..")
 								{
 									string entryPath = current.FullPath + "/" + entry.Name;

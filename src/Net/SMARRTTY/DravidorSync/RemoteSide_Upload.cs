@@ -51,7 +51,7 @@ internal class RemoteSyncSession : IDisposable, EngineBase
 	public RemoteFileSet OpenStream()
 	{
 		SendParameters(_Channel);
-		RemoteFileSet.RemoteFileSetReader reader = new RemoteFileSet.RemoteFileSetReader(new ProtocolReader(_Channel, 65536), _Settings.Limits.BytesPerSecond);
+		RemoteFileSet.RemoteFileSetReader reader = new RemoteFileSet.RemoteFileSetReader(new ProtocolReader(_Channel, 65536), _Settings.Limits.TimestampOffset);
 		reader.Problem += OnProblem;
 		RemoteFileSet files = reader.ReadRemoteFileSet();
 		if (_Settings.Direction == SyncDirection.Upload)
@@ -104,7 +104,7 @@ internal class RemoteSyncSession : IDisposable, EngineBase
 			_StatusUpdater?.ReportWarning(new SyncError { Warning = new SyncWarning(GetWarningType(actions[actionIndex].Action), actions[actionIndex].Path, errorCode) });
 		};
 
-		using (ProtocolWriter writer = new ProtocolWriter(_Channel, runtimeOptions.BlockSize, _StatusUpdater, _Settings.Limits.BytesPerSecond))
+		using (ProtocolWriter writer = new ProtocolWriter(_Channel, runtimeOptions.BlockSize, _StatusUpdater, _Settings.Limits.TimestampOffset))
 		{
 			int index = -1;
 			foreach (SyncPlan.SyncAction action in actions)
