@@ -337,8 +337,8 @@ public class RemoteSyncer
 						using (IStreamReader reader = table.OpenFile(action.Argument))
 						using (writer)
 						{
-							if (reader.Position != 0 && progress != null)
-								progress.ReportWarning(new SyncError { Warning = new SyncWarning { Type = QuickSyncWarningType.CannotReadRemoteFile, Path = relativePath, ErrorCode = reader.Position } });
+							if (reader.ErrorCode != 0 && progress != null)
+								progress.ReportWarning(new SyncError { Warning = new SyncWarning { Type = QuickSyncWarningType.CannotReadRemoteFile, Path = relativePath, ErrorCode = reader.ErrorCode } });
 
 							while (true)
 							{
@@ -366,9 +366,9 @@ public class RemoteSyncer
 								}
 							}
 
-							if (reader.Position == 0 && !writeFailed && writer != null)
+							if (reader.ErrorCode == 0 && !writeFailed && writer != null)
 							{
-								writer.Complete(reader.Length);
+								writer.Complete(reader.Timestamp);
 								stats.FilesCopied++;
 							}
 						}

@@ -97,8 +97,8 @@ interface IFileTable : IDisposable
 
 interface IStreamReader : IDisposable
 {
-	int Position { get; }	//0 or the remote error code
-	long Length { get; }	//the remote modification time (UTC FILETIME)
+	int ErrorCode { get; }	//0 or the remote error code
+	long Timestamp { get; }	//the remote modification time (UTC FILETIME)
 	int ReadBlock(ref byte[] buffer);
 }
 

@@ -274,14 +274,14 @@ class FileByFileSyncEngine : SyncEngine
 				this.status = -1;
 			}
 		}
-		public int Position
+		public int ErrorCode
 		{
 			get
 			{
 				return this.status;
 			}
 		}
-		public long Length
+		public long Timestamp
 		{
 			get
 			{
@@ -298,7 +298,7 @@ class FileByFileSyncEngine : SyncEngine
 			{
 				buffer = new byte[owner.BufferSize];
 			}
-			if (this.Position != 0 || this.BaseStream == null)
+			if (this.ErrorCode != 0 || this.BaseStream == null)
 			{
 				return 0;
 			}

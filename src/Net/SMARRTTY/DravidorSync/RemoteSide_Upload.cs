@@ -365,29 +365,29 @@ internal class RemoteSyncSession : IDisposable, EngineBase
 			_Reader.ReadExactly(_MessageBuffer, 12);
 			int idToUpload = BitConverter.ToInt32(_MessageBuffer, 0);
 			if (idToUpload != newID) throw new Exception(string.Format("Remote DravidorSync sent unexpected fileID: {0}, expected {1}", idToUpload, newID));
-			int fileSizeSigned = BitConverter.ToInt32(_MessageBuffer, 4);
+			int errorCode = BitConverter.ToInt32(_MessageBuffer, 4);
 			DirectoryReader.FileMetadata fakeFSEntry = new DirectoryReader.FileMetadata(0L, BitConverter.ToInt32(_MessageBuffer, 8));
 
-			_DelayedEOFDetected = fileSizeSigned == 0;
-			return new RemoteFileReader(this, fakeFSEntry, fileSizeSigned);
+			_DelayedEOFDetected = errorCode == 0;
+			return new RemoteFileReader(this, fakeFSEntry, errorCode);
 		}
 
 		private class RemoteFileReader : IStreamReader, IDisposable
 		{
 			private RemoteTransferReader _Owner;
 			private bool _ReachedEOF;
-			private readonly int _Size;
-			private readonly long _CreationTimeUtcTicks;
+			private readonly int _ErrorCode;
+			private readonly long _Timestamp;
 
-			public int Position { get { return _Size; } }
-			public long Length { get { return _CreationTimeUtcTicks; } }
+			public int ErrorCode { get { return _ErrorCode; } }
+			public long Timestamp { get { return _Timestamp; } }
 
-			public RemoteFileReader(RemoteTransferReader owner, DirectoryReader.FileMetadata fakeRemoteEntry, int signalledSize)
+			public RemoteFileReader(RemoteTransferReader owner, DirectoryReader.FileMetadata fakeRemoteEntry, int errorCode)
 			{
 				_Owner = owner;
-				_CreationTimeUtcTicks = fakeRemoteEntry.Timestamp;
-				_Size = signalledSize;
-				if (signalledSize != 0) _ReachedEOF = true;
+				_Timestamp = fakeRemoteEntry.Timestamp;
+				_ErrorCode = errorCode;
+				if (errorCode != 0) _ReachedEOF = true;
 			}
 
 			public void Dispose()
