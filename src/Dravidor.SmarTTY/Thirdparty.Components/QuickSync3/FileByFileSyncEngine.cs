@@ -43,7 +43,7 @@ class FileByFileSyncEngine : SyncEngine
 				{
 					using (DirectoryReader.FileReader reader = DirectoryReader.OpenFile(files[index], DirectoryReader.FileOpenMode.Read))
 					{
-						targets[index].Size = reader.GetTimestamp();
+						targets[index].Timestamp = reader.GetTimestamp();
 						warningType = QuickSyncWarningType.CannotCreateTargetFile;
 						using (RemoteWriteStream stream = this.Session.OpenUploadStream(targets[index].TargetPath, reader.GetSize(), default(DateTime), default(int?)))
 						{
@@ -211,7 +211,7 @@ class FileByFileSyncEngine : SyncEngine
 							targets[action.Argument].TargetPath = SlashPath.CombinePaths(currentDir, action.Path);
 							int mode = permissions != null ? permissions.GetMode(files[action.Argument]) : defaultMode;
 							writer.WriteLine("chmod " + Convert.ToString(mode, 8) + " " + QuoteForShell(action.Path));
-							writer.WriteLine(String.Format("touch -d @{0} {1}", new DirectoryReader.FileMetadata(0, targets[action.Argument].Size + this.Task.Limits.TimestampOffset * 10000000L).TimestampSeconds, QuoteForShell(action.Path)));
+							writer.WriteLine(String.Format("touch -d @{0} {1}", new DirectoryReader.FileMetadata(0, targets[action.Argument].Timestamp + this.Task.Limits.TimestampOffset * 10000000L).TimestampSeconds, QuoteForShell(action.Path)));
 						}
 						break;
 					case SyncPlan.ActionType.CreateRemoteSymlink:
@@ -285,7 +285,7 @@ class FileByFileSyncEngine : SyncEngine
 		{
 			get
 			{
-				return new DirectoryReader.FileMetadata(0, this.file.Size).Timestamp;
+				return new DirectoryReader.FileMetadata(0, this.file.Time).Timestamp;
 			}
 		}
 		public void Dispose()
@@ -329,6 +329,6 @@ class FileByFileSyncEngine : SyncEngine
 	struct TransferTarget
 	{
 		public string TargetPath;
-		public long Size;
+		public long Timestamp;
 	}
 }

@@ -371,7 +371,7 @@ abstract class SyncEngine : EngineBase, IDisposable
 													this.Entries.Add(new IRemoteFile
 													{
 														Path = sourcePath,
-														Size = entry.Time
+														Time = entry.Time
 													});
 												}
 											}
@@ -449,7 +449,7 @@ abstract class SyncEngine : EngineBase, IDisposable
 													this.Entries.Add(new IRemoteFile
 													{
 														Path = entryPath,
-														Size = entry.Time
+														Time = entry.Time
 													});
 												}
 											}
@@ -538,6 +538,6 @@ abstract class SyncEngine : EngineBase, IDisposable
 	protected struct IRemoteFile
 	{
 		public string Path;
-		public int Size;
+		public int Time;
 	}
 }
