@@ -479,7 +479,7 @@ abstract class SyncEngine : EngineBase, IDisposable
 													{
 														DirectoryNode child = current.CreateChild(entry.Name, entry.Device);
 														current.Result.Subdirectories.Add(child.Result);
-														if ((task.Flags & SyncFlags.BreakAtDirectoryBoundaries) != SyncFlags.BreakAtDirectoryBoundaries || current.Depth == 0 || entry.Device == current.Depth)
+														if ((task.Flags & SyncFlags.BreakAtDirectoryBoundaries) != SyncFlags.BreakAtDirectoryBoundaries || current.Device == 0 || entry.Device == current.Device)
 														{
 															next.Add(child);
 														}
@@ -500,19 +500,19 @@ abstract class SyncEngine : EngineBase, IDisposable
 		{
 			public RemoteFileSet.RemoteDirectory Result;
 			public RemotePath Location;
-			public int Depth;
+			public int Device;
 			public string FullPath;
 			public bool IsIncluded;
-			public DirectoryNode(RemoteFileSet.RemoteDirectory result, RemotePath location, string fullPath, int depth = 0)
+			public DirectoryNode(RemoteFileSet.RemoteDirectory result, RemotePath location, string fullPath, int device = 0)
 			{
 				this.Result = result;
-				this.Depth = depth;
+				this.Device = device;
 				this.Location = location;
 				this.FullPath = fullPath;
 			}
-			public DirectoryNode CreateChild(string name, int depth, string fullPath = null)
+			public DirectoryNode CreateChild(string name, int device, string fullPath = null)
 			{
-				return new DirectoryNode(new RemoteFileSet.RemoteDirectory(this.Result, name), this.Location.Append(name), fullPath ?? this.FullPath.TrimEnd('/') + "/" + name, depth);
+				return new DirectoryNode(new RemoteFileSet.RemoteDirectory(this.Result, name), this.Location.Append(name), fullPath ?? this.FullPath.TrimEnd('/') + "/" + name, device);
 			}
 		}
 		struct PendingLink
