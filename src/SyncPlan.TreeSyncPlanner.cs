@@ -60,7 +60,7 @@ internal partial class SyncPlan
 				}
 				else if (kind == SyncPlan.TreeSyncPlanner.ItemKind.Directory)
 				{
-					using (this.plan.EnterDirectory2(entry.Name, existsRemotely && !this.option, entry.Info.TimestampSeconds))
+					using (this.plan.EnterDirectory2(entry.Name, existsRemotely && !this.destinationMissing, entry.Info.TimestampSeconds))
 					{
 						this.PlanDirectory(localPath, existsRemotely ? remoteDir.Subdirectories[remote.Index] : this.emptyDirectory, path.Append(entry.Name), entry.Children);
 					}

@@ -366,12 +366,12 @@ internal partial class SyncPlan
 
 	public partial class TreeSyncPlanner : SyncPlan.SyncJobBase
 	{
-		public TreeSyncPlanner(TransferOptions options, RemoteFileSet remoteFiles, ClockSettings clock, bool option, IStoreProvider store)
+		public TreeSyncPlanner(TransferOptions options, RemoteFileSet remoteFiles, ClockSettings clock, bool destinationMissing, IStoreProvider store)
 		{
 			this.options = options;
 			this.remoteFiles = remoteFiles;
 			this.clock = clock;
-			this.option = option;
+			this.destinationMissing = destinationMissing;
 			this.store = store;
 			this.directories.Add(LocalPath.FromString(""));
 		}
@@ -501,7 +501,7 @@ internal partial class SyncPlan
 
 		private readonly ClockSettings clock;
 
-		private readonly bool option;
+		private readonly bool destinationMissing;
 
 		private readonly IStoreProvider store;
 
