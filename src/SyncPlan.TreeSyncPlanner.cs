@@ -12,7 +12,7 @@ internal partial class SyncPlan
 		{
 			if (this.clock != null)
 			{
-				this.clock.Files = this.directories;
+				this.clock.Files = this.files;
 			}
 			Dictionary<string, SyncPlan.TreeSyncPlanner.ItemReference> remoteEntries = SyncPlan.TreeSyncPlanner.IndexRemoteEntries(remoteDir);
 			foreach (SyncPlan.TreeSyncPlanner.PlannedEntry entry in listing.Entries)

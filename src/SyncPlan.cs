@@ -373,7 +373,7 @@ internal partial class SyncPlan
 			this.clock = clock;
 			this.destinationMissing = destinationMissing;
 			this.store = store;
-			this.directories.Add(LocalPath.FromString(""));
+			this.files.Add(LocalPath.FromString(""));
 		}
 
 		private SyncPlan.TreeSyncPlanner.DirectoryListing ListLocalDirectory(LocalPath localDir, RemotePath path)
@@ -447,8 +447,8 @@ internal partial class SyncPlan
 
 		private int AddFile(LocalPath path, long size)
 		{
-			int count = this.directories.Count;
-			this.directories.Add(path);
+			int count = this.files.Count;
+			this.files.Add(path);
 			this.Stats.BytesCopied += size;
 			this.Stats.FilesTotal++;
 			return count;
@@ -507,7 +507,7 @@ internal partial class SyncPlan
 
 		private Dictionary<string, SyncPlan.TreeSyncPlanner.FilterState> filterStates = new Dictionary<string, SyncPlan.TreeSyncPlanner.FilterState>(StringComparer.InvariantCultureIgnoreCase);
 
-		public readonly List<LocalPath> directories = new List<LocalPath>();
+		public readonly List<LocalPath> files = new List<LocalPath>();
 
 		private RemoteFileSet.RemoteDirectory emptyDirectory = new RemoteFileSet.RemoteDirectory(null, null);
 

@@ -85,7 +85,7 @@ public class RemoteSyncer
 					SyncPlan plan = planner.BuildPlan();
 					stats = planner.Stats;
 					(sink as IChannel)?.Attach(plan);
-					client.TransferFiles(plan.Actions, planner.directories, ref stats);
+					client.TransferFiles(plan.Actions, planner.files, ref stats);
 				}
 				else
 					throw new ArgumentException("Direction");
