@@ -60,7 +60,7 @@ internal partial class SyncPlan
 				}
 				else if (kind == SyncPlan.TreeSyncPlanner.ItemKind.Directory)
 				{
-					using (this.plan.EnterDirectory2(entry.Name, existsRemotely && !this.destinationMissing, entry.Info.TimestampSeconds))
+					using (this.plan.EnterDirectory(entry.Name, existsRemotely && !this.destinationMissing, entry.Info.TimestampSeconds))
 					{
 						this.PlanDirectory(localPath, existsRemotely ? remoteDir.Subdirectories[remote.Index] : this.emptyDirectory, path.Append(entry.Name), entry.Children);
 					}
@@ -112,7 +112,7 @@ internal partial class SyncPlan
 		//Deletes the files of a remote directory that pass the filters, then the directory if it is left empty
 		private void PlanRecursiveDeletion(RemoteFileSet.RemoteDirectory dir, string name)
 		{
-			using (this.plan.EnterDirectory2(name, true, 0))
+			using (this.plan.EnterDirectory(name, true, 0))
 			{
 				foreach (RemoteFileSet.RemoteFileEntry file in dir.Files)
 				{

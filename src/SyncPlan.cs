@@ -12,7 +12,7 @@ internal partial class SyncPlan
 		this.Actions.Add(new SyncPlan.SyncAction(action, path, argument));
 	}
 
-	public IDisposable EnterDirectory2(string name, bool exists, int argument)
+	public IDisposable EnterDirectory(string name, bool exists, int argument)
 	{
 		this.AddAction((!exists) ? SyncPlan.ActionType.CreateAndEnterDirectory : SyncPlan.ActionType.EnterDirectory, name, argument);
 		int count = this.Actions.Count;
@@ -214,7 +214,7 @@ internal partial class SyncPlan
 								exists = true;
 							}
 						}
-						using (this.plan.EnterDirectory2(subdirectory.Name, exists, 0))
+						using (this.plan.EnterDirectory(subdirectory.Name, exists, 0))
 						{
 							this.PlanDirectory(localDir.Combine(subdirectory.Name), subdirectory);
 						}

@@ -54,7 +54,7 @@ public class PathHelper
 	/// <summary>
 	/// Computes the relative (if possible) path from 'fromPath' to 'toPath'.
 	/// </summary>
-	public static string GetRelativePath2(string fromPath, string toPath, bool useShortNames = false)
+	public static string GetRelativePath(string fromPath, string toPath, bool useShortNames = false)
 	{
 		try
 		{

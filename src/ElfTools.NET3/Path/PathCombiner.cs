@@ -53,7 +53,7 @@ public class RootPath
         if (useUnixPaths)
             return SlashPath.GetRelativePath(this.path, path, true);
         else
-            return PathHelper.GetRelativePath2(this.path, path, false);
+            return PathHelper.GetRelativePath(this.path, path, false);
     }
 
     public override bool Equals(object obj)

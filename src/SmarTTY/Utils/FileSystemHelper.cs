@@ -83,7 +83,7 @@ public static class FileSystemHelper {
         string nestedName = null;
         if (destination.StartsWith(source.TrimEnd(new[] { '\\' }) + "\\", StringComparison.InvariantCultureIgnoreCase)) {
             Directory.CreateDirectory(destination);
-            nestedName = PathHelper.GetRelativePath2(source, destination, false).Split(new[] { '\\' }).FirstOrDefault();
+            nestedName = PathHelper.GetRelativePath(source, destination, false).Split(new[] { '\\' }).FirstOrDefault();
             if (nestedName == null || nestedName == "..")
                 throw new Exception("Invalid path while trying to move " + source + " to " + destination);
         }

@@ -22,7 +22,7 @@ public class FilePath {
                 return;
             }
             if (PathHelper.IsRootedOrThrow(path)) {
-                this.relativePath = PathHelper.GetRelativePath2(this.root.path, path, false);
+                this.relativePath = PathHelper.GetRelativePath(this.root.path, path, false);
             }
             this.relativePath = this.relativePath.Replace('/', '\\');
         }
@@ -67,7 +67,7 @@ public class FilePath {
         if (root.useUnixPaths) {
             return root.GetEntry(SlashPath.GetRelativePath(root.path, path, true));
         }
-        return root.GetEntry(PathHelper.GetRelativePath2(root.path, path, false));
+        return root.GetEntry(PathHelper.GetRelativePath(root.path, path, false));
     }
     public override string ToString() {
         return FullPath;
