@@ -26,7 +26,7 @@ public class Utf8LineSorter
 		return 6;
 	}
 
-	public static int HasBom(byte[] data)
+	public static int GetBomLength(byte[] data)
 	{
 		if (data.Length >= 3 && data[0] == 239 && data[1] == 187 && data[2] == 191)
 		{
@@ -43,7 +43,7 @@ public class Utf8LineSorter
 		}
 		var index = 0;
 		int shift;
-		var position = shift = HasBom(data);
+		var position = shift = GetBomLength(data);
 		while (position < data.Length)
 		{
 			while (index < offsets.Length && offsets[index] <= position)
@@ -70,7 +70,7 @@ public class Utf8LineSorter
 		}
 		var index = 0;
 		int shift;
-		var position = shift = HasBom(data);
+		var position = shift = GetBomLength(data);
 		while (position < data.Length)
 		{
 			while (index < entries.Length && entries[index].Key <= position)
