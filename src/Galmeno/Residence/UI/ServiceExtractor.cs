@@ -99,9 +99,9 @@ public class ZipWriter : IDisposable
 		if (timestamp != new DateTime())
 		{
 			var filetime = timestamp.ToFileTime();
-			FileTimeToDosDateTime(ref filetime, out zipTime, out zipDate);
-			BitConverter.GetBytes(zipDate).CopyTo(fileHeader, 10);
-			BitConverter.GetBytes(zipTime).CopyTo(fileHeader, 12);
+			FileTimeToDosDateTime(ref filetime, out zipDate, out zipTime);
+			BitConverter.GetBytes(zipTime).CopyTo(fileHeader, 10);
+			BitConverter.GetBytes(zipDate).CopyTo(fileHeader, 12);
 		}
 
 		_fs.Write(fileHeader, 0, fileHeader.Length);
@@ -129,8 +129,8 @@ public class ZipWriter : IDisposable
 			BitConverter.GetBytes(e.UncompressedSize).CopyTo(buffer, 24);
 			buffer[4] = 20;
 			buffer[6] = 10;
-			BitConverter.GetBytes(e.DosDate).CopyTo(buffer, 12);
-			BitConverter.GetBytes(e.DosTime).CopyTo(buffer, 14);
+			BitConverter.GetBytes(e.DosTime).CopyTo(buffer, 12);
+			BitConverter.GetBytes(e.DosDate).CopyTo(buffer, 14);
 			BitConverter.GetBytes(((ushort)e.Data.Length)).CopyTo(buffer, 28);
 			BitConverter.GetBytes(e.HeaderOffset).CopyTo(buffer, 42);
 
