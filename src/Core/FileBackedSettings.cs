@@ -24,7 +24,7 @@ public class FileBackedSettings<Type> where Type : class, new()
 		catch
 		{
 		}
-		if ((object)Settings == null)
+		if (Settings == null)
 		{
 			settings = new Type();
 		}

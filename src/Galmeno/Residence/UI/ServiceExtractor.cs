@@ -70,14 +70,14 @@ public class ZipWriter : IDisposable
 			compressingStream = _fs;
 		while (totalSizeRead < initialSize)
 		{
-			int currentBlockSize = (int)Math.Min(initialSize - totalSizeRead, (uint)buffer.Length);
+			int currentBlockSize = (int)Math.Min(initialSize - totalSizeRead, buffer.Length);
 			if (dataSource.Read(buffer, 0, currentBlockSize) != currentBlockSize)
 				throw new Exception("Cannot read data for " + remotePath);
 			compressingStream.Write(buffer, 0, currentBlockSize);
 			hash.TransformBlock(buffer, 0, currentBlockSize, null, 0);
 			totalSizeRead += currentBlockSize;
 		}
-		if ((object)compressingStream != _fs)
+		if (compressingStream != _fs)
 			compressingStream.Dispose();
 
 		hash.TransformFinalBlock(buffer, 0, 0);

@@ -54,7 +54,7 @@ public class ObjectSerializer {
         }
         if (obj is Int64) {
             var value = (Int64)obj;
-            IoExtensions.WriteAll(stream, BitConverter.GetBytes((Int64)value));
+            IoExtensions.WriteAll(stream, BitConverter.GetBytes(value));
             return;
         }
         if (obj is Boolean) {
