@@ -126,7 +126,7 @@ public static class DirectoryReader
 
 		public int TimestampSeconds
 		{
-			get { return (int)((Timestamp - UnixEpoch.ToFileTimeUtc()) / 10000000L); }
+			get { return (int)((Timestamp - UnixEpoch.ToFileTimeUtc()) / TimeSpan.TicksPerSecond); }
 		}
 
 		//Same size and modification time (to the second)

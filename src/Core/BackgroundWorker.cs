@@ -12,7 +12,7 @@ public class BackgroundWorker : IDisposable
 
 	protected object queueLock = new object();
 
-	protected Semaphore signal = new Semaphore(0, 2147483647);
+	protected Semaphore signal = new Semaphore(0, int.MaxValue);
 
 	public event Action<Exception> ErrorOccurred
 	{

@@ -28,9 +28,9 @@ public class Utf8LineSorter
 
 	public static int GetBomLength(byte[] data)
 	{
-		if (data.Length >= 3 && data[0] == 239 && data[1] == 187 && data[2] == 191)
+		if (data.Length >= BomLength && data[0] == 239 && data[1] == 187 && data[2] == 191)
 		{
-			return 3;
+			return BomLength;
 		}
 		return 0;
 	}
@@ -152,10 +152,10 @@ public class Utf8LineSorter
 		var position = 0;
 		var shift = 0;
 		var index = 0;
-		if (data.Length >= 3 && data[0] == 239 && data[1] == 187 && data[2] == 191)
+		if (data.Length >= BomLength && data[0] == 239 && data[1] == 187 && data[2] == 191)
 		{
-			position = 3;
-			shift = 3;
+			position = BomLength;
+			shift = BomLength;
 		}
 		while (position < data.Length)
 		{
@@ -182,9 +182,9 @@ public class Utf8LineSorter
 			return new int[0];
 		}
 		var position = 0;
-		if (data.Length >= 3 && data[0] == 239 && data[1] == 187 && data[2] == 191)
+		if (data.Length >= BomLength && data[0] == 239 && data[1] == 187 && data[2] == 191)
 		{
-			position = 3;
+			position = BomLength;
 		}
 		var list = new List<int>();
 		list.Add(position);

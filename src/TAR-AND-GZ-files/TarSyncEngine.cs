@@ -80,7 +80,7 @@ internal class TarSyncEngine : SyncEngine {
 								baseTime = SshSession.UnixEpoch;
 								dirTime = baseTime.AddSeconds(action.Argument);
 							}
-							output.Write(writer.CreateHeader(item.Append(action.Path).Path, true, 0L, dirTime.AddSeconds(this.Task.Limits.TimestampOffset), out int headerPad, false, null), 0, 512);
+							output.Write(writer.CreateHeader(item.Append(action.Path).Path, true, 0L, dirTime.AddSeconds(this.Task.Limits.TimestampOffset), out int headerPad, false, null), 0, TarWriter.BlockSize);
 						}
 						cd = SlashPath.CombinePaths(cd, action.Path);
 						item = item.Append(action.Path);
@@ -106,7 +106,7 @@ internal class TarSyncEngine : SyncEngine {
 						try {
 							using ( var str = DirectoryReader.OpenFile(localFiles[action.Argument], DirectoryReader.FileOpenMode.Read) ) {
 								long time = str.GetTimestamp();
-								time += this.Task.Limits.TimestampOffset * 10000000L;
+								time += this.Task.Limits.TimestampOffset * TimeSpan.TicksPerSecond;
 								long length = str.GetSize();
 
 								t = ManagedLibSSH2.QuickSync.QuickSyncWarningType.CannotCreateTargetFile;

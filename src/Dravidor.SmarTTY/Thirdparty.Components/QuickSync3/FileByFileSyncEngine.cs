@@ -211,7 +211,7 @@ class FileByFileSyncEngine : SyncEngine
 							targets[action.Argument].TargetPath = SlashPath.CombinePaths(currentDir, action.Path);
 							int mode = permissions != null ? permissions.GetMode(files[action.Argument]) : defaultMode;
 							writer.WriteLine("chmod " + Convert.ToString(mode, 8) + " " + QuoteForShell(action.Path));
-							writer.WriteLine(String.Format("touch -d @{0} {1}", new DirectoryReader.FileMetadata(0, targets[action.Argument].Timestamp + this.Task.Limits.TimestampOffset * 10000000L).TimestampSeconds, QuoteForShell(action.Path)));
+							writer.WriteLine(String.Format("touch -d @{0} {1}", new DirectoryReader.FileMetadata(0, targets[action.Argument].Timestamp + this.Task.Limits.TimestampOffset * TimeSpan.TicksPerSecond).TimestampSeconds, QuoteForShell(action.Path)));
 						}
 						break;
 					case SyncPlan.ActionType.CreateRemoteSymlink:
