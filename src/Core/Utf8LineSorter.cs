@@ -109,8 +109,7 @@ public class Utf8LineSorter
 		list.Sort((x, y) => x.Key.CompareTo(y.Key));
 		var ar = list.ToArray();
 		UnshiftEntryKeys(data, ar);
-		SortEntry[] array = ar;
-		foreach (var entry in array)
+		foreach (var entry in ar)
 		{
 			transform.Apply(ref elements[entry.Element], entry.Offset, entry.Key);
 		}

@@ -51,8 +51,7 @@ internal class TarSyncEngine : SyncEngine {
 	}
 
 	private ScriptResult WriteArchive (TarWriter writer, System.IO.Stream output, List<SyncPlan.SyncAction> actions, List<LocalPath> localFiles, ref SyncTotals totals, DirectoryReader.FileMetadata[] fileParams) {
-		var streamGUID = Guid.NewGuid();
-		string commander = streamGUID.ToString();
+		string commander = Guid.NewGuid().ToString();
 		var buffer = new byte[this.Options.BlockSize];
 		var memoryStream = new MemoryStream();
 		string cd = this.Task.Destination;

@@ -86,8 +86,7 @@ class FileByFileSyncEngine : SyncEngine
 	}
 	void PrepareDirectories(List<SyncPlan.SyncAction> actions, TransferTarget[] targets)
 	{
-		Guid guid = Guid.NewGuid();
-		string marker = guid.ToString();
+		string marker = Guid.NewGuid().ToString();
 		MemoryStream script = new MemoryStream();
 		string enteredMarker = "--- Entered main directory ---";
 		string currentDir = this.Task.Destination;
@@ -180,8 +179,7 @@ class FileByFileSyncEngine : SyncEngine
 	}
 	void FinalizeFiles(List<SyncPlan.SyncAction> actions, TransferTarget[] targets, List<LocalPath> files)
 	{
-		Guid guid = Guid.NewGuid();
-		string marker = guid.ToString();
+		string marker = Guid.NewGuid().ToString();
 		MemoryStream script = new MemoryStream();
 		string currentDir = this.Task.Destination;
 		ActionFormatter permissions = Reporter?.Context;
@@ -194,8 +192,7 @@ class FileByFileSyncEngine : SyncEngine
 			for (index = 0; index < actions.Count; index++)
 			{
 				SyncPlan.SyncAction action = actions[index];
-				SyncPlan.ActionType actionType = action.Action;
-				switch (actionType)
+				switch (action.Action)
 				{
 					case SyncPlan.ActionType.EnterDirectory:
 					case SyncPlan.ActionType.CreateAndEnterDirectory:

@@ -250,8 +250,7 @@ abstract class SyncEngine : EngineBase, IDisposable
 		}
 		void ResolveLinks(List<PendingLink> links, ListingParser parser, List<DirectoryNode> discovered)
 		{
-			Guid guid = Guid.NewGuid();
-			string marker = guid.ToString();
+			string marker = Guid.NewGuid().ToString();
 			MemoryStream script = new MemoryStream();
 			using (StreamWriter writer = new StreamWriter(script) { NewLine = "\n" })
 			{
@@ -387,8 +386,7 @@ abstract class SyncEngine : EngineBase, IDisposable
 		List<DirectoryNode> ListDirectories(ListingParser parser, List<DirectoryNode> pending, List<PendingLink> links)
 		{
 			List<DirectoryNode> next = new List<DirectoryNode>();
-			Guid guid = Guid.NewGuid();
-			string marker = guid.ToString();
+			string marker = Guid.NewGuid().ToString();
 			MemoryStream script = new MemoryStream();
 			using (StreamWriter writer = new StreamWriter(script) { NewLine = "\n" })
 			{

@@ -36,10 +36,9 @@ internal class RemoteSyncSession : IDisposable, EngineBase
 		if ((settings.Flags & global::SyncFlags.UploadProfiler) != 0)
 			target = profiling != null ? profiling.FindTarget(_RemotePath) : null;
 
-		SshConnection session = _Session;
 		string profilingTargetPath = target?.Path;
 		if (profilingTargetPath==null) profilingTargetPath=_RemotePath;
-		_Channel = session.OpenChannel(profilingTargetPath, null, ChannelMode.Default);
+		_Channel = _Session.OpenChannel(profilingTargetPath, null, ChannelMode.Default);
 		if (target!=null)
 			target.PopulateReport(_Channel, _RemotePath);
 

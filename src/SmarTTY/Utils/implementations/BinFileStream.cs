@@ -7,8 +7,7 @@ using System.IO;
 public class BinaryFileReader : IDisposable {
     FileStream stream;
     public BinaryFileReader(string path) {
-        var fileStream = new FileStream(path, FileMode.Open);
-        stream = fileStream;
+        stream = new FileStream(path, FileMode.Open);
     }
 
     public byte[] ReadBytes(int count) {
@@ -18,13 +17,11 @@ public class BinaryFileReader : IDisposable {
         return res;
     }
     public String ReadUtf8(int length) {
-        var str = System.Text.Encoding.UTF8.GetString(ReadBytes(length));
-        return str;
+        return System.Text.Encoding.UTF8.GetString(ReadBytes(length));
     }
     public String ReadPrefixedString() {
         var length = ReadInt();
-        var str = ReadUtf8(length);
-        return str;
+        return ReadUtf8(length);
     }
     public int ReadInt() {
         return BitConverter.ToInt32(ReadBytes(4), 0);

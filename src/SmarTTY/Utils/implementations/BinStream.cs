@@ -8,8 +8,7 @@ using System.Text;
 public class BinaryFileWriter : IDisposable {
     readonly FileStream stream;
     public BinaryFileWriter(string path) {
-        var fileStream = new FileStream(path, FileMode.Create);
-        stream = fileStream;
+        stream = new FileStream(path, FileMode.Create);
     }
     public void Dispose() {
         stream.Dispose();
