@@ -28,7 +28,7 @@ internal class TarSyncEngine : SyncEngine {
 
 			tpl = this.WriteArchive(new TarWriter(null), ss.l1, actions, localFiles, ref totals, remoteFileParams);
 			ss.l1.Write(new byte[1024], 0, 1024);
-			ss.Close(); ((ArchiveSession)ss).WaitForClose();
+			ss.Close(); ss.WaitForClose();
 
 			if ( !fcf.HasOutput && ss.ExitStatus == 0 && this.Environment != null ) for ( int i = 0; i < localFiles.Count; i++ ) if ( remoteFileParams[i].IsValid ) this.Environment.Store(i, remoteFileParams[i]);
 		}
