@@ -13,35 +13,35 @@ internal class TarSyncEngine : SyncEngine {
 	public override void TransferFiles (List<SyncPlan.SyncAction> actions, List<LocalPath> localFiles, ref SyncTotals totals) {
 		string cmd = "LANG=en_US " + SshDirectoryTransfer.CommandBuilder.TarExtractCommand(this.Task.Destination, this.Task.Limits.PreserveOwnership);
 
-		CommandResult envSet = null;
-		if ( ( this.Task.Flags & SyncFlags.UseTerminalUsageFilter ) != 0 ) envSet = this.PathResolver?.FindTarget(cmd);
+		CommandResult wrapped = null;
+		if ( ( this.Task.Flags & SyncFlags.UseTerminalUsageFilter ) != 0 ) wrapped = this.PathResolver?.FindTarget(cmd);
 
 		DirectoryReader.FileMetadata[] remoteFileParams = new DirectoryReader.FileMetadata[localFiles.Count];
 		if ( Session.RunCommandLines("mkdir -p " + ShellQuote(this.Task.Destination), true, null) == null ) throw new Exception("Failed to create " + this.Task.Destination);
-		ScriptResult tpl;
-		using ( var ss = Session.OpenChannel(envSet?.Path ?? cmd, null, ChannelMode.a) ) {
-			envSet?.PopulateReport(ss, "Outgoing file transfers");
+		ScriptResult script;
+		using ( var channel = Session.OpenChannel(wrapped?.Path ?? cmd, null, ChannelMode.a) ) {
+			wrapped?.PopulateReport(channel, "Outgoing file transfers");
 
-			var fcf = new StdoutCollector(this, ss);
-			ss.ReadAsyncEnabled = true;
-			fcf.Output += this.OnStderrLine;
+			var stderrCollector = new StdoutCollector(this, channel);
+			channel.ReadAsyncEnabled = true;
+			stderrCollector.Output += this.OnStderrLine;
 
-			tpl = this.WriteArchive(new TarWriter(null), ss.l1, actions, localFiles, ref totals, remoteFileParams);
-			ss.l1.Write(new byte[1024], 0, 1024);
-			ss.Close(); ss.WaitForClose();
+			script = this.WriteArchive(new TarWriter(null), channel.l1, actions, localFiles, ref totals, remoteFileParams);
+			channel.l1.Write(new byte[1024], 0, 1024);
+			channel.Close(); channel.WaitForClose();
 
-			if ( !fcf.HasOutput && ss.ExitStatus == 0 && this.Environment != null ) for ( int i = 0; i < localFiles.Count; i++ ) if ( remoteFileParams[i].IsValid ) this.Environment.Store(i, remoteFileParams[i]);
+			if ( !stderrCollector.HasOutput && channel.ExitStatus == 0 && this.Environment != null ) for ( int i = 0; i < localFiles.Count; i++ ) if ( remoteFileParams[i].IsValid ) this.Environment.Store(i, remoteFileParams[i]);
 		}
 
-		if ( tpl.Script != null ) {
-			var lines = this.UploadAndRunScript(tpl.Marker, tpl.Script);
-			bool srcBelongs = false;
-			foreach ( string l in lines ) {
-				if ( !srcBelongs ) {
-					if ( l != tpl.Marker ) continue;
-					srcBelongs = true; continue;
+		if ( script.Script != null ) {
+			var lines = this.UploadAndRunScript(script.Marker, script.Script);
+			bool started = false;
+			foreach ( string line in lines ) {
+				if ( !started ) {
+					if ( line != script.Marker ) continue;
+					started = true; continue;
 				}
-				if ( l.StartsWith("cmdfail:") && int.TryParse(l.Substring(8), out int cmdInd) && cmdInd >= 0 && cmdInd < actions.Count ) Reporter?.ReportWarning(new SyncError { Warning = new SyncWarning(RemoteSyncSession.GetWarningType(actions[cmdInd].Action), actions[cmdInd].Path, -1) });
+				if ( line.StartsWith("cmdfail:") && int.TryParse(line.Substring(8), out int failed) && failed >= 0 && failed < actions.Count ) Reporter?.ReportWarning(new SyncError { Warning = new SyncWarning(RemoteSyncSession.GetWarningType(actions[failed].Action), actions[failed].Path, -1) });
 			}
 		}
 	}
@@ -51,18 +51,18 @@ internal class TarSyncEngine : SyncEngine {
 	}
 
 	private ScriptResult WriteArchive (TarWriter writer, System.IO.Stream output, List<SyncPlan.SyncAction> actions, List<LocalPath> localFiles, ref SyncTotals totals, DirectoryReader.FileMetadata[] fileParams) {
-		string commander = Guid.NewGuid().ToString();
+		string marker = Guid.NewGuid().ToString();
 		var buffer = new byte[this.Options.BlockSize];
 		var memoryStream = new MemoryStream();
 		string cd = this.Task.Destination;
 		RemotePath item = default(RemotePath);
 		var pad = new byte[1024];
-		var dg = Reporter?.Context;
+		var permissions = Reporter?.Context;
 		int defTarMode = Convert.ToInt32("755", 8);
 		int commands = 0;
 
 		using ( StreamWriter sw = new StreamWriter(memoryStream) { NewLine = "\n" } ) {
-			sw.WriteLine("echo " + commander);
+			sw.WriteLine("echo " + marker);
 			sw.WriteLine("cd " + ShellQuote(Task.Destination) + " || exit 1");
 
 			for ( int i = 0; i < actions.Count; i++ ) {
@@ -91,39 +91,39 @@ internal class TarSyncEngine : SyncEngine {
 						sw.WriteLine("cd " + ShellQuote(cd));
 						break;
 					case SyncPlan.ActionType.CreateRemoteSymlink: {
-						var abc = TextHelpers.SplitFirst(action.Path, '\n', null, null);
-						string replacementPath = SlashPath.GetFileName(abc.Key);
-						if ( abc.Key == null || abc.Value == null ) throw new Exception("Invalid queued symlink: " + action.Path);
-						sw.WriteLine("rm -f " + ShellQuote(replacementPath));
-						sw.WriteLine($"ln -s {ShellQuote(abc.Value)} {ShellQuote(replacementPath)} || echo \"cmdfail:{i}\"");
+						var parts = TextHelpers.SplitFirst(action.Path, '\n', null, null);
+						string linkName = SlashPath.GetFileName(parts.Key);
+						if ( parts.Key == null || parts.Value == null ) throw new Exception("Invalid queued symlink: " + action.Path);
+						sw.WriteLine("rm -f " + ShellQuote(linkName));
+						sw.WriteLine($"ln -s {ShellQuote(parts.Value)} {ShellQuote(linkName)} || echo \"cmdfail:{i}\"");
 						commands++;
 						break;
 					}
 					case SyncPlan.ActionType.TransferFile: {
-						var t = ManagedLibSSH2.QuickSync.QuickSyncWarningType.CannotReadLocalFile;
-						var errorThrown = false;
+						var warningType = ManagedLibSSH2.QuickSync.QuickSyncWarningType.CannotReadLocalFile;
+						var headerWritten = false;
 						try {
-							using ( var str = DirectoryReader.OpenFile(localFiles[action.Argument], DirectoryReader.FileOpenMode.Read) ) {
-								long time = str.GetTimestamp();
+							using ( var reader = DirectoryReader.OpenFile(localFiles[action.Argument], DirectoryReader.FileOpenMode.Read) ) {
+								long time = reader.GetTimestamp();
 								time += this.Task.Limits.TimestampOffset * TimeSpan.TicksPerSecond;
-								long length = str.GetSize();
+								long length = reader.GetSize();
 
-								t = ManagedLibSSH2.QuickSync.QuickSyncWarningType.CannotCreateTargetFile;
+								warningType = ManagedLibSSH2.QuickSync.QuickSyncWarningType.CannotCreateTargetFile;
 
 								var index = action.Argument;
-								int mode = dg != null ? dg.GetMode(localFiles[index]) : defTarMode;
+								int mode = permissions != null ? permissions.GetMode(localFiles[index]) : defTarMode;
 								fileParams[index] = new DirectoryReader.FileMetadata(length, time);
 
 								var fileHeaderData = writer.CreateHeader(item.Append(action.Path).Path, false, length, DateTime.FromFileTimeUtc(time), out var filePad, false, mode);
 								output.Write(fileHeaderData, 0, fileHeaderData.Length);
-								errorThrown = true;
+								headerWritten = true;
 								var hasReadingErrors = false;
-								long l1 = 0L;
-								while ( l1 < length ) {
-									int readBufSize = (int)Math.Min(length - l1, buffer.Length);
+								long bytesWritten = 0L;
+								while ( bytesWritten < length ) {
+									int readBufSize = (int)Math.Min(length - bytesWritten, buffer.Length);
 									int size;
 									try {
-										size = str.Read(buffer, readBufSize);
+										size = reader.Read(buffer, readBufSize);
 									} catch {
 										size = 0;
 									}
@@ -133,7 +133,7 @@ internal class TarSyncEngine : SyncEngine {
 										while ( size < readBufSize ) buffer[size++] = 0;
 									}
 									output.Write(buffer, 0, size);
-									l1 += size;
+									bytesWritten += size;
 									totals.BytesSummed += size;
 									Reporter?.ReportProgress(new SyncProgress { Stage = ImportMode.Merge, CurrentFile = localFiles[action.Argument].FullPath, BytesDone = totals.BytesSummed, BytesTotal = totals.BytesCopied });
 								}
@@ -145,8 +145,8 @@ internal class TarSyncEngine : SyncEngine {
 						} catch ( OperationCanceledException ) {
 							throw;
 						} catch ( Exception err ) {
-							if ( errorThrown ) throw;
-							Reporter?.ReportWarning(new SyncError { Cause = err, Warning = new SyncWarning(t, localFiles[action.Argument].FullPath, 0) });
+							if ( headerWritten ) throw;
+							Reporter?.ReportWarning(new SyncError { Cause = err, Warning = new SyncWarning(warningType, localFiles[action.Argument].FullPath, 0) });
 						}
 						break;
 					}
@@ -170,7 +170,7 @@ internal class TarSyncEngine : SyncEngine {
 			}
 			sw.Flush();
 			if ( commands == 0 ) return default(ScriptResult);
-			return new ScriptResult(commander, memoryStream.ToArray());
+			return new ScriptResult(marker, memoryStream.ToArray());
 		}
 	}
 
