@@ -10,7 +10,7 @@ internal class RemoteSyncSession : IDisposable, EngineBase
 	private SshConnection _Session;
 	private TransferOptions _Settings;
 	private IBaseChannel _StatusUpdater;
-	private readonly ClockSettings _Statistics;
+	private readonly ClockSettings _Clock;
 	private readonly string _RemotePath;
 	private readonly Libssh2Channel _Channel;
 	public SyncDefaults runtimeOptions;
@@ -23,13 +23,13 @@ internal class RemoteSyncSession : IDisposable, EngineBase
 	IFileTable EngineBase.CreateFileTable(IEnumerable<SyncPlan.SyncAction> actions) => SendTransferRequest(actions);
 	void EngineBase.TransferFiles(List<SyncPlan.SyncAction> actions, List<LocalPath> files, ref SyncTotals totals) => ExecuteActions(actions, files, ref totals);
 
-	public RemoteSyncSession(SshConnection sess, TransferOptions settings, IBaseChannel updater, ClockSettings statistics, SyncDefaults options, string remotePath, IStoreProvider profiling)
+	public RemoteSyncSession(SshConnection sess, TransferOptions settings, IBaseChannel updater, ClockSettings clock, SyncDefaults options, string remotePath, IStoreProvider profiling)
 	{
 		_Session = sess;
 		runtimeOptions = options;
 		_Settings = settings;
 		_StatusUpdater = updater;
-		_Statistics = statistics;
+		_Clock = clock;
 		_RemotePath = remotePath;
 
 		CommandResult target = null;
@@ -75,7 +75,7 @@ internal class RemoteSyncSession : IDisposable, EngineBase
 
 		DirectoryReader.FileMetadata[] transferResults = null;
 		Dictionary<int, KeyValuePair<string, string>> pendingSymlinks = null;
-		if (_Statistics != null && _Settings.OverwriteTrigger == QuickSyncOverwriteTrigger.LocalCache)
+		if (_Clock != null && _Settings.OverwriteTrigger == QuickSyncOverwriteTrigger.LocalCache)
 		{
 			transferResults = new DirectoryReader.FileMetadata[localFiles.Count];
 			pendingSymlinks = new Dictionary<int, KeyValuePair<string, string>>();
@@ -172,12 +172,12 @@ internal class RemoteSyncSession : IDisposable, EngineBase
 			for (int i = 0; i < transferResults.Length; i++)
 			{
 				if (transferResults[i].IsValid)
-					_Statistics.Store(i, transferResults[i]);
+					_Clock.Store(i, transferResults[i]);
 			}
 
 			LocalPath root = LocalPath.FromString(_Settings.Source);
 			foreach (KeyValuePair<int, KeyValuePair<string, string>> entry in pendingSymlinks)
-				_Statistics.AddSymlink(root.Combine(entry.Value.Key), entry.Value.Value);
+				_Clock.AddSymlink(root.Combine(entry.Value.Key), entry.Value.Value);
 		}
 	}
 
