@@ -55,31 +55,31 @@ public class NaturalComparer : IComparer<string>
 			}
 			return 1;
 		}
-		var array = SplitIntoRuns(left);
-		var array2 = SplitIntoRuns(right);
-		for (var i = 0; i < Math.Max(array.Length, array2.Length); i++)
+		var leftRuns = SplitIntoRuns(left);
+		var rightRuns = SplitIntoRuns(right);
+		for (var i = 0; i < Math.Max(leftRuns.Length, rightRuns.Length); i++)
 		{
-			if (i >= array.Length)
+			if (i >= leftRuns.Length)
 			{
 				return -1;
 			}
-			if (i >= array2.Length)
+			if (i >= rightRuns.Length)
 			{
 				return 1;
 			}
-			if (int.TryParse(array[i], out var result) && int.TryParse(array2[i], out var result2))
+			if (int.TryParse(leftRuns[i], out var leftNumber) && int.TryParse(rightRuns[i], out var rightNumber))
 			{
-				if (result != result2)
+				if (leftNumber != rightNumber)
 				{
-					return result - result2;
+					return leftNumber - rightNumber;
 				}
 			}
 			else
 			{
-				var num3 = StringComparer.InvariantCultureIgnoreCase.Compare(array[i], array2[i]);
-				if (num3 != 0)
+				var comparison = StringComparer.InvariantCultureIgnoreCase.Compare(leftRuns[i], rightRuns[i]);
+				if (comparison != 0)
 				{
-					return num3;
+					return comparison;
 				}
 			}
 		}
