@@ -102,7 +102,7 @@ public class Utf8LineSorter
 				{
 					Key = transform.ComputeKey(ref elements[i], j),
 					Element = i,
-					Offset = j
+					Index = j
 				});
 			}
 		}
@@ -111,7 +111,7 @@ public class Utf8LineSorter
 		UnshiftEntryKeys(data, ar);
 		foreach (var entry in ar)
 		{
-			transform.Apply(ref elements[entry.Element], entry.Offset, entry.Key);
+			transform.Apply(ref elements[entry.Element], entry.Index, entry.Key);
 		}
 	}
 
@@ -128,7 +128,7 @@ public class Utf8LineSorter
 				{
 					Key = transform.ComputeKey(ref elements[i], j),
 					Element = i,
-					Offset = j
+					Index = j
 				});
 			}
 		}
@@ -138,7 +138,7 @@ public class Utf8LineSorter
 		ShiftOffsets(data, map);
 		for (var k = 0; k < map.Length; k++)
 		{
-			transform.Apply(ref elements[ar[k].Element], ar[k].Offset, map[k]);
+			transform.Apply(ref elements[ar[k].Element], ar[k].Index, map[k]);
 		}
 	}
 
@@ -207,7 +207,7 @@ public class Utf8LineSorter
 
 		public int Element;
 
-		public int Offset;
+		public int Index;
 	}
 
 	public interface IElementTransform<TT>
