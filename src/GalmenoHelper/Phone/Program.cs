@@ -13,7 +13,7 @@ public class TarWriter
 		public string Name;
 		public DateTime LastWriteTime;
 	}
-	readonly NameFilter _compressionFilter;
+	readonly NameFilter _executableFilter;
 	static void StoreString(byte[] block, int position, int fieldLength, string str)
 	{
 		if (str == null)
@@ -34,9 +34,9 @@ public class TarWriter
 		StoreString(block, position, blockLength, s);
 	}
 
-	public TarWriter(string[] compression)
+	public TarWriter(string[] executableExtensions)
 	{
-		_compressionFilter = new NameFilter(compression);
+		_executableFilter = new NameFilter(executableExtensions);
 	}
 	public byte[] CreateHeader(string relativeName, bool isDir, long size, DateTime lastWriteTime, out int tail, bool longName = false, int? mode = null)
 	{
@@ -87,7 +87,7 @@ public class TarWriter
 		else
 		{
 			if (mode == null)
-				if (isDir || _compressionFilter.IsIncluded(SlashPath.GetExtension(relativeName)?.TrimStart('.')))
+				if (isDir || _executableFilter.IsIncluded(SlashPath.GetExtension(relativeName)?.TrimStart('.')))
 					mode = Convert.ToInt32("755", 8);
 				else
 					mode = Convert.ToInt32("644", 8);
@@ -179,7 +179,7 @@ public class TarWriter
 		}
 		nBlocksWritten++;
 	}
-	private void WriteDir(Stream xout, string path, string relativePath, ref int nBlocksWritten, ref long totalBytesWritten, byte[] block1k, byte[] block1m, Predicate<string> exinclude, Predicate<string> exclude = null)
+	private void WriteDir(Stream output, string path, string relativePath, ref int nBlocksWritten, ref long totalBytesWritten, byte[] block1k, byte[] block1m, Predicate<string> includeFile, Predicate<string> includeDirectory = null)
 	{
 		List<PendingDirectory> pendingFolderList = new List<PendingDirectory>();
 		IntPtr handle;
@@ -203,7 +203,7 @@ public class TarWriter
 
 				var localpath = System.IO.Path.Combine(path, fd.cFileName);
 
-				if (exinclude != null && !exinclude(localpath))
+				if (includeFile != null && !includeFile(localpath))
 					continue;
 
 				using (var src = File.Open(localpath, FileMode.Open, FileAccess.Read, FileShare.ReadWrite))
@@ -215,9 +215,9 @@ public class TarWriter
 					var lastWriteTime = DateTime.FromFileTime(fd.ftLastWriteTime);
 					var dataSize = src.Length;
 					byte[] header = CreateHeader(remotepath, false, dataSize, lastWriteTime, out int bytesToAdd);
-					xout.Write(header, 0, header.Length);
-					CopyData(src, xout, ref nBlocksWritten, ref totalBytesWritten, block1m, dataSize);
-					xout.Write(block1k, 0, bytesToAdd);
+					output.Write(header, 0, header.Length);
+					CopyData(src, output, ref nBlocksWritten, ref totalBytesWritten, block1m, dataSize);
+					output.Write(block1k, 0, bytesToAdd);
 				}
 			} while (DirectoryReader.FindNextFile(handle, out fd));
 		}
@@ -232,15 +232,15 @@ public class TarWriter
 				remotepath += "/";
 			remotepath += dir.Name;
 
-			if (exclude != null && !exclude(dir.Name))
+			if (includeDirectory != null && !includeDirectory(dir.Name))
 				continue;
 
 			byte[] dirHeader = CreateHeader(remotepath, true, 0, dir.LastWriteTime, out int dummy);
-			xout.Write(dirHeader, 0, dirHeader.Length);
-			WriteDir(xout, Path.Combine(path, dir.Name), remotepath, ref nBlocksWritten, ref totalBytesWritten, block1k, block1m, exinclude, exclude);
+			output.Write(dirHeader, 0, dirHeader.Length);
+			WriteDir(output, Path.Combine(path, dir.Name), remotepath, ref nBlocksWritten, ref totalBytesWritten, block1k, block1m, includeFile, includeDirectory);
 		}
 	}
-	public void CreateTarGz(string dir, string tarGzFile, Predicate<string> exinclude, Predicate<string> exclude = null)
+	public void CreateTarGz(string dir, string tarGzFile, Predicate<string> includeFile, Predicate<string> includeDirectory = null)
 	{
 		byte[] block1k = new byte[TarWriter.BlockSize * 2];
 		byte[] block1m = new byte[0x100000];
@@ -249,7 +249,7 @@ public class TarWriter
 		using (var dest = File.Create(tarGzFile))
 		using (var gs = new GZipStream(dest, CompressionMode.Compress))
 		{
-			WriteDir(gs, dir, "", ref nBlocksWritten, ref totalBytesWritten, block1k, block1m, exinclude, exclude);
+			WriteDir(gs, dir, "", ref nBlocksWritten, ref totalBytesWritten, block1k, block1m, includeFile, includeDirectory);
 			gs.Write(block1k, 0, TarWriter.BlockSize * 2);
 		}
 	}
