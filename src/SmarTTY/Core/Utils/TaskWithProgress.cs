@@ -138,11 +138,11 @@ public static class TaskFactory
 					};
 
 			}
-			var ia = _AsyncCallbacks.Subscribe(onDone);
-			if (ia == null)
+			var subscription = _AsyncCallbacks.Subscribe(onDone);
+			if (subscription == null)
 				onDone(_Result.Value);
 
-			return ia;
+			return subscription;
 		}
 
 		void ThreadProc()
