@@ -108,11 +108,11 @@ public class RemoteSyncer
 				dir.Symlinks.Add(new RemoteFileSet.RemoteDirectory.SymlinkEntry() { Name = e.FileName, IsDirectory = e.HasAttribute(FileAttributes.Directory) });
 			else if (e.HasAttribute(FileAttributes.Directory))
 			{
-				var ff = new RemoteFileSet.RemoteDirectory(dir, e.FileName);
+				var subdirectory = new RemoteFileSet.RemoteDirectory(dir, e.FileName);
 				try
 				{
-					EnumerateLocalDirectory(ff, root.Combine(e.FileName), progress);
-					dir.Subdirectories.Add(ff);
+					EnumerateLocalDirectory(subdirectory, root.Combine(e.FileName), progress);
+					dir.Subdirectories.Add(subdirectory);
 				}
 				catch (Exception ex)
 				{
@@ -122,8 +122,8 @@ public class RemoteSyncer
 			}
 			else
 			{
-				var sf = new DirectoryReader.FileMetadata(e);
-				dir.Files.Add(new RemoteFileSet.RemoteFileEntry() { Name = e.FileName, Size = sf.Size, TimeOffset = sf.TimestampSeconds });
+				var metadata = new DirectoryReader.FileMetadata(e);
+				dir.Files.Add(new RemoteFileSet.RemoteFileEntry() { Name = e.FileName, Size = metadata.Size, TimeOffset = metadata.TimestampSeconds });
 			}
 		}
 	}
@@ -610,8 +610,8 @@ public class RemoteSyncer
 				if ((mode & BuildFlags.LargeFile) != 0)
 					command += " -D_FILE_OFFSET_BITS=64";
 
-				int? ec;
-				var outputs = _Ssh.RunCommand(command, out ec, null);
+				int? exitCode;
+				var outputs = _Ssh.RunCommand(command, out exitCode, null);
 				previousMode = mode;
 				foreach (var s in outputs.EnsureNotNull())
 				{
@@ -624,10 +624,10 @@ public class RemoteSyncer
 						mode |= BuildFlags.UseRegex;
 				}
 
-				if (ec == 0)
+				if (exitCode == 0)
 				{
-					var test = _Ssh.RunCommand(_OutputExecutablePath + " --selftest", out ec, null);
-					if (ec == 0)
+					var test = _Ssh.RunCommand(_OutputExecutablePath + " --selftest", out exitCode, null);
+					if (exitCode == 0)
 						return;
 					foreach (var s in test.EnsureNotNull())
 					{
