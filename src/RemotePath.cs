@@ -21,15 +21,15 @@ internal struct RemotePath
 
 	public RemotePath GetParent()
 	{
-		int num = this.Path.TrimEnd(new char[]
+		int lastSlash = this.Path.TrimEnd(new char[]
 		{
 			'/'
 		}).LastIndexOf('/');
-		if (num == -1)
+		if (lastSlash == -1)
 		{
 			throw new Exception("Cannot get parent path for " + this.Path);
 		}
-		return new RemotePath(this.Path.Substring(0, num));
+		return new RemotePath(this.Path.Substring(0, lastSlash));
 	}
 
 	public string WithPrefix(string prefix)

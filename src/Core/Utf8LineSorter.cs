@@ -107,9 +107,9 @@ public class Utf8LineSorter
 			}
 		}
 		list.Sort((x, y) => x.Key.CompareTo(y.Key));
-		var ar = list.ToArray();
-		UnshiftEntryKeys(data, ar);
-		foreach (var entry in ar)
+		var entries = list.ToArray();
+		UnshiftEntryKeys(data, entries);
+		foreach (var entry in entries)
 		{
 			transform.Apply(ref elements[entry.Element], entry.Index, entry.Key);
 		}
@@ -133,12 +133,12 @@ public class Utf8LineSorter
 			}
 		}
 		list.Sort((x, y) => x.Key.CompareTo(y.Key));
-		var ar = list.ToArray();
-		var map = list.Select(e => e.Key).ToArray();
-		ShiftOffsets(data, map);
-		for (var k = 0; k < map.Length; k++)
+		var entries = list.ToArray();
+		var offsets = list.Select(e => e.Key).ToArray();
+		ShiftOffsets(data, offsets);
+		for (var k = 0; k < offsets.Length; k++)
 		{
-			transform.Apply(ref elements[ar[k].Element], ar[k].Index, map[k]);
+			transform.Apply(ref elements[entries[k].Element], entries[k].Index, offsets[k]);
 		}
 	}
 
