@@ -12,7 +12,7 @@ internal partial class SyncPlan
 		{
 			if (this.clock != null)
 			{
-				this.clock.Files = this.directories;
+				this.clock.Files = this.files;
 			}
 			Dictionary<string, SyncPlan.TreeSyncPlanner.ItemReference> remoteEntries = SyncPlan.TreeSyncPlanner.IndexRemoteEntries(remoteDir);
 			foreach (SyncPlan.TreeSyncPlanner.PlannedEntry entry in listing.Entries)
@@ -60,7 +60,7 @@ internal partial class SyncPlan
 				}
 				else if (kind == SyncPlan.TreeSyncPlanner.ItemKind.Directory)
 				{
-					using (this.plan.EnterDirectory2(entry.Name, existsRemotely && !this.option, entry.Info.TimestampSeconds))
+					using (this.plan.EnterDirectory(entry.Name, existsRemotely && !this.destinationMissing, entry.Info.TimestampSeconds))
 					{
 						this.PlanDirectory(localPath, existsRemotely ? remoteDir.Subdirectories[remote.Index] : this.emptyDirectory, path.Append(entry.Name), entry.Children);
 					}
@@ -96,11 +96,11 @@ internal partial class SyncPlan
 				}
 			}
 
-			if ((this.options.Filter & SyncFlags.DeleteExtraFiles) != 0)
+			if ((this.options.Flags & SyncFlags.DeleteExtraFiles) != 0)
 			{
 				foreach (KeyValuePair<string, SyncPlan.TreeSyncPlanner.ItemReference> leftover in remoteEntries)
 				{
-					bool matches = leftover.Value.Kind == SyncPlan.TreeSyncPlanner.ItemKind.Directory ? base.MatchesFilter(path.Append(leftover.Key).Path, this.options.Files) : (listing.Filtered && base.MatchesFilter(leftover.Key, this.options.Directories));
+					bool matches = leftover.Value.Kind == SyncPlan.TreeSyncPlanner.ItemKind.Directory ? base.MatchesFilter(path.Append(leftover.Key).Path, this.options.DirectoryFilters) : (listing.Filtered && base.MatchesFilter(leftover.Key, this.options.FileFilters));
 					if (matches)
 					{
 						this.PlanDeletion(leftover.Value, remoteDir, leftover.Key);
@@ -112,25 +112,25 @@ internal partial class SyncPlan
 		//Deletes the files of a remote directory that pass the filters, then the directory if it is left empty
 		private void PlanRecursiveDeletion(RemoteFileSet.RemoteDirectory dir, string name)
 		{
-			using (this.plan.EnterDirectory2(name, true, 0))
+			using (this.plan.EnterDirectory(name, true, 0))
 			{
 				foreach (RemoteFileSet.RemoteFileEntry file in dir.Files)
 				{
-					if (base.MatchesFilter(file.Name, this.options.Directories))
+					if (base.MatchesFilter(file.Name, this.options.FileFilters))
 					{
 						this.plan.AddAction(SyncPlan.ActionType.DeleteTargetFile, file.Name, 0);
 					}
 				}
 				foreach (RemoteFileSet.RemoteDirectory.SymlinkEntry link in dir.Symlinks)
 				{
-					if (base.MatchesFilter(link.Name, this.options.Directories))
+					if (base.MatchesFilter(link.Name, this.options.FileFilters))
 					{
 						this.plan.AddAction(SyncPlan.ActionType.DeleteTargetFile, link.Name, 0);
 					}
 				}
 				foreach (RemoteFileSet.RemoteDirectory subdirectory in dir.Subdirectories)
 				{
-					if (base.MatchesFilter(subdirectory.FullPath, this.options.Files))
+					if (base.MatchesFilter(subdirectory.FullPath, this.options.DirectoryFilters))
 					{
 						this.PlanRecursiveDeletion(subdirectory, subdirectory.Name);
 					}

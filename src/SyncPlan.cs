@@ -12,7 +12,7 @@ internal partial class SyncPlan
 		this.Actions.Add(new SyncPlan.SyncAction(action, path, argument));
 	}
 
-	public IDisposable EnterDirectory2(string name, bool exists, int argument)
+	public IDisposable EnterDirectory(string name, bool exists, int argument)
 	{
 		this.AddAction((!exists) ? SyncPlan.ActionType.CreateAndEnterDirectory : SyncPlan.ActionType.EnterDirectory, name, argument);
 		int count = this.Actions.Count;
@@ -146,7 +146,7 @@ internal partial class SyncPlan
 				{
 					this.ReportWarning(new SyncWarning(QuickSyncWarningType.SkippingUnsupportedPath, localDir.Combine(file.Name).FullPath, 0), null);
 				}
-				else if (this.MatchesFilter(file.Name, this.options.Directories))
+				else if (this.MatchesFilter(file.Name, this.options.FileFilters))
 				{
 					if (names.TryAdd(file.Name))
 					{
@@ -196,7 +196,7 @@ internal partial class SyncPlan
 				{
 					this.ReportWarning(new SyncWarning(QuickSyncWarningType.SkippingUnsupportedPath, localDir.Combine(subdirectory.Name).FullPath, 0), null);
 				}
-				else if (subdirectory.FullPath == null || this.MatchesFilter(subdirectory.FullPath.Replace('\\', '/'), this.options.Files))
+				else if (subdirectory.FullPath == null || this.MatchesFilter(subdirectory.FullPath.Replace('\\', '/'), this.options.DirectoryFilters))
 				{
 					if (names.TryAdd(subdirectory.Name))
 					{
@@ -214,7 +214,7 @@ internal partial class SyncPlan
 								exists = true;
 							}
 						}
-						using (this.plan.EnterDirectory2(subdirectory.Name, exists, 0))
+						using (this.plan.EnterDirectory(subdirectory.Name, exists, 0))
 						{
 							this.PlanDirectory(localDir.Combine(subdirectory.Name), subdirectory);
 						}
@@ -232,12 +232,12 @@ internal partial class SyncPlan
 					base.Stats.Directories++;
 					if (link.IsDirectory)
 					{
-						if (!this.MatchesFilter(remoteDir.CombinePath(link.Name).Replace('\\', '/'), this.options.Files))
+						if (!this.MatchesFilter(remoteDir.CombinePath(link.Name).Replace('\\', '/'), this.options.DirectoryFilters))
 						{
 							continue;
 						}
 					}
-					else if (!this.MatchesFilter(link.Name, this.options.Directories))
+					else if (!this.MatchesFilter(link.Name, this.options.FileFilters))
 					{
 						continue;
 					}
@@ -263,18 +263,18 @@ internal partial class SyncPlan
 					this.plan.Symlinks.Add(new SyncPlan.SymlinkEntry(localDir.Combine(link.Name), link.Target, link.IsDirectory));
 				}
 			}
-			if ((this.options.Filter & SyncFlags.DeleteExtraFiles) != 0)
+			if ((this.options.Flags & SyncFlags.DeleteExtraFiles) != 0)
 			{
 				foreach (KeyValuePair<string, DirectoryReader.FindData> leftover in dictionary)
 				{
 					if (leftover.Value.HasAttribute(FileAttributes.Directory))
 					{
-						if (!this.MatchesFilter(remoteDir.CombinePath(leftover.Key).Replace('\\', '/'), this.options.Files))
+						if (!this.MatchesFilter(remoteDir.CombinePath(leftover.Key).Replace('\\', '/'), this.options.DirectoryFilters))
 						{
 							continue;
 						}
 					}
-					else if (!this.MatchesFilter(leftover.Key, this.options.Directories))
+					else if (!this.MatchesFilter(leftover.Key, this.options.FileFilters))
 					{
 						continue;
 					}
@@ -366,19 +366,19 @@ internal partial class SyncPlan
 
 	public partial class TreeSyncPlanner : SyncPlan.SyncJobBase
 	{
-		public TreeSyncPlanner(TransferOptions options, RemoteFileSet remoteFiles, ClockSettings clock, bool option, IStoreProvider store)
+		public TreeSyncPlanner(TransferOptions options, RemoteFileSet remoteFiles, ClockSettings clock, bool destinationMissing, IStoreProvider store)
 		{
 			this.options = options;
 			this.remoteFiles = remoteFiles;
 			this.clock = clock;
-			this.option = option;
+			this.destinationMissing = destinationMissing;
 			this.store = store;
-			this.directories.Add(LocalPath.FromString(""));
+			this.files.Add(LocalPath.FromString(""));
 		}
 
 		private SyncPlan.TreeSyncPlanner.DirectoryListing ListLocalDirectory(LocalPath localDir, RemotePath path)
 		{
-			bool matched = base.MatchesFilter(path.Append(".").Path, this.options.Files);
+			bool matched = base.MatchesFilter(path.Append(".").Path, this.options.DirectoryFilters);
 			this.filterStates[localDir.FullPath] = new SyncPlan.TreeSyncPlanner.FilterState(path, matched);
 			List<SyncPlan.TreeSyncPlanner.PlannedEntry> list = new List<SyncPlan.TreeSyncPlanner.PlannedEntry>();
 			DirectoryReader.FindData[] entries;
@@ -395,7 +395,7 @@ internal partial class SyncPlan
 			{
 				if (entry.HasAttribute(FileAttributes.Directory))
 				{
-					if (!(this.store != null && this.store.SkipDirectory(localDir, entry.FileName)) && base.MatchesFilter(path.Append(entry.FileName).Path, this.options.Files))
+					if (!(this.store != null && this.store.SkipDirectory(localDir, entry.FileName)) && base.MatchesFilter(path.Append(entry.FileName).Path, this.options.DirectoryFilters))
 					{
 						list.Add(new SyncPlan.TreeSyncPlanner.PlannedEntry
 						{
@@ -405,7 +405,7 @@ internal partial class SyncPlan
 						});
 					}
 				}
-				else if (matched && !(this.store != null && this.store.SkipFile(localDir, entry.FileName)) && base.MatchesFilter(entry.FileName, this.options.Directories))
+				else if (matched && !(this.store != null && this.store.SkipFile(localDir, entry.FileName)) && base.MatchesFilter(entry.FileName, this.options.FileFilters))
 				{
 					list.Add(new SyncPlan.TreeSyncPlanner.PlannedEntry
 					{
@@ -447,8 +447,8 @@ internal partial class SyncPlan
 
 		private int AddFile(LocalPath path, long size)
 		{
-			int count = this.directories.Count;
-			this.directories.Add(path);
+			int count = this.files.Count;
+			this.files.Add(path);
 			this.Stats.BytesCopied += size;
 			this.Stats.FilesTotal++;
 			return count;
@@ -463,7 +463,7 @@ internal partial class SyncPlan
 				this.plan.AddAction(SyncPlan.ActionType.DeleteTargetFile, path, 0);
 				return;
 			case SyncPlan.TreeSyncPlanner.ItemKind.Directory:
-				if (this.options.Directories.IsNullOrEmpty<ExcludePattern>() && this.options.Files.IsNullOrEmpty<ExcludePattern>())
+				if (this.options.FileFilters.IsNullOrEmpty<ExcludePattern>() && this.options.DirectoryFilters.IsNullOrEmpty<ExcludePattern>())
 				{
 					this.plan.AddAction(SyncPlan.ActionType.DeleteTargetDirectoryRecursively, path, 0);
 					return;
@@ -501,13 +501,13 @@ internal partial class SyncPlan
 
 		private readonly ClockSettings clock;
 
-		private readonly bool option;
+		private readonly bool destinationMissing;
 
 		private readonly IStoreProvider store;
 
 		private Dictionary<string, SyncPlan.TreeSyncPlanner.FilterState> filterStates = new Dictionary<string, SyncPlan.TreeSyncPlanner.FilterState>(StringComparer.InvariantCultureIgnoreCase);
 
-		public readonly List<LocalPath> directories = new List<LocalPath>();
+		public readonly List<LocalPath> files = new List<LocalPath>();
 
 		private RemoteFileSet.RemoteDirectory emptyDirectory = new RemoteFileSet.RemoteDirectory(null, null);
 

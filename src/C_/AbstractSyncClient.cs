@@ -42,14 +42,14 @@ public class RemoteSyncer
 				sink?.ReportProgress(new SyncProgress { Stage = ImportMode.Replace });
 				(sink as IChannel)?.Disconnect();
 
-				if (options.Owner == SyncDirection.Upload && options.OverwriteTrigger == QuickSyncOverwriteTrigger.LocalCache && clock != null)
+				if (options.Direction == SyncDirection.Upload && options.OverwriteTrigger == QuickSyncOverwriteTrigger.LocalCache && clock != null)
 					remoteInventory = new RemoteFileSet { Root = new RemoteFileSet.RemoteDirectory(null, null) };
 				else
 					remoteInventory = client.ScanRemoteTree();
 
 				(sink as IChannel)?.Connect(client, remoteInventory);
 
-				if (options.Owner == SyncDirection.Download)
+				if (options.Direction == SyncDirection.Download)
 				{
 					DirectoryReader.CreateDirectory(LocalPath.Create(options.Source));
 					var planner = new SyncPlan.SyncPlanner(options, remoteInventory);
@@ -59,11 +59,11 @@ public class RemoteSyncer
 					(sink as IChannel)?.Attach(plan);
 
 					DirectoryReader.SymlinkFlags symlinkFlags = DirectoryReader.SymlinkFlags.None;
-					if ((options.Filter & SyncFlags.AllowUnprivilegedSymlinks) == SyncFlags.AllowUnprivilegedSymlinks)
+					if ((options.Flags & SyncFlags.AllowUnprivilegedSymlinks) == SyncFlags.AllowUnprivilegedSymlinks)
 						symlinkFlags |= DirectoryReader.SymlinkFlags.AllowUnprivileged;
-					if ((options.Filter & SyncFlags.RelativeSymlinks) == SyncFlags.RelativeSymlinks)
+					if ((options.Flags & SyncFlags.RelativeSymlinks) == SyncFlags.RelativeSymlinks)
 						symlinkFlags |= DirectoryReader.SymlinkFlags.Relative;
-					if ((options.Filter & SyncFlags.OverwriteSymlinks) == SyncFlags.OverwriteSymlinks)
+					if ((options.Flags & SyncFlags.OverwriteSymlinks) == SyncFlags.OverwriteSymlinks)
 						symlinkFlags |= DirectoryReader.SymlinkFlags.Overwrite;
 
 					using (IFileTable table = client.CreateFileTable(plan.Actions))
@@ -72,7 +72,7 @@ public class RemoteSyncer
 						CreateSymlinks(plan, symlinkFlags, sink);
 					}
 				}
-				else if (options.Owner == SyncDirection.Upload)
+				else if (options.Direction == SyncDirection.Upload)
 				{
 					bool destinationMissing;
 					if (remoteInventory.Root.Files.Count > 0 || remoteInventory.Root.Subdirectories.Count > 0 || remoteInventory.Root.Symlinks.Count > 0)
@@ -85,7 +85,7 @@ public class RemoteSyncer
 					SyncPlan plan = planner.BuildPlan();
 					stats = planner.Stats;
 					(sink as IChannel)?.Attach(plan);
-					client.TransferFiles(plan.Actions, planner.directories, ref stats);
+					client.TransferFiles(plan.Actions, planner.files, ref stats);
 				}
 				else
 					throw new ArgumentException("Direction");
@@ -108,11 +108,11 @@ public class RemoteSyncer
 				dir.Symlinks.Add(new RemoteFileSet.RemoteDirectory.SymlinkEntry() { Name = e.FileName, IsDirectory = e.HasAttribute(FileAttributes.Directory) });
 			else if (e.HasAttribute(FileAttributes.Directory))
 			{
-				var ff = new RemoteFileSet.RemoteDirectory(dir, e.FileName);
+				var subdirectory = new RemoteFileSet.RemoteDirectory(dir, e.FileName);
 				try
 				{
-					EnumerateLocalDirectory(ff, root.Combine(e.FileName), progress);
-					dir.Subdirectories.Add(ff);
+					EnumerateLocalDirectory(subdirectory, root.Combine(e.FileName), progress);
+					dir.Subdirectories.Add(subdirectory);
 				}
 				catch (Exception ex)
 				{
@@ -122,8 +122,8 @@ public class RemoteSyncer
 			}
 			else
 			{
-				var sf = new DirectoryReader.FileMetadata(e);
-				dir.Files.Add(new RemoteFileSet.RemoteFileEntry() { Name = e.FileName, Size = sf.Size, TimeOffset = sf.TimestampSeconds });
+				var metadata = new DirectoryReader.FileMetadata(e);
+				dir.Files.Add(new RemoteFileSet.RemoteFileEntry() { Name = e.FileName, Size = metadata.Size, TimeOffset = metadata.TimestampSeconds });
 			}
 		}
 	}
@@ -142,7 +142,7 @@ public class RemoteSyncer
 		path = SlashPath.NormalizePath(path);
 		try
 		{
-			Synchronize(ssh, new TransferOptions { Owner = SyncDirection.Download, Destination = path, Filter = flags, Directories = filters }, receiver, null, null, null);
+			Synchronize(ssh, new TransferOptions { Direction = SyncDirection.Download, Destination = path, Flags = flags, FileFilters = filters }, receiver, null, null, null);
 			throw new Exception("Failed to obtain remote file set");
 		}
 		catch (OperationCanceledException)
@@ -183,12 +183,12 @@ public class RemoteSyncer
 		if (engineMode == EngineMode.FileByFile)
 			return new FileByFileSyncEngine(ssh, options, progress, clock, DefaultEngine, store);
 
-		bool forceFileByFile = (options.Filter & SyncFlags.FileByFile) == SyncFlags.FileByFile;
+		bool forceFileByFile = (options.Flags & SyncFlags.FileByFile) == SyncFlags.FileByFile;
 		bool useStreaming = false;
 
 		if (engineMode == EngineMode.Streaming)
 			useStreaming = true;
-		else if (engineMode == EngineMode.Auto && (options.Filter & SyncFlags.NoStreaming) != SyncFlags.NoStreaming && options.Owner == SyncDirection.Upload && ssh.compressionEnabled)
+		else if (engineMode == EngineMode.Auto && (options.Flags & SyncFlags.NoStreaming) != SyncFlags.NoStreaming && options.Direction == SyncDirection.Upload && ssh.compressionEnabled)
 		{
 			if (options.OverwriteTrigger == QuickSyncOverwriteTrigger.LocalCache && clock != null || options.OverwriteTrigger == QuickSyncOverwriteTrigger.Auto)
 				useStreaming = true;
@@ -337,8 +337,8 @@ public class RemoteSyncer
 						using (IStreamReader reader = table.OpenFile(action.Argument))
 						using (writer)
 						{
-							if (reader.Position != 0 && progress != null)
-								progress.ReportWarning(new SyncError { Warning = new SyncWarning { Type = QuickSyncWarningType.CannotReadRemoteFile, Path = relativePath, ErrorCode = reader.Position } });
+							if (reader.ErrorCode != 0 && progress != null)
+								progress.ReportWarning(new SyncError { Warning = new SyncWarning { Type = QuickSyncWarningType.CannotReadRemoteFile, Path = relativePath, ErrorCode = reader.ErrorCode } });
 
 							while (true)
 							{
@@ -366,9 +366,9 @@ public class RemoteSyncer
 								}
 							}
 
-							if (reader.Position == 0 && !writeFailed && writer != null)
+							if (reader.ErrorCode == 0 && !writeFailed && writer != null)
 							{
-								writer.Complete(reader.Length);
+								writer.Complete(reader.Timestamp);
 								stats.FilesCopied++;
 							}
 						}
@@ -610,8 +610,8 @@ public class RemoteSyncer
 				if ((mode & BuildFlags.LargeFile) != 0)
 					command += " -D_FILE_OFFSET_BITS=64";
 
-				int? ec;
-				var outputs = _Ssh.RunCommand(command, out ec, null);
+				int? exitCode;
+				var outputs = _Ssh.RunCommand(command, out exitCode, null);
 				previousMode = mode;
 				foreach (var s in outputs.EnsureNotNull())
 				{
@@ -624,10 +624,10 @@ public class RemoteSyncer
 						mode |= BuildFlags.UseRegex;
 				}
 
-				if (ec == 0)
+				if (exitCode == 0)
 				{
-					var test = _Ssh.RunCommand(_OutputExecutablePath + " --selftest", out ec, null);
-					if (ec == 0)
+					var test = _Ssh.RunCommand(_OutputExecutablePath + " --selftest", out exitCode, null);
+					if (exitCode == 0)
 						return;
 					foreach (var s in test.EnsureNotNull())
 					{

@@ -37,7 +37,7 @@ public enum ImportMode
 
 public struct TransferLimits
 {
-	public int BytesPerSecond;	//in fact the seconds added to the local timestamps on the remote side
+	public int TimestampOffset;	//seconds added to the local timestamps on the remote side
 	public bool PreserveOwnership;	//let tar restore the owner stored in the archive
 }
 
@@ -45,11 +45,11 @@ public class TransferOptions
 {
 	public string Source;	//local directory
 	public string Destination;	//remote directory
-	public SyncDirection Owner;
+	public SyncDirection Direction;
 	public QuickSyncOverwriteTrigger OverwriteTrigger;
-	public SyncFlags Filter;
-	public ExcludePattern[] Files;	//filters on directory paths
-	public ExcludePattern[] Directories;	//filters on file names
+	public SyncFlags Flags;
+	public ExcludePattern[] DirectoryFilters;	//filters on directory paths
+	public ExcludePattern[] FileFilters;	//filters on file names
 	public TransferLimits Limits;
 }
 
@@ -97,8 +97,8 @@ interface IFileTable : IDisposable
 
 interface IStreamReader : IDisposable
 {
-	int Position { get; }	//0 or the remote error code
-	long Length { get; }	//the remote modification time (UTC FILETIME)
+	int ErrorCode { get; }	//0 or the remote error code
+	long Timestamp { get; }	//the remote modification time (UTC FILETIME)
 	int ReadBlock(ref byte[] buffer);
 }
 

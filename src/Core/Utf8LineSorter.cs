@@ -26,11 +26,11 @@ public class Utf8LineSorter
 		return 6;
 	}
 
-	public static int HasBom(byte[] data)
+	public static int GetBomLength(byte[] data)
 	{
-		if (data.Length >= 3 && data[0] == 239 && data[1] == 187 && data[2] == 191)
+		if (data.Length >= BomLength && data[0] == 239 && data[1] == 187 && data[2] == 191)
 		{
-			return 3;
+			return BomLength;
 		}
 		return 0;
 	}
@@ -43,7 +43,7 @@ public class Utf8LineSorter
 		}
 		var index = 0;
 		int shift;
-		var position = shift = HasBom(data);
+		var position = shift = GetBomLength(data);
 		while (position < data.Length)
 		{
 			while (index < offsets.Length && offsets[index] <= position)
@@ -70,7 +70,7 @@ public class Utf8LineSorter
 		}
 		var index = 0;
 		int shift;
-		var position = shift = HasBom(data);
+		var position = shift = GetBomLength(data);
 		while (position < data.Length)
 		{
 			while (index < entries.Length && entries[index].Key <= position)
@@ -102,17 +102,16 @@ public class Utf8LineSorter
 				{
 					Key = transform.ComputeKey(ref elements[i], j),
 					Element = i,
-					Offset = j
+					Index = j
 				});
 			}
 		}
 		list.Sort((x, y) => x.Key.CompareTo(y.Key));
-		var ar = list.ToArray();
-		UnshiftEntryKeys(data, ar);
-		SortEntry[] array = ar;
-		foreach (var entry in array)
+		var entries = list.ToArray();
+		UnshiftEntryKeys(data, entries);
+		foreach (var entry in entries)
 		{
-			transform.Apply(ref elements[entry.Element], entry.Offset, entry.Key);
+			transform.Apply(ref elements[entry.Element], entry.Index, entry.Key);
 		}
 	}
 
@@ -129,17 +128,17 @@ public class Utf8LineSorter
 				{
 					Key = transform.ComputeKey(ref elements[i], j),
 					Element = i,
-					Offset = j
+					Index = j
 				});
 			}
 		}
 		list.Sort((x, y) => x.Key.CompareTo(y.Key));
-		var ar = list.ToArray();
-		var map = list.Select(e => e.Key).ToArray();
-		ShiftOffsets(data, map);
-		for (var k = 0; k < map.Length; k++)
+		var entries = list.ToArray();
+		var offsets = list.Select(e => e.Key).ToArray();
+		ShiftOffsets(data, offsets);
+		for (var k = 0; k < offsets.Length; k++)
 		{
-			transform.Apply(ref elements[ar[k].Element], ar[k].Offset, map[k]);
+			transform.Apply(ref elements[entries[k].Element], entries[k].Index, offsets[k]);
 		}
 	}
 
@@ -152,10 +151,10 @@ public class Utf8LineSorter
 		var position = 0;
 		var shift = 0;
 		var index = 0;
-		if (data.Length >= 3 && data[0] == 239 && data[1] == 187 && data[2] == 191)
+		if (data.Length >= BomLength && data[0] == 239 && data[1] == 187 && data[2] == 191)
 		{
-			position = 3;
-			shift = 3;
+			position = BomLength;
+			shift = BomLength;
 		}
 		while (position < data.Length)
 		{
@@ -182,9 +181,9 @@ public class Utf8LineSorter
 			return new int[0];
 		}
 		var position = 0;
-		if (data.Length >= 3 && data[0] == 239 && data[1] == 187 && data[2] == 191)
+		if (data.Length >= BomLength && data[0] == 239 && data[1] == 187 && data[2] == 191)
 		{
-			position = 3;
+			position = BomLength;
 		}
 		var list = new List<int>();
 		list.Add(position);
@@ -208,7 +207,7 @@ public class Utf8LineSorter
 
 		public int Element;
 
-		public int Offset;
+		public int Index;
 	}
 
 	public interface IElementTransform<TT>

@@ -43,7 +43,7 @@ class FileByFileSyncEngine : SyncEngine
 				{
 					using (DirectoryReader.FileReader reader = DirectoryReader.OpenFile(files[index], DirectoryReader.FileOpenMode.Read))
 					{
-						targets[index].Size = reader.GetTimestamp();
+						targets[index].Timestamp = reader.GetTimestamp();
 						warningType = QuickSyncWarningType.CannotCreateTargetFile;
 						using (RemoteWriteStream stream = this.Session.OpenUploadStream(targets[index].TargetPath, reader.GetSize(), default(DateTime), default(int?)))
 						{
@@ -86,8 +86,7 @@ class FileByFileSyncEngine : SyncEngine
 	}
 	void PrepareDirectories(List<SyncPlan.SyncAction> actions, TransferTarget[] targets)
 	{
-		Guid guid = Guid.NewGuid();
-		string marker = guid.ToString();
+		string marker = Guid.NewGuid().ToString();
 		MemoryStream script = new MemoryStream();
 		string enteredMarker = "--- Entered main directory ---";
 		string currentDir = this.Task.Destination;
@@ -180,8 +179,7 @@ class FileByFileSyncEngine : SyncEngine
 	}
 	void FinalizeFiles(List<SyncPlan.SyncAction> actions, TransferTarget[] targets, List<LocalPath> files)
 	{
-		Guid guid = Guid.NewGuid();
-		string marker = guid.ToString();
+		string marker = Guid.NewGuid().ToString();
 		MemoryStream script = new MemoryStream();
 		string currentDir = this.Task.Destination;
 		ActionFormatter permissions = Reporter?.Context;
@@ -194,8 +192,7 @@ class FileByFileSyncEngine : SyncEngine
 			for (index = 0; index < actions.Count; index++)
 			{
 				SyncPlan.SyncAction action = actions[index];
-				SyncPlan.ActionType actionType = action.Action;
-				switch (actionType)
+				switch (action.Action)
 				{
 					case SyncPlan.ActionType.EnterDirectory:
 					case SyncPlan.ActionType.CreateAndEnterDirectory:
@@ -211,7 +208,7 @@ class FileByFileSyncEngine : SyncEngine
 							targets[action.Argument].TargetPath = SlashPath.CombinePaths(currentDir, action.Path);
 							int mode = permissions != null ? permissions.GetMode(files[action.Argument]) : defaultMode;
 							writer.WriteLine("chmod " + Convert.ToString(mode, 8) + " " + QuoteForShell(action.Path));
-							writer.WriteLine(String.Format("touch -d @{0} {1}", new DirectoryReader.FileMetadata(0, targets[action.Argument].Size + this.Task.Limits.BytesPerSecond * 10000000L).TimestampSeconds, QuoteForShell(action.Path)));
+							writer.WriteLine(String.Format("touch -d @{0} {1}", new DirectoryReader.FileMetadata(0, targets[action.Argument].Timestamp + this.Task.Limits.TimestampOffset * TimeSpan.TicksPerSecond).TimestampSeconds, QuoteForShell(action.Path)));
 						}
 						break;
 					case SyncPlan.ActionType.CreateRemoteSymlink:
@@ -274,18 +271,18 @@ class FileByFileSyncEngine : SyncEngine
 				this.status = -1;
 			}
 		}
-		public int Position
+		public int ErrorCode
 		{
 			get
 			{
 				return this.status;
 			}
 		}
-		public long Length
+		public long Timestamp
 		{
 			get
 			{
-				return new DirectoryReader.FileMetadata(0, this.file.Size).Timestamp;
+				return new DirectoryReader.FileMetadata(0, this.file.Time).Timestamp;
 			}
 		}
 		public void Dispose()
@@ -298,7 +295,7 @@ class FileByFileSyncEngine : SyncEngine
 			{
 				buffer = new byte[owner.BufferSize];
 			}
-			if (this.Position != 0 || this.BaseStream == null)
+			if (this.ErrorCode != 0 || this.BaseStream == null)
 			{
 				return 0;
 			}
@@ -329,6 +326,6 @@ class FileByFileSyncEngine : SyncEngine
 	struct TransferTarget
 	{
 		public string TargetPath;
-		public long Size;
+		public long Timestamp;
 	}
 }

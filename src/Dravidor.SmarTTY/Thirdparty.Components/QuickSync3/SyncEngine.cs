@@ -37,7 +37,7 @@ abstract class SyncEngine : EngineBase, IDisposable
 	{
 		get
 		{
-			return this.Task.Owner == SyncDirection.FastFingerprinting;
+			return this.Task.Direction == SyncDirection.FastFingerprinting;
 		}
 	}
 	protected SyncEngine(SshConnection session, TransferOptions task, IBaseChannel reporter, ClockSettings environment, SyncDefaults options, IStoreProvider pathResolver)
@@ -77,7 +77,7 @@ abstract class SyncEngine : EngineBase, IDisposable
 		try
 		{
 			CommandResult wrapped = null;
-			if ((Task.Filter & SyncFlags.UseTerminalUsageFilter) != 0)
+			if ((Task.Flags & SyncFlags.UseTerminalUsageFilter) != 0)
 			{
 				wrapped = PathResolver?.FindTarget(command);
 			}
@@ -250,8 +250,7 @@ abstract class SyncEngine : EngineBase, IDisposable
 		}
 		void ResolveLinks(List<PendingLink> links, ListingParser parser, List<DirectoryNode> discovered)
 		{
-			Guid guid = Guid.NewGuid();
-			string marker = guid.ToString();
+			string marker = Guid.NewGuid().ToString();
 			MemoryStream script = new MemoryStream();
 			using (StreamWriter writer = new StreamWriter(script) { NewLine = "\n" })
 			{
@@ -300,10 +299,10 @@ abstract class SyncEngine : EngineBase, IDisposable
 								{
 									PendingLink link = links[current];
 									ListingParser.ListedEntry entry = parser.ParseLine(line);
-									entry.Time -= task.Limits.BytesPerSecond;
+									entry.Time -= task.Limits.TimestampOffset;
 									if (entry.Kind == ListingParser.EntryKind.Directory)
 									{
-										if (SyncEngine.MatchesFilters(link.Directory.Location.Append(link.Name).Path, task.Files))
+										if (SyncEngine.MatchesFilters(link.Directory.Location.Append(link.Name).Path, task.DirectoryFilters))
 										{
 											if (this.engine.IsFastMode)
 											{
@@ -336,7 +335,7 @@ abstract class SyncEngine : EngineBase, IDisposable
 									}
 									else if (entry.Kind == ListingParser.EntryKind.File)
 									{
-										if (link.Directory.IsIncluded && SyncEngine.MatchesFilters(SlashPath.GetFileName(link.Name), task.Directories))
+										if (link.Directory.IsIncluded && SyncEngine.MatchesFilters(SlashPath.GetFileName(link.Name), task.FileFilters))
 										{
 											string sourcePath = link.SourcePath;
 											if (this.engine.IsFastMode)
@@ -350,7 +349,7 @@ abstract class SyncEngine : EngineBase, IDisposable
 											}
 											else
 											{
-												if (this.directories.TryGetValue(SlashPath.GetDirectory(sourcePath), out var parent) && parent.IsIncluded && SyncEngine.MatchesFilters(SlashPath.GetFileName(link.Target), task.Directories))
+												if (this.directories.TryGetValue(SlashPath.GetDirectory(sourcePath), out var parent) && parent.IsIncluded && SyncEngine.MatchesFilters(SlashPath.GetFileName(link.Target), task.FileFilters))
 												{
 													link.Directory.Result.Symlinks.Add(new RemoteFileSet.RemoteDirectory.SymlinkEntry
 													{
@@ -371,7 +370,7 @@ abstract class SyncEngine : EngineBase, IDisposable
 													this.Entries.Add(new IRemoteFile
 													{
 														Path = sourcePath,
-														Size = entry.Time
+														Time = entry.Time
 													});
 												}
 											}
@@ -387,8 +386,7 @@ abstract class SyncEngine : EngineBase, IDisposable
 		List<DirectoryNode> ListDirectories(ListingParser parser, List<DirectoryNode> pending, List<PendingLink> links)
 		{
 			List<DirectoryNode> next = new List<DirectoryNode>();
-			Guid guid = Guid.NewGuid();
-			string marker = guid.ToString();
+			string marker = Guid.NewGuid().ToString();
 			MemoryStream script = new MemoryStream();
 			using (StreamWriter writer = new StreamWriter(script) { NewLine = "\n" })
 			{
@@ -421,7 +419,7 @@ abstract class SyncEngine : EngineBase, IDisposable
 							current = directories.GetOrDefault(line.Substring(6).Trim());
 							if (current != null)
 							{
-								current.IsIncluded = SyncEngine.MatchesFilters((current.Location.Path + "/.").TrimStart('/'), task.Files);
+								current.IsIncluded = SyncEngine.MatchesFilters((current.Location.Path + "/.").TrimStart('/'), task.DirectoryFilters);
 							}
 						}
 						else
@@ -429,7 +427,7 @@ abstract class SyncEngine : EngineBase, IDisposable
 							if (current != null)
 							{
 								ListingParser.ListedEntry entry = parser.ParseLine(line);
-								entry.Time -= task.Limits.BytesPerSecond;
+								entry.Time -= task.Limits.TimestampOffset;
 								if (entry.Name != "." && entry.Name != "..")
 								{
 									string entryPath = current.FullPath + "/" + entry.Name;
@@ -437,7 +435,7 @@ abstract class SyncEngine : EngineBase, IDisposable
 									{
 										case ListingParser.EntryKind.File:
 											{
-												if (current.IsIncluded && SyncEngine.MatchesFilters(entry.Name, task.Directories))
+												if (current.IsIncluded && SyncEngine.MatchesFilters(entry.Name, task.FileFilters))
 												{
 													current.Result.Files.Add(new RemoteFileSet.RemoteFileEntry
 													{
@@ -449,7 +447,7 @@ abstract class SyncEngine : EngineBase, IDisposable
 													this.Entries.Add(new IRemoteFile
 													{
 														Path = entryPath,
-														Size = entry.Time
+														Time = entry.Time
 													});
 												}
 											}
@@ -464,7 +462,7 @@ abstract class SyncEngine : EngineBase, IDisposable
 											break;
 										case ListingParser.EntryKind.Directory:
 											{
-												if (SyncEngine.MatchesFilters(current.Location.Append(entry.Name).Path, task.Files))
+												if (SyncEngine.MatchesFilters(current.Location.Append(entry.Name).Path, task.DirectoryFilters))
 												{
 													if (directories.TryGetValue(entryPath, out var existing))
 													{
@@ -479,7 +477,7 @@ abstract class SyncEngine : EngineBase, IDisposable
 													{
 														DirectoryNode child = current.CreateChild(entry.Name, entry.Device);
 														current.Result.Subdirectories.Add(child.Result);
-														if ((task.Filter & SyncFlags.BreakAtDirectoryBoundaries) != SyncFlags.BreakAtDirectoryBoundaries || current.Depth == 0 || entry.Device == current.Depth)
+														if ((task.Flags & SyncFlags.BreakAtDirectoryBoundaries) != SyncFlags.BreakAtDirectoryBoundaries || current.Device == 0 || entry.Device == current.Device)
 														{
 															next.Add(child);
 														}
@@ -500,19 +498,19 @@ abstract class SyncEngine : EngineBase, IDisposable
 		{
 			public RemoteFileSet.RemoteDirectory Result;
 			public RemotePath Location;
-			public int Depth;
+			public int Device;
 			public string FullPath;
 			public bool IsIncluded;
-			public DirectoryNode(RemoteFileSet.RemoteDirectory result, RemotePath location, string fullPath, int depth = 0)
+			public DirectoryNode(RemoteFileSet.RemoteDirectory result, RemotePath location, string fullPath, int device = 0)
 			{
 				this.Result = result;
-				this.Depth = depth;
+				this.Device = device;
 				this.Location = location;
 				this.FullPath = fullPath;
 			}
-			public DirectoryNode CreateChild(string name, int depth, string fullPath = null)
+			public DirectoryNode CreateChild(string name, int device, string fullPath = null)
 			{
-				return new DirectoryNode(new RemoteFileSet.RemoteDirectory(this.Result, name), this.Location.Append(name), fullPath ?? this.FullPath.TrimEnd('/') + "/" + name, depth);
+				return new DirectoryNode(new RemoteFileSet.RemoteDirectory(this.Result, name), this.Location.Append(name), fullPath ?? this.FullPath.TrimEnd('/') + "/" + name, device);
 			}
 		}
 		struct PendingLink
@@ -538,6 +536,6 @@ abstract class SyncEngine : EngineBase, IDisposable
 	protected struct IRemoteFile
 	{
 		public string Path;
-		public int Size;
+		public int Time;
 	}
 }

@@ -10,7 +10,7 @@ internal class RemoteSyncSession : IDisposable, EngineBase
 	private SshConnection _Session;
 	private TransferOptions _Settings;
 	private IBaseChannel _StatusUpdater;
-	private readonly ClockSettings _Statistics;
+	private readonly ClockSettings _Clock;
 	private readonly string _RemotePath;
 	private readonly Libssh2Channel _Channel;
 	public SyncDefaults runtimeOptions;
@@ -23,23 +23,22 @@ internal class RemoteSyncSession : IDisposable, EngineBase
 	IFileTable EngineBase.CreateFileTable(IEnumerable<SyncPlan.SyncAction> actions) => SendTransferRequest(actions);
 	void EngineBase.TransferFiles(List<SyncPlan.SyncAction> actions, List<LocalPath> files, ref SyncTotals totals) => ExecuteActions(actions, files, ref totals);
 
-	public RemoteSyncSession(SshConnection sess, TransferOptions settings, IBaseChannel updater, ClockSettings statistics, SyncDefaults options, string remotePath, IStoreProvider profiling)
+	public RemoteSyncSession(SshConnection sess, TransferOptions settings, IBaseChannel updater, ClockSettings clock, SyncDefaults options, string remotePath, IStoreProvider profiling)
 	{
 		_Session = sess;
 		runtimeOptions = options;
 		_Settings = settings;
 		_StatusUpdater = updater;
-		_Statistics = statistics;
+		_Clock = clock;
 		_RemotePath = remotePath;
 
 		CommandResult target = null;
-		if ((settings.Filter & global::SyncFlags.UploadProfiler) != 0)
+		if ((settings.Flags & global::SyncFlags.UploadProfiler) != 0)
 			target = profiling != null ? profiling.FindTarget(_RemotePath) : null;
 
-		SshConnection session = _Session;
 		string profilingTargetPath = target?.Path;
 		if (profilingTargetPath==null) profilingTargetPath=_RemotePath;
-		_Channel = session.OpenChannel(profilingTargetPath, null, ChannelMode.Default);
+		_Channel = _Session.OpenChannel(profilingTargetPath, null, ChannelMode.Default);
 		if (target!=null)
 			target.PopulateReport(_Channel, _RemotePath);
 
@@ -51,10 +50,10 @@ internal class RemoteSyncSession : IDisposable, EngineBase
 	public RemoteFileSet OpenStream()
 	{
 		SendParameters(_Channel);
-		RemoteFileSet.RemoteFileSetReader reader = new RemoteFileSet.RemoteFileSetReader(new ProtocolReader(_Channel, 65536), _Settings.Limits.BytesPerSecond);
+		RemoteFileSet.RemoteFileSetReader reader = new RemoteFileSet.RemoteFileSetReader(new ProtocolReader(_Channel, 65536), _Settings.Limits.TimestampOffset);
 		reader.Problem += OnProblem;
 		RemoteFileSet files = reader.ReadRemoteFileSet();
-		if (_Settings.Owner == SyncDirection.Upload)
+		if (_Settings.Direction == SyncDirection.Upload)
 		{
 			_ActionsHeaderSent = true;
 			return files;
@@ -76,7 +75,7 @@ internal class RemoteSyncSession : IDisposable, EngineBase
 
 		DirectoryReader.FileMetadata[] transferResults = null;
 		Dictionary<int, KeyValuePair<string, string>> pendingSymlinks = null;
-		if (_Statistics != null && _Settings.OverwriteTrigger == QuickSyncOverwriteTrigger.LocalCache)
+		if (_Clock != null && _Settings.OverwriteTrigger == QuickSyncOverwriteTrigger.LocalCache)
 		{
 			transferResults = new DirectoryReader.FileMetadata[localFiles.Count];
 			pendingSymlinks = new Dictionary<int, KeyValuePair<string, string>>();
@@ -104,7 +103,7 @@ internal class RemoteSyncSession : IDisposable, EngineBase
 			_StatusUpdater?.ReportWarning(new SyncError { Warning = new SyncWarning(GetWarningType(actions[actionIndex].Action), actions[actionIndex].Path, errorCode) });
 		};
 
-		using (ProtocolWriter writer = new ProtocolWriter(_Channel, runtimeOptions.BlockSize, _StatusUpdater, _Settings.Limits.BytesPerSecond))
+		using (ProtocolWriter writer = new ProtocolWriter(_Channel, runtimeOptions.BlockSize, _StatusUpdater, _Settings.Limits.TimestampOffset))
 		{
 			int index = -1;
 			foreach (SyncPlan.SyncAction action in actions)
@@ -173,12 +172,12 @@ internal class RemoteSyncSession : IDisposable, EngineBase
 			for (int i = 0; i < transferResults.Length; i++)
 			{
 				if (transferResults[i].IsValid)
-					_Statistics.Store(i, transferResults[i]);
+					_Clock.Store(i, transferResults[i]);
 			}
 
 			LocalPath root = LocalPath.FromString(_Settings.Source);
 			foreach (KeyValuePair<int, KeyValuePair<string, string>> entry in pendingSymlinks)
-				_Statistics.AddSymlink(root.Combine(entry.Value.Key), entry.Value.Value);
+				_Clock.AddSymlink(root.Combine(entry.Value.Key), entry.Value.Value);
 		}
 	}
 
@@ -245,29 +244,29 @@ internal class RemoteSyncSession : IDisposable, EngineBase
 		List<byte> buf = new List<byte>();
 
 		SessionMode sessionMode = SessionMode.Default;
-		if (this._Settings.Owner == SyncDirection.Upload) sessionMode = SessionMode.Receive;
+		if (this._Settings.Direction == SyncDirection.Upload) sessionMode = SessionMode.Receive;
 		buf.Add((byte)sessionMode);
 
 		SyncFlags syncFlags = SyncFlags.None;
-		if ((this._Settings.Filter & global::SyncFlags.PreserveAttributes) == global::SyncFlags.PreserveAttributes)
+		if ((this._Settings.Flags & global::SyncFlags.PreserveAttributes) == global::SyncFlags.PreserveAttributes)
 			syncFlags |= SyncFlags.PreserveAttributes;
-		if (this._Settings.Owner == SyncDirection.Upload)
+		if (this._Settings.Direction == SyncDirection.Upload)
 			syncFlags |= SyncFlags.RemoteIsSource;
 		buf.AddRange(BitConverter.GetBytes((int)syncFlags));
 
-		var includes = (_Settings.Files ?? ExcludePattern.Empty);
-		var excludes = (_Settings.Directories ?? ExcludePattern.Empty);
+		var directoryFilters = (_Settings.DirectoryFilters ?? ExcludePattern.Empty);
+		var fileFilters = (_Settings.FileFilters ?? ExcludePattern.Empty);
 
-		buf.AddRange(BitConverter.GetBytes(includes.Length));
-		buf.AddRange(BitConverter.GetBytes(excludes.Length));
+		buf.AddRange(BitConverter.GetBytes(directoryFilters.Length));
+		buf.AddRange(BitConverter.GetBytes(fileFilters.Length));
 
 		WriteString(buf, _Settings.Destination);
 
-		foreach (var ip in includes)
-			AddPatternRuleToBinaryHandshake(buf, ip);
+		foreach (var filter in directoryFilters)
+			AddPatternRuleToBinaryHandshake(buf, filter);
 
-		foreach (var xp in excludes)
-			AddPatternRuleToBinaryHandshake(buf, xp);
+		foreach (var filter in fileFilters)
+			AddPatternRuleToBinaryHandshake(buf, filter);
 
 		channel.WriteStream.Write(buf.ToArray(),0,buf.Count);
 	}
@@ -365,29 +364,29 @@ internal class RemoteSyncSession : IDisposable, EngineBase
 			_Reader.ReadExactly(_MessageBuffer, 12);
 			int idToUpload = BitConverter.ToInt32(_MessageBuffer, 0);
 			if (idToUpload != newID) throw new Exception(string.Format("Remote DravidorSync sent unexpected fileID: {0}, expected {1}", idToUpload, newID));
-			int fileSizeSigned = BitConverter.ToInt32(_MessageBuffer, 4);
+			int errorCode = BitConverter.ToInt32(_MessageBuffer, 4);
 			DirectoryReader.FileMetadata fakeFSEntry = new DirectoryReader.FileMetadata(0L, BitConverter.ToInt32(_MessageBuffer, 8));
 
-			_DelayedEOFDetected = fileSizeSigned == 0;
-			return new RemoteFileReader(this, fakeFSEntry, fileSizeSigned);
+			_DelayedEOFDetected = errorCode == 0;
+			return new RemoteFileReader(this, fakeFSEntry, errorCode);
 		}
 
 		private class RemoteFileReader : IStreamReader, IDisposable
 		{
 			private RemoteTransferReader _Owner;
 			private bool _ReachedEOF;
-			private readonly int _Size;
-			private readonly long _CreationTimeUtcTicks;
+			private readonly int _ErrorCode;
+			private readonly long _Timestamp;
 
-			public int Position { get { return _Size; } }
-			public long Length { get { return _CreationTimeUtcTicks; } }
+			public int ErrorCode { get { return _ErrorCode; } }
+			public long Timestamp { get { return _Timestamp; } }
 
-			public RemoteFileReader(RemoteTransferReader owner, DirectoryReader.FileMetadata fakeRemoteEntry, int signalledSize)
+			public RemoteFileReader(RemoteTransferReader owner, DirectoryReader.FileMetadata fakeRemoteEntry, int errorCode)
 			{
 				_Owner = owner;
-				_CreationTimeUtcTicks = fakeRemoteEntry.Timestamp;
-				_Size = signalledSize;
-				if (signalledSize != 0) _ReachedEOF = true;
+				_Timestamp = fakeRemoteEntry.Timestamp;
+				_ErrorCode = errorCode;
+				if (errorCode != 0) _ReachedEOF = true;
 			}
 
 			public void Dispose()
