@@ -268,8 +268,8 @@ public class TerminalEmulator : TerminalEmulatorControl
 				SetCursor(new Point(0, CursorPosition.Y + 1), true);
 				break;
 			case 'M':
-				if (CursorPosition.Y == SelectionStartLine)
-					AppendLines(SelectionStartLine, 1);
+				if (CursorPosition.Y == ScrollRegionTop)
+					AppendLines(ScrollRegionTop, 1);
 				else
 					ScrollBy(0, -1);
 				break;
@@ -284,7 +284,7 @@ public class TerminalEmulator : TerminalEmulatorControl
 				break;
 			case 'c':
 				ActiveScreenIndex = 0;
-				ClearSelection();
+				ClearScrollRegion();
 				appCursorKeys = appKeypad = sgrMouse = bracketedPaste = lineDrawing = false;
 				MouseMode = MouseMode2.Off;
 				ResetScreen();
@@ -324,7 +324,7 @@ public class TerminalEmulator : TerminalEmulatorControl
 		switch (final)
 		{
 			case 'A':
-				SetCursor(new Point(x, Math.Max(y - n, y >= SelectionStartLine ? SelectionStartLine : 0)));
+				SetCursor(new Point(x, Math.Max(y - n, y >= ScrollRegionTop ? ScrollRegionTop : 0)));
 				break;
 			case 'B':
 			case 'e':
@@ -379,16 +379,16 @@ public class TerminalEmulator : TerminalEmulatorControl
 				InsertLinesAtCursor(y, n);
 				break;
 			case 'S':
-				InsertLinesAtCursor(SelectionStartLine, n);
+				InsertLinesAtCursor(ScrollRegionTop, n);
 				break;
 			case 'T':
-				AppendLines(SelectionStartLine, n);
+				AppendLines(ScrollRegionTop, n);
 				break;
 			case 'r':
 				if (args.Length == 0)
-					ClearSelection();
+					ClearScrollRegion();
 				else
-					SelectRange(n - 1, arg(1, VisibleRows) - 1);
+					SetScrollRegion(n - 1, arg(1, VisibleRows) - 1);
 				break;
 			case 'm':
 				SelectGraphicRendition(args);

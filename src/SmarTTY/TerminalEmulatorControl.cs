@@ -643,13 +643,13 @@ public class TerminalEmulatorControl : CodeEditor {
 		get { return Width - TextArea.Width; }
 	}
 
-	public bool IsSelecting {
+	public bool HasScrollRegion {
 		get { return scrollRegion != null; }
 	}
 
-	public void SelectRange(int top, int bottom) {
+	public void SetScrollRegion(int top, int bottom) {
 		if (top == 0 && bottom == VisibleRows - 1 || bottom <= top) {
-			ClearSelection();
+			ClearScrollRegion();
 			return;
 		}
 		scrollRegion = new ScrollRegion { start = top, end = bottom };
@@ -657,13 +657,13 @@ public class TerminalEmulatorControl : CodeEditor {
 		EnsurePosition(cursor);
 	}
 
-	public void ClearSelection() {
+	public void ClearScrollRegion() {
 		scrollRegion = null;
 		CursorPosition = new Point(0, 0);
 		EnsurePosition(cursor);
 	}
 
-	protected int SelectionStartLine {
+	protected int ScrollRegionTop {
 		get {
 			if (scrollRegion == null)
 				return 0;
