@@ -269,7 +269,7 @@ public class TerminalEmulator : TerminalEmulatorControl
 				break;
 			case 'M':
 				if (CursorPosition.Y == ScrollRegionTop)
-					AppendLines(ScrollRegionTop, 1);
+					InsertLines(ScrollRegionTop, 1);
 				else
 					ScrollBy(0, -1);
 				break;
@@ -373,16 +373,16 @@ public class TerminalEmulator : TerminalEmulatorControl
 				RepeatLastCharacter(n);
 				break;
 			case 'L':
-				AppendLines(y, n);
+				InsertLines(y, n);
 				break;
 			case 'M':
-				InsertLinesAtCursor(y, n);
+				DeleteLines(y, n);
 				break;
 			case 'S':
-				InsertLinesAtCursor(ScrollRegionTop, n);
+				DeleteLines(ScrollRegionTop, n);
 				break;
 			case 'T':
-				AppendLines(ScrollRegionTop, n);
+				InsertLines(ScrollRegionTop, n);
 				break;
 			case 'r':
 				if (args.Length == 0)

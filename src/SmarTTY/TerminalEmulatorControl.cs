@@ -580,11 +580,11 @@ public class TerminalEmulatorControl : CodeEditor {
 		ClearHistory();
 	}
 
-	protected void InsertLinesAtCursor(int line, int count) {
+	protected void DeleteLines(int line, int count) {
 		ScrollUp(line, count, true);
 	}
 
-	protected void AppendLines(int line, int count, bool removeBelow = true) {
+	protected void InsertLines(int line, int count, bool removeBelow = true) {
 		int bottom = VisibleRows;
 		if (scrollRegion != null && scrollRegion.Contains(line))
 			bottom = scrollRegion.end + 1;
