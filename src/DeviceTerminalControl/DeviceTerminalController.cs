@@ -627,7 +627,7 @@ namespace VisualTTY.DeviceTerminal
 
                 if (txt == "\r" || txt == "\n" || txt == "\r\n")
                 {
-                    _ANSITerminalControl.ScrollBy(-_ANSITerminalControl.CursorPosition.X, 1, true);
+                    _ANSITerminalControl.MoveCursor(-_ANSITerminalControl.CursorPosition.X, 1, true);
                 }
                 else
                 {

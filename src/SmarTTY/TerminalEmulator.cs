@@ -205,7 +205,7 @@ public class TerminalEmulator : TerminalEmulatorControl
 				SetCursor(new Point(CursorPosition.X, CursorPosition.Y + 1), true);
 				break;
 			case '\b':
-				ScrollBy(-1, 0);
+				MoveCursor(-1, 0);
 				break;
 			case '\t':
 				SetCursor(new Point(Math.Min(CursorPosition.X + tabStops.NextTabStop(CursorPosition.X, TabWidth), VisibleColumns - 1), CursorPosition.Y));
@@ -271,7 +271,7 @@ public class TerminalEmulator : TerminalEmulatorControl
 				if (CursorPosition.Y == ScrollRegionTop)
 					InsertLines(ScrollRegionTop, 1);
 				else
-					ScrollBy(0, -1);
+					MoveCursor(0, -1);
 				break;
 			case 'H':
 				tabStops.SetTabStop(CursorPosition.X);

@@ -198,12 +198,12 @@ public class TerminalEmulatorControl : CodeEditor {
 		int shift = top - ActiveScreen.ScrollOffset;
 		ActiveScreen.ScrollOffset = top;
 		if (shift != 0)
-			ScrollBy(0, -shift, false);
+			MoveCursor(0, -shift, false);
 		TrimScrollback();
 		Redraw();
 	}
 
-	public void ScrollBy(int dx, int dy, bool scroll = false) {
+	public void MoveCursor(int dx, int dy, bool scroll = false) {
 		Point point = cursor;
 		point.Offset(dx, dy);
 		if (point.Y < 0)
@@ -686,7 +686,7 @@ public class TerminalEmulatorControl : CodeEditor {
 		ActiveScreenIndex = 0;
 		ActiveScreen.lines.MarkRowsDirty(ToBufferPosition(cursor).Line + 1);
 		if (cursor.X > 0)
-			ScrollBy(-CursorPosition.X, 1, true);
+			MoveCursor(-CursorPosition.X, 1, true);
 		Redraw();
 	}
 

@@ -276,7 +276,7 @@ public class DeviceTerminalControl : BaseContainerControl
             var text = Encoding.ASCII.GetString(data);
             if (text == "\r" || text == "\n" || text == "\r\n")
             {
-                terminalEmulatorControl1.ScrollBy(-terminalEmulatorControl1.CursorPosition.X, 1, true);
+                terminalEmulatorControl1.MoveCursor(-terminalEmulatorControl1.CursorPosition.X, 1, true);
             }
             else
             {
