@@ -57,7 +57,7 @@ public class TerminalEmulatorControl : CodeEditor {
 
 	public TerminalEmulatorControl() {
 		InitializeComponent();
-		RangeChanged = true;
+		CaretEnabled = true;
 		RoundUpVisibleCount = false;
 		for (int i = 0; i < screens.Length; i++)
 			screens[i] = new ScreenState(this, i != 0 ? 0 : int.MaxValue);
@@ -67,9 +67,9 @@ public class TerminalEmulatorControl : CodeEditor {
 		SuppressMargins = true;
 	}
 
-	public new bool RangeChanged {
-		get { return CaretEnabled; }
-		set { CaretEnabled = value; }
+	public new bool CaretEnabled {
+		get { return base.CaretEnabled; }
+		set { base.CaretEnabled = value; }
 	}
 
 	public string Title {

@@ -70,7 +70,7 @@ public class SmartTerminalTests
             Terminal = new SmartTerminal(Context, startDirectory);
             Terminal.SuggestionsRequested += (s, e) => { e.Popup = new TestPopup { Items = e.Items }; Requests.Add(e); };
             Terminal.LineChanged += (s, e) => OpenRequests.Add(e);
-            Terminal.RangeChanged = false;
+            Terminal.CaretEnabled = false;
             Terminal.UiDispatcher = Worker;
             Terminal.Settings = settings;
             Terminal.AutoWrap = settings.AutoWrapLines;

@@ -1004,7 +1004,7 @@ public class DeviceTerminalControl : BaseContainerControl
         this.terminalEmulatorControl1.EnterSequence = null;
         this.terminalEmulatorControl1.OverwriteMode = false;
         ((UndoableEditor)this.terminalEmulatorControl1).IsReadOnly = true;
-        this.terminalEmulatorControl1.RangeChanged = false;
+        this.terminalEmulatorControl1.CaretEnabled = false;
         this.terminalEmulatorControl1.ShowUnrecognizedAsHex = false;
         this.terminalEmulatorControl1.CenterContent = false;
         this.terminalEmulatorControl1.Size = new System.Drawing.Size(634, 236);

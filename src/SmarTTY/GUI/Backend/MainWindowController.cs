@@ -274,7 +274,7 @@ namespace SmarTTY.GUI.Backend
                 res.Tag = new TerminalTag() { Channel = channel, Session = session };
                 session.AttachChannelToControl(res, channel, initialCommand.Command != null);
             }
-            res.RangeChanged = false;
+            res.CaretEnabled = false;
             res.MouseMove += anyctl_MouseMove;
             res.UiDispatcher = _Worker;
             res.ContextMenuStrip = _TerminalContextMenu;
@@ -644,13 +644,13 @@ namespace SmarTTY.GUI.Backend
             _ActiveTab = activeTab;
             if (oldAsTerm != null)
             {
-                oldAsTerm.RangeChanged = false;
+                oldAsTerm.CaretEnabled = false;
                 oldAsTerm.IsLayoutDeferred = false;
                 oldAsTerm.LostFocus -= ActiveTerminal_LostFocus;
             }
             if (newAsTerm != null)
             {
-                newAsTerm.RangeChanged = true;
+                newAsTerm.CaretEnabled = true;
 
                 newAsTerm.ShowVerticalScrollBar = Settings.VerticalScrollbarMode == GlobalSettings.ScrollbarMode.Show;
                 newAsTerm.ShowHorizontalScrollBar = Settings.HorizontalScrollbarMode == GlobalSettings.ScrollbarMode.Show;
