@@ -531,7 +531,7 @@ public class TerminalEmulatorControl : CodeEditor {
 	}
 
 	/// <summary>How many lines are kept above the screen on the primary screen</summary>
-	public int ScrollbackTop {
+	public int ScrollbackLimit {
 		get { return screens[0].scrollBound; }
 		set {
 			screens[0].scrollBound = value;

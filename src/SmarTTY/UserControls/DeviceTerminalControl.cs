@@ -1011,7 +1011,7 @@ public class DeviceTerminalControl : BaseContainerControl
         this.terminalEmulatorControl1.SuspendRendering = false;
         this.terminalEmulatorControl1.TabIndex = 0;
         this.terminalEmulatorControl1.TabSize = 4;
-        this.terminalEmulatorControl1.ScrollbackTop = int.MaxValue;
+        this.terminalEmulatorControl1.ScrollbackLimit = int.MaxValue;
         this.terminalEmulatorControl1.Title = null;
         this.terminalEmulatorControl1.HighlightBinaryDigits = false;
         this.terminalEmulatorControl1.IsModified = false;
