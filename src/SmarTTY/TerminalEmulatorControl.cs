@@ -506,22 +506,22 @@ public class TerminalEmulatorControl : CodeEditor {
 			if (value >= screens.Length)
 				value = screens.Length - 1;
 			ActiveScreen.cursorPosition = CursorPosition;
-			ActiveScreen.savedCursor = TopLine;
+			ActiveScreen.savedTopLine = TopLine;
 			activeScreenIndex = value;
-			SetDocument(screens[value].modes);
+			SetDocument(screens[value].document);
 			CursorPosition = screens[activeScreenIndex].cursorPosition;
-			TopLine = ActiveScreen.savedCursor;
+			TopLine = ActiveScreen.savedTopLine;
 			SetSelection(false, SelectionAnchor);
 		}
 	}
 
 	void TrimScrollback() {
 		ScreenState screen = ActiveScreen;
-		int hidden = screen.modes.Priority - VisibleRows;
+		int hidden = screen.document.Priority - VisibleRows;
 		if (hidden <= screen.scrollBound)
 			return;
 		int excess = hidden - screen.scrollBound;
-		screen.modes.RemoveLines(0, excess);
+		screen.document.RemoveLines(0, excess);
 		screen.lines.RemoveRows(0, excess);
 		ActiveScreen.ScrollOffset -= excess;
 		if (ActiveScreen.ScrollOffset < 0)
@@ -984,7 +984,7 @@ public class TerminalEmulatorControl : CodeEditor {
 	protected class ScreenState {
 		public readonly LineBuffer lines;
 		public Point cursorPosition;
-		public int savedCursor;
+		public int savedTopLine;
 		public int scrollBound;
 		private int scrollOffset;
 
@@ -993,7 +993,7 @@ public class TerminalEmulatorControl : CodeEditor {
 			set { scrollOffset = value; }
 		}
 
-		public TextBuffer modes = new TextBuffer();
+		public TextBuffer document = new TextBuffer();
 
 		public ScreenState(TerminalEmulatorControl owner, int scrollBound = int.MaxValue) {
 			lines = new LineBuffer(owner);
