@@ -396,7 +396,7 @@ namespace VisualTTY.DeviceTerminal
 
                 _EchoBrush = _HexTerminalControl.EchoColor = new SolidBrush(_Settings.Colors.Echo);
 
-                _HexTerminalControl.InactiveColor = ((TerminalEmulatorControl)_ANSITerminalControl).placeholderBrush = new SolidBrush(_Settings.Colors.Inactive);
+                _HexTerminalControl.InactiveColor = ((TerminalEmulatorControl)_ANSITerminalControl).inactiveBrush = new SolidBrush(_Settings.Colors.Inactive);
                 HexMode = _Settings.DisplayMode != DeviceTerminalSettings.CharacterDisplayMode.ASCII;
                 _HexTerminalControl.Settings = settings.HexSettings;
                 SendHexInputAsHex = settings.HexSettings.SendAsHex;

@@ -45,7 +45,7 @@ public class TerminalEmulatorControl : CodeEditor {
 
 	PaletteBrushes paletteBrushes = new PaletteBrushes(ConsolePalette.PuTTY);
 
-	public Brush placeholderBrush = Brushes.DarkGray;
+	public Brush inactiveBrush = Brushes.DarkGray;
 
 	public TabStops tabStops = new TabStops();
 
@@ -462,8 +462,8 @@ public class TerminalEmulatorControl : CodeEditor {
 		LineState row = ActiveScreen.lines.GetRow(line);
 		if (row == null)
 			return null;
-		if (row.NeedsRedraw)
-			return new ColorRun[] { new ColorRun { Start = 0, End = int.MaxValue, Foreground = placeholderBrush } };
+		if (row.IsInactive)
+			return new ColorRun[] { new ColorRun { Start = 0, End = int.MaxValue, Foreground = inactiveBrush } };
 		if (row.Cells == null || row.Cells.Length == 0)
 			return null;
 
@@ -684,7 +684,7 @@ public class TerminalEmulatorControl : CodeEditor {
 	/// </summary>
 	public void LineFeed() {
 		ActiveScreenIndex = 0;
-		ActiveScreen.lines.MarkRowsDirty(ToBufferPosition(cursor).Line + 1);
+		ActiveScreen.lines.MarkRowsInactive(ToBufferPosition(cursor).Line + 1);
 		if (cursor.X > 0)
 			MoveCursor(-CursorPosition.X, 1, true);
 		Redraw();
@@ -830,7 +830,7 @@ public class TerminalEmulatorControl : CodeEditor {
 
 	protected class LineState {
 		public TextCell[] Cells;
-		public bool NeedsRedraw;
+		public bool IsInactive;
 		public bool IsWrapped;
 		public DateTime Timestamp;
 	}
@@ -863,7 +863,7 @@ public class TerminalEmulatorControl : CodeEditor {
 				rows[pos.Line] = new LineState();
 			}
 			LineState state = rows[pos.Line];
-			state.NeedsRedraw = false;
+			state.IsInactive = false;
 			state.IsWrapped = false;
 			state.Timestamp = DateTime.Now;
 			if (state.Cells == null || state.Cells.Length < owner.VisibleColumns) {
@@ -910,7 +910,7 @@ public class TerminalEmulatorControl : CodeEditor {
 			if (pos.Line >= rows.Count || rows[pos.Line] == null || rows[pos.Line].Cells == null)
 				return;
 			LineState state = rows[pos.Line];
-			state.NeedsRedraw = false;
+			state.IsInactive = false;
 			state.IsWrapped = false;
 			for (int i = pos.Column; i < state.Cells.Length; i++) {
 				int source = i + count;
@@ -926,7 +926,7 @@ public class TerminalEmulatorControl : CodeEditor {
 			if (pos.Line >= rows.Count || rows[pos.Line] == null || rows[pos.Line].Cells == null)
 				return;
 			LineState state = rows[pos.Line];
-			state.NeedsRedraw = false;
+			state.IsInactive = false;
 			state.IsWrapped = false;
 			if (pos.Column >= state.Cells.Length)
 				return;
@@ -940,13 +940,13 @@ public class TerminalEmulatorControl : CodeEditor {
 			rows.Clear();
 		}
 
-		internal void MarkRowsDirty(int count) {
+		internal void MarkRowsInactive(int count) {
 			for (int i = 0; i < count; i++) {
 				if (i == rows.Count)
 					rows.Add(new LineState());
 				else if (rows[i] == null)
 					rows[i] = new LineState();
-				rows[i].NeedsRedraw = true;
+				rows[i].IsInactive = true;
 			}
 		}
 
