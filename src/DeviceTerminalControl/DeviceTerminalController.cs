@@ -765,7 +765,7 @@ namespace VisualTTY.DeviceTerminal
 
         public void GrayOutContents()
         {
-            _ANSITerminalControl.LineFeed();
+            _ANSITerminalControl.GrayOut();
             _HexTerminalControl.GrayOut();
         }
 

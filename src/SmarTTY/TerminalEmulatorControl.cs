@@ -680,9 +680,9 @@ public class TerminalEmulatorControl : CodeEditor {
 	}
 
 	/// <summary>
-	/// Move to the start of the next line.
+	/// Grays out the lines written so far and moves to the start of the next line.
 	/// </summary>
-	public void LineFeed() {
+	public void GrayOut() {
 		ActiveScreenIndex = 0;
 		ActiveScreen.lines.MarkRowsInactive(ToBufferPosition(cursor).Line + 1);
 		if (cursor.X > 0)
@@ -691,7 +691,7 @@ public class TerminalEmulatorControl : CodeEditor {
 	}
 
 	public virtual void Reset() {
-		LineFeed();
+		GrayOut();
 	}
 
 	public void ClearScreen() {
