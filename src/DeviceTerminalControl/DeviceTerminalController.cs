@@ -396,7 +396,7 @@ namespace VisualTTY.DeviceTerminal
 
                 _EchoBrush = _HexTerminalControl.EchoColor = new SolidBrush(_Settings.Colors.Echo);
 
-                _HexTerminalControl.InactiveColor = ((TerminalEmulatorControl)_ANSITerminalControl).inactiveBrush = new SolidBrush(_Settings.Colors.Inactive);
+                _HexTerminalControl.InactiveColor = _ANSITerminalControl.inactiveBrush = new SolidBrush(_Settings.Colors.Inactive);
                 HexMode = _Settings.DisplayMode != DeviceTerminalSettings.CharacterDisplayMode.ASCII;
                 _HexTerminalControl.Settings = settings.HexSettings;
                 SendHexInputAsHex = settings.HexSettings.SendAsHex;
@@ -539,11 +539,11 @@ namespace VisualTTY.DeviceTerminal
             switch (state)
             {
                 case ConnectionStateEnum.Connected:
-                    ((ReadonlyTextBrowser)_ANSITerminalControl).CaretSuspended = _HexTerminalControl.InactiveCursor = false;
+                    _ANSITerminalControl.CaretSuspended = _HexTerminalControl.InactiveCursor = false;
                     _ANSITerminalControl.BackColor = _HexTerminalControl.BackColor = _Settings.Colors.Background;
                     break;
                 case ConnectionStateEnum.Disconnected:
-                    ((ReadonlyTextBrowser)_ANSITerminalControl).CaretSuspended = _HexTerminalControl.InactiveCursor = true;
+                    _ANSITerminalControl.CaretSuspended = _HexTerminalControl.InactiveCursor = true;
                     _ANSITerminalControl.BackColor = _HexTerminalControl.BackColor = _Settings.Colors.Disconnected;
                     break;
             }
@@ -615,7 +615,7 @@ namespace VisualTTY.DeviceTerminal
 
             if (_Settings.EchoTypedCharacters && type != TerminalEmulator.SendSource.Mouse && !_HexMode)
             {
-                var instructions = ((TerminalEmulatorControl)_ANSITerminalControl).currentStyle;
+                var instructions = _ANSITerminalControl.currentStyle;
 
                 var newInstructions = instructions;
                 newInstructions.Customization = new TerminalEmulatorControl.TextCell.CellBrushOverride
@@ -623,7 +623,7 @@ namespace VisualTTY.DeviceTerminal
                     Brush = _EchoBrush,
                 };
 
-                ((TerminalEmulatorControl)_ANSITerminalControl).currentStyle = newInstructions;
+                _ANSITerminalControl.currentStyle = newInstructions;
 
                 if (txt == "\r" || txt == "\n" || txt == "\r\n")
                 {
@@ -634,7 +634,7 @@ namespace VisualTTY.DeviceTerminal
                     _ANSITerminalControl.InsertText(txt, true);
                 }
 
-                ((TerminalEmulatorControl)_ANSITerminalControl).currentStyle = instructions;
+                _ANSITerminalControl.currentStyle = instructions;
             }
         }
 
