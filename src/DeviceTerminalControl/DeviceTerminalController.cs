@@ -615,15 +615,15 @@ namespace VisualTTY.DeviceTerminal
 
             if (_Settings.EchoTypedCharacters && type != TerminalEmulator.SendSource.Mouse && !_HexMode)
             {
-                var instructions = _ANSITerminalControl.currentStyle;
+                var style = _ANSITerminalControl.currentStyle;
 
-                var newInstructions = instructions;
-                newInstructions.Customization = new TerminalEmulatorControl.TextCell.CellBrushOverride
+                var echoStyle = style;
+                echoStyle.Customization = new TerminalEmulatorControl.TextCell.CellBrushOverride
                 {
                     Brush = _EchoBrush,
                 };
 
-                _ANSITerminalControl.currentStyle = newInstructions;
+                _ANSITerminalControl.currentStyle = echoStyle;
 
                 if (txt == "\r" || txt == "\n" || txt == "\r\n")
                 {
@@ -634,7 +634,7 @@ namespace VisualTTY.DeviceTerminal
                     _ANSITerminalControl.InsertText(txt, true);
                 }
 
-                _ANSITerminalControl.currentStyle = instructions;
+                _ANSITerminalControl.currentStyle = style;
             }
         }
 
