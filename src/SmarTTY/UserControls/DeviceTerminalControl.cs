@@ -174,7 +174,7 @@ public class DeviceTerminalControl : BaseContainerControl
         lblConnection.Text = @"Connected to " + stream.GetEndpoint(true);
         _terminal = new TerminalSession(stream, SynchronizationContext.Current, delay, null);
         _terminal.DataReceived += _terminal_DataReceived;
-        _terminal.StateChanged += _serialPort_ConnectionPhaseChanged;
+        _terminal.StateChanged += _terminal_StateChanged;
         _terminal.QueueChanged += _terminal_QueueChanged;
         _terminal.Start();
     }
@@ -183,7 +183,7 @@ public class DeviceTerminalControl : BaseContainerControl
     {
     }
 
-    private void _serialPort_ConnectionPhaseChanged(object sender, ConnectionStateEnum connectionState, string description)
+    private void _terminal_StateChanged(object sender, ConnectionStateEnum connectionState, string description)
     {
         switch (connectionState)
         {
@@ -569,7 +569,7 @@ public class DeviceTerminalControl : BaseContainerControl
         {
             _terminal.Dispose();
             _terminal = null;
-            _serialPort_ConnectionPhaseChanged(null, ConnectionStateEnum.Disconnected, null);
+            _terminal_StateChanged(null, ConnectionStateEnum.Disconnected, null);
         }
     }
 
