@@ -301,7 +301,7 @@ public class DeviceTerminalControl : BaseContainerControl
         Connect();
     }
 
-    private static int HexToOctet(char character)
+    private static int ParseHexCharacter(char character)
     {
         char[] hex = "0123456789abcdef".ToCharArray();
         for (int i = 0; i < 16; i++)
@@ -334,7 +334,7 @@ public class DeviceTerminalControl : BaseContainerControl
             }
             else
             {
-                int x = HexToOctet(character);
+                int x = ParseHexCharacter(character);
                 if (x == -1)
                 {
                     throw new ArgumentException("Invalid HEX character: " + character);
@@ -438,7 +438,7 @@ public class DeviceTerminalControl : BaseContainerControl
         if (e.KeyChar >= 32 &&
             e.KeyChar <= 122)
         {
-            if ((!sendAsHEXToolStripMenuItem.Checked) || HexToOctet(e.KeyChar) != -1)
+            if ((!sendAsHEXToolStripMenuItem.Checked) || ParseHexCharacter(e.KeyChar) != -1)
             {
                 txtHexInput.Text += e.KeyChar;
                 txtHexInput.SelectionStart = txtHexInput.Text.Length;
@@ -458,7 +458,7 @@ public class DeviceTerminalControl : BaseContainerControl
     {
         if (sendAsHEXToolStripMenuItem.Checked)
         {
-            if (HexToOctet(e.KeyChar) == -1 &&
+            if (ParseHexCharacter(e.KeyChar) == -1 &&
                 e.KeyChar != 8 &&
                 e.KeyChar != ' ')
             {
