@@ -235,12 +235,12 @@ public class DeviceTerminalControl : BaseContainerControl
         {
             throw new Exception("Connection type not specified");
         }
-        using (var readWriteer = new ConnectionFactory(provider).GetSource())
+        using (var connection = new ConnectionFactory(provider).GetSource())
         {
-            if(readWriteer == null)
+            if(connection == null)
                 throw new Exception("Unspecified error");
-            readWriteer.Open(null);
-            return readWriteer.GetEndpoint(true);
+            connection.Open(null);
+            return connection.GetEndpoint(true);
         }
     }
 
@@ -269,8 +269,8 @@ public class DeviceTerminalControl : BaseContainerControl
 
         if (_settings.EchoTypedCharacters && type != TerminalEmulator.SendSource.Mouse && !HexMode)
         {
-            var ic = terminalEmulatorControl1.currentStyle;
-            var echoStyle = ic;
+            var style = terminalEmulatorControl1.currentStyle;
+            var echoStyle = style;
             echoStyle.Customization = new TerminalEmulatorControl.TextCell.CellBrushOverride { Brush = _localOutputColor };
             terminalEmulatorControl1.currentStyle = echoStyle;
             var text = Encoding.ASCII.GetString(data);
@@ -282,7 +282,7 @@ public class DeviceTerminalControl : BaseContainerControl
             {
                 terminalEmulatorControl1.InsertText(text, true);
             }
-            terminalEmulatorControl1.currentStyle = ic;
+            terminalEmulatorControl1.currentStyle = style;
         }
     }
 
