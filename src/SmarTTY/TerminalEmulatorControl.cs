@@ -968,9 +968,9 @@ public class TerminalEmulatorControl : CodeEditor {
 			normalBrushes = new Brush[palette.NormalColors.Length];
 			brightBrushes = new Brush[palette.BrightColors.Length];
 			for (int i = 0; i < palette.NormalColors.Length; i++)
-				normalBrushes[i] = new SolidBrush((Color)palette.NormalColors[i]);
+				normalBrushes[i] = new SolidBrush(palette.NormalColors[i]);
 			for (int i = 0; i < palette.BrightColors.Length; i++)
-				brightBrushes[i] = new SolidBrush((Color)palette.BrightColors[i]);
+				brightBrushes[i] = new SolidBrush(palette.BrightColors[i]);
 		}
 
 		public Brush GetBrush(byte color, bool bright) {

@@ -61,10 +61,10 @@ public partial class DeviceTerminalSettingsControl : BaseContainerControl
 			
 			config.Colors = new Config.TerminalColors()
 			{
-				Background = (Config.ColorWrapper)this.pnlBackgroundColor.BackColor,
-				Text = (Config.ColorWrapper)this.pnlIncomingTextColor.BackColor,
-				Echo = (Config.ColorWrapper)this.pnlEchoColor.BackColor,
-				Disconnected = (Config.ColorWrapper)this.pnlDisconnectedColor.BackColor,
+				Background = this.pnlBackgroundColor.BackColor,
+				Text = this.pnlIncomingTextColor.BackColor,
+				Echo = this.pnlEchoColor.BackColor,
+				Disconnected = this.pnlDisconnectedColor.BackColor,
 			};
 
 			config.TreatLFAsCRLF = cbTreatLFAsCRLF.Checked;
@@ -118,10 +118,10 @@ public partial class DeviceTerminalSettingsControl : BaseContainerControl
 			}
 			cbEcho.Checked = value.EchoTypedCharacters;
 
-			this.pnlBackgroundColor.BackColor = (Color)value.Colors.Background;
-			this.pnlDisconnectedColor.BackColor = (Color)value.Colors.Disconnected;
-			this.pnlIncomingTextColor.BackColor = (Color)value.Colors.Text;
-			this.pnlEchoColor.BackColor = (Color)value.Colors.Echo;
+			this.pnlBackgroundColor.BackColor = value.Colors.Background;
+			this.pnlDisconnectedColor.BackColor = value.Colors.Disconnected;
+			this.pnlIncomingTextColor.BackColor = value.Colors.Text;
+			this.pnlEchoColor.BackColor = value.Colors.Echo;
 
 
 			cbDisplayMode.SelectedIndex = value.HexSettings.ShowTextView ? 2 : 1;
@@ -129,7 +129,7 @@ public partial class DeviceTerminalSettingsControl : BaseContainerControl
 
 			cbSendHex.SelectedIndex = value.HexSettings.SendAsHex ? 1 : 0;
 
-			this.numBytesPerLine.Value = (decimal)value.HexSettings.MaximumBytesPerLine;
+			this.numBytesPerLine.Value = value.HexSettings.MaximumBytesPerLine;
 			this.cbBreaksAroundEcho.Checked = value.HexSettings.BreaksAroundEcho;
 			cbLineEnding.SelectedIndex = (int) value.LineEnding;
 			cbTreatLFAsCRLF.Checked = value.TreatLFAsCRLF;
@@ -137,7 +137,7 @@ public partial class DeviceTerminalSettingsControl : BaseContainerControl
 			if (value.HexSettings.TimeoutForAutoBreak > 0)
 			{
 				cbBreaksAfterTimeout.Checked = true;
-				this.numBreakTimeout.Value = (decimal) value.HexSettings.TimeoutForAutoBreak;
+				this.numBreakTimeout.Value = value.HexSettings.TimeoutForAutoBreak;
 			}
 			else
 			{
