@@ -119,11 +119,11 @@ public class DataGridTreeView : StyledDataGridView, IGridOwner
     {
         base.OnHandleCreated(e);
 
-        if (BaseForm2.v)
+        if (BaseForm2.IsDpiScaled)
         {
             if (this.ColumnHeadersHeightSizeMode != System.Windows.Forms.DataGridViewColumnHeadersHeightSizeMode.AutoSize)
             {
-                this.ColumnHeadersHeight = (int)Math.Ceiling(this.ColumnHeadersHeight * BaseForm2.g.Height);
+                this.ColumnHeadersHeight = (int)Math.Ceiling(this.ColumnHeadersHeight * BaseForm2.DpiScale.Height);
             }
             
         }

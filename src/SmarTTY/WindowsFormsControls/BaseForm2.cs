@@ -4,14 +4,14 @@ using System.Reflection;
 using System.Windows.Forms;
 
 public class BaseForm2 : Form {
-    // v: the screen is scaled (DPI other than 96); g: the scale factor (DPI / 96) for X and Y.
-    public static readonly bool v;
-    public static readonly SizeF g;
+    // IsDpiScaled: the screen is scaled (DPI other than 96); DpiScale: the scale factor (DPI / 96) for X and Y.
+    public static readonly bool IsDpiScaled;
+    public static readonly SizeF DpiScale;
 
     static BaseForm2() {
         using (var gr = Graphics.FromHwnd(IntPtr.Zero))
-            g = new SizeF(gr.DpiX / 96F, gr.DpiY / 96F);
-        v = g.Width != 1F || g.Height != 1F;
+            DpiScale = new SizeF(gr.DpiX / 96F, gr.DpiY / 96F);
+        IsDpiScaled = DpiScale.Width != 1F || DpiScale.Height != 1F;
     }
 
     public BaseForm2() {
