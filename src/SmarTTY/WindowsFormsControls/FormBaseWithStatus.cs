@@ -9,7 +9,7 @@ public class FormBaseWithStatus : BaseForm2 {
         InitializeComponent();
     }
 
-    protected Control GetMainContainer() {
+    protected Control GetButtonPanel() {
         return pnlButtons;
     }
 

@@ -19,7 +19,7 @@ public class LineErrorForm : FormBaseWithStatus {
 
     public LineErrorForm() {
         InitializeComponent();
-        GetMainContainer().Controls.Add(lblError);
+        GetButtonPanel().Controls.Add(lblError);
         lblError.Location = new Point(12, 2);
         lblError.Hide();
     }
@@ -34,7 +34,7 @@ public class LineErrorForm : FormBaseWithStatus {
                 MinimumSize = new Size(MinimumSize.Width, Height - (lblError.Height + 3));
                 if(MaximumSize.Width != 0 && MaximumSize.Height != 0) MaximumSize = new Size(MaximumSize.Width, Height - (lblError.Height + 3));
                 Height -= lblError.Height + 3;
-                GetMainContainer().Size = new Size(GetMainContainer().Width, GetMainContainer().Height - (lblError.Height + 3));
+                GetButtonPanel().Size = new Size(GetButtonPanel().Width, GetButtonPanel().Height - (lblError.Height + 3));
                 isErrorVisible = false;
             }
         } else {
@@ -43,7 +43,7 @@ public class LineErrorForm : FormBaseWithStatus {
             if(!isErrorVisible) {
                 if(MaximumSize.Width != 0 && MaximumSize.Height != 0) MaximumSize = new Size(MaximumSize.Width, Height + (lblError.Height + 3));
                 MinimumSize = new Size(MinimumSize.Width, Height + (lblError.Height + 3));
-                GetMainContainer().Size = new Size(GetMainContainer().Width, GetMainContainer().Height + (lblError.Height + 3));
+                GetButtonPanel().Size = new Size(GetButtonPanel().Width, GetButtonPanel().Height + (lblError.Height + 3));
                 lblError.Show();
                 isErrorVisible = true;
             }
