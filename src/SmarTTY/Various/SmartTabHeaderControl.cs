@@ -36,8 +36,8 @@ public class SmartTabHeader : UserControl
                 do
                 {
                     eventHandler = snapshot;
-                    EventHandler value2 = (EventHandler)Delegate.Combine(eventHandler, value);
-                    snapshot = Interlocked.CompareExchange(ref textChanged, value2, eventHandler);
+                    EventHandler updated = (EventHandler)Delegate.Combine(eventHandler, value);
+                    snapshot = Interlocked.CompareExchange(ref textChanged, updated, eventHandler);
                 }
                 while ((object)snapshot != eventHandler);
             }
@@ -49,8 +49,8 @@ public class SmartTabHeader : UserControl
                 do
                 {
                     eventHandler = snapshot;
-                    EventHandler value2 = (EventHandler)Delegate.Remove(eventHandler, value);
-                    snapshot = Interlocked.CompareExchange(ref textChanged, value2, eventHandler);
+                    EventHandler updated = (EventHandler)Delegate.Remove(eventHandler, value);
+                    snapshot = Interlocked.CompareExchange(ref textChanged, updated, eventHandler);
                 }
                 while ((object)snapshot != eventHandler);
             }
@@ -74,7 +74,7 @@ public class SmartTabHeader : UserControl
     public delegate void TabClickHandler(SmartTabHeader sender, int index, TabItem item, MouseButtons button);
 
     private int firstItem = 0;
-    private int lastItem = 0;
+    private int selectedItem = 0;
 
     private List<TabEntry> items = new List<TabEntry>();
     public Color HeaderGradientStart = Color.FromArgb(255, 255, 255);
@@ -99,7 +99,7 @@ public class SmartTabHeader : UserControl
     private bool showScroll = false;
     private bool scrollLeft = false;
     private int mouseoverIndex = -1;
-    private int mouseover2 = 0;
+    private int mouseoverArrow = 0;
     private TabClickHandler tabClicked;
     private IContainer components;
     public SmartTabHeader()
@@ -236,10 +236,10 @@ public class SmartTabHeader : UserControl
 
     public void AddTab(TabItem item)
     {
-        TabEntry ii = new TabEntry();
-        ii.Tab = item;
+        TabEntry entry = new TabEntry();
+        entry.Tab = item;
         item.TextChanged += HandleItemTextChanged;
-        items.Add(ii);
+        items.Add(entry);
         UpdateSizes();
     }
 
@@ -264,10 +264,10 @@ public class SmartTabHeader : UserControl
         this.items.Clear();
         foreach (TabItem item in items)
         {
-            TabEntry ii = new TabEntry();
-            ii.Tab = item;
+            TabEntry entry = new TabEntry();
+            entry.Tab = item;
             item.TextChanged += HandleItemTextChanged;
-            this.items.Add(ii);
+            this.items.Add(entry);
         }
 
         UpdateSizes();
@@ -402,53 +402,53 @@ public class SmartTabHeader : UserControl
         {
             for (int i = 0; i < items.Count; ++i)
             {
-                if (!items[i].Visible || (i == lastItem))
+                if (!items[i].Visible || (i == selectedItem))
                     continue;
 
                 Rectangle bounds = GetTextRectangle(i, extraThickness, false);
 
-                using (SolidBrush backBrush2 = new SolidBrush(this.TabFillColor))
+                using (SolidBrush fillBrush = new SolidBrush(this.TabFillColor))
                 {
-                    using (GraphicsPath path2 = GetOutlinePath(bounds, 0))
+                    using (GraphicsPath path = GetOutlinePath(bounds, 0))
                     {
-                        e.Graphics.FillPath(backBrush2, path2);
+                        e.Graphics.FillPath(fillBrush, path);
                     }
                 }
 
-                using (SolidBrush backBrush3 = new SolidBrush(this.BorderColor))
+                using (SolidBrush borderBrush = new SolidBrush(this.BorderColor))
                 {
-                    using (GraphicsPath path2 = GetOutlinePath(bounds, -1))
+                    using (GraphicsPath path = GetOutlinePath(bounds, -1))
                     {
-                        e.Graphics.FillPath(backBrush3, path2);
+                        e.Graphics.FillPath(borderBrush, path);
                     }
                 }
 
-                Color pc1, pc2;
+                Color tabStart, tabEnd;
                 if (i == this.mouseoverIndex)
                 {
-                    pc1 = this.ActiveTabStart;
-                    pc2 = this.ActiveTabEnd;
+                    tabStart = this.ActiveTabStart;
+                    tabEnd = this.ActiveTabEnd;
                 }
                 else
                 {
-                    pc1 = this.InactiveTabStart;
-                    pc2 = this.InactiveTabEnd;
+                    tabStart = this.InactiveTabStart;
+                    tabEnd = this.InactiveTabEnd;
                 }
 
-                using (LinearGradientBrush lgb = new LinearGradientBrush(this.ClientRectangle, pc1, pc2, vertical ? LinearGradientMode.Vertical : LinearGradientMode.Horizontal))
+                using (LinearGradientBrush lgb = new LinearGradientBrush(this.ClientRectangle, tabStart, tabEnd, vertical ? LinearGradientMode.Vertical : LinearGradientMode.Horizontal))
                 {
-                    using (GraphicsPath path2 = GetOutlinePath(bounds, -2))
+                    using (GraphicsPath path = GetOutlinePath(bounds, -2))
                     {
-                        e.Graphics.FillPath(lgb, path2);
+                        e.Graphics.FillPath(lgb, path);
                     }
                 }
 
                 DoPaintText(e, brush, i, bounds);
             }
 
-            if ((lastItem >= 0) && (lastItem < items.Count))
+            if ((selectedItem >= 0) && (selectedItem < items.Count))
             {
-                Rectangle bounds = GetTextRectangle(lastItem, extraThickness, true);
+                Rectangle bounds = GetTextRectangle(selectedItem, extraThickness, true);
 
                 if (scrollLeft)
                 {
@@ -474,13 +474,13 @@ public class SmartTabHeader : UserControl
                     }
                 }
 
-                if (items[lastItem].Visible)
+                if (items[selectedItem].Visible)
                 {
-                    using (SolidBrush backBrush3 = new SolidBrush(TabFillColor))
+                    using (SolidBrush fillBrush = new SolidBrush(TabFillColor))
                     {
-                        using (GraphicsPath path2 = GetOutlinePath(bounds, 0))
+                        using (GraphicsPath path = GetOutlinePath(bounds, 0))
                         {
-                            e.Graphics.FillPath(backBrush3, path2);
+                            e.Graphics.FillPath(fillBrush, path);
                         }
                     }
                 }
@@ -506,13 +506,13 @@ public class SmartTabHeader : UserControl
 
                 }
 
-                if (items[lastItem].Visible)
+                if (items[selectedItem].Visible)
                 {
-                    using (SolidBrush backBrush3 = new SolidBrush(BorderColor))
+                    using (SolidBrush borderBrush = new SolidBrush(BorderColor))
                     {
-                        using (GraphicsPath path2 = GetOutlinePath(bounds, -1))
+                        using (GraphicsPath path = GetOutlinePath(bounds, -1))
                         {
-                            e.Graphics.FillPath(backBrush3, path2);
+                            e.Graphics.FillPath(borderBrush, path);
                         }
                     }
                 }
@@ -538,19 +538,19 @@ public class SmartTabHeader : UserControl
                             break;
                     }
 
-                    if (items[lastItem].Visible)
+                    if (items[selectedItem].Visible)
                     {
-                        using (GraphicsPath path2 = GetOutlinePath(bounds, -2))
+                        using (GraphicsPath path = GetOutlinePath(bounds, -2))
                         {
-                            e.Graphics.FillPath(lgb, path2);
+                            e.Graphics.FillPath(lgb, path);
                         }
                     }
 
                 }
 
-                if (items[lastItem].Visible)
+                if (items[selectedItem].Visible)
                 {
-                    DoPaintText(e, brush, lastItem, bounds);
+                    DoPaintText(e, brush, selectedItem, bounds);
                 }
             }
         }
@@ -683,15 +683,15 @@ public class SmartTabHeader : UserControl
             case HeaderOrientation.Top:
                 if (pos < Height / 2)
                 {
-                    this.mouseover2 = -1;
+                    this.mouseoverArrow = -1;
                 }
                 else if (pos > Width - Height / 2)
                 {
-                    this.mouseover2 = 1;
+                    this.mouseoverArrow = 1;
                 }
                 else
                 {
-                    this.mouseover2 = 0;
+                    this.mouseoverArrow = 0;
                 }
 
                 break;
@@ -700,15 +700,15 @@ public class SmartTabHeader : UserControl
             case HeaderOrientation.Right:
                 if (pos < Width / 2)
                 {
-                    this.mouseover2 = -1;
+                    this.mouseoverArrow = -1;
                 }
                 else if (pos > Height - Width / 2)
                 {
-                    this.mouseover2 = 1;
+                    this.mouseoverArrow = 1;
                 }
                 else
                 {
-                    this.mouseover2 = 0;
+                    this.mouseoverArrow = 0;
                 }
 
                 break;
@@ -716,7 +716,7 @@ public class SmartTabHeader : UserControl
         }
         else
         {
-            this.mouseover2 = 0;
+            this.mouseoverArrow = 0;
         }
 
         if (newMouseoverIndex != this.mouseoverIndex)
@@ -746,8 +746,8 @@ public class SmartTabHeader : UserControl
             do
             {
                 eventHandler = snapshot;
-                TabClickHandler value2 = (TabClickHandler)Delegate.Combine(eventHandler, value);
-                snapshot = Interlocked.CompareExchange(ref tabClicked, value2, eventHandler);
+                TabClickHandler updated = (TabClickHandler)Delegate.Combine(eventHandler, value);
+                snapshot = Interlocked.CompareExchange(ref tabClicked, updated, eventHandler);
             }
             while ((object)snapshot != eventHandler);
         }
@@ -759,8 +759,8 @@ public class SmartTabHeader : UserControl
             do
             {
                 eventHandler = snapshot;
-                TabClickHandler value2 = (TabClickHandler)Delegate.Remove(eventHandler, value);
-                snapshot = Interlocked.CompareExchange(ref tabClicked, value2, eventHandler);
+                TabClickHandler updated = (TabClickHandler)Delegate.Remove(eventHandler, value);
+                snapshot = Interlocked.CompareExchange(ref tabClicked, updated, eventHandler);
             }
             while ((object)snapshot != eventHandler);
         }
@@ -770,9 +770,9 @@ public class SmartTabHeader : UserControl
     {
         base.OnMouseClick(e);
 
-        if (this.mouseover2 != 0)
+        if (this.mouseoverArrow != 0)
         {
-            int newFirstItem = this.firstItem + this.mouseover2;
+            int newFirstItem = this.firstItem + this.mouseoverArrow;
             if ((newFirstItem >= 0) && (newFirstItem < items.Count))
             {
                 this.firstItem = newFirstItem;
@@ -795,7 +795,7 @@ public class SmartTabHeader : UserControl
     {
         get
         {
-            return this.lastItem;
+            return this.selectedItem;
         }
 
         set
@@ -810,7 +810,7 @@ public class SmartTabHeader : UserControl
                 value = items.Count - 1;
             }
 
-            this.lastItem = value;
+            this.selectedItem = value;
             this.Invalidate();
         }
     }
