@@ -5,7 +5,7 @@ public static class StreamCopier
 {
     public delegate void ProgressCallback(long done, long total);
 
-    public static long Copy(Stream source, Stream destination, ProgressCallback progress = null, long length = -1L, long bufferSize = 0x40000L)
+    public static long Copy(Stream source, Stream destination, ProgressCallback progress = null, long length = -1L, long bufferSize = BufferSize)
     {
         return StreamCopier.CopyWithBuffer(source, destination, new byte[bufferSize], progress, length);
     }
