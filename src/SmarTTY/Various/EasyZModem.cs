@@ -25,7 +25,7 @@ public static class StreamCopier
         long copied = 0L;
         while (copied < length)
         {
-            long chunk = Math.Min((long)buffer.Length, length - copied);
+            long chunk = Math.Min(buffer.Length, length - copied);
             int read = source.Read(buffer, 0, (int)chunk);
             if (read <= 0)
             {
@@ -33,7 +33,7 @@ public static class StreamCopier
             }
 
             destination.Write(buffer, 0, read);
-            copied += (long)read;
+            copied += read;
             if (progress != null)
             {
                 progress(copied, length);
