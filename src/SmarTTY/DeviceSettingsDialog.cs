@@ -13,12 +13,12 @@ public class DeviceSettingsDialog : BaseForm2
 
     public bool save;
 
-    public DeviceSettingsDialog(RawConnectionSettings c)
+    public DeviceSettingsDialog(RawConnectionSettings connection)
     {
-        Text = c == null ? "New Raw Connection" : "Edit a Raw Connection";
+        Text = connection == null ? "New Raw Connection" : "Edit a Raw Connection";
         settingsControl = new DeviceTerminalSettingsControl { Dock = DockStyle.Fill };
-        if (c != null)
-            settingsControl.TerminalSettings = c.Settings;
+        if (connection != null)
+            settingsControl.TerminalSettings = connection.Settings;
         cbSave = new CheckBox { Text = "Save this connection", Checked = true, AutoSize = true, Anchor = AnchorStyles.Left };
         btnOK = new Button { Text = "OK", DialogResult = DialogResult.OK };
         var btnCancel = new Button { Text = "Cancel", DialogResult = DialogResult.Cancel };
