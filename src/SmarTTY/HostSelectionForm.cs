@@ -145,9 +145,9 @@ public class HostSelectionForm : BaseForm2
     }
     private void btnCancel_Click(object sender, EventArgs e)
     {
-        if (this.waitingForParse)
+        if (this.waitingForConnection)
         {
-            this.waitingForParse = false;
+            this.waitingForConnection = false;
             this.lbConnecting.Visible = this.progressBar1.Visible = false;
             this.backgroundSessionInitiator.Cancel();
         }
@@ -190,7 +190,7 @@ public class HostSelectionForm : BaseForm2
             return true;
         }
     }
-    bool waitingForParse
+    bool waitingForConnection
     {
         get
         {
@@ -237,7 +237,7 @@ public class HostSelectionForm : BaseForm2
 
         if (selectedItem is ConnectionEntry.SshEntry)
         {
-            waitingForParse = true;
+            waitingForConnection = true;
             this.lbConnecting.Visible = this.progressBar1.Visible = true;
             backgroundSessionInitiator.BeginConnect(((ConnectionEntry.SshEntry)selectedItem).Settings, null, false);
             return;
@@ -290,7 +290,7 @@ public class HostSelectionForm : BaseForm2
             {
                 MessageBox.Show("Cannot connect: " + error.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
             }
-            this.waitingForParse = false;
+            this.waitingForConnection = false;
             this.lbConnecting.Visible = this.progressBar1.Visible = false;
         }
     }
