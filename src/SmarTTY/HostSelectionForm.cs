@@ -91,7 +91,7 @@ public class HostSelectionForm : BaseForm2
             smallImageList.Images.Add(bitmap);
         }
         lvConnections.SmallImageList = smallImageList;
-        UpdateAuthenticationDetailsOnly(null, null);
+        UpdateConnectionList(null, null);
 
         if (this.searchForDisconnected)
         {
@@ -367,7 +367,7 @@ public class HostSelectionForm : BaseForm2
     {
         accepted = ProxyAuthDialog.PromptCredentials(prompt, ref response);
     }
-    private void UpdateAuthenticationDetailsOnly(object sender, EventArgs e)
+    private void UpdateConnectionList(object sender, EventArgs e)
     {
         String filter = this.txtFilter.Text;
         listViewItemHandlers.Clear();
@@ -757,7 +757,7 @@ public class HostSelectionForm : BaseForm2
         this.txtFilter.Name = "txtFilter";
         this.txtFilter.Size = new Size(162, 20);
         this.txtFilter.TabIndex = 1;
-        this.txtFilter.TextChanged += new EventHandler(this.UpdateAuthenticationDetailsOnly);
+        this.txtFilter.TextChanged += new EventHandler(this.UpdateConnectionList);
         this.txtFilter.KeyPress += new KeyPressEventHandler(this.txtFilter_KeyPress);
         // 
         // label1
@@ -815,7 +815,7 @@ public class HostSelectionForm : BaseForm2
 
     private void RefreshListing()
     {
-        this.UpdateAuthenticationDetailsOnly(null, null);
+        this.UpdateConnectionList(null, null);
     }
 
     private abstract class ConnectionEntry
