@@ -47,7 +47,7 @@ public class HostSelectionForm : BaseForm2
     private ToolStripMenuItem embeddedDeviceToolStripMenuItem;
 
     ConnectionStore savedConnectionSettings = new ConnectionStore(null);
-    List<ConnectionEntry> listViewItemHandlers = new List<ConnectionEntry>();
+    List<ConnectionEntry> connectionEntries = new List<ConnectionEntry>();
 
     public HostSelectionForm(bool search)
     {
@@ -135,7 +135,7 @@ public class HostSelectionForm : BaseForm2
         bool showAdvanced = false;
         foreach (int index in lvConnections.SelectedIndices)
         {
-            if (index < listViewItemHandlers.Count && listViewItemHandlers[index] is ConnectionEntry.SshEntry)
+            if (index < connectionEntries.Count && connectionEntries[index] is ConnectionEntry.SshEntry)
             {
                 showAdvanced = true;
                 break;
@@ -210,12 +210,12 @@ public class HostSelectionForm : BaseForm2
             return;
         }
         int selectIndex = this.lvConnections.SelectedIndices[0];
-        var selectedItem = selectIndex >= listViewItemHandlers.Count ? null : listViewItemHandlers[selectIndex];
+        var selectedItem = selectIndex >= connectionEntries.Count ? null : connectionEntries[selectIndex];
         if (selectedItem == null)
         {
             Hide();
             bool success;
-            if (this.lvConnections.SelectedIndices[0] == listViewItemHandlers.Count)
+            if (this.lvConnections.SelectedIndices[0] == connectionEntries.Count)
             {
                 success = EditSSHConnectionSetting();
             }
@@ -318,7 +318,7 @@ public class HostSelectionForm : BaseForm2
             return;
         }
         int selectIndex = this.lvConnections.SelectedIndices[0];
-        var selectedItem = selectIndex >= listViewItemHandlers.Count ? null : listViewItemHandlers[selectIndex];
+        var selectedItem = selectIndex >= connectionEntries.Count ? null : connectionEntries[selectIndex];
         if (selectedItem == null)
         {
             return;
@@ -344,19 +344,19 @@ public class HostSelectionForm : BaseForm2
         int offset = 0;
         foreach (int index in selectedIndices)
         {
-            if (index + offset < listViewItemHandlers.Count)
+            if (index + offset < connectionEntries.Count)
             {
-                var t = listViewItemHandlers[index + offset];
+                var t = connectionEntries[index + offset];
                 if (t is ConnectionEntry.SshEntry)
                 {
                     savedConnectionSettings.DeleteSsh(((ConnectionEntry.SshEntry)t).Settings);
-                    listViewItemHandlers.RemoveAt(index + offset);
+                    connectionEntries.RemoveAt(index + offset);
                     offset--;
                 }
                 else if (t is ConnectionEntry.RawEntry)
                 {
                     savedConnectionSettings.DeleteRaw(((ConnectionEntry.RawEntry)t).RawSettings);
-                    listViewItemHandlers.RemoveAt(index + offset);
+                    connectionEntries.RemoveAt(index + offset);
                     offset--;
                 }
             }
@@ -370,12 +370,12 @@ public class HostSelectionForm : BaseForm2
     private void UpdateConnectionList(object sender, EventArgs e)
     {
         String filter = this.txtFilter.Text;
-        listViewItemHandlers.Clear();
+        connectionEntries.Clear();
         foreach (var connectionSettings in savedConnectionSettings.SshConnections)
         {
             if (string.IsNullOrEmpty(filter) || MatchesSettingFilter(connectionSettings, filter))
             {
-                listViewItemHandlers.Add(new ConnectionEntry.SshEntry() { Settings = connectionSettings });
+                connectionEntries.Add(new ConnectionEntry.SshEntry() { Settings = connectionSettings });
             }
         }
         if (this.searchForDisconnected)
@@ -392,7 +392,7 @@ public class HostSelectionForm : BaseForm2
                 {
                     if (string.IsNullOrEmpty(filter) || spc.Settings.Connection.ToString().IndexOf(filter, StringComparison.InvariantCultureIgnoreCase) != -1)
                     {
-                        listViewItemHandlers.Add(new ConnectionEntry.RawEntry() { RawSettings = spc });
+                        connectionEntries.Add(new ConnectionEntry.RawEntry() { RawSettings = spc });
                     }
                 }
             }
@@ -405,19 +405,19 @@ public class HostSelectionForm : BaseForm2
                         RawConnectionSettings connectiontoOpen;
                         if (cons.TryGetValue(device.Description + "_COM" + device.PortNumber.ToString(), out connectiontoOpen))
                         {
-                            listViewItemHandlers.Add(new ConnectionEntry.RawEntry() { RawSettings = connectiontoOpen });
+                            connectionEntries.Add(new ConnectionEntry.RawEntry() { RawSettings = connectiontoOpen });
                             continue;
                         }
 
-                        listViewItemHandlers.Add(new ConnectionEntry.RawEntry() { RawSettings = new RawConnectionSettings
+                        connectionEntries.Add(new ConnectionEntry.RawEntry() { RawSettings = new RawConnectionSettings
                         {
                             Settings = new DeviceTerminalSettings { Connection = new DeviceTerminalSettings.ConnectionSettings.Serial { ComPortName = "COM" + device.PortNumber.ToString(), DeviceDescription = device.Description } } } });
                     }
                 }
             }
         }
-        this.lvConnections.VirtualListSize = listViewItemHandlers.Count + (this.searchForDisconnected ? 2 : 1);
-        if (listViewItemHandlers.Count == 1)
+        this.lvConnections.VirtualListSize = connectionEntries.Count + (this.searchForDisconnected ? 2 : 1);
+        if (connectionEntries.Count == 1)
         {
             lvConnections.SelectedIndices.Clear();
             lvConnections.SelectedIndices.Add(0);
@@ -425,9 +425,9 @@ public class HostSelectionForm : BaseForm2
     }
     private void lvConnections_RetrieveVirtualItem(object sender, RetrieveVirtualItemEventArgs e)
     {
-        if (e.ItemIndex >= listViewItemHandlers.Count)
+        if (e.ItemIndex >= connectionEntries.Count)
         {
-            if (e.ItemIndex == listViewItemHandlers.Count)
+            if (e.ItemIndex == connectionEntries.Count)
             {
                 e.Item = new ListViewItem { Text = "Setup a new SSH connection...", ImageIndex = 0, Tag = NewConnectionKind.SetupSsh };
             }
@@ -443,7 +443,7 @@ public class HostSelectionForm : BaseForm2
         }
         else
         {
-            var t = listViewItemHandlers[e.ItemIndex];
+            var t = connectionEntries[e.ItemIndex];
             if (t is ConnectionEntry.SshEntry)
             {
                 var sshConnectionSetting = ((ConnectionEntry.SshEntry)t).Settings;
@@ -512,9 +512,9 @@ public class HostSelectionForm : BaseForm2
         int index = Int32.Parse((sender as ToolStripMenuItem).Tag.ToString());
         foreach (int selectedIndex in lvConnections.SelectedIndices)
         {
-            if (selectedIndex < listViewItemHandlers.Count)
+            if (selectedIndex < connectionEntries.Count)
             {
-                var t = listViewItemHandlers[selectedIndex];
+                var t = connectionEntries[selectedIndex];
                 if (t is ConnectionEntry.SshEntry)
                 {
                     var connection = ((ConnectionEntry.SshEntry)t).Settings;
