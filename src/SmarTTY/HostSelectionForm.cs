@@ -156,10 +156,10 @@ public class HostSelectionForm : BaseForm2
             this.Close();
         }
     }
-    private bool EditSSHConnectionSetting(SSHConnectionSettings c = null)
+    private bool EditSSHConnectionSetting(SSHConnectionSettings settings = null)
     {
         ConnectionFormOptions options;
-        if (c == null)
+        if (settings == null)
         {
             options = new ConnectionFormOptions() { AliasVisible = true };
         }
@@ -169,9 +169,9 @@ public class HostSelectionForm : BaseForm2
         }
         {
             NewConnectionForm secureShellDialog = new NewConnectionForm(options);
-            if (c != null)
+            if (settings != null)
             {
-                secureShellDialog.Settings = c;
+                secureShellDialog.Settings = settings;
             }
             if (secureShellDialog.ShowModal() == DialogResult.OK && secureShellDialog.Session != null)
             {
@@ -244,10 +244,10 @@ public class HostSelectionForm : BaseForm2
         }
         else if (selectedItem is ConnectionEntry.RawEntry)
         {
-            VisualTTY.DeviceTerminal.RawConnectionSettings cs = ((ConnectionEntry.RawEntry)selectedItem).RawSettings;
-            if (cs.FileName == null)
+            VisualTTY.DeviceTerminal.RawConnectionSettings rawSettings = ((ConnectionEntry.RawEntry)selectedItem).RawSettings;
+            if (rawSettings.FileName == null)
             {
-                if (EditRawConnectionSetting(cs))
+                if (EditRawConnectionSetting(rawSettings))
                 {
                     this.Close(); return;
                 }
@@ -258,13 +258,13 @@ public class HostSelectionForm : BaseForm2
                     return;
                 }
             }
-            this.CurrentDeviceTerminalSettings = cs.Settings;
+            this.CurrentDeviceTerminalSettings = rawSettings.Settings;
             this.Close();
         }
     }
-    bool EditRawConnectionSetting(VisualTTY.DeviceTerminal.RawConnectionSettings c = null)
+    bool EditRawConnectionSetting(VisualTTY.DeviceTerminal.RawConnectionSettings settings = null)
     {
-        using (DeviceSettingsDialog connectDialog = new DeviceSettingsDialog(c))
+        using (DeviceSettingsDialog connectDialog = new DeviceSettingsDialog(settings))
         {
             if (connectDialog.ShowModal() != DialogResult.OK)
             {
@@ -346,16 +346,16 @@ public class HostSelectionForm : BaseForm2
         {
             if (index + offset < connectionEntries.Count)
             {
-                var t = connectionEntries[index + offset];
-                if (t is ConnectionEntry.SshEntry)
+                var entry = connectionEntries[index + offset];
+                if (entry is ConnectionEntry.SshEntry)
                 {
-                    savedConnectionSettings.DeleteSsh(((ConnectionEntry.SshEntry)t).Settings);
+                    savedConnectionSettings.DeleteSsh(((ConnectionEntry.SshEntry)entry).Settings);
                     connectionEntries.RemoveAt(index + offset);
                     offset--;
                 }
-                else if (t is ConnectionEntry.RawEntry)
+                else if (entry is ConnectionEntry.RawEntry)
                 {
-                    savedConnectionSettings.DeleteRaw(((ConnectionEntry.RawEntry)t).RawSettings);
+                    savedConnectionSettings.DeleteRaw(((ConnectionEntry.RawEntry)entry).RawSettings);
                     connectionEntries.RemoveAt(index + offset);
                     offset--;
                 }
@@ -380,19 +380,19 @@ public class HostSelectionForm : BaseForm2
         }
         if (this.searchForDisconnected)
         {
-            Dictionary<string, RawConnectionSettings> cons = new Dictionary<string, RawConnectionSettings>();
-            foreach (RawConnectionSettings spc in this.savedConnectionSettings.RawConnections)
+            Dictionary<string, RawConnectionSettings> savedSerialConnections = new Dictionary<string, RawConnectionSettings>();
+            foreach (RawConnectionSettings rawConnection in this.savedConnectionSettings.RawConnections)
             {
-                if (spc.Settings?.Connection is DeviceTerminalSettings.ConnectionSettings.Serial)
+                if (rawConnection.Settings?.Connection is DeviceTerminalSettings.ConnectionSettings.Serial)
                 {
-                    var io = ((DeviceTerminalSettings.ConnectionSettings.Serial)spc.Settings.Connection);
-                    cons[io.DeviceDescription + "_" + io.ComPortName] = spc;
+                    var serial = ((DeviceTerminalSettings.ConnectionSettings.Serial)rawConnection.Settings.Connection);
+                    savedSerialConnections[serial.DeviceDescription + "_" + serial.ComPortName] = rawConnection;
                 }
                 else
                 {
-                    if (string.IsNullOrEmpty(filter) || spc.Settings.Connection.ToString().IndexOf(filter, StringComparison.InvariantCultureIgnoreCase) != -1)
+                    if (string.IsNullOrEmpty(filter) || rawConnection.Settings.Connection.ToString().IndexOf(filter, StringComparison.InvariantCultureIgnoreCase) != -1)
                     {
-                        connectionEntries.Add(new ConnectionEntry.RawEntry() { RawSettings = spc });
+                        connectionEntries.Add(new ConnectionEntry.RawEntry() { RawSettings = rawConnection });
                     }
                 }
             }
@@ -403,7 +403,7 @@ public class HostSelectionForm : BaseForm2
                     if (string.IsNullOrEmpty(filter) || device.Description.IndexOf(filter, StringComparison.InvariantCultureIgnoreCase) != -1 || device.PortNumber.ToString().IndexOf(filter, StringComparison.InvariantCultureIgnoreCase) != -1)
                     {
                         RawConnectionSettings connectiontoOpen;
-                        if (cons.TryGetValue(device.Description + "_COM" + device.PortNumber.ToString(), out connectiontoOpen))
+                        if (savedSerialConnections.TryGetValue(device.Description + "_COM" + device.PortNumber.ToString(), out connectiontoOpen))
                         {
                             connectionEntries.Add(new ConnectionEntry.RawEntry() { RawSettings = connectiontoOpen });
                             continue;
@@ -443,11 +443,11 @@ public class HostSelectionForm : BaseForm2
         }
         else
         {
-            var t = connectionEntries[e.ItemIndex];
-            if (t is ConnectionEntry.SshEntry)
+            var entry = connectionEntries[e.ItemIndex];
+            if (entry is ConnectionEntry.SshEntry)
             {
-                var sshConnectionSetting = ((ConnectionEntry.SshEntry)t).Settings;
-                var lvi = new ListViewItem(sshConnectionSetting.ToString()) { Tag = t, ImageIndex = sshConnectionSetting.IconIndex + 3 };
+                var sshConnectionSetting = ((ConnectionEntry.SshEntry)entry).Settings;
+                var lvi = new ListViewItem(sshConnectionSetting.ToString()) { Tag = entry, ImageIndex = sshConnectionSetting.IconIndex + 3 };
                 if (!String.IsNullOrEmpty(sshConnectionSetting.ConnectionAlias))
                 {
                     lvi.Text = sshConnectionSetting.ConnectionAlias;
@@ -468,9 +468,9 @@ public class HostSelectionForm : BaseForm2
                 }
                 e.Item = lvi;
             }
-            else if (t is ConnectionEntry.RawEntry)
+            else if (entry is ConnectionEntry.RawEntry)
             {
-                var lvi = new ListViewItem(((ConnectionEntry.RawEntry)t).RawSettings.Settings.Connection.ToString()) { Tag = t, ImageIndex = 2 };
+                var lvi = new ListViewItem(((ConnectionEntry.RawEntry)entry).RawSettings.Settings.Connection.ToString()) { Tag = entry, ImageIndex = 2 };
                 if (this.lvConnections.View == View.Details)
                 {
                     lvi.SubItems.Add("");
@@ -514,10 +514,10 @@ public class HostSelectionForm : BaseForm2
         {
             if (selectedIndex < connectionEntries.Count)
             {
-                var t = connectionEntries[selectedIndex];
-                if (t is ConnectionEntry.SshEntry)
+                var entry = connectionEntries[selectedIndex];
+                if (entry is ConnectionEntry.SshEntry)
                 {
-                    var connection = ((ConnectionEntry.SshEntry)t).Settings;
+                    var connection = ((ConnectionEntry.SshEntry)entry).Settings;
                     connection.IconIndex = index - 1;
                     connection.Save();
                 }
