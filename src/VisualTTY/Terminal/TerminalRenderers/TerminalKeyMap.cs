@@ -67,8 +67,8 @@ internal class KeyTranslator
     private readonly string[] m_normal = new string[KeyTranslator.KEY_CODE_TABLE_SIZE + 1];
     private readonly string[] m_cursorApp = new string[KeyTranslator.KEY_CODE_TABLE_SIZE + 1];
     private readonly string[] m_numpadApp = new string[KeyTranslator.KEY_CODE_TABLE_SIZE + 1];
-    private readonly bool[] m_numLockEnabledForNonExtKeys = new bool[KeyTranslator.KEY_CODE_TABLE_SIZE + 1];
-    private readonly bool[] m_numLockEnabledForExtKeys = new bool[KeyTranslator.KEY_CODE_TABLE_SIZE + 1];
+    private readonly bool[] m_isNumPadNonExtKey = new bool[KeyTranslator.KEY_CODE_TABLE_SIZE + 1];
+    private readonly bool[] m_isNumPadExtKey = new bool[KeyTranslator.KEY_CODE_TABLE_SIZE + 1];
 
     /// <summary>
     /// Loads the key map from resource XML
@@ -91,10 +91,10 @@ internal class KeyTranslator
             this.m_numpadApp[(int)entry.KeyCode & KeyTranslator.KEY_CODE_TABLE_SIZE] = entry.EscapeSequence;
 
         foreach(Keys code in layout.NumPadKeyCodesNonExtended)
-            this.m_numLockEnabledForNonExtKeys[(int)code & KeyTranslator.KEY_CODE_TABLE_SIZE] = true;
+            this.m_isNumPadNonExtKey[(int)code & KeyTranslator.KEY_CODE_TABLE_SIZE] = true;
 
         foreach(Keys code in layout.NumPadKeyCodesExtended)
-            this.m_numLockEnabledForExtKeys[(int)code & KeyTranslator.KEY_CODE_TABLE_SIZE] = true;
+            this.m_isNumPadExtKey[(int)code & KeyTranslator.KEY_CODE_TABLE_SIZE] = true;
     }
 
     /// <summary>
@@ -109,9 +109,9 @@ internal class KeyTranslator
             return false;
 
         if(extended)
-            return this.m_numLockEnabledForExtKeys[(int)key];
+            return this.m_isNumPadExtKey[(int)key];
 
-        return this.m_numLockEnabledForNonExtKeys[(int)key];
+        return this.m_isNumPadNonExtKey[(int)key];
     }
 
     /// <summary>
