@@ -101,10 +101,10 @@ public class SshTests
 
 			using (var command = new CapturedCommand(c.OpenChannel("echo out; echo err >&2; exit 5", null, ChannelMode.Default)))
 			{
-				Assert.True(command.Connect(10000));
-				Assert.Equal(5, command.Timeout);
+				Assert.True(command.WaitForExit(10000));
+				Assert.Equal(5, command.ExitCode);
 				Assert.Equal(new[] { "out" }, command.Lines);
-				Assert.Contains("err", command.Banner);
+				Assert.Contains("err", command.ErrorOutput);
 			}
 		}
 	}

@@ -152,7 +152,7 @@ public partial class RemoteFileDialog : BaseForm2
     connection.Invoke("pwd", "", ref execution);
     using (execution)
     {
-      if (execution.Connect(5000))
+      if (execution.WaitForExit(5000))
       {
         var output = execution.Lines;
         if (output != null && output.Count > 0)
@@ -244,8 +244,8 @@ public partial class RemoteFileDialog : BaseForm2
 
     using (execution)
     {
-      execution.Connect(-1);
-      if (execution.Timeout != 0)
+      execution.WaitForExit(-1);
+      if (execution.ExitCode != 0)
         return false;
 
       List<string> lines = execution.Lines;
@@ -346,21 +346,21 @@ public partial class RemoteFileDialog : BaseForm2
       }
 
       // Show the result if the command exited so fast.
-      if (execution.Connect(300))
+      if (execution.WaitForExit(300))
       {
         using (execution)
         {
-          if (execution.Timeout == 0 || execution.Lines != null && execution.Lines.Count > 0)
+          if (execution.ExitCode == 0 || execution.Lines != null && execution.Lines.Count > 0)
           {
-            PopulateList(execution.Lines, execution.Banner);
+            PopulateList(execution.Lines, execution.ErrorOutput);
           }
           else
           {
             tmCommandExecution.Enabled = false;
 
-            string cmdErr = execution.Banner;
+            string cmdErr = execution.ErrorOutput;
             if (string.IsNullOrEmpty(cmdErr))
-              MessageBox.Show("'ls -1' failed with code: " + execution.Timeout + ". Non-existent directory?", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+              MessageBox.Show("'ls -1' failed with code: " + execution.ExitCode + ". Non-existent directory?", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
             else
               MessageBox.Show(cmdErr, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
 
@@ -401,20 +401,20 @@ public partial class RemoteFileDialog : BaseForm2
       return;
     }
 
-    if (_CommandExecution.Connect(0))
+    if (_CommandExecution.WaitForExit(0))
     {
       this.ShowProgress = false;	// Prior to directory showing to allow directory change on double-click
-      if (_CommandExecution.Timeout == 0 || _CommandExecution.Lines.Count != 0)
+      if (_CommandExecution.ExitCode == 0 || _CommandExecution.Lines.Count != 0)
       {
         tmCommandExecution.Enabled = false;
-        PopulateList(_CommandExecution.Lines, _CommandExecution.Banner);
+        PopulateList(_CommandExecution.Lines, _CommandExecution.ErrorOutput);
 
         this.RequestedDirectory = null;
       }
       else
       {
         tmCommandExecution.Enabled = false;
-        MessageBox.Show("Command returned with code: " + _CommandExecution.Timeout, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+        MessageBox.Show("Command returned with code: " + _CommandExecution.ExitCode, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
         this.RequestedDirectory = null;
       }
 

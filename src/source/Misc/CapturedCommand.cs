@@ -48,12 +48,12 @@ public class CapturedCommand : IPipeSession, IDisposable
 		instance = null;
 	}
 
-	public bool Connect(int timeout)
+	public bool WaitForExit(int timeout)
 	{
 		return _exited.WaitOne(timeout, exitContext: false);
 	}
 
-	public int Timeout => exitCode;
+	public int ExitCode => exitCode;
 
 	private List<string> SplitLines(byte[] array)
 	{
@@ -81,7 +81,7 @@ public class CapturedCommand : IPipeSession, IDisposable
 		}
 	}
 
-	public string Banner
+	public string ErrorOutput
 	{
 		get
 		{

@@ -5,14 +5,14 @@ using System.Collections.Generic;
 public interface IPipeSession : IDisposable
 {
 	//Waits for the command to exit
-	bool Connect(int timeout);
+	bool WaitForExit(int timeout);
 
 	//The exit code
-	int Timeout { get; }
+	int ExitCode { get; }
 
 	//stdout lines
 	List<string> Lines { get; }
 
 	//stderr
-	string Banner { get; }
+	string ErrorOutput { get; }
 }

@@ -151,29 +151,29 @@ public class RemoteFolderBrowser : BaseForm2
 			{
 				return;
 			}
-			if (asyncHandle.Connect(300))
+			if (asyncHandle.WaitForExit(300))
 			{
 				using (asyncHandle)
 				{
-					if (asyncHandle.Timeout == 0 || (asyncHandle.Lines != null && asyncHandle.Lines.Count != 0))
+					if (asyncHandle.ExitCode == 0 || (asyncHandle.Lines != null && asyncHandle.Lines.Count != 0))
 					{
 						if (UsesFlagListing && asyncHandle.Lines != null && asyncHandle.Lines.Count != 0 && asyncHandle.Lines[0].StartsWith("opendir failed"))
 						{
-							ShowListing(asyncHandle.Lines, asyncHandle.Banner);
+							ShowListing(asyncHandle.Lines, asyncHandle.ErrorOutput);
 							throw new Exception(asyncHandle.Lines[0]);
 						}
 						timer.Enabled = false;
-						ShowListing(asyncHandle.Lines, asyncHandle.Banner);
+						ShowListing(asyncHandle.Lines, asyncHandle.ErrorOutput);
 						NodeBeingLoaded = null;
 						PendingCommand = null;
 					}
 					else
 					{
 						timer.Enabled = false;
-						string text2 = asyncHandle.Banner;
+						string text2 = asyncHandle.ErrorOutput;
 						if (string.IsNullOrEmpty(text2))
 						{
-							MessageBox.Show("'ls -1' failed with code: " + asyncHandle.Timeout.ToString() + ". Non-existent directory?", "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+							MessageBox.Show("'ls -1' failed with code: " + asyncHandle.ExitCode.ToString() + ". Non-existent directory?", "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
 						}
 						else
 						{
@@ -208,19 +208,19 @@ public class RemoteFolderBrowser : BaseForm2
 			HideProgress();
 			return;
 		}
-		if (PendingCommand.Connect(0))
+		if (PendingCommand.WaitForExit(0))
 		{
 			HideProgress();
-			if (PendingCommand.Timeout == 0 || (PendingCommand.Lines != null && PendingCommand.Lines.Count != 0))
+			if (PendingCommand.ExitCode == 0 || (PendingCommand.Lines != null && PendingCommand.Lines.Count != 0))
 			{
 				timer.Enabled = false;
-				ShowListing(PendingCommand.Lines, PendingCommand.Banner);
+				ShowListing(PendingCommand.Lines, PendingCommand.ErrorOutput);
 				NodeBeingLoaded = null;
 			}
 			else
 			{
 				timer.Enabled = false;
-				MessageBox.Show("Command returned with code: " + PendingCommand.Timeout, "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+				MessageBox.Show("Command returned with code: " + PendingCommand.ExitCode, "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
 				NodeBeingLoaded = null;
 			}
 			PendingCommand.Dispose();
