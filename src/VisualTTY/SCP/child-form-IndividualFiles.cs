@@ -260,8 +260,8 @@ public partial class RemoteFileDialog : BaseForm2
 
   public static List<string> SortListing(List<string> lst, bool longlist = false)
   {
-    List<string> files = new List<string>();
     List<string> dirs = new List<string>();
+    List<string> files = new List<string>();
 
     foreach (string line in lst)
     {
@@ -269,24 +269,24 @@ public partial class RemoteFileDialog : BaseForm2
       {
         if (line.StartsWith(@"d ") || line.StartsWith(@"ld "))
           // Dir
-          files.Add(line);
-        else
           dirs.Add(line);
+        else
+          files.Add(line);
       }
       else
       {
         if (line.EndsWith(@"/"))
           // Dir
-          files.Add(line);
-        else
           dirs.Add(line);
+        else
+          files.Add(line);
       }
     }
 
     // Add files
-    files.AddRange(dirs);
+    dirs.AddRange(files);
 
-    return files;
+    return dirs;
   }
 
   protected void FillDirectoryBox(string path)
