@@ -463,7 +463,7 @@ public partial class RemoteFileDialog : BaseForm2
 
     foreach (string line in lst)
     {
-      int inx = (int)EntryKind.File;
+      int imageIndex = (int)EntryKind.File;
       string filename = line;
 
       if (string.IsNullOrEmpty(line))
@@ -474,15 +474,15 @@ public partial class RemoteFileDialog : BaseForm2
         switch(line[line.Length - 1])
         {
           case '/':
-            inx = (int)EntryKind.Folder2;
+            imageIndex = (int)EntryKind.Folder2;
             break;
           case '*':
-            inx = (int)EntryKind.Executable;
+            imageIndex = (int)EntryKind.Executable;
             break;
           case '|':
           case '@':
           case '=':
-            inx = (int)EntryKind.Link;
+            imageIndex = (int)EntryKind.Link;
             break;
         }
         filename = line.TrimEnd(suffixes);
@@ -495,29 +495,29 @@ public partial class RemoteFileDialog : BaseForm2
             if (!line.StartsWith("- "))
               break;
             filename = line.Substring(2);
-            inx = (int)EntryKind.File;
+            imageIndex = (int)EntryKind.File;
             break;
           case 'd':
             if (!line.StartsWith("d "))
               break;
             filename = line.Substring(2);
-            inx = (int)EntryKind.Folder2;
+            imageIndex = (int)EntryKind.Folder2;
             break;
           case 'l':
             if (line.StartsWith("ld "))
             {
               filename = line.Substring(3);
-              inx = (int)EntryKind.Folder2;
+              imageIndex = (int)EntryKind.Folder2;
             }
             else if (line.StartsWith("l- "))
             {
               filename = line.Substring(3);
-              inx = (int)EntryKind.File;
+              imageIndex = (int)EntryKind.File;
             }
             else if (line.StartsWith("l? "))
             {
               filename = line.Substring(3);
-              inx = (int)EntryKind.File;
+              imageIndex = (int)EntryKind.File;
             }
             break;
           case 's':
@@ -532,7 +532,7 @@ public partial class RemoteFileDialog : BaseForm2
       SizeF filenameWidth = g.MeasureString(filename, lvFiles.Font);
       int tempwidth = (int)filenameWidth.Width;
       maxWidth = Math.Max(maxWidth, tempwidth);
-      lvFiles.Items.Add(filename, inx);
+      lvFiles.Items.Add(filename, imageIndex);
     }
 
 
