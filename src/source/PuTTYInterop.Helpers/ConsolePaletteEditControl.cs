@@ -5,7 +5,7 @@ using VisualTTY.DeviceTerminal;
 
 public class PaletteEditForm : FormBaseWithStatus
 {
-	ColorDialog cd;
+	ColorDialog colorDialog;
 
 	System.ComponentModel.IContainer components = null;
 	TableLayoutPanel tableLayoutPanel1;
@@ -75,7 +75,7 @@ public class PaletteEditForm : FormBaseWithStatus
 		this.label2 = new System.Windows.Forms.Label();
 		this.label3 = new System.Windows.Forms.Label();
 		this.linkLabel1 = new System.Windows.Forms.LinkLabel();
-		this.cd = new System.Windows.Forms.ColorDialog();
+		this.colorDialog = new System.Windows.Forms.ColorDialog();
 		this.tableLayoutPanel1.SuspendLayout();
 		this.SuspendLayout();
 		// 
@@ -178,16 +178,16 @@ public class PaletteEditForm : FormBaseWithStatus
 
 		internal void OnSwatchClicked(object sender, EventArgs e)
 		{
-			Form.cd.Color = Swatch.BackColor;
+			Form.colorDialog.Color = Swatch.BackColor;
 
-			if(Form.cd.ShowDialog() == DialogResult.OK)
+			if(Form.colorDialog.ShowDialog() == DialogResult.OK)
 			{
-				Swatch.BackColor = Form.cd.Color;
+				Swatch.BackColor = Form.colorDialog.Color;
 
 				if(IsBright)
-					Form._Palette.BrightColors[Index] = Form.cd.Color;
+					Form._Palette.BrightColors[Index] = Form.colorDialog.Color;
 				else
-					Form._Palette.NormalColors[Index] = Form.cd.Color;
+					Form._Palette.NormalColors[Index] = Form.colorDialog.Color;
 			}
 		}
 	}
