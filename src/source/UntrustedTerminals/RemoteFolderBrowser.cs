@@ -170,14 +170,14 @@ public class RemoteFolderBrowser : BaseForm2
 					else
 					{
 						timer.Enabled = false;
-						string text2 = asyncHandle.ErrorOutput;
-						if (string.IsNullOrEmpty(text2))
+						string errorOutput = asyncHandle.ErrorOutput;
+						if (string.IsNullOrEmpty(errorOutput))
 						{
 							MessageBox.Show("'ls -1' failed with code: " + asyncHandle.ExitCode.ToString() + ". Non-existent directory?", "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
 						}
 						else
 						{
-							MessageBox.Show(text2, "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+							MessageBox.Show(errorOutput, "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
 						}
 						PendingCommand = null;
 						NodeBeingLoaded = null;
@@ -261,19 +261,19 @@ public class RemoteFolderBrowser : BaseForm2
 			{
 				if (line.StartsWith("d "))
 				{
-					TreeNode treeNode2 = NodeBeingLoaded.Nodes.Add(line.Substring(2, line.Length - 2), line.Substring(2, line.Length - 2));
-					treeNode2.Nodes.Add("", "");
+					TreeNode child = NodeBeingLoaded.Nodes.Add(line.Substring(2, line.Length - 2), line.Substring(2, line.Length - 2));
+					child.Nodes.Add("", "");
 				}
 			}
 			else if (line.EndsWith("/"))
 			{
-				TreeNode treeNode3 = NodeBeingLoaded.Nodes.Add(line.Substring(0, line.Length - 1), line.Substring(0, line.Length - 1));
-				treeNode3.Nodes.Add("", "");
+				TreeNode child = NodeBeingLoaded.Nodes.Add(line.Substring(0, line.Length - 1), line.Substring(0, line.Length - 1));
+				child.Nodes.Add("", "");
 			}
 		}
 	}
 
-	protected void NavigateTo(string s)
+	protected void NavigateTo(string path)
 	{
 		if (system == null)
 		{
@@ -283,25 +283,25 @@ public class RemoteFolderBrowser : BaseForm2
 		{
 			LoadRoot();
 		}
-		string[] array = s.Split('/');
+		string[] array = path.Split('/');
 		TreeNodeCollection treeNodeCollection = tvDirectories.Nodes[0].Nodes;
 		string[] array2 = array;
 		foreach (string text in array2)
 		{
 			if (!(text == ""))
 			{
-				int num = treeNodeCollection.IndexOfKey(text);
-				if (num < 0)
+				int index = treeNodeCollection.IndexOfKey(text);
+				if (index < 0)
 				{
 					return;
 				}
-				treeNodeCollection[num].Expand();
-				tvDirectories.SelectedNode = treeNodeCollection[num];
-				LoadChildren(treeNodeCollection[num]);
-				treeNodeCollection = treeNodeCollection[num].Nodes;
+				treeNodeCollection[index].Expand();
+				tvDirectories.SelectedNode = treeNodeCollection[index];
+				LoadChildren(treeNodeCollection[index]);
+				treeNodeCollection = treeNodeCollection[index].Nodes;
 			}
 		}
-		txtFolder.Text = s;
+		txtFolder.Text = path;
 	}
 
 	private void RemoteFolderBrowserForm_Load(object sender, EventArgs e)
