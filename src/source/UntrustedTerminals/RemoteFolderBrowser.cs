@@ -285,8 +285,7 @@ public class RemoteFolderBrowser : BaseForm2
 		}
 		string[] array = path.Split('/');
 		TreeNodeCollection treeNodeCollection = tvDirectories.Nodes[0].Nodes;
-		string[] array2 = array;
-		foreach (string text in array2)
+		foreach (string text in array)
 		{
 			if (!(text == ""))
 			{
