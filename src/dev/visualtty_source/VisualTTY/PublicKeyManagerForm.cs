@@ -127,18 +127,18 @@ public class PublicKeyManagerForm : BaseForm2
 	private Label lblRemoteSettingsDesc;
 
 
-	public PublicKeyManagerForm(SshSession a, SSHConnectionSettings b)
+	public PublicKeyManagerForm(SshSession sshSession, SSHConnectionSettings settings)
 	{
 		InitializeComponent();
 
-		sshConnectionSettings = b;
+		sshConnectionSettings = settings;
 
-		sshKey = DirectoryResolver.KeyPairProvider.CreateKey(PublicKeyExtensions.OrDefault(b.KeyType, ManagedLibSSH2.PublicKeyType.RSA), true);
+		sshKey = DirectoryResolver.KeyPairProvider.CreateKey(PublicKeyExtensions.OrDefault(settings.KeyType, ManagedLibSSH2.PublicKeyType.RSA), true);
 
-		session = a;
+		session = sshSession;
 
-		txtUser.Text = a.Username;
-		txtHost.Text = a.HostName;
+		txtUser.Text = sshSession.Username;
+		txtHost.Text = sshSession.HostName;
 
 		initializePanel();
 	}
