@@ -75,7 +75,7 @@ public class ConnectionStore
 
 	private void checkAndReloadIfNeeded()
 	{
-		string path = Path.Combine(BaseDir, "_update_timestamp.txt");
+		string path = Path.Combine(BaseDir, NotificationFileName);
 		if (File.Exists(path))
 		{
 			if (File.GetLastWriteTime(path) > TimeCreated)
@@ -92,7 +92,7 @@ public class ConnectionStore
 
 	internal static void WriteTimestamp(string directory)
 	{
-		File.WriteAllText(Path.Combine(directory, "_update_timestamp.txt"), "The timestamp of this file indicates the last time some of the settings files here were changed");
+		File.WriteAllText(Path.Combine(directory, NotificationFileName), "The timestamp of this file indicates the last time some of the settings files here were changed");
 	}
 
 	public static string SanitizeFileName(string name)
