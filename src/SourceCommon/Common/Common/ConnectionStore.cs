@@ -38,28 +38,28 @@ public class ConnectionStore
 			Directory.CreateDirectory(BaseDir);
 			XmlSerializer sshSerializer = new XmlSerializer(typeof(SSHConnectionSettings));
 			XmlSerializer rawSerializer = new XmlSerializer(typeof(VisualTTY.DeviceTerminal.RawConnectionSettings));
-			string[] files = Directory.GetFiles(BaseDir, "*.sshconnection");
-			foreach (string text in files)
+			string[] sshFiles = Directory.GetFiles(BaseDir, "*.sshconnection");
+			foreach (string file in sshFiles)
 			{
 				try
 				{
-					using FileStream fileStream = File.Open(text, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-					SSHConnectionSettings sSHConnectionSettings = (SSHConnectionSettings)sshSerializer.Deserialize(fileStream);
-					sSHConnectionSettings.FileName = text;
-					sshList.Add(sSHConnectionSettings);
+					using FileStream fileStream = File.Open(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+					SSHConnectionSettings settings = (SSHConnectionSettings)sshSerializer.Deserialize(fileStream);
+					settings.FileName = file;
+					sshList.Add(settings);
 				}
 				catch
 				{
 				}
 			}
-			string[] files2 = Directory.GetFiles(BaseDir, "*.rawconnection");
-			foreach (string text2 in files2)
+			string[] rawFiles = Directory.GetFiles(BaseDir, "*.rawconnection");
+			foreach (string file in rawFiles)
 			{
 				try
 				{
-					using FileStream fileStream2 = File.Open(text2, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
-					VisualTTY.DeviceTerminal.RawConnectionSettings rawConnectionSettings = (VisualTTY.DeviceTerminal.RawConnectionSettings)rawSerializer.Deserialize(fileStream2);
-					rawConnectionSettings.FileName = text2;
+					using FileStream fileStream = File.Open(file, FileMode.Open, FileAccess.Read, FileShare.ReadWrite);
+					VisualTTY.DeviceTerminal.RawConnectionSettings rawConnectionSettings = (VisualTTY.DeviceTerminal.RawConnectionSettings)rawSerializer.Deserialize(fileStream);
+					rawConnectionSettings.FileName = file;
 					rawList.Add(rawConnectionSettings);
 				}
 				catch
@@ -102,10 +102,10 @@ public class ConnectionStore
 			return "";
 		}
 		char[] array = name.ToCharArray();
-		string text = "\\/<>:| ;&=";
+		string invalidChars = "\\/<>:| ;&=";
 		for (int i = 0; i < array.Length; i++)
 		{
-			if (text.IndexOf(array[i]) != -1)
+			if (invalidChars.IndexOf(array[i]) != -1)
 			{
 				array[i] = '_';
 			}
