@@ -47,7 +47,7 @@ public class HostSelectionForm : BaseForm2
     private ToolStripMenuItem embeddedDeviceToolStripMenuItem;
 
     ConnectionStore savedConnectionSettings = new ConnectionStore(null);
-    List<ConnectionEntry> listViewItemHandlers = new List<ConnectionEntry>();
+    List<ConnectionEntry> connectionEntries = new List<ConnectionEntry>();
 
     public HostSelectionForm(bool search)
     {
@@ -91,7 +91,7 @@ public class HostSelectionForm : BaseForm2
             smallImageList.Images.Add(bitmap);
         }
         lvConnections.SmallImageList = smallImageList;
-        UpdateAuthenticationDetailsOnly(null, null);
+        UpdateConnectionList(null, null);
 
         if (this.searchForDisconnected)
         {
@@ -135,7 +135,7 @@ public class HostSelectionForm : BaseForm2
         bool showAdvanced = false;
         foreach (int index in lvConnections.SelectedIndices)
         {
-            if (index < listViewItemHandlers.Count && listViewItemHandlers[index] is ConnectionEntry.SshEntry)
+            if (index < connectionEntries.Count && connectionEntries[index] is ConnectionEntry.SshEntry)
             {
                 showAdvanced = true;
                 break;
@@ -145,9 +145,9 @@ public class HostSelectionForm : BaseForm2
     }
     private void btnCancel_Click(object sender, EventArgs e)
     {
-        if (this.waitingForParse)
+        if (this.waitingForConnection)
         {
-            this.waitingForParse = false;
+            this.waitingForConnection = false;
             this.lbConnecting.Visible = this.progressBar1.Visible = false;
             this.backgroundSessionInitiator.Cancel();
         }
@@ -156,10 +156,10 @@ public class HostSelectionForm : BaseForm2
             this.Close();
         }
     }
-    private bool EditSSHConnectionSetting(SSHConnectionSettings c = null)
+    private bool EditSSHConnectionSetting(SSHConnectionSettings settings = null)
     {
         ConnectionFormOptions options;
-        if (c == null)
+        if (settings == null)
         {
             options = new ConnectionFormOptions() { AliasVisible = true };
         }
@@ -169,9 +169,9 @@ public class HostSelectionForm : BaseForm2
         }
         {
             NewConnectionForm secureShellDialog = new NewConnectionForm(options);
-            if (c != null)
+            if (settings != null)
             {
-                secureShellDialog.Settings = c;
+                secureShellDialog.Settings = settings;
             }
             if (secureShellDialog.ShowModal() == DialogResult.OK && secureShellDialog.Session != null)
             {
@@ -190,7 +190,7 @@ public class HostSelectionForm : BaseForm2
             return true;
         }
     }
-    bool waitingForParse
+    bool waitingForConnection
     {
         get
         {
@@ -210,12 +210,12 @@ public class HostSelectionForm : BaseForm2
             return;
         }
         int selectIndex = this.lvConnections.SelectedIndices[0];
-        var selectedItem = selectIndex >= listViewItemHandlers.Count ? null : listViewItemHandlers[selectIndex];
+        var selectedItem = selectIndex >= connectionEntries.Count ? null : connectionEntries[selectIndex];
         if (selectedItem == null)
         {
             Hide();
             bool success;
-            if (this.lvConnections.SelectedIndices[0] == listViewItemHandlers.Count)
+            if (this.lvConnections.SelectedIndices[0] == connectionEntries.Count)
             {
                 success = EditSSHConnectionSetting();
             }
@@ -237,17 +237,17 @@ public class HostSelectionForm : BaseForm2
 
         if (selectedItem is ConnectionEntry.SshEntry)
         {
-            waitingForParse = true;
+            waitingForConnection = true;
             this.lbConnecting.Visible = this.progressBar1.Visible = true;
             backgroundSessionInitiator.BeginConnect(((ConnectionEntry.SshEntry)selectedItem).Settings, null, false);
             return;
         }
         else if (selectedItem is ConnectionEntry.RawEntry)
         {
-            VisualTTY.DeviceTerminal.RawConnectionSettings cs = ((ConnectionEntry.RawEntry)selectedItem).RawSettings;
-            if (cs.FileName == null)
+            VisualTTY.DeviceTerminal.RawConnectionSettings rawSettings = ((ConnectionEntry.RawEntry)selectedItem).RawSettings;
+            if (rawSettings.FileName == null)
             {
-                if (EditRawConnectionSetting(cs))
+                if (EditRawConnectionSetting(rawSettings))
                 {
                     this.Close(); return;
                 }
@@ -258,13 +258,13 @@ public class HostSelectionForm : BaseForm2
                     return;
                 }
             }
-            this.CurrentDeviceTerminalSettings = cs.Settings;
+            this.CurrentDeviceTerminalSettings = rawSettings.Settings;
             this.Close();
         }
     }
-    bool EditRawConnectionSetting(VisualTTY.DeviceTerminal.RawConnectionSettings c = null)
+    bool EditRawConnectionSetting(VisualTTY.DeviceTerminal.RawConnectionSettings settings = null)
     {
-        using (DeviceSettingsDialog connectDialog = new DeviceSettingsDialog(c))
+        using (DeviceSettingsDialog connectDialog = new DeviceSettingsDialog(settings))
         {
             if (connectDialog.ShowModal() != DialogResult.OK)
             {
@@ -290,7 +290,7 @@ public class HostSelectionForm : BaseForm2
             {
                 MessageBox.Show("Cannot connect: " + error.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
             }
-            this.waitingForParse = false;
+            this.waitingForConnection = false;
             this.lbConnecting.Visible = this.progressBar1.Visible = false;
         }
     }
@@ -318,7 +318,7 @@ public class HostSelectionForm : BaseForm2
             return;
         }
         int selectIndex = this.lvConnections.SelectedIndices[0];
-        var selectedItem = selectIndex >= listViewItemHandlers.Count ? null : listViewItemHandlers[selectIndex];
+        var selectedItem = selectIndex >= connectionEntries.Count ? null : connectionEntries[selectIndex];
         if (selectedItem == null)
         {
             return;
@@ -344,19 +344,19 @@ public class HostSelectionForm : BaseForm2
         int offset = 0;
         foreach (int index in selectedIndices)
         {
-            if (index + offset < listViewItemHandlers.Count)
+            if (index + offset < connectionEntries.Count)
             {
-                var t = listViewItemHandlers[index + offset];
-                if (t is ConnectionEntry.SshEntry)
+                var entry = connectionEntries[index + offset];
+                if (entry is ConnectionEntry.SshEntry)
                 {
-                    savedConnectionSettings.DeleteSsh(((ConnectionEntry.SshEntry)t).Settings);
-                    listViewItemHandlers.RemoveAt(index + offset);
+                    savedConnectionSettings.DeleteSsh(((ConnectionEntry.SshEntry)entry).Settings);
+                    connectionEntries.RemoveAt(index + offset);
                     offset--;
                 }
-                else if (t is ConnectionEntry.RawEntry)
+                else if (entry is ConnectionEntry.RawEntry)
                 {
-                    savedConnectionSettings.DeleteRaw(((ConnectionEntry.RawEntry)t).RawSettings);
-                    listViewItemHandlers.RemoveAt(index + offset);
+                    savedConnectionSettings.DeleteRaw(((ConnectionEntry.RawEntry)entry).RawSettings);
+                    connectionEntries.RemoveAt(index + offset);
                     offset--;
                 }
             }
@@ -367,32 +367,32 @@ public class HostSelectionForm : BaseForm2
     {
         accepted = ProxyAuthDialog.PromptCredentials(prompt, ref response);
     }
-    private void UpdateAuthenticationDetailsOnly(object sender, EventArgs e)
+    private void UpdateConnectionList(object sender, EventArgs e)
     {
         String filter = this.txtFilter.Text;
-        listViewItemHandlers.Clear();
+        connectionEntries.Clear();
         foreach (var connectionSettings in savedConnectionSettings.SshConnections)
         {
             if (string.IsNullOrEmpty(filter) || MatchesSettingFilter(connectionSettings, filter))
             {
-                listViewItemHandlers.Add(new ConnectionEntry.SshEntry() { Settings = connectionSettings });
+                connectionEntries.Add(new ConnectionEntry.SshEntry() { Settings = connectionSettings });
             }
         }
         if (this.searchForDisconnected)
         {
-            Dictionary<string, RawConnectionSettings> cons = new Dictionary<string, RawConnectionSettings>();
-            foreach (RawConnectionSettings spc in this.savedConnectionSettings.RawConnections)
+            Dictionary<string, RawConnectionSettings> savedSerialConnections = new Dictionary<string, RawConnectionSettings>();
+            foreach (RawConnectionSettings rawConnection in this.savedConnectionSettings.RawConnections)
             {
-                if (spc.Settings?.Connection is DeviceTerminalSettings.ConnectionSettings.Serial)
+                if (rawConnection.Settings?.Connection is DeviceTerminalSettings.ConnectionSettings.Serial)
                 {
-                    var io = ((DeviceTerminalSettings.ConnectionSettings.Serial)spc.Settings.Connection);
-                    cons[io.DeviceDescription + "_" + io.ComPortName] = spc;
+                    var serial = ((DeviceTerminalSettings.ConnectionSettings.Serial)rawConnection.Settings.Connection);
+                    savedSerialConnections[serial.DeviceDescription + "_" + serial.ComPortName] = rawConnection;
                 }
                 else
                 {
-                    if (string.IsNullOrEmpty(filter) || spc.Settings.Connection.ToString().IndexOf(filter, StringComparison.InvariantCultureIgnoreCase) != -1)
+                    if (string.IsNullOrEmpty(filter) || rawConnection.Settings.Connection.ToString().IndexOf(filter, StringComparison.InvariantCultureIgnoreCase) != -1)
                     {
-                        listViewItemHandlers.Add(new ConnectionEntry.RawEntry() { RawSettings = spc });
+                        connectionEntries.Add(new ConnectionEntry.RawEntry() { RawSettings = rawConnection });
                     }
                 }
             }
@@ -403,21 +403,21 @@ public class HostSelectionForm : BaseForm2
                     if (string.IsNullOrEmpty(filter) || device.Description.IndexOf(filter, StringComparison.InvariantCultureIgnoreCase) != -1 || device.PortNumber.ToString().IndexOf(filter, StringComparison.InvariantCultureIgnoreCase) != -1)
                     {
                         RawConnectionSettings connectiontoOpen;
-                        if (cons.TryGetValue(device.Description + "_COM" + device.PortNumber.ToString(), out connectiontoOpen))
+                        if (savedSerialConnections.TryGetValue(device.Description + "_COM" + device.PortNumber.ToString(), out connectiontoOpen))
                         {
-                            listViewItemHandlers.Add(new ConnectionEntry.RawEntry() { RawSettings = connectiontoOpen });
+                            connectionEntries.Add(new ConnectionEntry.RawEntry() { RawSettings = connectiontoOpen });
                             continue;
                         }
 
-                        listViewItemHandlers.Add(new ConnectionEntry.RawEntry() { RawSettings = new RawConnectionSettings
+                        connectionEntries.Add(new ConnectionEntry.RawEntry() { RawSettings = new RawConnectionSettings
                         {
                             Settings = new DeviceTerminalSettings { Connection = new DeviceTerminalSettings.ConnectionSettings.Serial { ComPortName = "COM" + device.PortNumber.ToString(), DeviceDescription = device.Description } } } });
                     }
                 }
             }
         }
-        this.lvConnections.VirtualListSize = listViewItemHandlers.Count + (this.searchForDisconnected ? 2 : 1);
-        if (listViewItemHandlers.Count == 1)
+        this.lvConnections.VirtualListSize = connectionEntries.Count + (this.searchForDisconnected ? 2 : 1);
+        if (connectionEntries.Count == 1)
         {
             lvConnections.SelectedIndices.Clear();
             lvConnections.SelectedIndices.Add(0);
@@ -425,9 +425,9 @@ public class HostSelectionForm : BaseForm2
     }
     private void lvConnections_RetrieveVirtualItem(object sender, RetrieveVirtualItemEventArgs e)
     {
-        if (e.ItemIndex >= listViewItemHandlers.Count)
+        if (e.ItemIndex >= connectionEntries.Count)
         {
-            if (e.ItemIndex == listViewItemHandlers.Count)
+            if (e.ItemIndex == connectionEntries.Count)
             {
                 e.Item = new ListViewItem { Text = "Setup a new SSH connection...", ImageIndex = 0, Tag = NewConnectionKind.SetupSsh };
             }
@@ -443,11 +443,11 @@ public class HostSelectionForm : BaseForm2
         }
         else
         {
-            var t = listViewItemHandlers[e.ItemIndex];
-            if (t is ConnectionEntry.SshEntry)
+            var entry = connectionEntries[e.ItemIndex];
+            if (entry is ConnectionEntry.SshEntry)
             {
-                var sshConnectionSetting = ((ConnectionEntry.SshEntry)t).Settings;
-                var lvi = new ListViewItem(sshConnectionSetting.ToString()) { Tag = t, ImageIndex = sshConnectionSetting.IconIndex + 3 };
+                var sshConnectionSetting = ((ConnectionEntry.SshEntry)entry).Settings;
+                var lvi = new ListViewItem(sshConnectionSetting.ToString()) { Tag = entry, ImageIndex = sshConnectionSetting.IconIndex + 3 };
                 if (!String.IsNullOrEmpty(sshConnectionSetting.ConnectionAlias))
                 {
                     lvi.Text = sshConnectionSetting.ConnectionAlias;
@@ -468,9 +468,9 @@ public class HostSelectionForm : BaseForm2
                 }
                 e.Item = lvi;
             }
-            else if (t is ConnectionEntry.RawEntry)
+            else if (entry is ConnectionEntry.RawEntry)
             {
-                var lvi = new ListViewItem(((ConnectionEntry.RawEntry)t).RawSettings.Settings.Connection.ToString()) { Tag = t, ImageIndex = 2 };
+                var lvi = new ListViewItem(((ConnectionEntry.RawEntry)entry).RawSettings.Settings.Connection.ToString()) { Tag = entry, ImageIndex = 2 };
                 if (this.lvConnections.View == View.Details)
                 {
                     lvi.SubItems.Add("");
@@ -512,12 +512,12 @@ public class HostSelectionForm : BaseForm2
         int index = Int32.Parse((sender as ToolStripMenuItem).Tag.ToString());
         foreach (int selectedIndex in lvConnections.SelectedIndices)
         {
-            if (selectedIndex < listViewItemHandlers.Count)
+            if (selectedIndex < connectionEntries.Count)
             {
-                var t = listViewItemHandlers[selectedIndex];
-                if (t is ConnectionEntry.SshEntry)
+                var entry = connectionEntries[selectedIndex];
+                if (entry is ConnectionEntry.SshEntry)
                 {
-                    var connection = ((ConnectionEntry.SshEntry)t).Settings;
+                    var connection = ((ConnectionEntry.SshEntry)entry).Settings;
                     connection.IconIndex = index - 1;
                     connection.Save();
                 }
@@ -757,7 +757,7 @@ public class HostSelectionForm : BaseForm2
         this.txtFilter.Name = "txtFilter";
         this.txtFilter.Size = new Size(162, 20);
         this.txtFilter.TabIndex = 1;
-        this.txtFilter.TextChanged += new EventHandler(this.UpdateAuthenticationDetailsOnly);
+        this.txtFilter.TextChanged += new EventHandler(this.UpdateConnectionList);
         this.txtFilter.KeyPress += new KeyPressEventHandler(this.txtFilter_KeyPress);
         // 
         // label1
@@ -815,7 +815,7 @@ public class HostSelectionForm : BaseForm2
 
     private void RefreshListing()
     {
-        this.UpdateAuthenticationDetailsOnly(null, null);
+        this.UpdateConnectionList(null, null);
     }
 
     private abstract class ConnectionEntry

@@ -205,7 +205,7 @@ public class TerminalEmulator : TerminalEmulatorControl
 				SetCursor(new Point(CursorPosition.X, CursorPosition.Y + 1), true);
 				break;
 			case '\b':
-				ScrollBy(-1, 0);
+				MoveCursor(-1, 0);
 				break;
 			case '\t':
 				SetCursor(new Point(Math.Min(CursorPosition.X + tabStops.NextTabStop(CursorPosition.X, TabWidth), VisibleColumns - 1), CursorPosition.Y));
@@ -268,10 +268,10 @@ public class TerminalEmulator : TerminalEmulatorControl
 				SetCursor(new Point(0, CursorPosition.Y + 1), true);
 				break;
 			case 'M':
-				if (CursorPosition.Y == SelectionStartLine)
-					AppendLines(SelectionStartLine, 1);
+				if (CursorPosition.Y == ScrollRegionTop)
+					InsertLines(ScrollRegionTop, 1);
 				else
-					ScrollBy(0, -1);
+					MoveCursor(0, -1);
 				break;
 			case 'H':
 				tabStops.SetTabStop(CursorPosition.X);
@@ -284,7 +284,7 @@ public class TerminalEmulator : TerminalEmulatorControl
 				break;
 			case 'c':
 				ActiveScreenIndex = 0;
-				ClearSelection();
+				ClearScrollRegion();
 				appCursorKeys = appKeypad = sgrMouse = bracketedPaste = lineDrawing = false;
 				MouseMode = MouseMode2.Off;
 				ResetScreen();
@@ -324,7 +324,7 @@ public class TerminalEmulator : TerminalEmulatorControl
 		switch (final)
 		{
 			case 'A':
-				SetCursor(new Point(x, Math.Max(y - n, y >= SelectionStartLine ? SelectionStartLine : 0)));
+				SetCursor(new Point(x, Math.Max(y - n, y >= ScrollRegionTop ? ScrollRegionTop : 0)));
 				break;
 			case 'B':
 			case 'e':
@@ -373,22 +373,22 @@ public class TerminalEmulator : TerminalEmulatorControl
 				RepeatLastCharacter(n);
 				break;
 			case 'L':
-				AppendLines(y, n);
+				InsertLines(y, n);
 				break;
 			case 'M':
-				InsertLinesAtCursor(y, n);
+				DeleteLines(y, n);
 				break;
 			case 'S':
-				InsertLinesAtCursor(SelectionStartLine, n);
+				DeleteLines(ScrollRegionTop, n);
 				break;
 			case 'T':
-				AppendLines(SelectionStartLine, n);
+				InsertLines(ScrollRegionTop, n);
 				break;
 			case 'r':
 				if (args.Length == 0)
-					ClearSelection();
+					ClearScrollRegion();
 				else
-					SelectRange(n - 1, arg(1, VisibleRows) - 1);
+					SetScrollRegion(n - 1, arg(1, VisibleRows) - 1);
 				break;
 			case 'm':
 				SelectGraphicRendition(args);

@@ -45,7 +45,7 @@ public class TerminalEmulatorControl : CodeEditor {
 
 	PaletteBrushes paletteBrushes = new PaletteBrushes(ConsolePalette.PuTTY);
 
-	public Brush placeholderBrush = Brushes.DarkGray;
+	public Brush inactiveBrush = Brushes.DarkGray;
 
 	public TabStops tabStops = new TabStops();
 
@@ -57,7 +57,7 @@ public class TerminalEmulatorControl : CodeEditor {
 
 	public TerminalEmulatorControl() {
 		InitializeComponent();
-		RangeChanged = true;
+		CaretEnabled = true;
 		RoundUpVisibleCount = false;
 		for (int i = 0; i < screens.Length; i++)
 			screens[i] = new ScreenState(this, i != 0 ? 0 : int.MaxValue);
@@ -67,9 +67,9 @@ public class TerminalEmulatorControl : CodeEditor {
 		SuppressMargins = true;
 	}
 
-	public new bool RangeChanged {
-		get { return CaretEnabled; }
-		set { CaretEnabled = value; }
+	public new bool CaretEnabled {
+		get { return base.CaretEnabled; }
+		set { base.CaretEnabled = value; }
 	}
 
 	public string Title {
@@ -198,12 +198,12 @@ public class TerminalEmulatorControl : CodeEditor {
 		int shift = top - ActiveScreen.ScrollOffset;
 		ActiveScreen.ScrollOffset = top;
 		if (shift != 0)
-			ScrollBy(0, -shift, false);
+			MoveCursor(0, -shift, false);
 		TrimScrollback();
 		Redraw();
 	}
 
-	public void ScrollBy(int dx, int dy, bool scroll = false) {
+	public void MoveCursor(int dx, int dy, bool scroll = false) {
 		Point point = cursor;
 		point.Offset(dx, dy);
 		if (point.Y < 0)
@@ -462,8 +462,8 @@ public class TerminalEmulatorControl : CodeEditor {
 		LineState row = ActiveScreen.lines.GetRow(line);
 		if (row == null)
 			return null;
-		if (row.NeedsRedraw)
-			return new ColorRun[] { new ColorRun { Start = 0, End = int.MaxValue, Foreground = placeholderBrush } };
+		if (row.IsInactive)
+			return new ColorRun[] { new ColorRun { Start = 0, End = int.MaxValue, Foreground = inactiveBrush } };
 		if (row.Cells == null || row.Cells.Length == 0)
 			return null;
 
@@ -506,22 +506,22 @@ public class TerminalEmulatorControl : CodeEditor {
 			if (value >= screens.Length)
 				value = screens.Length - 1;
 			ActiveScreen.cursorPosition = CursorPosition;
-			ActiveScreen.savedCursor = TopLine;
+			ActiveScreen.savedTopLine = TopLine;
 			activeScreenIndex = value;
-			SetDocument(screens[value].modes);
+			SetDocument(screens[value].document);
 			CursorPosition = screens[activeScreenIndex].cursorPosition;
-			TopLine = ActiveScreen.savedCursor;
+			TopLine = ActiveScreen.savedTopLine;
 			SetSelection(false, SelectionAnchor);
 		}
 	}
 
 	void TrimScrollback() {
 		ScreenState screen = ActiveScreen;
-		int hidden = screen.modes.Priority - VisibleRows;
+		int hidden = screen.document.Priority - VisibleRows;
 		if (hidden <= screen.scrollBound)
 			return;
 		int excess = hidden - screen.scrollBound;
-		screen.modes.RemoveLines(0, excess);
+		screen.document.RemoveLines(0, excess);
 		screen.lines.RemoveRows(0, excess);
 		ActiveScreen.ScrollOffset -= excess;
 		if (ActiveScreen.ScrollOffset < 0)
@@ -531,7 +531,7 @@ public class TerminalEmulatorControl : CodeEditor {
 	}
 
 	/// <summary>How many lines are kept above the screen on the primary screen</summary>
-	public int ScrollbackTop {
+	public int ScrollbackLimit {
 		get { return screens[0].scrollBound; }
 		set {
 			screens[0].scrollBound = value;
@@ -580,11 +580,11 @@ public class TerminalEmulatorControl : CodeEditor {
 		ClearHistory();
 	}
 
-	protected void InsertLinesAtCursor(int line, int count) {
+	protected void DeleteLines(int line, int count) {
 		ScrollUp(line, count, true);
 	}
 
-	protected void AppendLines(int line, int count, bool removeBelow = true) {
+	protected void InsertLines(int line, int count, bool removeBelow = true) {
 		int bottom = VisibleRows;
 		if (scrollRegion != null && scrollRegion.Contains(line))
 			bottom = scrollRegion.end + 1;
@@ -643,13 +643,13 @@ public class TerminalEmulatorControl : CodeEditor {
 		get { return Width - TextArea.Width; }
 	}
 
-	public bool IsSelecting {
+	public bool HasScrollRegion {
 		get { return scrollRegion != null; }
 	}
 
-	public void SelectRange(int top, int bottom) {
+	public void SetScrollRegion(int top, int bottom) {
 		if (top == 0 && bottom == VisibleRows - 1 || bottom <= top) {
-			ClearSelection();
+			ClearScrollRegion();
 			return;
 		}
 		scrollRegion = new ScrollRegion { start = top, end = bottom };
@@ -657,13 +657,13 @@ public class TerminalEmulatorControl : CodeEditor {
 		EnsurePosition(cursor);
 	}
 
-	public void ClearSelection() {
+	public void ClearScrollRegion() {
 		scrollRegion = null;
 		CursorPosition = new Point(0, 0);
 		EnsurePosition(cursor);
 	}
 
-	protected int SelectionStartLine {
+	protected int ScrollRegionTop {
 		get {
 			if (scrollRegion == null)
 				return 0;
@@ -680,18 +680,18 @@ public class TerminalEmulatorControl : CodeEditor {
 	}
 
 	/// <summary>
-	/// Move to the start of the next line.
+	/// Grays out the lines written so far and moves to the start of the next line.
 	/// </summary>
-	public void LineFeed() {
+	public void GrayOut() {
 		ActiveScreenIndex = 0;
-		ActiveScreen.lines.MarkRowsDirty(ToBufferPosition(cursor).Line + 1);
+		ActiveScreen.lines.MarkRowsInactive(ToBufferPosition(cursor).Line + 1);
 		if (cursor.X > 0)
-			ScrollBy(-CursorPosition.X, 1, true);
+			MoveCursor(-CursorPosition.X, 1, true);
 		Redraw();
 	}
 
 	public virtual void Reset() {
-		LineFeed();
+		GrayOut();
 	}
 
 	public void ClearScreen() {
@@ -830,7 +830,7 @@ public class TerminalEmulatorControl : CodeEditor {
 
 	protected class LineState {
 		public TextCell[] Cells;
-		public bool NeedsRedraw;
+		public bool IsInactive;
 		public bool IsWrapped;
 		public DateTime Timestamp;
 	}
@@ -863,7 +863,7 @@ public class TerminalEmulatorControl : CodeEditor {
 				rows[pos.Line] = new LineState();
 			}
 			LineState state = rows[pos.Line];
-			state.NeedsRedraw = false;
+			state.IsInactive = false;
 			state.IsWrapped = false;
 			state.Timestamp = DateTime.Now;
 			if (state.Cells == null || state.Cells.Length < owner.VisibleColumns) {
@@ -910,7 +910,7 @@ public class TerminalEmulatorControl : CodeEditor {
 			if (pos.Line >= rows.Count || rows[pos.Line] == null || rows[pos.Line].Cells == null)
 				return;
 			LineState state = rows[pos.Line];
-			state.NeedsRedraw = false;
+			state.IsInactive = false;
 			state.IsWrapped = false;
 			for (int i = pos.Column; i < state.Cells.Length; i++) {
 				int source = i + count;
@@ -926,7 +926,7 @@ public class TerminalEmulatorControl : CodeEditor {
 			if (pos.Line >= rows.Count || rows[pos.Line] == null || rows[pos.Line].Cells == null)
 				return;
 			LineState state = rows[pos.Line];
-			state.NeedsRedraw = false;
+			state.IsInactive = false;
 			state.IsWrapped = false;
 			if (pos.Column >= state.Cells.Length)
 				return;
@@ -940,13 +940,13 @@ public class TerminalEmulatorControl : CodeEditor {
 			rows.Clear();
 		}
 
-		internal void MarkRowsDirty(int count) {
+		internal void MarkRowsInactive(int count) {
 			for (int i = 0; i < count; i++) {
 				if (i == rows.Count)
 					rows.Add(new LineState());
 				else if (rows[i] == null)
 					rows[i] = new LineState();
-				rows[i].NeedsRedraw = true;
+				rows[i].IsInactive = true;
 			}
 		}
 
@@ -968,9 +968,9 @@ public class TerminalEmulatorControl : CodeEditor {
 			normalBrushes = new Brush[palette.NormalColors.Length];
 			brightBrushes = new Brush[palette.BrightColors.Length];
 			for (int i = 0; i < palette.NormalColors.Length; i++)
-				normalBrushes[i] = new SolidBrush((Color)palette.NormalColors[i]);
+				normalBrushes[i] = new SolidBrush(palette.NormalColors[i]);
 			for (int i = 0; i < palette.BrightColors.Length; i++)
-				brightBrushes[i] = new SolidBrush((Color)palette.BrightColors[i]);
+				brightBrushes[i] = new SolidBrush(palette.BrightColors[i]);
 		}
 
 		public Brush GetBrush(byte color, bool bright) {
@@ -984,7 +984,7 @@ public class TerminalEmulatorControl : CodeEditor {
 	protected class ScreenState {
 		public readonly LineBuffer lines;
 		public Point cursorPosition;
-		public int savedCursor;
+		public int savedTopLine;
 		public int scrollBound;
 		private int scrollOffset;
 
@@ -993,7 +993,7 @@ public class TerminalEmulatorControl : CodeEditor {
 			set { scrollOffset = value; }
 		}
 
-		public TextBuffer modes = new TextBuffer();
+		public TextBuffer document = new TextBuffer();
 
 		public ScreenState(TerminalEmulatorControl owner, int scrollBound = int.MaxValue) {
 			lines = new LineBuffer(owner);

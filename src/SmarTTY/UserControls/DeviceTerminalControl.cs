@@ -174,7 +174,7 @@ public class DeviceTerminalControl : BaseContainerControl
         lblConnection.Text = @"Connected to " + stream.GetEndpoint(true);
         _terminal = new TerminalSession(stream, SynchronizationContext.Current, delay, null);
         _terminal.DataReceived += _terminal_DataReceived;
-        _terminal.StateChanged += _serialPort_ConnectionPhaseChanged;
+        _terminal.StateChanged += _terminal_StateChanged;
         _terminal.QueueChanged += _terminal_QueueChanged;
         _terminal.Start();
     }
@@ -183,7 +183,7 @@ public class DeviceTerminalControl : BaseContainerControl
     {
     }
 
-    private void _serialPort_ConnectionPhaseChanged(object sender, ConnectionStateEnum connectionState, string description)
+    private void _terminal_StateChanged(object sender, ConnectionStateEnum connectionState, string description)
     {
         switch (connectionState)
         {
@@ -235,12 +235,12 @@ public class DeviceTerminalControl : BaseContainerControl
         {
             throw new Exception("Connection type not specified");
         }
-        using (var readWriteer = new ConnectionFactory(provider).GetSource())
+        using (var connection = new ConnectionFactory(provider).GetSource())
         {
-            if(readWriteer == null)
+            if(connection == null)
                 throw new Exception("Unspecified error");
-            readWriteer.Open(null);
-            return readWriteer.GetEndpoint(true);
+            connection.Open(null);
+            return connection.GetEndpoint(true);
         }
     }
 
@@ -269,20 +269,20 @@ public class DeviceTerminalControl : BaseContainerControl
 
         if (_settings.EchoTypedCharacters && type != TerminalEmulator.SendSource.Mouse && !HexMode)
         {
-            var ic = terminalEmulatorControl1.currentStyle;
-            var echoStyle = ic;
+            var style = terminalEmulatorControl1.currentStyle;
+            var echoStyle = style;
             echoStyle.Customization = new TerminalEmulatorControl.TextCell.CellBrushOverride { Brush = _localOutputColor };
             terminalEmulatorControl1.currentStyle = echoStyle;
             var text = Encoding.ASCII.GetString(data);
             if (text == "\r" || text == "\n" || text == "\r\n")
             {
-                terminalEmulatorControl1.ScrollBy(-terminalEmulatorControl1.CursorPosition.X, 1, true);
+                terminalEmulatorControl1.MoveCursor(-terminalEmulatorControl1.CursorPosition.X, 1, true);
             }
             else
             {
                 terminalEmulatorControl1.InsertText(text, true);
             }
-            terminalEmulatorControl1.currentStyle = ic;
+            terminalEmulatorControl1.currentStyle = style;
         }
     }
 
@@ -301,7 +301,7 @@ public class DeviceTerminalControl : BaseContainerControl
         Connect();
     }
 
-    private static int HexToOctet(char character)
+    private static int ParseHexCharacter(char character)
     {
         char[] hex = "0123456789abcdef".ToCharArray();
         for (int i = 0; i < 16; i++)
@@ -334,7 +334,7 @@ public class DeviceTerminalControl : BaseContainerControl
             }
             else
             {
-                int x = HexToOctet(character);
+                int x = ParseHexCharacter(character);
                 if (x == -1)
                 {
                     throw new ArgumentException("Invalid HEX character: " + character);
@@ -438,7 +438,7 @@ public class DeviceTerminalControl : BaseContainerControl
         if (e.KeyChar >= 32 &&
             e.KeyChar <= 122)
         {
-            if ((!sendAsHEXToolStripMenuItem.Checked) || HexToOctet(e.KeyChar) != -1)
+            if ((!sendAsHEXToolStripMenuItem.Checked) || ParseHexCharacter(e.KeyChar) != -1)
             {
                 txtHexInput.Text += e.KeyChar;
                 txtHexInput.SelectionStart = txtHexInput.Text.Length;
@@ -458,7 +458,7 @@ public class DeviceTerminalControl : BaseContainerControl
     {
         if (sendAsHEXToolStripMenuItem.Checked)
         {
-            if (HexToOctet(e.KeyChar) == -1 &&
+            if (ParseHexCharacter(e.KeyChar) == -1 &&
                 e.KeyChar != 8 &&
                 e.KeyChar != ' ')
             {
@@ -569,7 +569,7 @@ public class DeviceTerminalControl : BaseContainerControl
         {
             _terminal.Dispose();
             _terminal = null;
-            _serialPort_ConnectionPhaseChanged(null, ConnectionStateEnum.Disconnected, null);
+            _terminal_StateChanged(null, ConnectionStateEnum.Disconnected, null);
         }
     }
 
@@ -1004,14 +1004,14 @@ public class DeviceTerminalControl : BaseContainerControl
         this.terminalEmulatorControl1.EnterSequence = null;
         this.terminalEmulatorControl1.OverwriteMode = false;
         ((UndoableEditor)this.terminalEmulatorControl1).IsReadOnly = true;
-        this.terminalEmulatorControl1.RangeChanged = false;
+        this.terminalEmulatorControl1.CaretEnabled = false;
         this.terminalEmulatorControl1.ShowUnrecognizedAsHex = false;
         this.terminalEmulatorControl1.CenterContent = false;
         this.terminalEmulatorControl1.Size = new System.Drawing.Size(634, 236);
         this.terminalEmulatorControl1.SuspendRendering = false;
         this.terminalEmulatorControl1.TabIndex = 0;
         this.terminalEmulatorControl1.TabSize = 4;
-        this.terminalEmulatorControl1.ScrollbackTop = int.MaxValue;
+        this.terminalEmulatorControl1.ScrollbackLimit = int.MaxValue;
         this.terminalEmulatorControl1.Title = null;
         this.terminalEmulatorControl1.HighlightBinaryDigits = false;
         this.terminalEmulatorControl1.IsModified = false;

@@ -5,7 +5,7 @@ public static class StreamCopier
 {
     public delegate void ProgressCallback(long done, long total);
 
-    public static long Copy(Stream source, Stream destination, ProgressCallback progress = null, long length = -1L, long bufferSize = 0x40000L)
+    public static long Copy(Stream source, Stream destination, ProgressCallback progress = null, long length = -1L, long bufferSize = BufferSize)
     {
         return StreamCopier.CopyWithBuffer(source, destination, new byte[bufferSize], progress, length);
     }
@@ -25,7 +25,7 @@ public static class StreamCopier
         long copied = 0L;
         while (copied < length)
         {
-            long chunk = Math.Min((long)buffer.Length, length - copied);
+            long chunk = Math.Min(buffer.Length, length - copied);
             int read = source.Read(buffer, 0, (int)chunk);
             if (read <= 0)
             {
@@ -33,7 +33,7 @@ public static class StreamCopier
             }
 
             destination.Write(buffer, 0, read);
-            copied += (long)read;
+            copied += read;
             if (progress != null)
             {
                 progress(copied, length);

@@ -152,7 +152,7 @@ public partial class RemoteFileDialog : BaseForm2
     connection.Invoke("pwd", "", ref execution);
     using (execution)
     {
-      if (execution.Connect(5000))
+      if (execution.WaitForExit(5000))
       {
         var output = execution.Lines;
         if (output != null && output.Count > 0)
@@ -244,8 +244,8 @@ public partial class RemoteFileDialog : BaseForm2
 
     using (execution)
     {
-      execution.Connect(-1);
-      if (execution.Timeout != 0)
+      execution.WaitForExit(-1);
+      if (execution.ExitCode != 0)
         return false;
 
       List<string> lines = execution.Lines;
@@ -260,8 +260,8 @@ public partial class RemoteFileDialog : BaseForm2
 
   public static List<string> SortListing(List<string> lst, bool longlist = false)
   {
-    List<string> files = new List<string>();
     List<string> dirs = new List<string>();
+    List<string> files = new List<string>();
 
     foreach (string line in lst)
     {
@@ -269,24 +269,24 @@ public partial class RemoteFileDialog : BaseForm2
       {
         if (line.StartsWith(@"d ") || line.StartsWith(@"ld "))
           // Dir
-          files.Add(line);
-        else
           dirs.Add(line);
+        else
+          files.Add(line);
       }
       else
       {
         if (line.EndsWith(@"/"))
           // Dir
-          files.Add(line);
-        else
           dirs.Add(line);
+        else
+          files.Add(line);
       }
     }
 
     // Add files
-    files.AddRange(dirs);
+    dirs.AddRange(files);
 
-    return files;
+    return dirs;
   }
 
   protected void FillDirectoryBox(string path)
@@ -346,21 +346,21 @@ public partial class RemoteFileDialog : BaseForm2
       }
 
       // Show the result if the command exited so fast.
-      if (execution.Connect(300))
+      if (execution.WaitForExit(300))
       {
         using (execution)
         {
-          if (execution.Timeout == 0 || execution.Lines != null && execution.Lines.Count > 0)
+          if (execution.ExitCode == 0 || execution.Lines != null && execution.Lines.Count > 0)
           {
-            PopulateList(execution.Lines, execution.Banner);
+            PopulateList(execution.Lines, execution.ErrorOutput);
           }
           else
           {
             tmCommandExecution.Enabled = false;
 
-            string cmdErr = execution.Banner;
+            string cmdErr = execution.ErrorOutput;
             if (string.IsNullOrEmpty(cmdErr))
-              MessageBox.Show("'ls -1' failed with code: " + execution.Timeout + ". Non-existent directory?", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+              MessageBox.Show("'ls -1' failed with code: " + execution.ExitCode + ". Non-existent directory?", "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
             else
               MessageBox.Show(cmdErr, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
 
@@ -401,20 +401,20 @@ public partial class RemoteFileDialog : BaseForm2
       return;
     }
 
-    if (_CommandExecution.Connect(0))
+    if (_CommandExecution.WaitForExit(0))
     {
       this.ShowProgress = false;	// Prior to directory showing to allow directory change on double-click
-      if (_CommandExecution.Timeout == 0 || _CommandExecution.Lines.Count != 0)
+      if (_CommandExecution.ExitCode == 0 || _CommandExecution.Lines.Count != 0)
       {
         tmCommandExecution.Enabled = false;
-        PopulateList(_CommandExecution.Lines, _CommandExecution.Banner);
+        PopulateList(_CommandExecution.Lines, _CommandExecution.ErrorOutput);
 
         this.RequestedDirectory = null;
       }
       else
       {
         tmCommandExecution.Enabled = false;
-        MessageBox.Show("Command returned with code: " + _CommandExecution.Timeout, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+        MessageBox.Show("Command returned with code: " + _CommandExecution.ExitCode, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
         this.RequestedDirectory = null;
       }
 
@@ -463,7 +463,7 @@ public partial class RemoteFileDialog : BaseForm2
 
     foreach (string line in lst)
     {
-      int inx = (int)EntryKind.File;
+      int imageIndex = (int)EntryKind.File;
       string filename = line;
 
       if (string.IsNullOrEmpty(line))
@@ -474,15 +474,15 @@ public partial class RemoteFileDialog : BaseForm2
         switch(line[line.Length - 1])
         {
           case '/':
-            inx = (int)EntryKind.Folder2;
+            imageIndex = (int)EntryKind.Folder2;
             break;
           case '*':
-            inx = (int)EntryKind.Executable;
+            imageIndex = (int)EntryKind.Executable;
             break;
           case '|':
           case '@':
           case '=':
-            inx = (int)EntryKind.Link;
+            imageIndex = (int)EntryKind.Link;
             break;
         }
         filename = line.TrimEnd(suffixes);
@@ -495,29 +495,29 @@ public partial class RemoteFileDialog : BaseForm2
             if (!line.StartsWith("- "))
               break;
             filename = line.Substring(2);
-            inx = (int)EntryKind.File;
+            imageIndex = (int)EntryKind.File;
             break;
           case 'd':
             if (!line.StartsWith("d "))
               break;
             filename = line.Substring(2);
-            inx = (int)EntryKind.Folder2;
+            imageIndex = (int)EntryKind.Folder2;
             break;
           case 'l':
             if (line.StartsWith("ld "))
             {
               filename = line.Substring(3);
-              inx = (int)EntryKind.Folder2;
+              imageIndex = (int)EntryKind.Folder2;
             }
             else if (line.StartsWith("l- "))
             {
               filename = line.Substring(3);
-              inx = (int)EntryKind.File;
+              imageIndex = (int)EntryKind.File;
             }
             else if (line.StartsWith("l? "))
             {
               filename = line.Substring(3);
-              inx = (int)EntryKind.File;
+              imageIndex = (int)EntryKind.File;
             }
             break;
           case 's':
@@ -532,7 +532,7 @@ public partial class RemoteFileDialog : BaseForm2
       SizeF filenameWidth = g.MeasureString(filename, lvFiles.Font);
       int tempwidth = (int)filenameWidth.Width;
       maxWidth = Math.Max(maxWidth, tempwidth);
-      lvFiles.Items.Add(filename, inx);
+      lvFiles.Items.Add(filename, imageIndex);
     }
 
 

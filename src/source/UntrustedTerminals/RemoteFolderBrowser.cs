@@ -151,33 +151,33 @@ public class RemoteFolderBrowser : BaseForm2
 			{
 				return;
 			}
-			if (asyncHandle.Connect(300))
+			if (asyncHandle.WaitForExit(300))
 			{
 				using (asyncHandle)
 				{
-					if (asyncHandle.Timeout == 0 || (asyncHandle.Lines != null && asyncHandle.Lines.Count != 0))
+					if (asyncHandle.ExitCode == 0 || (asyncHandle.Lines != null && asyncHandle.Lines.Count != 0))
 					{
 						if (UsesFlagListing && asyncHandle.Lines != null && asyncHandle.Lines.Count != 0 && asyncHandle.Lines[0].StartsWith("opendir failed"))
 						{
-							ShowListing(asyncHandle.Lines, asyncHandle.Banner);
+							ShowListing(asyncHandle.Lines, asyncHandle.ErrorOutput);
 							throw new Exception(asyncHandle.Lines[0]);
 						}
 						timer.Enabled = false;
-						ShowListing(asyncHandle.Lines, asyncHandle.Banner);
+						ShowListing(asyncHandle.Lines, asyncHandle.ErrorOutput);
 						NodeBeingLoaded = null;
 						PendingCommand = null;
 					}
 					else
 					{
 						timer.Enabled = false;
-						string text2 = asyncHandle.Banner;
-						if (string.IsNullOrEmpty(text2))
+						string errorOutput = asyncHandle.ErrorOutput;
+						if (string.IsNullOrEmpty(errorOutput))
 						{
-							MessageBox.Show("'ls -1' failed with code: " + asyncHandle.Timeout.ToString() + ". Non-existent directory?", "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+							MessageBox.Show("'ls -1' failed with code: " + asyncHandle.ExitCode.ToString() + ". Non-existent directory?", "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
 						}
 						else
 						{
-							MessageBox.Show(text2, "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+							MessageBox.Show(errorOutput, "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
 						}
 						PendingCommand = null;
 						NodeBeingLoaded = null;
@@ -208,19 +208,19 @@ public class RemoteFolderBrowser : BaseForm2
 			HideProgress();
 			return;
 		}
-		if (PendingCommand.Connect(0))
+		if (PendingCommand.WaitForExit(0))
 		{
 			HideProgress();
-			if (PendingCommand.Timeout == 0 || (PendingCommand.Lines != null && PendingCommand.Lines.Count != 0))
+			if (PendingCommand.ExitCode == 0 || (PendingCommand.Lines != null && PendingCommand.Lines.Count != 0))
 			{
 				timer.Enabled = false;
-				ShowListing(PendingCommand.Lines, PendingCommand.Banner);
+				ShowListing(PendingCommand.Lines, PendingCommand.ErrorOutput);
 				NodeBeingLoaded = null;
 			}
 			else
 			{
 				timer.Enabled = false;
-				MessageBox.Show("Command returned with code: " + PendingCommand.Timeout, "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
+				MessageBox.Show("Command returned with code: " + PendingCommand.ExitCode, "Error", MessageBoxButtons.OK, MessageBoxIcon.Hand);
 				NodeBeingLoaded = null;
 			}
 			PendingCommand.Dispose();
@@ -261,19 +261,19 @@ public class RemoteFolderBrowser : BaseForm2
 			{
 				if (line.StartsWith("d "))
 				{
-					TreeNode treeNode2 = NodeBeingLoaded.Nodes.Add(line.Substring(2, line.Length - 2), line.Substring(2, line.Length - 2));
-					treeNode2.Nodes.Add("", "");
+					TreeNode child = NodeBeingLoaded.Nodes.Add(line.Substring(2, line.Length - 2), line.Substring(2, line.Length - 2));
+					child.Nodes.Add("", "");
 				}
 			}
 			else if (line.EndsWith("/"))
 			{
-				TreeNode treeNode3 = NodeBeingLoaded.Nodes.Add(line.Substring(0, line.Length - 1), line.Substring(0, line.Length - 1));
-				treeNode3.Nodes.Add("", "");
+				TreeNode child = NodeBeingLoaded.Nodes.Add(line.Substring(0, line.Length - 1), line.Substring(0, line.Length - 1));
+				child.Nodes.Add("", "");
 			}
 		}
 	}
 
-	protected void NavigateTo(string s)
+	protected void NavigateTo(string path)
 	{
 		if (system == null)
 		{
@@ -283,25 +283,24 @@ public class RemoteFolderBrowser : BaseForm2
 		{
 			LoadRoot();
 		}
-		string[] array = s.Split('/');
+		string[] array = path.Split('/');
 		TreeNodeCollection treeNodeCollection = tvDirectories.Nodes[0].Nodes;
-		string[] array2 = array;
-		foreach (string text in array2)
+		foreach (string text in array)
 		{
 			if (!(text == ""))
 			{
-				int num = treeNodeCollection.IndexOfKey(text);
-				if (num < 0)
+				int index = treeNodeCollection.IndexOfKey(text);
+				if (index < 0)
 				{
 					return;
 				}
-				treeNodeCollection[num].Expand();
-				tvDirectories.SelectedNode = treeNodeCollection[num];
-				LoadChildren(treeNodeCollection[num]);
-				treeNodeCollection = treeNodeCollection[num].Nodes;
+				treeNodeCollection[index].Expand();
+				tvDirectories.SelectedNode = treeNodeCollection[index];
+				LoadChildren(treeNodeCollection[index]);
+				treeNodeCollection = treeNodeCollection[index].Nodes;
 			}
 		}
-		txtFolder.Text = s;
+		txtFolder.Text = path;
 	}
 
 	private void RemoteFolderBrowserForm_Load(object sender, EventArgs e)
