@@ -53,7 +53,7 @@ internal class TreeLineElement : FrameworkElement
     {
         base.OnMouseDown(e);
         if (e.ChangedButton == System.Windows.Input.MouseButton.Left && Row != null && Row.CreateState().HasChildren)
-            Row.Expanded = !Row.Expanded;
+            Row.Collapsed = !Row.Collapsed;
     }
 
     protected override void OnPreviewMouseDown(System.Windows.Input.MouseButtonEventArgs e)
@@ -89,16 +89,16 @@ internal class TreeLineElement : FrameworkElement
                     Rect rec = new Rect(x, -1, bounds, ActualHeight + 2);
 
                     drawingContext.DrawSegment(dotPen, rec.Left, y, rec.Right, y);
-                    if ((data.IsHidden == false && data.IsLastVisible == false) ||
-                        (data.IsHidden == false && data.IsLastVisible && data.Depth != 0))
+                    if ((data.IsLastVisible == false && data.IsFirstVisible == false) ||
+                        (data.IsLastVisible == false && data.IsFirstVisible && data.Depth != 0))
                     {
                         drawingContext.DrawSegment(dotPen, rec.Left, y, rec.Left, rec.Bottom);
                         drawingContext.DrawSegment(dotPen, rec.Left, y, rec.Left, rec.Top);
                     }
-                    else if (data.IsHidden == false && data.IsLastVisible && data.Depth == 0)
+                    else if (data.IsLastVisible == false && data.IsFirstVisible && data.Depth == 0)
                         drawingContext.DrawSegment(dotPen, rec.Left, y, rec.Left, rec.Bottom);
-                    else if ((data.IsHidden && data.IsLastVisible == false) ||
-                        (data.IsHidden && data.IsLastVisible && data.Depth != 0))
+                    else if ((data.IsLastVisible && data.IsFirstVisible == false) ||
+                        (data.IsLastVisible && data.IsFirstVisible && data.Depth != 0))
                         drawingContext.DrawSegment(dotPen, rec.Left, y, rec.Left, rec.Top);
 
                     for (int i = 0; i < 63; i++)
@@ -122,7 +122,7 @@ internal class TreeLineElement : FrameworkElement
                 drawingContext.DrawRectangle(owner.Background, solidPen, new Rect(x - 4, y - 4, 8, 8));
                 int offset = 3;
                 drawingContext.DrawLine(solidPen, new Point(x - offset, y), new Point(x + offset - 1, y));
-                if (data.IsExpanded)
+                if (data.IsCollapsed)
                 {
                     drawingContext.DrawLine(solidPen, new Point(x, y - offset), new Point(x, y + offset - 1));
                 }

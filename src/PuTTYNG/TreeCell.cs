@@ -42,13 +42,12 @@ internal class TreeCell : DataGridViewTextBoxCell
         {
             if (column == null || column.ShowLines)
             {
-                //IsHidden: the node is the last sibling; IsLastVisible: it is the first one
                 graphics.DrawLine(dotPen, x, y, x + NodeWidth - NodeMargin, y);
-                if (!data.IsHidden && (!data.IsLastVisible || data.Depth != 0))
+                if (!data.IsLastVisible && (!data.IsFirstVisible || data.Depth != 0))
                     graphics.DrawLine(dotPen, x, top, x, bottom);
-                else if (!data.IsHidden)
+                else if (!data.IsLastVisible)
                     graphics.DrawLine(dotPen, x, y, x, bottom);
-                else if (!data.IsLastVisible || data.Depth != 0)
+                else if (!data.IsFirstVisible || data.Depth != 0)
                     graphics.DrawLine(dotPen, x, top, x, y);
                 for (int i = 0; i < 63; i++)
                     if ((data.VisibilityMask & (1ul << i)) != 0)
@@ -63,8 +62,7 @@ internal class TreeCell : DataGridViewTextBoxCell
                     graphics.FillRectangle(background, x - 4, y - 4, 8, 8);
                 graphics.DrawRectangle(solidPen, x - 4, y - 4, 8, 8);
                 graphics.DrawLine(solidPen, x - 2, y, x + 2, y);
-                //IsExpanded: the node is collapsed
-                if (data.IsExpanded)
+                if (data.IsCollapsed)
                     graphics.DrawLine(solidPen, x, y - 2, x, y + 2);
             }
         }

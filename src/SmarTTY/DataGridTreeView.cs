@@ -301,7 +301,7 @@ public class DataGridTreeView : StyledDataGridView, IGridOwner
         {
             if (this.CurrentNode is var o && o != null)
             {
-                o.Expanded = e.KeyCode == Keys.Left;
+                o.Collapsed = e.KeyCode == Keys.Left;
             }
         }
 
@@ -336,7 +336,7 @@ public class DataGridTreeView : StyledDataGridView, IGridOwner
 
     public void OnNodeChanged(NodeChangeArgs e)
     {
-        if (e is NodeChangeArgs.ExpandedChanged f && f.Node.Expanded)
+        if (e is NodeChangeArgs.ExpandedChanged f && f.Node.Collapsed)
         {
             this.nodeToggled?.Invoke(this, f.Node);
         }
@@ -403,7 +403,7 @@ public class DataGridTreeView : StyledDataGridView, IGridOwner
 
                 if (n.Children.Count > 0 || n.LoadCallback != null)
                 {
-                    n.Expanded = !n.Expanded;
+                    n.Collapsed = !n.Collapsed;
                 }
 
                 return;
@@ -533,9 +533,9 @@ public class DataGridTreeView : StyledDataGridView, IGridOwner
     bool refreshPending;
     int suspendCount;
 
-    public bool IsRowShown(int rowIndex)
+    public bool IsRowExpanded(int rowIndex)
     {
-        return !this.GetNode(rowIndex).Expanded;
+        return !this.GetNode(rowIndex).Collapsed;
     }
 
     protected override bool ProcessDialogKey(Keys keyData)

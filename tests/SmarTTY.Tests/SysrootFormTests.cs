@@ -444,7 +444,7 @@ public class SysrootFormTests : IDisposable
 			root.Children.Add(a);
 			root.Children.Add(lazy);
 			a.Children.Add(new TreeItem("a1"));
-			lazy.Expanded = true;	//"Expanded" set means collapsed
+			lazy.Collapsed = true;
 			grid.Flattener.Add(root);
 			form.Show();
 			Application.DoEvents();
@@ -467,9 +467,9 @@ public class SysrootFormTests : IDisposable
 			Assert.Equal("root,a,a1,lazy,loaded", Rows());
 
 			//Filter: only the branches with a match stay
-			TreeItem.HideMatching(root, item => item.Text == "loaded");
+			TreeItem.ShowMatching(root, item => item.Text == "loaded");
 			Assert.Equal("root,lazy,loaded", Rows());
-			TreeItem.Collapse(root);
+			TreeItem.ShowSubtree(root);
 			Assert.Equal("root,a,a1,lazy,loaded", Rows());
 
 			//Tree lines and +/- boxes are painted left of the text

@@ -10,8 +10,8 @@ public class TreeItem
     public string Text;
     public object Tag;
 
-    private bool expanded;
-    private bool visible;
+    private bool collapsed;
+    private bool hidden;
     private int level;
     internal int index;
     public readonly TreeItemCollection Children;
@@ -35,15 +35,15 @@ public class TreeItem
             Node = this,
             Text = Text,
             HasChildren = Children.Count > 0 || LoadCallback != null,
-            IsLastVisible = ParentCollection != null && ParentCollection.FirstVisibleIndex == index,
-            IsHidden = IsFiltered,
+            IsFirstVisible = ParentCollection != null && ParentCollection.FirstVisibleIndex == index,
+            IsLastVisible = IsLastVisible,
             Depth = Level,
-            IsExpanded = Expanded,
+            IsCollapsed = Collapsed,
             Order = SortOrder
         };
         for (TreeItem parent = Parent; parent != null; parent = parent.Parent)
         {
-            if (!parent.IsFiltered)
+            if (!parent.IsLastVisible)
             {
                 int parentLevel = parent.Level;
                 if (parentLevel >= 63)
@@ -73,13 +73,13 @@ public class TreeItem
 
     public TreeItem Parent => ParentCollection?.owner;
 
-    public bool Expanded
+    public bool Collapsed
     {
-        get => expanded;
+        get => collapsed;
         set {
-            if (expanded == value)
+            if (collapsed == value)
                 return;
-            expanded = value;
+            collapsed = value;
             if (ParentCollection != null && ParentCollection.Listener != null)
             {
                 ParentCollection.Listener.OnNodeChanged(
@@ -99,11 +99,11 @@ public class TreeItem
                     MessageBox.Show(ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 }
             }
-            OnExpandedChanged(value);
+            OnCollapsedChanged(value);
         }
     }
 
-    protected virtual void OnExpandedChanged(bool value)
+    protected virtual void OnCollapsedChanged(bool value)
     {
     }
 
@@ -114,18 +114,18 @@ public class TreeItem
         return Children;
     }
 
-    public virtual bool Visible
+    public virtual bool Hidden
     {
-        get => visible;
+        get => hidden;
         set {
-            if (visible == value)
+            if (hidden == value)
                 return;
-            visible = value;
+            hidden = value;
             ParentCollection?.OnVisibilityChanged(this, value);
         }
     }
 
-    public bool IsFiltered => ParentCollection != null && ParentCollection.LastVisibleIndex == index;
+    public bool IsLastVisible => ParentCollection != null && ParentCollection.LastVisibleIndex == index;
 
     internal void SetDepth(int depth)
     {
@@ -134,31 +134,31 @@ public class TreeItem
             child.SetDepth(depth + 1);
     }
 
-    public static void Collapse(TreeItem item)
+    public static void ShowSubtree(TreeItem item)
     {
-        item.Visible = false;
+        item.Hidden = false;
         foreach (TreeItem child in item.Children)
-            Collapse(child);
+            ShowSubtree(child);
     }
 
-    public static void Expand(TreeItem item)
+    public static void HideSubtree(TreeItem item)
     {
-        item.Visible = true;
+        item.Hidden = true;
         foreach (TreeItem child in item.Children)
-            Expand(child);
+            HideSubtree(child);
     }
 
-    public static bool HideMatching(TreeItem item, NodePredicate predicate)
+    public static bool ShowMatching(TreeItem item, NodePredicate predicate)
     {
         if (predicate(item))
         {
-            Collapse(item);
+            ShowSubtree(item);
             return true;
         }
         bool anyMatch = false;
         foreach (TreeItem child in item.Children)
-            anyMatch |= HideMatching(child, predicate);
-        item.Visible = !anyMatch;
+            anyMatch |= ShowMatching(child, predicate);
+        item.Hidden = !anyMatch;
         return anyMatch;
     }
 
@@ -167,22 +167,22 @@ public class TreeItem
         switch (visitor(item))
         {
             case VisitAction.Exclude:
-                Expand(item);
+                HideSubtree(item);
                 return false;
             case VisitAction.Include:
-                Collapse(item);
+                ShowSubtree(item);
                 return true;
             case VisitAction.IncludeLeaf:
-                Expand(item);
-                item.Visible = false;
+                HideSubtree(item);
+                item.Hidden = false;
                 return true;
             default:
                 bool anyMatch = false;
                 foreach (TreeItem child in item.Children)
                     anyMatch |= ApplyVisitor(child, visitor, expandMatches);
-                item.Visible = !anyMatch;
+                item.Hidden = !anyMatch;
                 if (anyMatch & expandMatches)
-                    item.Expanded = false;
+                    item.Collapsed = false;
                 return anyMatch;
         }
     }
@@ -221,7 +221,7 @@ public class TreeItem
         if (!secondResult.HasValue)
             secondResult = anyMatch;
         bool match = firstResult.Value && secondResult.Value;
-        item.Visible = !match;
+        item.Hidden = !match;
         return match;
     }
 
@@ -240,7 +240,7 @@ public class TreeItem
         if (!thirdResult.HasValue)
             thirdResult = anyMatch;
         bool match = firstResult.Value && secondResult.Value && thirdResult.Value;
-        item.Visible = !match;
+        item.Hidden = !match;
         return match;
     }
 
@@ -249,10 +249,10 @@ public class TreeItem
         public TreeItem Node;
         public string Text;
         public bool HasChildren;
+        public bool IsFirstVisible;
         public bool IsLastVisible;
-        public bool IsHidden;
         public int Depth;
-        public bool IsExpanded;
+        public bool IsCollapsed;
         public ulong VisibilityMask;
         public List<int> DeepLevels;
         public int Order;
@@ -309,7 +309,7 @@ public class TreeItem
             item.ParentCollection = this;
             item.SetDepth(owner == null ? 0 : owner.level + 1);
             item.index = items.Count - 1;
-            if (!item.Visible)
+            if (!item.Hidden)
             {
                 if (firstVisible == -1)
                     firstVisible = item.index;
@@ -382,7 +382,7 @@ public class TreeItem
             for (int i = 0; i < items.Count; i++)
             {
                 items[i].index = i;
-                if (!items[i].Visible)
+                if (!items[i].Hidden)
                 {
                     if (firstVisible == -1)
                         firstVisible = i;
@@ -416,12 +416,12 @@ public class TreeItem
         {
             foreach (TreeItem item in items)
             {
-                if (!item.Visible)
+                if (!item.Hidden)
                 {
                     if (item == target)
                         targetIndex = result.Count;
                     result.Add(item);
-                    if (!item.Expanded)
+                    if (!item.Collapsed)
                         item.Children.CollectVisibleNodes(result, target, ref targetIndex);
                 }
             }
@@ -436,7 +436,7 @@ public class TreeItem
                     int next = -1;
                     for (int i = item.index + 1; i < items.Count; i++)
                     {
-                        if (!items[i].Visible)
+                        if (!items[i].Hidden)
                         {
                             next = i;
                             break;
@@ -449,7 +449,7 @@ public class TreeItem
                     int previous = -1;
                     for (int i = item.index - 1; i >= 0; i--)
                     {
-                        if (!items[i].Visible)
+                        if (!items[i].Hidden)
                         {
                             previous = i;
                             break;
