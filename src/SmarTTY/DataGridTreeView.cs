@@ -80,25 +80,25 @@ public class DataGridTreeView : StyledDataGridView, IGridOwner
     {
         add 
         {
-            NodeToggledHandler o2, o3;
+            NodeToggledHandler current, updated;
             do
             {
-                o2 = this.nodeToggled;
-                o3 = (NodeToggledHandler)Delegate.Combine(o2, value);
-            } while (System.Threading.Interlocked.CompareExchange<NodeToggledHandler>(ref this.nodeToggled, o3, o2) != o2);
+                current = this.nodeToggled;
+                updated = (NodeToggledHandler)Delegate.Combine(current, value);
+            } while (System.Threading.Interlocked.CompareExchange<NodeToggledHandler>(ref this.nodeToggled, updated, current) != current);
         }
         remove 
         {
-            NodeToggledHandler o2, o3;
+            NodeToggledHandler current, updated;
             do
             {
-                o2 = this.nodeToggled;
-                o3 = (NodeToggledHandler)Delegate.Remove(o2, value);
-            } while (System.Threading.Interlocked.CompareExchange<NodeToggledHandler>(ref this.nodeToggled, o3, o2) != o2);
+                current = this.nodeToggled;
+                updated = (NodeToggledHandler)Delegate.Remove(current, value);
+            } while (System.Threading.Interlocked.CompareExchange<NodeToggledHandler>(ref this.nodeToggled, updated, current) != current);
         }
     }
 
-    public readonly TreeItem.TreeItemCollection Flattener;
+    public readonly TreeItem.TreeItemCollection Nodes;
     private Object userData;
     public Object UserData { get { return this.userData; } set { this.userData = value; } }
 
@@ -111,7 +111,7 @@ public class DataGridTreeView : StyledDataGridView, IGridOwner
         this.SetStyle(ControlStyles.OptimizedDoubleBuffer | ControlStyles.AllPaintingInWmPaint, true);
         this.SetStyle(ControlStyles.EnableNotifyMessage, true);
 
-        this.Flattener = new TreeItem.TreeItemCollection(this);
+        this.Nodes = new TreeItem.TreeItemCollection(this);
         this.RowTemplate = new TreeRow();
     }
 
@@ -141,7 +141,7 @@ public class DataGridTreeView : StyledDataGridView, IGridOwner
 
     public void ClearNodes()
     {
-        this.Flattener.Clear();
+        this.Nodes.Clear();
         this.visibleNodes = null;
         this.RowCount = 0;
     }
@@ -152,11 +152,11 @@ public class DataGridTreeView : StyledDataGridView, IGridOwner
         if (this.visibleNodes != null)
             return -1;
 
-        List<TreeItem> o1 = new List<TreeItem>();
-        int iCursNext = -1;
-        this.Flattener.CollectVisibleNodes(o1, this.selectedNode, ref iCursNext);
-        this.visibleNodes = o1;
-        return iCursNext;
+        List<TreeItem> nodes = new List<TreeItem>();
+        int selectedIndex = -1;
+        this.Nodes.CollectVisibleNodes(nodes, this.selectedNode, ref selectedIndex);
+        this.visibleNodes = nodes;
+        return selectedIndex;
     }
 
     private TreeItem GetNode(int rowIndex)
@@ -299,9 +299,9 @@ public class DataGridTreeView : StyledDataGridView, IGridOwner
     {
         if (e.KeyCode == Keys.Left || e.KeyCode == Keys.Right)
         {
-            if (this.CurrentNode is var o && o != null)
+            if (this.CurrentNode is var node && node != null)
             {
-                o.Collapsed = e.KeyCode == Keys.Left;
+                node.Collapsed = e.KeyCode == Keys.Left;
             }
         }
 
@@ -342,10 +342,10 @@ public class DataGridTreeView : StyledDataGridView, IGridOwner
         }
 
         this.visibleNodes = null;
-        this.DpiScaling();
+        this.RefreshRows();
     }
 
-    public void DpiScaling()
+    public void RefreshRows()
     {
         if (this.suspendCount > 0)
         {
@@ -355,15 +355,15 @@ public class DataGridTreeView : StyledDataGridView, IGridOwner
 
         int n = this.BuildVisibleNodes();
         
-        int oiFirstDisplayedScrollingRowIndex = this.FirstDisplayedScrollingRowIndex;
+        int firstDisplayedRow = this.FirstDisplayedScrollingRowIndex;
 
         this.RowCount = 0;
         this.RowCount = this.visibleNodes.Count;
 
-        if (oiFirstDisplayedScrollingRowIndex != -1)
+        if (firstDisplayedRow != -1)
         {
-            if (oiFirstDisplayedScrollingRowIndex < this.RowCount)
-                this.FirstDisplayedScrollingRowIndex = oiFirstDisplayedScrollingRowIndex;
+            if (firstDisplayedRow < this.RowCount)
+                this.FirstDisplayedScrollingRowIndex = firstDisplayedRow;
         }
 
         if (n != -1 && n < this.Rows.Count)
@@ -433,7 +433,7 @@ public class DataGridTreeView : StyledDataGridView, IGridOwner
             if (Interlocked.Decrement(ref this.owner.suspendCount) == 0)
             {
                 if (this.owner.refreshPending)
-                    this.owner.DpiScaling();
+                    this.owner.RefreshRows();
                 else
                     this.owner.Invalidate();
                 this.owner.refreshPending = false;
@@ -479,18 +479,18 @@ public class DataGridTreeView : StyledDataGridView, IGridOwner
     {
         get
         {
-            List<TreeItem> o = new List<TreeItem>();
+            List<TreeItem> nodes = new List<TreeItem>();
 
             if (this.SelectedRows != null)
             {
                 foreach (DataGridViewRow row in this.SelectedRows)
                 {
                     TreeItem s = this.GetNode(row.Index);
-                    o.Add(s);
+                    nodes.Add(s);
                 }
             }
 
-            return o;
+            return nodes;
         }
     }
 
@@ -500,33 +500,33 @@ public class DataGridTreeView : StyledDataGridView, IGridOwner
     {
         add
         {
-            RowPaintingHandler o2, o3;
+            RowPaintingHandler current, updated;
             do
             {
-                o2 = this.rowPainting;
-                o3 = (RowPaintingHandler)Delegate.Combine(o2, value);
-            } while (System.Threading.Interlocked.CompareExchange<RowPaintingHandler>(ref this.rowPainting, o3, o2) != o2);
+                current = this.rowPainting;
+                updated = (RowPaintingHandler)Delegate.Combine(current, value);
+            } while (System.Threading.Interlocked.CompareExchange<RowPaintingHandler>(ref this.rowPainting, updated, current) != current);
         }
         remove
         {
-            RowPaintingHandler o2, o3;
+            RowPaintingHandler current, updated;
             do
             {
-                o2 = this.rowPainting;
-                o3 = (RowPaintingHandler)Delegate.Remove(o2, value);
-            } while (System.Threading.Interlocked.CompareExchange<RowPaintingHandler>(ref this.rowPainting, o3, o2) != o2);
+                current = this.rowPainting;
+                updated = (RowPaintingHandler)Delegate.Remove(current, value);
+            } while (System.Threading.Interlocked.CompareExchange<RowPaintingHandler>(ref this.rowPainting, updated, current) != current);
         }
     }
 
     protected void RaiseRowPainting(DataGridViewRow row, int rowIndex)
     {
-        TreeItem o = this.GetNode(rowIndex);
-        if (o == null)
+        TreeItem node = this.GetNode(rowIndex);
+        if (node == null)
             return;
 
         if (this.rowPainting != null)
         {
-            this.rowPainting(this, o, row);
+            this.rowPainting(this, node, row);
         }
     }
 

@@ -445,7 +445,7 @@ public class SysrootFormTests : IDisposable
 			root.Children.Add(lazy);
 			a.Children.Add(new TreeItem("a1"));
 			lazy.Collapsed = true;
-			grid.Flattener.Add(root);
+			grid.Nodes.Add(root);
 			form.Show();
 			Application.DoEvents();
 			string Rows() => string.Join(",", Enumerable.Range(0, grid.RowCount).Select(i => grid[0, i].FormattedValue.ToString()));
