@@ -10,9 +10,9 @@ public class DataGridTreeView : StyledDataGridView, IGridOwner
     {
         protected override void Paint(System.Drawing.Graphics graphics, System.Drawing.Rectangle clipBounds, System.Drawing.Rectangle rowBounds, int rowIndex, System.Windows.Forms.DataGridViewElementStates rowState, bool isFirstDisplayedRow, bool isLastVisibleRow)
         {
-            if (DataGridView is var t && t is DataGridTreeView)
+            if (DataGridView is DataGridTreeView tree)
             {
-                (DataGridView as DataGridTreeView).RaiseRowPainting(this, rowIndex);
+                tree.RaiseRowPainting(this, rowIndex);
             }
 
             base.Paint(graphics, clipBounds, rowBounds, rowIndex, rowState, isFirstDisplayedRow, isLastVisibleRow);
@@ -262,8 +262,7 @@ public class DataGridTreeView : StyledDataGridView, IGridOwner
                         {
                             if (y == -1)
                             {
-                                var z = this.GetRowDisplayRectangle(i, false);
-                                y = z.Top;
+                                y = this.GetRowDisplayRectangle(i, false).Top;
                             }
 
                             DataGridViewRow r = Rows[i];
@@ -390,7 +389,7 @@ public class DataGridTreeView : StyledDataGridView, IGridOwner
 
     protected override void OnCellMouseDown(DataGridViewCellMouseEventArgs e)
     {
-        if (e.ColumnIndex!=-1 && e.RowIndex != -1 && (DataGridViewColumn)this.Columns[e.ColumnIndex] is TreeColumn)
+        if (e.ColumnIndex!=-1 && e.RowIndex != -1 && this.Columns[e.ColumnIndex] is TreeColumn)
         {
             if (e.Location.X < this[e.ColumnIndex, e.RowIndex].InheritedStyle.Padding.Left)
             {

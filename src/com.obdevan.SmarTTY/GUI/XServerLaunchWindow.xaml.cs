@@ -78,7 +78,7 @@ namespace SmarTTY.GUI
                     connectionAttempt = null;
                 }
             }
-            return (TcpClient)dispatcher.Invoke((Func<TcpClient>)(() =>
+            return dispatcher.Invoke((Func<TcpClient>)(() =>
             {
                 ControllerImpl controller = new ControllerImpl(testClient, connectionAttempt, settings);
                 XServerLaunchWindow res = new XServerLaunchWindow(controller) { Owner = parent };

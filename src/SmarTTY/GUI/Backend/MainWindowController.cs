@@ -199,7 +199,7 @@ namespace SmarTTY.GUI.Backend
                 {
                     Dispatcher.BeginInvoke(new Action(() => ActiveSessionIndex = prevValue), System.Windows.Threading.DispatcherPriority.ContextIdle);
                 }
-                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(SmarTTY.GUI.Backend.MainWindowController.ActiveSessionIndex)));
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(ActiveSessionIndex)));
                 PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(ActiveSession)));
                 OnActiveTabChanged(ActiveSession, ActiveSession?.ActiveTab);
                 ActiveSession?.SCPController?.SendUpdateEventsAndGetStatistics();
@@ -290,7 +290,7 @@ namespace SmarTTY.GUI.Backend
             try
             {
                 if (Settings.FontName != null && Settings.FontSize != 0)
-                    res.Font = new System.Drawing.Font(Settings.FontName, (float)Settings.FontSize);
+                    res.Font = new System.Drawing.Font(Settings.FontName, Settings.FontSize);
             }
             catch
             {
@@ -1211,7 +1211,7 @@ namespace SmarTTY.GUI.Backend
                     }
 
                     var st = aSession.Session.TransferCounters;
-                    Status2 = $"{TextHelpers.FormatByteSize((long)st.Written, false)}B sent, {TextHelpers.FormatByteSize((long)st.Read, false)}B received";
+                    Status2 = $"{TextHelpers.FormatByteSize(st.Written, false)}B sent, {TextHelpers.FormatByteSize(st.Read, false)}B received";
                     foreach (var session in _Controller.AllSessions)
                     {
                         try

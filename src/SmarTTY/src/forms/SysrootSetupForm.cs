@@ -411,10 +411,9 @@ public class SysrootSetupForm : BaseForm2
         }
         catch (Exception e)
         {
-            Exception copyOfExceptionForClosureToColudCapture = e;
             completedTask = new ThreadStart(delegate()
             {
-                MessageBox.Show(copyOfExceptionForClosureToColudCapture.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(e.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
                 pnlProgress.Visible = false;
                 btnMake.Enabled = true;
                 progressUpdateTimer.Enabled = false;
