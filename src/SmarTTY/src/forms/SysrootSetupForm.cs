@@ -36,7 +36,7 @@ public class SysrootSetupForm : BaseForm2
         }
     }
 
-    protected void StartPreparation(string toolchainDir, string gccExe, string sysroot, string target, string qmakeArch)
+    protected void StartPreparation(string toolchainDir, string gccExe, string sysroot, string target, string qmakePath)
     {
         try
         {
@@ -47,7 +47,7 @@ public class SysrootSetupForm : BaseForm2
             pnlProgress.Visible = true;
             btnMake.Enabled = false;
 
-            string uname = txtLinuxMachine.Text;
+            string hostName = txtLinuxMachine.Text;
             string[] watchedPaths = new[] { "/lib", "/usr/include/qt4", "/usr/lib", "/usr/share/qt4/mkspecs" };
             bool noArchive = false;
 
@@ -61,7 +61,7 @@ public class SysrootSetupForm : BaseForm2
 
             new Thread(new ThreadStart(delegate()
             {
-                StartToolchainBuild(sysroot, watchedPaths, noArchive, uname, qmakeArch, gccExe, target);
+                StartToolchainBuild(sysroot, watchedPaths, noArchive, hostName, qmakePath, gccExe, target);
             })).Start();
         }
         catch (Exception ex)
@@ -78,31 +78,31 @@ public class SysrootSetupForm : BaseForm2
         }
     }
 
-    void SampleDelegate(SshDirectoryTransfer.ProgressInfo thisIsTheParameter)
+    void OnTransferProgress(SshDirectoryTransfer.ProgressInfo progress)
     {
         if (cancelPressed)
         {
             throw new OperationCanceledException();
         }
 
-        string msgSuffix = thisIsTheParameter.Path;
-        if (msgSuffix != null && msgSuffix.StartsWith(currentSysroot, StringComparison.InvariantCultureIgnoreCase))
+        string relativePath = progress.Path;
+        if (relativePath != null && relativePath.StartsWith(currentSysroot, StringComparison.InvariantCultureIgnoreCase))
         {
-            msgSuffix = msgSuffix.Substring(currentSysroot.Length).Replace('\\', '/');
+            relativePath = relativePath.Substring(currentSysroot.Length).Replace('\\', '/');
         }
 
-        switch (thisIsTheParameter.Kind)
+        switch (progress.Kind)
         {
             case SshDirectoryTransfer.ProgressKind.Scanning:
                 status = string.Format("Scanning {0}...", watchedName);
                 break;
             case SshDirectoryTransfer.ProgressKind.Synchronizing:
                 status = string.Format("Synchronizing {0}...", watchedName);
-                if (msgSuffix != null)
+                if (relativePath != null)
                 {
                     lock (lines)
                     {
-                        lines.AppendLine(msgSuffix);
+                        lines.AppendLine(relativePath);
                     }
                 }
                 break;
@@ -110,8 +110,8 @@ public class SysrootSetupForm : BaseForm2
                 status = string.Format("Downloading external symbolic link targets for {0}...", watchedName);
                 break;
         }
-        processed = thisIsTheParameter.BytesDone;
-        total = thisIsTheParameter.BytesTotal;
+        processed = progress.BytesDone;
+        total = progress.BytesTotal;
     }
 
     void LogError(string line)
@@ -132,11 +132,11 @@ public class SysrootSetupForm : BaseForm2
 
     public static void PatchQmakeBinary(string qmakeTarget, string toolchainDir, string Sysroot, string target, int qtVersion)
     {
-        string alphaBraviaRoot = Path.Combine(Sysroot, "lib");
-        string alphaBraviaLib = Path.Combine(Sysroot, "usr", "lib");
+        string sysrootLib = Path.Combine(Sysroot, "lib");
+        string sysrootUsrLib = Path.Combine(Sysroot, "usr", "lib");
 
         string localQtLibPath;
-        QMakePatchQtInstallPath(qtVersion, target, Sysroot, alphaBraviaRoot, alphaBraviaLib, out localQtLibPath);
+        QMakePatchQtInstallPath(qtVersion, target, Sysroot, sysrootLib, sysrootUsrLib, out localQtLibPath);
         string localQtHeaderPath;
         QMakePatchQtIncludePath(qtVersion, target, Sysroot, out localQtHeaderPath);
 
@@ -236,16 +236,16 @@ public class SysrootSetupForm : BaseForm2
     }
 
     private static void QMakePatchQtInstallPath(int qtVersion, string sysrootLibFolder,
-        string Sysroot, string alphaBraviaRoot, string alphaBraviaLib,
+        string Sysroot, string sysrootLib, string sysrootUsrLib,
         out string localQtLibPath)
     {
-        if (qtVersion == 4 && !string.IsNullOrEmpty(sysrootLibFolder) && Directory.Exists(Path.Combine(alphaBraviaRoot, sysrootLibFolder)))
+        if (qtVersion == 4 && !string.IsNullOrEmpty(sysrootLibFolder) && Directory.Exists(Path.Combine(sysrootLib, sysrootLibFolder)))
         {
-            localQtLibPath = Path.Combine(alphaBraviaRoot, sysrootLibFolder);
+            localQtLibPath = Path.Combine(sysrootLib, sysrootLibFolder);
         }
-        else if (qtVersion == 5 && !string.IsNullOrEmpty(sysrootLibFolder) && Directory.Exists(Path.Combine(alphaBraviaLib, sysrootLibFolder)))
+        else if (qtVersion == 5 && !string.IsNullOrEmpty(sysrootLibFolder) && Directory.Exists(Path.Combine(sysrootUsrLib, sysrootLibFolder)))
         {
-            localQtLibPath = Path.Combine(alphaBraviaLib, sysrootLibFolder);
+            localQtLibPath = Path.Combine(sysrootUsrLib, sysrootLibFolder);
         }
         else
         {
@@ -253,10 +253,10 @@ public class SysrootSetupForm : BaseForm2
             try
             {
                 string sysrootParentName = Path.GetFileNameWithoutExtension(Path.GetDirectoryName(Sysroot));
-                if (Directory.Exists(Path.Combine(alphaBraviaRoot, sysrootParentName)))
+                if (Directory.Exists(Path.Combine(sysrootLib, sysrootParentName)))
                 {
 
-                    localQtLibPath = Path.Combine(alphaBraviaRoot, sysrootParentName);
+                    localQtLibPath = Path.Combine(sysrootLib, sysrootParentName);
                 }
             }
             catch
@@ -266,7 +266,7 @@ public class SysrootSetupForm : BaseForm2
             {
                 try
                 {
-                    foreach (string usrLibOrLibFolder in new[] { alphaBraviaRoot, alphaBraviaLib })
+                    foreach (string usrLibOrLibFolder in new[] { sysrootLib, sysrootUsrLib })
                     {
                         foreach (string path in Directory.GetFiles(usrLibOrLibFolder, "libQt*.so", SearchOption.AllDirectories))
                         {
@@ -285,7 +285,7 @@ public class SysrootSetupForm : BaseForm2
             }
             if (localQtLibPath == null)
             {
-                localQtLibPath = alphaBraviaRoot;
+                localQtLibPath = sysrootLib;
             }
         }
     }
@@ -314,10 +314,10 @@ public class SysrootSetupForm : BaseForm2
         string objCopyPath,
         string stripPath,
         string qmakeDir,
-        string alphaBraviaRoot)
+        string sysrootPath)
     {
         qmakeDir = qmakeDir.Replace('\\', '/');
-        alphaBraviaRoot = alphaBraviaRoot.Replace('\\', '/');
+        sysrootPath = sysrootPath.Replace('\\', '/');
         gccPath = gccPath.Replace('\\', '/');
         gXXPath = gXXPath.Replace('\\', '/');
         arPath = arPath.Replace('\\', '/');
@@ -383,12 +383,12 @@ public class SysrootSetupForm : BaseForm2
             writer.WriteLine(@"QMAKE_CFLAGS += -Wno-psabi");
             writer.WriteLine(@"QMAKE_CXXFLAGS += -Wno-psabi");
             writer.WriteLine("QMAKE_LIBDIR_QT       = {0}/usr/lib",
-                alphaBraviaRoot);
+                sysrootPath);
             writer.WriteLine(@"load(qt_config)");
         }
     }
 
-    protected void StartToolchainBuild(string sysroot, string[] subpaths, bool noArchive, string host, string qmakeArch, string gccExe, string target)
+    protected void StartToolchainBuild(string sysroot, string[] subpaths, bool noArchive, string host, string qmakePath, string gccExe, string target)
     {
         ThreadStart completedTask;
         try
@@ -396,10 +396,10 @@ public class SysrootSetupForm : BaseForm2
             currentSysroot = sysroot;
 
             GCCRaspberryRoot(sysroot, subpaths, noArchive, host,
-                qmakeArch, gccExe, target, remote,
+                qmakePath, gccExe, target, remote,
                 new LogCallback(LogError),
                 new MessageHandler<object, string>(LogOutput),
-                new SshDirectoryTransfer.ProgressHandler(SampleDelegate),
+                new SshDirectoryTransfer.ProgressHandler(OnTransferProgress),
                 new LogCallback(WatchedDirName));
 
             completedTask = new ThreadStart(delegate()
