@@ -117,18 +117,18 @@ public class SysrootSyncForm : BaseForm2
 
     void _btnSelectLinuxMachine_Click(object sender, EventArgs e)
     {
-        HostSelectionForm alf = new HostSelectionForm(false);
-        alf.ShowSelectionDialog();
+        HostSelectionForm form = new HostSelectionForm(false);
+        form.ShowSelectionDialog();
 
-        if (alf.SelectedSshSettings == null || alf.SelectedSession == null) return;
+        if (form.SelectedSshSettings == null || form.SelectedSession == null) return;
 
         if (_linuxMachineSshClient != null)
         {
             _linuxMachineSshClient.Dispose();
         }
 
-        _linuxMachineSshClient = alf.SelectedSession;
-        _txtLinuxMachine.Text = alf.SelectedSshSettings.HostName;
+        _linuxMachineSshClient = form.SelectedSession;
+        _txtLinuxMachine.Text = form.SelectedSshSettings.HostName;
     }
 
     void _rbSyncSelectedDirsOnly_CheckedChanged(object sender, EventArgs e)
@@ -189,9 +189,9 @@ public class SysrootSyncForm : BaseForm2
             {
                 _currentDirectoryDescription = string.Format("{0} ({1}/{2})", dirToCopy, ++counter, remoteDirsToSync.Length);
                 if (string.IsNullOrEmpty(dirToCopy) || !dirToCopy.StartsWith("/")) continue;
-                string sourceFilePath = (targetWindowsPath + dirToCopy).Replace('/', System.IO.Path.DirectorySeparatorChar);
+                string localDirPath = (targetWindowsPath + dirToCopy).Replace('/', System.IO.Path.DirectorySeparatorChar);
 
-                mirrorClient.DownloadDirectory(dirToCopy, sourceFilePath, null, null, false);
+                mirrorClient.DownloadDirectory(dirToCopy, localDirPath, null, null, false);
             }
 
             // Serialize the metadata to the file
@@ -216,11 +216,11 @@ public class SysrootSyncForm : BaseForm2
                 Close();
             }));
         }
-        catch (Exception ex_)
+        catch (Exception ex)
         {
             if (!IsDisposed) BeginInvoke(new ThreadStart(delegate()
             {
-                MessageBox.Show(ex_.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
+                MessageBox.Show(ex.Message, "Error", MessageBoxButtons.OK, MessageBoxIcon.Error);
 
                 ShowProgressPanel = false;
                 _btnSync.Enabled = true;
