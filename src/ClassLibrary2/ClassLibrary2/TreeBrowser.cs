@@ -54,20 +54,20 @@ public partial class TreeBrowser : UserControl
         else _treeView.ImageList = null;
 
         var optionsArray = widget.Filters;
-        ToolStripButton[] downCaster;
+        ToolStripButton[] buttons;
         if (optionsArray == null)
         {
             _checkboxes = null;
-            downCaster = null;
+            buttons = null;
         }
         else
         {
-            var array = new FilterButton[optionsArray.Length]; downCaster = new ToolStripButton[optionsArray.Length];
+            var array = new FilterButton[optionsArray.Length]; buttons = new ToolStripButton[optionsArray.Length];
             for (int i = 0; i < optionsArray.Length; i++)
             {
                 array[i] = new FilterButton(i, optionsArray[i], this);
                 FilterButton toolStripButton = array[i];
-                downCaster[i] = toolStripButton; 
+                buttons[i] = toolStripButton; 
                 if (_treeView.ImageList != null && optionsArray[i].Icon != null)
                 {
                     _treeView.ImageList.Images.Add(optionsArray[i].Icon);
@@ -80,7 +80,7 @@ public partial class TreeBrowser : UserControl
         EnterObjectEnumeration(_treeView.Nodes, widget.CreateRootSource(), null);
         // Invoke the FiltersChanged Handler
         if (FiltersChanged != null)
-            FiltersChanged(true, downCaster);
+            FiltersChanged(true, buttons);
         if (_treeView.Nodes.Count > 0)
         {
             _treeView.SelectedNode = _treeView.Nodes[0];
@@ -144,11 +144,11 @@ public partial class TreeBrowser : UserControl
         }
         catch (Exception e)
         {
-            ArbHandleException(e);
+            HandleException(e);
         }
     }
 
-    private void ArbHandleException(Exception e)
+    private void HandleException(Exception e)
     {
         bool handled = false;
         if (ErrorRaised != null)
@@ -203,7 +203,7 @@ public partial class TreeBrowser : UserControl
                 }
                 catch (Exception ex)
                 {
-                    ArbHandleException(ex);
+                    HandleException(ex);
                 }
             }
             else // Thread not finished- update the status progress bar
@@ -405,8 +405,8 @@ public partial class TreeBrowser // Implementation
         /// Called when a filter button is toggled to update this node's children
         /// </summary>
         /// <param name="f">The checked filters</param>
-        /// <param name="sIndex">The filter that was toggled</param>
-        public void ApplyFilters(FilterButton[] f, FilterButton sIndex)
+        /// <param name="toggled">The filter that was toggled</param>
+        public void ApplyFilters(FilterButton[] f, FilterButton toggled)
         {
             if (f.Length == 1) // Shift occurs
             {
@@ -426,9 +426,9 @@ public partial class TreeBrowser // Implementation
                 ChildFilterIndex = temp.FilterIndex;
                 while (temp.Nodes.Count > 0)
                 {
-                    var _ = temp.Nodes[0];
+                    var node = temp.Nodes[0];
                     temp.Nodes.RemoveAt(0);
-                    Nodes.Add(_);
+                    Nodes.Add(node);
                 }
                 if (temp.IsExpanded)
                     Expand();
@@ -448,36 +448,36 @@ public partial class TreeBrowser // Implementation
                         else i++;
 
                     FilterButton temp = null;
-                    foreach (FilterButton q in f)
-                        if (q.Index == ChildFilterIndex)
+                    foreach (FilterButton button in f)
+                        if (button.Index == ChildFilterIndex)
                         {
-                            temp = q; break;
+                            temp = button; break;
                         }
 
                     if (temp != null)
                     {
-                        ChildNode z = new ChildNode(temp.Display, Item, temp.Index, temp.IconIndex);
-                        z.Nodes.Clear();
+                        ChildNode childNode = new ChildNode(temp.Display, Item, temp.Index, temp.IconIndex);
+                        childNode.Nodes.Clear();
                         foreach (TreeNode sn in limboList)
-                            z.Nodes.Add(sn);
-                        Nodes.Add(z);
+                            childNode.Nodes.Add(sn);
+                        Nodes.Add(childNode);
                     }
                     ChildFilterIndex = -1;
                 }
 
-                if (sIndex.Checked) // Single Create
+                if (toggled.Checked) // Single Create
                 {
                     int j = 0;
                     for (int i = 0; i < Nodes.Count; i++)
-                        if (Nodes[i] is ChildNode && (Nodes[i] as ChildNode).FilterIndex < sIndex.Index)
+                        if (Nodes[i] is ChildNode && (Nodes[i] as ChildNode).FilterIndex < toggled.Index)
                             j = i + 1;
-                    ChildNode q = new ChildNode(sIndex.Display, Item, sIndex.Index, sIndex.IconIndex);
-                    Nodes.Insert(j, q);
+                    ChildNode childNode = new ChildNode(toggled.Display, Item, toggled.Index, toggled.IconIndex);
+                    Nodes.Insert(j, childNode);
                 }
                 else
                 {
                     for (int i = 0; i < Nodes.Count; i++)
-                        if (Nodes[i] is ChildNode && (Nodes[i] as ChildNode).FilterIndex == sIndex.Index)
+                        if (Nodes[i] is ChildNode && (Nodes[i] as ChildNode).FilterIndex == toggled.Index)
                         { Nodes.RemoveAt(i); return; }
                 }
             }
