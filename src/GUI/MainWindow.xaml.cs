@@ -369,7 +369,7 @@ namespace SmarTTY.GUI
             ((sender as FrameworkElement)?.DataContext as SCPController)?.RemoveCompleted();
         }
 
-        private void RunForSelecterXfers(Action<SCPController.TransferObject> action, bool onlyFirst = false)
+        private void RunForSelectedXfers(Action<SCPController.TransferObject> action, bool onlyFirst = false)
         {
             foreach (var item in TransferList.SelectedItems.OfType<SCPController.TransferObject>().ToArray())
             {
@@ -381,27 +381,27 @@ namespace SmarTTY.GUI
 
         private void SelectedXfers_Cancel(object sender, RoutedEventArgs e)
         {
-            RunForSelecterXfers((xf) => xf.Cancel());
+            RunForSelectedXfers((xf) => xf.Cancel());
         }
 
         private void SelectedXfers_Retry(object sender, RoutedEventArgs e)
         {
-            RunForSelecterXfers((xf) => xf.Retry());
+            RunForSelectedXfers((xf) => xf.Retry());
         }
 
         private void SelectedXfers_OpenLocal(object sender, RoutedEventArgs e)
         {
-            RunForSelecterXfers((xf) => xf.OpenLocal(), true);
+            RunForSelectedXfers((xf) => xf.OpenLocal(), true);
         }
 
         private void SelectedXfers_OpenFolder(object sender, RoutedEventArgs e)
         {
-            RunForSelecterXfers((xf) => xf.OpenFolder(), true);
+            RunForSelectedXfers((xf) => xf.OpenFolder(), true);
         }
 
         private void SelectedXfers_CopyLocalPath(object sender, RoutedEventArgs e)
         {
-            RunForSelecterXfers((xf) => xf.CopyLocalPath(), true);
+            RunForSelectedXfers((xf) => xf.CopyLocalPath(), true);
         }
 
         private void TransferList_SelectionChanged(object sender, SelectionChangedEventArgs e)

@@ -523,13 +523,13 @@ namespace SmarTTY.GUI.Backend
 				{
 					_ReconnectionController = new ConnectionSelectionWindow.ControllerImpl(_Session._Controller.Dispatcher,
 						false, null, new CommonGUIPreferences { ProbeConnections = false }, true);
-					_ReconnectionController.SessionCreated += _MainController_SessionCreated;
+					_ReconnectionController.SessionCreated += _ReconnectionController_SessionCreated;
 				}
 				_ReconnectionController.BeginSSHConnection(_Session.Settings);
 				PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(Reconnector)));
 			}
 
-			private void _MainController_SessionCreated()
+			private void _ReconnectionController_SessionCreated()
 			{
 				if (_ReconnectionController?.CreatedSession != null)
 				{

@@ -14,12 +14,12 @@ namespace SmarTTY.GUI
     public partial class VirtualTerminalPopup : UserControl
     {
         private MainWindowController _Controller;
-        private ToolTip _ToolTop;
+        private ToolTip _ToolTip;
         public VirtualTerminalPopup(MainWindowController controller)
         {
             InitializeComponent();
             _Controller = controller;
-            _ToolTop = Resources["hint"] as ToolTip;
+            _ToolTip = Resources["hint"] as ToolTip;
         }
 
         private void ListBox_PreviewMouseDown(object sender, MouseButtonEventArgs e)
@@ -29,7 +29,7 @@ namespace SmarTTY.GUI
 
         private void ListBox_SelectionChanged(object sender, SelectionChangedEventArgs e)
         {
-            _ToolTop.IsOpen = false;
+            _ToolTip.IsOpen = false;
             if ((e.AddedItems?.Count ?? 0) > 0)
             {
                 ListBox lb;
@@ -46,9 +46,9 @@ namespace SmarTTY.GUI
                         {
                             Dispatcher.BeginInvoke((Action)(() =>
                             {
-                                _ToolTop.PlacementTarget = lbItem;
-                                _ToolTop.DataContext = castItem.Entry.QuickInfo;
-                                _ToolTop.IsOpen = true;
+                                _ToolTip.PlacementTarget = lbItem;
+                                _ToolTip.DataContext = castItem.Entry.QuickInfo;
+                                _ToolTip.IsOpen = true;
                             }), DispatcherPriority.ContextIdle);
                         }
                     }

@@ -6,8 +6,8 @@ using System.Windows.Controls.Primitives;
 using VisualTTY;
 using Keys = System.Windows.Forms.Keys;
 using KeyEventArgs = System.Windows.Forms.KeyEventArgs;
-using WPF_S = System.Windows.Size;
-using IPoint = System.Windows.Point;
+using Size = System.Windows.Size;
+using Point = System.Windows.Point;
 namespace SmarTTY.GUI.Backend
 {
     internal class SuggestionPopupController : INotifyPropertyChanged, CompletionPopup
@@ -126,7 +126,7 @@ namespace SmarTTY.GUI.Backend
         {
             return _Controller.PointFromScreen(new System.Windows.Point(x, y));
         }
-        internal CustomPopupPlacement[] PlacePopup(WPF_S popupSize, WPF_S targetSize, IPoint offset)
+        internal CustomPopupPlacement[] PlacePopup(Size popupSize, Size targetSize, Point offset)
         {
             return new[]
             {
