@@ -61,11 +61,11 @@ namespace SmarTTY.GUI.Backend
 						return 1;
 					}
 				}
-				bool xd = x.Name.StartsWith(".");
-				bool yd = y.Name.StartsWith(".");
-				if (xd != yd)
+				bool xHidden = x.Name.StartsWith(".");
+				bool yHidden = y.Name.StartsWith(".");
+				if (xHidden != yHidden)
 				{
-					if (!xd) return -1;
+					if (!xHidden) return -1;
 					return 1;
 				}
 				return StringComparer.InvariantCulture.Compare(x.Name, y.Name);
@@ -237,7 +237,7 @@ namespace SmarTTY.GUI.Backend
 		{
 			try
 			{
-				ListOperation li;
+				ListOperation operation;
 
 				lock (_PendingListLock)
 				{
@@ -249,10 +249,10 @@ namespace SmarTTY.GUI.Backend
 
 					if ((_PendingList != null) && (_PendingList?.Session == _Control.HandleDialogKeys))
 						return; // Already running
-					_PendingList = li = new ListOperation(_WorkingDirectory, _Control.HandleDialogKeys, this);
+					_PendingList = operation = new ListOperation(_WorkingDirectory, _Control.HandleDialogKeys, this);
 				}
 				ProgressText = "Loading...";
-				li.Start();
+				operation.Start();
 
 			}
 			catch (Exception ex)

@@ -722,10 +722,10 @@ namespace SmarTTY.GUI.Backend
             {
                 try
                 {
-                    var eg = _Controller.ActiveSession?.ActiveTab as EditorTabContext;
-                    if (eg == null)
+                    var editorTab = _Controller.ActiveSession?.ActiveTab as EditorTabContext;
+                    if (editorTab == null)
                         throw new Exception("No active editor tab");
-                    eg.Editor.Save();
+                    editorTab.Editor.Save();
                 }
                 catch (Exception ex)
                 {
@@ -749,8 +749,8 @@ namespace SmarTTY.GUI.Backend
             {
                 try
                 {
-                    var eg = (_Controller.ActiveSession?.ActiveTab as NormalTabContext)?.Terminal;
-                    if (eg == null)
+                    var terminal = (_Controller.ActiveSession?.ActiveTab as NormalTabContext)?.Terminal;
+                    if (terminal == null)
                         throw new Exception("No active terminal");
                     var fd = new System.Windows.Forms.OpenFileDialog();
                     if (fd.ShowDialog() == System.Windows.Forms.DialogResult.OK)
@@ -760,7 +760,7 @@ namespace SmarTTY.GUI.Backend
                             var data = new byte[file.Length];
                             file.Read(data, 0, data.Length);
 
-                            new LogReplayWindow(Encoding.UTF8.GetString(data), eg).Show();
+                            new LogReplayWindow(Encoding.UTF8.GetString(data), terminal).Show();
                         }
                     }
                 }
@@ -773,14 +773,14 @@ namespace SmarTTY.GUI.Backend
             {
                 try
                 {
-                    var eg = (_Controller.ActiveSession?.ActiveTab as NormalTabContext)?.Terminal;
-                    if (eg == null)
+                    var terminal = (_Controller.ActiveSession?.ActiveTab as NormalTabContext)?.Terminal;
+                    if (terminal == null)
                         throw new Exception("No active terminal");
                     System.Windows.Forms.SaveFileDialog fd = new System.Windows.Forms.SaveFileDialog();
                     if (_LogInProgress)
-                        eg.SetLogFile(null);
+                        terminal.SetLogFile(null);
                     else if (fd.ShowDialog() == System.Windows.Forms.DialogResult.OK)
-                        eg.SetLogFile(fd.FileName);
+                        terminal.SetLogFile(fd.FileName);
                     else
                         return;
                     _LogInProgress = !_LogInProgress;
@@ -1011,11 +1011,11 @@ namespace SmarTTY.GUI.Backend
 
             internal void SetupPublicKey()
             {
-                var aSession2 = _Controller.ActiveSession;
-                if (aSession2?.Session == null)
+                var aSession = _Controller.ActiveSession;
+                if (aSession?.Session == null)
                     return;
-                var id = new PublicKeyManagerForm(aSession2.Session, aSession2.Settings);
-                id.ShowDialog();
+                var form = new PublicKeyManagerForm(aSession.Session, aSession.Settings);
+                form.ShowDialog();
             }
 
             internal void About()
