@@ -72,10 +72,10 @@ internal class TreeLineElement : FrameworkElement
         if (Row != null && owner != null)
         {
             var data = Row.CreateState();
-            var penCache = Row.ParentCollection.ViewModel.TemplateSelectorData as PenCache;
+            var penCache = Row.ParentCollection.ViewModel.PenCache as PenCache;
             if (penCache == null)
             {
-                Row.ParentCollection.ViewModel.TemplateSelectorData = penCache = new PenCache(owner);
+                Row.ParentCollection.ViewModel.PenCache = penCache = new PenCache(owner);
             }
             var solidPen = penCache.SolidPen;
             var dotPen = penCache.DotPen;

@@ -34,5 +34,5 @@ public class NodeChangeArgs
 //Data a view keeps per tree (TreeLineElement caches its pens here)
 internal class TreeViewModel
 {
-	public object TemplateSelectorData;
+	public object PenCache;
 }
