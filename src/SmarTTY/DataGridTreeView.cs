@@ -10,9 +10,9 @@ public class DataGridTreeView : StyledDataGridView, IGridOwner
     {
         protected override void Paint(System.Drawing.Graphics graphics, System.Drawing.Rectangle clipBounds, System.Drawing.Rectangle rowBounds, int rowIndex, System.Windows.Forms.DataGridViewElementStates rowState, bool isFirstDisplayedRow, bool isLastVisibleRow)
         {
-            if (DataGridView is var t && t is DataGridTreeView)
+            if (DataGridView is DataGridTreeView tree)
             {
-                (DataGridView as DataGridTreeView).RaiseRowPainting(this, rowIndex);
+                tree.RaiseRowPainting(this, rowIndex);
             }
 
             base.Paint(graphics, clipBounds, rowBounds, rowIndex, rowState, isFirstDisplayedRow, isLastVisibleRow);
@@ -80,25 +80,25 @@ public class DataGridTreeView : StyledDataGridView, IGridOwner
     {
         add 
         {
-            NodeToggledHandler o2, o3;
+            NodeToggledHandler current, updated;
             do
             {
-                o2 = this.nodeToggled;
-                o3 = (NodeToggledHandler)Delegate.Combine(o2, value);
-            } while (System.Threading.Interlocked.CompareExchange<NodeToggledHandler>(ref this.nodeToggled, o3, o2) != o2);
+                current = this.nodeToggled;
+                updated = (NodeToggledHandler)Delegate.Combine(current, value);
+            } while (System.Threading.Interlocked.CompareExchange<NodeToggledHandler>(ref this.nodeToggled, updated, current) != current);
         }
         remove 
         {
-            NodeToggledHandler o2, o3;
+            NodeToggledHandler current, updated;
             do
             {
-                o2 = this.nodeToggled;
-                o3 = (NodeToggledHandler)Delegate.Remove(o2, value);
-            } while (System.Threading.Interlocked.CompareExchange<NodeToggledHandler>(ref this.nodeToggled, o3, o2) != o2);
+                current = this.nodeToggled;
+                updated = (NodeToggledHandler)Delegate.Remove(current, value);
+            } while (System.Threading.Interlocked.CompareExchange<NodeToggledHandler>(ref this.nodeToggled, updated, current) != current);
         }
     }
 
-    public readonly TreeItem.TreeItemCollection Flattener;
+    public readonly TreeItem.TreeItemCollection Nodes;
     private Object userData;
     public Object UserData { get { return this.userData; } set { this.userData = value; } }
 
@@ -111,7 +111,7 @@ public class DataGridTreeView : StyledDataGridView, IGridOwner
         this.SetStyle(ControlStyles.OptimizedDoubleBuffer | ControlStyles.AllPaintingInWmPaint, true);
         this.SetStyle(ControlStyles.EnableNotifyMessage, true);
 
-        this.Flattener = new TreeItem.TreeItemCollection(this);
+        this.Nodes = new TreeItem.TreeItemCollection(this);
         this.RowTemplate = new TreeRow();
     }
 
@@ -141,7 +141,7 @@ public class DataGridTreeView : StyledDataGridView, IGridOwner
 
     public void ClearNodes()
     {
-        this.Flattener.Clear();
+        this.Nodes.Clear();
         this.visibleNodes = null;
         this.RowCount = 0;
     }
@@ -152,11 +152,11 @@ public class DataGridTreeView : StyledDataGridView, IGridOwner
         if (this.visibleNodes != null)
             return -1;
 
-        List<TreeItem> o1 = new List<TreeItem>();
-        int iCursNext = -1;
-        this.Flattener.CollectVisibleNodes(o1, this.selectedNode, ref iCursNext);
-        this.visibleNodes = o1;
-        return iCursNext;
+        List<TreeItem> nodes = new List<TreeItem>();
+        int selectedIndex = -1;
+        this.Nodes.CollectVisibleNodes(nodes, this.selectedNode, ref selectedIndex);
+        this.visibleNodes = nodes;
+        return selectedIndex;
     }
 
     private TreeItem GetNode(int rowIndex)
@@ -262,8 +262,7 @@ public class DataGridTreeView : StyledDataGridView, IGridOwner
                         {
                             if (y == -1)
                             {
-                                var z = this.GetRowDisplayRectangle(i, false);
-                                y = z.Top;
+                                y = this.GetRowDisplayRectangle(i, false).Top;
                             }
 
                             DataGridViewRow r = Rows[i];
@@ -299,9 +298,9 @@ public class DataGridTreeView : StyledDataGridView, IGridOwner
     {
         if (e.KeyCode == Keys.Left || e.KeyCode == Keys.Right)
         {
-            if (this.CurrentNode is var o && o != null)
+            if (this.CurrentNode is var node && node != null)
             {
-                o.Expanded = e.KeyCode == Keys.Left;
+                node.Collapsed = e.KeyCode == Keys.Left;
             }
         }
 
@@ -336,16 +335,16 @@ public class DataGridTreeView : StyledDataGridView, IGridOwner
 
     public void OnNodeChanged(NodeChangeArgs e)
     {
-        if (e is NodeChangeArgs.ExpandedChanged f && f.Node.Expanded)
+        if (e is NodeChangeArgs.ExpandedChanged f && f.Node.Collapsed)
         {
             this.nodeToggled?.Invoke(this, f.Node);
         }
 
         this.visibleNodes = null;
-        this.DpiScaling();
+        this.RefreshRows();
     }
 
-    public void DpiScaling()
+    public void RefreshRows()
     {
         if (this.suspendCount > 0)
         {
@@ -355,15 +354,15 @@ public class DataGridTreeView : StyledDataGridView, IGridOwner
 
         int n = this.BuildVisibleNodes();
         
-        int oiFirstDisplayedScrollingRowIndex = this.FirstDisplayedScrollingRowIndex;
+        int firstDisplayedRow = this.FirstDisplayedScrollingRowIndex;
 
         this.RowCount = 0;
         this.RowCount = this.visibleNodes.Count;
 
-        if (oiFirstDisplayedScrollingRowIndex != -1)
+        if (firstDisplayedRow != -1)
         {
-            if (oiFirstDisplayedScrollingRowIndex < this.RowCount)
-                this.FirstDisplayedScrollingRowIndex = oiFirstDisplayedScrollingRowIndex;
+            if (firstDisplayedRow < this.RowCount)
+                this.FirstDisplayedScrollingRowIndex = firstDisplayedRow;
         }
 
         if (n != -1 && n < this.Rows.Count)
@@ -390,7 +389,7 @@ public class DataGridTreeView : StyledDataGridView, IGridOwner
 
     protected override void OnCellMouseDown(DataGridViewCellMouseEventArgs e)
     {
-        if (e.ColumnIndex!=-1 && e.RowIndex != -1 && (DataGridViewColumn)this.Columns[e.ColumnIndex] is TreeColumn)
+        if (e.ColumnIndex!=-1 && e.RowIndex != -1 && this.Columns[e.ColumnIndex] is TreeColumn)
         {
             if (e.Location.X < this[e.ColumnIndex, e.RowIndex].InheritedStyle.Padding.Left)
             {
@@ -403,7 +402,7 @@ public class DataGridTreeView : StyledDataGridView, IGridOwner
 
                 if (n.Children.Count > 0 || n.LoadCallback != null)
                 {
-                    n.Expanded = !n.Expanded;
+                    n.Collapsed = !n.Collapsed;
                 }
 
                 return;
@@ -433,7 +432,7 @@ public class DataGridTreeView : StyledDataGridView, IGridOwner
             if (Interlocked.Decrement(ref this.owner.suspendCount) == 0)
             {
                 if (this.owner.refreshPending)
-                    this.owner.DpiScaling();
+                    this.owner.RefreshRows();
                 else
                     this.owner.Invalidate();
                 this.owner.refreshPending = false;
@@ -479,18 +478,18 @@ public class DataGridTreeView : StyledDataGridView, IGridOwner
     {
         get
         {
-            List<TreeItem> o = new List<TreeItem>();
+            List<TreeItem> nodes = new List<TreeItem>();
 
             if (this.SelectedRows != null)
             {
                 foreach (DataGridViewRow row in this.SelectedRows)
                 {
                     TreeItem s = this.GetNode(row.Index);
-                    o.Add(s);
+                    nodes.Add(s);
                 }
             }
 
-            return o;
+            return nodes;
         }
     }
 
@@ -500,42 +499,42 @@ public class DataGridTreeView : StyledDataGridView, IGridOwner
     {
         add
         {
-            RowPaintingHandler o2, o3;
+            RowPaintingHandler current, updated;
             do
             {
-                o2 = this.rowPainting;
-                o3 = (RowPaintingHandler)Delegate.Combine(o2, value);
-            } while (System.Threading.Interlocked.CompareExchange<RowPaintingHandler>(ref this.rowPainting, o3, o2) != o2);
+                current = this.rowPainting;
+                updated = (RowPaintingHandler)Delegate.Combine(current, value);
+            } while (System.Threading.Interlocked.CompareExchange<RowPaintingHandler>(ref this.rowPainting, updated, current) != current);
         }
         remove
         {
-            RowPaintingHandler o2, o3;
+            RowPaintingHandler current, updated;
             do
             {
-                o2 = this.rowPainting;
-                o3 = (RowPaintingHandler)Delegate.Remove(o2, value);
-            } while (System.Threading.Interlocked.CompareExchange<RowPaintingHandler>(ref this.rowPainting, o3, o2) != o2);
+                current = this.rowPainting;
+                updated = (RowPaintingHandler)Delegate.Remove(current, value);
+            } while (System.Threading.Interlocked.CompareExchange<RowPaintingHandler>(ref this.rowPainting, updated, current) != current);
         }
     }
 
     protected void RaiseRowPainting(DataGridViewRow row, int rowIndex)
     {
-        TreeItem o = this.GetNode(rowIndex);
-        if (o == null)
+        TreeItem node = this.GetNode(rowIndex);
+        if (node == null)
             return;
 
         if (this.rowPainting != null)
         {
-            this.rowPainting(this, o, row);
+            this.rowPainting(this, node, row);
         }
     }
 
     bool refreshPending;
     int suspendCount;
 
-    public bool IsRowShown(int rowIndex)
+    public bool IsRowExpanded(int rowIndex)
     {
-        return !this.GetNode(rowIndex).Expanded;
+        return !this.GetNode(rowIndex).Collapsed;
     }
 
     protected override bool ProcessDialogKey(Keys keyData)

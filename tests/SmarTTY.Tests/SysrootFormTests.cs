@@ -444,8 +444,8 @@ public class SysrootFormTests : IDisposable
 			root.Children.Add(a);
 			root.Children.Add(lazy);
 			a.Children.Add(new TreeItem("a1"));
-			lazy.Expanded = true;	//"Expanded" set means collapsed
-			grid.Flattener.Add(root);
+			lazy.Collapsed = true;
+			grid.Nodes.Add(root);
 			form.Show();
 			Application.DoEvents();
 			string Rows() => string.Join(",", Enumerable.Range(0, grid.RowCount).Select(i => grid[0, i].FormattedValue.ToString()));
@@ -467,9 +467,9 @@ public class SysrootFormTests : IDisposable
 			Assert.Equal("root,a,a1,lazy,loaded", Rows());
 
 			//Filter: only the branches with a match stay
-			TreeItem.HideMatching(root, item => item.Text == "loaded");
+			TreeItem.ShowMatching(root, item => item.Text == "loaded");
 			Assert.Equal("root,lazy,loaded", Rows());
-			TreeItem.Collapse(root);
+			TreeItem.ShowSubtree(root);
 			Assert.Equal("root,a,a1,lazy,loaded", Rows());
 
 			//Tree lines and +/- boxes are painted left of the text

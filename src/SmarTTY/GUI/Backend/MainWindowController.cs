@@ -199,7 +199,7 @@ namespace SmarTTY.GUI.Backend
                 {
                     Dispatcher.BeginInvoke(new Action(() => ActiveSessionIndex = prevValue), System.Windows.Threading.DispatcherPriority.ContextIdle);
                 }
-                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(SmarTTY.GUI.Backend.MainWindowController.ActiveSessionIndex)));
+                PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(ActiveSessionIndex)));
                 PropertyChanged?.Invoke(this, new PropertyChangedEventArgs(nameof(ActiveSession)));
                 OnActiveTabChanged(ActiveSession, ActiveSession?.ActiveTab);
                 ActiveSession?.SCPController?.SendUpdateEventsAndGetStatistics();
@@ -290,7 +290,7 @@ namespace SmarTTY.GUI.Backend
             try
             {
                 if (Settings.FontName != null && Settings.FontSize != 0)
-                    res.Font = new System.Drawing.Font(Settings.FontName, (float)Settings.FontSize);
+                    res.Font = new System.Drawing.Font(Settings.FontName, Settings.FontSize);
             }
             catch
             {
@@ -722,10 +722,10 @@ namespace SmarTTY.GUI.Backend
             {
                 try
                 {
-                    var eg = _Controller.ActiveSession?.ActiveTab as EditorTabContext;
-                    if (eg == null)
+                    var editorTab = _Controller.ActiveSession?.ActiveTab as EditorTabContext;
+                    if (editorTab == null)
                         throw new Exception("No active editor tab");
-                    eg.Editor.Save();
+                    editorTab.Editor.Save();
                 }
                 catch (Exception ex)
                 {
@@ -749,8 +749,8 @@ namespace SmarTTY.GUI.Backend
             {
                 try
                 {
-                    var eg = (_Controller.ActiveSession?.ActiveTab as NormalTabContext)?.Terminal;
-                    if (eg == null)
+                    var terminal = (_Controller.ActiveSession?.ActiveTab as NormalTabContext)?.Terminal;
+                    if (terminal == null)
                         throw new Exception("No active terminal");
                     var fd = new System.Windows.Forms.OpenFileDialog();
                     if (fd.ShowDialog() == System.Windows.Forms.DialogResult.OK)
@@ -760,7 +760,7 @@ namespace SmarTTY.GUI.Backend
                             var data = new byte[file.Length];
                             file.Read(data, 0, data.Length);
 
-                            new LogReplayWindow(Encoding.UTF8.GetString(data), eg).Show();
+                            new LogReplayWindow(Encoding.UTF8.GetString(data), terminal).Show();
                         }
                     }
                 }
@@ -773,14 +773,14 @@ namespace SmarTTY.GUI.Backend
             {
                 try
                 {
-                    var eg = (_Controller.ActiveSession?.ActiveTab as NormalTabContext)?.Terminal;
-                    if (eg == null)
+                    var terminal = (_Controller.ActiveSession?.ActiveTab as NormalTabContext)?.Terminal;
+                    if (terminal == null)
                         throw new Exception("No active terminal");
                     System.Windows.Forms.SaveFileDialog fd = new System.Windows.Forms.SaveFileDialog();
                     if (_LogInProgress)
-                        eg.SetLogFile(null);
+                        terminal.SetLogFile(null);
                     else if (fd.ShowDialog() == System.Windows.Forms.DialogResult.OK)
-                        eg.SetLogFile(fd.FileName);
+                        terminal.SetLogFile(fd.FileName);
                     else
                         return;
                     _LogInProgress = !_LogInProgress;
@@ -1011,11 +1011,11 @@ namespace SmarTTY.GUI.Backend
 
             internal void SetupPublicKey()
             {
-                var aSession2 = _Controller.ActiveSession;
-                if (aSession2?.Session == null)
+                var aSession = _Controller.ActiveSession;
+                if (aSession?.Session == null)
                     return;
-                var id = new PublicKeyManagerForm(aSession2.Session, aSession2.Settings);
-                id.ShowDialog();
+                var form = new PublicKeyManagerForm(aSession.Session, aSession.Settings);
+                form.ShowDialog();
             }
 
             internal void About()
@@ -1211,7 +1211,7 @@ namespace SmarTTY.GUI.Backend
                     }
 
                     var st = aSession.Session.TransferCounters;
-                    Status2 = $"{TextHelpers.FormatByteSize((long)st.Written, false)}B sent, {TextHelpers.FormatByteSize((long)st.Read, false)}B received";
+                    Status2 = $"{TextHelpers.FormatByteSize(st.Written, false)}B sent, {TextHelpers.FormatByteSize(st.Read, false)}B received";
                     foreach (var session in _Controller.AllSessions)
                     {
                         try
