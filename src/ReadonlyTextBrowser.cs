@@ -205,7 +205,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 
 	public int LineCount {
 		get {
-			return this.buffer.Priority;
+			return this.buffer.LineCount;
 		}
 	}
 
@@ -482,7 +482,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 				}
 				for (int i = 0; i < this.margins.Count; i++) {
 					this.margins[i].StartX = marginWidth;
-					this.margins[i].EndX = this.margins[i].StartX + this.margins[i].Margin.MeasureWidth(this, graphics, this.buffer.Priority);
+					this.margins[i].EndX = this.margins[i].StartX + this.margins[i].Margin.MeasureWidth(this, graphics, this.buffer.LineCount);
 					marginWidth = this.margins[i].EndX;
 				}
 			}
@@ -514,7 +514,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 			if (this.VisibleRows != previousRows || this.VisibleColumns != previousColumns) {
 				this.OnLayoutChanged();
 			}
-			int totalLines = this.buffer.Priority;
+			int totalLines = this.buffer.LineCount;
 			if (this.lineMap != null) {
 				totalLines += this.lineMap.GetTotalVirtualLines() - this.lineMap.GetCollapsedLines();
 			}
@@ -536,7 +536,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 				maxOffset = 0;
 			}
 			this.HorizontalOffset = Math.Min(this.HorizontalOffset, maxOffset);
-			int maxTopLine = this.buffer.Priority - this.VisibleRows + 2;
+			int maxTopLine = this.buffer.LineCount - this.VisibleRows + 2;
 			if (maxTopLine < 0) {
 				maxTopLine = 0;
 			}
@@ -675,7 +675,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 		}
 		bool beyondEnd;
 		TextDocument.TextPosition position = new TextDocument.TextPosition(this.buffer.GetIndexOf(line, this.XToColumn(point.X), this.TabSize, out beyondEnd), line);
-		if (position.Line >= this.buffer.Priority || !clamp & beyondEnd) {
+		if (position.Line >= this.buffer.LineCount || !clamp & beyondEnd) {
 			return new TextDocument.TextPosition(-1, -1);
 		}
 		int length = this.buffer.GetLine(position.Line).Length;
@@ -708,7 +708,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 	}
 
 	public string GetLine(int line) {
-		if (line >= this.buffer.Priority) {
+		if (line >= this.buffer.LineCount) {
 			return null;
 		}
 		return this.buffer.GetLine(line);
@@ -789,7 +789,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 				doubleClicked = true;
 				if (this.editMode) {
 					TextDocument.TextPosition position = this.HitTest(e.Location, false);
-					if (position.IsValid && position.Line < this.Document.Priority) {
+					if (position.IsValid && position.Line < this.Document.LineCount) {
 						if (withinDoubleClick) {
 							this.SetSelection(true, new TextDocument.TextPosition(0, position.Line));
 							this.SetDragCursor(new TextDocument.TextPosition(this.GetLine(position.Line).Length, position.Line));
@@ -1016,10 +1016,10 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 					}
 				}
 			} else {
-				if (position.Line == this.buffer.Priority - 1) {
+				if (position.Line == this.buffer.LineCount - 1) {
 					this.ExtendAtBoundary(ref position, 1);
 				}
-				if (position.Line < this.buffer.Priority - 1) {
+				if (position.Line < this.buffer.LineCount - 1) {
 					position.Line = this.GetNextLine(position.Line);
 					position.Column = 0;
 				}
@@ -1036,10 +1036,10 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 			}
 			return position;
 		case CaretMove.Down:
-			if (position.Line == this.buffer.Priority - 1) {
+			if (position.Line == this.buffer.LineCount - 1) {
 				this.ExtendAtBoundary(ref position, 1);
 			}
-			if (position.Line < this.buffer.Priority - 1) {
+			if (position.Line < this.buffer.LineCount - 1) {
 				position.Line = this.GetNextLine(position.Line);
 				int downIndex = this.buffer.GetIndex(position.Line, this.desiredColumn, this.TabSize);
 				position.Column = Math.Min(downIndex, this.buffer.GetLine(position.Line).Length);
@@ -1068,7 +1068,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 		case CaretMove.LineEnd:
 			if ((modifiers & Keys.Control) == Keys.Control) {
 				this.ExtendAtBoundary(ref position, int.MaxValue);
-				position.Line = this.buffer.Priority - 1;
+				position.Line = this.buffer.LineCount - 1;
 			}
 			position.Column = this.buffer.GetLine(position.Line).Length;
 			return position;
@@ -1086,11 +1086,11 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 			}
 		case CaretMove.PageDown: {
 				position.Line += this.VisibleRows;
-				if (position.Line >= this.buffer.Priority) {
+				if (position.Line >= this.buffer.LineCount) {
 					this.ExtendAtBoundary(ref position, this.VisibleRows);
 				}
-				if (position.Line >= this.buffer.Priority) {
-					position.Line = this.buffer.Priority - 1;
+				if (position.Line >= this.buffer.LineCount) {
+					position.Line = this.buffer.LineCount - 1;
 				}
 				int pageDownIndex = this.buffer.GetIndex(position.Line, this.desiredColumn, this.TabSize);
 				position.Column = Math.Min(pageDownIndex, this.buffer.GetLine(position.Line).Length);
@@ -1189,7 +1189,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 				break;
 			case Keys.Down:
 				if (!this.IsEditMode) {
-					if (this.ScrollLine < this.buffer.Priority - this.VisibleRows + 2) {
+					if (this.ScrollLine < this.buffer.LineCount - this.VisibleRows + 2) {
 						this.ScrollLine++;
 						this.UpdateCaret();
 						this.Redraw();
@@ -1278,7 +1278,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 		if (!this.IsEditMode) {
 			this.selectionAnchor = new TextDocument.TextPosition(0, 0);
 			this.OnSelectionModified();
-			this.MoveCaret(new TextDocument.TextPosition(this.buffer.GetLine(this.buffer.Priority - 1).Length, this.buffer.Priority - 1), SelectionOrigin.None);
+			this.MoveCaret(new TextDocument.TextPosition(this.buffer.GetLine(this.buffer.LineCount - 1).Length, this.buffer.LineCount - 1), SelectionOrigin.None);
 			this.SelectionActive = true;
 			this.EnsureVisible(this.CaretPosition);
 			this.Redraw();
@@ -1610,7 +1610,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 		}
 		if (!this.suppressMargins) {
 			foreach (MarginSegment segment in this.margins) {
-				segment.Margin.DrawLineNumbers(e.Graphics, new Rectangle(segment.StartX, 0, segment.EndX - segment.StartX, this.Height), this.cellSize, this.buffer.Priority, this.ScrollLine, this.VisibleRows, this);
+				segment.Margin.DrawLineNumbers(e.Graphics, new Rectangle(segment.StartX, 0, segment.EndX - segment.StartX, this.Height), this.cellSize, this.buffer.LineCount, this.ScrollLine, this.VisibleRows, this);
 			}
 		}
 		Brush[,] textBrushes = new Brush[this.VisibleRows, this.VisibleColumns];
@@ -1626,7 +1626,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 		for (int row = firstRow; row <= Math.Min(this.VisibleRows - 1, lastRow); row++) {
 			if (this.visualLines[row].VirtualLine == null) {
 				int line = this.visualLines[row].LogicalLine;
-				if (line >= this.buffer.Priority) {
+				if (line >= this.buffer.LineCount) {
 					break;
 				}
 				if (line != -1) {
@@ -1657,8 +1657,8 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 
 	public void SaveToFile(string path) {
 		StreamWriter writer = new StreamWriter(path, false);
-		for (int i = 0; i < this.Document.Priority; i++) {
-			if (i < this.Document.Priority - 1) {
+		for (int i = 0; i < this.Document.LineCount; i++) {
+			if (i < this.Document.LineCount - 1) {
 				writer.WriteLine(this.buffer.GetLine(i));
 			} else {
 				writer.Write(this.buffer.GetLine(i));
@@ -1826,7 +1826,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 			previous = line;
 			int next = this.lineMap.FindNextVirtualLine(line);
 			if (next == -1) {
-				next = this.buffer.Priority;
+				next = this.buffer.LineCount;
 			}
 			int plainLines = next - line;
 			if (plainLines > 0) {
@@ -1852,7 +1852,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 			}
 			int next = this.lineMap.FindNextVirtualLine(line);
 			if (next == -1) {
-				next = this.buffer.Priority;
+				next = this.buffer.LineCount;
 			}
 			int plainLines = next - line;
 			if (plainLines > 0) {
@@ -1921,7 +1921,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 			lastLine = line;
 			line += 1 + this.lineMap.GetVirtualHeight(line);
 			row++;
-			if (line >= this.buffer.Priority) {
+			if (line >= this.buffer.LineCount) {
 				for (; row < this.VisibleRows; row++) {
 					this.visualLines[row].VirtualLine = null;
 					this.visualLines[row].LogicalLine = -1;
@@ -2019,7 +2019,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 
 	public void MoveToDocumentEnd(bool atLineStart) {
 		TextDocument.TextPosition position = default(TextDocument.TextPosition);
-		position.Line = this.buffer.Priority - 1;
+		position.Line = this.buffer.LineCount - 1;
 		if (atLineStart) {
 			position.Column = 0;
 		} else {
@@ -2115,7 +2115,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 	}
 
 	public TextDocument.TextPosition FindText(TextDocument.TextPosition start, string text, bool backwards, bool ignoreCase, bool wrap, SearchOption2 option = SearchOption2.None) {
-		if (this.buffer == null || this.buffer.Priority == 0 || string.IsNullOrEmpty(text)) {
+		if (this.buffer == null || this.buffer.LineCount == 0 || string.IsNullOrEmpty(text)) {
 			return new TextDocument.TextPosition(-1, -1);
 		}
 		int direction = backwards ? -1 : 1;
@@ -2123,7 +2123,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 		StringComparison comparison = ignoreCase ? StringComparison.InvariantCultureIgnoreCase : StringComparison.InvariantCulture;
 		for (int pass = 0; pass < 2; pass++) {
 			int line = start.Line;
-			while (line >= 0 && line < this.buffer.Priority) {
+			while (line >= 0 && line < this.buffer.LineCount) {
 				string lineText = this.buffer.GetLine(line);
 				if (lineText != null) {
 					int found;
@@ -2171,7 +2171,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 			if (!(pass == 0 & wrap)) {
 				break;
 			}
-			start.Line = backwards ? this.buffer.Priority - 1 : 0;
+			start.Line = backwards ? this.buffer.LineCount - 1 : 0;
 			column = -1;
 		}
 		if (option == SearchOption2.ExtendToEnd) {
@@ -2180,7 +2180,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 			} else {
 				TextDocument.TextPosition documentEnd = default(TextDocument.TextPosition);
 				documentEnd.Column = 0;
-				documentEnd.Line = this.buffer.Priority - 1;
+				documentEnd.Line = this.buffer.LineCount - 1;
 				this.SetCaretPosition(documentEnd, SelectionUpdateSource.Search, SelectionOrigin.None);
 				this.ApplySelection(false, this.CaretPosition, SelectionUpdateSource.Search);
 			}

@@ -169,7 +169,7 @@ public class TerminalEmulatorControl : CodeEditor {
 
 	void EnsureLineExists(TextPosition pos) {
 		bool changed = false;
-		while (pos.Line >= base.Document.Priority) {
+		while (pos.Line >= base.Document.LineCount) {
 			base.Document.AppendLine("");
 			changed = true;
 		}
@@ -191,7 +191,7 @@ public class TerminalEmulatorControl : CodeEditor {
 		base.OnResize(e);
 		if (ActiveScreen == null)
 			return;
-		int top = base.Document.Priority - VisibleRows;
+		int top = base.Document.LineCount - VisibleRows;
 		if (top < 0)
 			top = 0;
 		TopLine = top;
@@ -517,7 +517,7 @@ public class TerminalEmulatorControl : CodeEditor {
 
 	void TrimScrollback() {
 		ScreenState screen = ActiveScreen;
-		int hidden = screen.modes.Priority - VisibleRows;
+		int hidden = screen.modes.LineCount - VisibleRows;
 		if (hidden <= screen.scrollBound)
 			return;
 		int excess = hidden - screen.scrollBound;
@@ -567,14 +567,14 @@ public class TerminalEmulatorControl : CodeEditor {
 	void ScrollUp(int line, int count, bool insertBlank) {
 		int insertAt;
 		if (insertBlank) {
-			insertAt = Math.Min(base.Document.Priority, ActiveScreen.ScrollOffset + VisibleRows);
+			insertAt = Math.Min(base.Document.LineCount, ActiveScreen.ScrollOffset + VisibleRows);
 			if (scrollRegion != null)
 				insertAt = Math.Min(insertAt, ActiveScreen.ScrollOffset + scrollRegion.end + 1);
 			base.Document.InsertText(new TextPosition(0, insertAt), new string('\n', count), false);
 			ActiveScreen.lines.InsertRows(insertAt, count);
 		}
 		int first = line + ActiveScreen.ScrollOffset;
-		int removed = Math.Min(count, base.Document.Priority - first);
+		int removed = Math.Min(count, base.Document.LineCount - first);
 		base.Document.RemoveLines(first, removed);
 		ActiveScreen.lines.RemoveRows(first, removed);
 		ClearHistory();
@@ -591,7 +591,7 @@ public class TerminalEmulatorControl : CodeEditor {
 		int first = line + ActiveScreen.ScrollOffset;
 		base.Document.InsertText(new TextPosition(0, first), new string('\n', count), false);
 		ActiveScreen.lines.InsertRows(first, count);
-		if (removeBelow && base.Document.Priority > ActiveScreen.ScrollOffset + bottom)
+		if (removeBelow && base.Document.LineCount > ActiveScreen.ScrollOffset + bottom)
 			ScrollUp(bottom, count, false);
 		ClearHistory();
 	}
@@ -624,9 +624,9 @@ public class TerminalEmulatorControl : CodeEditor {
 	}
 
 	public void ScrollToEnd() {
-		if (base.Document.Priority == 0)
+		if (base.Document.LineCount == 0)
 			return;
-		SetDragCursor(new TextPosition(base.Document.GetLine(base.Document.Priority - 1).Length, base.Document.Priority - 1));
+		SetDragCursor(new TextPosition(base.Document.GetLine(base.Document.LineCount - 1).Length, base.Document.LineCount - 1));
 		SetSelection(true, new TextPosition(0, 0));
 	}
 

@@ -202,16 +202,16 @@ public class SmartTerminal : TerminalEmulator
     private void ShowPrompt()
     {
         ActiveScreenIndex = 0;
-        if (Document.Priority > 0 && Document.GetLine(Document.Priority - 1).Trim() == "")
+        if (Document.LineCount > 0 && Document.GetLine(Document.LineCount - 1).Trim() == "")
         {
-            Document.RemoveLines(Document.Priority - 1, 1);
+            Document.RemoveLines(Document.LineCount - 1, 1);
         }
         char promptChar = '$';
         if (session.IsRoot)
         {
             promptChar = '#';
         }
-        currentCommand = new PromptLine(this, Document.Priority, string.Format("{0}{1} ", TitleText, promptChar));
+        currentCommand = new PromptLine(this, Document.LineCount, string.Format("{0}{1} ", TitleText, promptChar));
         Document.AppendLine(currentCommand.label);
         UpdateCommandBoxLines();
         ResetLayout();
@@ -275,10 +275,10 @@ public class SmartTerminal : TerminalEmulator
         {
             return false;
         }
-        for (int i = currentCommand.startLine; i < Document.Priority; i++)
+        for (int i = currentCommand.startLine; i < Document.LineCount; i++)
         {
             int lineLen = Document.GetLine(i).Length;
-            bool isLastLine = i == Document.Priority - 1;
+            bool isLastLine = i == Document.LineCount - 1;
             if (lineLen > VisibleColumns)
             {
                 return true;
@@ -368,7 +368,7 @@ public class SmartTerminal : TerminalEmulator
             si += VisibleColumns;
         }
 
-        ApplyReplacement(new TextPosition(0, command.startLine), new TextPosition(0, Document.Priority), false, wrappedText.ToString());
+        ApplyReplacement(new TextPosition(0, command.startLine), new TextPosition(0, Document.LineCount), false, wrappedText.ToString());
         ResetLayout();
 
         command.region.CursorOffset = desiredCursor;
@@ -486,7 +486,7 @@ public class SmartTerminal : TerminalEmulator
     {
         if (currentCommand != null)
         {
-            SetDragCursor(new TextPosition(Document.GetLine(Document.Priority - 1).Length, Document.Priority - 1));
+            SetDragCursor(new TextPosition(Document.GetLine(Document.LineCount - 1).Length, Document.LineCount - 1));
             SetSelection(true, new TextPosition(currentCommand.label.Length, currentCommand.startLine));
         }
     }
@@ -793,8 +793,8 @@ public class SmartTerminal : TerminalEmulator
         Document.AppendLine("");
         IsReadOnly = true;
 
-        MoveCaret(new TextPosition(0, Document.Priority - 1), SelectionOrigin.None);
-        ActiveScreen.ScrollOffset = Document.Priority - 1;
+        MoveCaret(new TextPosition(0, Document.LineCount - 1), SelectionOrigin.None);
+        ActiveScreen.ScrollOffset = Document.LineCount - 1;
 
         CursorPosition = new Point(0, 0);
         PaintCursor();
@@ -885,7 +885,7 @@ public class SmartTerminal : TerminalEmulator
                 {
                     throw new Exception("Failed to open an SSH channel");
                 }
-                var history = new PatternTokenizer(this, line, lastCdDir, Document.Priority - 1);
+                var history = new PatternTokenizer(this, line, lastCdDir, Document.LineCount - 1);
                 histories.Add(history);
                 var channelSession = new ChannelSession(channel, this, history);
                 this.interactiveSession = channelSession;
@@ -924,7 +924,7 @@ public class SmartTerminal : TerminalEmulator
             {
                 StringBuilder vtOut = new StringBuilder();
                 TextBuffer vt = term.Document;
-                for (int i = this.line; i < vt.Priority; i++)
+                for (int i = this.line; i < vt.LineCount; i++)
                 {
                     string line = vt.GetLine(i);
                     vtOut.Append(line);
@@ -942,7 +942,7 @@ public class SmartTerminal : TerminalEmulator
         {
             TextBuffer vt = term.Document;
             int pos = -this.start;
-            for (int i = this.line; i < vt.Priority; i++)
+            for (int i = this.line; i < vt.LineCount; i++)
             {
                 int lineLen = vt.GetLine(i).Length;
                 if (i == p.Line)
@@ -960,7 +960,7 @@ public class SmartTerminal : TerminalEmulator
             {
                 int targetPos = pos + start;
                 int currentPos = 0;
-                for (int i = this.line; i < term.Document.Priority; i++)
+                for (int i = this.line; i < term.Document.LineCount; i++)
                 {
                     int lineLen = term.Document.GetLine(i).Length;
                     if (targetPos >= currentPos && targetPos <= currentPos + lineLen)

@@ -81,9 +81,9 @@ public class UndoableEditor : ReadonlyTextBrowser
 
     private TextPosition Clamp(TextPosition position)
     {
-        if (Document.Priority == 0 || position.Line < 0)
+        if (Document.LineCount == 0 || position.Line < 0)
             return new TextPosition(0, 0);
-        if (position.Line >= Document.Priority)
+        if (position.Line >= Document.LineCount)
             return Document.EndPosition;
         return new TextPosition(Math.Max(0, Math.Min(position.Column, Document.GetLine(position.Line).Length)), position.Line);
     }

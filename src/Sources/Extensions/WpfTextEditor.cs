@@ -37,7 +37,7 @@ public class CodeEditor : UndoableEditor
   {
     try
     {
-      string text = GetTextBetween(default(TextDocument.TextPosition), new TextDocument.TextPosition(0, Document.Priority));
+      string text = GetTextBetween(default(TextDocument.TextPosition), new TextDocument.TextPosition(0, Document.LineCount));
       if (CodeEditor2.IsWindowsPlatform())
         Clipboard2.SetClipboardText(Handle, text);
       else

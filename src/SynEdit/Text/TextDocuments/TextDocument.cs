@@ -14,8 +14,8 @@ public class TextBuffer : EditableDocument {
     public TextDocument.TextPosition EndPosition {
         get {
             // The end of the last line is the last position in the buffer.
-            if (Priority != 0)
-                return new TextDocument.TextPosition(GetLine(Priority - 1).Length, Priority - 1);
+            if (LineCount != 0)
+                return new TextDocument.TextPosition(GetLine(LineCount - 1).Length, LineCount - 1);
             return new TextDocument.TextPosition(0, 0);
         }
     }
@@ -276,7 +276,7 @@ public class TextDocument : ITextSource, IEnumerable<string>, ITaskDescriptor {
     /// <summary>
     /// Gets the number of lines inside this <see cref="TextDocument"/>.
     /// </summary>
-    public int Priority {
+    public int LineCount {
         get {
             return lines.Count;
         }
@@ -626,7 +626,7 @@ public class TextDocument : ITextSource, IEnumerable<string>, ITaskDescriptor {
             }
         }
         public bool MoveNext() {
-            if (this.index >= this.document.Priority - 1)
+            if (this.index >= this.document.LineCount - 1)
                 return false;
             this.index++;
             return true;

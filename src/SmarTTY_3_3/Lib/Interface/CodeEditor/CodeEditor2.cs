@@ -366,7 +366,7 @@ public class CodeEditor2 : CodeEditor, ICompletionHost
             {
                 int found = -1;
                 bool ambiguous = false;
-                for (int i = 0; i < highlighter.Document.Priority; i++)
+                for (int i = 0; i < highlighter.Document.LineCount; i++)
                 {
                     if (highlighter.Document.GetLine(i) == entry.Signature)
                     {

@@ -73,7 +73,7 @@ public class SyntaxHighlighter
         foreach (LineInfo info in lines)
             info.Detach();
         lines.Clear();
-        for (int i = 0; document != null && i < document.Priority; i++)
+        for (int i = 0; document != null && i < document.LineCount; i++)
             lines.Add(Tokenize(i, builder));
         PairBrackets();
     }
@@ -81,7 +81,7 @@ public class SyntaxHighlighter
     /// <returns>the number of lines from line on that need repainting</returns>
     public int RetokenizeLine(int line, SpanBuilder builder)
     {
-        if (document == null || lines.Count != document.Priority || line < 0 || line >= lines.Count)
+        if (document == null || lines.Count != document.LineCount || line < 0 || line >= lines.Count)
         {
             Reset(document, builder);
             return Math.Max(1, lines.Count - line);
@@ -96,7 +96,7 @@ public class SyntaxHighlighter
     /// <summary>Replaces the entries of lines line..line+oldCount by those of line..line+newCount; removed spans get LineIndex -1.</summary>
     public void ApplyLineChange(int line, int oldCount, int newCount, SpanBuilder builder)
     {
-        if (document == null || line < 0 || line + oldCount >= lines.Count || line + newCount >= document.Priority)
+        if (document == null || line < 0 || line + oldCount >= lines.Count || line + newCount >= document.LineCount)
         {
             Reset(document, builder);
             return;
@@ -106,7 +106,7 @@ public class SyntaxHighlighter
         lines.RemoveRange(line, oldCount + 1);
         for (int i = line; i <= line + newCount; i++)
             lines.Insert(i, Tokenize(i, builder));
-        if (lines.Count != document.Priority)
+        if (lines.Count != document.LineCount)
             Reset(document, builder);
         else
             PairBrackets();
