@@ -180,13 +180,13 @@ public class RemoteFileSaver : CodeEditor2
         string tempFileName = (tempDir + sep + g.ToString() + ".txt");
         try
         {
-            string contents = Document.GetLabel();
+            string contents = Document.GetText();
             if (contents.Contains("\r\n"))
             {
                 if (MessageBox.Show("Convert CRLF line endings to LF endings?", "SmarTTY", MessageBoxButtons.YesNo, MessageBoxIcon.Question) == DialogResult.Yes)
                 {
                     Document.SetLineEndings(TextDocument.LineEnding.LineFeed);
-                    contents = Document.GetLabel();
+                    contents = Document.GetText();
                 }
             }
 

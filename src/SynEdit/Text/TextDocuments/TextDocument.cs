@@ -215,7 +215,7 @@ public class TextDocument : ITextSource, IEnumerable<string>, ITaskDescriptor {
                 return "";
         }
     }
-    public string GetLabel() {
+    public string GetText() {
         System.Text.StringBuilder res = new System.Text.StringBuilder(lines.Count * 80);
         for (int i = 0; i < lines.Count; i++) {
             TextDocument.Line line = lines[i];
@@ -350,7 +350,7 @@ public class TextDocument : ITextSource, IEnumerable<string>, ITaskDescriptor {
         return true;
     }
     public override string ToString() {
-        return GetLabel();
+        return GetText();
     }
     #region OuterClasses
     public enum Alignment : int {
