@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Runtime.CompilerServices;
 
 public class TextBuffer : EditableDocument {
     public TextBuffer() {
@@ -231,7 +230,6 @@ public class TextDocument : ITextSource, IEnumerable<string>, ITaskDescriptor {
     }
     #endregion
     #region List
-    [IndexerName("a_2")]
     public string this[int i] {
         get {
             return this.lines[i].GetText();
