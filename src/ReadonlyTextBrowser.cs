@@ -41,7 +41,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 	private VisualLine[] visualLines;
 	private int firstVisibleLine;
 	private int lastVisibleLine;
-	public double ScaleFactor;
+	public double LastScanMilliseconds;
 	private int lineBeforeView;
 	private int lineAfterView;
 	private const int FlashSteps = 10;
@@ -181,7 +181,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 		}
 	}
 
-	public bool HighlightCurrentLine {
+	public bool ShowLineNumbers {
 		get {
 			return this.lineNumbersVisible;
 		}
@@ -1199,7 +1199,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 				}
 				break;
 			case Keys.A:
-				this.MoveToEnd();
+				this.SelectAll();
 				e.Handled = true;
 				break;
 			case Keys.Tab:
@@ -1274,7 +1274,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 		}
 	}
 
-	protected virtual void MoveToEnd() {
+	protected virtual void SelectAll() {
 		if (!this.IsEditMode) {
 			this.selectionAnchor = new TextDocument.TextPosition(0, 0);
 			this.OnSelectionModified();
@@ -1650,7 +1650,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 		}
 	}
 
-	public void SetText(string path) {
+	public void LoadFile(string path) {
 		this.buffer.LoadFile(path);
 		this.ResetLayout();
 	}

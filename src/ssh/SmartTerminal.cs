@@ -482,7 +482,7 @@ public class SmartTerminal : TerminalEmulator
         }
     }
 
-    protected override void MoveToEnd()
+    protected override void SelectAll()
     {
         if (currentCommand != null)
         {

@@ -993,7 +993,7 @@ public class DeviceTerminalControl : BaseContainerControl
         this.terminalEmulatorControl1.ShowHorizontalScrollBar = false;
         this.terminalEmulatorControl1.CaptureAltF4 = false;
         this.terminalEmulatorControl1.MaxBufferLength = 0;
-        this.terminalEmulatorControl1.HighlightCurrentLine = true;
+        this.terminalEmulatorControl1.ShowLineNumbers = true;
         this.terminalEmulatorControl1.TopLine = 0;
         this.terminalEmulatorControl1.Location = new System.Drawing.Point(0, 0);
         this.terminalEmulatorControl1.SelectionStyle = highlightPalette1;

@@ -537,7 +537,7 @@ public class CodeEditor2 : CodeEditor, ICompletionHost
     {
         DateTime started = DateTime.Now;
         int changedLines = highlighter.RetokenizeLine(line, this.spanBuilder);
-        this.ScaleFactor = (DateTime.Now - started).TotalMilliseconds;
+        this.LastScanMilliseconds = (DateTime.Now - started).TotalMilliseconds;
         if (changedLines > 1)
             InvalidateLines(line, line + changedLines - 1);
         base.OnTextChanged(line, column, oldLength, newLength);
@@ -554,7 +554,7 @@ public class CodeEditor2 : CodeEditor, ICompletionHost
 
         DateTime started = DateTime.Now;
         highlighter.ApplyLineChange(line, oldCount, newCount, this.spanBuilder);
-        this.ScaleFactor = (DateTime.Now - started).TotalMilliseconds;
+        this.LastScanMilliseconds = (DateTime.Now - started).TotalMilliseconds;
         bool layoutChanged;
         folding.ShiftFolds(line, oldCount, newCount, out layoutChanged);
         base.OnRangeChanged(start, oldEnd, newEnd);
