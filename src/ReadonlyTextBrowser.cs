@@ -465,14 +465,14 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 		}
 		Graphics graphics = null;
 		try {
-			if (this.metricsCache.Font != Font || this.metricsCache.Format != this.TextFormat || this.metricsCache.Width2 != this.Width) {
+			if (this.metricsCache.Font != Font || this.metricsCache.Format != this.TextFormat || this.metricsCache.Width != this.Width) {
 				if (graphics == null) {
 					graphics = Graphics.FromHwnd(this.Handle);
 				}
 				this.metricsCache.TextSize = graphics.MeasureString("M", Font, this.Width, this.TextFormat);
 				this.metricsCache.Font = Font;
 				this.metricsCache.Format = this.TextFormat;
-				this.metricsCache.Width2 = this.Width;
+				this.metricsCache.Width = this.Width;
 			}
 			this.cellSize = this.metricsCache.TextSize;
 			int marginWidth = 0;
@@ -2556,7 +2556,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 	private struct TextMetricsCache {
 		public SizeF TextSize;
 		public Font Font;
-		public int Width2;
+		public int Width;
 		public StringFormat Format;
 	}
 
