@@ -29,21 +29,21 @@ class LineNumberRenderer : ILineNumberPainter
     StringFormat.Alignment = StringAlignment.Far;
   }
 
-  public void DrawLineNumbers(Graphics G, Rectangle Client, SizeF dim, int FirstVisibleLine, int LastVisibleLine, int LinesCount, ReadonlyTextBrowser buffer)
+  public void DrawLineNumbers(Graphics G, Rectangle Client, SizeF dim, int lineCount, int firstLine, int rowCount, ReadonlyTextBrowser browser)
   {
     Brush back = TerminalControl.ButtonFaceBrush;
     G.FillRectangle(back, Client);
 
     float y = Client.Top;
 
-    for (int line = 0; line < LinesCount; line++)
+    for (int line = 0; line < rowCount; line++)
     {
-      int relative = buffer.VisualLines[line].LogicalLine;
+      int relative = browser.VisualLines[line].LogicalLine;
 
-      if (buffer.VisualLines[line].VirtualLine == null && relative != -1)
+      if (browser.VisualLines[line].VirtualLine == null && relative != -1)
       {
         G.DrawString((relative + 1).ToString(),
-          buffer.Font,
+          browser.Font,
           TerminalControl.SeparatorBrush,
           Client.Right - LineNumbersMargin,
           y,
@@ -54,17 +54,17 @@ class LineNumberRenderer : ILineNumberPainter
     }
   }
 
-  public int MeasureWidth(ReadonlyTextBrowser buffer, Graphics G, int GreatestLineNumber)
+  public int MeasureWidth(ReadonlyTextBrowser browser, Graphics G, int GreatestLineNumber)
   {
     if (GreatestLineNumber < 99999)
       GreatestLineNumber = 99999;
     return (int)Math.Ceiling(G.MeasureString(GreatestLineNumber.ToString(),
-      buffer.Font,
-      buffer.Width,
+      browser.Font,
+      browser.Width,
       StringFormat).Width) + LineNumbersMargin;
   }
 
-  public bool HitTest(Point location, ReadonlyTextBrowser buffer, int startX, int width, SizeF dim, int FirstVisibleLine)
+  public bool HitTest(Point location, ReadonlyTextBrowser browser, int firstLine, int rowCount, SizeF dim, int row)
   {
     return false;
   }

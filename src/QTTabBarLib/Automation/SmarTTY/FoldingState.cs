@@ -309,7 +309,7 @@ internal class FoldingState : ReadonlyTextBrowser.ILineMap
             this.owner = owner;
         }
 
-        public void DrawLineNumbers(System.Drawing.Graphics d, Rectangle bounds, SizeF cellSize, int firstColumn, int firstLine, int rowCount, ReadonlyTextBrowser browser)
+        public void DrawLineNumbers(System.Drawing.Graphics graphics, Rectangle bounds, SizeF cellSize, int lineCount, int firstLine, int rowCount, ReadonlyTextBrowser browser)
         {
             float y = bounds.Top;
             for (int i = 0; i < rowCount; y += cellSize.Height, i++)
@@ -328,25 +328,25 @@ internal class FoldingState : ReadonlyTextBrowser.ILineMap
                     case FoldState.Plain:
                     case FoldState.Inner:
                         // Continuation Lines
-                        d.DrawLine(Pens.Black, x, y, x, y + cellSize.Height);
+                        graphics.DrawLine(Pens.Black, x, y, x, y + cellSize.Height);
                         if (state == FoldState.Inner)
                         {
-                            d.DrawLine(Pens.Black, x, y + cellSize.Height / 2, bounds.Right, y + cellSize.Height / 2);
+                            graphics.DrawLine(Pens.Black, x, y + cellSize.Height / 2, bounds.Right, y + cellSize.Height / 2);
                         }
                         break;
                     case FoldState.FoldStart:
                     case FoldState.Collapsed:
                         // Path Up
-                        d.DrawLine(Pens.Black, x, y, x, y + cl);
+                        graphics.DrawLine(Pens.Black, x, y, x, y + cl);
                         // Box
-                        d.DrawRectangle(Pens.Black, x - tpath / 2, y + cl, tpath, tpath);
+                        graphics.DrawRectangle(Pens.Black, x - tpath / 2, y + cl, tpath, tpath);
                         // Path Down
-                        d.DrawLine(Pens.Black, x, y + cl + tpath, x, y + cellSize.Height);
+                        graphics.DrawLine(Pens.Black, x, y + cl + tpath, x, y + cellSize.Height);
                         // Minus sign
-                        d.DrawLine(Pens.Black, x - 3, y + cl + 5, x + 3, y + cl + 5);
+                        graphics.DrawLine(Pens.Black, x - 3, y + cl + 5, x + 3, y + cl + 5);
                         if (state == FoldState.Collapsed)
                         {
-                            d.DrawLine(Pens.Black, x, y + cl + 2, x, y + cl + tpath - 2);
+                            graphics.DrawLine(Pens.Black, x, y + cl + 2, x, y + cl + tpath - 2);
                         }
 
                         break;
@@ -359,7 +359,7 @@ internal class FoldingState : ReadonlyTextBrowser.ILineMap
             return 12;
         }
 
-        public bool HitTest(Point location, ReadonlyTextBrowser browser, int firstColumn, int firstLine, SizeF cellSize, int row)
+        public bool HitTest(Point location, ReadonlyTextBrowser browser, int firstLine, int rowCount, SizeF cellSize, int row)
         {
             SyntaxHighlighter.Span found;
             if (browser.VisualLines[row].VirtualLine == null && owner.ToggleFold(browser.VisualLines[row].LogicalLine, browser, out found, false))
