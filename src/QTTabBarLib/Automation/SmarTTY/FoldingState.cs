@@ -83,7 +83,7 @@ internal class FoldingState : ReadonlyTextBrowser.ILineMap
         return limit;
     }
 
-    private bool ToggleFold(int line, ReadonlyTextBrowser browser, out SyntaxHighlighter.Span pair, bool probeOnly)
+    private bool ToggleFold(int line, ReadonlyTextBrowser browser, out SyntaxHighlighter.Span pair, bool foldOnly)
     {
         pair = null;
 
@@ -94,7 +94,7 @@ internal class FoldingState : ReadonlyTextBrowser.ILineMap
 
         if (folds.ContainsKey(line))
         {
-            if (probeOnly)
+            if (foldOnly)
             {
                 return false;
             }
@@ -275,7 +275,7 @@ internal class FoldingState : ReadonlyTextBrowser.ILineMap
         return RemoveFoldsAt(line, -1);
     }
 
-    public bool CanFoldAt(int line, ReadonlyTextBrowser browser)
+    public bool FoldAt(int line, ReadonlyTextBrowser browser)
     {
         SyntaxHighlighter.Span pair;
         return ToggleFold(line, browser, out pair, true);

@@ -274,7 +274,7 @@ public class DefaultCommands
                 "Expand a fold",
                 delegate(CodeEditor2 area)
                 {
-                    area.ToggleFoldAtCaret();
+                    area.UnfoldAtCaret();
                 })
             {
                 Shortcut = new CommandRegistry.KeyChord

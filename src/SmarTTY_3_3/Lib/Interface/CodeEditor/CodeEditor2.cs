@@ -337,7 +337,7 @@ public class CodeEditor2 : CodeEditor, ICompletionHost
         if (!IsWindowsPlatform())
             Focus();
     }
-    public void ToggleFoldAtCaret()
+    public void UnfoldAtCaret()
     {
         if (folding.RemoveFoldsOnLine(CaretPosition.Line))
         {
@@ -347,7 +347,7 @@ public class CodeEditor2 : CodeEditor, ICompletionHost
     }
     public void FoldAtCaret()
     {
-        if (this.folding.CanFoldAt(CaretPosition.Line, this))
+        if (this.folding.FoldAt(CaretPosition.Line, this))
         {
             RecalculateLayout();
             Redraw();
@@ -384,7 +384,7 @@ public class CodeEditor2 : CodeEditor, ICompletionHost
                 line = found;
             }
             if (line != -1)
-                folding.CanFoldAt(line, this);
+                folding.FoldAt(line, this);
         }
         RecalculateLayout();
         Redraw();
