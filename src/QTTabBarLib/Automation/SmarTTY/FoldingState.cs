@@ -113,7 +113,7 @@ internal class FoldingState : ReadonlyTextBrowser.ILineMap
                 {
                     if (child.forward && child.Pair != null && child.Pair.LineIndex != child.LineIndex)
                     {
-                        folds[line] = new FoldRange(child, child.Pair, this, true, CountTrailingLines(child.Pair.LineIndex, child.marker.Priority));
+                        folds[line] = new FoldRange(child, child.Pair, this, true, CountTrailingLines(child.Pair.LineIndex, child.marker.MaxTrailingLines));
                         pair = child.Pair;
                         return true;
                     }
@@ -127,7 +127,7 @@ internal class FoldingState : ReadonlyTextBrowser.ILineMap
             {
                 if (child.Pair != null && child.Pair.LineIndex != child.LineIndex)
                 {
-                    folds[line] = new FoldRange(child, child.Pair, this, false, CountTrailingLines(child.Pair.LineIndex, child.marker.Priority));
+                    folds[line] = new FoldRange(child, child.Pair, this, false, CountTrailingLines(child.Pair.LineIndex, child.marker.MaxTrailingLines));
                     pair = child.Pair;
                     return true;
                 }

@@ -252,7 +252,7 @@ public class SyntaxHighlighter
         /// <summary>An opener alone at the start of its line folds from the line before it.</summary>
         public bool IsEndless;
         /// <summary>The most trailing blank lines a fold takes.</summary>
-        public int Priority;
+        public int MaxTrailingLines;
         public MarkerKind StartKind, EndKind;
         /// <summary>Label of a collapsed fold.</summary>
         public string Text = "...";
