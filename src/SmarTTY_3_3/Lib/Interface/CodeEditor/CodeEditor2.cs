@@ -529,7 +529,7 @@ public class CodeEditor2 : CodeEditor, ICompletionHost
             if (LevelBrushes == null || LevelBrushes.Length == 0)
                 runs[i].Foreground = this.DefaultColorRuns[0].Foreground;
             else
-                runs[i].Foreground = spans[i].position >= LevelBrushes.Length ? LevelBrushes[0] : LevelBrushes[spans[i].position];
+                runs[i].Foreground = spans[i].nestingLevel >= LevelBrushes.Length ? LevelBrushes[0] : LevelBrushes[spans[i].nestingLevel];
         }
         return runs;
     }

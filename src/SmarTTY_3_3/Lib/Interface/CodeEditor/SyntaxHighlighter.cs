@@ -170,7 +170,7 @@ public class SyntaxHighlighter
                     open[span.kind] = stack = new Stack<Span>();
                 if (span.forward)
                 {
-                    span.position = stack.Count;
+                    span.nestingLevel = stack.Count;
                     stack.Push(span);
                 }
                 else if (stack.Count > 0)
@@ -178,7 +178,7 @@ public class SyntaxHighlighter
                     Span opener = stack.Pop();
                     opener.Pair = span;
                     span.Pair = opener;
-                    span.position = opener.position;
+                    span.nestingLevel = opener.nestingLevel;
                 }
             }
         }
@@ -205,7 +205,7 @@ public class SyntaxHighlighter
         /// <summary>Index in its line's list.</summary>
         public int ordinal;
         /// <summary>Nesting level (index into CodeEditor2.LevelBrushes).</summary>
-        public int position;
+        public int nestingLevel;
         /// <summary>The matching bracket, null if unpaired.</summary>
         public Span Pair;
         /// <summary>An opening bracket.</summary>
