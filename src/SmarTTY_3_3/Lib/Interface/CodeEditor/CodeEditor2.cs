@@ -503,7 +503,7 @@ public class CodeEditor2 : CodeEditor, ICompletionHost
     #endregion
     #endregion
     #region public override functions
-    public int GetLineStart(int line)
+    public int GetLineLengthWithEnding(int line)
     {
         return base.Document.GetLineLengthWithEnding(line);
     }
@@ -641,17 +641,17 @@ public class CodeEditor2 : CodeEditor, ICompletionHost
         }
         base.RaiseSelectionChanged(start, end, selecting, source);
     }
-    public void RefreshAll()
+    public void ClearMarkers()
     {
         markers.Clear();
         Redraw();
         RecalculateLayout();
     }
-    public void ApplyLineEdit(int line, DiagnosticMarkers.MarkerSeverity severity, string text, int column)
+    public void AddMarker(int line, DiagnosticMarkers.MarkerSeverity severity, string text, int column)
     {
         markers.Add(line - 1, severity, text, column);
     }
-    public void ClearUndo()
+    public void RefreshLayout()
     {
         Redraw();
         RecalculateLayout();
