@@ -17,9 +17,9 @@ internal class SnippetSession : IDisposable
   public SnippetSession(CodeEditor2 editor, TextDocument.TextPosition position, SnippetTemplate template)
   {
     this.editor = editor;
-    if (this.editor.hoverPopup != null)
-      this.editor.hoverPopup.Dispose();
-    this.editor.hoverPopup = this;
+    if (this.editor.snippetSession != null)
+      this.editor.snippetSession.Dispose();
+    this.editor.snippetSession = this;
 
     string indent = editor.GetIndentation(position.Line);
     StringBuilder text = new StringBuilder(1024);
@@ -161,7 +161,7 @@ internal class SnippetSession : IDisposable
     ((UndoableEditor)editor).RangeChanged -= new UndoableEditor.RangeChangedHandler(OnRangeChanged);
     ((UndoableEditor)editor).TextChanged -= new UndoableEditor.TextChangedHandler(OnTextChanged);
     editor.tabHandler -= new CodeEditor2.TabPressHandler(OnTabPressed);
-    editor.hoverPopup = null;
+    editor.snippetSession = null;
     editor.RemoveHighlight(highlightId);
   }
 

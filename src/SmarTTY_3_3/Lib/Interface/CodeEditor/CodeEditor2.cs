@@ -52,7 +52,7 @@ public class CodeEditor2 : CodeEditor, ICompletionHost
     private ParameterTooltip tooltip;
     private bool focusingTooltip;
     internal TabPressHandler tabHandler;
-    internal SnippetSession hoverPopup;
+    internal SnippetSession snippetSession;
     #endregion
 
     public CodeEditor2()
@@ -564,12 +564,12 @@ public class CodeEditor2 : CodeEditor, ICompletionHost
     }
     #endregion
     #region utils
-    public void CloseHoverPopup()
+    public void EndSnippetSession()
     {
-        if (hoverPopup == null)
+        if (snippetSession == null)
             return;
-        hoverPopup.EndSession();
-        hoverPopup = null;
+        snippetSession.EndSession();
+        snippetSession = null;
     }
     protected override void RaiseSelectionChanged(TextDocument.TextPosition start, TextDocument.TextPosition end, bool selecting, ReadonlyTextBrowser.SelectionUpdateSource source)
     {
