@@ -265,7 +265,7 @@ public class CodeEditor : UndoableEditor
     return Line.Substring(index, length);
   }
 
-  public void NativeClipboard(string part)
+  public void ReplaceCurrentWord(string part)
   {
     int index , length;
     if (GetWordAt(out index, out length) == null || length == 0)

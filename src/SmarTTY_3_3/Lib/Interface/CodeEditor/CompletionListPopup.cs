@@ -10,7 +10,7 @@ public interface ICompletionHost
     Rectangle CaretScreenRectangle { get; }
     float LineHeight { get; }
     /// <summary>Replaces the word at the caret.</summary>
-    void NativeClipboard(string text);
+    void ReplaceCurrentWord(string text);
     void RaiseCommand(CompletionListItem item, Keys keys);
     /// <summary>Handles a key message that reached the popup.</summary>
     void DispatchMessage(Message message);
@@ -125,7 +125,7 @@ public class CompletionListPopup
         Hide();
         if (item == null)
             return;
-        host.NativeClipboard(item.Text);
+        host.ReplaceCurrentWord(item.Text);
         host.RaiseCommand(item, keys);
     }
 
