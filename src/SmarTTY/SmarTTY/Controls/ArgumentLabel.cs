@@ -65,7 +65,7 @@ public class ArgumentLabel : UserControl
 			if(_Handler != null)
 			{
 				string result = "";
-				string css = _Handler.Label;
+				string css = _Handler.Separator;
 
 				for(int i=0;i<_Handler.Count;i++)
 				{
@@ -95,7 +95,7 @@ public class ArgumentLabel : UserControl
                 return gg.MeasureString(Text, Font);
 
             int width = 0, height = 0;
-            string css = _Handler.Label;
+            string css = _Handler.Separator;
             Font boldFont = new Font(Font, FontStyle.Bold);
 
             for (int i = 0; i < _Handler.Count; i++)
@@ -104,7 +104,7 @@ public class ArgumentLabel : UserControl
                     css = "";
 
                 Size levelSize = Size.Ceiling(gg.MeasureString(_Handler.GetItem(i).Argument + css, boldFont));
-                if (_Handler.IsAvailable)
+                if (_Handler.IsVertical)
                 {
                     width = Math.Max(width, levelSize.Width);
                     height += levelSize.Height;
@@ -140,7 +140,7 @@ public class ArgumentLabel : UserControl
 		SizeF szf = MeasureContent();
 		int top = (int)(left - szf.Height)/2;
 
-		string css = _Handler.Label;
+		string css = _Handler.Separator;
 
 		Font boldFont = new Font(Font,FontStyle.Bold);
 
@@ -157,7 +157,7 @@ public class ArgumentLabel : UserControl
 				new Rectangle(cur,top,sz.Width,sz.Height),
 				f);
 
-			if(_Handler.IsAvailable)
+			if(_Handler.IsVertical)
 				top += sz.Height;
 			else
 				cur += sz.Width;

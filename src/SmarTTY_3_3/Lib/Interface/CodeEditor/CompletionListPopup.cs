@@ -38,10 +38,10 @@ public interface ICompletionSource
 public interface IItemCollection
 {
     /// <summary>Separator between the entries.</summary>
-    string Label { get; }
+    string Separator { get; }
     int Count { get; }
     /// <summary>Entries are stacked vertically.</summary>
-    bool IsAvailable { get; }
+    bool IsVertical { get; }
     IArgumentItem GetItem(int index);
 }
 
