@@ -7,7 +7,7 @@ public class ArgumentLabel : UserControl
 {
 	private System.ComponentModel.Container components = null;
 
-	private IItemCollection _Handler;
+	private IItemCollection _Arguments;
 	private int _Index;
 
 	public ArgumentLabel()
@@ -52,9 +52,9 @@ public class ArgumentLabel : UserControl
 
     public IItemCollection Arguments
     {
-        get { return _Handler; }
+        get { return _Arguments; }
         set {
-            _Handler = value;
+            _Arguments = value;
             Invalidate();
         }
     }
@@ -62,16 +62,16 @@ public class ArgumentLabel : UserControl
 	public override string Text
     {
 		get {
-			if(_Handler != null)
+			if(_Arguments != null)
 			{
 				string result = "";
-				string css = _Handler.Separator;
+				string separator = _Arguments.Separator;
 
-				for(int i=0;i<_Handler.Count;i++)
+				for(int i=0;i<_Arguments.Count;i++)
 				{
 					if(result != "")
-						result += css;
-					result += _Handler.GetItem(i).Argument;
+						result += separator;
+					result += _Arguments.GetItem(i).Argument;
 				}
 
 				return result;
@@ -82,7 +82,7 @@ public class ArgumentLabel : UserControl
 		set
 		{
 			base.Text = value;
-			_Handler = null;
+			_Arguments = null;
 			Invalidate();
 		}
 	}
@@ -91,20 +91,20 @@ public class ArgumentLabel : UserControl
     {
         using (Graphics gg = Graphics.FromHwnd(Handle))
         {
-            if (_Handler == null)
+            if (_Arguments == null)
                 return gg.MeasureString(Text, Font);
 
             int width = 0, height = 0;
-            string css = _Handler.Separator;
+            string separator = _Arguments.Separator;
             Font boldFont = new Font(Font, FontStyle.Bold);
 
-            for (int i = 0; i < _Handler.Count; i++)
+            for (int i = 0; i < _Arguments.Count; i++)
             {
-                if (i == _Handler.Count - 1)
-                    css = "";
+                if (i == _Arguments.Count - 1)
+                    separator = "";
 
-                Size levelSize = Size.Ceiling(gg.MeasureString(_Handler.GetItem(i).Argument + css, boldFont));
-                if (_Handler.IsVertical)
+                Size levelSize = Size.Ceiling(gg.MeasureString(_Arguments.GetItem(i).Argument + separator, boldFont));
+                if (_Arguments.IsVertical)
                 {
                     width = Math.Max(width, levelSize.Width);
                     height += levelSize.Height;
@@ -126,7 +126,7 @@ public class ArgumentLabel : UserControl
 
 		base.OnPaint (pe);
 
-		if(_Handler == null)
+		if(_Arguments == null)
 		{
 			f.Alignment = StringAlignment.Near;
 			f.LineAlignment = StringAlignment.Center;
@@ -140,24 +140,24 @@ public class ArgumentLabel : UserControl
 		SizeF szf = MeasureContent();
 		int top = (int)(left - szf.Height)/2;
 
-		string css = _Handler.Separator;
+		string separator = _Arguments.Separator;
 
 		Font boldFont = new Font(Font,FontStyle.Bold);
 
-		for(int i=0;i<_Handler.Count;i++)
+		for(int i=0;i<_Arguments.Count;i++)
 		{
-			if(i == _Handler.Count - 1)
-				css = "";
+			if(i == _Arguments.Count - 1)
+				separator = "";
 
-			Font idx = (i == _Index) ? boldFont : Font;
-			string str = _Handler.GetItem(i).Argument + css;
+			Font font = (i == _Index) ? boldFont : Font;
+			string str = _Arguments.GetItem(i).Argument + separator;
 
-			Size sz = Size.Ceiling(pe.Graphics.MeasureString(str,idx));
-			pe.Graphics.DrawString(str,idx,Brushes.Black,
+			Size sz = Size.Ceiling(pe.Graphics.MeasureString(str,font));
+			pe.Graphics.DrawString(str,font,Brushes.Black,
 				new Rectangle(cur,top,sz.Width,sz.Height),
 				f);
 
-			if(_Handler.IsVertical)
+			if(_Arguments.IsVertical)
 				top += sz.Height;
 			else
 				cur += sz.Width;
