@@ -6,7 +6,7 @@ using VisualTTY;
 
 public class RemoteFileSaver : CodeEditor2
 {
-    private ISessionContext document;
+    private ISessionContext sessionContext;
 
     public readonly string FilePath;
 
@@ -14,7 +14,7 @@ public class RemoteFileSaver : CodeEditor2
 
     private readonly Thread thread;
 
-    private EventHandler saveChanged;
+    private EventHandler loadFailed;
     private GlobalSettings settings;
     private Action<Exception> showError;
     private IContainer components;
@@ -23,10 +23,10 @@ public class RemoteFileSaver : CodeEditor2
         InitializeComponent();
     }
 
-    public RemoteFileSaver(ISessionContext document, string scriptName, GlobalSettings settings, TextDocument.TextPosition initialPosition, Action<Exception> showError = null) : this()
+    public RemoteFileSaver(ISessionContext sessionContext, string filePath, GlobalSettings settings, TextDocument.TextPosition initialPosition, Action<Exception> showError = null) : this()
     {
-        this.document = document;
-        this.FilePath = scriptName;
+        this.sessionContext = sessionContext;
+        this.FilePath = filePath;
         ((UndoableEditor)this).IsReadOnly = true;
         this.initialPosition = initialPosition;
         thread = new Thread(Run);
@@ -39,25 +39,25 @@ public class RemoteFileSaver : CodeEditor2
     {
         add
         {
-            EventHandler snapshot = saveChanged;
+            EventHandler snapshot = loadFailed;
             EventHandler eventHandler;
             do
             {
                 eventHandler = snapshot;
-                EventHandler value2 = (EventHandler)Delegate.Combine(eventHandler, value);
-                snapshot = Interlocked.CompareExchange(ref saveChanged, value2, eventHandler);
+                EventHandler combined = (EventHandler)Delegate.Combine(eventHandler, value);
+                snapshot = Interlocked.CompareExchange(ref loadFailed, combined, eventHandler);
             }
             while ((object)snapshot != eventHandler);
         }
         remove
         {
-            EventHandler snapshot = saveChanged;
+            EventHandler snapshot = loadFailed;
             EventHandler eventHandler;
             do
             {
                 eventHandler = snapshot;
-                EventHandler value2 = (EventHandler)Delegate.Remove(eventHandler, value);
-                snapshot = Interlocked.CompareExchange(ref saveChanged, value2, eventHandler);
+                EventHandler combined = (EventHandler)Delegate.Remove(eventHandler, value);
+                snapshot = Interlocked.CompareExchange(ref loadFailed, combined, eventHandler);
             }
             while ((object)snapshot != eventHandler);
         }
@@ -79,7 +79,7 @@ public class RemoteFileSaver : CodeEditor2
         try
         {
             string resultString = "";
-            using (RemoteReadStream stream = document.Session.OpenFile(FilePath))
+            using (RemoteReadStream stream = sessionContext.Session.OpenFile(FilePath))
             {
                 Utf8ChunkDecoder converter = new Utf8ChunkDecoder();
                 byte[] buffer = new byte[1024 * 64];
@@ -138,9 +138,9 @@ public class RemoteFileSaver : CodeEditor2
                     try
                     {
                         ShowError(ex);
-                        if (saveChanged != null)
+                        if (loadFailed != null)
                         {
-                            saveChanged(this, EventArgs.Empty);
+                            loadFailed(this, EventArgs.Empty);
                         }
                     } catch {}
                 });
@@ -191,7 +191,7 @@ public class RemoteFileSaver : CodeEditor2
             }
 
             byte[] textBytes = System.Text.Encoding.UTF8.GetBytes(contents);
-            using (RemoteWriteStream sf = document.Session.OpenWrite(
+            using (RemoteWriteStream sf = sessionContext.Session.OpenWrite(
                     tempFileName,
                     textBytes.Length,
                     default(DateTime),
@@ -201,7 +201,7 @@ public class RemoteFileSaver : CodeEditor2
             }
 
             string command = string.Format("cat {0} > {1}", QuoteShellArgument(tempFileName), QuoteShellArgument(FilePath));
-            if (document.Session.ExecCommand(command, true, null) != null)
+            if (sessionContext.Session.ExecCommand(command, true, null) != null)
             {
                 ((UndoableEditor)this).IsModified = false;
                 return;
@@ -213,7 +213,7 @@ public class RemoteFileSaver : CodeEditor2
             }
 
             string sudoCommand = "sudo sh -c " + QuoteShellArgument(command);
-            Libssh2Channel result = document.Session.ExecCommand(sudoCommand, "xterm", ChannelMode.Default);
+            Libssh2Channel result = sessionContext.Session.ExecCommand(sudoCommand, "xterm", ChannelMode.Default);
             using (ProcessMonitor pe = new ProcessMonitor(result, sudoCommand))
             {
                 pe.WaitForInput();
@@ -239,7 +239,7 @@ public class RemoteFileSaver : CodeEditor2
         }
         finally
         {
-            document.Session.ExecCommand("rm " + QuoteShellArgument(tempFileName), true, null);
+            sessionContext.Session.ExecCommand("rm " + QuoteShellArgument(tempFileName), true, null);
         }
     }
 
