@@ -40,7 +40,7 @@ public class ProcessMonitor : Form
     }
 
     /// <summary>Shows the window until the command ends or the user closes it.</summary>
-    public void WaitForInput()
+    public void WaitForExit()
     {
         poll.Start();
         channel.ReadAsyncEnabled = true;

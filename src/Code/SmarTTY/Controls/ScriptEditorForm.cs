@@ -214,9 +214,9 @@ public class RemoteFileSaver : CodeEditor2
 
             string sudoCommand = "sudo sh -c " + QuoteShellArgument(command);
             Libssh2Channel result = sessionContext.Session.ExecCommand(sudoCommand, "xterm", ChannelMode.Default);
-            using (ProcessMonitor pe = new ProcessMonitor(result, sudoCommand))
+            using (ProcessMonitor monitor = new ProcessMonitor(result, sudoCommand))
             {
-                pe.WaitForInput();
+                monitor.WaitForExit();
             }
 
             try
