@@ -8,17 +8,17 @@ using VisualTTY;
 internal class ShellCompletionPopup : IDisposable
 {
     public struct CommandToken {
-        public int Start2;
+        public int Start;
         public int Length;
         public bool IsQuoted;
         public string Text;
-        public int End { get { return Start2 + Length; } }
+        public int End { get { return Start + Length; } }
 
         public CommandToken(string line, int start, int end) {
-            Start2 = start;
+            Start = start;
             Length = end - start;
             IsQuoted = start > 0 && start < line.Length && line[start] == '"';
-            Text = line.Substring(Start2, Length);
+            Text = line.Substring(Start, Length);
         }
 
         public override string ToString() {
@@ -26,13 +26,13 @@ internal class ShellCompletionPopup : IDisposable
         }
 
         public bool Contains(int position) {
-            return position >= Start2 && position <= Start2 + Length;
+            return position >= Start && position <= Start + Length;
         }
 
         public string Extract(string line) {
             if (line == null || Length < 0 || End > line.Length)
                 return "";
-            return line.Substring(Start2, Length);
+            return line.Substring(Start, Length);
         }
     }
 
@@ -161,7 +161,7 @@ internal class ShellCompletionPopup : IDisposable
 
     public bool UpdateLine(string line1, int selectionStart, int selectionLength, int lengthChange) {
         var selectionEnd = selectionStart + selectionLength;
-        if (selectionStart < _Token.Start2 || selectionStart > _Token.End || selectionEnd > _Token.End) {
+        if (selectionStart < _Token.Start || selectionStart > _Token.End || selectionEnd > _Token.End) {
             return true;
         }
 
@@ -450,10 +450,10 @@ internal class ShellCompletionPopup : IDisposable
                     quoteReplaceCorrection = -1;
                 }
 
-                var fullLine = _FullLine.Substring(0, _Token.Start2) + insertValue + _FullLine.Substring(_Token.End) + append;
+                var fullLine = _FullLine.Substring(0, _Token.Start) + insertValue + _FullLine.Substring(_Token.End) + append;
                 var args = new CompletionAppliedEventArgs {
                     Text = fullLine,
-                    Cursor = _Token.Start2 + insertValue.Length + (append ?? "").Length + quoteReplaceCorrection,
+                    Cursor = _Token.Start + insertValue.Length + (append ?? "").Length + quoteReplaceCorrection,
                     IsCommitted = enterIsDown,
                     Item = item,
                     IsDirectory = isDir,
