@@ -159,16 +159,16 @@ internal class ShellCompletionPopup : IDisposable
             });
     }
 
-    public bool UpdateLine(string line1, int selectionStart, int selectionLength, int lengthChange) {
+    public bool UpdateLine(string line, int selectionStart, int selectionLength, int lengthChange) {
         var selectionEnd = selectionStart + selectionLength;
         if (selectionStart < _Token.Start || selectionStart > _Token.End || selectionEnd > _Token.End) {
             return true;
         }
 
         _Token.Length += lengthChange - selectionLength;
-        _FullLine = line1;
+        _FullLine = line;
 
-        var arg = _Token.Extract(line1) ?? "";
+        var arg = _Token.Extract(line) ?? "";
         if (arg.IndexOfAny(new[] { '`', '$', '<', '>', '|', '&', ';' }) != -1) {
             return true;
         }
