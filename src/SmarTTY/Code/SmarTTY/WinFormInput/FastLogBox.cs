@@ -12,7 +12,7 @@ public class FastLogBox : CodeEditor
     /// Number of immediate flush requests allowed between timer ticks. Further requests
     /// are dropped until the timer flushes.
     /// </summary>
-    private const int FlushDelay = 10;
+    private const int MaxImmediateFlushes = 10;
 
     private int _flushing;
     private object _syncRoot = new object();
@@ -48,7 +48,7 @@ public class FastLogBox : CodeEditor
 
         // Throttle more than a certain amount of flushing requests in the given
         // amount of time.
-        if (Interlocked.Increment(ref _flushing) > FlushDelay)
+        if (Interlocked.Increment(ref _flushing) > MaxImmediateFlushes)
             return;
 
         // Invoke the flushing method
@@ -70,7 +70,7 @@ public class FastLogBox : CodeEditor
             return;
 
         // Flush only if flush requests were throttled
-        if (Interlocked.Exchange(ref _flushing, 0) >= FlushDelay)
+        if (Interlocked.Exchange(ref _flushing, 0) >= MaxImmediateFlushes)
         {
             DoFlush();
         }
