@@ -35,25 +35,25 @@ public class DiagnosticMarkers : ReadonlyTextBrowser.ILineMap
 
     public void ShiftMarkers(int line, int oldCount, int newCount)
     {
-        int d = newCount - oldCount;
+        int delta = newCount - oldCount;
 
         Dictionary<int, DiagnosticMarker> toMove = new Dictionary<int, DiagnosticMarker>();
 
         foreach (var kv in markers)
         {
-            DiagnosticMarker sn = kv.Value;
-            if (sn.Line > line) // Offset after change
+            DiagnosticMarker marker = kv.Value;
+            if (marker.Line > line) // Offset after change
             {
-                if (sn.Line > line + oldCount) // To be shifted
+                if (marker.Line > line + oldCount) // To be shifted
                 {
-                    sn.Line += d;
+                    marker.Line += delta;
                 }
                 else // To be removed
                 {
-                    sn.Line = -1;
+                    marker.Line = -1;
                 }
 
-                toMove[kv.Key] = sn;
+                toMove[kv.Key] = marker;
             }
         }
 

@@ -68,13 +68,13 @@ internal class FoldingState : ReadonlyTextBrowser.ILineMap
     {
         for (int i = 0; i <= limit; i++)
         {
-            int rr = line + 1 + i;
-            if (rr >= highlighter.LineCount)
+            int nextLine = line + 1 + i;
+            if (nextLine >= highlighter.LineCount)
             {
                 return i;
             }
 
-            if (highlighter.Document.GetLine(rr).Trim(' ', '\t').Length != 0)
+            if (highlighter.Document.GetLine(nextLine).Trim(' ', '\t').Length != 0)
             {
                 return i;
             }
@@ -298,7 +298,7 @@ internal class FoldingState : ReadonlyTextBrowser.ILineMap
 
     internal class FoldMarginRenderer : ILineNumberPainter
     {
-        private const int tpath = 10; // Marker box size
+        private const int boxSize = 10; // Marker box size
         private const int tarrow = 1;
         private const int tcontinue = 2;
 
@@ -321,8 +321,8 @@ internal class FoldingState : ReadonlyTextBrowser.ILineMap
                     state = owner.GetFoldState(line);
                 }
 
-                int cl = ((int) cellSize.Height - tpath) / 2;
-                int x = bounds.Left + 1 + tpath / 2;
+                int boxTop = ((int) cellSize.Height - boxSize) / 2;
+                int x = bounds.Left + 1 + boxSize / 2;
                 switch (state)
                 {
                     case FoldState.Plain:
@@ -337,16 +337,16 @@ internal class FoldingState : ReadonlyTextBrowser.ILineMap
                     case FoldState.FoldStart:
                     case FoldState.Collapsed:
                         // Path Up
-                        graphics.DrawLine(Pens.Black, x, y, x, y + cl);
+                        graphics.DrawLine(Pens.Black, x, y, x, y + boxTop);
                         // Box
-                        graphics.DrawRectangle(Pens.Black, x - tpath / 2, y + cl, tpath, tpath);
+                        graphics.DrawRectangle(Pens.Black, x - boxSize / 2, y + boxTop, boxSize, boxSize);
                         // Path Down
-                        graphics.DrawLine(Pens.Black, x, y + cl + tpath, x, y + cellSize.Height);
+                        graphics.DrawLine(Pens.Black, x, y + boxTop + boxSize, x, y + cellSize.Height);
                         // Minus sign
-                        graphics.DrawLine(Pens.Black, x - 3, y + cl + 5, x + 3, y + cl + 5);
+                        graphics.DrawLine(Pens.Black, x - 3, y + boxTop + 5, x + 3, y + boxTop + 5);
                         if (state == FoldState.Collapsed)
                         {
-                            graphics.DrawLine(Pens.Black, x, y + cl + 2, x, y + cl + tpath - 2);
+                            graphics.DrawLine(Pens.Black, x, y + boxTop + 2, x, y + boxTop + boxSize - 2);
                         }
 
                         break;
@@ -445,8 +445,8 @@ internal class FoldingState : ReadonlyTextBrowser.ILineMap
                     break;
             }
 
-            string repReal = owner.highlighter.Document.GetLine(end.LineIndex);
-            int endOffset = repReal.Length;
+            string endLineText = owner.highlighter.Document.GetLine(end.LineIndex);
+            int endOffset = endLineText.Length;
             switch (start.marker.EndKind)
             {
                 case SyntaxHighlighter.FoldingMarker.MarkerKind.Include:
@@ -459,7 +459,7 @@ internal class FoldingState : ReadonlyTextBrowser.ILineMap
                     break;
             }
 
-            string ext = start.marker.Text;
+            string label = start.marker.Text;
             string startText = includesPreviousLine ? owner.highlighter.Document.GetLine(start.LineIndex) : text;
             switch (start.marker.Placement)
             {
@@ -467,7 +467,7 @@ internal class FoldingState : ReadonlyTextBrowser.ILineMap
                     if (start.ordinal + 1 < start.line.Spans.Count)
                     {
                         SyntaxHighlighter.Span next = start.line.Spans[start.ordinal + 1];
-                        ext = startText.Substring(next.startColumn, next.endColumn - next.startColumn);
+                        label = startText.Substring(next.startColumn, next.endColumn - next.startColumn);
                     }
 
                     break;
@@ -475,29 +475,29 @@ internal class FoldingState : ReadonlyTextBrowser.ILineMap
                     if (start.ordinal > 0)
                     {
                         SyntaxHighlighter.Span previous = start.line.Spans[start.ordinal - 1];
-                        ext = startText.Substring(previous.startColumn, previous.endColumn - previous.startColumn);
+                        label = startText.Substring(previous.startColumn, previous.endColumn - previous.startColumn);
                     }
 
                     break;
                 case SyntaxHighlighter.FoldingMarker.MarkerPlacement.Around:
-                    ext = startText.Substring(start.endColumn);
+                    label = startText.Substring(start.endColumn);
                     break;
             }
 
             if (includesPreviousLine) // Extend last line at start of the region
             {
-                string rep = owner.highlighter.Document.GetLine(start.LineIndex);
-                string rts = rep.TrimStart(' ', '\t');
-                int ftr = rep.Length - rts.Length; // Indent in chars
-                range = new CharacterRange(text.Length + startOffset - ftr + 1, ext.Length);
+                string startLineText = owner.highlighter.Document.GetLine(start.LineIndex);
+                string trimmed = startLineText.TrimStart(' ', '\t');
+                int indent = startLineText.Length - trimmed.Length; // Indent in chars
+                range = new CharacterRange(text.Length + startOffset - indent + 1, label.Length);
                 brush = Brushes.DarkGray;
-                return text + " " + rep.Substring(ftr, startOffset - ftr) + ext + repReal.Substring(endOffset);
+                return text + " " + startLineText.Substring(indent, startOffset - indent) + label + endLineText.Substring(endOffset);
             }
             else
             {
-                range = new CharacterRange(startOffset, ext.Length);
+                range = new CharacterRange(startOffset, label.Length);
                 brush = Brushes.DarkGray;
-                return text.Substring(0, startOffset) + ext + repReal.Substring(endOffset);
+                return text.Substring(0, startOffset) + label + endLineText.Substring(endOffset);
             }
         }
 
