@@ -27,7 +27,7 @@ internal class SnippetSession : IDisposable
     int start = position.Column;
     while (--start >= 0)
     {
-      if ("abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789_".IndexOf(line[start]) == -1)
+      if (ReadonlyTextBrowser.WordCharacters.IndexOf(line[start]) == -1)
         break;
     }
     if ((template.Options & SnippetTemplate.SnippetOptions.KeepIndent) != 0)
