@@ -59,7 +59,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 
 	public int CellHeight {
 		get {
-			return (int)Math.Ceiling((double)this.cellSize.Height);
+			return (int)Math.Ceiling(this.cellSize.Height);
 		}
 	}
 
@@ -377,7 +377,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 	}
 
 	private int RoundToInt(float value) {
-		return (int)Math.Round((double)value);
+		return (int)Math.Round(value);
 	}
 
 	private int tabSize = 4;
@@ -415,9 +415,9 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 		this.horizontalScroll.ValueChanged += new EventHandler(this.OnScrollValueChanged);
 		PlatformID platform = Environment.OSVersion.Platform;
 		if (platform == PlatformID.Unix || platform == PlatformID.MacOSX) {
-			this.caret = new SoftCaret((IHostControl)this);
+			this.caret = new SoftCaret(this);
 		} else {
-			this.caret = new Caret((IHostControl)this);
+			this.caret = new Caret(this);
 		}
 		try {
 			this.doubleClickTime = SystemInformation.DoubleClickTime;
@@ -499,11 +499,11 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 			int previousRows = this.VisibleRows;
 			int previousColumns = this.VisibleColumns;
 			if (this.RoundUpVisibleCount) {
-				this.VisibleColumns = (int)Math.Ceiling((double)(this.textArea.Width / this.cellSize.Width));
-				this.VisibleRows = (int)Math.Ceiling((double)(this.textArea.Height / this.cellSize.Height));
+				this.VisibleColumns = (int)Math.Ceiling(this.textArea.Width / this.cellSize.Width);
+				this.VisibleRows = (int)Math.Ceiling(this.textArea.Height / this.cellSize.Height);
 			} else {
-				this.VisibleColumns = (int)Math.Floor((double)(this.textArea.Width / this.cellSize.Width));
-				this.VisibleRows = (int)Math.Floor((double)(this.textArea.Height / this.cellSize.Height));
+				this.VisibleColumns = (int)Math.Floor(this.textArea.Width / this.cellSize.Width);
+				this.VisibleRows = (int)Math.Floor(this.textArea.Height / this.cellSize.Height);
 			}
 			if (this.VisibleColumns < 1) {
 				this.VisibleColumns = 1;
@@ -1346,7 +1346,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 			}
 			int y = this.RoundToInt(this.RowToY(row));
 			if (palette.HighlightBrush != null) {
-				graphics.FillRectangle(palette.HighlightBrush, (float)x1, (float)y, (float)(x2 - x1), this.cellSize.Height);
+				graphics.FillRectangle(palette.HighlightBrush, x1, y, x2 - x1, this.cellSize.Height);
 			}
 			if (palette.Outline != null) {
 				if (line == first.Line) {
@@ -1360,10 +1360,10 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 					}
 				}
 				if (line == last.Line) {
-					graphics.DrawLine(palette.Outline, (float)x1, y + this.cellSize.Height, (float)x2, y + this.cellSize.Height);
+					graphics.DrawLine(palette.Outline, x1, y + this.cellSize.Height, x2, y + this.cellSize.Height);
 				}
-				graphics.DrawLine(palette.Outline, (float)x1, (float)y, (float)x1, y + this.cellSize.Height);
-				graphics.DrawLine(palette.Outline, (float)x2, (float)y, (float)x2, y + this.cellSize.Height);
+				graphics.DrawLine(palette.Outline, x1, y, x1, y + this.cellSize.Height);
+				graphics.DrawLine(palette.Outline, x2, y, x2, y + this.cellSize.Height);
 			}
 			previousLeft = x1;
 			previousRight = x2;
@@ -1378,7 +1378,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 		if (row == -1) {
 			return;
 		}
-		this.Invalidate(new Rectangle(0, this.RoundToInt(this.textArea.Top + row * this.cellSize.Height), this.Width, (int)Math.Ceiling((double)this.cellSize.Height)));
+		this.Invalidate(new Rectangle(0, this.RoundToInt(this.textArea.Top + row * this.cellSize.Height), this.Width, (int)Math.Ceiling(this.cellSize.Height)));
 	}
 
 	protected void InvalidateLines(int firstLine, int lastLine) {
@@ -1401,7 +1401,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 		if (lastRow < firstRow) {
 			return;
 		}
-		this.Invalidate(new Rectangle(0, this.RoundToInt(this.textArea.Top + firstRow * this.cellSize.Height), this.Width, (int)Math.Ceiling((double)((lastRow - firstRow + 1) * this.cellSize.Height + 1f))));
+		this.Invalidate(new Rectangle(0, this.RoundToInt(this.textArea.Top + firstRow * this.cellSize.Height), this.Width, (int)Math.Ceiling((lastRow - firstRow + 1) * this.cellSize.Height + 1f)));
 	}
 
 	protected virtual ColorRun[] GetLineColorRuns(int line) {
@@ -1560,7 +1560,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 			float middle = y + this.cellSize.Height / 2f;
 			graphics.DrawLine(Pens.DarkGray, x + tabStart * this.cellSize.Width, middle, x + text.Length * this.cellSize.Width, middle);
 		}
-		this.PaintLineExtras(graphics, line, leftColumn, x, y, (int)Math.Ceiling((double)this.cellSize.Height));
+		this.PaintLineExtras(graphics, line, leftColumn, x, y, (int)Math.Ceiling(this.cellSize.Height));
 		if (underlines != null && underlinePen != null) {
 			int bottom = y + (int)this.cellSize.Height;
 			foreach (KeyValuePair<int, int> segment in underlines) {
@@ -1604,7 +1604,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 
 	protected override void OnPaint(PaintEventArgs e) {
 		if (this.flashSnapshot != null) {
-			e.Graphics.DrawImage((Image)this.flashSnapshot, 0, 0);
+			e.Graphics.DrawImage(this.flashSnapshot, 0, 0);
 			this.DrawFlash(e.Graphics);
 			return;
 		}
@@ -1621,8 +1621,8 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 			this.DrawSelection(e.Graphics, this.selectionAnchor, this.SelectionCursor, this.selectionPalette, textBrushes);
 		}
 		int leftColumn = this.HorizontalOffset;
-		int firstRow = e.ClipRectangle.Top < this.textArea.Top ? 0 : (int)Math.Floor((double)((e.ClipRectangle.Top - this.textArea.Top) / this.cellSize.Height));
-		int lastRow = (int)Math.Ceiling((double)((e.ClipRectangle.Bottom - this.textArea.Top - this.cellSize.Height) / this.cellSize.Height));
+		int firstRow = e.ClipRectangle.Top < this.textArea.Top ? 0 : (int)Math.Floor((e.ClipRectangle.Top - this.textArea.Top) / this.cellSize.Height);
+		int lastRow = (int)Math.Ceiling((e.ClipRectangle.Bottom - this.textArea.Top - this.cellSize.Height) / this.cellSize.Height);
 		for (int row = firstRow; row <= Math.Min(this.VisibleRows - 1, lastRow); row++) {
 			if (this.visualLines[row].VirtualLine == null) {
 				int line = this.visualLines[row].LogicalLine;
@@ -2291,7 +2291,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 
 		public void Register(ReadonlyTextBrowser owner, DockStyle dock) {
 			this.scrollBar.Dock = dock;
-			owner.Controls.Add((Control)this.scrollBar);
+			owner.Controls.Add(this.scrollBar);
 		}
 
 		private void OnScrollBarValueChanged(object sender, EventArgs e) {
@@ -2415,9 +2415,9 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 
 		public override string ToString() {
 			if (this.VirtualLine == null) {
-				return string.Format("Line {0}", (object)this.LogicalLine);
+				return string.Format("Line {0}", this.LogicalLine);
 			}
-			return string.Format("Virtual line {0} after line {1}", (object)this.VirtualLine, (object)this.LogicalLine);
+			return string.Format("Virtual line {0} after line {1}", this.VirtualLine, this.LogicalLine);
 		}
 	}
 
