@@ -60,8 +60,8 @@ internal class SnippetSession : IDisposable
     }
 
     this.editor.ReplaceText(new TextDocument.TextPosition(start + 1, position.Line), position, false, text.ToString());
-    ((UndoableEditor)this.editor).RangeChanged += new UndoableEditor.RangeChangedHandler(OnRangeChanged);
-    ((UndoableEditor)this.editor).TextChanged += new UndoableEditor.TextChangedHandler(OnTextChanged);
+    this.editor.RangeChanged += new UndoableEditor.RangeChangedHandler(OnRangeChanged);
+    this.editor.TextChanged += new UndoableEditor.TextChangedHandler(OnTextChanged);
     this.editor.tabHandler += new CodeEditor2.TabPressHandler(OnTabPressed);
     Advance(false);
   }
@@ -158,8 +158,8 @@ internal class SnippetSession : IDisposable
 
   public void Dispose()
   {
-    ((UndoableEditor)editor).RangeChanged -= new UndoableEditor.RangeChangedHandler(OnRangeChanged);
-    ((UndoableEditor)editor).TextChanged -= new UndoableEditor.TextChangedHandler(OnTextChanged);
+    editor.RangeChanged -= new UndoableEditor.RangeChangedHandler(OnRangeChanged);
+    editor.TextChanged -= new UndoableEditor.TextChangedHandler(OnTextChanged);
     editor.tabHandler -= new CodeEditor2.TabPressHandler(OnTabPressed);
     editor.snippetSession = null;
     editor.RemoveHighlight(highlightId);

@@ -45,7 +45,7 @@ public class SnippetTemplate
     }
 
     public EditableSnippetPart(string text)
-      : this(text, SnippetPartFlags.None, (object)null)
+      : this(text, SnippetPartFlags.None, null)
     {
     }
 
@@ -63,7 +63,7 @@ public class SnippetTemplate
     }
 
     public FixedSnippetPart(string text)
-      : this(text, SnippetPartFlags.None, (object)null)
+      : this(text, SnippetPartFlags.None, null)
     {
     }
 

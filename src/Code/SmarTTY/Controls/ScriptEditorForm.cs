@@ -27,7 +27,7 @@ public class RemoteFileSaver : CodeEditor2
     {
         this.sessionContext = sessionContext;
         this.FilePath = filePath;
-        ((UndoableEditor)this).IsReadOnly = true;
+        this.IsReadOnly = true;
         this.initialPosition = initialPosition;
         thread = new Thread(Run);
         this.settings = settings;
@@ -117,7 +117,7 @@ public class RemoteFileSaver : CodeEditor2
                         };
                         textBuffer.SetText(resultString);
                         SetDocument(textBuffer);
-                        ((UndoableEditor)this).IsReadOnly = false;
+                        this.IsReadOnly = false;
                     try
                     {
                         if (this.initialPosition.IsValid)
@@ -203,7 +203,7 @@ public class RemoteFileSaver : CodeEditor2
             string command = string.Format("cat {0} > {1}", QuoteShellArgument(tempFileName), QuoteShellArgument(FilePath));
             if (sessionContext.Session.ExecCommand(command, true, null) != null)
             {
-                ((UndoableEditor)this).IsModified = false;
+                this.IsModified = false;
                 return;
             }
 
@@ -235,7 +235,7 @@ public class RemoteFileSaver : CodeEditor2
                 throw new Exception("Sudo exited with code " + result.ExitStatus);
             }
 
-            ((UndoableEditor)this).IsModified = false;
+            this.IsModified = false;
         }
         finally
         {
