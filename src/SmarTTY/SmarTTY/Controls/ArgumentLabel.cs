@@ -135,10 +135,9 @@ public class ArgumentLabel : UserControl
 			return;
 		}
 		int cur = 0;
-		float left = Height;
 
 		SizeF szf = MeasureContent();
-		int top = (int)(left - szf.Height)/2;
+		int top = (int)(Height - szf.Height)/2;
 
 		string separator = _Arguments.Separator;
 

@@ -82,14 +82,12 @@ public class YumPackageManagerClient : ILinuxPackageManagerClient
 
 				if(m.Success)
 				{
-					LinuxPackageInfo LPI = new LinuxPackageInfo
+					ret.Add(new LinuxPackageInfo
 					{
 						ID = m.Groups[1].Value,
 						Version = m.Groups[2].Value,
 						State = ((i == 0) ? LinuxPackageInfo.PackageState.Installed : LinuxPackageInfo.PackageState.Available)
-					};
-
-					ret.Add(LPI);
+					});
 				}
 			}
 		}
