@@ -245,7 +245,7 @@ public class CodeEditor : UndoableEditor
 
   public string GetWordAt(out int index, out int length)
   {
-    int startwcur = -1;
+    int wordEnd = -1;
     index = -1;
     length = 0;
     string Line = Document.GetLine(CaretPosition.Line);
@@ -255,12 +255,12 @@ public class CodeEditor : UndoableEditor
     {
       index--;
     }
-    startwcur = CaretPosition.Column;
+    wordEnd = CaretPosition.Column;
 
-    while (startwcur < Line.Length && ReadonlyTextBrowser.WordCharacters.IndexOf(Line[startwcur]) != -1) // IndexOf is probably slowball here. But we do not expect words larger than 2^4. Whatever.
-        startwcur++;
+    while (wordEnd < Line.Length && ReadonlyTextBrowser.WordCharacters.IndexOf(Line[wordEnd]) != -1) // IndexOf is probably slowball here. But we do not expect words larger than 2^4. Whatever.
+        wordEnd++;
 
-    length = startwcur - index;
+    length = wordEnd - index;
 
     return Line.Substring(index, length);
   }
