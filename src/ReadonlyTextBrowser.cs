@@ -41,7 +41,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 	private VisualLine[] visualLines;
 	private int firstVisibleLine;
 	private int lastVisibleLine;
-	public double ScaleFactor;
+	public double LastScanMilliseconds;
 	private int lineBeforeView;
 	private int lineAfterView;
 	private const int FlashSteps = 10;
@@ -59,7 +59,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 
 	public int CellHeight {
 		get {
-			return (int)Math.Ceiling((double)this.cellSize.Height);
+			return (int)Math.Ceiling(this.cellSize.Height);
 		}
 	}
 
@@ -181,7 +181,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 		}
 	}
 
-	public bool HighlightCurrentLine {
+	public bool ShowLineNumbers {
 		get {
 			return this.lineNumbersVisible;
 		}
@@ -205,7 +205,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 
 	public int LineCount {
 		get {
-			return this.buffer.Priority;
+			return this.buffer.LineCount;
 		}
 	}
 
@@ -377,7 +377,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 	}
 
 	private int RoundToInt(float value) {
-		return (int)Math.Round((double)value);
+		return (int)Math.Round(value);
 	}
 
 	private int tabSize = 4;
@@ -415,9 +415,9 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 		this.horizontalScroll.ValueChanged += new EventHandler(this.OnScrollValueChanged);
 		PlatformID platform = Environment.OSVersion.Platform;
 		if (platform == PlatformID.Unix || platform == PlatformID.MacOSX) {
-			this.caret = new SoftCaret((IHostControl)this);
+			this.caret = new SoftCaret(this);
 		} else {
-			this.caret = new Caret((IHostControl)this);
+			this.caret = new Caret(this);
 		}
 		try {
 			this.doubleClickTime = SystemInformation.DoubleClickTime;
@@ -465,14 +465,14 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 		}
 		Graphics graphics = null;
 		try {
-			if (this.metricsCache.Font != Font || this.metricsCache.Format != this.TextFormat || this.metricsCache.Width2 != this.Width) {
+			if (this.metricsCache.Font != Font || this.metricsCache.Format != this.TextFormat || this.metricsCache.Width != this.Width) {
 				if (graphics == null) {
 					graphics = Graphics.FromHwnd(this.Handle);
 				}
 				this.metricsCache.TextSize = graphics.MeasureString("M", Font, this.Width, this.TextFormat);
 				this.metricsCache.Font = Font;
 				this.metricsCache.Format = this.TextFormat;
-				this.metricsCache.Width2 = this.Width;
+				this.metricsCache.Width = this.Width;
 			}
 			this.cellSize = this.metricsCache.TextSize;
 			int marginWidth = 0;
@@ -482,7 +482,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 				}
 				for (int i = 0; i < this.margins.Count; i++) {
 					this.margins[i].StartX = marginWidth;
-					this.margins[i].EndX = this.margins[i].StartX + this.margins[i].Margin.MeasureWidth(this, graphics, this.buffer.Priority);
+					this.margins[i].EndX = this.margins[i].StartX + this.margins[i].Margin.MeasureWidth(this, graphics, this.buffer.LineCount);
 					marginWidth = this.margins[i].EndX;
 				}
 			}
@@ -499,11 +499,11 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 			int previousRows = this.VisibleRows;
 			int previousColumns = this.VisibleColumns;
 			if (this.RoundUpVisibleCount) {
-				this.VisibleColumns = (int)Math.Ceiling((double)(this.textArea.Width / this.cellSize.Width));
-				this.VisibleRows = (int)Math.Ceiling((double)(this.textArea.Height / this.cellSize.Height));
+				this.VisibleColumns = (int)Math.Ceiling(this.textArea.Width / this.cellSize.Width);
+				this.VisibleRows = (int)Math.Ceiling(this.textArea.Height / this.cellSize.Height);
 			} else {
-				this.VisibleColumns = (int)Math.Floor((double)(this.textArea.Width / this.cellSize.Width));
-				this.VisibleRows = (int)Math.Floor((double)(this.textArea.Height / this.cellSize.Height));
+				this.VisibleColumns = (int)Math.Floor(this.textArea.Width / this.cellSize.Width);
+				this.VisibleRows = (int)Math.Floor(this.textArea.Height / this.cellSize.Height);
 			}
 			if (this.VisibleColumns < 1) {
 				this.VisibleColumns = 1;
@@ -514,7 +514,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 			if (this.VisibleRows != previousRows || this.VisibleColumns != previousColumns) {
 				this.OnLayoutChanged();
 			}
-			int totalLines = this.buffer.Priority;
+			int totalLines = this.buffer.LineCount;
 			if (this.lineMap != null) {
 				totalLines += this.lineMap.GetTotalVirtualLines() - this.lineMap.GetCollapsedLines();
 			}
@@ -536,7 +536,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 				maxOffset = 0;
 			}
 			this.HorizontalOffset = Math.Min(this.HorizontalOffset, maxOffset);
-			int maxTopLine = this.buffer.Priority - this.VisibleRows + 2;
+			int maxTopLine = this.buffer.LineCount - this.VisibleRows + 2;
 			if (maxTopLine < 0) {
 				maxTopLine = 0;
 			}
@@ -675,7 +675,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 		}
 		bool beyondEnd;
 		TextDocument.TextPosition position = new TextDocument.TextPosition(this.buffer.GetIndexOf(line, this.XToColumn(point.X), this.TabSize, out beyondEnd), line);
-		if (position.Line >= this.buffer.Priority || !clamp & beyondEnd) {
+		if (position.Line >= this.buffer.LineCount || !clamp & beyondEnd) {
 			return new TextDocument.TextPosition(-1, -1);
 		}
 		int length = this.buffer.GetLine(position.Line).Length;
@@ -708,7 +708,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 	}
 
 	public string GetLine(int line) {
-		if (line >= this.buffer.Priority) {
+		if (line >= this.buffer.LineCount) {
 			return null;
 		}
 		return this.buffer.GetLine(line);
@@ -789,7 +789,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 				doubleClicked = true;
 				if (this.editMode) {
 					TextDocument.TextPosition position = this.HitTest(e.Location, false);
-					if (position.IsValid && position.Line < this.Document.Priority) {
+					if (position.IsValid && position.Line < this.Document.LineCount) {
 						if (withinDoubleClick) {
 							this.SetSelection(true, new TextDocument.TextPosition(0, position.Line));
 							this.SetDragCursor(new TextDocument.TextPosition(this.GetLine(position.Line).Length, position.Line));
@@ -1016,10 +1016,10 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 					}
 				}
 			} else {
-				if (position.Line == this.buffer.Priority - 1) {
+				if (position.Line == this.buffer.LineCount - 1) {
 					this.ExtendAtBoundary(ref position, 1);
 				}
-				if (position.Line < this.buffer.Priority - 1) {
+				if (position.Line < this.buffer.LineCount - 1) {
 					position.Line = this.GetNextLine(position.Line);
 					position.Column = 0;
 				}
@@ -1036,10 +1036,10 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 			}
 			return position;
 		case CaretMove.Down:
-			if (position.Line == this.buffer.Priority - 1) {
+			if (position.Line == this.buffer.LineCount - 1) {
 				this.ExtendAtBoundary(ref position, 1);
 			}
-			if (position.Line < this.buffer.Priority - 1) {
+			if (position.Line < this.buffer.LineCount - 1) {
 				position.Line = this.GetNextLine(position.Line);
 				int downIndex = this.buffer.GetIndex(position.Line, this.desiredColumn, this.TabSize);
 				position.Column = Math.Min(downIndex, this.buffer.GetLine(position.Line).Length);
@@ -1068,7 +1068,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 		case CaretMove.LineEnd:
 			if ((modifiers & Keys.Control) == Keys.Control) {
 				this.ExtendAtBoundary(ref position, int.MaxValue);
-				position.Line = this.buffer.Priority - 1;
+				position.Line = this.buffer.LineCount - 1;
 			}
 			position.Column = this.buffer.GetLine(position.Line).Length;
 			return position;
@@ -1086,11 +1086,11 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 			}
 		case CaretMove.PageDown: {
 				position.Line += this.VisibleRows;
-				if (position.Line >= this.buffer.Priority) {
+				if (position.Line >= this.buffer.LineCount) {
 					this.ExtendAtBoundary(ref position, this.VisibleRows);
 				}
-				if (position.Line >= this.buffer.Priority) {
-					position.Line = this.buffer.Priority - 1;
+				if (position.Line >= this.buffer.LineCount) {
+					position.Line = this.buffer.LineCount - 1;
 				}
 				int pageDownIndex = this.buffer.GetIndex(position.Line, this.desiredColumn, this.TabSize);
 				position.Column = Math.Min(pageDownIndex, this.buffer.GetLine(position.Line).Length);
@@ -1189,7 +1189,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 				break;
 			case Keys.Down:
 				if (!this.IsEditMode) {
-					if (this.ScrollLine < this.buffer.Priority - this.VisibleRows + 2) {
+					if (this.ScrollLine < this.buffer.LineCount - this.VisibleRows + 2) {
 						this.ScrollLine++;
 						this.UpdateCaret();
 						this.Redraw();
@@ -1199,7 +1199,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 				}
 				break;
 			case Keys.A:
-				this.MoveToEnd();
+				this.SelectAll();
 				e.Handled = true;
 				break;
 			case Keys.Tab:
@@ -1274,11 +1274,11 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 		}
 	}
 
-	protected virtual void MoveToEnd() {
+	protected virtual void SelectAll() {
 		if (!this.IsEditMode) {
 			this.selectionAnchor = new TextDocument.TextPosition(0, 0);
 			this.OnSelectionModified();
-			this.MoveCaret(new TextDocument.TextPosition(this.buffer.GetLine(this.buffer.Priority - 1).Length, this.buffer.Priority - 1), SelectionOrigin.None);
+			this.MoveCaret(new TextDocument.TextPosition(this.buffer.GetLine(this.buffer.LineCount - 1).Length, this.buffer.LineCount - 1), SelectionOrigin.None);
 			this.SelectionActive = true;
 			this.EnsureVisible(this.CaretPosition);
 			this.Redraw();
@@ -1346,7 +1346,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 			}
 			int y = this.RoundToInt(this.RowToY(row));
 			if (palette.HighlightBrush != null) {
-				graphics.FillRectangle(palette.HighlightBrush, (float)x1, (float)y, (float)(x2 - x1), this.cellSize.Height);
+				graphics.FillRectangle(palette.HighlightBrush, x1, y, x2 - x1, this.cellSize.Height);
 			}
 			if (palette.Outline != null) {
 				if (line == first.Line) {
@@ -1360,10 +1360,10 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 					}
 				}
 				if (line == last.Line) {
-					graphics.DrawLine(palette.Outline, (float)x1, y + this.cellSize.Height, (float)x2, y + this.cellSize.Height);
+					graphics.DrawLine(palette.Outline, x1, y + this.cellSize.Height, x2, y + this.cellSize.Height);
 				}
-				graphics.DrawLine(palette.Outline, (float)x1, (float)y, (float)x1, y + this.cellSize.Height);
-				graphics.DrawLine(palette.Outline, (float)x2, (float)y, (float)x2, y + this.cellSize.Height);
+				graphics.DrawLine(palette.Outline, x1, y, x1, y + this.cellSize.Height);
+				graphics.DrawLine(palette.Outline, x2, y, x2, y + this.cellSize.Height);
 			}
 			previousLeft = x1;
 			previousRight = x2;
@@ -1378,7 +1378,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 		if (row == -1) {
 			return;
 		}
-		this.Invalidate(new Rectangle(0, this.RoundToInt(this.textArea.Top + row * this.cellSize.Height), this.Width, (int)Math.Ceiling((double)this.cellSize.Height)));
+		this.Invalidate(new Rectangle(0, this.RoundToInt(this.textArea.Top + row * this.cellSize.Height), this.Width, (int)Math.Ceiling(this.cellSize.Height)));
 	}
 
 	protected void InvalidateLines(int firstLine, int lastLine) {
@@ -1401,7 +1401,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 		if (lastRow < firstRow) {
 			return;
 		}
-		this.Invalidate(new Rectangle(0, this.RoundToInt(this.textArea.Top + firstRow * this.cellSize.Height), this.Width, (int)Math.Ceiling((double)((lastRow - firstRow + 1) * this.cellSize.Height + 1f))));
+		this.Invalidate(new Rectangle(0, this.RoundToInt(this.textArea.Top + firstRow * this.cellSize.Height), this.Width, (int)Math.Ceiling((lastRow - firstRow + 1) * this.cellSize.Height + 1f)));
 	}
 
 	protected virtual ColorRun[] GetLineColorRuns(int line) {
@@ -1560,7 +1560,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 			float middle = y + this.cellSize.Height / 2f;
 			graphics.DrawLine(Pens.DarkGray, x + tabStart * this.cellSize.Width, middle, x + text.Length * this.cellSize.Width, middle);
 		}
-		this.PaintLineExtras(graphics, line, leftColumn, x, y, (int)Math.Ceiling((double)this.cellSize.Height));
+		this.PaintLineExtras(graphics, line, leftColumn, x, y, (int)Math.Ceiling(this.cellSize.Height));
 		if (underlines != null && underlinePen != null) {
 			int bottom = y + (int)this.cellSize.Height;
 			foreach (KeyValuePair<int, int> segment in underlines) {
@@ -1604,13 +1604,13 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 
 	protected override void OnPaint(PaintEventArgs e) {
 		if (this.flashSnapshot != null) {
-			e.Graphics.DrawImage((Image)this.flashSnapshot, 0, 0);
+			e.Graphics.DrawImage(this.flashSnapshot, 0, 0);
 			this.DrawFlash(e.Graphics);
 			return;
 		}
 		if (!this.suppressMargins) {
 			foreach (MarginSegment segment in this.margins) {
-				segment.Margin.DrawLineNumbers(e.Graphics, new Rectangle(segment.StartX, 0, segment.EndX - segment.StartX, this.Height), this.cellSize, this.buffer.Priority, this.ScrollLine, this.VisibleRows, this);
+				segment.Margin.DrawLineNumbers(e.Graphics, new Rectangle(segment.StartX, 0, segment.EndX - segment.StartX, this.Height), this.cellSize, this.buffer.LineCount, this.ScrollLine, this.VisibleRows, this);
 			}
 		}
 		Brush[,] textBrushes = new Brush[this.VisibleRows, this.VisibleColumns];
@@ -1621,12 +1621,12 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 			this.DrawSelection(e.Graphics, this.selectionAnchor, this.SelectionCursor, this.selectionPalette, textBrushes);
 		}
 		int leftColumn = this.HorizontalOffset;
-		int firstRow = e.ClipRectangle.Top < this.textArea.Top ? 0 : (int)Math.Floor((double)((e.ClipRectangle.Top - this.textArea.Top) / this.cellSize.Height));
-		int lastRow = (int)Math.Ceiling((double)((e.ClipRectangle.Bottom - this.textArea.Top - this.cellSize.Height) / this.cellSize.Height));
+		int firstRow = e.ClipRectangle.Top < this.textArea.Top ? 0 : (int)Math.Floor((e.ClipRectangle.Top - this.textArea.Top) / this.cellSize.Height);
+		int lastRow = (int)Math.Ceiling((e.ClipRectangle.Bottom - this.textArea.Top - this.cellSize.Height) / this.cellSize.Height);
 		for (int row = firstRow; row <= Math.Min(this.VisibleRows - 1, lastRow); row++) {
 			if (this.visualLines[row].VirtualLine == null) {
 				int line = this.visualLines[row].LogicalLine;
-				if (line >= this.buffer.Priority) {
+				if (line >= this.buffer.LineCount) {
 					break;
 				}
 				if (line != -1) {
@@ -1650,15 +1650,15 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 		}
 	}
 
-	public void SetText(string path) {
+	public void LoadFile(string path) {
 		this.buffer.LoadFile(path);
 		this.ResetLayout();
 	}
 
 	public void SaveToFile(string path) {
 		StreamWriter writer = new StreamWriter(path, false);
-		for (int i = 0; i < this.Document.Priority; i++) {
-			if (i < this.Document.Priority - 1) {
+		for (int i = 0; i < this.Document.LineCount; i++) {
+			if (i < this.Document.LineCount - 1) {
 				writer.WriteLine(this.buffer.GetLine(i));
 			} else {
 				writer.Write(this.buffer.GetLine(i));
@@ -1826,7 +1826,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 			previous = line;
 			int next = this.lineMap.FindNextVirtualLine(line);
 			if (next == -1) {
-				next = this.buffer.Priority;
+				next = this.buffer.LineCount;
 			}
 			int plainLines = next - line;
 			if (plainLines > 0) {
@@ -1852,7 +1852,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 			}
 			int next = this.lineMap.FindNextVirtualLine(line);
 			if (next == -1) {
-				next = this.buffer.Priority;
+				next = this.buffer.LineCount;
 			}
 			int plainLines = next - line;
 			if (plainLines > 0) {
@@ -1921,7 +1921,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 			lastLine = line;
 			line += 1 + this.lineMap.GetVirtualHeight(line);
 			row++;
-			if (line >= this.buffer.Priority) {
+			if (line >= this.buffer.LineCount) {
 				for (; row < this.VisibleRows; row++) {
 					this.visualLines[row].VirtualLine = null;
 					this.visualLines[row].LogicalLine = -1;
@@ -2019,7 +2019,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 
 	public void MoveToDocumentEnd(bool atLineStart) {
 		TextDocument.TextPosition position = default(TextDocument.TextPosition);
-		position.Line = this.buffer.Priority - 1;
+		position.Line = this.buffer.LineCount - 1;
 		if (atLineStart) {
 			position.Column = 0;
 		} else {
@@ -2115,7 +2115,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 	}
 
 	public TextDocument.TextPosition FindText(TextDocument.TextPosition start, string text, bool backwards, bool ignoreCase, bool wrap, SearchOption2 option = SearchOption2.None) {
-		if (this.buffer == null || this.buffer.Priority == 0 || string.IsNullOrEmpty(text)) {
+		if (this.buffer == null || this.buffer.LineCount == 0 || string.IsNullOrEmpty(text)) {
 			return new TextDocument.TextPosition(-1, -1);
 		}
 		int direction = backwards ? -1 : 1;
@@ -2123,7 +2123,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 		StringComparison comparison = ignoreCase ? StringComparison.InvariantCultureIgnoreCase : StringComparison.InvariantCulture;
 		for (int pass = 0; pass < 2; pass++) {
 			int line = start.Line;
-			while (line >= 0 && line < this.buffer.Priority) {
+			while (line >= 0 && line < this.buffer.LineCount) {
 				string lineText = this.buffer.GetLine(line);
 				if (lineText != null) {
 					int found;
@@ -2171,7 +2171,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 			if (!(pass == 0 & wrap)) {
 				break;
 			}
-			start.Line = backwards ? this.buffer.Priority - 1 : 0;
+			start.Line = backwards ? this.buffer.LineCount - 1 : 0;
 			column = -1;
 		}
 		if (option == SearchOption2.ExtendToEnd) {
@@ -2180,7 +2180,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 			} else {
 				TextDocument.TextPosition documentEnd = default(TextDocument.TextPosition);
 				documentEnd.Column = 0;
-				documentEnd.Line = this.buffer.Priority - 1;
+				documentEnd.Line = this.buffer.LineCount - 1;
 				this.SetCaretPosition(documentEnd, SelectionUpdateSource.Search, SelectionOrigin.None);
 				this.ApplySelection(false, this.CaretPosition, SelectionUpdateSource.Search);
 			}
@@ -2291,7 +2291,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 
 		public void Register(ReadonlyTextBrowser owner, DockStyle dock) {
 			this.scrollBar.Dock = dock;
-			owner.Controls.Add((Control)this.scrollBar);
+			owner.Controls.Add(this.scrollBar);
 		}
 
 		private void OnScrollBarValueChanged(object sender, EventArgs e) {
@@ -2415,9 +2415,9 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 
 		public override string ToString() {
 			if (this.VirtualLine == null) {
-				return string.Format("Line {0}", (object)this.LogicalLine);
+				return string.Format("Line {0}", this.LogicalLine);
 			}
-			return string.Format("Virtual line {0} after line {1}", (object)this.VirtualLine, (object)this.LogicalLine);
+			return string.Format("Virtual line {0} after line {1}", this.VirtualLine, this.LogicalLine);
 		}
 	}
 
@@ -2556,7 +2556,7 @@ public class ReadonlyTextBrowser : BaseContainerControl, IHostControl {
 	private struct TextMetricsCache {
 		public SizeF TextSize;
 		public Font Font;
-		public int Width2;
+		public int Width;
 		public StringFormat Format;
 	}
 

@@ -17,9 +17,9 @@ internal class SnippetSession : IDisposable
   public SnippetSession(CodeEditor2 editor, TextDocument.TextPosition position, SnippetTemplate template)
   {
     this.editor = editor;
-    if (this.editor.hoverPopup != null)
-      this.editor.hoverPopup.Dispose();
-    this.editor.hoverPopup = this;
+    if (this.editor.snippetSession != null)
+      this.editor.snippetSession.Dispose();
+    this.editor.snippetSession = this;
 
     string indent = editor.GetIndentation(position.Line);
     StringBuilder text = new StringBuilder(1024);
@@ -27,7 +27,7 @@ internal class SnippetSession : IDisposable
     int start = position.Column;
     while (--start >= 0)
     {
-      if ("abcdefghijklmnopqrstuvwxyzABCDEFGHIJKLMNOPQRSTUVWXYZ0123456789_".IndexOf(line[start]) == -1)
+      if (ReadonlyTextBrowser.WordCharacters.IndexOf(line[start]) == -1)
         break;
     }
     if ((template.Options & SnippetTemplate.SnippetOptions.KeepIndent) != 0)
@@ -60,8 +60,8 @@ internal class SnippetSession : IDisposable
     }
 
     this.editor.ReplaceText(new TextDocument.TextPosition(start + 1, position.Line), position, false, text.ToString());
-    ((UndoableEditor)this.editor).RangeChanged += new UndoableEditor.RangeChangedHandler(OnRangeChanged);
-    ((UndoableEditor)this.editor).TextChanged += new UndoableEditor.TextChangedHandler(OnTextChanged);
+    this.editor.RangeChanged += new UndoableEditor.RangeChangedHandler(OnRangeChanged);
+    this.editor.TextChanged += new UndoableEditor.TextChangedHandler(OnTextChanged);
     this.editor.tabHandler += new CodeEditor2.TabPressHandler(OnTabPressed);
     Advance(false);
   }
@@ -158,10 +158,10 @@ internal class SnippetSession : IDisposable
 
   public void Dispose()
   {
-    ((UndoableEditor)editor).RangeChanged -= new UndoableEditor.RangeChangedHandler(OnRangeChanged);
-    ((UndoableEditor)editor).TextChanged -= new UndoableEditor.TextChangedHandler(OnTextChanged);
+    editor.RangeChanged -= new UndoableEditor.RangeChangedHandler(OnRangeChanged);
+    editor.TextChanged -= new UndoableEditor.TextChangedHandler(OnTextChanged);
     editor.tabHandler -= new CodeEditor2.TabPressHandler(OnTabPressed);
-    editor.hoverPopup = null;
+    editor.snippetSession = null;
     editor.RemoveHighlight(highlightId);
   }
 

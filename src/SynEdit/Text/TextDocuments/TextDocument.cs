@@ -1,7 +1,6 @@
 using System;
 using System.Collections.Generic;
 using System.IO;
-using System.Runtime.CompilerServices;
 
 public class TextBuffer : EditableDocument {
     public TextBuffer() {
@@ -14,8 +13,8 @@ public class TextBuffer : EditableDocument {
     public TextDocument.TextPosition EndPosition {
         get {
             // The end of the last line is the last position in the buffer.
-            if (Priority != 0)
-                return new TextDocument.TextPosition(GetLine(Priority - 1).Length, Priority - 1);
+            if (LineCount != 0)
+                return new TextDocument.TextPosition(GetLine(LineCount - 1).Length, LineCount - 1);
             return new TextDocument.TextPosition(0, 0);
         }
     }
@@ -215,7 +214,7 @@ public class TextDocument : ITextSource, IEnumerable<string>, ITaskDescriptor {
                 return "";
         }
     }
-    public string GetLabel() {
+    public string GetText() {
         System.Text.StringBuilder res = new System.Text.StringBuilder(lines.Count * 80);
         for (int i = 0; i < lines.Count; i++) {
             TextDocument.Line line = lines[i];
@@ -231,7 +230,6 @@ public class TextDocument : ITextSource, IEnumerable<string>, ITaskDescriptor {
     }
     #endregion
     #region List
-    [IndexerName("a_2")]
     public string this[int i] {
         get {
             return this.lines[i].GetText();
@@ -276,7 +274,7 @@ public class TextDocument : ITextSource, IEnumerable<string>, ITaskDescriptor {
     /// <summary>
     /// Gets the number of lines inside this <see cref="TextDocument"/>.
     /// </summary>
-    public int Priority {
+    public int LineCount {
         get {
             return lines.Count;
         }
@@ -350,7 +348,7 @@ public class TextDocument : ITextSource, IEnumerable<string>, ITaskDescriptor {
         return true;
     }
     public override string ToString() {
-        return GetLabel();
+        return GetText();
     }
     #region OuterClasses
     public enum Alignment : int {
@@ -626,7 +624,7 @@ public class TextDocument : ITextSource, IEnumerable<string>, ITaskDescriptor {
             }
         }
         public bool MoveNext() {
-            if (this.index >= this.document.Priority - 1)
+            if (this.index >= this.document.LineCount - 1)
                 return false;
             this.index++;
             return true;

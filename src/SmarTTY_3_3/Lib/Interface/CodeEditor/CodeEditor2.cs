@@ -52,7 +52,7 @@ public class CodeEditor2 : CodeEditor, ICompletionHost
     private ParameterTooltip tooltip;
     private bool focusingTooltip;
     internal TabPressHandler tabHandler;
-    internal SnippetSession hoverPopup;
+    internal SnippetSession snippetSession;
     #endregion
 
     public CodeEditor2()
@@ -337,7 +337,7 @@ public class CodeEditor2 : CodeEditor, ICompletionHost
         if (!IsWindowsPlatform())
             Focus();
     }
-    public void ToggleFoldAtCaret()
+    public void UnfoldAtCaret()
     {
         if (folding.RemoveFoldsOnLine(CaretPosition.Line))
         {
@@ -347,7 +347,7 @@ public class CodeEditor2 : CodeEditor, ICompletionHost
     }
     public void FoldAtCaret()
     {
-        if (this.folding.CanFoldAt(CaretPosition.Line, this))
+        if (this.folding.FoldAt(CaretPosition.Line, this))
         {
             RecalculateLayout();
             Redraw();
@@ -366,7 +366,7 @@ public class CodeEditor2 : CodeEditor, ICompletionHost
             {
                 int found = -1;
                 bool ambiguous = false;
-                for (int i = 0; i < highlighter.Document.Priority; i++)
+                for (int i = 0; i < highlighter.Document.LineCount; i++)
                 {
                     if (highlighter.Document.GetLine(i) == entry.Signature)
                     {
@@ -384,7 +384,7 @@ public class CodeEditor2 : CodeEditor, ICompletionHost
                 line = found;
             }
             if (line != -1)
-                folding.CanFoldAt(line, this);
+                folding.FoldAt(line, this);
         }
         RecalculateLayout();
         Redraw();
@@ -503,7 +503,7 @@ public class CodeEditor2 : CodeEditor, ICompletionHost
     #endregion
     #endregion
     #region public override functions
-    public int GetLineStart(int line)
+    public int GetLineLengthWithEnding(int line)
     {
         return base.Document.GetLineLengthWithEnding(line);
     }
@@ -529,7 +529,7 @@ public class CodeEditor2 : CodeEditor, ICompletionHost
             if (LevelBrushes == null || LevelBrushes.Length == 0)
                 runs[i].Foreground = this.DefaultColorRuns[0].Foreground;
             else
-                runs[i].Foreground = spans[i].position >= LevelBrushes.Length ? LevelBrushes[0] : LevelBrushes[spans[i].position];
+                runs[i].Foreground = spans[i].nestingLevel >= LevelBrushes.Length ? LevelBrushes[0] : LevelBrushes[spans[i].nestingLevel];
         }
         return runs;
     }
@@ -537,7 +537,7 @@ public class CodeEditor2 : CodeEditor, ICompletionHost
     {
         DateTime started = DateTime.Now;
         int changedLines = highlighter.RetokenizeLine(line, this.spanBuilder);
-        this.ScaleFactor = (DateTime.Now - started).TotalMilliseconds;
+        this.LastScanMilliseconds = (DateTime.Now - started).TotalMilliseconds;
         if (changedLines > 1)
             InvalidateLines(line, line + changedLines - 1);
         base.OnTextChanged(line, column, oldLength, newLength);
@@ -554,7 +554,7 @@ public class CodeEditor2 : CodeEditor, ICompletionHost
 
         DateTime started = DateTime.Now;
         highlighter.ApplyLineChange(line, oldCount, newCount, this.spanBuilder);
-        this.ScaleFactor = (DateTime.Now - started).TotalMilliseconds;
+        this.LastScanMilliseconds = (DateTime.Now - started).TotalMilliseconds;
         bool layoutChanged;
         folding.ShiftFolds(line, oldCount, newCount, out layoutChanged);
         base.OnRangeChanged(start, oldEnd, newEnd);
@@ -564,12 +564,12 @@ public class CodeEditor2 : CodeEditor, ICompletionHost
     }
     #endregion
     #region utils
-    public void CloseHoverPopup()
+    public void EndSnippetSession()
     {
-        if (hoverPopup == null)
+        if (snippetSession == null)
             return;
-        hoverPopup.EndSession();
-        hoverPopup = null;
+        snippetSession.EndSession();
+        snippetSession = null;
     }
     protected override void RaiseSelectionChanged(TextDocument.TextPosition start, TextDocument.TextPosition end, bool selecting, ReadonlyTextBrowser.SelectionUpdateSource source)
     {
@@ -641,17 +641,17 @@ public class CodeEditor2 : CodeEditor, ICompletionHost
         }
         base.RaiseSelectionChanged(start, end, selecting, source);
     }
-    public void RefreshAll()
+    public void ClearMarkers()
     {
         markers.Clear();
         Redraw();
         RecalculateLayout();
     }
-    public void ApplyLineEdit(int line, DiagnosticMarkers.MarkerSeverity severity, string text, int column)
+    public void AddMarker(int line, DiagnosticMarkers.MarkerSeverity severity, string text, int column)
     {
         markers.Add(line - 1, severity, text, column);
     }
-    public void ClearUndo()
+    public void RefreshLayout()
     {
         Redraw();
         RecalculateLayout();
