@@ -78,7 +78,7 @@ internal class PatternTokenizer
 
         public void ReleaseState()
         {
-            Terminal.RaiseLineChanged(SlashPath.CombinePaths(Prefix, _Builder.ToString()), BeginToken, EndToken);
+            Terminal.RaiseFileOpenRequested(SlashPath.CombinePaths(Prefix, _Builder.ToString()), BeginToken, EndToken);
         }
 
         public override string ToString()

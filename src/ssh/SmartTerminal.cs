@@ -15,7 +15,7 @@ public class SmartTerminal : TerminalEmulator
     private bool initialized;
     private CompletionPopup popup;
     private Action<string> cdCallback;
-    private EventHandler<LineChangedEventArgs> lineChanged;
+    private EventHandler<LineChangedEventArgs> fileOpenRequested;
     private HashSet<string> autoLinkExtensions;
     private PromptLine currentCommand;
     private ChannelSession interactiveSession;
@@ -83,37 +83,37 @@ public class SmartTerminal : TerminalEmulator
         }
     }
 
-    public event EventHandler<LineChangedEventArgs> LineChanged
+    public event EventHandler<LineChangedEventArgs> FileOpenRequested
     {
         add
         {
             EventHandler<LineChangedEventArgs> oldEvent, prevEvent;
-            oldEvent = lineChanged;
+            oldEvent = fileOpenRequested;
             do
             {
                 prevEvent = oldEvent;
                 var newEvent = (EventHandler<LineChangedEventArgs>)Delegate.Combine(prevEvent, value);
-                oldEvent = Interlocked.CompareExchange(ref lineChanged, newEvent, prevEvent);
+                oldEvent = Interlocked.CompareExchange(ref fileOpenRequested, newEvent, prevEvent);
             }
             while (oldEvent != prevEvent);
         }
         remove
         {
             EventHandler<LineChangedEventArgs> oldEvent, prevEvent;
-            oldEvent = lineChanged;
+            oldEvent = fileOpenRequested;
             do
             {
                 prevEvent = oldEvent;
                 var newEvent = (EventHandler<LineChangedEventArgs>)Delegate.Remove(prevEvent, value);
-                oldEvent = Interlocked.CompareExchange(ref lineChanged, newEvent, prevEvent);
+                oldEvent = Interlocked.CompareExchange(ref fileOpenRequested, newEvent, prevEvent);
             }
             while (oldEvent != prevEvent);
         }
     }
 
-    public void RaiseLineChanged(string text, int? cursor, int? anchor)
+    public void RaiseFileOpenRequested(string text, int? cursor, int? anchor)
     {
-        lineChanged?.Invoke(this, new LineChangedEventArgs()
+        fileOpenRequested?.Invoke(this, new LineChangedEventArgs()
         {
             Text = text,
             Anchor = anchor,
@@ -500,7 +500,7 @@ public class SmartTerminal : TerminalEmulator
         base.AdjustDragTarget(ref target);
     }
 
-    public event EventHandler TitleChanged;
+    public event EventHandler CloseRequested;
 
     private void ShowCompletion(CompletionMode mode = CompletionMode.Default)
     {
@@ -737,7 +737,7 @@ public class SmartTerminal : TerminalEmulator
                         currentCommand?.SetText("");
                         break;
                     case Keys.D:
-                        TitleChanged?.Invoke(this, EventArgs.Empty);
+                        CloseRequested?.Invoke(this, EventArgs.Empty);
                         break;
                     case Keys.R:
                         {

@@ -69,7 +69,7 @@ public class SmartTerminalTests
             var settings = new GlobalSettings();
             Terminal = new SmartTerminal(Context, startDirectory);
             Terminal.SuggestionsRequested += (s, e) => { e.Popup = new TestPopup { Items = e.Items }; Requests.Add(e); };
-            Terminal.LineChanged += (s, e) => OpenRequests.Add(e);
+            Terminal.FileOpenRequested += (s, e) => OpenRequests.Add(e);
             Terminal.CaretEnabled = false;
             Terminal.UiDispatcher = Worker;
             Terminal.Settings = settings;

@@ -256,12 +256,12 @@ namespace SmarTTY.GUI.Backend
             if (virtualMode)
 			{
                 var vt = new SmartTerminal(session, initialDirForVirtualMode) { Tag = new TerminalTag() { Session = session } };
-                vt.TitleChanged += delegate (object s, EventArgs e)
+                vt.CloseRequested += delegate (object s, EventArgs e)
                 {
                     session.CloseTabPageForControl(vt, false);
                 };
                 vt.SuggestionsRequested += MainWindowController_VirtualTerminalPopupRequested;
-                vt.LineChanged += Vt_FileOpenRequested;
+                vt.FileOpenRequested += Vt_FileOpenRequested;
                 res = vt;
             }
             else
