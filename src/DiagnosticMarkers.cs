@@ -22,6 +22,11 @@ public class DiagnosticMarkers : ReadonlyTextBrowser.ILineMap
     public void Add(int line, MarkerSeverity severity, string message, int column)
     {
         markers[line] = new DiagnosticMarker(severity, message, line, column);
+        ExtendBounds(line);
+    }
+
+    private void ExtendBounds(int line)
+    {
         if (line < firstLine)
         {
             firstLine = line;
@@ -74,15 +79,7 @@ public class DiagnosticMarkers : ReadonlyTextBrowser.ILineMap
         lastLine = 0;
         foreach (int k in markers.Keys)
         {
-            if (k < firstLine)
-            {
-                firstLine = k;
-            }
-
-            if (k > lastLine)
-            {
-                lastLine = k;
-            }
+            ExtendBounds(k);
         }
     }
 
